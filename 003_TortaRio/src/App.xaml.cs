@@ -1,0 +1,932 @@
+/*
+ * Starts a single tray-resident instance, then wires the launcher together in a fixed order:
+ * settings, shared services, command handlers, plugins, the launcher window, deferred idle work,
+ * the index build, the global keyboard hook, the tray menu and the file-dialog watcher. The
+ * settings object and the clipboard history instance are passed to many handlers, so each of them
+ * shares one copy. Hook and watcher callbacks marshal onto the WPF dispatcher before they touch
+ * windows. The hotkey path either toggles the launcher or copies the current selection and turns
+ * it into an AI prompt in the launcher input. Shutdown disposes services and releases the instance
+ * mutex.
+ */
+using System.IO;
+using System.Windows;
+using TortaRio.Core;
+using TortaRio.Handlers;
+using TortaRio.Services;
+using TortaRio.Services.Agent;
+using TortaRio.Services.Automation;
+using TortaRio.Views;
+using TortaRio.ViewModels;
+
+namespace TortaRio;
+
+/// <summary>
+/// TortaRio — WPF Application 진입점.
+///
+/// 시작 순서:
+///   1. AntiTamper 무결성 체크
+///   2. 중복 실행 방지 (Mutex)
+///   3. 설정 로드 (SettingsService)
+///   4. 플러그인 로드 (PluginHost)
+///   5. 인덱스 빌드 + 파일 감시 (IndexService)
+///   6. 글로벌 키보드 훅 설치 (InputListener)
+///   7. 트레이 아이콘 등록 (NotifyIcon)
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>
+    /// Owned only by the first instance; stays null in a second instance, so OnExit has nothing to
+    /// release there.
+    /// </summary>
+    private Mutex? _singleInstanceMutex;
+    private InputListener? _inputListener;
+
+    /// <summary>
+    /// P/Invoke declarations used only by TryGetSelectedText to inject keystrokes; sequential and
+    /// explicit layouts let the marshaller pass these structs to SendInput as native memory, and
+    /// only the keyboard member of the union is declared.
+    /// </summary>
+    private static class NativeMethods
+    {
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        public static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        public struct INPUT { public uint type; public InputUnion u; }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit)]
+        public struct InputUnion { [System.Runtime.InteropServices.FieldOffset(0)] public KEYBDINPUT ki; }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        public struct KEYBDINPUT { public ushort wVk; public ushort wScan; public uint dwFlags; public uint time; public nint dwExtraInfo; }
+    }
+    private LauncherWindow? _launcher;
+    private System.Windows.Forms.NotifyIcon? _trayIcon;
+    private TrayMenuWindow? _trayMenu;
+    private SettingsService? _settings;
+    private SettingsWindow? _settingsWindow;
+    private PluginHost? _pluginHost;
+    private ClipboardHistoryService? _clipboardHistory;
+    private DockBarWindow? _dockBar;
+    private FileDialogWatcher? _fileDialogWatcher;
+    /// <summary>
+    /// Volatile, so threads other than the one that assigned it see the instance through the
+    /// IndexService property.
+    /// </summary>
+    private volatile IndexService? _indexService;
+    private SessionTrackingService? _sessionTracking;
+    private WorktimeReminderService? _worktimeReminder;
+    private ScreenCaptureHandler? _captureHandler;
+    private AgentMemoryService? _memoryService;
+    private LlmService? _sharedLlm;
+    private PluginInstallService? _pluginInstallService;
+    
+    public IndexService? IndexService => _indexService;
+
+    public SettingsService? SettingsService => _settings;
+
+    public ClipboardHistoryService? ClipboardHistoryService => _clipboardHistory;
+    public AgentMemoryService? MemoryService => _memoryService;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        // ── 0. 무결성 체크 (AntiTamper) ──────────────────────────────────
+        TortaRio.Security.AntiTamper.Check();
+
+        // ── 글로벌 예외 핸들러 ───────────────────────────────────────────
+        DispatcherUnhandledException += (_, ex) =>
+        {
+            // Logs the full exception, including its stack, while the dialog shows only the
+            // message text.
+            LogService.Error($"미처리 예외: {ex.Exception}");
+            CustomMessageBox.Show(
+                $"오류가 발생했습니다:\n{ex.Exception.Message}\n\n로그 폴더를 확인하세요.",
+                "TortaRio 오류",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+            // Marks the exception handled so the dispatcher keeps running and the tray app stays
+            // alive after the dialog.
+            ex.Handled = true;
+        };
+
+        // ── 1. 중복 실행 방지 ────────────────────────────────────────────
+        _singleInstanceMutex = new Mutex(true, @"Global\TortaRio_SingleInstance", out bool createdNew);
+        // The "Global\" prefix makes the name machine-wide, so a copy started from another session
+        // is also refused; createdNew is false when another process already holds it.
+        if (!createdNew)
+        {
+            _singleInstanceMutex.Dispose();
+            _singleInstanceMutex = null;  // OnExit 이중 해제 방지
+            CustomMessageBox.Show(
+                "AX Copilot가 이미 실행 중입니다.\n트레이 아이콘을 확인하세요.",
+                "TortaRio",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
+            Shutdown();
+            return;
+        }
+
+        LogService.Info("=== TortaRio 시작 ===");
+
+        // ── 2. 설정 로드 ─────────────────────────────────────────────────
+        _settings = new SettingsService();
+        var settings = _settings;
+        // Settings must be loaded before anything below reads them, since almost every service and
+        // handler takes this instance.
+        settings.Load();
+
+        // LLM 서비스 앱 전체 공유 인스턴스 생성 (세션 토큰 공유)
+        _sharedLlm = new LlmService(settings);
+
+        // 에이전트 플러그인 설치 서비스 초기화
+        _pluginInstallService = new PluginInstallService();
+
+        // 마이그레이션 알림 — Dispatcher.BeginInvoke로 지연 표시
+        if (settings.MigrationSummary != null)
+        {
+            // Loaded priority defers the dialog until the dispatcher has handled higher-priority
+            // startup work, so OnStartup is not blocked by a modal box.
+            Dispatcher.BeginInvoke(
+                new System.Action(() =>
+                    CustomMessageBox.Show(
+                        settings.MigrationSummary,
+                        "TortaRio — 설정 업데이트",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Information)),
+                System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+        L10n.SetLanguage(settings.Settings.Launcher.Language);
+        // Runs on every start: when the Run value is missing it is written again with this
+        // executable's path.
+        if (!IsAutoStartEnabled()) SetAutoStart(true);
+        // 에이전트 메모리 초기화
+        _memoryService = new AgentMemoryService();
+        // The memory store is loaded from the configured LLM work folder, so it depends on
+        // settings already being loaded.
+        _memoryService.Load(settings.Settings.Llm.WorkFolder);
+
+        // ── 3. 인덱스 ────────────────────────────────────────────────────
+        _indexService = new IndexService(settings);
+        var index = _indexService;
+
+        // ── 4. 검색 엔진 + 핸들러 등록 ──────────────────────────────────
+        var fuzzy    = new FuzzyEngine(index);
+        var commands = new CommandResolver(fuzzy, settings);
+        var context  = new ContextManager(settings);
+
+        // 세션 추적 서비스 시작 (활성 창 Win32 폴링)
+        _sessionTracking = new SessionTrackingService();
+
+        // 근무시간 미입력 리마인더 서비스
+        _worktimeReminder = new WorktimeReminderService(settings, Dispatcher);
+
+        // 클립보드 히스토리 서비스 (Initialize는 UI 초기화 후 Dispatcher에서 실행)
+        _clipboardHistory = new ClipboardHistoryService(settings);
+
+        // Every built-in handler is registered before PluginHost receives the resolver, so plugin
+        // commands are added after these; the clipboard history instance is shared with the
+        // history, service and diff handlers.
+        commands.RegisterHandler(new CalculatorHandler());
+        commands.RegisterHandler(new SystemCommandHandler(settings));
+        commands.RegisterHandler(new SnippetHandler(settings));
+        commands.RegisterHandler(new ClipboardHistoryHandler(_clipboardHistory));
+        commands.RegisterHandler(new WorkspaceHandler(context, settings));
+        commands.RegisterHandler(new UrlAliasHandler(settings));
+        commands.RegisterHandler(new FolderAliasHandler(settings));
+        commands.RegisterHandler(new BatchHandler(settings));
+        // v2.1.0: 클립보드 변환기
+        commands.RegisterHandler(new ClipboardHandler(settings));
+        // v2.1.0: 브라우저 즐겨찾기
+        commands.RegisterHandler(new BookmarkHandler());
+        // v2.1.0: 자연어 웹검색
+        commands.RegisterHandler(new WebSearchHandler(settings));
+        // v2.1.0: 프로세스 관리
+        commands.RegisterHandler(new ProcessHandler());
+        // v2.1.0: 미디어 제어 / 시스템 정보 / 이모지 / 색상 / 최근 파일 / 노트
+        commands.RegisterHandler(new MediaHandler());
+        commands.RegisterHandler(new SystemInfoHandler());
+        commands.RegisterHandler(new StarInfoHandler());
+        commands.RegisterHandler(new EmojiHandler());
+        commands.RegisterHandler(new ColorHandler());
+        commands.RegisterHandler(new RecentFilesHandler());
+        commands.RegisterHandler(new NoteHandler());
+        // v2.2.0: 프로그램 제거 / 포트 확인 / 환경 변수 / JSON / 인코딩 / 스냅샷 / 스크린 캡처 / 색상 픽 / 날짜 계산 / 서비스
+        commands.RegisterHandler(new UninstallHandler());
+        commands.RegisterHandler(new PortHandler());
+        commands.RegisterHandler(new EnvHandler());
+        commands.RegisterHandler(new JsonHandler());
+        commands.RegisterHandler(new EncodeHandler());
+        commands.RegisterHandler(new SnapHandler());
+        _captureHandler = new ScreenCaptureHandler(settings);
+        commands.RegisterHandler(_captureHandler);
+        commands.RegisterHandler(new ColorPickHandler());
+        commands.RegisterHandler(new DateCalcHandler());
+        commands.RegisterHandler(new ServiceHandler(_clipboardHistory));
+        // v2.3.0: 클립보드 파이프 (클립보드 연계 체인 실행)
+        commands.RegisterHandler(new ClipboardPipeHandler());
+        // 작업 일지 / 워크 플로우 체인 / 일괄 텍스트 변환 / Diff / 창 전환 / 의도 감지 / 텍스트 통계 / 즐겨찾기 / 리네임 / 시스템 모니터
+        commands.RegisterHandler(new JournalHandler());
+        commands.RegisterHandler(new RoutineHandler());
+        commands.RegisterHandler(new BatchTextHandler());
+        commands.RegisterHandler(new DiffHandler(_clipboardHistory));
+        commands.RegisterHandler(new WindowSwitchHandler());
+        commands.RegisterHandler(new RunHandler());
+        commands.RegisterHandler(new TextStatsHandler());
+        commands.RegisterHandler(new FavoriteHandler());
+        commands.RegisterHandler(new RenameHandler());
+        commands.RegisterHandler(new MonitorHandler());
+        commands.RegisterHandler(new ScaffoldHandler());
+        // v2.5.0: Everything SDK 파일 검색
+        commands.RegisterHandler(new EverythingHandler());
+        // v2.6.0: 도움말 명령어 (명령어 목록 조회 + 즉시 실행)
+        commands.RegisterHandler(new HelpHandler(settings));
+        // v2.7.0: AI 채팅 (AI > 입력 시 ChatWindow 열기)
+        commands.RegisterHandler(new ChatHandler(settings));
+        commands.RegisterHandler(new QuickLinkHandler(settings));
+        // v2.8.0: AI 스니펫 (템플릿 저장 + LLM 변수 추출)
+        var templateService = new SnippetTemplateService(settings, _sharedLlm);
+        commands.RegisterHandler(new AiSnippetHandler(settings, templateService));
+        // v2.8.0: 웹 검색 AI 요약
+        commands.RegisterHandler(new WebSearchSummaryHandler(settings, _sharedLlm));
+
+        // ── 5. 플러그인 로드 ─────────────────────────────────────────────
+        var pluginHost = new PluginHost(settings, commands);
+        // The host keeps the resolver and is reloaded later from the tray menu.
+        pluginHost.LoadAll();
+        _pluginHost = pluginHost;
+
+        // ── 6. LauncherWindow 생성 ───────────────────────────────────────
+        var vm = new LauncherViewModel(commands, settings);
+        // The launcher receives OpenSettings as a delegate, so its settings command reuses the
+        // single-window logic below.
+        _launcher = new LauncherWindow(vm) { OpenSettingsAction = OpenSettings };
+
+        // ── 7. 클립보드 히스토리 초기화 (Dispatcher — 모든 UI 완성 후) ────
+        Dispatcher.BeginInvoke(
+            new System.Action(() => { _clipboardHistory?.Initialize(); }),
+            System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+
+        // SystemIdle is the lowest priority used here, so the chat window is built only after the
+        // clipboard initialization and other queued work, which makes the first open from the tray
+        // faster.
+        Dispatcher.BeginInvoke(new System.Action(() => PrewarmChatWindow()),
+            System.Windows.Threading.DispatcherPriority.SystemIdle);
+
+        // ── 8. 인덱스 빌드 + 파일 감시 시작 ─────────────────────────────
+        _ = index.BuildAsync().ContinueWith(_ => index.StartWatchers());
+
+        // ── 9. 글로벌 핫키 설치 ──────────────────────────────────────────
+        _inputListener = new InputListener();
+        // All event handlers, the hotkeys and the KeyFilter are set before Start, so the first
+        // hooked key already sees the full configuration.
+        _inputListener.HotkeyTriggered += OnHotkeyTriggered;
+        _inputListener.CaptureHotkeyTriggered += OnCaptureHotkeyTriggered;
+        _inputListener.HookFailed += OnHookFailed;
+        _inputListener.UpdateHotkey(settings.Settings.Hotkey);
+        _inputListener.UpdateCaptureHotkey(
+            settings.Settings.ScreenCapture.GlobalHotkey,
+            settings.Settings.ScreenCapture.GlobalHotkeyEnabled);
+
+        // ── AX Snippet: KeyFilter에서 트리거 감지 시 확장 ────────
+        var snippetExpander = new SnippetExpander(settings);
+        // Every hooked key passes through the snippet expander first.
+        _inputListener.KeyFilter = snippetExpander.HandleKey;
+
+        // Fails through the HookFailed event rather than an exception, which is why that handler
+        // is attached above.
+        _inputListener.Start();
+
+        // ── 10. 트레이 아이콘 등록 ───────────────────────────────────────
+        SetupTrayIcon(pluginHost, settings);
+
+        // ── 11. 파일 대화상자 감시 시작 ──────────────────────────────────
+        _fileDialogWatcher = new FileDialogWatcher();
+        // The watcher's event may arrive on another thread, so the body runs synchronously on the
+        // dispatcher.
+        _fileDialogWatcher.FileDialogOpened += (_, hwnd) =>
+            Dispatcher.Invoke(() =>
+            {
+                // Does nothing when the launcher is already visible or the integration setting is
+                // off or missing; the explicit != true treats a null setting as off.
+                if (_launcher == null || _launcher.IsVisible) return;
+                if (_settings?.Settings.Launcher.EnableFileDialogIntegration != true) return;
+                WindowTracker.Capture();
+                _launcher.Show();
+                // Input priority queues the text after the Show call has been processed, so the
+                // "cd " prefix lands in a ready input box.
+                Dispatcher.BeginInvoke(
+                    System.Windows.Threading.DispatcherPriority.Input,
+                    new System.Action(() => _launcher.SetInputText("cd ")));
+            });
+        _fileDialogWatcher.Start();
+
+        // ── 12. 독 바 자동 표시 ──────────────────────────────────────────
+        if (settings.Settings.Launcher.DockBarAutoShow)
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
+                new System.Action(() => ToggleDockBar()));
+
+        LogService.Info($"초기화 완료. {settings.Settings.Hotkey}로 실행하세요.");
+    }
+
+    /// <summary>
+    /// 글로벌 핫키 콜백. 타이핑 없이 단축키만 누른 경우 텍스트 선택 여부에 따라
+    /// TextActionPopup을 띄우거나(텍스트 있음 + 기능 활성화) LauncherWindow를 연다.
+    /// LauncherWindow가 이미 열려 있으면 단축키로 닫는다(토글).
+    /// </summary>
+    private void OnHotkeyTriggered(object? sender, EventArgs e)
+    {
+        // Called first, before any window of this app is shown or hidden.
+        WindowTracker.Capture();
+
+        var launcherSettings = _settings?.Settings.Launcher;
+        bool textActionEnabled = launcherSettings?.EnableTextAction ?? false;
+
+        // Dispatcher로 창 상태를 안전하게 읽는다.
+        bool isVisible = false;
+        base.Dispatcher.Invoke(() =>
+        {
+            isVisible = _launcher?.IsVisible ?? false;
+        });
+
+        // A second press while the launcher is visible only hides it and skips selection capture.
+        if (isVisible)
+        {
+            base.Dispatcher.Invoke(() => { _launcher?.Hide(); });
+            return;
+        }
+
+        // With text actions off, the clipboard is never touched and the launcher opens directly.
+        if (!textActionEnabled)
+        {
+            base.Dispatcher.Invoke(() =>
+            {
+                if (_launcher == null) return;
+                Services.UsageStatisticsService.RecordLauncherOpen();
+                _launcher.Show();
+            });
+            return;
+        }
+
+        // 팝업이 필요한 경우에만 텍스트 선택 여부 확인
+        var selectedText = TryGetSelectedText();
+
+        // selectedText was read outside the dispatcher because TryGetSelectedText sleeps and makes
+        // its own Invoke calls.
+        base.Dispatcher.Invoke(() =>
+        {
+            if (_launcher == null) return;
+
+            if (!string.IsNullOrWhiteSpace(selectedText))
+            {
+                // A missing command list falls back to an empty list, which always leads to the
+                // popup below.
+                var enabledCmds = launcherSettings?.TextActionCommands ?? new();
+
+                // 단일 기능만 활성화된 경우 팝업을 건너뛰고 LLM 입력창에 바로 컨텍스트 전달
+                if (enabledCmds.Count == 1)
+                {
+                    // FirstOrDefault yields a default element with an empty Key when the
+                    // configured key is unknown, and the check below rejects it.
+                    var match = TextActionPopup.AvailableCommands.FirstOrDefault(c => c.Key == enabledCmds[0]);
+                    if (!string.IsNullOrEmpty(match.Key))
+                    {
+                        // Example: with TextActionCommands = ["summarize"] this yields Summarize,
+                        // and ExecuteTextAction puts "! " plus the summary prompt and the text
+                        // into the launcher.
+                        var actionResult = enabledCmds[0] switch
+                        {
+                            "translate" => TextActionPopup.ActionResult.Translate,
+                            "summarize" => TextActionPopup.ActionResult.Summarize,
+                            "grammar"   => TextActionPopup.ActionResult.GrammarFix,
+                            "explain"   => TextActionPopup.ActionResult.Explain,
+                            "rewrite"   => TextActionPopup.ActionResult.Rewrite,
+                            _           => TextActionPopup.ActionResult.None
+                        };
+                        // A key found in AvailableCommands but absent from this switch maps to
+                        // None and falls through to the popup.
+                        if (actionResult != TextActionPopup.ActionResult.None)
+                        {
+                            ExecuteTextAction(actionResult, selectedText);
+                            return;
+                        }
+                    }
+                }
+
+                var popup = new TextActionPopup(selectedText, enabledCmds);
+                // The popup's result is read only when it closes; OpenLauncher opens the launcher,
+                // None does nothing, and every other action uses popup.SelectedText, which may
+                // differ from the original selection.
+                popup.Closed += (_, _) =>
+                {
+                    switch (popup.SelectedAction)
+                    {
+                        case TextActionPopup.ActionResult.OpenLauncher:
+                            Services.UsageStatisticsService.RecordLauncherOpen();
+                            _launcher.Show();
+                            break;
+                        case TextActionPopup.ActionResult.None:
+                            break;
+                        default:
+                            ExecuteTextAction(popup.SelectedAction, popup.SelectedText);
+                            break;
+                    }
+                };
+                popup.Show();
+            }
+            else
+            {
+                Services.UsageStatisticsService.RecordLauncherOpen();
+                _launcher.Show();
+            }
+        });
+    }
+
+    /// <summary>Ctrl+C로 현재 선택 텍스트를 읽어 반환. 실패 시 null.</summary>
+    private string? TryGetSelectedText()
+    {
+        // Any failure, for example when another process holds the clipboard, returns null, and the
+        // caller then opens the plain launcher.
+        try
+        {
+            string? prevText = null;
+            bool hadText = false;
+            base.Dispatcher.Invoke(() =>
+            {
+                hadText = System.Windows.Clipboard.ContainsText();
+                prevText = hadText ? System.Windows.Clipboard.GetText() : null;
+                // Clearing first lets a copy that produces nothing be told apart from old
+                // clipboard content.
+                System.Windows.Clipboard.Clear();
+            });
+
+            // Short pause before sending keys, so the clear is in place before the target app
+            // copies.
+            Thread.Sleep(30);
+
+            // Four keyboard events sent in a single call give the copy shortcut named in the
+            // summary as one sequence: the two keys pressed, then released in reverse order.
+            var inputs = new NativeMethods.INPUT[]
+            {
+                new() { type = 1, u = new() { ki = new() { wVk = 0x11 } } },
+                new() { type = 1, u = new() { ki = new() { wVk = 0x43 } } },
+                new() { type = 1, u = new() { ki = new() { wVk = 0x43, dwFlags = 0x0002 } } },
+                new() { type = 1, u = new() { ki = new() { wVk = 0x11, dwFlags = 0x0002 } } },
+            };
+            NativeMethods.SendInput((uint)inputs.Length, inputs,
+                System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.INPUT>());
+
+            // Gives the target application time to handle the copy and write the clipboard before
+            // it is read.
+            Thread.Sleep(80);
+
+            string? selected = null;
+            base.Dispatcher.Invoke(() =>
+            {
+                if (System.Windows.Clipboard.ContainsText())
+                {
+                    var cur = System.Windows.Clipboard.GetText();
+                    // Text equal to the old clipboard content, or only whitespace, counts as no
+                    // selection.
+                    if (cur != prevText && !string.IsNullOrWhiteSpace(cur))
+                        selected = cur;
+                }
+                // Restores the previous text; when there was none, the copied selection is cleared
+                // again so it does not stay behind.
+                if (prevText != null)
+                    System.Windows.Clipboard.SetText(prevText);
+                else if (selected != null && !hadText)
+                    System.Windows.Clipboard.Clear();
+            });
+
+            return selected;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>텍스트 조작 결과를 처리하고 LauncherWindow로 연결(폴백)한다.</summary>
+    private void ExecuteTextAction(TextActionPopup.ActionResult action, string text)
+    {
+        // Unknown or None actions pass the raw text through without a Korean instruction prefix.
+        string prompt = action switch
+        {
+            TextActionPopup.ActionResult.Translate  => $"다음 텍스트를 번역해줘:\n\n{text}",
+            TextActionPopup.ActionResult.Summarize  => $"다음 텍스트를 요약해줘:\n\n{text}",
+            TextActionPopup.ActionResult.GrammarFix => $"다음 텍스트의 문법을 교정해줘:\n\n{text}",
+            TextActionPopup.ActionResult.Explain    => $"다음 텍스트를 쉽게 설명해줘:\n\n{text}",
+            TextActionPopup.ActionResult.Rewrite    => $"다음 텍스트를 다시 작성해줘:\n\n{text}",
+            _                                       => text
+        };
+
+        // The "! " prefix routes the prompt to the AI input; the dock bar's agent button uses the
+        // same "!" prefix.
+        _launcher?.Show();
+        _launcher?.SetInputText($"! {prompt}");
+    }
+
+    /// <summary>캡처 단축키 콜백. LauncherWindow를 거치지 않고 즉시 캡처 실행.</summary>
+    private void OnCaptureHotkeyTriggered(object? sender, EventArgs e)
+    {
+        WindowTracker.Capture();
+        // Falls back to the "screen" mode when settings are missing; the dock bar button always
+        // uses "region".
+        var mode = _settings?.Settings.ScreenCapture.GlobalHotkeyMode ?? "screen";
+        // The async lambda is started on the dispatcher; capture errors are logged instead of
+        // reaching the global dialog handler.
+        base.Dispatcher.Invoke(async () =>
+        {
+            if (_captureHandler == null) return;
+            try { await _captureHandler.CaptureDirectAsync(mode); }
+            catch (Exception ex) { LogService.Error($"글로벌 캡처 실패: {ex.Message}"); }
+        });
+    }
+
+    /// <summary>키보드 훅 설치 실패 시 트레이 풍선 알림 표시 (UIPI/보안솔루션 충돌).</summary>
+    private void OnHookFailed(object? sender, EventArgs e)
+    {
+        // Shows a 3000 ms warning that names the configured hotkey, or a generic word when
+        // settings are missing.
+        Dispatcher.Invoke(() =>
+        {
+            _trayIcon?.ShowBalloonTip(
+                3000, "TortaRio",
+                $"글로벌 단축키 등록에 실패했습니다.\n다른 앱과 {_settings?.Settings.Hotkey ?? "단축키"}가 충돌하고 있을 수 있습니다.",
+                System.Windows.Forms.ToolTipIcon.Warning);
+        });
+    }
+
+    /// <summary>시스템 트레이 아이콘 및 컨텍스트 메뉴 초기화.</summary>
+    private void SetupTrayIcon(PluginHost pluginHost, SettingsService settings)
+    {
+        // Visible is set at creation, so the icon appears in the tray as soon as this method runs.
+        _trayIcon = new System.Windows.Forms.NotifyIcon
+        {
+            Text    = "TortaRio",
+            Visible = true,
+            Icon    = LoadAppIcon()
+        };
+
+        // ── 작업표시줄 스타일 팝업 메뉴 ─────────────────────────────────────
+        _trayMenu = new TrayMenuWindow();
+
+        // AddItem returns the menu for chaining; the out overload keeps the AI item so the Opening
+        // handler can hide it.
+        _trayMenu.AddItem("\uE7C5", "AX Commander 호출하기", () => Dispatcher.Invoke(() => _launcher?.Show()))
+                 .AddItem("\uE8BD", "AX Agent 대화하기", () => Dispatcher.Invoke(() => OpenAiChat()),
+                     out var aiTrayItem)
+                 .AddItem("\uE8A7", "독 바 표시", () => Dispatcher.Invoke(() => ToggleDockBar()))
+                 .AddSeparator()
+                 .AddItem("\uE72C", "플러그인 재로드", () =>
+                 {
+                     // Reload runs on the menu's calling thread, and the balloon confirms it
+                     // afterwards.
+                     pluginHost.Reload();
+                     _trayIcon.ShowBalloonTip(2000, "TortaRio", "플러그인이 재로드되었습니다.", System.Windows.Forms.ToolTipIcon.None);
+                 })
+                 .AddItem("\uE838", "로그 폴더 열기", () =>
+                 {
+                     // Reuses AutoRunName as the folder name, giving %AppData%\TortaRio\logs.
+                     var dir = System.IO.Path.Combine(
+                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AutoRunName, "logs");
+                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", dir) { UseShellExecute = true });
+                 })
+                 .AddItem("\uE9D9", "사용 통계", () => Dispatcher.Invoke(() => new StatisticsWindow().Show()))
+                 .AddItem("\uE736", "사용 가이드 문서보기", () =>
+                 {
+                     try { Dispatcher.Invoke(() => new GuideViewerWindow().Show()); }
+                     catch (Exception ex) { LogService.Error($"사용 가이드 열기 실패: {ex.Message}"); }
+                 })
+                 .AddSeparator()
+                 .AddToggleItem("\uE82F", "Windows 시작 시 자동 실행", IsAutoStartEnabled(),
+                     isChecked => SetAutoStart(isChecked),
+                     out _, out _)
+                 .AddSeparator()
+                 .AddItem("\uE713", "설정", () => Dispatcher.Invoke(OpenSettings))
+                 .AddItem("\uE946", "개발 정보", () => Dispatcher.Invoke(() => new AboutWindow().Show()))
+                 .AddItem("\uE711", "종료", () =>
+                 {
+                     // The hook and tray icon are disposed before Shutdown so the icon leaves the
+                     // tray at once; OnExit then runs its own cleanup.
+                     _inputListener?.Dispose();
+                     _trayIcon?.Dispose();
+                     Shutdown();
+                 });
+
+        // Re-evaluated on every opening, so turning AI on or off in settings takes effect without
+        // rebuilding the menu.
+        _trayMenu.Opening += () =>
+        {
+            aiTrayItem.Visibility = settings.Settings.AiEnabled
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        };
+
+        // ── 클릭 이벤트 ────────────────────────────────────────────────────
+        _trayIcon.MouseClick += (_, e) =>
+        {
+            // Left click opens the launcher; right click shows the custom menu window instead of a
+            // WinForms context menu.
+            if (e.Button == System.Windows.Forms.MouseButtons.Left)
+            {
+                Dispatcher.Invoke(() => { _launcher?.Show(); });
+            }
+            else if (e.Button == System.Windows.Forms.MouseButtons.Right)
+            {
+                Dispatcher.Invoke(() => { _trayMenu?.ShowWithUpdate(); });
+            }
+        };
+
+        // ── NotificationService 초기화 ──────────────────────────────────
+        NotificationService.Initialize((title, msg) =>
+        {
+            // Service notifications can come from any thread; they are marshalled to the
+            // dispatcher and shown as 4000 ms balloons.
+            Dispatcher.Invoke(() =>
+            {
+                _trayIcon?.ShowBalloonTip(4000, title, msg, System.Windows.Forms.ToolTipIcon.None);
+            });
+        });
+    }
+
+    /// <summary>채팅 창에서 설정 열기 (AI > 설정 명령).</summary>
+    public void OpenSettingsFromChat() => base.Dispatcher.Invoke(OpenSettings);
+
+    internal void PrewarmChatWindow()
+    {
+        // Does nothing when a chat window already exists or settings are not loaded yet.
+        if (_chatWindow != null || _settings == null)
+            return;
+
+        _chatWindow = new ChatWindow(_settings);
+    }
+
+    /// <summary>AI 채팅 창을 연다. 이미 열려 있으면 앞으로 가져온다.</summary>
+    private void OpenAiChat()
+    {
+        if (_settings == null) return;
+        // Creates the window lazily when prewarming has not run yet; otherwise the prewarmed
+        // instance is reused.
+        if (_chatWindow == null)
+            _chatWindow = new ChatWindow(_settings);
+        _chatWindow.Show();
+        _chatWindow.Activate();
+    }
+
+    private ChatWindow? _chatWindow;
+
+    /// <summary>독 바를 토글한다. 표시 시 현재 설정 기반으로 재구성.</summary>
+    public void ToggleDockBar()
+    {
+        // Toggle: a visible bar is only hidden, keeping its instance and callbacks.
+        if (_dockBar is { IsVisible: true })
+        {
+            _dockBar.Hide();
+            return;
+        }
+
+        // Callbacks are wired only once, when the bar is first created.
+        if (_dockBar == null)
+        {
+            _dockBar = new DockBarWindow();
+            _dockBar.OnQuickSearch = query =>
+            {
+                if (_launcher == null) return;
+                _launcher.Show();
+                _launcher.Activate();
+                if (!string.IsNullOrEmpty(query))
+                    Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input,
+                        new System.Action(() => _launcher.SetInputText(query)));
+            };
+            // The capture callback always uses region mode.
+            _dockBar.OnCapture = async () =>
+            {
+                WindowTracker.Capture();
+                if (_captureHandler != null)
+                    await _captureHandler.CaptureDirectAsync("region");
+            };
+            _dockBar.OnOpenAgent = () =>
+            {
+                if (_launcher == null) return;
+                _launcher.Show();
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input,
+                    new System.Action(() => _launcher.SetInputText("!")));
+            };
+        }
+
+        var ls = _settings?.Settings.Launcher;
+        // The six default items are used when there are no launcher settings or no saved item
+        // list.
+        var items = ls?.DockBarItems ?? new List<string>
+            { "launcher", "clipboard", "capture", "agent", "clock", "cpu" };
+        _dockBar.BuildFromSettings(items);
+
+        // Reassigned on every show; each move writes the new position and saves the whole settings
+        // file.
+        _dockBar.OnPositionChanged = (l, t) =>
+        {
+            if (_settings != null)
+            {
+                _settings.Settings.Launcher.DockBarLeft = l;
+                _settings.Settings.Launcher.DockBarTop = t;
+                _settings.Save();
+            }
+        };
+
+        _dockBar.Show();
+        // Settings are applied after Show; the literal fallbacks are used only when launcher
+        // settings are missing.
+        _dockBar.ApplySettings(
+            ls?.DockBarOpacity ?? 0.92,
+            ls?.DockBarLeft ?? -1,
+            ls?.DockBarTop ?? -1,
+            ls?.DockBarRainbowGlow ?? false);
+    }
+
+    /// <summary>독 바가 표시 중이면 현재 설정 기반으로 재구성한다.</summary>
+    public void RefreshDockBar()
+    {
+        // Unlike ToggleDockBar, this never creates or shows the bar and leaves callbacks
+        // untouched.
+        if (_dockBar is not { IsVisible: true }) return;
+        var ls = _settings?.Settings.Launcher;
+        var items = ls?.DockBarItems ?? new List<string>
+            { "launcher", "clipboard", "capture", "agent", "clock", "cpu" };
+        _dockBar.BuildFromSettings(items);
+        _dockBar.ApplySettings(
+            ls?.DockBarOpacity ?? 0.92,
+            ls?.DockBarLeft ?? -1,
+            ls?.DockBarTop ?? -1,
+            ls?.DockBarRainbowGlow ?? false);
+    }
+
+    /// <summary>설정 창을 연다. 이미 열려 있으면 앞으로 가져온다.</summary>
+    private void OpenSettings()
+    {
+        // A visible settings window is reused; a hidden or closed one is replaced by a new
+        // instance.
+        if (_settingsWindow is { IsVisible: true })
+        {
+            _settingsWindow.Activate();
+            return;
+        }
+
+        // Needs both the settings and the launcher, since theme previews are drawn on the
+        // launcher.
+        if (_settings == null || _launcher == null) return;
+        var vm = new SettingsViewModel(_settings);
+
+        _settingsWindow = new SettingsWindow(vm, previewThemeKey =>
+        {
+            // The "custom" key previews unsaved colors from the editor rows; other keys use the
+            // saved custom theme.
+            if (previewThemeKey == "custom")
+            {
+                // 사용자설정: vm.ColorRows의 현재 색상으로 미리보기
+                var preview = new CustomThemeColors();
+                foreach (var row in vm.ColorRows)
+                {
+                    // Each row names a CustomThemeColors property by string; a name with no
+                    // matching property is skipped through the null-conditional call.
+                    var prop = typeof(CustomThemeColors).GetProperty(row.Property);
+                    prop?.SetValue(preview, row.Hex);
+                }
+                _launcher.ApplyTheme(previewThemeKey, preview);
+            }
+            else
+            {
+                _launcher.ApplyTheme(previewThemeKey, _settings.Settings.Launcher.CustomTheme);
+            }
+        }, onRevert: () =>
+        {
+            // Restores the saved theme, or "system" when none is saved.
+            _launcher.ApplyTheme(_settings.Settings.Launcher.Theme ?? "system",
+                                 _settings.Settings.Launcher.CustomTheme);
+        })
+        {
+            // Lets the settings window turn the global hotkey off and on through the listener's
+            // SuspendHotkey flag.
+            SuspendHotkeyCallback = suspend =>
+            {
+                if (_inputListener != null)
+                    _inputListener.SuspendHotkey = suspend;
+            }
+        };
+
+        // After a save, both hotkeys are registered again from the new settings and the reminder
+        // timer is restarted.
+        vm.SaveCompleted += (_, _) =>
+        {
+            if (_inputListener != null && _settings != null)
+            {
+                _inputListener.UpdateHotkey(_settings.Settings.Hotkey);
+                _inputListener.UpdateCaptureHotkey(
+                    _settings.Settings.ScreenCapture.GlobalHotkey,
+                    _settings.Settings.ScreenCapture.GlobalHotkeyEnabled);
+            }
+
+            // 근무시간 리마인더 재설정
+            _worktimeReminder?.RestartTimer();
+        };
+
+        _settingsWindow.Show();
+    }
+
+    private static System.Drawing.Icon LoadAppIcon()
+    {
+        // The tray uses the small system icon size, so each source is loaded at that size.
+        var size = System.Windows.Forms.SystemInformation.SmallIconSize;
+
+        // 1. 실행 파일 옆 Assets 폴더
+        try
+        {
+            // First choice is an icon file in an Assets folder next to the executable, which
+            // overrides the embedded one.
+            var exeDir = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+            var customIcon = Path.Combine(exeDir, "Assets", "icon.ico");
+            if (File.Exists(customIcon))
+                return new System.Drawing.Icon(customIcon, size);
+        }
+        catch (Exception) { }
+
+        // 2. 패키지 리소스
+        try
+        {
+            // Second choice is the icon packed into the assembly; exceptions in either attempt
+            // fall through to the next source.
+            var packUri = new Uri("pack://application:,,,/Assets/icon.ico");
+            if (GetResourceStream(packUri)?.Stream is { } stream)
+                return new System.Drawing.Icon(stream, size);
+        }
+        catch (Exception) { }
+
+        // Last resort, so the tray icon always has an image.
+        return System.Drawing.SystemIcons.Application;
+    }
+
+    // ── 자동 시작 (OS 기본 기능 — Windows 시작 시 실행) ──────────────────────
+    private const string AutoRunKey   = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string AutoRunName  = "TortaRio";
+
+    private static bool IsAutoStartEnabled()
+    {
+        try
+        {
+            // Only checks that a value exists under the current user's Run key, not which path it
+            // points to.
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AutoRunKey, false);
+            return key?.GetValue(AutoRunName) != null;
+        }
+        catch (Exception) { return false; }
+    }
+
+    private static void SetAutoStart(bool enable)
+    {
+        try
+        {
+            // A missing Run key makes this a silent no-op.
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AutoRunKey, true);
+            if (key is null) return;
+            if (enable)
+            {
+                // The path is quoted when stored so a path containing spaces runs as one command;
+                // an empty path writes nothing.
+                var exePath = Environment.ProcessPath
+                    ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName
+                    ?? string.Empty;
+                if (!string.IsNullOrEmpty(exePath))
+                    key.SetValue(AutoRunName, $"\"{exePath}\"");
+            }
+            else
+            {
+                // Removing an absent value does not throw, so disabling twice is harmless.
+                key.DeleteValue(AutoRunName, throwOnMissingValue: false);
+            }
+        }
+        catch (Exception ex)
+        {
+            LogService.Warn($"자동 시작 레지스트리 설정 실패: {ex.Message}");
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // The chat window is closed first, then the hook, services and tray icon are disposed.
+        _chatWindow?.ForceClose();
+        _inputListener?.Dispose();
+        _clipboardHistory?.Dispose();
+        _indexService?.Dispose();
+        _sessionTracking?.Dispose();
+        _worktimeReminder?.Dispose();
+        _trayIcon?.Dispose();
+        // ReleaseMutex throws when the calling thread does not own the mutex, so its exception is
+        // swallowed before Dispose.
+        try { _singleInstanceMutex?.ReleaseMutex(); } catch { }
+        _singleInstanceMutex?.Dispose();
+        LogService.Info("=== TortaRio 종료 ===");
+        base.OnExit(e);
+    }
+}

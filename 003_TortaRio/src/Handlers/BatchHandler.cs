@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using TortaRio.Models;
+using TortaRio.SDK;
+using TortaRio.Services;
+
+namespace TortaRio.Handlers;
+
+/// <summary>
+/// batch 별칭 및 > 프리픽스 핸들러.
+/// 사전 정의된 배치 명령을 검색하거나 직접 실행합니다.
+/// </summary>
+public class BatchHandler : IActionHandler
+{
+    private readonly SettingsService _settings;
+
+    public string? Prefix => ">";
+    public PluginMetadata Metadata => new("batch", "명령 실행", "1.0", "AX");
+
+    public BatchHandler(SettingsService settings) => _settings = settings;
+
+    public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
+    {
+        var items = new List<LauncherItem>();
+
+        // 등록된 배치 명령 검색
+        var batchItems = _settings.Settings.Aliases
+            .Where(a => a.Type == "batch" &&
+                        (string.IsNullOrEmpty(query) || a.Key.Contains(query, StringComparison.OrdinalIgnoreCase)))
+            .Select(a => new LauncherItem(a.Key, a.Target, null, a, null, "\uE756"));
+
+        items.AddRange(batchItems);
+
+        // 쿼리가 있으면 현재 입력을 직접 실행 옵션으로 표시 (PowerShell)
+        if (!string.IsNullOrEmpty(query))
+        {
+            var escaped = query.Replace("\"", "\\\"");
+            var directItem = new AliasEntry
+            {
+                Type = "batch",
+                Target = $"powershell -NoProfile -Command \"{escaped}\"",
+                ShowWindow = true,
+            };
+            items.Insert(0, new LauncherItem(
+                $"실행: {query}",
+                "PowerShell에서 직접 실행",
+                null,
+                directItem,
+                null,
+                "\uE756"));
+        }
+
+        return Task.FromResult<IEnumerable<LauncherItem>>(items);
+    }
+
+    public Task ExecuteAsync(LauncherItem item, CancellationToken ct)
+    {
+        if (item.Data is AliasEntry entry)
+        {
+            var parts = Environment.ExpandEnvironmentVariables(entry.Target).Split(' ', 2);
+            Process.Start(new ProcessStartInfo(parts[0])
+            {
+                Arguments = parts.Length > 1 ? parts[1] : "",
+                UseShellExecute = entry.ShowWindow,
+                CreateNoWindow = !entry.ShowWindow,
+                WindowStyle = entry.ShowWindow ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
+            });
+        }
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,10 @@
+using TortaRio.Services;
+
+namespace TortaRio.Services.Agent;
+
+public enum SubAgentRunStatus
+{
+    Started,
+    Completed,
+    Failed
+}

@@ -1,0 +1,3 @@
+using TortaRio.Models;
+
+namespace TortaRio.Services.Agent;

@@ -1,0 +1,9 @@
+namespace TortaRio.Services;
+
+public enum ToolStreamEventKind
+{
+    TextDelta,
+    ToolCallReady,
+    RetryReset,
+    Completed
+}
