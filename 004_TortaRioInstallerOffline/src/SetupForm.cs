@@ -38,7 +38,7 @@ namespace TortaRio.Installer.Offline
         }
 
         protected override void OnShown(EventArgs e)
-        { base.OnShown(e); SetWindowRgn(Handle, CreateRoundRectRgn(0, 0, Width, Height, 20, 20), true); }
+        { base.OnShown(e); try { SetWindowRgn(Handle, CreateRoundRectRgn(0, 0, Width, Height, 20, 20), true); } catch { } }
         protected override void OnMouseDown(MouseEventArgs e)
         { if (e.Button == MouseButtons.Left && e.Y < 82) { _dg = true; _ds = e.Location; } }
         protected override void OnMouseMove(MouseEventArgs e)
@@ -144,13 +144,13 @@ namespace TortaRio.Installer.Offline
                 var sm = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", AppName);
                 Directory.CreateDirectory(sm);
                 Lnk(Path.Combine(sm, "TortaRio.lnk"), Path.Combine(path, "TortaRio.exe"));
-                if (_chkAuto.Checked) { St("", 80); using var k = Registry.CurrentUser.OpenSubKey(RegRun, true); k?.SetValue("TortaRio", "\"" + Path.Combine(path, "TortaRio.exe") + "\""); }
+                if (_chkAuto.Checked) { St("", 80); using var k = Registry.CurrentUser.CreateSubKey(RegRun); k?.SetValue("TortaRio", "\"" + Path.Combine(path, "TortaRio.exe") + "\""); }
                 St("", 85);
                 try { var me = Assembly.GetExecutingAssembly().Location; var dest = Path.Combine(path, "TortaRio_Setup.exe"); if (!string.Equals(me, dest, StringComparison.OrdinalIgnoreCase)) File.Copy(me, dest, true); } catch { }
                 if (_chkReg.Checked) { St("", 90); RegAdd(path); }
                 St("", 100); await Task.Delay(400);
                 if (CustomMessageBox.Show("TortaRio 설치 완료!\n\n" + Path.Combine(path, "TortaRio.exe") + "\n\n실행하시겠습니까?", AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                    Process.Start(new ProcessStartInfo(Path.Combine(path, "TortaRio.exe")) { UseShellExecute = true });
+                    try { Process.Start(new ProcessStartInfo(Path.Combine(path, "TortaRio.exe")) { UseShellExecute = true }); } catch { }
                 Close();
             }
             catch (UnauthorizedAccessException) { CustomMessageBox.Show("관리자 권한이 필요합니다.\n다른 경로를 선택하거나 관리자로 실행하세요."); Busy(false); }
@@ -264,7 +264,7 @@ namespace TortaRio.Installer.Offline
             var iconLoc = Path.Combine(Path.GetDirectoryName(target) ?? "", "Assets", "icon.ico");
             var iconLine = File.Exists(iconLoc) ? "$s.IconLocation='" + iconLoc.Replace("'", "''") + "';" : "";
             var ps = "$ws=New-Object -ComObject WScript.Shell;$s=$ws.CreateShortcut('" + lnk.Replace("'", "''") + "');$s.TargetPath='" + target.Replace("'", "''") + "';$s.WorkingDirectory='" + Path.GetDirectoryName(target)!.Replace("'", "''") + "';" + iconLine + "$s.Save()";
-            Process.Start(new ProcessStartInfo("powershell", "-NoProfile -Command \"" + ps + "\"") { CreateNoWindow = true, UseShellExecute = false })?.WaitForExit(5000);
+            try { Process.Start(new ProcessStartInfo("powershell", "-NoProfile -Command \"" + ps + "\"") { CreateNoWindow = true, UseShellExecute = false })?.WaitForExit(5000); } catch { }
         }
 
         private static void RegAdd(string dir)

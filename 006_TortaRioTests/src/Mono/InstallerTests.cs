@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using FluentAssertions;
+using Microsoft.Win32;
+using TortaRio.Installer.Offline;
+using Xunit;
+
+namespace TortaRio.Tests.Mono;
+
+// Drives SetupForm through its own buttons; the message boxes it opens are answered in turn.
+public class InstallerTests : IDisposable
+{
+    private const string RegUn = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TortaRio";
+    private const string RegRun = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "TortaRio");
+
+    [Fact]
+    public void Install_LaysOutThePayloadAndWritesTheUninstallEntry()
+    {
+        Install();
+
+        using (var zip = new ZipArchive(typeof(SetupForm).Assembly.GetManifestResourceStream(
+                   typeof(SetupForm).Assembly.GetManifestResourceNames().Single(n => n.Contains("payload.zip")))!))
+        {
+            var files = zip.Entries.Where(e => e.Name != "").Select(e => e.FullName).ToList();
+            files.Should().Contain("TortaRio.exe");
+            files.Should().OnlyContain(f => File.Exists(Path.Combine(_dir, f)));
+        }
+        using var un = Registry.CurrentUser.OpenSubKey(RegUn);
+        un!.GetValue("InstallLocation").Should().Be(_dir);
+        Registry.CurrentUser.OpenSubKey(RegRun)!.GetValue("TortaRio").Should().Be("\"" + Path.Combine(_dir, "TortaRio.exe") + "\"");
+    }
+
+    [Fact]
+    public void Uninstall_RemovesTheFilesAndBothEntries()
+    {
+        Install();
+
+        Run(f => Click(f, "제거"), DialogResult.Yes, DialogResult.OK);
+
+        Directory.Exists(_dir).Should().BeFalse();
+        Registry.CurrentUser.OpenSubKey(RegUn).Should().BeNull();
+        Registry.CurrentUser.OpenSubKey(RegRun)?.GetValue("TortaRio").Should().BeNull();
+    }
+
+    private void Install() => Run(f => { f.Controls.OfType<TextBox>().Single().Text = _dir; Click(f, "설치"); }, DialogResult.No);
+
+    private static void Click(Form f, string text) => f.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+
+    // Mono's WinForms keeps one UI thread: every run of the form goes to the same one.
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var jobs = new BlockingCollection<Action>();
+        var t = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return jobs;
+    }
+
+    // Runs a fresh SetupForm until it closes, answering each CustomMessageBox with the next answer.
+    private static void Run(Action<Form> start, params DialogResult[] answers)
+    {
+        var queue = new Queue<DialogResult>(answers);
+        var done = new ManualResetEventSlim();
+        UiThread.Add(() =>
+        {
+            var form = new SetupForm();
+            Form? answered = null;
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var box = Application.OpenForms.OfType<CustomMessageBox>().FirstOrDefault();
+                if (box != null && box != answered) { answered = box; box.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel; }
+            };
+            form.Shown += (s, e) => { timer.Start(); start(form); };
+            Application.Run(form);
+            done.Set();
+        });
+        done.Wait(TimeSpan.FromSeconds(60)).Should().BeTrue();
+        queue.Should().BeEmpty();
+    }
+
+    public void Dispose()
+    {
+        Registry.CurrentUser.DeleteSubKey(RegUn, false);
+        using (var run = Registry.CurrentUser.OpenSubKey(RegRun, true)) run?.DeleteValue("TortaRio", false);
+        Directory.Delete(Path.GetDirectoryName(_dir)!, true);
+    }
+}
