@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
+using CryptoHelper = TortaRio.Services.CryptoService;
 
 namespace AxKeyEncryptor;
 
@@ -109,7 +110,7 @@ public class MainForm : Form
         _tabs = new TabControl
         {
             Dock = DockStyle.Top,
-            Height = 260,
+            Height = 320, // fits the vLLM tab's third row and its buttons
             Font = new Font("Segoe UI", 10f),
             Padding = new System.Drawing.Point(12, 6)
         };
@@ -173,9 +174,10 @@ public class MainForm : Form
         // ── Ensure proper dock ordering ──
         Controls.SetChildIndex(bottomPanel, 0); // Bottom
         Controls.SetChildIndex(headerPanel, 0);
-        mainPanel.Controls.SetChildIndex(_outputBox, 0);
-        mainPanel.Controls.SetChildIndex(labelLog, 0);
+        Controls.SetChildIndex(mainPanel, 0); // Docking runs from the highest index down: Fill goes last, at 0
         mainPanel.Controls.SetChildIndex(_tabs, 0);
+        mainPanel.Controls.SetChildIndex(labelLog, 0);
+        mainPanel.Controls.SetChildIndex(_outputBox, 0);
 
         AppendLog("TortaRio Settings Encryptor 시작됨", AccentGreen);
         AppendLog("", TextSecondary);

@@ -10,7 +10,7 @@ namespace TortaRio.SDK;
 public record LauncherItem(
     string Title,
     string Subtitle,
-    string? IconPath,
-    object? Data,
+    string? IconPath = null,
+    object? Data = null,
     string? ActionUrl = null,
     string? Symbol = null);

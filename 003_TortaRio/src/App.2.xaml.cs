@@ -204,6 +204,7 @@ public partial class App : System.Windows.Application
         resolver.RegisterHandler(new ClipboardPipeHandler());            // v0.9.2
         resolver.RegisterHandler(new JournalHandler());                  // v0.9.2
         resolver.RegisterHandler(new RoutineHandler());                  // v0.9.2
+        resolver.RegisterHandler(new BatchRenameHandler());   // "batchren" before "batch"
         resolver.RegisterHandler(new BatchTextHandler());                // v0.9.2
         resolver.RegisterHandler(new DiffHandler(_clipboardHistory));    // v0.9.2
         resolver.RegisterHandler(new WindowSwitchHandler());             // v0.9.2
@@ -216,6 +217,84 @@ public partial class App : System.Windows.Application
         resolver.RegisterHandler(new EverythingHandler());               // v0.9.3
         resolver.RegisterHandler(new HelpHandler(_settings));            // v1.0
         resolver.RegisterHandler(new ChatHandler(_settings));            // v1.2 AI
+        // Every other built-in command; a prefix that starts another one ("calc"/"cal", "gitignore"/"git") comes first.
+        resolver.RegisterHandler(new AbbrHandler());
+        resolver.RegisterHandler(new AgeHandler());
+        resolver.RegisterHandler(new ApHandler());
+        resolver.RegisterHandler(new AspectHandler());
+        resolver.RegisterHandler(new BaseConvertHandler());
+        resolver.RegisterHandler(new BmiHandler());
+        resolver.RegisterHandler(new BrightHandler());
+        resolver.RegisterHandler(new CalcHandler());
+        resolver.RegisterHandler(new CalHandler());
+        resolver.RegisterHandler(new CleanHandler());
+        resolver.RegisterHandler(new ContactHandler());
+        resolver.RegisterHandler(new CronHandler());
+        resolver.RegisterHandler(new CsvHandler());
+        resolver.RegisterHandler(new CurrencyHandler());
+        resolver.RegisterHandler(new DictHandler());
+        resolver.RegisterHandler(new DnsQueryHandler());
+        resolver.RegisterHandler(new DockerHandler());
+        resolver.RegisterHandler(new DriveHandler());
+        resolver.RegisterHandler(new EventLogHandler());
+        resolver.RegisterHandler(new FileBrowserHandler());
+        resolver.RegisterHandler(new FileHashHandler());
+        resolver.RegisterHandler(new FlowHandler());
+        resolver.RegisterHandler(new FontHandler());
+        resolver.RegisterHandler(new FormHandler());
+        resolver.RegisterHandler(new GitignoreHandler());
+        resolver.RegisterHandler(new GitHandler());
+        resolver.RegisterHandler(new HexHandler());
+        resolver.RegisterHandler(new HostsHandler());
+        resolver.RegisterHandler(new HotkeyHandler(_settings));
+        resolver.RegisterHandler(new HttpTesterHandler());
+        resolver.RegisterHandler(new JwtHandler());
+        resolver.RegisterHandler(new KeyHandler());
+        resolver.RegisterHandler(new LeaveHandler());
+        resolver.RegisterHandler(new LogHandler());
+        resolver.RegisterHandler(new MacroHandler(_settings));
+        resolver.RegisterHandler(new NetDiagHandler());
+        resolver.RegisterHandler(new NotifHandler());
+        resolver.RegisterHandler(new NpmHandler());
+        resolver.RegisterHandler(new NumHandler());
+        resolver.RegisterHandler(new OcrHandler());
+        resolver.RegisterHandler(new PasswordGenHandler());
+        resolver.RegisterHandler(new PasteHandler(_clipboardHistory));
+        resolver.RegisterHandler(new PathHandler());
+        resolver.RegisterHandler(new PermHandler());
+        resolver.RegisterHandler(new PhraseHandler());
+        resolver.RegisterHandler(new PingHandler());
+        resolver.RegisterHandler(new PipHandler());
+        resolver.RegisterHandler(new PkgHandler());
+        resolver.RegisterHandler(new PomoHandler());
+        resolver.RegisterHandler(new ProcHandler());
+        resolver.RegisterHandler(new PsHandler());
+        resolver.RegisterHandler(new QrHandler());
+        resolver.RegisterHandler(new RandHandler());
+        resolver.RegisterHandler(new RemindHandler());
+        resolver.RegisterHandler(new ScheduleHandler(_settings));
+        resolver.RegisterHandler(new SqlHandler());
+        resolver.RegisterHandler(new SshHandler(_settings));
+        resolver.RegisterHandler(new StartupHandler());
+        resolver.RegisterHandler(new StrHandler());
+        resolver.RegisterHandler(new SubnetHandler());
+        resolver.RegisterHandler(new TableHandler());
+        resolver.RegisterHandler(new TagHandler());
+        resolver.RegisterHandler(new TextCaseHandler());
+        resolver.RegisterHandler(new TimeZoneHandler());
+        resolver.RegisterHandler(new TimerHandler());
+        resolver.RegisterHandler(new TipHandler());
+        resolver.RegisterHandler(new TodayHandler());
+        resolver.RegisterHandler(new TomlHandler());
+        resolver.RegisterHandler(new UnicodeHandler());
+        resolver.RegisterHandler(new UnitHandler());
+        resolver.RegisterHandler(new WolHandler());
+        resolver.RegisterHandler(new WorkTimeHandler());
+        resolver.RegisterHandler(new WslHandler());
+        resolver.RegisterHandler(new XlHandler());
+        resolver.RegisterHandler(new XmlHandler());
+        resolver.RegisterHandler(new YamlHandler());
+        resolver.RegisterHandler(new ZipHandler());
 
         // ── 플러그인 로드 ──
         var pluginHost = new PluginHost(_settings, resolver);

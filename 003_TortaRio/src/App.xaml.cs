@@ -200,6 +200,8 @@ public partial class App : Application
         commands.RegisterHandler(new ClipboardHandler(settings));
         // v2.1.0: 브라우저 즐겨찾기
         commands.RegisterHandler(new BookmarkHandler());
+        // v2.8.0: 웹 검색 AI 요약 — registered before "?" so that "?!" input reaches it
+        commands.RegisterHandler(new WebSearchSummaryHandler(settings, _sharedLlm));
         // v2.1.0: 자연어 웹검색
         commands.RegisterHandler(new WebSearchHandler(settings));
         // v2.1.0: 프로세스 관리
@@ -229,6 +231,7 @@ public partial class App : Application
         // 작업 일지 / 워크 플로우 체인 / 일괄 텍스트 변환 / Diff / 창 전환 / 의도 감지 / 텍스트 통계 / 즐겨찾기 / 리네임 / 시스템 모니터
         commands.RegisterHandler(new JournalHandler());
         commands.RegisterHandler(new RoutineHandler());
+        commands.RegisterHandler(new BatchRenameHandler());   // "batchren" before "batch"
         commands.RegisterHandler(new BatchTextHandler());
         commands.RegisterHandler(new DiffHandler(_clipboardHistory));
         commands.RegisterHandler(new WindowSwitchHandler());
@@ -248,8 +251,84 @@ public partial class App : Application
         // v2.8.0: AI 스니펫 (템플릿 저장 + LLM 변수 추출)
         var templateService = new SnippetTemplateService(settings, _sharedLlm);
         commands.RegisterHandler(new AiSnippetHandler(settings, templateService));
-        // v2.8.0: 웹 검색 AI 요약
-        commands.RegisterHandler(new WebSearchSummaryHandler(settings, _sharedLlm));
+        // Every other built-in command; a prefix that starts another one ("calc"/"cal", "gitignore"/"git") comes first.
+        commands.RegisterHandler(new AbbrHandler());
+        commands.RegisterHandler(new AgeHandler());
+        commands.RegisterHandler(new ApHandler());
+        commands.RegisterHandler(new AspectHandler());
+        commands.RegisterHandler(new BaseConvertHandler());
+        commands.RegisterHandler(new BmiHandler());
+        commands.RegisterHandler(new BrightHandler());
+        commands.RegisterHandler(new CalcHandler());
+        commands.RegisterHandler(new CalHandler());
+        commands.RegisterHandler(new CleanHandler());
+        commands.RegisterHandler(new ContactHandler());
+        commands.RegisterHandler(new CronHandler());
+        commands.RegisterHandler(new CsvHandler());
+        commands.RegisterHandler(new CurrencyHandler());
+        commands.RegisterHandler(new DictHandler());
+        commands.RegisterHandler(new DnsQueryHandler());
+        commands.RegisterHandler(new DockerHandler());
+        commands.RegisterHandler(new DriveHandler());
+        commands.RegisterHandler(new EventLogHandler());
+        commands.RegisterHandler(new FileBrowserHandler());
+        commands.RegisterHandler(new FileHashHandler());
+        commands.RegisterHandler(new FlowHandler());
+        commands.RegisterHandler(new FontHandler());
+        commands.RegisterHandler(new FormHandler());
+        commands.RegisterHandler(new GitignoreHandler());
+        commands.RegisterHandler(new GitHandler());
+        commands.RegisterHandler(new HexHandler());
+        commands.RegisterHandler(new HostsHandler());
+        commands.RegisterHandler(new HotkeyHandler(settings));
+        commands.RegisterHandler(new HttpTesterHandler());
+        commands.RegisterHandler(new JwtHandler());
+        commands.RegisterHandler(new KeyHandler());
+        commands.RegisterHandler(new LeaveHandler());
+        commands.RegisterHandler(new LogHandler());
+        commands.RegisterHandler(new MacroHandler(settings));
+        commands.RegisterHandler(new NetDiagHandler());
+        commands.RegisterHandler(new NotifHandler());
+        commands.RegisterHandler(new NpmHandler());
+        commands.RegisterHandler(new NumHandler());
+        commands.RegisterHandler(new OcrHandler());
+        commands.RegisterHandler(new PasswordGenHandler());
+        commands.RegisterHandler(new PasteHandler(_clipboardHistory));
+        commands.RegisterHandler(new PathHandler());
+        commands.RegisterHandler(new PermHandler());
+        commands.RegisterHandler(new PhraseHandler());
+        commands.RegisterHandler(new PingHandler());
+        commands.RegisterHandler(new PipHandler());
+        commands.RegisterHandler(new PkgHandler());
+        commands.RegisterHandler(new PomoHandler());
+        commands.RegisterHandler(new ProcHandler());
+        commands.RegisterHandler(new PsHandler());
+        commands.RegisterHandler(new QrHandler());
+        commands.RegisterHandler(new RandHandler());
+        commands.RegisterHandler(new RemindHandler());
+        commands.RegisterHandler(new ScheduleHandler(settings));
+        commands.RegisterHandler(new SqlHandler());
+        commands.RegisterHandler(new SshHandler(settings));
+        commands.RegisterHandler(new StartupHandler());
+        commands.RegisterHandler(new StrHandler());
+        commands.RegisterHandler(new SubnetHandler());
+        commands.RegisterHandler(new TableHandler());
+        commands.RegisterHandler(new TagHandler());
+        commands.RegisterHandler(new TextCaseHandler());
+        commands.RegisterHandler(new TimeZoneHandler());
+        commands.RegisterHandler(new TimerHandler());
+        commands.RegisterHandler(new TipHandler());
+        commands.RegisterHandler(new TodayHandler());
+        commands.RegisterHandler(new TomlHandler());
+        commands.RegisterHandler(new UnicodeHandler());
+        commands.RegisterHandler(new UnitHandler());
+        commands.RegisterHandler(new WolHandler());
+        commands.RegisterHandler(new WorkTimeHandler());
+        commands.RegisterHandler(new WslHandler());
+        commands.RegisterHandler(new XlHandler());
+        commands.RegisterHandler(new XmlHandler());
+        commands.RegisterHandler(new YamlHandler());
+        commands.RegisterHandler(new ZipHandler());
 
         // ── 5. 플러그인 로드 ─────────────────────────────────────────────
         var pluginHost = new PluginHost(settings, commands);

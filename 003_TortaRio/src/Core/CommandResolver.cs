@@ -133,7 +133,7 @@ public class CommandResolver
                                         }
                                         : r.Entry.Path + "  ⇧ Shift+Enter: 폴더 열기",
                 Data:               r.Entry,
-                Icon:               r.Entry.Type switch
+                Symbol:               r.Entry.Type switch
                                     {
                                         IndexEntryType.App    => "\uECAA",
                                         IndexEntryType.Folder => "\uE8B7",

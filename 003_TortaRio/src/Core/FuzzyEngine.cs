@@ -128,7 +128,7 @@ public class FuzzyEngine
     }
 
     /// <summary>단일 쿼리 채점</summary>
-    internal static int CalculateScore(string query, string target, int baseScore)
+    internal static int CalculateScore(string query, string target, int baseScore = 0)
     {
         // No lowercasing or precomputed forms here, so comparisons are case-sensitive: target
         // "Note" never equals query "note".

@@ -25,6 +25,7 @@ public class AgeHandler : IActionHandler
     public string Prefix => "age";
 
     public PluginMetadata Metadata => new(
+        Id:   "Age",
         Name: "Age",
         Description: "나이·D-day 계산기 — 만 나이 · 한국 나이 · D-day",
         Version: "1.0",

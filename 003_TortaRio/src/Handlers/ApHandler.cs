@@ -28,6 +28,7 @@ public class ApHandler : IActionHandler
     public string Prefix => "ap";
 
     public PluginMetadata Metadata => new(
+        Id:   "텍스트 변환",
         Name: "텍스트 변환",
         Description: "클립보드 텍스트 즉시 변환 (Advanced Paste)",
         Version: "1.0",
@@ -193,7 +194,7 @@ public class ApHandler : IActionHandler
             "rsort"   => string.Join("\n", lines.OrderByDescending(l => l, StringComparer.OrdinalIgnoreCase)),
             "unique"  => string.Join("\n", lines.Distinct()),
             "number"  => string.Join("\n", lines.Select((l, i) => $"{i + 1}. {l}")),
-            "reverse" => string.Join("\n", lines.Reverse()),
+            "reverse" => string.Join("\n", Enumerable.Reverse(lines)),
             "blank"   => string.Join("\n", lines.Where(l => !string.IsNullOrWhiteSpace(l))),
             "single"  => string.Join(" ", lines.Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => l.Trim())),
             "count"   => $"글자: {text.Length}  ·  단어: {CountWords(text)}  ·  줄: {lines.Length}  ·  바이트: {Encoding.UTF8.GetByteCount(text)}",

@@ -32,11 +32,11 @@ public class BaseConvertHandler : IActionHandler
 
         if (string.IsNullOrWhiteSpace(q))
         {
-            items.Add(new LauncherItem("진수 변환기", "예: base 255  /  base 0xFF  /  base 0b1010  /  base ascii 65", Icon: "\uE8C4"));
-            items.Add(new LauncherItem("base 255",    "10진수 → 2/8/16진수", Icon: "\uE8C4"));
-            items.Add(new LauncherItem("base 0xFF",   "16진수 → 10/2/8진수", Icon: "\uE8C4"));
-            items.Add(new LauncherItem("base 0b1111", "2진수  → 10/8/16진수", Icon: "\uE8C4"));
-            items.Add(new LauncherItem("base ascii 65", "ASCII 코드 변환", Icon: "\uE8C4"));
+            items.Add(new LauncherItem("진수 변환기", "예: base 255  /  base 0xFF  /  base 0b1010  /  base ascii 65", Symbol: "\uE8C4"));
+            items.Add(new LauncherItem("base 255",    "10진수 → 2/8/16진수", Symbol: "\uE8C4"));
+            items.Add(new LauncherItem("base 0xFF",   "16진수 → 10/2/8진수", Symbol: "\uE8C4"));
+            items.Add(new LauncherItem("base 0b1111", "2진수  → 10/8/16진수", Symbol: "\uE8C4"));
+            items.Add(new LauncherItem("base ascii 65", "ASCII 코드 변환", Symbol: "\uE8C4"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -59,9 +59,9 @@ public class BaseConvertHandler : IActionHandler
             {
                 var result = ConvertToBase(srcVal, parts[2].ToLowerInvariant());
                 if (result != null)
-                    items.Add(new LauncherItem(result, $"{parts[0]} → {parts[2].ToLowerInvariant()}", Icon: "\uE8C4", Data: ("copy", result)));
+                    items.Add(new LauncherItem(result, $"{parts[0]} → {parts[2].ToLowerInvariant()}", Symbol: "\uE8C4", Data: ("copy", result)));
                 else
-                    items.Add(new LauncherItem("알 수 없는 진수", "bin/oct/dec/hex 중 하나를 지정하세요", Icon: "\uE783"));
+                    items.Add(new LauncherItem("알 수 없는 진수", "bin/oct/dec/hex 중 하나를 지정하세요", Symbol: "\uE783"));
             }
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
@@ -77,7 +77,7 @@ public class BaseConvertHandler : IActionHandler
             if (q.Length <= 8 && q.All(c => c >= 32 && c < 128))
                 items.AddRange(BuildAsciiItems(q));
             else
-                items.Add(new LauncherItem("파싱 실패", $"'{q}'을(를) 숫자로 해석할 수 없습니다", Icon: "\uE783"));
+                items.Add(new LauncherItem("파싱 실패", $"'{q}'을(를) 숫자로 해석할 수 없습니다", Symbol: "\uE783"));
         }
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
@@ -108,20 +108,20 @@ public class BaseConvertHandler : IActionHandler
         yield return new LauncherItem(
             $"{val}",
             $"10진수 (입력: {inputStr})",
-            Icon: "\uE8C4",
+            Symbol: "\uE8C4",
             Data: ("copy", val.ToString()));
 
         var hexStr = $"0x{val:X}";
         yield return new LauncherItem(hexStr, "16진수 (HEX)",
-            Icon: "\uE8C4", Data: ("copy", hexStr));
+            Symbol: "\uE8C4", Data: ("copy", hexStr));
 
         var binStr = val >= 0 ? "0b" + Convert.ToString(val, 2) : "-0b" + Convert.ToString(-val, 2);
         yield return new LauncherItem(binStr, "2진수 (BIN)",
-            Icon: "\uE8C4", Data: ("copy", binStr));
+            Symbol: "\uE8C4", Data: ("copy", binStr));
 
         var octStr = val >= 0 ? "0o" + Convert.ToString(val, 8) : "-0o" + Convert.ToString(-val, 8);
         yield return new LauncherItem(octStr, "8진수 (OCT)",
-            Icon: "\uE8C4", Data: ("copy", octStr));
+            Symbol: "\uE8C4", Data: ("copy", octStr));
 
         // 32bit/64bit 포맷
         if (val >= 0 && val <= 0xFFFFFFFF)
@@ -129,7 +129,7 @@ public class BaseConvertHandler : IActionHandler
             var binRaw = Convert.ToString(val, 2).PadLeft((Convert.ToString(val, 2).Length + 3) / 4 * 4, '0');
             var grouped = string.Join(" ", Enumerable.Range(0, binRaw.Length / 4).Select(i => binRaw.Substring(i * 4, 4)));
             yield return new LauncherItem(grouped, "2진수 (4비트 그룹)",
-                Icon: "\uE8C4", Data: ("copy", grouped));
+                Symbol: "\uE8C4", Data: ("copy", grouped));
         }
 
         // ASCII 코드
@@ -139,7 +139,7 @@ public class BaseConvertHandler : IActionHandler
             yield return new LauncherItem(
                 $"'{ch}'",
                 $"ASCII 문자 (코드 {val})",
-                Icon: "\uE8C4",
+                Symbol: "\uE8C4",
                 Data: ("copy", ch.ToString()));
         }
     }
@@ -151,11 +151,11 @@ public class BaseConvertHandler : IActionHandler
         {
             var ch = (char)code;
             yield return new LauncherItem($"'{ch}'", $"ASCII {code} = '{ch}'",
-                Icon: "\uE8C4", Data: ("copy", ch.ToString()));
+                Symbol: "\uE8C4", Data: ("copy", ch.ToString()));
             yield return new LauncherItem($"HEX: 0x{code:X2}", $"16진수",
-                Icon: "\uE8C4", Data: ("copy", $"0x{code:X2}"));
+                Symbol: "\uE8C4", Data: ("copy", $"0x{code:X2}"));
             yield return new LauncherItem($"BIN: {Convert.ToString(code, 2).PadLeft(8,'0')}", $"2진수",
-                Icon: "\uE8C4", Data: ("copy", Convert.ToString(code,2).PadLeft(8,'0')));
+                Symbol: "\uE8C4", Data: ("copy", Convert.ToString(code,2).PadLeft(8,'0')));
         }
         else
         {
@@ -166,7 +166,7 @@ public class BaseConvertHandler : IActionHandler
                 yield return new LauncherItem(
                     $"'{c}'  =  {ascii}",
                     $"HEX: 0x{ascii:X2}  BIN: {Convert.ToString(ascii,2).PadLeft(8,'0')}",
-                    Icon: "\uE8C4",
+                    Symbol: "\uE8C4",
                     Data: ("copy", ascii.ToString()));
             }
         }

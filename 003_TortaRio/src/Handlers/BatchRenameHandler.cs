@@ -28,16 +28,16 @@ public class BatchRenameHandler : IActionHandler
         {
             new("배치 파일 이름변경 창 열기",
                 "변수 패턴 또는 정규식으로 여러 파일을 한 번에 이름변경합니다",
-                Icon: "\uE8AC",
+                Symbol: "\uE8AC",
                 Data: string.IsNullOrWhiteSpace(q) ? "__open__" : q),
 
             new("변수: {name} 원본명 · {n} 순번 · {n:3} 세 자리 · {date} 날짜",
                 "예: 보고서_{n:3}_{date}  →  보고서_001_2026-04-04.xlsx",
-                Icon: "\uE946"),
+                Symbol: "\uE946"),
 
             new("변수: {ext} 확장자 · {date:yyyyMMdd} 날짜 형식 지정",
                 "정규식 모드: /old_pattern/new_text/  → 패턴 일치 부분 치환",
-                Icon: "\uE946"),
+                Symbol: "\uE946"),
         });
     }
 

@@ -41,6 +41,7 @@ public class BatchTextHandler : IActionHandler
     public string? Prefix => "batch";
 
     public PluginMetadata Metadata => new(
+        Id:   "BatchText",
         Name: "BatchText",
         Description: "텍스트 일괄 처리 — batch",
         Version: "1.0",
@@ -156,7 +157,7 @@ public class BatchTextHandler : IActionHandler
                     description = "내림차순 정렬";
                     break;
                 case "reverse":
-                    result = string.Join("\n", lines.Reverse());
+                    result = string.Join("\n", Enumerable.Reverse(lines));
                     description = "줄 순서 뒤집기";
                     break;
                 case "unique":

@@ -30,11 +30,11 @@ public class BmiHandler : IActionHandler
         if (string.IsNullOrWhiteSpace(q))
         {
             items.Add(new LauncherItem("BMI·건강 계산기", "예: bmi 170 65  /  bmi 170 65 30 m  /  bmi ideal 170",
-                Icon: "\uE73E"));
-            items.Add(new LauncherItem("bmi <키cm> <몸무게kg>", "BMI 지수 계산", Icon: "\uE73E"));
-            items.Add(new LauncherItem("bmi <키> <몸무게> <나이>", "기초대사량 포함", Icon: "\uE73E"));
-            items.Add(new LauncherItem("bmi <키> <몸무게> <나이> m/f", "성별 포함 (남/여)", Icon: "\uE73E"));
-            items.Add(new LauncherItem("bmi ideal <키cm>", "적정 체중 범위", Icon: "\uE73E"));
+                Symbol: "\uE73E"));
+            items.Add(new LauncherItem("bmi <키cm> <몸무게kg>", "BMI 지수 계산", Symbol: "\uE73E"));
+            items.Add(new LauncherItem("bmi <키> <몸무게> <나이>", "기초대사량 포함", Symbol: "\uE73E"));
+            items.Add(new LauncherItem("bmi <키> <몸무게> <나이> m/f", "성별 포함 (남/여)", Symbol: "\uE73E"));
+            items.Add(new LauncherItem("bmi ideal <키cm>", "적정 체중 범위", Symbol: "\uE73E"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -45,7 +45,7 @@ public class BmiHandler : IActionHandler
         {
             if (parts.Length < 2 || !double.TryParse(parts[1], out double h) || h < 100 || h > 250)
             {
-                items.Add(new LauncherItem("키를 입력하세요", "예: bmi ideal 170", Icon: "\uE783"));
+                items.Add(new LauncherItem("키를 입력하세요", "예: bmi ideal 170", Symbol: "\uE783"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
             items.AddRange(BuildIdealItems(h));
@@ -56,14 +56,14 @@ public class BmiHandler : IActionHandler
         if (!double.TryParse(parts[0].Replace("cm",""), out double height) || height < 100 || height > 250)
         {
             items.Add(new LauncherItem("키 형식 오류", "키를 cm 단위로 입력하세요 (예: 170)",
-                Icon: "\uE783"));
+                Symbol: "\uE783"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
         if (parts.Length < 2 || !double.TryParse(parts[1].Replace("kg",""), out double weight) || weight < 20 || weight > 300)
         {
             items.Add(new LauncherItem("몸무게를 입력하세요", $"키 {height}cm → 예: bmi {height} 65",
-                Icon: "\uE783"));
+                Symbol: "\uE783"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -106,19 +106,19 @@ public class BmiHandler : IActionHandler
 
         var bmiStr = $"BMI {bmi:F1}  ({grade})";
         yield return new LauncherItem(bmiStr, $"키 {height}cm  ·  몸무게 {weight}kg",
-            Icon: "\uE73E", Data: ("copy", bmiStr));
+            Symbol: "\uE73E", Data: ("copy", bmiStr));
 
         yield return new LauncherItem($"BMI 지수", $"{bmi:F2}  {gradeEmoji}",
-            Icon: "\uE73E", Data: ("copy", $"{bmi:F2}"));
+            Symbol: "\uE73E", Data: ("copy", $"{bmi:F2}"));
 
-        yield return new LauncherItem($"판정", grade, Icon: "\uE73E", Data: ("copy", grade));
+        yield return new LauncherItem($"판정", grade, Symbol: "\uE73E", Data: ("copy", grade));
 
         // 정상 체중 범위 (BMI 18.5~22.9)
         double idealMin = 18.5 * hm * hm;
         double idealMax = 22.9 * hm * hm;
         var rangeStr = $"{idealMin:F1}kg ~ {idealMax:F1}kg";
         yield return new LauncherItem("적정 체중 범위", rangeStr,
-            Icon: "\uE73E", Data: ("copy", rangeStr));
+            Symbol: "\uE73E", Data: ("copy", rangeStr));
 
         // 현재 체중과 표준과의 차이
         double diff = weight - (idealMin + idealMax) / 2;
@@ -126,16 +126,16 @@ public class BmiHandler : IActionHandler
         {
             var diffStr = diff > 0 ? $"+{diff:F1}kg 과잉" : $"{diff:F1}kg 부족";
             yield return new LauncherItem("표준 체중 대비", diffStr,
-                Icon: "\uE73E", Data: ("copy", diffStr));
+                Symbol: "\uE73E", Data: ("copy", diffStr));
         }
 
         // BMI 기준 범위
-        yield return new LauncherItem("── BMI 기준 (WHO 아시아태평양) ──", "", Icon: "\uE73E");
-        yield return new LauncherItem("저체중",   "BMI < 18.5",     Icon: "\uE73E");
-        yield return new LauncherItem("정상",      "18.5 ≤ BMI < 23", Icon: "\uE73E");
-        yield return new LauncherItem("과체중",   "23 ≤ BMI < 25",  Icon: "\uE73E");
-        yield return new LauncherItem("비만 1단계","25 ≤ BMI < 30",  Icon: "\uE73E");
-        yield return new LauncherItem("비만 2단계", "BMI ≥ 30",      Icon: "\uE73E");
+        yield return new LauncherItem("── BMI 기준 (WHO 아시아태평양) ──", "", Symbol: "\uE73E");
+        yield return new LauncherItem("저체중",   "BMI < 18.5",     Symbol: "\uE73E");
+        yield return new LauncherItem("정상",      "18.5 ≤ BMI < 23", Symbol: "\uE73E");
+        yield return new LauncherItem("과체중",   "23 ≤ BMI < 25",  Symbol: "\uE73E");
+        yield return new LauncherItem("비만 1단계","25 ≤ BMI < 30",  Symbol: "\uE73E");
+        yield return new LauncherItem("비만 2단계", "BMI ≥ 30",      Symbol: "\uE73E");
 
         // 기초대사량 (Harris-Benedict)
         if (age.HasValue)
@@ -160,9 +160,9 @@ public class BmiHandler : IActionHandler
             }
 
             var bmrStr = $"{bmr:N0} kcal/일";
-            yield return new LauncherItem("── 대사량 ──", "", Icon: "\uE73E");
+            yield return new LauncherItem("── 대사량 ──", "", Symbol: "\uE73E");
             yield return new LauncherItem(bmrLabel, bmrStr,
-                Icon: "\uE73E", Data: ("copy", bmrStr));
+                Symbol: "\uE73E", Data: ("copy", bmrStr));
 
             // 활동 수준별 일일 필요 칼로리
             var activities = new[]
@@ -178,7 +178,7 @@ public class BmiHandler : IActionHandler
                 var cal = bmr * factor;
                 var calStr = $"{cal:N0} kcal/일";
                 yield return new LauncherItem(label, calStr,
-                    Icon: "\uE73E", Data: ("copy", $"{cal:N0} kcal"));
+                    Symbol: "\uE73E", Data: ("copy", $"{cal:N0} kcal"));
             }
         }
     }
@@ -191,21 +191,21 @@ public class BmiHandler : IActionHandler
         double idealMid = (idealMin + idealMax) / 2;
 
         yield return new LauncherItem($"키 {height}cm 적정 체중", $"{idealMin:F1}kg ~ {idealMax:F1}kg",
-            Icon: "\uE73E", Data: ("copy", $"{idealMin:F1}kg ~ {idealMax:F1}kg"));
+            Symbol: "\uE73E", Data: ("copy", $"{idealMin:F1}kg ~ {idealMax:F1}kg"));
         yield return new LauncherItem("최소 정상 체중 (BMI 18.5)", $"{idealMin:F1}kg",
-            Icon: "\uE73E", Data: ("copy", $"{idealMin:F1}"));
+            Symbol: "\uE73E", Data: ("copy", $"{idealMin:F1}"));
         yield return new LauncherItem("표준 체중 (BMI 20.7)", $"{idealMid:F1}kg",
-            Icon: "\uE73E", Data: ("copy", $"{idealMid:F1}"));
+            Symbol: "\uE73E", Data: ("copy", $"{idealMid:F1}"));
         yield return new LauncherItem("최대 정상 체중 (BMI 22.9)", $"{idealMax:F1}kg",
-            Icon: "\uE73E", Data: ("copy", $"{idealMax:F1}"));
+            Symbol: "\uE73E", Data: ("copy", $"{idealMax:F1}"));
 
         // 과체중 기준
         double overMin = 23.0 * hm * hm;
         double overMax = 24.9 * hm * hm;
         double obese   = 25.0 * hm * hm;
         yield return new LauncherItem("과체중 범위 (BMI 23~24.9)", $"{overMin:F1}kg ~ {overMax:F1}kg",
-            Icon: "\uE73E");
-        yield return new LauncherItem("비만 기준 (BMI ≥ 25)", $"{obese:F1}kg 이상", Icon: "\uE73E");
+            Symbol: "\uE73E");
+        yield return new LauncherItem("비만 기준 (BMI ≥ 25)", $"{obese:F1}kg 이상", Symbol: "\uE73E");
     }
 
     private static (string grade, string emoji) GetGrade(double bmi) => bmi switch

@@ -24,6 +24,7 @@ public class BookmarkHandler : IActionHandler
     public string? Prefix => null; // 폴백 — 쿼리가 있을 때만 동작
 
     public PluginMetadata Metadata => new(
+        Id:   "Bookmarks",
         Name: "Bookmarks",
         Description: "Chrome / Edge 북마크 검색",
         Version: "1.0",

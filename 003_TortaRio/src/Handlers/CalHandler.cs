@@ -153,8 +153,8 @@ public class CalHandler : IActionHandler
                     line,
                     "Enter: 클립보드 복사",
                     null,
-                    data: ("copy", $"{date:yyyy-MM-dd} {name}"),
-                    icon: "\uE787"));
+                    Data: ("copy", $"{date:yyyy-MM-dd} {name}"),
+                    Symbol: "\uE787"));
             }
 
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
@@ -171,8 +171,8 @@ public class CalHandler : IActionHandler
                 $"{today.Year}년 {today.Month}월 업무일 — 총 {total}일",
                 $"오늘 기준 잔여 업무일: {remaining}일",
                 null,
-                data: ("copy", $"{today.Year}년 {today.Month}월 업무일: 총 {total}일, 잔여 {remaining}일"),
-                icon: "\uE787"));
+                Data: ("copy", $"{today.Year}년 {today.Month}월 업무일: 총 {total}일, 잔여 {remaining}일"),
+                Symbol: "\uE787"));
 
             // 이번 달 공휴일 목록 첨부
             var holidaysThisMonth = Holidays
@@ -183,7 +183,7 @@ public class CalHandler : IActionHandler
             {
                 string line = $"🎌 {kv.Key.Day}일 ({DayOfWeekKor(kv.Key.DayOfWeek)}) — {kv.Value}";
                 items.Add(new LauncherItem(line, "Enter: 클립보드 복사", null,
-                    data: ("copy", $"{kv.Key:yyyy-MM-dd} {kv.Value}"), icon: "\uE787"));
+                    Data: ("copy", $"{kv.Key:yyyy-MM-dd} {kv.Value}"), Symbol: "\uE787"));
             }
 
             if (!holidaysThisMonth.Any())
@@ -203,8 +203,8 @@ public class CalHandler : IActionHandler
                 $"{today:yyyy-MM-dd} ({DayOfWeekKor(today.DayOfWeek)}) — {status}",
                 "Enter: 클립보드 복사",
                 null,
-                data: ("copy", $"{today:yyyy-MM-dd} ({DayOfWeekKor(today.DayOfWeek)}) {status}"),
-                icon: "\uE787"));
+                Data: ("copy", $"{today:yyyy-MM-dd} ({DayOfWeekKor(today.DayOfWeek)}) {status}"),
+                Symbol: "\uE787"));
 
             var nextHoliday = Holidays.Keys
                 .Where(d => d > today)
@@ -218,8 +218,8 @@ public class CalHandler : IActionHandler
                     $"다음 공휴일: {nextHoliday:yyyy-MM-dd} ({DayOfWeekKor(nextHoliday.DayOfWeek)}) — {Holidays[nextHoliday]}  D-{dNum}일",
                     "",
                     null,
-                    data: ("copy", $"{nextHoliday:yyyy-MM-dd} {Holidays[nextHoliday]}"),
-                    icon: "\uE787"));
+                    Data: ("copy", $"{nextHoliday:yyyy-MM-dd} {Holidays[nextHoliday]}"),
+                    Symbol: "\uE787"));
             }
 
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
@@ -239,8 +239,8 @@ public class CalHandler : IActionHandler
                 $"{specificDate:yyyy-MM-dd} ({DayOfWeekKor(specificDate.DayOfWeek)}) — {status}",
                 "Enter: 클립보드 복사",
                 null,
-                data: ("copy", $"{specificDate:yyyy-MM-dd} ({DayOfWeekKor(specificDate.DayOfWeek)}) {status}"),
-                icon: "\uE787"));
+                Data: ("copy", $"{specificDate:yyyy-MM-dd} ({DayOfWeekKor(specificDate.DayOfWeek)}) {status}"),
+                Symbol: "\uE787"));
 
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
@@ -356,8 +356,8 @@ public class CalHandler : IActionHandler
             headLine,
             "공휴일 목록  ·  Enter: 클립보드 복사",
             null,
-            data: ("copy", headLine),
-            icon: "\uE787"));
+            Data: ("copy", headLine),
+            Symbol: "\uE787"));
 
         // 이번 달 공휴일 목록
         var monthHolidays = Holidays
@@ -378,8 +378,8 @@ public class CalHandler : IActionHandler
                 line,
                 "Enter: 클립보드 복사",
                 null,
-                data: ("copy", $"{kv.Key:yyyy-MM-dd} {kv.Value}"),
-                icon: "\uE787"));
+                Data: ("copy", $"{kv.Key:yyyy-MM-dd} {kv.Value}"),
+                Symbol: "\uE787"));
         }
     }
 }

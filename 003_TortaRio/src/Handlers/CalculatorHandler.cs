@@ -18,6 +18,7 @@ public class CalculatorHandler : IActionHandler
     public string? Prefix => "=";
 
     public PluginMetadata Metadata => new(
+        Id:   "Calculator",
         Name: "Calculator",
         Description: "수식 계산기 — = 뒤에 수식 입력",
         Version: "1.0",

@@ -22,6 +22,7 @@ public class CleanHandler : IActionHandler
     public string? Prefix => "clean";
 
     public PluginMetadata Metadata => new(
+        Id:   "Clean",
         Name: "Clean",
         Description: "시스템 정리 — 임시 파일 · 휴지통 · 다운로드 · 로그",
         Version: "1.0",

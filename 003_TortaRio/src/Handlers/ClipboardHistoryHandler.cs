@@ -9,6 +9,7 @@
  */
 using System.Runtime.InteropServices;
 using System.Windows;
+using TortaRio.Models;
 using TortaRio.SDK;
 using TortaRio.Services;
 
@@ -39,6 +40,7 @@ public class ClipboardHistoryHandler : IActionHandler
     public string Prefix => "#";
 
     public PluginMetadata Metadata => new(
+        Id:   "ClipboardHistory",
         Name: "ClipboardHistory",
         Description: "클립보드 히스토리 — # 뒤에 검색어 (또는 빈 입력으로 전체 보기)",
         Version: "1.0",
@@ -66,11 +68,11 @@ public class ClipboardHistoryHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
             {
                 new LauncherItem(
-                    Name:         "클립보드 히스토리가 없습니다",
+                    Title:         "클립보드 히스토리가 없습니다",
                     Subtitle:     "텍스트를 복사하면 이 곳에 기록됩니다",
-                    Icon:         null,
+                    IconPath:        null,
                     Data:         null,
-                    SubtitleIcon: "\uE81C")
+                    Symbol: "\uE81C")
             });
 
         // ── 카테고리 필터 파싱: "#url youtube" → category=URL, q="youtube" ──
@@ -115,11 +117,11 @@ public class ClipboardHistoryHandler : IActionHandler
                         : e.IsText   ? "\uE81C"  // 텍스트 아이콘
                         : "\uEB9F";              // 이미지 아이콘
             return new LauncherItem(
-                Name:         pinPrefix + e.Preview,
+                Title:         pinPrefix + e.Preview,
                 Subtitle:     $"{categoryBadge}{e.RelativeTime}  ·  {e.CopiedAt:MM/dd HH:mm}",
-                Icon:         null,
+                IconPath:        null,
                 Data:         e,
-                SubtitleIcon: icon);
+                Symbol: icon);
         }).ToList();
 
         // Reached when the filters remove every entry; the message echoes the raw query, not the
@@ -127,11 +129,11 @@ public class ClipboardHistoryHandler : IActionHandler
         if (items.Count == 0)
         {
             items.Add(new LauncherItem(
-                Name:         $"'{query}'에 해당하는 항목 없음",
+                Title:         $"'{query}'에 해당하는 항목 없음",
                 Subtitle:     "#pin #url #코드 #경로 로 필터링 가능",
-                Icon:         null,
+                IconPath:        null,
                 Data:         null,
-                SubtitleIcon: "\uE81C"));
+                Symbol: "\uE81C"));
         }
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);

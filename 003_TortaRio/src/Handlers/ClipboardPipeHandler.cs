@@ -30,6 +30,7 @@ public class ClipboardPipeHandler : IActionHandler
     public string Prefix => "pipe";
 
     public PluginMetadata Metadata => new PluginMetadata(
+        Id:   "ClipboardPipe",
         Name: "ClipboardPipe",
         Description: "클립보드 파이프라인 — pipe",
         Version: "1.0",
@@ -45,7 +46,7 @@ public class ClipboardPipeHandler : IActionHandler
         ["sort"]     = ("줄 정렬 (오름차순)", s => string.Join("\n", s.Split('\n').Order())),
         ["sortd"]    = ("줄 정렬 (내림차순)", s => string.Join("\n", s.Split('\n').OrderDescending())),
         ["unique"]   = ("중복 줄 제거",     s => string.Join("\n", s.Split('\n').Distinct())),
-        ["reverse"]  = ("줄 순서 뒤집기",   s => string.Join("\n", s.Split('\n').Reverse())),
+        ["reverse"]  = ("줄 순서 뒤집기",   s => string.Join("\n", Enumerable.Reverse(s.Split('\n')))),
         ["number"]   = ("줄번호 추가",      s => string.Join("\n", s.Split('\n').Select((l, i) => $"{i + 1}. {l}"))),
         ["quote"]    = ("각 줄 따옴표 감싸기", s => string.Join("\n", s.Split('\n').Select(l => $"\"{l}\""))),
         ["b64e"]     = ("Base64 인코딩",     s => Convert.ToBase64String(Encoding.UTF8.GetBytes(s))),

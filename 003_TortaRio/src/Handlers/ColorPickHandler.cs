@@ -18,6 +18,7 @@ public class ColorPickHandler : IActionHandler
     public string Prefix => "pick";
 
     public PluginMetadata Metadata => new(
+        Id:   "ColorPick",
         Name: "ColorPick",
         Description: "스포이드 색상 추출 — pick",
         Version: "1.0",

@@ -30,6 +30,7 @@ public class ContactHandler : IActionHandler
     public string? Prefix => "contact";
 
     public PluginMetadata Metadata => new(
+        Id:   "연락처",
         Name: "연락처",
         Description: "로컬 연락처 관리 — 추가 · 검색 · 삭제 · 복사",
         Version: "1.0",

@@ -16,6 +16,7 @@ public class CronHandler : IActionHandler
     public string? Prefix => "cron";
 
     public PluginMetadata Metadata => new(
+        Id:   "Cron",
         Name: "Cron",
         Description: "Cron 표현식 설명기 — 다음 실행 시간 · 한국어 설명",
         Version: "1.0",

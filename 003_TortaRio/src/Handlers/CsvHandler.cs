@@ -27,6 +27,7 @@ public class CsvHandler : IActionHandler
     public string Prefix => "csv";
 
     public PluginMetadata Metadata => new(
+        Id:          "CSV",
         Name:        "CSV",
         Description: "CSV 뷰어·파서 — 컬럼 추출 · 통계 · 형식 변환",
         Version:     "1.0",

@@ -95,12 +95,12 @@ internal static class CurrencyConverter
             {
                 // Primary row — shows full formula + result. Enter copies result only.
                 new(Title:    $"{amount:N2} {from}  =  {display}",
-                    SubText:  $"1 {from}({fromName}) = {rateStr} {to}({toName})  ·  Enter로 복사",
+                    Subtitle:  $"1 {from}({fromName}) = {rateStr} {to}({toName})  ·  Enter로 복사",
                     Data:     display,
                     Symbol:   "\uE8EF"),
                 // Second row — clean number only (no currency code); Enter copies it.
                 new(Title:    $"숫자만: {resultStr}",
-                    SubText:  "Enter로 숫자만 복사",
+                    Subtitle:  "Enter로 숫자만 복사",
                     Data:     resultStr,
                     Symbol:   "\uE8EF"),
             };

@@ -36,6 +36,7 @@ public class DiffHandler : IActionHandler
     public string Prefix => "diff";
 
     public PluginMetadata Metadata => new(
+        Id:   "Diff",
         Name: "Diff",
         Description: "텍스트/파일 비교 — diff",
         Version: "1.0",
@@ -64,14 +65,14 @@ public class DiffHandler : IActionHandler
                     [
                         new LauncherItem($"파일 비교: {Path.GetFileName(parts[0])} ↔ {Path.GetFileName(parts[1])}",
                             $"{diff.Added}줄 추가, {diff.Removed}줄 삭제, {diff.Same}줄 동일  ·  Enter로 결과 복사",
-                            Data: diff.Text, Icon: "\uE8A5"),
+                            Data: diff.Text, Symbol: "\uE8A5"),
                     ]);
                 }
                 catch (Exception ex)
                 {
                     return Task.FromResult<IEnumerable<LauncherItem>>(
                     [
-                        new LauncherItem($"파일 읽기 실패: {ex.Message}", "", Icon: "\uEA39"),
+                        new LauncherItem($"파일 읽기 실패: {ex.Message}", "", Symbol: "\uEA39"),
                     ]);
                 }
             }
@@ -86,7 +87,7 @@ public class DiffHandler : IActionHandler
                 [
                     new LauncherItem("비교할 파일 2개의 경로를 입력하세요",
                         "예: diff C:\\a.txt C:\\b.txt",
-                        Icon: "\uE946"),
+                        Symbol: "\uE946"),
                 ]);
             }
         }
@@ -99,7 +100,7 @@ public class DiffHandler : IActionHandler
             [
                 new LauncherItem("비교할 텍스트가 부족합니다",
                     "클립보드에 2개 이상의 텍스트를 복사하거나, diff [파일A] [파일B]로 파일 비교",
-                    Icon: "\uE946"),
+                    Symbol: "\uE946"),
             ]);
         }
 
@@ -112,7 +113,7 @@ public class DiffHandler : IActionHandler
             [
                 new LauncherItem("텍스트 히스토리가 2개 미만입니다",
                     "텍스트를 2번 이상 복사하세요",
-                    Icon: "\uE946"),
+                    Symbol: "\uE946"),
             ]);
         }
 
@@ -126,7 +127,7 @@ public class DiffHandler : IActionHandler
         {
             new($"클립보드 비교: +{result.Added} -{result.Removed} ={result.Same}",
                 $"이전 복사 ↔ 최근 복사  ·  Enter로 결과 복사",
-                Data: result.Text, Icon: "\uE81C"),
+                Data: result.Text, Symbol: "\uE81C"),
         };
 
         // 차이 부분만 요약 표시 (최대 5줄)
@@ -138,11 +139,11 @@ public class DiffHandler : IActionHandler
         foreach (var line in diffLines)
         {
             var icon = line.StartsWith("+ ") ? "\uE710" : "\uE711";
-            items.Add(new LauncherItem(line, "", Icon: icon));
+            items.Add(new LauncherItem(line, "", Symbol: icon));
         }
 
         // 파일 2개 선택 옵션 추가
-        items.Add(new("파일 선택하여 비교", "파일 선택 대화 상자에서 2개의 파일을 골라 비교합니다", Data: "__FILE_DIALOG__", Icon: "\uE8A5"));
+        items.Add(new("파일 선택하여 비교", "파일 선택 대화 상자에서 2개의 파일을 골라 비교합니다", Data: "__FILE_DIALOG__", Symbol: "\uE8A5"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }

@@ -30,6 +30,7 @@ public class EncodeHandler : IActionHandler
     public string Prefix => "encode ";
 
     public PluginMetadata Metadata => new(
+        Id:   "Encoder",
         Name: "Encoder",
         Description: "인코딩/해싱 — encode base64/url/hex/md5/sha256 텍스트",
         Version: "1.0",

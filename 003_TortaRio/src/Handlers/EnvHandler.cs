@@ -33,6 +33,7 @@ public class EnvHandler : IActionHandler
     public string Prefix => "env";
 
     public PluginMetadata Metadata => new(
+        Id:   "EnvVars",
         Name: "EnvVars",
         Description: "환경변수 조회 — env 뒤에 변수명 입력",
         Version: "1.0",
@@ -98,7 +99,7 @@ public class EnvHandler : IActionHandler
 
             return new LauncherItem(
                 Title: v.key,
-                SubText: display + "  ·  Enter로 값 복사",
+                Subtitle: display + "  ·  Enter로 값 복사",
                 Data: v.val,
                 Symbol: "\uE8D7");
         }).ToList();

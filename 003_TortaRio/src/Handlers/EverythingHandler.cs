@@ -73,6 +73,7 @@ public class EverythingHandler : IActionHandler
     public string Prefix => "es";
 
     public PluginMetadata Metadata => new(
+        Id:   "EverythingSearch",
         Name: "EverythingSearch",
         Description: "Everything 초고속 파일 검색 — es [키워드]",
         Version: "1.0",
@@ -112,7 +113,7 @@ public class EverythingHandler : IActionHandler
             {
                 new LauncherItem(
                     Title: "Everything이 설치되어 있지 않습니다",
-                    SubText: "voidtools.com에서 Everything을 설치하면 초고속 파일 검색을 사용할 수 있습니다",
+                    Subtitle: "voidtools.com에서 Everything을 설치하면 초고속 파일 검색을 사용할 수 있습니다",
                     Symbol: "\uE7BA")
             });
         }
@@ -211,7 +212,7 @@ public class EverythingHandler : IActionHandler
 
                     items.Add(new LauncherItem(
                         Title: fileName,
-                        SubText: subText,
+                        Subtitle: subText,
                         Data: fullPath,
                         Symbol: symbol));
                 }

@@ -81,7 +81,7 @@ public class FileBrowserHandler : IActionHandler
         var parent = Path.GetDirectoryName(dir.TrimEnd('\\', '/'));
         if (!string.IsNullOrEmpty(parent))
             items.Add(new LauncherItem(".. (상위 폴더)", parent,
-                IconCacheService.GetIconPath(parent, isFolder: true),
+                IconCacheService.GetIconPath(parent, isDirectory: true),
                 new FileBrowserEntry(parent, true), null, "\uE74A"));
 
         try
@@ -103,7 +103,7 @@ public class FileBrowserHandler : IActionHandler
             {
                 var name = Path.GetFileName(d);
                 items.Add(new LauncherItem(name, d,
-                    IconCacheService.GetIconPath(d, isFolder: true),
+                    IconCacheService.GetIconPath(d, isDirectory: true),
                     new FileBrowserEntry(d, true), null, "\uE8B7"));
             }
 
@@ -113,7 +113,7 @@ public class FileBrowserHandler : IActionHandler
                 var ext  = Path.GetExtension(f).ToLowerInvariant();
                 var size = FormatSize(new FileInfo(f).Length);
                 items.Add(new LauncherItem(name, size + "  ·  " + ext.TrimStart('.') + " 파일",
-                    IconCacheService.GetIconPath(f, isFolder: false),
+                    IconCacheService.GetIconPath(f, isDirectory: false),
                     new FileBrowserEntry(f, false), null, ExtToSymbol(ext)));
             }
         }

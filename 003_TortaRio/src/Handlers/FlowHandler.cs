@@ -46,7 +46,7 @@ public class FlowHandler : IActionHandler
             {
                 items.Add(new LauncherItem("사용법: flow add {이름} {명령1} > {명령2} > ...",
                     "예: flow add 출근 \"today\" > \"todo list\" > \"remind 09:00 회의\"",
-                    icon: "\uE710"));
+                    Symbol: "\uE710"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
             var name = rest[..spaceIdx];
@@ -56,13 +56,13 @@ public class FlowHandler : IActionHandler
             if (commands.Count == 0)
             {
                 items.Add(new LauncherItem("명령을 > 로 구분해 입력하세요",
-                    "예: \"today\" > \"todo list\"", icon: "\uE7BA"));
+                    "예: \"today\" > \"todo list\"", Symbol: "\uE7BA"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             items.Add(new LauncherItem($"플로우 저장: {name}  ({commands.Count}개 명령)",
                 string.Join(" → ", commands),
-                data: ("add", name, commands), icon: "\uE710"));
+                Data: ("add", name, commands), Symbol: "\uE710"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -74,10 +74,10 @@ public class FlowHandler : IActionHandler
             if (flow != null)
                 items.Add(new LauncherItem("플로우 삭제: " + flow.Name,
                     $"{flow.Commands.Count}개 명령 · {string.Join(" → ", flow.Commands)}",
-                    data: ("del", flow.Name), icon: "\uE74D"));
+                    Data: ("del", flow.Name), Symbol: "\uE74D"));
             else
                 items.Add(new LauncherItem($"'{name}' 플로우를 찾을 수 없습니다",
-                    "flow del {이름}", icon: "\uE783"));
+                    "flow del {이름}", Symbol: "\uE783"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -86,16 +86,16 @@ public class FlowHandler : IActionHandler
         {
             if (all.Count == 0)
             {
-                items.Add(new LauncherItem("등록된 명령 체인이 없습니다", "flow add {이름} {명령1} > {명령2} > ... 로 추가하세요", icon: "\uE8A0"));
-                items.Add(new LauncherItem("예시: flow add 출근 \"today\" > \"todo list\"", "오늘 업무 뷰 → 할일 목록 순서대로 실행", icon: "\uE946"));
+                items.Add(new LauncherItem("등록된 명령 체인이 없습니다", "flow add {이름} {명령1} > {명령2} > ... 로 추가하세요", Symbol: "\uE8A0"));
+                items.Add(new LauncherItem("예시: flow add 출근 \"today\" > \"todo list\"", "오늘 업무 뷰 → 할일 목록 순서대로 실행", Symbol: "\uE946"));
             }
             else
             {
-                items.Add(new LauncherItem($"명령 체인 {all.Count}개", "Enter: 명령 목록 클립보드 복사 · flow add/del 로 관리", icon: "\uE8A0"));
+                items.Add(new LauncherItem($"명령 체인 {all.Count}개", "Enter: 명령 목록 클립보드 복사 · flow add/del 로 관리", Symbol: "\uE8A0"));
                 foreach (var f in all)
                     items.Add(new LauncherItem($"▶ {f.Name}  ({f.Commands.Count}단계)",
                         string.Join(" → ", f.Commands),
-                        data: ("run", f), icon: "\uE768"));
+                        Data: ("run", f), Symbol: "\uE768"));
             }
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
@@ -106,10 +106,10 @@ public class FlowHandler : IActionHandler
         {
             items.Add(new LauncherItem($"▶ {exact.Name} 실행",
                 string.Join(" → ", exact.Commands),
-                data: ("run", exact), icon: "\uE768"));
+                Data: ("run", exact), Symbol: "\uE768"));
             for (int i = 0; i < exact.Commands.Count; i++)
                 items.Add(new LauncherItem($"  {i + 1}. {exact.Commands[i]}", "",
-                    icon: "\uE756"));
+                    Symbol: "\uE756"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -122,12 +122,12 @@ public class FlowHandler : IActionHandler
             foreach (var f in matches)
                 items.Add(new LauncherItem($"▶ {f.Name}  ({f.Commands.Count}단계)",
                     string.Join(" → ", f.Commands),
-                    data: ("run", f), icon: "\uE768"));
+                    Data: ("run", f), Symbol: "\uE768"));
         }
         else
         {
             items.Add(new LauncherItem($"'{q}' 플로우를 찾을 수 없습니다",
-                "flow add {이름} {명령} > {명령} 으로 추가하세요", icon: "\uE783"));
+                "flow add {이름} {명령} > {명령} 으로 추가하세요", Symbol: "\uE783"));
         }
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);

@@ -46,7 +46,7 @@ public class FontHandler : IActionHandler
         if (string.IsNullOrWhiteSpace(q))
         {
             items.Add(new LauncherItem($"설치된 폰트  {fonts.Count}개", "font <검색어> 로 필터링",
-                          data: null, icon: "\uE8D2"));
+                          Data: null, Symbol: "\uE8D2"));
             // 카테고리 요약
             var groups = new[] { ("한글 폰트", "malgun"), ("나눔 폰트", "nanum"), ("코딩용 폰트", "mono"),
                                   ("Arial 계열", "arial"), ("Times 계열", "times"), ("Consolas", "consolas") };
@@ -55,7 +55,7 @@ public class FontHandler : IActionHandler
                 var cnt = fonts.Count(f => f.Contains(kw, StringComparison.OrdinalIgnoreCase));
                 if (cnt > 0)
                     items.Add(new LauncherItem(label, $"{cnt}개  · font {kw}",
-                                  data: null, icon: "\uE8D2"));
+                                  Data: null, Symbol: "\uE8D2"));
             }
             foreach (var f in fonts.Take(15))
                 items.Add(MakeFontItem(f));
@@ -66,12 +66,12 @@ public class FontHandler : IActionHandler
             if (matched.Count == 0)
             {
                 items.Add(new LauncherItem("결과 없음", $"'{q}' 포함 폰트가 없습니다",
-                              data: null, icon: "\uE946"));
+                              Data: null, Symbol: "\uE946"));
             }
             else
             {
                 items.Add(new LauncherItem($"'{q}' 검색 결과  {matched.Count}개", "전체 복사: 첫 항목 Enter",
-                              data: ("copy", string.Join("\n", matched)), icon: "\uE8D2"));
+                              Data: ("copy", string.Join("\n", matched)), Symbol: "\uE8D2"));
                 foreach (var f in matched.Take(30))
                     items.Add(MakeFontItem(f));
             }
@@ -82,7 +82,7 @@ public class FontHandler : IActionHandler
 
     private static LauncherItem MakeFontItem(string fontName) =>
         new($"{fontName}", "폰트 이름  · Enter 복사",
-            data: ("copy", fontName), icon: "\uE8D2");
+            Data: ("copy", fontName), Symbol: "\uE8D2");
 
     public Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {

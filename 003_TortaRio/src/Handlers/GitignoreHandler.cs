@@ -1,3 +1,4 @@
+using System.Windows;
 using TortaRio.SDK;
 
 namespace TortaRio.Handlers;

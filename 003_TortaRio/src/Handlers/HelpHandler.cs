@@ -53,6 +53,7 @@ public class HelpHandler : IActionHandler
     /// A new metadata record is built on each access.
     /// </summary>
     public PluginMetadata Metadata => new(
+        Id:          "Help",
         Name:        "Help",
         Description: "AX Commander 사용 설명서",
         Version:     "1.0",
@@ -351,12 +352,12 @@ public class HelpHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
             {
                 new LauncherItem(
-                    Name:        "AX Commander — 전체 기능 목록 보기",
+                    Title:        "AX Commander — 전체 기능 목록 보기",
                     Subtitle:    $"총 {total}개 명령어 · {keyboard}개 단축키  ·  Enter → 기능 설명 창 열기",
-                    Icon:        null,
+                    IconPath:       null,
                     Data:        "__HELP_OVERVIEW__",
-                    Badge:       null,
-                    BadgeAccent: "\uE946"),
+                    ActionUrl:       null,
+                    Symbol: "\uE946"),
             });
         }
 
@@ -370,12 +371,12 @@ public class HelpHandler : IActionHandler
                         e.Title.Contains(q,   StringComparison.OrdinalIgnoreCase)  ||
                         e.Description.Contains(q, StringComparison.OrdinalIgnoreCase))
             .Select(e => new LauncherItem(
-                Name:        FormatTitle(e),
+                Title:        FormatTitle(e),
                 Subtitle:    FormatSubtitle(e),
-                Icon:        null,
+                IconPath:       null,
                 Data:        e.Example,
-                Badge:       null,
-                BadgeAccent: e.Symbol))
+                ActionUrl:       null,
+                Symbol: e.Symbol))
             .ToList();
 
         // An empty result is replaced by one informational item so the list is never blank.
@@ -384,12 +385,12 @@ public class HelpHandler : IActionHandler
             // Data is null, so choosing this item makes ExecuteAsync return at its first check and
             // do nothing.
             filtered.Add(new LauncherItem(
-                Name:        $"'{q}'에 해당하는 명령어가 없습니다",
+                Title:        $"'{q}'에 해당하는 명령어가 없습니다",
                 Subtitle:    "help만 입력하면 전체 기능 창을 열 수 있어요",
-                Icon:        null,
+                IconPath:       null,
                 Data:        null,
-                Badge:       null,
-                BadgeAccent: "\uE946"));
+                ActionUrl:       null,
+                Symbol: "\uE946"));
         }
 
         // Results are already materialized by ToList, so no work is deferred to the caller.

@@ -25,6 +25,7 @@ public class HexHandler : IActionHandler
     public string? Prefix => "hex";
 
     public PluginMetadata Metadata => new(
+        Id:   "Hex",
         Name: "Hex",
         Description: "16진수·바이트 변환기 — 텍스트↔hex·덤프·비트연산·크기 단위",
         Version: "1.0",
@@ -181,7 +182,7 @@ public class HexHandler : IActionHandler
             var padded = new byte[8];
             Buffer.BlockCopy(safeBytes, 0, padded, 8 - safeBytes.Length, safeBytes.Length);
             var val = BitConverter.IsLittleEndian
-                ? BitConverter.ToUInt64(padded.Reverse().ToArray())
+                ? BitConverter.ToUInt64(Enumerable.Reverse(padded).ToArray())
                 : BitConverter.ToUInt64(padded);
             yield return CopyItem("정수 (big-endian)", val.ToString());
         }

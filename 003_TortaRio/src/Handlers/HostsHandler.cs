@@ -39,16 +39,16 @@ public class HostsHandler : IActionHandler
             items.Add(new LauncherItem(
                 $"hosts 파일  활성 {total}개" + (commented > 0 ? $"  ·  비활성 {commented}개" : ""),
                 HostsPath,
-                icon: "\uE8D2",
-                data: ("copy_path", HostsPath)));
+                Symbol: "\uE8D2",
+                Data: ("copy_path", HostsPath)));
 
             items.Add(new LauncherItem("파일 열기 (메모장)", HostsPath,
-                icon: "\uE8A5",
-                data: ("open", HostsPath)));
+                Symbol: "\uE8A5",
+                Data: ("open", HostsPath)));
 
             items.Add(new LauncherItem("전체 내용 복사", $"{entries.Count}줄",
-                icon: "\uE8A5",
-                data: ("copy_all", "")));
+                Symbol: "\uE8A5",
+                Data: ("copy_all", "")));
 
             // 활성 항목 미리보기 (최대 20개)
             foreach (var entry in entries.Where(e => !e.IsComment).Take(20))
@@ -59,7 +59,7 @@ public class HostsHandler : IActionHandler
             if (disabled.Count > 0)
             {
                 items.Add(new LauncherItem($"── 비활성 항목 {disabled.Count}개 ──", "",
-                    icon: "\uE8D2"));
+                    Symbol: "\uE8D2"));
                 foreach (var e in disabled)
                     items.Add(MakeEntryItem(e));
             }
@@ -74,14 +74,14 @@ public class HostsHandler : IActionHandler
         switch (subCmd)
         {
             case "open":
-                items.Add(new LauncherItem("메모장으로 열기", HostsPath, icon: "\uE8A5", data: ("open", HostsPath)));
+                items.Add(new LauncherItem("메모장으로 열기", HostsPath, Symbol: "\uE8A5", Data: ("open", HostsPath)));
                 break;
 
             case "copy":
             case "copy_all":
                 var raw = ReadHostsRaw();
                 items.Add(new LauncherItem("전체 내용 복사",
-                    $"{raw.Split('\n').Length}줄  · Enter 복사", icon: "\uE8A5", data: ("copy", raw)));
+                    $"{raw.Split('\n').Length}줄  · Enter 복사", Symbol: "\uE8A5", Data: ("copy", raw)));
                 break;
 
             case "search":
@@ -89,7 +89,7 @@ public class HostsHandler : IActionHandler
                 var keyword = parts.Length > 1 ? parts[1].ToLowerInvariant() : "";
                 if (string.IsNullOrWhiteSpace(keyword))
                 {
-                    items.Add(new LauncherItem("검색어 입력", "예: hosts search dev", icon: "\uE783"));
+                    items.Add(new LauncherItem("검색어 입력", "예: hosts search dev", Symbol: "\uE783"));
                     break;
                 }
                 var results = entries.Where(e =>
@@ -98,7 +98,7 @@ public class HostsHandler : IActionHandler
 
                 if (results.Count == 0)
                 {
-                    items.Add(new LauncherItem("결과 없음", $"'{keyword}' 항목 없음", icon: "\uE946"));
+                    items.Add(new LauncherItem("결과 없음", $"'{keyword}' 항목 없음", Symbol: "\uE946"));
                     break;
                 }
                 foreach (var e in results.Take(20))
@@ -114,7 +114,7 @@ public class HostsHandler : IActionHandler
 
                 if (found.Count == 0)
                 {
-                    items.Add(new LauncherItem("결과 없음", $"'{q}' 항목 없음", icon: "\uE946"));
+                    items.Add(new LauncherItem("결과 없음", $"'{q}' 항목 없음", Symbol: "\uE946"));
                     break;
                 }
                 foreach (var e in found.Take(20))
@@ -235,8 +235,8 @@ public class HostsHandler : IActionHandler
         return new LauncherItem(
             $"{prefix}{e.Hostname}",
             sub,
-            icon: icon,
-            data: ("copy", e.IpAddress + "\t" + e.Hostname));
+            Symbol: icon,
+            Data: ("copy", e.IpAddress + "\t" + e.Hostname));
     }
 
     private record HostsEntry(string IpAddress, string Hostname, string RawLine, bool IsComment, bool IsDisabledEntry);

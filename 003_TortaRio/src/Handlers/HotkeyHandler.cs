@@ -35,8 +35,8 @@ public class HotkeyHandler : IActionHandler
             items.Add(new LauncherItem(
                 "등록된 전용 핫키 없음",
                 "설정 → 전용 핫키 탭에서 항목별 글로벌 단축키를 등록하세요",
-                icon: "\uE713",
-                data: "__open_settings__"));
+                Symbol: "\uE713",
+                Data: "__open_settings__"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -61,16 +61,16 @@ public class HotkeyHandler : IActionHandler
                 items.Add(new LauncherItem(
                     $"[{h.Hotkey}]  {displayName}",
                     h.Target,
-                    icon: icon,
-                    data: h));
+                    Symbol: icon,
+                    Data: h));
             }
         }
 
         items.Add(new LauncherItem(
             "전용 핫키 설정 열기",
             "설정 → 전용 핫키 탭에서 핫키를 추가하거나 제거합니다",
-            icon: "\uE713",
-            data: "__open_settings__"));
+            Symbol: "\uE713",
+            Data: "__open_settings__"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }

@@ -197,7 +197,7 @@ public class JsonSkillHandler : IActionHandler
                 items.Add(new LauncherItem(title, subtitle,
                     Data: result,
                     ActionUrl: actionUrl,
-                    Icon: "\uE82D"));
+                    Symbol: "\uE82D"));
             }
         }
         catch (Exception ex)

@@ -64,7 +64,7 @@ public class JwtHandler : IActionHandler
                 if (!LooksJwt(token))
                 {
                     items.Add(new LauncherItem("JWT 형식 아님", "eyJ…로 시작하는 JWT 토큰을 입력하거나 클립보드에 복사하세요",
-                        Icon: "\uE783"));
+                        Symbol: "\uE783"));
                     break;
                 }
                 items.AddRange(DecodeJwt(token, "all"));
@@ -94,14 +94,14 @@ public class JwtHandler : IActionHandler
     {
         if (!LooksJwt(token))
         {
-            yield return new LauncherItem("JWT 없음", "클립보드에 eyJ…로 시작하는 JWT가 없습니다", Icon: "\uE783");
+            yield return new LauncherItem("JWT 없음", "클립보드에 eyJ…로 시작하는 JWT가 없습니다", Symbol: "\uE783");
             yield break;
         }
 
         var parts = token.Split('.');
         if (parts.Length < 2)
         {
-            yield return new LauncherItem("형식 오류", "JWT는 최소 2개의 점(.)으로 구성됩니다", Icon: "\uE783");
+            yield return new LauncherItem("형식 오류", "JWT는 최소 2개의 점(.)으로 구성됩니다", Symbol: "\uE783");
             yield break;
         }
 
@@ -122,7 +122,7 @@ public class JwtHandler : IActionHandler
         // 페이로드
         if (mode is "payload" or "all")
         {
-            if (parts.Length < 2) { yield return new LauncherItem("페이로드 없음", "JWT에 페이로드가 없습니다", Icon: "\uE783"); yield break; }
+            if (parts.Length < 2) { yield return new LauncherItem("페이로드 없음", "JWT에 페이로드가 없습니다", Symbol: "\uE783"); yield break; }
             var payloadJson = TryDecodeBase64Url(parts[1]);
             if (payloadJson != null)
             {
@@ -207,7 +207,7 @@ public class JwtHandler : IActionHandler
             return new LauncherItem(
                 $"만료 상태: {status}",
                 expDt.ToString("yyyy-MM-dd HH:mm:ss"),
-                Icon: diff < 0 ? "\uE783" : "\uE73E");
+                Symbol: diff < 0 ? "\uE783" : "\uE73E");
         }
         catch { return null; }
     }

@@ -17,6 +17,7 @@ public class KeyHandler : IActionHandler
     public string Prefix => "key";
 
     public PluginMetadata Metadata => new(
+        Id:          "Key",
         Name:        "Key",
         Description: "키보드 단축키 참조 사전 — Windows·VS Code·Chrome·Vim·Excel",
         Version:     "1.0",

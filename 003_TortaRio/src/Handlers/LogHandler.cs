@@ -30,6 +30,7 @@ public partial class LogHandler : IActionHandler
     public string Prefix => "log";
 
     public PluginMetadata Metadata => new(
+        Id:   "Log",
         Name: "Log",
         Description: "로그 파일 분석기 — ERROR/WARN 필터·tail·grep·통계·예외 추출",
         Version: "1.0",

@@ -91,12 +91,12 @@ public class MacroHandler : IActionHandler
                 + (m.Steps.Count > 3 ? $" … +{m.Steps.Count - 3}" : "");
 
             list.Add(new LauncherItem(
-                Name: m.Name,
-                Description: $"{m.Steps.Count}단계  ·  {preview}",
-                Icon: null,
+                Title: m.Name,
+                Subtitle: $"{m.Steps.Count}단계  ·  {preview}",
+                IconPath: null,
                 Data: m,
-                Category: null,
-                SymbolIcon: "\uE768"));
+                ActionUrl: null,
+                Symbol: "\uE768"));
         }
 
         if (list.Count == 0 && string.IsNullOrEmpty(lower))

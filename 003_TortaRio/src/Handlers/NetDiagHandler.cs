@@ -28,6 +28,7 @@ public class NetDiagHandler : IActionHandler
     public string Prefix => "net";
 
     public PluginMetadata Metadata => new(
+        Id:          "NetDiag",
         Name:        "NetDiag",
         Description: "네트워크 진단 — IP · ping · DNS 조회 · 어댑터 상태",
         Version:     "1.0",
@@ -49,14 +50,14 @@ public class NetDiagHandler : IActionHandler
                 items.Add(new LauncherItem(
                     Title:    ip,
                     Subtitle: adapter + "  ·  MAC: " + mac,
-                    Icon:     "\uE968",
+                    Symbol:     "\uE968",
                     Data:     ("copy", ip)));
             }
 
-            items.Add(new LauncherItem("net ping <호스트>", "핑 테스트", Icon: "\uE8F2"));
-            items.Add(new LauncherItem("net dns <도메인>", "DNS A 레코드 조회", Icon: "\uE968"));
-            items.Add(new LauncherItem("net ip", "로컬 IP 전체 정보", Icon: "\uE968", Data: ("ip_info", "")));
-            items.Add(new LauncherItem("net adapter", "어댑터 세부 정보", Icon: "\uE968", Data: ("adapter_info", "")));
+            items.Add(new LauncherItem("net ping <호스트>", "핑 테스트", Symbol: "\uE8F2"));
+            items.Add(new LauncherItem("net dns <도메인>", "DNS A 레코드 조회", Symbol: "\uE968"));
+            items.Add(new LauncherItem("net ip", "로컬 IP 전체 정보", Symbol: "\uE968", Data: ("ip_info", "")));
+            items.Add(new LauncherItem("net adapter", "어댑터 세부 정보", Symbol: "\uE968", Data: ("adapter_info", "")));
             return items;
         }
 
@@ -66,7 +67,7 @@ public class NetDiagHandler : IActionHandler
             var host = query.Trim()["ping ".Length..].Trim();
             if (string.IsNullOrEmpty(host))
             {
-                items.Add(new LauncherItem("호스트를 입력하세요", "예: net ping 192.168.1.1", Icon: "\uE783"));
+                items.Add(new LauncherItem("호스트를 입력하세요", "예: net ping 192.168.1.1", Symbol: "\uE783"));
                 return items;
             }
 
@@ -76,11 +77,11 @@ public class NetDiagHandler : IActionHandler
                 items.Add(new LauncherItem(
                     Title:    "사내 모드 — 외부 호스트 차단",
                     Subtitle: "사외 모드에서만 외부 IP/도메인에 핑 가능합니다",
-                    Icon:     "\uE785"));
+                    Symbol:     "\uE785"));
                 return items;
             }
 
-            items.Add(new LauncherItem("Ping: " + host, "테스트 중...", Icon: "\uE8F2", Data: ("ping", host)));
+            items.Add(new LauncherItem("Ping: " + host, "테스트 중...", Symbol: "\uE8F2", Data: ("ping", host)));
 
             // 실시간으로 ping 실행 후 결과 채움
             try
@@ -100,7 +101,7 @@ public class NetDiagHandler : IActionHandler
             var domain = query.Trim()["dns ".Length..].Trim();
             if (string.IsNullOrEmpty(domain))
             {
-                items.Add(new LauncherItem("도메인을 입력하세요", "예: net dns example.com", Icon: "\uE783"));
+                items.Add(new LauncherItem("도메인을 입력하세요", "예: net dns example.com", Symbol: "\uE783"));
                 return items;
             }
 
@@ -110,7 +111,7 @@ public class NetDiagHandler : IActionHandler
                 items.Add(new LauncherItem(
                     Title: "사내 모드 — 외부 도메인 차단",
                     Subtitle: "사외 모드에서만 외부 도메인 DNS 조회 가능합니다",
-                    Icon: "\uE785"));
+                    Symbol: "\uE785"));
                 return items;
             }
 
@@ -119,27 +120,27 @@ public class NetDiagHandler : IActionHandler
                 var entry  = await System.Net.Dns.GetHostAddressesAsync(domain, ct);
                 if (entry.Length == 0)
                 {
-                    items.Add(new LauncherItem(domain, "DNS 조회 결과 없음", Icon: "\uE783"));
+                    items.Add(new LauncherItem(domain, "DNS 조회 결과 없음", Symbol: "\uE783"));
                 }
                 else
                 {
                     items.Add(new LauncherItem(
                         Title:    $"{domain} — {entry.Length}개 레코드",
                         Subtitle: string.Join(", ", entry.Select(ip => ip.ToString())),
-                        Icon:     "\uE968",
+                        Symbol:     "\uE968",
                         Data:     ("copy", string.Join("\n", entry.Select(ip => ip.ToString())))));
 
                     foreach (var ip in entry)
                     {
                         var type = ip.AddressFamily == AddressFamily.InterNetworkV6 ? "IPv6" : "IPv4";
                         items.Add(new LauncherItem(ip.ToString(), type,
-                            Icon: "\uE968", Data: ("copy", ip.ToString())));
+                            Symbol: "\uE968", Data: ("copy", ip.ToString())));
                     }
                 }
             }
             catch (Exception ex)
             {
-                items.Add(new LauncherItem("DNS 조회 실패", ex.Message, Icon: "\uE783"));
+                items.Add(new LauncherItem("DNS 조회 실패", ex.Message, Symbol: "\uE783"));
             }
 
             return items;
@@ -148,12 +149,12 @@ public class NetDiagHandler : IActionHandler
         // net ip
         if (q == "ip")
         {
-            items.Add(new LauncherItem("로컬 IP 정보", "어댑터별 IP 주소", Icon: "\uE968", Data: ("ip_info", "")));
+            items.Add(new LauncherItem("로컬 IP 정보", "어댑터별 IP 주소", Symbol: "\uE968", Data: ("ip_info", "")));
             var adapters = GetLocalAdapters();
             foreach (var (adapter, ip, mac) in adapters)
             {
                 items.Add(new LauncherItem(ip, adapter + "  ·  MAC: " + mac,
-                    Icon: "\uE968", Data: ("copy", ip)));
+                    Symbol: "\uE968", Data: ("copy", ip)));
             }
             return items;
         }
@@ -162,13 +163,13 @@ public class NetDiagHandler : IActionHandler
         if (q.StartsWith("adapter"))
         {
             items.Add(new LauncherItem("어댑터 전체 정보 (클립보드 복사)", "활성 어댑터, IP, MAC, 속도",
-                Icon: "\uE968", Data: ("adapter_info", "")));
+                Symbol: "\uE968", Data: ("adapter_info", "")));
 
             var adapters = GetLocalAdapters();
             foreach (var (adapter, ip, mac) in adapters)
             {
                 items.Add(new LauncherItem(adapter, "IP: " + ip + "  ·  MAC: " + mac,
-                    Icon: "\uE968", Data: ("copy", $"{adapter}: {ip} ({mac})")));
+                    Symbol: "\uE968", Data: ("copy", $"{adapter}: {ip} ({mac})")));
             }
             return items;
         }
@@ -177,7 +178,7 @@ public class NetDiagHandler : IActionHandler
         var defaultAdapters = GetLocalAdapters();
         foreach (var (adapter, ip, mac) in defaultAdapters)
         {
-            items.Add(new LauncherItem(ip, adapter + "  ·  MAC: " + mac, Icon: "\uE968", Data: ("copy", ip)));
+            items.Add(new LauncherItem(ip, adapter + "  ·  MAC: " + mac, Symbol: "\uE968", Data: ("copy", ip)));
         }
 
         return items;
@@ -312,7 +313,7 @@ public class NetDiagHandler : IActionHandler
             items.Add(new LauncherItem(
                 Title:    $"Ping {host}  {avg:F0}ms",
                 Subtitle: $"패킷 손실: {loss}%  ({success}/4 성공)",
-                Icon:     success == 4 ? "\uE73E" : success == 0 ? "\uE783" : "\uE7BA",
+                Symbol:     success == 4 ? "\uE73E" : success == 0 ? "\uE783" : "\uE7BA",
                 Data:     ("copy", $"Ping {host}: {avg:F0}ms, 손실 {loss}%")));
 
             for (int i = 0; i < results.Count; i++)
@@ -321,14 +322,14 @@ public class NetDiagHandler : IActionHandler
                 items.Add(new LauncherItem(
                     Title:    ok ? $"응답  {rtt}ms" : "시간 초과",
                     Subtitle: $"#{i + 1}  {status}",
-                    Icon:     ok ? "\uE73E" : "\uE783",
+                    Symbol:     ok ? "\uE73E" : "\uE783",
                     Data:     ("copy", ok ? $"{rtt}ms" : "timeout")));
             }
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
-            items.Add(new LauncherItem("핑 실패", ex.Message, Icon: "\uE783"));
+            items.Add(new LauncherItem("핑 실패", ex.Message, Symbol: "\uE783"));
         }
 
         return items;

@@ -21,11 +21,11 @@ public class NotifHandler : IActionHandler
     public string Prefix => "notif";
 
     public PluginMetadata Metadata => new(
+        Id:          "NotifCenter",
         Name:        "NotifCenter",
-        Description: "알림 센터 — notif",
+        Description: "알림 센터 — notif · TortaRio 알림 이력을 조회합니다.",
         Version:     "1.0",
-        Author:      "AX",
-        Description2: "TortaRio 알림 이력을 조회합니다.");
+        Author:      "AX");
 
     public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
@@ -40,7 +40,7 @@ public class NotifHandler : IActionHandler
                 new LauncherItem(
                     $"알림 이력 초기화 ({count}건)",
                     "Enter를 눌러 전체 삭제",
-                    Icon: "\uE74D",
+                    Symbol: "\uE74D",
                     Data: "__CLEAR__"),
             });
         }
@@ -61,14 +61,14 @@ public class NotifHandler : IActionHandler
                 new LauncherItem(
                     string.IsNullOrEmpty(q) ? "알림 이력이 없습니다" : $"'{q}'에 해당하는 알림 없음",
                     "TortaRio 동작 중 발생한 알림이 여기에 표시됩니다",
-                    Icon: "\uE946"),
+                    Symbol: "\uE946"),
             });
 
         return Task.FromResult<IEnumerable<LauncherItem>>(
             filtered.Select(e => new LauncherItem(
                 Title:    e.Title,
                 Subtitle: e.Message + "  ·  " + TimeAgo(e.Timestamp),
-                Icon:     GetSymbol(e),
+                Symbol:     GetSymbol(e),
                 Data:     e)).ToList());
     }
 

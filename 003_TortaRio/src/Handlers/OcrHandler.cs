@@ -33,6 +33,7 @@ public class OcrHandler : IActionHandler
     public string Prefix => "ocr";
 
     public PluginMetadata Metadata => new(
+        Id:          "OcrExtractor",
         Name:        "OcrExtractor",
         Description: "화면 텍스트 추출 (OCR)",
         Version:     "1.0",

@@ -34,6 +34,7 @@ public class PasswordGenHandler : IActionHandler
     public string Prefix => "pwd";
 
     public PluginMetadata Metadata => new(
+        Id:   "PasswordGen",
         Name: "PasswordGen",
         Description: "비밀번호 생성기 — 길이 · 복잡도 · 패스프레이즈",
         Version: "1.0",

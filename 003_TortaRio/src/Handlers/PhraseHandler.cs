@@ -19,6 +19,7 @@ public class PhraseHandler : IActionHandler
     public string Prefix => "phrase";
 
     public PluginMetadata Metadata => new(
+        Id          : "Phrase",
         Name        : "업무 문구",
         Description : "자주 쓰는 업무 문구 — 인사·보고·요청·마무리·승인·회의·사과",
         Version     : "1.0",

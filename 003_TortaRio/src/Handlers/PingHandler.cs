@@ -25,6 +25,7 @@ public class PingHandler : IActionHandler
     public string Prefix => "ping";
 
     public PluginMetadata Metadata => new(
+        Id:   "Ping",
         Name: "Ping",
         Description: "ping·tracert 빠른 실행 — 네트워크 연결 확인·경로 추적",
         Version: "1.0",

@@ -18,11 +18,11 @@ public class PomoHandler : IActionHandler
     public string Prefix => "pomo";
 
     public PluginMetadata Metadata => new(
+        Id:   "Pomodoro",
         Name: "Pomodoro",
-        Description: "뽀모도로 타이머 — pomo",
         Version: "1.0",
         Author: "Example Dev",
-        "집중/휴식 타이머를 관리합니다.");
+        "뽀모도로 타이머 — pomo · 집중/휴식 타이머를 관리합니다.");
 
     public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {

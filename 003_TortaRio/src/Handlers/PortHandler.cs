@@ -23,6 +23,7 @@ public class PortHandler : IActionHandler
     public string Prefix => "port";
 
     public PluginMetadata Metadata => new(
+        Id:   "PortChecker",
         Name: "PortChecker",
         Description: "포트 & 프로세스 점검 — port 뒤에 포트번호 또는 프로세스명",
         Version: "1.0",

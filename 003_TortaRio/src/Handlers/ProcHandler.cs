@@ -21,6 +21,7 @@ public class ProcHandler : IActionHandler
     public string Prefix => "proc";
 
     public PluginMetadata Metadata => new(
+        Id:   "프로세스 관리",
         Name: "프로세스 관리",
         Description: "실행 중인 프로세스 조회·정리 — CPU·메모리 정렬·검색·종료",
         Version: "1.0",

@@ -18,6 +18,7 @@ public class ProcessHandler : IActionHandler
     public string Prefix => "kill ";
 
     public PluginMetadata Metadata => new(
+        Id:   "ProcessKiller",
         Name: "ProcessKiller",
         Description: "프로세스 종료 — kill 뒤에 프로세스명 입력",
         Version: "1.0",

@@ -420,3 +420,5 @@ public class WorkspaceHandler : IActionHandler
 /// Rename.
 /// </summary>
 public record WorkspaceAction(WorkspaceActionType Type, string Name, string? NewName = null);
+
+public enum WorkspaceActionType { Save, Restore, Delete, Rename }

@@ -21,6 +21,7 @@ public class QuickLinkHandler : IActionHandler
     public string Prefix => "ql";
 
     public PluginMetadata Metadata => new(
+        Id:   "QuickLink",
         Name: "QuickLink",
         Description: "파라미터 퀵링크 — ql [키워드] [인자]",
         Version: "1.0",

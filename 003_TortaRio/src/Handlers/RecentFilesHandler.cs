@@ -47,8 +47,8 @@ public class RecentFilesHandler : IActionHandler
         // Filtering runs over at most 100 cached shortcuts, and only the first 20 matches, in
         // newest-first order, are shown.
         var items = filtered.Take(20).Select(f => new LauncherItem(
-            Name: f.Name,
-            Description: $"{f.When:yyyy-MM-dd HH:mm}  ·  Enter로 열기",
+            Title: f.Name,
+            Subtitle: $"{f.When:yyyy-MM-dd HH:mm}  ·  Enter로 열기",
             Data: f.Path,
             Symbol: GetSymbol(f.Name))).ToList();
 

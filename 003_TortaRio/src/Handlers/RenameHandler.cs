@@ -88,13 +88,13 @@ public class RenameHandler : IActionHandler
             // Without a template, at most 10 names are listed under a count header that prompts
             // for a template.
             var previewItems = files.Take(10).Select((f, i) => new LauncherItem(
-                Name: Path.GetFileName(f),
-                Description: dir,
+                Title: Path.GetFileName(f),
+                Subtitle: dir,
                 Symbol: "\uE8A5")).ToList();
 
             previewItems.Insert(0, new LauncherItem(
-                Name: $"총 {files.Length}개 파일 발견",
-                Description: "뒤에 새 이름 템플릿을 추가하세요 (예: 보고서_{n})",
+                Title: $"총 {files.Length}개 파일 발견",
+                Subtitle: "뒤에 새 이름 템플릿을 추가하세요 (예: 보고서_{n})",
                 Symbol: "\uE946"));
 
             return Task.FromResult<IEnumerable<LauncherItem>>(previewItems);
@@ -123,16 +123,16 @@ public class RenameHandler : IActionHandler
         // Only this item carries Data: a (dir, files, newNames) tuple of the folder, the sorted
         // full paths and the bare new names at matching indexes.
         items.Add(new LauncherItem(
-            Name: $"총 {files.Length}개 파일 이름변경 실행",
-            Description: $"Enter로 실행  ·  {previews[0].oldName} → {previews[0].newName} ...",
+            Title: $"총 {files.Length}개 파일 이름변경 실행",
+            Subtitle: $"Enter로 실행  ·  {previews[0].oldName} → {previews[0].newName} ...",
             Data: (dir, files, previews.Select(p => p.newName).ToArray()),
             Symbol: "\uE8AC"));
 
         foreach (var (oldName, newName) in previews.Take(8))
         {
             items.Add(new LauncherItem(
-                Name: $"{oldName}  →  {newName}",
-                Description: "미리보기",
+                Title: $"{oldName}  →  {newName}",
+                Subtitle: "미리보기",
                 Symbol: "\uE8A5"));
         }
 
@@ -140,8 +140,8 @@ public class RenameHandler : IActionHandler
         if (files.Length > 8)
         {
             items.Add(new LauncherItem(
-                Name: $"... 외 {files.Length - 8}개",
-                Description: "",
+                Title: $"... 외 {files.Length - 8}개",
+                Subtitle: "",
                 Symbol: "\uE946"));
         }
 

@@ -34,6 +34,7 @@ public class RoutineHandler : IActionHandler
     public string Prefix => "routine";
 
     public PluginMetadata Metadata => new(
+        Id:   "Routine",
         Name: "Routine",
         Description: "루틴 자동화 — routine",
         Version: "1.0",

@@ -25,6 +25,7 @@ public class SshHandler : IActionHandler
     public string Prefix => "ssh";
 
     public PluginMetadata Metadata => new(
+        Id:          "SSH",
         Name:        "SSH",
         Description: "SSH 퀵 커넥트 — 호스트 저장 · 빠른 연결",
         Version:     "1.0",

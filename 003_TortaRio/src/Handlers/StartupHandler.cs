@@ -16,6 +16,7 @@ public class StartupHandler : IActionHandler
     public string Prefix => "startup";
 
     public PluginMetadata Metadata => new(
+        Id:   "Startup",
         Name: "Startup",
         Description: "시작 프로그램 조회 — 레지스트리 · 폴더 · 필터",
         Version: "1.0",

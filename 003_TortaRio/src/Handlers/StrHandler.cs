@@ -34,6 +34,7 @@ public partial class StrHandler : IActionHandler
     public string Prefix => "str";
 
     public PluginMetadata Metadata => new(
+        Id:   "Str",
         Name: "Str",
         Description: "문자열 조작 도구 — HTML/URL/JSON 이스케이프·반복·패딩·줄 정렬·추출",
         Version: "1.0",

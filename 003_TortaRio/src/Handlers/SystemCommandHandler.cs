@@ -31,6 +31,7 @@ public class SystemCommandHandler : IActionHandler
     public string Prefix => "/";
 
     public PluginMetadata Metadata => new(
+        Id:          "SystemCommands",
         Name:        "SystemCommands",
         Description: "시스템 명령 — / 뒤에 명령 입력",
         Version:     "1.0",

@@ -33,6 +33,7 @@ public partial class TextCaseHandler : IActionHandler
     public string Prefix => "text";
 
     public PluginMetadata Metadata => new(
+        Id:   "Text",
         Name: "Text",
         Description: "텍스트 케이스 변환 — camelCase · snake_case · PascalCase · slug 등",
         Version: "1.0",

@@ -101,11 +101,11 @@ public class TodayHandler : IActionHandler
             : isWeekend ? "주말" : "평일 (업무일)";
 
         items.Add(new LauncherItem(
-            Name:        $"{today:yyyy년 MM월 dd일} ({dayName}요일)",
-            Description: dayTag,
-            Icon:        null,
+            Title:        $"{today:yyyy년 MM월 dd일} ({dayName}요일)",
+            Subtitle: dayTag,
+            IconPath:       null,
             Data:        ("copy", $"{today:yyyy-MM-dd} ({dayName}) {dayTag}"),
-            Category:    null,
+            ActionUrl:    null,
             Symbol:      "\uE8BF"));
 
         // ── 미완료 할일 ──────────────────────────────────────────────────
@@ -115,11 +115,11 @@ public class TodayHandler : IActionHandler
             : string.Join("  /  ", pendingTexts.Take(3));
 
         items.Add(new LauncherItem(
-            Name:        $"미완료 할일  {pendingCount}건",
-            Description: todoDesc,
-            Icon:        null,
+            Title:        $"미완료 할일  {pendingCount}건",
+            Subtitle: todoDesc,
+            IconPath:       null,
             Data:        null,
-            Category:    null,
+            ActionUrl:    null,
             Symbol:      "\uE762"));
 
         // ── 오늘 알림 ────────────────────────────────────────────────────
@@ -127,11 +127,11 @@ public class TodayHandler : IActionHandler
         if (reminders.Count == 0)
         {
             items.Add(new LauncherItem(
-                Name:        "오늘 알림 없음",
-                Description: "remind HH:mm 메시지  로 알림을 설정하세요",
-                Icon:        null,
+                Title:        "오늘 알림 없음",
+                Subtitle: "remind HH:mm 메시지  로 알림을 설정하세요",
+                IconPath:       null,
                 Data:        null,
-                Category:    null,
+                ActionUrl:    null,
                 Symbol:      "\uE787"));
         }
         else
@@ -140,11 +140,11 @@ public class TodayHandler : IActionHandler
                 reminders.Take(3).Select(r => $"{r.Time:HH:mm} {r.Message}"));
 
             items.Add(new LauncherItem(
-                Name:        $"오늘 알림  {reminders.Count}건",
-                Description: remindDesc,
-                Icon:        null,
+                Title:        $"오늘 알림  {reminders.Count}건",
+                Subtitle: remindDesc,
+                IconPath:       null,
                 Data:        null,
-                Category:    null,
+                ActionUrl:    null,
                 Symbol:      "\uE787"));
         }
 
@@ -159,21 +159,21 @@ public class TodayHandler : IActionHandler
             int daysUntil    = nextHoliday.DayNumber - today.DayNumber;
             string nextDayName = DayNames[(int)nextHoliday.DayOfWeek];
             items.Add(new LauncherItem(
-                Name:        $"다음 공휴일: {nextHoliday:MM/dd} ({nextDayName})  {Holidays[nextHoliday]}",
-                Description: $"D-{daysUntil}일",
-                Icon:        null,
+                Title:        $"다음 공휴일: {nextHoliday:MM/dd} ({nextDayName})  {Holidays[nextHoliday]}",
+                Subtitle: $"D-{daysUntil}일",
+                IconPath:       null,
                 Data:        ("copy", $"{nextHoliday:yyyy-MM-dd} {Holidays[nextHoliday]} D-{daysUntil}"),
-                Category:    null,
+                ActionUrl:    null,
                 Symbol:      "\uE787"));
         }
         else
         {
             items.Add(new LauncherItem(
-                Name:        "다음 공휴일 정보 없음",
-                Description: "",
-                Icon:        null,
+                Title:        "다음 공휴일 정보 없음",
+                Subtitle: "",
+                IconPath:       null,
                 Data:        null,
-                Category:    null,
+                ActionUrl:    null,
                 Symbol:      "\uE787"));
         }
 
@@ -182,11 +182,11 @@ public class TodayHandler : IActionHandler
         int remainingWorkdays = CountWorkdaysFrom(today, endOfMonth);
         int totalWorkdays     = CountWorkdays(today.Year, today.Month);
         items.Add(new LauncherItem(
-            Name:        $"이번달 잔여 업무일  {remainingWorkdays}일",
-            Description: $"{today.Year}년 {today.Month}월 총 업무일: {totalWorkdays}일",
-            Icon:        null,
+            Title:        $"이번달 잔여 업무일  {remainingWorkdays}일",
+            Subtitle: $"{today.Year}년 {today.Month}월 총 업무일: {totalWorkdays}일",
+            IconPath:       null,
             Data:        null,
-            Category:    null,
+            ActionUrl:    null,
             Symbol:      "\uE8BF"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);

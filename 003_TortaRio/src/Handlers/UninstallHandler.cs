@@ -23,6 +23,7 @@ public class UninstallHandler : IActionHandler
     public string Prefix => "uninstall";
 
     public PluginMetadata Metadata => new(
+        Id:   "Uninstall",
         Name: "Uninstall",
         Description: "앱 제거 — uninstall 뒤에 앱 이름 입력",
         Version: "1.0",
@@ -81,9 +82,9 @@ public class UninstallHandler : IActionHandler
         var items = matches.Select(a => new LauncherItem(
             Title: a.Name,
             Subtitle: BuildSubtitle(a),
-            Icon: null,
+            IconPath: null,
             Data: a,
-            Category: null,
+            ActionUrl: null,
             Symbol: "\uE74D")).ToList();
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);

@@ -65,6 +65,7 @@ public class WebSearchHandler : IActionHandler
     public string Prefix => "?";
 
     public PluginMetadata Metadata => new(
+        Id:   "WebSearch",
         Name: "WebSearch",
         Description: "웹 검색 — ? 뒤에 검색어 또는 URL 입력",
         Version: "1.0",

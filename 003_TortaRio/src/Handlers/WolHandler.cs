@@ -23,6 +23,7 @@ public class WolHandler : IActionHandler
     public string Prefix => "wol";
 
     public PluginMetadata Metadata => new(
+        Id:          "WoL",
         Name:        "WoL",
         Description: "Wake-on-LAN — 매직 패킷 전송 · 호스트 관리",
         Version:     "1.0",

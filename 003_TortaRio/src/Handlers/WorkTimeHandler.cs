@@ -24,6 +24,7 @@ public class WorkTimeHandler : IActionHandler
     public string Prefix => "work";
 
     public PluginMetadata Metadata => new(
+        Id:          "근무시간 계산",
         Name:        "근무시간 계산",
         Description: "출퇴근 시간 입력 → 근무시간·초과근무·급여 계산",
         Version:     "1.0",

@@ -16,6 +16,7 @@ public class XlHandler : IActionHandler
     public string Prefix => "xl";
 
     public PluginMetadata Metadata => new(
+        Id:   "Excel 함수",
         Name: "Excel 함수",
         Description: "Excel 함수 레퍼런스 — 조회·논리·텍스트·날짜·수학·통계",
         Version: "1.0",
@@ -243,18 +244,18 @@ public class XlHandler : IActionHandler
         if (string.IsNullOrWhiteSpace(q))
         {
             results.Add(new LauncherItem(
-                Name: "Excel 함수 레퍼런스",
+                Title: "Excel 함수 레퍼런스",
                 Subtitle: "카테고리: lookup · if · sum · count · text · date · math · stat",
-                Icon: null, Data: null,
+                IconPath: null, Data: null,
                 Symbol: "\uE9D2"));
 
             foreach (var (key, _, label) in Categories)
             {
                 var count = Funcs.Count(f => f.Category == key);
                 results.Add(new LauncherItem(
-                    Name: $"xl {key}",
+                    Title: $"xl {key}",
                     Subtitle: $"{label}  ({count}개)",
-                    Icon: null,
+                    IconPath: null,
                     Data: ("copy", $"xl {key}"),
                     Symbol: "\uE9D2"));
             }
@@ -270,9 +271,9 @@ public class XlHandler : IActionHandler
         {
             var catFuncs = Funcs.Where(f => f.Category == cat.Key).ToList();
             results.Add(new LauncherItem(
-                Name: $"{cat.Label} 함수 {catFuncs.Count}개",
+                Title: $"{cat.Label} 함수 {catFuncs.Count}개",
                 Subtitle: "Enter: 함수명 복사",
-                Icon: null, Data: null,
+                IconPath: null, Data: null,
                 Symbol: "\uE9D2"));
 
             foreach (var f in catFuncs)
@@ -291,17 +292,17 @@ public class XlHandler : IActionHandler
         if (matched.Count == 0)
         {
             results.Add(new LauncherItem(
-                Name: $"'{q}' 함수를 찾을 수 없습니다",
+                Title: $"'{q}' 함수를 찾을 수 없습니다",
                 Subtitle: "카테고리: lookup · if · sum · count · text · date · math · stat",
-                Icon: null, Data: null,
+                IconPath: null, Data: null,
                 Symbol: "\uE783"));
             return Task.FromResult<IEnumerable<LauncherItem>>(results);
         }
 
         results.Add(new LauncherItem(
-            Name: $"'{q}' 검색 결과 {matched.Count}개",
+            Title: $"'{q}' 검색 결과 {matched.Count}개",
             Subtitle: "Enter: 함수명 복사",
-            Icon: null, Data: null,
+            IconPath: null, Data: null,
             Symbol: "\uE9D2"));
 
         foreach (var f in matched)
@@ -312,9 +313,9 @@ public class XlHandler : IActionHandler
 
     private static LauncherItem FuncItem(XlFunc f) =>
         new LauncherItem(
-            Name: f.Name,
+            Title: f.Name,
             Subtitle: $"{f.Description}  |  {f.Syntax}",
-            Icon: null, Data: ("copy", f.Name),
+            IconPath: null, Data: ("copy", f.Name),
             Symbol: "\uE9D2");
 
     // ─── 실행 ─────────────────────────────────────────────────────────────

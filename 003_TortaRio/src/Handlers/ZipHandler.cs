@@ -19,6 +19,7 @@ public class ZipHandler : IActionHandler
     public string Prefix => "zip";
 
     public PluginMetadata Metadata => new(
+        Id:   "Zip",
         Name: "Zip",
         Description: "아카이브 관리 — zip 목록 · 압축 해제 · 폴더 압축",
         Version: "1.0",

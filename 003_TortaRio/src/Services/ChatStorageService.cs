@@ -16,7 +16,7 @@ namespace TortaRio.Services;
 /// <summary>대화 이력 JSON 파일 저장/로드 서비스.
 /// 메타 캐시: LoadAllMeta() 호출마다 전체 JSON 파싱을 피하기 위해 메모리에 캐싱.
 /// 파일 변경(Save/Delete) 시 캐시를 갱신한다.</summary>
-public class ChatStorageService
+public class ChatStorageService : IChatStorageService
 {
     private static readonly string ConversationsDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -255,6 +255,35 @@ public class ChatStorageService
             }
             // The whole cache is marked stale rather than patched, so files that failed to delete
             // show up again on the next LoadAllMeta.
+            InvalidateMetaCache();
+            return deleted;
+        }
+        finally
+        {
+            Lock.ExitWriteLock();
+        }
+    }
+
+    /// <summary>지정한 탭의 대화 파일을 모두 삭제합니다.</summary>
+    public int DeleteAllByTab(string tab)
+    {
+        if (!Directory.Exists(ConversationsDir)) return 0;
+        Lock.EnterWriteLock();
+        try
+        {
+            int deleted = 0;
+            foreach (var file in Directory.GetFiles(ConversationsDir, "*.axchat"))
+            {
+                try
+                {
+                    var json = CryptoService.DecryptFromFile(file);
+                    var conv = JsonSerializer.Deserialize<ChatConversation>(json, JsonOpts);
+                    if (conv == null || !string.Equals(conv.Tab, tab, StringComparison.OrdinalIgnoreCase)) continue;
+                    File.Delete(file);
+                    deleted++;
+                }
+                catch (Exception ex) { LogService.Warn($"파일 삭제 실패 ({Path.GetFileName(file)}): {ex.Message}"); }
+            }
             InvalidateMetaCache();
             return deleted;
         }

@@ -357,6 +357,14 @@ public class LlmService : IDisposable
         }
     }
 
+    /// <summary>사내 모드(OperationModePolicy)에서는 외부 클라우드 LLM(Gemini, Claude) 호출을 막습니다.</summary>
+    private void EnsureAllowedInOperationMode(string service)
+    {
+        var external = service.ToLowerInvariant() switch { "gemini" => "Gemini", "claude" => "Claude", _ => null };
+        if (external != null && OperationModePolicy.IsInternal(_settings.Settings))
+            throw new InvalidOperationException($"사내 모드에서는 외부 LLM 호출이 차단됩니다 ({external}). 사외 모드로 바꾸거나 사내 서버(Ollama/vLLM)를 사용하세요.");
+    }
+
     /// <summary>마지막 폴백 정보 (UI 알림용).</summary>
     public string LastFallbackInfo { get; private set; }
 
@@ -367,6 +375,7 @@ public class LlmService : IDisposable
     {
         // Matching ignores case. Every name other than gemini, claude or vllm, including an empty
         // one, is sent the Ollama way.
+        EnsureAllowedInOperationMode(service);
         return service.ToLowerInvariant() switch
         {
             "gemini" => SendGeminiAsync(messages, ct),
@@ -385,6 +394,7 @@ public class LlmService : IDisposable
         // Each chosen method is an async iterator, so none of its code runs until the first item
         // is requested. Errors such as a missing API key therefore surface from the await foreach
         // below, not from this switch. Streaming has no fallback chain and no retry.
+        EnsureAllowedInOperationMode(activeService);
         IAsyncEnumerable<string> stream = activeService.ToLowerInvariant() switch
         {
             "gemini" => StreamGeminiAsync(messages, ct),
@@ -1354,6 +1364,7 @@ public class LlmService : IDisposable
         // Unlike the plain send, unknown service names are rejected here instead of being sent the
         // Ollama way, and there is no fallback chain or retry. One OpenAI-shaped path serves both
         // local servers and picks the URL itself.
+        EnsureAllowedInOperationMode(activeService);
         return activeService.ToLowerInvariant() switch
         {
             "claude" => await SendClaudeWithToolsAsync(messages, tools, ct),

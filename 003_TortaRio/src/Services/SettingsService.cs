@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace TortaRio.Services;
 
-public class SettingsService
+public class SettingsService : ISettingsService
 {
     /// <summary>
     /// Static initializers run in textual order, so this must stay above SettingsPath and
@@ -75,6 +75,7 @@ public class SettingsService
                 if (string.IsNullOrEmpty(json))
                     throw new InvalidOperationException("복호화 결과가 비어 있습니다.");
                 _settings = JsonSerializer.Deserialize<Models.AppSettings>(json, JsonOptions) ?? new();
+                NormalizeLlmThresholds(_settings.Llm);
                 MigrateIfNeeded();
                 return;
             }
@@ -97,6 +98,7 @@ public class SettingsService
             {
                 var json = File.ReadAllText(LegacyJsonPath);
                 _settings = JsonSerializer.Deserialize<Models.AppSettings>(json, JsonOptions) ?? new();
+                NormalizeLlmThresholds(_settings.Llm);
                 MigrateIfNeeded();
                 // Saving before the delete means the plaintext file is removed only after the
                 // encrypted copy is written; if Save throws, the catch below keeps settings.json
@@ -193,6 +195,24 @@ public class SettingsService
         // Raised only after the write succeeds; if serialization, encryption or the write throws,
         // listeners are not notified and the exception reaches the caller.
         SettingsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>설정 저장 (비동기, 백그라운드 스레드)</summary>
+    public Task SaveAsync() => Task.Run(Save);
+
+    /// <summary>
+    /// Keeps the agent loop thresholds read from disk inside their working ranges. Zero means
+    /// unset and stays zero, so the agent's own defaults apply.
+    /// </summary>
+    private static void NormalizeLlmThresholds(Models.LlmSettings llm)
+    {
+        static int Clamp(int value, int min, int max) => value == 0 ? 0 : Math.Clamp(value, min, max);
+        llm.ReadOnlySignatureLoopThreshold = Clamp(llm.ReadOnlySignatureLoopThreshold, 2, 20);
+        llm.ReadOnlyStagnationThreshold = Clamp(llm.ReadOnlyStagnationThreshold, 2, 20);
+        llm.NoProgressRecoveryThreshold = Clamp(llm.NoProgressRecoveryThreshold, 4, 50);
+        llm.NoProgressAbortThreshold = Clamp(llm.NoProgressAbortThreshold, 4, 50);
+        llm.NoProgressRecoveryMaxRetries = Clamp(llm.NoProgressRecoveryMaxRetries, 1, 5);
+        llm.ToolExecutionTimeoutMs = Clamp(llm.ToolExecutionTimeoutMs, 5000, 600_000);
     }
 
     private static void EnsureDirectories()

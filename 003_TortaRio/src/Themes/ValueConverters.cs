@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using TortaRio.Services;
+using TortaRio.Models;
 
 namespace TortaRio.Themes;
 

@@ -1,5 +1,5 @@
 /*
- * Lists the actions a user can take on a found file.
+ * Lists the actions a user can take on a found file, and the data of one such action item.
  */
 namespace TortaRio.ViewModels;
 
@@ -14,3 +14,6 @@ public enum FileAction
     Rename,
     DeleteToRecycleBin,
 }
+
+/// <summary>An action item's data: the file or folder it acts on and what it does.</summary>
+public record FileActionData(string Path, FileAction Action);

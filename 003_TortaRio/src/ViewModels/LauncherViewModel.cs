@@ -534,7 +534,7 @@ public class LauncherViewModel : INotifyPropertyChanged
 
         LauncherItem MakeAction(string title, string subtitle, FileAction action, string symbol, string colorHex)
         {
-            var data = new FileActionData(subtitle, action);
+            var data = new FileActionData(path, action);
             return new LauncherItem(title, subtitle, null, data, Symbol: symbol);
         }
 

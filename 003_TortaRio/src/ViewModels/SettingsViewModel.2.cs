@@ -4,7 +4,8 @@
  * stores the value and then raises change notice for its own name and for any computed display
  * property that reads that field, so bound labels refresh. The statistics items are init-only
  * records that the caller fills in once. Bar sizes, ranks and labels are calculated by the caller,
- * and these classes only expose them.
+ * and these classes only expose them. The theme cards, colour rows, batch commands and app
+ * shortcuts are the settings screen's list rows.
  */
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -130,4 +131,57 @@ public class TabRatioItem
     /// </summary>
     public Brush Color { get; init; } = Brushes.MediumSlateBlue;
     public double BarWidth { get; init; }
+}
+
+/// <summary>A theme card: its key, name and the preview colours; the view model marks the selected one.</summary>
+public class ThemeCardModel : INotifyPropertyChanged
+{
+    private bool _isSelected;
+    public string Key { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string PreviewBackground { get; init; } = "";
+    public string PreviewText { get; init; } = "";
+    public string PreviewSubText { get; init; } = "";
+    public string PreviewAccent { get; init; } = "";
+    public string PreviewItem { get; init; } = "";
+    public string PreviewBorder { get; init; } = "";
+    public bool IsSelected { get => _isSelected; set { _isSelected = value; OnPropertyChanged(); } }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+}
+
+/// <summary>A batch command alias: its key, the command line and whether its window shows.</summary>
+public class BatchCommandModel
+{
+    public string Key { get; set; } = "";
+    public string Command { get; set; } = "";
+    public bool ShowWindow { get; set; }
+}
+
+/// <summary>An app, URL or folder shortcut alias.</summary>
+public class AppShortcutModel
+{
+    public string Key { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Target { get; set; } = "";
+    public string Type { get; set; } = "app";
+}
+
+/// <summary>One editable colour of the custom theme: its label, the CustomThemeColors property it writes and its hex value.</summary>
+public class ColorRowModel : INotifyPropertyChanged
+{
+    private string _hex;
+    public ColorRowModel(string label, string property, string hex)
+    {
+        Label = label;
+        Property = property;
+        _hex = hex;
+    }
+    public string Label { get; }
+    public string Property { get; }
+    public string Hex { get => _hex; set { _hex = value; OnPropertyChanged(); } }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
 }

@@ -178,85 +178,6 @@ public partial class ChatWindow : Window
         }
     }
 
-    /// <summary>커스텀 무드 우클릭 → 편집/삭제 팝업.</summary>
-    private void ShowCustomMoodContextMenu(Border? anchor, string moodKey)
-    {
-        if (anchor == null) return;
-
-        var popup = new Popup
-        {
-            PlacementTarget = anchor,
-            Placement = PlacementMode.Right,
-            StaysOpen = false,
-            AllowsTransparency = true,
-        };
-
-        var bg = TryFindResource("LauncherBackground") as Brush ?? Brushes.Black;
-        var fg = TryFindResource("PrimaryText") as Brush ?? Brushes.White;
-        var fg2 = TryFindResource("SecondaryText") as Brush ?? Brushes.Gray;
-        var brd = TryFindResource("BorderColor") as Brush ?? Brushes.Gray;
-
-        var border = new Border
-        {
-            Background = bg,
-            CornerRadius = new CornerRadius(10),
-            BorderBrush = brd,
-            BorderThickness = new Thickness(1),
-            Padding = new Thickness(4),
-            MinWidth = 120,
-            Effect = new System.Windows.Media.Effects.DropShadowEffect
-            {
-                BlurRadius = 12, ShadowDepth = 2, Opacity = 0.3, Color = Colors.Black,
-            },
-        };
-
-        var stack = new StackPanel();
-
-        // 편집 버튼
-        var editBtn = CreateContextMenuItem("\uE70F", "편집", fg, fg2);
-        editBtn.MouseLeftButtonDown += (_, _) =>
-        {
-            popup.IsOpen = false;
-            var mood = _settings.Settings.Llm.CustomMoods.FirstOrDefault(c => c.Key == moodKey);
-            if (mood != null) ShowCustomMoodDialog(mood);
-        };
-        stack.Children.Add(editBtn);
-
-        // 삭제 버튼
-        var deleteBtn = CreateContextMenuItem("\uE74D", "삭제",
-            new SolidColorBrush(Color.FromRgb(239, 68, 68)), fg2);
-        deleteBtn.MouseLeftButtonDown += (_, _) =>
-        {
-            popup.IsOpen = false;
-            if (CustomMessageBox.Show("이 디자인 무드를 삭제하시겠습니까?", "무드 삭제",
-                    MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            {
-                _settings.Settings.Llm.CustomMoods.RemoveAll(c => c.Key == moodKey);
-                if (_selectedMood == moodKey) _selectedMood = "modern";
-                _settings.Save();
-                TemplateService.LoadCustomMoods(_settings.Settings.Llm.CustomMoods);
-                BuildBottomBar();
-            }
-        };
-        stack.Children.Add(deleteBtn);
-
-        border.Child = stack;
-        popup.Child = border;
-        popup.IsOpen = true;
-    }
-
-    // ─── 컨셉 카드 Placeholder ──────────────────────────────────
-
-    private void ShowPlaceholder()
-    {
-        if (string.IsNullOrEmpty(_promptCardPlaceholder)) return;
-
-        // 워터마크에 placeholder 텍스트 표시
-        InputWatermark.Text = _promptCardPlaceholder;
-        InputWatermark.Visibility = Visibility.Visible;
-        InputBox.Text = "";
-        InputBox.Focus();
-    }
 
     /// <summary>워터마크를 표시/숨김 — 슬래시 명령이 있으면 숨기고, placeholder가 있고 입력이 비어 있으면 표시.</summary>
     private void UpdateWatermarkVisibility()
@@ -276,20 +197,6 @@ public partial class ChatWindow : Window
         }
     }
 
-    /// <summary>placeholder 모드 해제.</summary>
-    private void ClearPromptCardPlaceholder()
-    {
-        _promptCardPlaceholder = null;
-        InputWatermark.Visibility = Visibility.Collapsed;
-    }
-
-    // ─── 버튼 클릭 핸들러 ────────────────────────────────────────
-
-    private void BtnSettings_Click(object sender, RoutedEventArgs e)
-    {
-        if (Application.Current is App app)
-            app.OpenSettingsFromChat();
-    }
 
     private void BtnTemplateSelector_Click(object sender, RoutedEventArgs e)
     {
@@ -379,8 +286,8 @@ public partial class ChatWindow : Window
             if (registered != null) return registered.Alias;
             return string.IsNullOrEmpty(llm.Model) ? "(미설정)" : "••••";
         }
-        if (svc == "gemini") return GeminiModels.FirstOrDefault(g => g.Key == llm.Model).Label ?? llm.Model;
-        if (svc == "claude") return ClaudeModels.FirstOrDefault(c => c.Key == llm.Model).Label ?? llm.Model;
+        if (svc == "gemini") return GeminiModels.FirstOrDefault(g => g.apiName == llm.Model).displayName ?? llm.Model;
+        if (svc == "claude") return ClaudeModels.FirstOrDefault(c => c.apiName == llm.Model).displayName ?? llm.Model;
         return string.IsNullOrEmpty(llm.Model) ? "(미설정)" : llm.Model;
     }
 
@@ -718,11 +625,4 @@ public partial class ChatWindow : Window
         RefreshConversationList();
     }
 
-    // ─── 파일 미리보기 ──────────────────────────────────────────────
-
-    private void TryShowPreview(string filePath)
-    {
-        if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return;
-        PreviewWindow.ShowPreview(filePath, _selectedMood);
-    }
 }

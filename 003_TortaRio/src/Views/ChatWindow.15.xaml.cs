@@ -20,6 +20,10 @@ public partial class ChatWindow
 {
     private sealed partial class gv
     {
+        internal ChatWindow bje = null!;
+        internal System.Windows.Controls.Primitives.Popup popup = null!;
+        internal Brush primaryText = null!, accentBrush = null!, hoverBg = null!, borderBrush = null!;
+
         internal System.Windows.Controls.Border CreateMenuItem(string icon, string text, System.Windows.Media.Brush iconColor, bool isSelected, System.Action onClick)
         {
             Border border = new Border

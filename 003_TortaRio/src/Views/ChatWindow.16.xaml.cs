@@ -12,7 +12,6 @@ using TortaRio.Models;
 using TortaRio.Services;
 using TortaRio.Services.Agent;
 using TortaRio.Themes;
-using TortaRio.UI;
 using TortaRio.ViewModels;
 
 namespace TortaRio.Views;
@@ -63,7 +62,7 @@ public partial class ChatWindow : Window
         UpdateChatTitle();
 
         // UI 업데이트
-        AddMessageBubble("user", userContent, isMarkdown: true);
+        AddMessageBubble("user", userContent);
         InputBox.Text = "";
         EmptyState.Visibility = Visibility.Collapsed;
         UsageStatisticsService.RecordChat(_activeTab);

@@ -15,18 +15,11 @@ namespace TortaRio.Views;
 /// <summary>AX Agent 트랜스크립트 채팅창. 대화 목록 + 세션별 직장인 업무 보조.</summary>
 public partial class ChatWindow : Window
 {
-    private readonly SettingsService _settings;
-    private readonly ChatStorageService _storage;
-    private readonly LlmService _llm;
-    private readonly TortaRio.Services.Agent.ToolRegistry _toolRegistry;
-    private readonly TortaRio.Services.Agent.AgentLoopService _agentLoop;
-    private readonly TortaRio.Services.ModelRouterService _router;
+
 
     // 모든 _currentConversation 접근은 반드시 _convLock으로 보호해야 함.
     private readonly object _convLock = new();
-    private ChatConversation? _currentConversation;
-    private CancellationTokenSource? _streamCts;
-    private bool _isStreaming;
+
     private bool _sidebarVisible = true;
 
     /// <summary>
@@ -54,8 +47,6 @@ public partial class ChatWindow : Window
     // 현재 선택된 카테고리 필터
     private string _selectedCategory = ""; // "" = 전체
 
-    // 커서 깜빡임
-    private readonly DispatcherTimer _cursorTimer;
     private bool _cursorVisible = true;
     private string _cachedStreamContent = "";
 
@@ -267,13 +258,6 @@ public partial class ChatWindow : Window
         BtnUserIconBar.ToolTip  = $"{rawName} ({machine})";
     }
 
-    // ─── 스크롤 제어 (사용자가 위로 올리면 자동 스크롤 중단) ────────────────
-
-    /// <summary>
-    /// true = 사용자가 위로 스크롤하여 하단에서 벗어남 → 자동 스크롤 중단.
-    /// false = 사용자가 하단에 있음 → 자동 스크롤 활성.
-    /// </summary>
-    private bool _userScrolled;
 
     private void MessageScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
@@ -302,12 +286,6 @@ public partial class ChatWindow : Window
             SmoothScrollToEnd();
     }
 
-    /// <summary>사용자 스크롤 상태와 관계없이 강제로 하단 이동 (메시지 추가, 대화 전환 등).</summary>
-    private void ForceScrollToEnd()
-    {
-        _userScrolled = false;
-        Dispatcher.InvokeAsync(() => SmoothScrollToEnd(), System.Windows.Threading.DispatcherPriority.Background);
-    }
 
     /// <summary>하단까지 부드럽게 스크롤 (200ms).</summary>
     private void SmoothScrollToEnd()
@@ -362,52 +340,4 @@ public partial class ChatWindow : Window
         timer.Start();
     }
 
-    // ─── 대화 제목 인라인 편집 ──────────────────────────────────────────────
-
-    private void ChatTitle_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
-    {
-        lock (_convLock) { if (_currentConversation == null) return; }
-
-        ChatTitle.Visibility     = Visibility.Collapsed;
-        ChatTitleEdit.Text       = ChatTitle.Text;
-        ChatTitleEdit.Visibility = Visibility.Visible;
-        ChatTitleEdit.Focus();
-        ChatTitleEdit.SelectAll();
-    }
-
-    private void ChatTitleEdit_LostFocus(object sender, System.Windows.RoutedEventArgs e)
-        => CommitTitleEdit();
-
-    private void ChatTitleEdit_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-    {
-        if (e.Key == Key.Enter) { CommitTitleEdit(); e.Handled = true; }
-        if (e.Key == Key.Escape) { CancelTitleEdit(); e.Handled = true; }
-    }
-
-    private void CommitTitleEdit()
-    {
-        var newTitle = ChatTitleEdit.Text.Trim();
-        ChatTitleEdit.Visibility = Visibility.Collapsed;
-        ChatTitle.Visibility     = Visibility.Visible;
-
-        if (string.IsNullOrEmpty(newTitle)) return;
-
-        // 현재 대화에 제목 적용
-        lock (_convLock)
-        {
-            if (_currentConversation == null) return;
-            _currentConversation.Title = newTitle;
-        }
-        ChatTitle.Text = newTitle;
-
-        // 저장
-        try { ChatConversation conv; lock (_convLock) conv = _currentConversation!; _storage.Save(conv); } catch { }
-        RefreshConversationList();
-    }
-
-    private void CancelTitleEdit()
-    {
-        ChatTitleEdit.Visibility = Visibility.Collapsed;
-        ChatTitle.Visibility     = Visibility.Visible;
-    }
 }

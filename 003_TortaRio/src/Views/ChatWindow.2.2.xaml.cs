@@ -218,38 +218,6 @@ public partial class ChatWindow
         }
     }
 
-    // ─── 창 스타일 초기화 ─────────────────────────────────────────────────
-
-    /// <summary>
-    /// HwndSource 초기화 후 작업 표시줄 영역을 피하는 WM_GETMINMAXINFO 훅을 등록합니다.
-    /// 최대화 시 작업 표시줄에 가려지는 문제를 예방합니다.
-    /// </summary>
-    protected override void OnSourceInitialized(EventArgs e)
-    {
-        base.OnSourceInitialized(e);
-        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)
-            ?.AddHook(WndProc);
-    }
-
-    private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
-    {
-        if (msg == 0x0024) // WM_GETMINMAXINFO
-        {
-            var screen = Forms.Screen.FromHandle(hwnd);
-            var work = screen.WorkingArea;   // 작업 표시줄 제외 영역 (물리적 픽셀)
-            var mon = screen.Bounds;         // 전체 모니터 영역
-
-            // MINMAXINFO 구조체 포인터에 ptMaxSize / ptMaxPosition 직접 기입
-            // struct 레이아웃: ptReserved(2×4) + ptMaxSize(2×4) + ptMaxPosition(2×4) + ...
-            // ptMaxSize 오프셋  = 8,  ptMaxPosition 오프셋 = 16
-            Annotations.Marshal.WriteInt32(lParam, 8,  work.Width);
-            Annotations.Marshal.WriteInt32(lParam, 12, work.Height);
-            Annotations.Marshal.WriteInt32(lParam, 16, work.Left - mon.Left);
-            Annotations.Marshal.WriteInt32(lParam, 20, work.Top  - mon.Top);
-            handled = true;
-        }
-        return IntPtr.Zero;
-    }
 
     // ─── 창 크롬 ───────────────────────────────────────────────────────────
 
@@ -264,81 +232,6 @@ public partial class ChatWindow
         MaximizeIcon.Text = WindowState == WindowState.Maximized ? "\uE923" : "\uE739";
     }
 
-    private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
-
-    // ─── 탭 전환 ──────────────────────────────────────────────────────────
-
-    /// <summary>현재 탭의 대화 ID를 기억하고 대화를 저장합니다.</summary>
-    private void SaveCurrentTabConversationId()
-    {
-        lock (_convLock)
-        {
-            if (_currentConversation != null && _currentConversation.Messages.Count > 0)
-            {
-                _tabConversationId[_activeTab] = _currentConversation.Id;
-                try { _storage.Save(_currentConversation); } catch { }
-            }
-        }
-        SaveLastConversations();
-    }
-
-    /// <summary>스트리밍 중이면 중단하고 UI를 대기 상태로 되돌립니다.</summary>
-    private void StopStreamingIfActive()
-    {
-        if (!_isStreaming) return;
-
-        _streamCts?.Cancel();
-        _cursorTimer.Stop();
-        _elapsedTimer.Stop();
-        _typingTimer.Stop();
-        StopRainbowGlow();
-        HideStickyProgress();
-        _activeStreamText = null;
-        _elapsedLabel = null;
-        _cachedStreamContent = "";
-        _isStreaming = false;
-        BtnSend.IsEnabled = true;
-        BtnStop.Visibility = Visibility.Collapsed;
-        BtnPause.Visibility = Visibility.Collapsed;
-        PauseIcon.Text = "\uE769";
-        BtnSend.Visibility = Visibility.Visible;
-        _streamCts?.Dispose();
-        _streamCts = null;
-        SetStatusIdle();
-    }
-
-    private void TabChat_Checked(object sender, RoutedEventArgs e)
-    {
-        if (_activeTab == "Chat") return;
-        StopStreamingIfActive();
-        SaveCurrentTabConversationId();
-        _activeTab = "Chat";
-        _selectedCategory = "";
-        UpdateCategoryLabel();
-        UpdateTabUI();
-    }
-
-    private void TabCowork_Checked(object sender, RoutedEventArgs e)
-    {
-        if (_activeTab == "Cowork") return;
-        StopStreamingIfActive();
-        SaveCurrentTabConversationId();
-        _activeTab = "Cowork";
-        _selectedCategory = "";
-        UpdateCategoryLabel();
-        UpdateTabUI();
-    }
-
-    private void TabCode_Checked(object sender, RoutedEventArgs e)
-    {
-        if (_activeTab == "Code") return;
-        StopStreamingIfActive();
-        SaveCurrentTabConversationId();
-        _activeTab = "Code";
-        _selectedCategory = "";
-        UpdateCategoryLabel();
-        UpdateTabUI();
-    }
 
     /// <summary>탭별 UI 표시 상태 업데이트.</summary>
     private void UpdateTabUI()
@@ -420,7 +313,7 @@ public partial class ChatWindow
                 }
                 MessagePanel.Children.Clear();
                 foreach (var m in loaded.Messages)
-                    AddMessageBubble(m.Role, m.Content, persist: false, msg: m);
+                    AddMessageBubble(m.Role, m.Content, animate: false, message: m);
                 EmptyState.Visibility = loaded.Messages.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
                 UpdateChatTitle();
                 RefreshConversationList();
@@ -606,87 +499,6 @@ public partial class ChatWindow
         FolderMenuPopup.IsOpen = true;
     }
 
-    /// <summary>작업 폴더를 선택합니다 (폴더 선택 다이얼로그).</summary>
-    private void BrowseWorkFolder()
-    {
-        var dlg = new Forms.FolderBrowserDialog
-        {
-            Description = "작업 폴더를 선택하세요",
-            ShowNewFolderButton = false,
-            UseDescriptionForTitle = true,
-        };
-
-        var currentFolder = GetCurrentWorkFolder();
-        if (!string.IsNullOrEmpty(currentFolder) && Directory.Exists(currentFolder))
-            dlg.SelectedPath = currentFolder;
-
-        if (dlg.ShowDialog() != Forms.DialogResult.OK) return;
-        if (!IsPathAllowed(dlg.SelectedPath))
-        {
-            CustomMessageBox.Show("이 경로는 작업 폴더로 선택할 수 없습니다.", "경로 제한",
-                MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-
-        SetWorkFolder(dlg.SelectedPath);
-    }
-
-    /// <summary>금지된 경로인지 확인합니다.</summary>
-    private static bool IsPathAllowed(string path)
-    {
-        if (string.IsNullOrWhiteSpace(path)) return false;
-        // C: 루트 차단
-        if (path.TrimEnd('\\', '/').Equals("C:", StringComparison.OrdinalIgnoreCase)) return false;
-        // Document / Documents (Windows 문서 폴더) 차단
-        if (path.IndexOf("Document", StringComparison.OrdinalIgnoreCase) >= 0) return false;
-        return true;
-    }
-
-    /// <summary>작업 폴더를 설정하고 최근 목록에 추가합니다.</summary>
-    private void SetWorkFolder(string path)
-    {
-        // 드라이브 루트(예: C:\) 차단
-        var normalized = System.IO.Path.GetFullPath(path);
-        var pathRoot = System.IO.Path.GetPathRoot(normalized);
-        if (!string.IsNullOrEmpty(pathRoot) &&
-            normalized.TrimEnd('\\', '/').Equals(pathRoot.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
-        {
-            ShowToast($"드라이브 루트({pathRoot})는 작업공간으로 설정할 수 없습니다. 하위 폴더를 선택하세요.", "\uE783", 3000);
-            return;
-        }
-
-        FolderPathLabel.Text = path;
-        FolderPathLabel.ToolTip = path;
-        lock (_convLock)
-        {
-            if (_currentConversation != null)
-                _currentConversation.WorkFolder = path;
-        }
-
-        // 최근 폴더 목록에 추가 (중복 제거, 최대 개수 유지)
-        var recentFolders = _settings.Settings.Llm.RecentWorkFolders;
-        // 금지 경로 정리 (이전에 저장된 항목 삭제)
-        recentFolders.RemoveAll(p => !IsPathAllowed(p));
-        recentFolders.Remove(path);
-        recentFolders.Insert(0, path);
-        int folderCap = Math.Clamp(_settings.Settings.Llm.MaxRecentFolders, 3, 30);
-        if (recentFolders.Count > folderCap)
-            recentFolders.RemoveRange(folderCap, recentFolders.Count - folderCap);
-
-        _settings.Settings.Llm.WorkFolder = path;
-        _settings.Save();
-    }
-
-    /// <summary>현재 워크스페이스 폴더 경로를 반환합니다.</summary>
-    private string GetCurrentWorkFolder()
-    {
-        lock (_convLock)
-        {
-            if (_currentConversation != null && !string.IsNullOrEmpty(_currentConversation.WorkFolder))
-                return _currentConversation.WorkFolder;
-        }
-        return _settings.Settings.Llm.WorkFolder;
-    }
 
     // ── 테마 인식 컨텍스트 메뉴 헬퍼 ──
 
@@ -757,50 +569,6 @@ public partial class ChatWindow
         }
     }
 
-    /// <summary>× 버튼 클릭 → 폴더 선택 해제.</summary>
-    private void BtnFolderClear_Click(object sender, RoutedEventArgs e)
-    {
-        FolderPathLabel.Text = "폴더를 선택하세요";
-        FolderPathLabel.ToolTip = null;
-        lock (_convLock)
-        {
-            if (_currentConversation != null)
-                _currentConversation.WorkFolder = "";
-        }
-    }
-
-    /// <summary>폴더 바 표시/숨김 + 폴더 경로 갱신.</summary>
-    private void UpdateFolderBar()
-    {
-        if (FolderBar == null) return;
-
-        if (_activeTab == "Chat")
-        {
-            FolderBar.Visibility = Visibility.Collapsed;
-            return;
-        }
-
-        FolderBar.Visibility = Visibility.Visible;
-
-        // 대화의 워크스페이스 폴더 (없으면 전역 기본값)
-        var workFolder = GetCurrentWorkFolder();
-        if (!string.IsNullOrEmpty(workFolder))
-        {
-            FolderPathLabel.Text = workFolder;
-            FolderPathLabel.ToolTip = workFolder;
-        }
-        else
-        {
-            FolderPathLabel.Text = "폴더를 선택하세요";
-            FolderPathLabel.ToolTip = null;
-        }
-
-        // 대화별 설정 로드
-        LoadConversationSettings();
-        // 권한/데이터 활용 UI 갱신
-        UpdatePermissionUI();
-        UpdateDataUsageUI();
-    }
 
     /// <summary>현재 대화의 권한/데이터 활용/무드 설정을 로드합니다.</summary>
     private void LoadConversationSettings()

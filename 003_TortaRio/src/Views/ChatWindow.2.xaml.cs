@@ -15,7 +15,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using TortaRio.Services;
 using TortaRio.Services.Agent;
-using TortaRio.Services.Scenario;
 
 namespace TortaRio.Views;
 
@@ -459,14 +458,14 @@ public partial class ChatWindow : Window
 
         // AX Copilot에서 미리보기
         if (_previewableExtensions.Contains(ext))
-            AddMenuItem("\uE8A1", "미리보기", () => ShowFilePreview(filePath));
+            AddMenuItem("\uE8A1", "미리보기", () => TryShowPreview(filePath));
 
         // 외부 프로그램으로 열기
         AddMenuItem("\uE8A7", "외부 프로그램으로 열기", () =>
         {
             // The shell opens the file with the default program for its type.
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = filePath, UseShellExecute = true }); }
-            catch (Exception ex) { AppLogger.Warn("ChatWindow", $"폴더 열기 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"폴더 열기 실패: {ex.Message}"); }
         });
 
         // 폴더에서 보기
@@ -475,7 +474,7 @@ public partial class ChatWindow : Window
             // The quoted path passed with /select makes Explorer open the containing folder and
             // highlight the file, even when the path has spaces.
             try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{filePath}\""); }
-            catch (Exception ex) { AppLogger.Warn("ChatWindow", $"폴더 열기 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"폴더 열기 실패: {ex.Message}"); }
         });
 
         // 경로 복사
@@ -490,7 +489,7 @@ public partial class ChatWindow : Window
         {
             // Any error from the rename helper is logged and the tree is left as it was.
             try { WindowActionHelper.InvokeRename(filePath, this); }
-            catch (Exception ex) { AppLogger.Warn("ChatWindow", $"파일 이름 변경 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"파일 이름 변경 실패: {ex.Message}"); }
         });
 
         // 삭제 (위험 색상)
@@ -514,7 +513,7 @@ public partial class ChatWindow : Window
                     // the tree is not rebuilt.
                     BuildFileTree();
                 }
-                catch (Exception ex) { AppLogger.Warn("ChatWindow", $"파일 삭제 실패: {ex.Message}"); }
+                catch (Exception ex) { LogService.Warn($"파일 삭제 실패: {ex.Message}"); }
             }
         }, iconBrush: dangerBrush, textBrush: dangerBrush);
 
@@ -576,10 +575,10 @@ public partial class ChatWindow : Window
 
             // 기본 슬래시 커맨드 + 스킬 통합
             var result = new System.Collections.Generic.List<(string Cmd, string Desc, bool IsSkill)>(
-                SlashCommands
+                SlashCommandCatalog.Commands
                     .Where(kv => kv.Key.StartsWith(text, StringComparison.OrdinalIgnoreCase) &&
-                                  (kv.Value.Tab == "all" || (isDev && kv.Value.Tab == "dev")))
-                    .Select(kv => (kv.Key, kv.Value.Desc, IsSkill: false)));
+                                  (kv.Value.Tag == "all" || (isDev && kv.Value.Tag == "dev")))
+                    .Select(kv => (kv.Key, kv.Value.Label, IsSkill: false)));
 
             // 스킬 매칭 추가 (가용성에 따라 비활성 표시)
             if (Llm.EnableSkillSystem)

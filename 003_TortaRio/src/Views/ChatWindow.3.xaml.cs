@@ -128,7 +128,7 @@ public partial class ChatWindow : Window
     private static (string? systemPrompt, string userMessage) ParseSlashCommand(string input)
     {
         // 고정 슬래시 명령
-        foreach (var (cmd, (_, prompt, _)) in SlashCommands)
+        foreach (var (cmd, (_, prompt, _)) in SlashCommandCatalog.Commands)
         {
             // This is a plain prefix test with no word boundary, so the first built-in command the
             // input begins with wins, even when more text follows directly.
@@ -283,97 +283,4 @@ public partial class ChatWindow : Window
         _dropActionPopup.IsOpen = true;
     }
 
-    // ─── 계획 진행 카드 ──────────────────────────────────────────────────
-
-    private void AddPlanningCard(AgentEvent evt)
-    {
-        // The number of steps sets both the header count and the progress bar's maximum.
-        var steps = evt.Steps;
-        var card = new Border
-        {
-            Background = (Brush)ThemeResourceHelper.HexBrush("#F0F4FF"),
-            CornerRadius = new CornerRadius(10),
-            Padding = new Thickness(14, 10, 14, 10),
-            Margin = new Thickness(40, 4, 80, 4),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-            MaxWidth = 560,
-        };
-        var panel = new StackPanel();
-
-        var headerRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-        headerRow.Children.Add(new TextBlock { Text = "\uE9D5", FontFamily = ThemeResourceHelper.SegoeMdl2, FontSize = 13, Foreground = (Brush)ThemeResourceHelper.HexBrush("#4B5EFC"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
-        headerRow.Children.Add(new TextBlock { Text = $"작업 계획 — {steps.Count}단계", FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = (Brush)ThemeResourceHelper.HexBrush("#3730A3"), VerticalAlignment = System.Windows.VerticalAlignment.Center });
-        panel.Children.Add(headerRow);
-
-        // 진행 바 + 퍼센트 텍스트
-        var progressRow = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-        progressRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        progressRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-        // Maximum equals the step count, so Value is a count of steps rather than a percentage.
-        // With 4 steps, Value 1 means 25%.
-        _planProgressBar = new ProgressBar
-        {
-            Minimum = 0,
-            Maximum = steps.Count,
-            Value = 0,
-            Height = 4,
-            Foreground = (Brush)ThemeResourceHelper.HexBrush("#4B5EFC"),
-            Background = (Brush)ThemeResourceHelper.HexBrush("#D0D5FF"),
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
-        };
-        _planProgressBar.BorderThickness = new Thickness(0);
-        Grid.SetColumn(_planProgressBar, 0);
-        progressRow.Children.Add(_planProgressBar);
-
-        _planProgressText = new TextBlock
-        {
-            Text = "0%",
-            FontSize = 10.5,
-            FontWeight = System.Windows.FontWeights.SemiBold,
-            Foreground = (Brush)ThemeResourceHelper.HexBrush("#4B5EFC"),
-            Margin = new Thickness(8, 0, 0, 0),
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
-        };
-        Grid.SetColumn(_planProgressText, 1);
-        progressRow.Children.Add(_planProgressText);
-
-        panel.Children.Add(progressRow);
-
-        // These fields are overwritten on every call, so only the newest card's controls can be
-        // reached through them.
-        _planStepsPanel = new StackPanel();
-        for (int i = 0; i < steps.Count; i++)
-        {
-            var stepRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
-            // Tag stores the zero-based index while the label shows i + 1, so step 0 reads "1. …".
-            stepRow.Tag = i; // 단계 인덱스 저장
-            // The status glyph is tagged "status" so it can be found inside its row and changed.
-            // It starts as a grey hollow circle.
-            stepRow.Children.Add(new TextBlock { Text = "○", FontSize = 11, Foreground = (Brush)ThemeResourceHelper.HexBrush("#9CA3AF"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0), Tag = "status" });
-            stepRow.Children.Add(new TextBlock
-            {
-                Text = $"{i + 1}. {steps[i]}",
-                FontSize = 11.5,
-                Foreground = (Brush)ThemeResourceHelper.HexBrush("#4B5563"),
-                TextWrapping = TextWrapping.Wrap,
-                MaxWidth = 480,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-            });
-            _planStepsPanel.Children.Add(stepRow);
-        }
-        panel.Children.Add(_planStepsPanel);
-        card.Child = panel;
-
-        // 페이드인 애니메이션
-        _planningCard = card;
-        // Opacity is set to 0 before the animation starts, so the card does not appear at full
-        // opacity for a frame.
-        card.Opacity = 0;
-        card.BeginAnimation(UIElement.OpacityProperty,
-            new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(300)));
-
-        // The card is appended after all existing messages in MessagePanel.
-        MessagePanel.Children.Add(card);
-    }
 }

@@ -25,7 +25,6 @@ using System.Windows.Threading;
 using TortaRio.Handlers;
 using TortaRio.Models;
 using TortaRio.Services;
-using TortaRio.Services.Cowork;
 using TortaRio.Themes;
 using MessageBox = TortaRio.Views.CustomMessageBox;
 
@@ -33,77 +32,7 @@ namespace TortaRio.Views;
 
 public partial class ChatWindow : Window
 {
-    /// <summary>앱 테마 리소스로 ContextMenu 생성.</summary>
-    private ContextMenu CreateThemedContextMenu()
-    {
-        // Brushes are resolved from this window's theme each time a menu is created; the 1-pixel
-        // border and 4-pixel padding are fixed.
-        var bg = ThemeResourceHelper.Background(this);
-        var border = ThemeResourceHelper.Border(this);
-        return new ContextMenu
-        {
-            Background = bg,
-            BorderBrush = border,
-            BorderThickness = new Thickness(1),
-            Padding = new Thickness(4),
-        };
-    }
 
-    // ── 폴더 우클릭 컨텍스트 메뉴 ──────────────────────────────────────────
-
-    private void ShowRecentFolderContextMenu(string folderPath)
-    {
-        // A new menu is built and opened on every call and is never stored, so each right-click
-        // gets its own set of items bound to that folderPath.
-        var menu = CreateThemedContextMenu();
-        var priText = ThemeResourceHelper.Primary(this);
-        var secText = ThemeResourceHelper.Secondary(this);
-
-        // Each item is a Segoe MDL2 glyph beside a label that runs the given action on click;
-        // items appear in call order, so the separator falls between the copy and delete entries.
-        void AddItem(string icon, string label, System.Action action)
-        {
-            var item = new MenuItem
-            {
-                Header = new StackPanel { Orientation = Orientation.Horizontal, Children =
-                {
-                    new TextBlock { Text = icon, FontFamily = ThemeResourceHelper.SegoeMdl2,
-                        FontSize = 13, Foreground = secText, Margin = new Thickness(0,0,8,0) },
-                    new TextBlock { Text = label, FontSize = 12, Foreground = priText }
-                }},
-            };
-            item.Click += (_, _) => action();
-            menu.Items.Add(item);
-        }
-
-        AddItem("\uED25", "폴더 열기", () =>
-        {
-            // Any launch error is swallowed, so this menu action never throws back into the click
-            // handler.
-            try { Process.Start(new ProcessStartInfo("explorer.exe", folderPath) { UseShellExecute = true }); }
-            catch { }
-        });
-
-        AddItem("\uE8C8", "경로 복사", () =>
-        {
-            // Clipboard access can fail while another process holds the clipboard; that exception
-            // is ignored.
-            try { Clipboard.SetText(folderPath); } catch { }
-        });
-
-        menu.Items.Add(new Separator());
-
-        AddItem("\uE74D", "목록에서 삭제", () =>
-        {
-            // Only the settings entry is removed and the folder on disk is untouched; the combo is
-            // rebuilt so the path disappears at once.
-            AppSettingsService.RemoveRecentFolder(folderPath);
-            RefreshRecentFolderCombo();
-        });
-
-        // With no PlacementTarget set, a WPF ContextMenu opens at the mouse position by default.
-        menu.IsOpen = true;
-    }
 
     private void BtnFolderClear_Click(object sender, RoutedEventArgs e)
     {
@@ -157,25 +86,6 @@ public partial class ChatWindow : Window
         UpdateDataUsageUI();
     }
 
-    /// <summary>현재 대화의 권한/데이터사용/분위기 설정을 로드 (없으면 전역 기본값)</summary>
-    private void LoadConversationSettings()
-    {
-        ChatConversation? conv;
-        // Only the reference is copied under the lock, which is released before Llm is touched.
-        lock (_convLock) { conv = _currentConversation; }
-
-        var llm = Llm;
-        // The permission is overwritten only when the conversation stores one; otherwise
-        // Llm.FilePermission keeps its current value.
-        if (conv != null && conv.Permission != null)
-            Llm.FilePermission = conv.Permission;
-
-        // Fallback is conversation value, then global setting, then the literal. Example: with no
-        // conversation and a null FolderDataUsage the result is "active"; a conversation with
-        // DataUsage "none" gives "none" whatever the global value is.
-        _folderDataUsage = conv?.DataUsage ?? llm.FolderDataUsage ?? "active";
-        _selectedMood = conv?.Mood ?? llm.DefaultMood ?? "modern";
-    }
 
     /// <summary>현재 UI 설정을 대화에 저장</summary>
     private void SaveConversationSettings()

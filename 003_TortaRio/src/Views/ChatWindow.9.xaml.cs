@@ -447,24 +447,24 @@ public partial class ChatWindow
         // 프리뷰 가능 확장자면 프리뷰 버튼 추가
         var ext = System.IO.Path.GetExtension(filePath).ToLowerInvariant();
         if (_previewableExtensions.Contains(ext))
-            panel.Children.Add(MakeFileActionBtn("\uE8A1", "프리뷰", () => OpenFilePreview(filePath)));
+            panel.Children.Add(MakeFileActionBtn("\uE8A1", "프리뷰", () => TryShowPreview(filePath)));
 
         panel.Children.Add(MakeFileActionBtn("\uE8A7", "열기", () =>
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true }); }
-            catch (Exception ex) { AppLogger.Warning("ChatWindow", $"파일 열기 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"파일 열기 실패: {ex.Message}"); }
         }));
 
         panel.Children.Add(MakeFileActionBtn("\uED25", "폴더", () =>
         {
             try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{filePath}\""); }
-            catch (Exception ex) { AppLogger.Warning("ChatWindow", $"탐색기 열기 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"탐색기 열기 실패: {ex.Message}"); }
         }));
 
         panel.Children.Add(MakeFileActionBtn("\uE8C8", "복사", () =>
         {
             try { Clipboard.SetText(filePath); }
-            catch (Exception ex) { AppLogger.Warning("ChatWindow", $"경로 복사 실패: {ex.Message}"); }
+            catch (Exception ex) { LogService.Warn($"경로 복사 실패: {ex.Message}"); }
         }));
 
         return panel;
@@ -493,29 +493,4 @@ public partial class ChatWindow
         }
     }
 
-    /// <summary>
-    /// 마지막 AI 메시지를 재생성합니다.
-    /// 마지막 assistant 메시지를 제거하고 동일한 사용자 입력으로 재전송합니다.
-    /// </summary>
-    private async Task RegenerateLastAsync()
-    {
-        if (_isStreaming) return;
-
-        ChatConversation? conv;
-        lock (_convLock) { conv = _currentConversation; }
-        if (conv == null) return;
-
-        // 마지막 assistant 메시지 제거
-        lock (_convLock)
-        {
-            if (conv.Messages.Count > 0 && conv.Messages[^1].Role == "assistant")
-                conv.Messages.RemoveAt(conv.Messages.Count - 1);
-        }
-
-        // UI에서도 마지막 버블 제거
-        if (MessagePanel.Children.Count > 0)
-            MessagePanel.Children.RemoveAt(MessagePanel.Children.Count - 1);
-
-        await SendRegenerateAsync(conv);
-    }
 }

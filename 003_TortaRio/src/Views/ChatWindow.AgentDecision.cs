@@ -609,58 +609,6 @@ public partial class ChatWindow
     }
 
     #endregion
-
-    /// <summary>단계별 실시간 진행 바 업데이트.</summary>
-    private void UpdateProgressBar(AgentEvent evt)
-    {
-        // Nothing happens until all three plan progress elements exist.
-        if (_planProgressBar == null || _planStepsPanel == null || _planProgressText == null) return;
-
-        // StepCurrent is 1-based. With StepCurrent 3 and StepTotal 4, completedSteps is 2, the bar
-        // value is 3 and the text reads 75%.
-        int completedSteps = evt.StepCurrent - 1; // 0-based index
-        int totalSteps = evt.StepTotal;
-
-        _planProgressBar.Value = evt.StepCurrent;
-        int percent = (int)((double)evt.StepCurrent / totalSteps * 100);
-        _planProgressText.Text = $"{percent}%";
-
-        // 각 단계의 아이콘/텍스트 상태 업데이트
-        for (int i = 0; i < _planStepsPanel.Children.Count; i++)
-        {
-            // Rows are updated only when they are StackPanels whose first two children are an icon
-            // TextBlock and a description TextBlock; other rows are left untouched.
-            if (_planStepsPanel.Children[i] is not StackPanel sp) continue;
-            if (sp.Children.Count < 2) continue;
-
-            var icon = sp.Children[0] as TextBlock;
-            var desc = sp.Children[1] as TextBlock;
-            if (icon == null || desc == null) continue;
-
-            // Continuing the example, rows 0 and 1 get the finished marker, row 2 gets the
-            // in-progress marker in bold, and row 3 gets the pending marker with normal weight.
-            if (i < completedSteps)
-            {
-                icon.Text = "●";
-                icon.Foreground = ThemeResourceHelper.HexBrush("#16A34A"); // 초록
-                desc.Foreground = ThemeResourceHelper.HexBrush("#6B7280");
-            }
-            else if (i == completedSteps)
-            {
-                icon.Text = "◉";
-                icon.Foreground = ThemeResourceHelper.HexBrush("#4B5EFC"); // 인디고 (진행 중)
-                desc.Foreground = ThemeResourceHelper.HexBrush("#1E293B");
-                desc.FontWeight = FontWeights.SemiBold;
-            }
-            else
-            {
-                icon.Text = "○";
-                icon.Foreground = ThemeResourceHelper.HexBrush("#9CA3AF");
-                desc.Foreground = ThemeResourceHelper.HexBrush("#4B5563");
-                desc.FontWeight = FontWeights.Normal;
-            }
-        }
-    }
     #region 계획 미리보기 창
 
     /// <summary>AgentEvent에 따라 계획 미리보기 창의 단계 상태를 갱신합니다.</summary>

@@ -614,8 +614,8 @@ public partial class ChatWindow
             lock (_lifecycleLock) _conversations.Insert(0, branch);
             _storage.Save(branch);
             RenderMessages();
-            ShowSessionsPanel();
-            RefreshSessionList();
+            if (!_sidebarVisible) BtnToggleSidebar_Click(this, new RoutedEventArgs());
+            RefreshConversationList();
         }, primaryText, secondaryText);
         menu.Items.Add(new Separator());
 

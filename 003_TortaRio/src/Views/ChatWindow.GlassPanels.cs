@@ -11,6 +11,7 @@
  */
 using System.IO;
 using System.Text;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -119,24 +120,6 @@ public partial class ChatWindow
         InputBox.Focus();
     }
 
-    /// <summary>텍스트 유무에 따라 워터마크 표시/숨김</summary>
-    private void UpdateWatermarkVisibility()
-    {
-        // 슬래시 명령 선택 중이면 워터마크 강제 숨김
-        if (_activeSlashCmd != null)
-        {
-            // An active slash command hides the watermark whatever the text is. Returning early
-            // stops the placeholder check below from showing it again.
-            InputWatermark.Visibility = Visibility.Collapsed;
-            return;
-        }
-        // The watermark is shown only while a placeholder is pending (non-null) and the input box
-        // is empty; typing any character hides it.
-        if (_promptCardPlaceholder != null && string.IsNullOrEmpty(InputBox.Text))
-            InputWatermark.Visibility = Visibility.Visible;
-        else
-            InputWatermark.Visibility = Visibility.Collapsed;
-    }
 
     /// <summary>프롬프트 카드 placeholder 해제 (카드 클릭 시 호출)</summary>
     private void ClearPromptCardPlaceholder()

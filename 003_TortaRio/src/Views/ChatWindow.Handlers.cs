@@ -44,7 +44,7 @@ public partial class ChatWindow
         panel.Children.Add(MakeMenuBtn(isPinned ? "\uE77A" : "\uE718",
             isPinned ? "고정 해제" : "상단 고정",
             ThemeResourceHelper.Accent(this),
-            () => { _storage.TogglePin(conversationId); RefreshConversationList(); popup.IsOpen = false; }));
+            () => { var pinConv = _storage.Load(conversationId); if (pinConv != null) { pinConv.Pinned = !pinConv.Pinned; _storage.Save(pinConv); } RefreshConversationList(); popup.IsOpen = false; }));
 
         panel.Children.Add(MakeMenuBtn("\uE8AC", "이름 변경", secondaryText, () =>
         {
@@ -53,12 +53,12 @@ public partial class ChatWindow
             popup.IsOpen = false;
             var currentConv = _storage.Load(conversationId);
             if (currentConv == null) return;
-            var dlg = new InputWindow("대화 이름 변경", "새 이름을 입력하세요:", currentConv.Title);
+            var dlg = new InputDialog("대화 이름 변경", "새 이름을 입력하세요:", currentConv.Title);
             dlg.Owner = Window.GetWindow(this);
             // A cancelled dialog or a blank name leaves the title unchanged.
-            if (dlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(dlg.InputText))
+            if (dlg.ShowDialog() == true && !string.IsNullOrWhiteSpace(dlg.ResponseText))
             {
-                currentConv.Title = dlg.InputText;
+                currentConv.Title = dlg.ResponseText;
                 _storage.Save(currentConv);
                 RefreshConversationList();
                 // The visible title is redrawn only when the renamed conversation is the one on
@@ -456,32 +456,6 @@ public partial class ChatWindow
             StatusElapsed.Text = $"{secs}초";
     }
 
-    private void TypingTimer_Tick(object? sender, EventArgs e)
-    {
-        // The timer does nothing until content arrives and stops advancing once caught up.
-        if (_activeStreamText == null || string.IsNullOrEmpty(_cachedStreamContent)) return;
-
-        var totalLen = _cachedStreamContent.Length;
-        if (_displayedLength >= totalLen) return;
-
-        // 적응형 타이핑: 대기 중인 문자 수에 따라 속도 자동 증가 (캐치업 방식)
-        var remaining = totalLen - _displayedLength;
-        // The step size grows with the backlog. A remaining 300 gives min(60, 40) = 40, and 100
-        // gives min(25, 15) = 15. A remaining 20 gives 3, and 2 gives 2.
-        int charsPerTick;
-        if (remaining > 200) charsPerTick = Math.Min(remaining / 5, 40);  // 큰 버퍼: 빠르게 캐치업
-        else if (remaining > 50) charsPerTick = Math.Min(remaining / 4, 15); // 중간: 여유 있게
-        else charsPerTick = Math.Min(3, remaining); // 마지막 잔여: 평소 속도  
-        
-        _displayedLength += charsPerTick;
-        // A step is never larger than `remaining`, so this slice never runs past the content.
-        var visible = _cachedStreamContent[.._displayedLength];
-        _activeStreamText.Text = visible + (_cursorVisible ? "▌" : " ");
-
-        // 사용자가 수동으로 스크롤 중이지 않으면 하단으로 자동 스크롤
-        if (!_userScrolled)
-            MessageScroll.ScrollToVerticalOffset(MessageScroll.ScrollableHeight);
-    }
 
     public void SendInitialMessage(string message)
     {
@@ -530,43 +504,6 @@ public partial class ChatWindow
 
     }
 
-    private void RestoreLastConversations()
-    {
-        // Saved ids are copied only for tabs that `_tabConversationId` already has and only when
-        // non-empty, so unknown tab keys are ignored.
-        var saved = Llm.LastConversationIds;
-        if (saved == null || saved.Count == 0) return;
-
-        foreach (var kv in saved)
-            if (_tabConversationId.ContainsKey(kv.Key) && !string.IsNullOrEmpty(kv.Value))
-                _tabConversationId[kv.Key] = kv.Value;
-
-        // Only the active tab's conversation is loaded now. The other tabs just keep their ids.
-        var id = _tabConversationId.GetValueOrDefault(_activeTab);
-        if (!string.IsNullOrEmpty(id))
-        {
-            // If the stored conversation is gone, the current view is left untouched.
-            var conv = _storage.Load(id);
-            if (conv != null)
-            {
-                // 탭 정보가 없는 이전 대화에 현재 탭 할당
-                if (string.IsNullOrEmpty(conv.Tab)) conv.Tab = _activeTab;
-                lock (_convLock) { _currentConversation = conv; }
-                MessagePanel.Children.Clear();
-
-                // Every stored message goes to `AddMessageBubble` with its role and without
-                // animation.
-                foreach (var msg in conv.Messages)
-                    AddMessageBubble(msg.Role, msg.Content, false, msg);
-
-                EmptyState.Visibility = conv.Messages.Count > 0
-                    ? Visibility.Collapsed : Visibility.Visible;
-                UpdateChatTitle();
-                UpdateFolderBar();
-                LoadConversationSettings();
-            }
-        }
-    }
 
     private void SaveLastConversations()
     {
@@ -579,10 +516,6 @@ public partial class ChatWindow
         try { _settings.Save(); } catch { }
     }
 
-    private async void BtnSend_Click(object sender, RoutedEventArgs e)
-    {
-        await SendMessageAsync();
-    }
 
     private async void InputBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {

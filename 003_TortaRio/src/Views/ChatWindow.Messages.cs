@@ -24,7 +24,6 @@ using TortaRio.Services;
 using TortaRio.Services.Agent;
 using TortaRio.Themes;
 using TortaRio.ViewModels;
-using TortaRio.ViewModels.Workspaces;
 using Microsoft.Web.WebView2.Core;
 
 namespace TortaRio.Views;
@@ -126,115 +125,6 @@ public partial class ChatWindow
         _agentLoop.EventOccurred += _analyzerWindow.OnAgentEvent;
     }
 
-    /// <summary>설정에서 dev_mode + workflow_visualizer가 모두 true일 때만 분석기 버튼을 표시합니다.</summary>
-    private void UpdateAnalyzerButtonVisibility()
-    {
-        var llm = this.Llm;
-        // Uses the same condition as OpenWorkflowAnalyzerIfEnabled, so the button appears only
-        // when the analyzer can be opened automatically.
-        BtnShowAnalyzer.Visibility = (llm.DevMode && llm.WorkflowVisualizer)
-            ? Visibility.Visible
-            : Visibility.Collapsed;
-    }
-
-    /// <summary>분석기 버튼 클릭: 창 열기/포커스.</summary>
-    private void BtnShowAnalyzer_Click(object sender, MouseButtonEventArgs e)
-    {
-        // Unlike OpenWorkflowAnalyzerIfEnabled, this skips the settings check and never calls
-        // Reset, so a visible window is only brought forward and keeps its timeline. The event is
-        // subscribed only in the branch that creates a new window.
-        if (_analyzerWindow == null)
-        {
-            _analyzerWindow = new WorkflowAnalyzerWindow();
-            _analyzerWindow.Closed += (_, _) => _analyzerWindow = null;
-            foreach (var dict in System.Windows.Application.Current.Resources.MergedDictionaries)
-                _analyzerWindow.Resources.MergedDictionaries.Add(dict);
-            _agentLoop.EventOccurred -= _analyzerWindow.OnAgentEvent;
-            _agentLoop.EventOccurred += _analyzerWindow.OnAgentEvent;
-            _analyzerWindow.Show();
-        }
-        else if (!_analyzerWindow.IsVisible)
-        {
-            _analyzerWindow.Show();
-            _analyzerWindow.Activate();
-        }
-        else
-        {
-            _analyzerWindow.Activate();
-        }
-    }
-
-    /// <summary>
-    /// Runs for every event from the agent loop. The steps run in this order: banner, scroll,
-    /// status bar, tokens, progress bar, plan viewer, file tree, chips, preview.
-    /// </summary>
-    private void OnAgentEvent(AgentEvent evt)
-    {
-        // 각 이벤트를 채팅 UI에 작은 배너로 표시
-        AddAgentEventBanner(evt);
-
-        // 실시간 자동 스크롤
-        AutoScrollIfNeeded();
-
-        // 상태바 업데이트
-        UpdateStatusBar(evt);
-
-        // 토큰 누적 갱신 (이벤트에 토큰 정보가 포함된 경우에만)
-        if (evt.InputTokens > 0 || evt.OutputTokens > 0)
-        {
-            // Totals are added up in fields that persist across events. For example, events
-            // carrying 1200/300 and 800/150 tokens show 2000 input and 450 output. Events without
-            // token counts skip this, so the status display is not redrawn for them.
-            _agentCumulativeInputTokens  += evt.InputTokens;
-            _agentCumulativeOutputTokens += evt.OutputTokens;
-            UpdateStatusTokens(_agentCumulativeInputTokens, _agentCumulativeOutputTokens);
-        }
-
-        // 하단 진행률 바 업데이트
-        UpdateAgentProgressBar(evt);
-
-        // 헤더 단계 진행률 + 플랜 뷰어
-        if (evt.StepCurrent > 0 && evt.StepTotal > 0)
-            UpdatePlanViewerStep(evt);
-        // A Complete event finishes the plan viewer whatever its step numbers are.
-        if (evt.Type == AgentEventType.Complete)
-            CompletePlanViewer();
-
-        // 파일 작업 후 워크스페이스 트리 자동 갱신
-        if (evt.Success && !string.IsNullOrEmpty(evt.FilePath))
-            RefreshFileTreeIfVisible();
-
-        // 후속 제안 칩 렌더링 (suggest_actions 도구 결과)
-        if (evt.Type == AgentEventType.ToolResult
-            && evt.ToolName == "suggest_actions"
-            && evt.Success)
-        {
-            // The Summary of a successful suggest_actions result is the source for the chips.
-            RenderSuggestActionChips(evt.Summary);
-        }
-
-        // 미리보기 자동화
-        if (evt.Success
-            && !string.IsNullOrEmpty(evt.FilePath)
-            && (evt.Type == AgentEventType.ToolResult || evt.Type == AgentEventType.Complete)
-            && WriteToolNames.Contains(evt.ToolName))
-        {
-            // Reached only for a successful ToolResult or Complete event that has a file path and
-            // a tool name in WriteToolNames. Only the "auto" setting acts. Any other value leaves
-            // previews alone.
-            var autoPreview = this.Llm.AutoPreview;
-            if (autoPreview == "auto")
-            {
-                // 열려 있으면 갱신, 닫혀 있으면 열기
-                if (PreviewWindow.IsOpen)
-                    PreviewWindow.RefreshIfOpen(evt.FilePath);
-                else
-                    TryShowPreview(evt.FilePath);
-                if (!PreviewWindow.IsOpen)
-                    TryShowPreview(evt.FilePath);
-            }
-        }
-    }
 
 
     // ─── 메시지 렌더링 ──────────────────────────────────────────────────
@@ -522,41 +412,6 @@ public partial class ChatWindow
         }
     }
 
-    /// <summary>
-    /// On enter, moves the element by bounceY (negative is up) over 180 ms. On leave, it settles
-    /// back to 0 with two small bounces. Only a TranslateTransform RenderTransform is animated.
-    /// </summary>
-    private static void ApplyHoverBounceAnimation(FrameworkElement element, double bounceY = -2.5)
-    {
-        element.Loaded += OnLoaded;
-        element.MouseEnter += OnMouseEnter;
-        element.MouseLeave += OnMouseLeave;
-
-        void OnLoaded(object sender, RoutedEventArgs e)
-        {
-            if (element.RenderTransform is not TranslateTransform) return;
-        }
-
-        void OnMouseEnter(object sender, MouseEventArgs e)
-        {
-            if (element.RenderTransform is TranslateTransform trans)
-            {
-                trans.BeginAnimation(TranslateTransform.YProperty,
-                    new DoubleAnimation(0, bounceY, TimeSpan.FromMilliseconds(180))
-                    { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
-            }
-        }
-
-        void OnMouseLeave(object sender, MouseEventArgs e)
-        {
-            if (element.RenderTransform is TranslateTransform trans)
-            {
-                trans.BeginAnimation(TranslateTransform.YProperty,
-                    new DoubleAnimation(bounceY, 0, TimeSpan.FromMilliseconds(180))
-                    { EasingFunction = new BounceEase { Bounces = 2, Bounciness = 2, EasingMode = EasingMode.EaseOut } });
-            }
-        }
-    }
 
     /// <summary>
     /// The three check points are fractions of size. For size 14 they are (2.1, 7), (5.6, 10.5) and

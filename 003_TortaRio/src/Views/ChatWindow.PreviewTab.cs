@@ -120,7 +120,7 @@ public partial class ChatWindow
         var primaryText   = (Brush)FindResource("PrimaryText");
         var secondaryText = (Brush)FindResource("SecondaryText");
         // Unlike the tab menu, this hover colour is fixed rather than taken from the theme.
-        Brush hoverBg = ThemeResourceHelper.Hex("#EEF2FF");
+        Brush hoverBg = ThemeResourceHelper.HexBrush("#EEF2FF");
         var panel = new StackPanel();
 
         void Item(string icon, string label, Action action, Brush? labelColor = null, Brush? iconColor = null)

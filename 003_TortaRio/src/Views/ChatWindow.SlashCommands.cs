@@ -109,20 +109,20 @@ internal static class SlashCommandCatalog
         };
 
     /// <summary>입력값에 일치하는 슬래시 명령어 목록을 반환합니다.</summary>
-    internal static List<(string Key, string Label, bool IsCustom)> MatchBuiltinCommands(string input, bool isDevTab)
+    internal static List<(string cmd, string Label, bool IsCustom)> MatchBuiltinCommands(string input, bool isTerminalTab)
     {
         if (string.IsNullOrWhiteSpace(input))
             return new();
 
         return Commands
             .Where(kv => kv.Key.StartsWith(input, StringComparison.OrdinalIgnoreCase))
-            .Where(kv => kv.Value.Tag == "all" || (isDevTab && kv.Value.Tag == "dev"))
+            .Where(kv => kv.Value.Tag == "all" || (isTerminalTab && kv.Value.Tag == "dev"))
             .Select(kv => (kv.Key, kv.Value.Label, false))
             .ToList();
     }
 
     /// <summary>명령어 토큰에 대한 기본 명령어 엔트리를 조회합니다.</summary>
-    internal static bool TryGetEntry(string commandToken, out (string Label, string Prompt, string Tag) entry)
+    internal static bool TryGetEntry(string commandToken, out (string Label, string action, string Tag) entry)
         => Commands.TryGetValue(commandToken, out entry);
 }
 
@@ -361,5 +361,129 @@ internal sealed class ToolApprovalWindow : Window
         btn.MouseEnter += (_, _) => btn.Opacity = 0.85;
         btn.MouseLeave += (_, _) => btn.Opacity = 1.0;
         return btn;
+    }
+}
+
+/// <summary>슬래시 명령어 인자 해석 (순수 로직): 권한 순환, /verify 프롬프트, /mcp · /commit · 일반 명령의 인자.</summary>
+public partial class ChatWindow
+{
+    private static readonly string[] PermissionRing = ["Deny", "Default", "AcceptEdits", "Plan", "BypassPermissions"];
+
+    /// <summary>The next permission mode of the ring; a mode outside it goes back to Deny.</summary>
+    private static string NextPermission(string current)
+    {
+        int i = Array.IndexOf(PermissionRing, current);
+        return i < 0 ? "Deny" : PermissionRing[(i + 1) % PermissionRing.Length];
+    }
+
+    internal static string BuildVerifySystemPrompt(string command)
+        => $"{command}: 작업 폴더의 변경 사항을 빌드와 테스트로 검증하고, 아래 네 섹션으로만 보고하세요.\n"
+         + "[검증결과] 통과/실패와 실행한 명령\n"
+         + "[실행요약] 수행한 검증 단계와 그 결과\n"
+         + "[변경파일] 검증 대상이 된 파일 목록\n"
+         + "[잔여리스크] 검증하지 못한 부분과 남은 위험";
+
+    /// <summary>"/mcp" alone is "status"; otherwise the first word is the action and the rest the target.</summary>
+    internal static (string action, string target) ParseMcpAction(string displayText)
+    {
+        var (action, rest) = SplitAction(StripCommand(displayText, "/mcp"));
+        return (action.Length == 0 ? "status" : action, rest);
+    }
+
+    /// <summary>The bare command is "open"; otherwise the first word is the action and the rest its argument.</summary>
+    internal static (string action, string argument) ParseGenericAction(string displayText, string command)
+    {
+        var (action, rest) = SplitAction(StripCommand(displayText, command));
+        return (action.Length == 0 ? "open" : action, rest);
+    }
+
+    internal static string ResolveMcpDisplayStatus(bool enabled, string transport, bool runtimeCheck, bool connected, int? toolCount)
+    {
+        if (!enabled) return "Disabled";
+        if (!runtimeCheck) return "Enabled";
+        if (!string.Equals(transport, "stdio", StringComparison.OrdinalIgnoreCase)) return "Configured";
+        if (!connected) return "Disconnected";
+        int n = toolCount ?? 0;
+        return n > 0 ? $"Connected (도구 {n}개)" : $"NeedsAuth (도구 {n}개)";
+    }
+
+    /// <summary>"files:a, b :: message" commits only the listed files (each once); anything else is the message.</summary>
+    internal static (List<string> files, string message) ParseCommitCommandInput(string input)
+    {
+        var text = StripCommand(input, "/commit");
+        if (!text.StartsWith("files:", StringComparison.OrdinalIgnoreCase)) return (new List<string>(), text);
+        var body = text["files:".Length..];
+        int sep = body.IndexOf("::", StringComparison.Ordinal);
+        var fileList = sep < 0 ? body : body[..sep];
+        var message = sep < 0 ? "" : body[(sep + 2)..].Trim();
+        var files = fileList.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Distinct(StringComparer.Ordinal).ToList();
+        return (files, message);
+    }
+
+    /// <summary>"name :: stdio command args..." or "name :: sse url" as an MCP server entry.</summary>
+    internal static (bool ok, McpServerEntry? entry, string error) ParseMcpAddTarget(string target)
+    {
+        const string usage = "형식: <이름> :: stdio <명령> [인자...] 또는 <이름> :: sse <URL>";
+        int sep = target.IndexOf("::", StringComparison.Ordinal);
+        if (sep < 0) return (false, null, "'::' 구분자가 없습니다. " + usage);
+        var name = target[..sep].Trim();
+        var tokens = TokenizeCommand(target[(sep + 2)..]);
+        if (name.Length == 0 || tokens.Count < 2) return (false, null, usage);
+        var transport = tokens[0].ToLowerInvariant();
+        var entry = new McpServerEntry { Name = name, Transport = transport };
+        if (transport == "stdio")
+        {
+            entry.Command = tokens[1];
+            entry.Args = tokens.Skip(2).ToList();
+        }
+        else if (transport is "sse" or "http")
+            entry.Url = tokens[1];
+        else
+            return (false, null, $"알 수 없는 전송 방식 '{tokens[0]}'. " + usage);
+        return (true, entry, "");
+    }
+
+    /// <summary>Splits on spaces; a double-quoted part stays one token without its quotes.</summary>
+    internal static List<string> TokenizeCommand(string text)
+    {
+        var tokens = new List<string>();
+        var current = new System.Text.StringBuilder();
+        bool quoted = false, any = false;
+        foreach (var ch in text)
+        {
+            if (ch == '"') { quoted = !quoted; any = true; }
+            else if (char.IsWhiteSpace(ch) && !quoted)
+            {
+                if (any) tokens.Add(current.ToString());
+                current.Clear();
+                any = false;
+            }
+            else { current.Append(ch); any = true; }
+        }
+        if (any) tokens.Add(current.ToString());
+        return tokens;
+    }
+
+    /// <summary>"server token": the first word is the server, the rest the token.</summary>
+    internal static (bool ok, string serverName, string token, string error) ParseMcpLoginTarget(string target)
+    {
+        var (server, token) = SplitAction(target.Trim(), lower: false);
+        if (server.Length == 0) return (false, "", "", "서버 이름과 토큰을 입력하세요: login <서버> <토큰>");
+        if (token.Length == 0) return (false, server, "", $"'{server}'의 토큰을 입력하세요: login <서버> <토큰>");
+        return (true, server, token, "");
+    }
+
+    private static string StripCommand(string text, string command)
+    {
+        var t = text.Trim();
+        return t.StartsWith(command, StringComparison.OrdinalIgnoreCase) ? t[command.Length..].Trim() : t;
+    }
+
+    private static (string first, string rest) SplitAction(string text, bool lower = true)
+    {
+        int sp = text.IndexOf(' ');
+        var first = sp < 0 ? text : text[..sp];
+        return (lower ? first.ToLowerInvariant() : first, sp < 0 ? "" : text[(sp + 1)..].Trim());
     }
 }

@@ -181,7 +181,7 @@ public partial class ChatWindow
         // The model receives the longer instruction text, while the bubble only shows the short
         // "[수정 요청]" label, so history and display differ.
         lock (_convLock) conv.Messages.Add(feedbackMsg);
-        AddMessageBubble("user", $"[수정 요청] {feedback}", persist: true);
+        AddMessageBubble("user", $"[수정 요청] {feedback}");
 
         // Precondition for SendRegenerateAsync: the last history entry must be the turn the model
         // should answer.

@@ -328,6 +328,68 @@ public partial class ChatWindow : Window
     private DateTime _streamStartTime;
     private TextBlock? _elapsedLabel;
 
+    // ─── 탭 · 입력 · 검색 상태 ────────────────────────────────────────────
+    private string _activeTab = "Chat";
+    /// <summary>Conversation last shown in each tab, so switching tabs returns to it.</summary>
+    private readonly Dictionary<string, string?> _tabConversationId = new();
+    private readonly List<ChatConversation> _conversations = new();
+    private readonly object _lifecycleLock = new();
+    private readonly List<string> _attachedFiles = new();
+    private readonly List<ImageAttachment> _pendingImages = new();
+    private readonly List<string> _previewTabs = new();
+    private string _selectedMood = "modern";
+    private string _selectedLanguage = "auto";
+    private string _folderDataUsage = "active";
+    private string? _activeSlashCmd;
+    private List<(string Cmd, string Desc, bool IsSkill)> _slashAllMatches = new();
+    private int _slashPageOffset;
+    private int _slashSelectedIndex = -1;
+    private readonly List<int> _searchMatchIndices = new();
+    private int _searchCurrentIndex = -1;
+    private System.Windows.Controls.Primitives.Popup? _modelPopup;
+
+    private LlmSettings Llm => _settings.Settings.Llm;
+    private static App? CurrentApp => Application.Current as App;
+
+    /// <summary>A theme brush by key, or the given colour when the theme has none.</summary>
+    private System.Windows.Media.Brush GetChatBrush(string key, string fallbackHex)
+        => TryFindResource(key) as System.Windows.Media.Brush ?? ThemeResourceHelper.HexBrush(fallbackHex);
+
+    private Border MakeMenuBtn(string icon, string text, System.Windows.Media.Brush iconColor, Action onClick)
+        => PopupMenuHelper.MenuItem(text, ThemeResourceHelper.Primary(this), ThemeResourceHelper.HoverBg(this),
+            onClick, icon: icon, iconColor: iconColor);
+
+    private static Border MakeMenuSep() => PopupMenuHelper.Separator();
+
+    private Border BuildDropdownItem(string icon, string text, System.Windows.Media.Brush iconColor, bool isSelected, Action onClick)
+        => PopupMenuHelper.MenuItem(text, ThemeResourceHelper.Primary(this), ThemeResourceHelper.HoverBg(this),
+            onClick, isSelected, icon, iconColor);
+
+    private static Border BuildDropdownSeparator() => PopupMenuHelper.Separator();
+
+    private static void AddMenuItem(ContextMenu menu, string icon, string text, Action onClick, System.Windows.Media.Brush foreground, System.Windows.Media.Brush iconColor)
+    {
+        var item = new MenuItem
+        {
+            Header = text,
+            Foreground = foreground,
+            Icon = new TextBlock { Text = icon, FontFamily = ThemeResourceHelper.SegoeMdl2, Foreground = iconColor },
+        };
+        item.Click += (_, _) => onClick();
+        menu.Items.Add(item);
+    }
+
+    /// <summary>Drops the current conversation's messages from the index on, saves it and redraws.</summary>
+    private void RemoveMessagesFrom(int index)
+    {
+        ChatConversation? conv;
+        lock (_convLock) conv = _currentConversation;
+        if (conv == null || index < 0 || index >= conv.Messages.Count) return;
+        conv.Messages.RemoveRange(index, conv.Messages.Count - index);
+        _storage.Save(conv);
+        RenderMessages();
+    }
+
     // ─── 타이핑 효과 버퍼 ─────────────────────────────────────────────────
     private readonly DispatcherTimer _typingTimer;
     private int _displayedLength;
@@ -432,123 +494,6 @@ public partial class ChatWindow : Window
         }
     }
 
-    // ─── Cowork 시스템 프롬프트 ──────────────────────────────────────────
-    private string BuildCoworkSystemPrompt()
-    {
-        // Read once and used both for the folder line and for every section appended at the end,
-        // so all parts of the prompt refer to the same folder.
-        var workFolder = GetCurrentWorkFolder();
-        // The settings object is read once into a local, so the format and permission lines come
-        // from the same instance.
-        var llm = Llm;
-        var sb = new StringBuilder();
-
-        sb.AppendLine("You are TortaRio Agent. You can read, write, and edit files using the provided tools.");
-        // DateTime.Now is formatted three ways: a Korean long date, the ISO yyyy-MM-dd form and
-        // the weekday name. The weekday name follows the current culture.
-        sb.AppendLine($"Today's date: {DateTime.Now:yyyy년 M월 d일} ({DateTime.Now:yyyy-MM-dd}, {DateTime.Now:dddd}).");
-        sb.AppendLine("Available skills: excel_create (.xlsx), docx_create (.docx), csv_create (.csv), markdown_create (.md), html_create (.html), script_create (.bat/.ps1), document_review (품질 검증), format_convert (포맷 변환).");
-        sb.AppendLine("Always explain your plan step by step BEFORE executing tools. After creating files, summarize what was created.");
-        sb.AppendLine("IMPORTANT: When creating documents with dates, always use today's actual date above. Never use placeholder or fictional dates.");
-        // Steps 1 to 5 tell the model to call document_plan with its own section titles before
-        // html_create. This keeps a multi-section document in the model's planned order instead of
-        // a generic layout.
-        sb.AppendLine("IMPORTANT: When asked to create a document with multiple sections (reports, proposals, analyses, etc.), you MUST:");
-        sb.AppendLine("  1. First, plan the document: decide the exact sections (headings), their order, and key points for each section based on the topic.");
-        sb.AppendLine("  2. Call document_plan with sections_hint = your planned section titles (comma-separated). Example: sections_hint=\"회사 개요, 사업 현황, 재무 분석, SWOT, 전략 제언, 결론\"");
-        sb.AppendLine("     This ensures the document structure matches YOUR plan, not a generic template.");
-        sb.AppendLine("  3. Then immediately call html_create (or docx_create/file_write) using the scaffold from document_plan.");
-        sb.AppendLine("  4. Write actual detailed content for EVERY section — no skipping, no placeholders, no minimal content.");
-        sb.AppendLine("  5. Do NOT call html_create directly without document_plan for multi-section documents.");
-
-        // 문서 품질 자가 검토
-        sb.AppendLine("\n## Document Quality Review");
-        sb.AppendLine("After creating any document (html_create, docx_create, excel_create, etc.), you MUST perform a self-review:");
-        sb.AppendLine("1. Use file_read to read the generated file and verify the content is complete");
-        sb.AppendLine("2. Check for logical errors: incorrect dates, inconsistent data, missing sections, broken formatting");
-        sb.AppendLine("3. Verify all requested topics/sections from the user's original request are covered");
-        sb.AppendLine("4. If issues found, fix them using file_write or file_edit, then re-verify");
-        sb.AppendLine("5. Report the review result to the user: what was checked and whether corrections were made");
-
-        // 포맷 변환
-        sb.AppendLine("\n## Format Conversion");
-        sb.AppendLine("When the user requests format conversion (e.g., HTML→Word, Excel→CSV, Markdown→HTML):");
-        sb.AppendLine("1. Use file_read or document_read to read the source file content");
-        sb.AppendLine("2. Create a new file in the target format using the appropriate skill (docx_create, html_create, etc.)");
-        sb.AppendLine("3. Preserve the content structure, formatting, and data as closely as possible");
-
-        // 기본 출력 포맷
-        var outputFormat = llm.DefaultOutputFormat;
-        // A null, empty or "auto" setting adds no format line, which leaves the choice of format
-        // to the model.
-        if (!string.IsNullOrEmpty(outputFormat) && outputFormat != "auto")
-        {
-            // Keys are matched case-insensitively, so "DOCX" finds the Word entry. The dictionary
-            // is built again on each call.
-            var formatDescriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["xlsx"] = "Excel (.xlsx) using excel_create",
-                ["docx"] = "Word (.docx) using docx_create",
-                ["html"] = "HTML (.html) using html_create",
-                ["md"]   = "Markdown (.md) using markdown_create",
-                ["csv"]  = "CSV (.csv) using csv_create",
-            };
-            // A value missing from the table, for example "pptx", adds nothing, and no error is
-            // reported.
-            if (formatDescriptions.TryGetValue(outputFormat, out var formatDesc))
-                sb.AppendLine($"IMPORTANT: User prefers output format: {formatDesc}. Use this format unless the user specifies otherwise.");
-        }
-
-        // 디자인 무드
-        if (!string.IsNullOrEmpty(_selectedMood) && _selectedMood != "modern")
-            sb.AppendLine($"When creating HTML documents with html_create, use mood=\"{_selectedMood}\" for the design template.");
-        else
-            sb.AppendLine("When creating HTML documents with html_create, you can set 'mood' parameter: modern, professional, creative, minimal, elegant, dark, colorful, corporate, magazine, dashboard.");
-
-        // Left out when no folder is set. The sections appended below still receive the same
-        // possibly empty value and must handle it.
-        if (!string.IsNullOrEmpty(workFolder))
-            sb.AppendLine($"Current work folder: {workFolder}");
-        sb.AppendLine($"File permission mode: {llm.FilePermission}");
-
-        // 폴더 데이터 활용
-        switch (_folderDataUsage)
-        {
-            // The case labels are compared exactly and are case-sensitive. "Active" would fall
-            // through to the default branch and tell the model not to read folder files.
-            case "active":
-                sb.AppendLine("IMPORTANT: Folder Data Usage = ACTIVE. You have 'document_read' and 'folder_map' tools available.");
-                sb.AppendLine("Before creating reports, use folder_map to scan the work folder structure. Then EVALUATE whether each document is RELEVANT to the user's current request topic. Only use document_read on files that are clearly related to the conversation subject. Do NOT read or reference files that are unrelated to the user's request, even if they exist in the folder. In your planning step, list which files you plan to read and explain WHY they are relevant.");
-                break;
-            case "passive":
-                sb.AppendLine("Folder Data Usage = PASSIVE. You have 'document_read' and 'folder_map' tools. Only read folder documents when the user explicitly asks you to reference or use them.");
-                break;
-            // Covers null and every value other than "active" or "passive", so an unset setting
-            // gives the most restrictive instruction.
-            default:
-                sb.AppendLine("Folder Data Usage = NONE. Do NOT read or reference documents in the work folder unless the user explicitly provides a file path.");
-                break;
-        }
-
-        // 대화별 시스템 명령
-        lock (_convLock)
-        {
-            // Holding the lock stops the conversation from being swapped between the null check
-            // and the read. A null conversation or an empty command adds nothing. The leading
-            // newline separates the command from the settings lines.
-            if (_currentConversation != null && !string.IsNullOrEmpty(_currentConversation.SystemCommand))
-                sb.AppendLine("\n" + _currentConversation.SystemCommand);
-        }
-
-        // The sections are added with Append, not AppendLine, in this fixed order, so each one
-        // must supply its own line breaks. An empty string adds nothing.
-        sb.Append(LoadProjectContext(workFolder));
-        sb.Append(BuildProjectRulesSection(workFolder));
-        sb.Append(BuildMemorySection(workFolder));
-        sb.Append(BuildFeedbackContext());
-        sb.Append(BuildPathBasedSkillSection());
-        return sb.ToString();
-    }
 
     // ─── Code 시스템 프롬프트 ────────────────────────────────────────────
     private string BuildCodeSystemPrompt()

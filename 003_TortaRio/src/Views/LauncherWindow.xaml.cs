@@ -1041,7 +1041,7 @@ public partial class LauncherWindow : Window
             // 클립보드 아이템 선택 시 핀 토글
             if (_vm.IsClipboardMode)
             {
-                var clipItem = _vm.SelectedItem?.Data as TortaRio.Services.ClipboardEntry;
+                var clipItem = _vm.SelectedItem?.Data as TortaRio.Models.ClipboardEntry;
                 if (clipItem != null)
                 {
                     var clipSvc = (Application.Current as App)?.ClipboardHistoryService;
@@ -1256,7 +1256,7 @@ public partial class LauncherWindow : Window
         // 클립보드 항목 선택 중이면 원본 앱에서 열기 (이미지 → 그림판, 텍스트 → 메모장)
         // LargeTypeWindow를 열면 포커스가 원본 앱에서 이탈해 붙여넣기가 실패하므로
         // 반드시 LargeTypeWindow보다 먼저 확인합니다.
-        if (_vm.SelectedItem?.Data is TortaRio.Services.ClipboardEntry cliboardEntry)
+        if (_vm.SelectedItem?.Data is TortaRio.Models.ClipboardEntry cliboardEntry)
         {
             try
             {

@@ -193,4 +193,21 @@ public static class PopupMenuHelper
             Margin = new Thickness(10, 8, 10, 4),
         };
     }
+
+    /// <summary>Adds an icon item to the panel; the hover colour comes from the current theme.</summary>
+    public static void AddItem(Panel panel, string icon, string text, Action onClick, Brush foreground,
+        Brush iconColor, Brush? textColor = null)
+        => panel.Children.Add(MenuItem(text, textColor ?? foreground,
+            ThemeResourceHelper.Brush("ItemHoverBackground", Brushes.Transparent), onClick, icon: icon, iconColor: iconColor));
+
+    /// <summary>Adds a separator line to the panel.</summary>
+    public static void AddSeparator(Panel panel) => panel.Children.Add(Separator());
+
+    /// <summary>Repaints the popup's frame with the owner's current theme brushes.</summary>
+    public static void ApplyTheme(Popup popup, FrameworkElement owner)
+    {
+        if (popup.Child is not Border frame) return;
+        frame.Background = ThemeResourceHelper.Background(owner);
+        frame.BorderBrush = ThemeResourceHelper.Border(owner);
+    }
 }

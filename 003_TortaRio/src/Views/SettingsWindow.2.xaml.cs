@@ -21,7 +21,6 @@ using TortaRio.Handlers;
 using TortaRio.Services;
 using TortaRio.Themes;
 using Microsoft.Win32;
-using AxColors = TortaRio.Themes.AxColors;
 using WpfButton = System.Windows.Controls.Button;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;

@@ -10,7 +10,6 @@ using TortaRio.Services.Agent;
 using TortaRio.Themes;
 using TortaRio.ViewModels;
 using TortaRio.SDK;
-using TortaRio.Controls;
 using Microsoft.Win32;
 
 namespace TortaRio.Views;

@@ -17,26 +17,14 @@ namespace TortaRio.Views;
 
 public partial class SettingsWindow : Window
 {
-    /// <summary>설정 창 ↔ 메인 창 핫키 충돌 방지.
-    /// true = 핫키 일시 정지, false = 재등록.</summary>
-    public Action<bool>? SuspendHotkeyCallback { get; set; }
 
-    private readonly SettingsViewModel _vm;
-    private readonly Action<string>    _previewCallback;
-    private readonly Action            _revertCallback;
-    private bool                       _saved;
-    private bool _notifyMoved;   // 알림 섹션 이동 완료 여부
-    private bool _toolCardsLoaded; // 카드 UI 최초 로드 완료 여부
 
-    /// <summary>사용 안 함으로 체크된 도구 이름 (disabled_tools 저장용)</summary>
-    private HashSet<string> _disabledTools = new(StringComparer.OrdinalIgnoreCase);
-
-    public SettingsWindow(SettingsViewModel vm, Action<string> previewCallback, Action revertCallback)
+    public SettingsWindow(SettingsViewModel vm, Action<string> previewCallback, Action onRevert)
     {
         InitializeComponent();
         _vm              = vm;
         _previewCallback = previewCallback;
-        _revertCallback  = revertCallback;
+        _revertCallback  = onRevert;
         DataContext      = vm;
 
         // 테마 미리보기: SelectedThemeKey 변경 시 실시간 적용
@@ -94,20 +82,5 @@ public partial class SettingsWindow : Window
         };
     }
 
-    /// <summary>Agent 차단 섹션을 Agent 패널에서 기타 패널로 이동합니다.</summary>
-    private void MoveBlockSectionToEtc()
-    {
-        if (AgentBlockSection == null || AgentEtcContent == null) return;
-
-        // 원래 부모에서 제거
-        if (AgentBlockSection.Parent is Panel parent)
-        {
-            parent.Children.Remove(AgentBlockSection);
-
-            // 기타 패널의 끝에 추가
-            AgentBlockSection.Margin = new Thickness(0, 0, 0, 16);
-            AgentEtcContent.Children.Add(AgentBlockSection);
-        }
-    }
 
 }

@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using TortaRio.Services;
+using TortaRio.Services.Agent;
 using TortaRio.ViewModels;
 using Microsoft.Win32;
 
@@ -46,28 +47,6 @@ public partial class SettingsWindow : Window
     // 비활성화된 도구 목록
     private HashSet<string> _disabledTools = new(StringComparer.OrdinalIgnoreCase);
 
-    public SettingsWindow(SettingsViewModel vm,
-        Action<string>? previewCallback,
-        Action? revertCallback)
-    {
-        // Must run before any named XAML element such as AgentBlockSection or AgentEtcContent is
-        // touched, since those fields are assigned here.
-        InitializeComponent();
-        _vm              = vm;
-        _previewCallback = previewCallback;
-        _revertCallback  = revertCallback;
-
-        // XAML bindings resolve against the view model from here on.
-        DataContext = vm;
-
-        // The lambda reads SelectedThemeKey when the event fires, not at construction, so each
-        // preview uses the key selected at that moment.
-        vm.ThemePreviewRequested += (_, _)    => _previewCallback?.Invoke(vm.SelectedThemeKey);
-        // Saving in the view model is what closes the window; this window does not close itself on
-        // save.
-        vm.SaveCompleted         += (_, _)    => CloseWithAnimation();
-        Loaded                   += OnLoaded;
-    }
 
     /// <summary>에이전트 차단 정책을 도구/스킬 탭에서 분리해 "기타" 섹션으로 이동합니다.</summary>
     private void MoveBlockSectionToEtc()
@@ -442,5 +421,48 @@ public partial class SettingsWindow : Window
         // childCount is the etc panel's child count after the cards are appended, passed by
         // reference so BuildSkillListSection can use it and advance it as its insertion position.
         BuildSkillListSection(ref childCount);
+    }
+
+    /// <summary>
+    /// Fills the Tools tab once with one switch per registered tool. A switch turned off puts the
+    /// tool's name in _disabledTools, which saving writes to the settings.
+    /// </summary>
+    private void LoadToolCards()
+    {
+        if (_toolCardsLoaded || AgentToolsContent == null) return;
+        _disabledTools = new HashSet<string>(_vm.Service.Settings.Llm.DisabledTools, StringComparer.OrdinalIgnoreCase);
+        using var registry = ToolRegistry.CreateDefault();
+        foreach (var tool in registry.All.OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            var name = tool.Name;
+            var chk = new CheckBox
+            {
+                Content = $"{name} — {tool.Description}",
+                IsChecked = !_disabledTools.Contains(name),
+                Margin = new Thickness(0, 3, 0, 3),
+            };
+            chk.SetResourceReference(ForegroundProperty, "PrimaryText");
+            chk.Checked += (_, _) => _disabledTools.Remove(name);
+            chk.Unchecked += (_, _) => _disabledTools.Add(name);
+            AgentToolsContent.Children.Add(chk);
+        }
+        _toolCardsLoaded = true;
+    }
+
+    /// <summary>The AI switch mirrors the state and the AI tab shows only while AI is on, fading in when animate is set.</summary>
+    private void ApplyAiEnabledState(bool enabled, bool animate)
+    {
+        if (AiEnabledToggle != null && AiEnabledToggle.IsChecked != enabled) AiEnabledToggle.IsChecked = enabled;
+        if (AgentSettingsTab == null) return;
+        AgentSettingsTab.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
+        if (enabled && animate)
+            AgentSettingsTab.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
+    }
+
+    /// <summary>The developer options below the developer-mode switch show only while developer mode is on.</summary>
+    private void UpdateDevModeContentVisibility()
+    {
+        if (DevModeContent != null)
+            DevModeContent.Visibility = _vm.DevMode ? Visibility.Visible : Visibility.Collapsed;
     }
 }

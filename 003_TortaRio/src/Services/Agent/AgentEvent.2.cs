@@ -30,6 +30,8 @@ public class AgentEvent
     public string? ToolInput { get; init; }
     /// <summary>현재 루프 반복 번호 (1-based) — Thinking 이벤트에서 사용.</summary>
     public int Iteration { get; init; }
+    /// <summary>이벤트가 속한 실행(run)의 ID.</summary>
+    public string RunId { get; init; } = "";
 }
 
 public enum AgentEventType
@@ -54,4 +56,19 @@ public enum AgentEventType
     StepCompleted,
     /// <summary>사용자 응답 대기 — 은은한 배경 애니메이션 활성화.</summary>
     WaitingForUser,
+    Planning,
+    StepStart,
+    StepDone,
+    SkillCall,
+    Decision,
+    PermissionRequest,
+    PermissionGranted,
+    PermissionDenied,
+    HookResult,
+    Paused,
+    Resumed,
+    StopRequested,
+    Running,
+    /// <summary>루프 종료 (Completed와 같은 값).</summary>
+    Complete = Completed,
 }

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TortaRio.Models;
@@ -167,6 +168,11 @@ public static class AgentHookRunner
             var output = stdOut.ToString().TrimEnd();
             var error = stdErr.ToString().TrimEnd();
 
+            // A hook that prints a JSON payload reports its "message" rather than the raw JSON.
+            if (exitCode == 0 && TryParseStructuredPayload(output, out _, out _, out _, out var payloadMessage)
+                && !string.IsNullOrEmpty(payloadMessage))
+                output = payloadMessage;
+
             return exitCode == 0
                 ? new(hook.Name, true, string.IsNullOrEmpty(output) ? "(정상 완료)" : output)
                 : new(hook.Name, false, $"종료 코드 {exitCode}: {(string.IsNullOrEmpty(error) ? output : error)}");
@@ -175,6 +181,77 @@ public static class AgentHookRunner
         {
             return new(hook.Name, false, $"훅 실행 예외: {ex.Message}");
         }
+    }
+
+    /// <summary>
+    /// 훅 출력이 JSON 객체이면 updatedInput, updatedPermissions(객체 또는 permissionUpdates 배열),
+    /// additionalContext(문자열, 배열 또는 message를 가진 객체), message를 읽습니다. JSON이 아니면 false.
+    /// </summary>
+    private static bool TryParseStructuredPayload(
+        string rawOutput,
+        out JsonElement? updatedInput,
+        out Dictionary<string, string>? updatedPermissions,
+        out string? additionalContext,
+        out string? message)
+    {
+        updatedInput = null;
+        updatedPermissions = null;
+        additionalContext = null;
+        message = null;
+
+        var text = rawOutput?.Trim() ?? "";
+        if (!text.StartsWith('{')) return false;
+        JsonElement root;
+        try
+        {
+            using var doc = JsonDocument.Parse(text);
+            root = doc.RootElement.Clone();
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+
+        if (root.TryGetProperty("updatedInput", out var input) && input.ValueKind == JsonValueKind.Object)
+            updatedInput = input;
+
+        if (root.TryGetProperty("updatedPermissions", out var perms) && perms.ValueKind == JsonValueKind.Object)
+        {
+            updatedPermissions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var p in perms.EnumerateObject())
+            {
+                var value = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()
+                    : p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("permission", out var pv) ? pv.GetString()
+                    : null;
+                if (!string.IsNullOrEmpty(value)) updatedPermissions[p.Name] = value;
+            }
+        }
+        if (root.TryGetProperty("permissionUpdates", out var updates) && updates.ValueKind == JsonValueKind.Array)
+        {
+            updatedPermissions ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var u in updates.EnumerateArray())
+            {
+                if (u.ValueKind != JsonValueKind.Object) continue;
+                var tool = u.TryGetProperty("tool", out var t) ? t.GetString() : null;
+                var value = u.TryGetProperty("permission", out var pv) ? pv.GetString() : null;
+                if (!string.IsNullOrEmpty(tool) && !string.IsNullOrEmpty(value)) updatedPermissions[tool] = value;
+            }
+        }
+
+        if (root.TryGetProperty("additionalContext", out var ctxEl))
+        {
+            additionalContext = ctxEl.ValueKind switch
+            {
+                JsonValueKind.String => ctxEl.GetString(),
+                JsonValueKind.Array => string.Join("\n", ctxEl.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetRawText())),
+                JsonValueKind.Object when ctxEl.TryGetProperty("message", out var m) => m.GetString(),
+                _ => null,
+            };
+        }
+
+        if (root.TryGetProperty("message", out var msg) && msg.ValueKind == JsonValueKind.String)
+            message = msg.GetString();
+        return true;
     }
 
     /// <summary>값이 maxLen을 초과하면 잘라서 반환.</summary>

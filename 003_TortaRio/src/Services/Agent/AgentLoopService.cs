@@ -12,7 +12,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Text.Json;
 using TortaRio.Models;
-using TortaRio.Services.Agent.Hooks;
 
 namespace TortaRio.Services.Agent;
 
@@ -21,7 +20,7 @@ namespace TortaRio.Services.Agent;
 /// 사용자 요청 → LLM 호출 → 도구 실행 → 결과 전달 → 반복 → 최종 응답.
 /// Code/Cowork/Chat 탭에서 범용 에이전트로 사용.
 /// </summary>
-public class AgentLoopService
+public partial class AgentLoopService
 {
     /// <summary>상수 정의</summary>
     private static class Defaults
@@ -187,6 +186,13 @@ public class AgentLoopService
     /// memory write then does nothing.
     /// </summary>
     private static App? CurrentApp => System.Windows.Application.Current as App;
+
+    /// <summary>
+    /// Kept out of the tool-call path's own body, so that path never names App (a WPF type) unless
+    /// memory is actually written.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static AgentMemoryService? CurrentMemoryService() => CurrentApp?.MemoryService;
 
     /// <summary>후속 검증 도구 호출에서 허용되는 읽기 전용 도구</summary>
     private static readonly HashSet<string> VerificationAllowedTools = new()
@@ -1431,7 +1437,7 @@ public class AgentLoopService
         return new AgentContext
         {
             Settings = _settings.Settings,
-            WorkFolder = llm.WorkFolder,
+            WorkFolder = llm.WorkFolder ?? "",
             Permission = llm.FilePermission,
             BlockedPaths = llm.BlockedPaths,
             BlockedExtensions = llm.BlockedExtensions,
@@ -1479,6 +1485,7 @@ public class AgentLoopService
             OutputTokens = outputTokens,
             ToolInput = toolInput,
             Iteration = iteration,
+            RunId = _sessionId ?? "",
         };
 
         // With a dispatcher, both the collection add and the event callback run on the UI thread,
@@ -1861,7 +1868,7 @@ public class AgentLoopService
                 {
                     // A repeated failure is stored as a correction in agent memory when the
                     // setting allows it. Errors here are only logged.
-                    var agentMemory = CurrentApp?.MemoryService;
+                    var agentMemory = CurrentMemoryService();
                     if (agentMemory != null && _settings.Settings.Llm.EnableAgentMemory)
                     {
                         agentMemory.Add("correction",
@@ -1953,7 +1960,7 @@ public class AgentLoopService
         {
             // Input is passed as raw JSON text and output is cut to 2048 characters. Failed hooks
             // become Error events but never block the tool.
-            var hookResults = await Hooks.AgentHookRunner.RunAsync(
+            var hookResults = await AgentHookRunner.RunAsync(
                 llm.AgentHooks, call.ToolName, phase,
                 call.ToolInput.ToString(),
                 result != null ? TruncateOutput(result.Output, 2048) : null,

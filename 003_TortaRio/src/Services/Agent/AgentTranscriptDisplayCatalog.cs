@@ -129,8 +129,8 @@ internal static class AgentTranscriptDisplayCatalog
             : null;
         var permissionPresentation = evt.Type switch
         {
-            AgentEventType.PermissionRequest => PermissionRequestPresentationCatalog.Resolve(evt.ToolName, isRequest: true),
-            AgentEventType.PermissionGranted => PermissionRequestPresentationCatalog.Resolve(evt.ToolName, isRequest: false),
+            AgentEventType.PermissionRequest => PermissionRequestPresentationCatalog.Resolve(evt.ToolName, pending: true),
+            AgentEventType.PermissionGranted => PermissionRequestPresentationCatalog.Resolve(evt.ToolName, pending: false),
             _ => null
         };
 

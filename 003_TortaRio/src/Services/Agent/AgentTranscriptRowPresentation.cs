@@ -6,5 +6,5 @@ internal sealed record AgentTranscriptRowPresentation(
     string Title,
     string Description,
     string GroupKey,
-    bool CanGroup,
-    bool Emphasize);
+    bool IsCollapsible,
+    bool IsExpandedByDefault);

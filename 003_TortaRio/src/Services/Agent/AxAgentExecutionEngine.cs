@@ -147,7 +147,8 @@ public sealed class AxAgentExecutionEngine
             if (session.CurrentConversation == null ||
                 string.Equals(session.CurrentConversation.Id, conversation.Id, StringComparison.Ordinal))
             {
-                session.AppendMessage(tab, message, storage, saveNow: false);
+                // No storage is handed on, so the message is added without saving it now.
+                session.AppendMessage(tab, message);
             }
             else
             {

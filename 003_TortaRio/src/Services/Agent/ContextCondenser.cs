@@ -156,7 +156,7 @@ public static class ContextCondenser
                 messages[i] = new ChatMessage
                 {
                     Role = msg.Role,
-                    Content = string.Concat(msg.Content.AsSpan(0, MaxToolResultChars), "\n\n...[이전 내용 축약됨 — 원본 ",
+                    Content = string.Concat(msg.Content[..MaxToolResultChars], "\n\n...[이전 내용 축약됨 — 원본 ",
                                          $"{msg.Content.Length:N0}", "자 중 ",
                                          $"{MaxToolResultChars:N0}", "자 유지]"),
                     Timestamp = msg.Timestamp

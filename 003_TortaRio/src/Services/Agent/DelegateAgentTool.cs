@@ -130,7 +130,7 @@ public class DelegateAgentTool : IAgentTool, IConditionalTool
 
             // worktree 정리
             if (worktree != null)
-                await _worktreeManager!.DisposeWorktreeAsync(worktree, keepChanges: false, ct);
+                await _worktreeManager!.DisposeWorktreeAsync(worktree, keepBranch: false, ct);
 
             return ToolResult.Ok($"[{agentType}] 완료:\n\n{result}");
         }
@@ -141,7 +141,7 @@ public class DelegateAgentTool : IAgentTool, IConditionalTool
             // one returned.
             if (worktree != null)
             {
-                try { await _worktreeManager!.DisposeWorktreeAsync(worktree, keepChanges: false, CancellationToken.None); }
+                try { await _worktreeManager!.DisposeWorktreeAsync(worktree, keepBranch: false, CancellationToken.None); }
                 catch (Exception) { /* 정리 실패는 무시 */ }
             }
             return ToolResult.Fail($"[{agentType}] 실행 실패: {ex.Message}");

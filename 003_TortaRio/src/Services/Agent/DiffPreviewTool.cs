@@ -93,7 +93,7 @@ public class DiffPreviewTool : IAgentTool
             await File.WriteAllTextAsync(path, newContent, ct);
 
             return ToolResult.Ok($"변경 사항이 적용되었습니다: {path}\n\n{sb}",
-                affectedPath: path);
+                filePath: path);
         }
         catch (Exception ex)
         {

@@ -87,8 +87,14 @@ public interface IAgentTool
 /// <summary>에이전트 실행 컨텍스트 — 도구 실행에 필요한 환경 정보.</summary>
 public class AgentContext
 {
+    public TortaRio.Models.AppSettings? Settings { get; init; }
+    public TortaRio.Models.LlmSettings? Llm => Settings?.Llm;
+
     /// <summary>Cowork 작업 폴더.</summary>
-    public string WorkFolder { get; init; } = "";
+    public string WorkFolder { get; set; } = "";
+
+    /// <summary>운영 모드 (internal / external) — AppSettings.OperationMode 와 같은 값.</summary>
+    public string OperationMode { get; init; } = "internal";
 
     /// <summary>기본 권한 레벨 (Ask, Auto, Deny).</summary>
     public string Permission { get; init; } = "Ask";

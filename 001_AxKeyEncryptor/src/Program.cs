@@ -1,0 +1,15 @@
+using System;
+using System.Windows.Forms;
+
+namespace AxKeyEncryptor;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}

@@ -1,0 +1,88 @@
+/*
+ * The registered-model editor of the settings: alias, model name, endpoint, API key and the
+ * authentication type, with the Cp4d URL, user and password used by the "cp4d" type. OK closes
+ * with DialogResult true once alias and model name are filled in.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace TortaRio.Views;
+
+public sealed class ModelRegistrationDialog : Window
+{
+    private readonly TextBox _alias, _model, _endpoint, _cp4dUrl, _cp4dUser;
+    private readonly PasswordBox _apiKey, _cp4dPassword;
+    private readonly ComboBox _authType;
+
+    public string ModelAlias => _alias.Text.Trim();
+    public string ModelName => _model.Text.Trim();
+    public string Endpoint => _endpoint.Text.Trim();
+    public string ApiKey => _apiKey.Password;
+    public string AuthType => (_authType.SelectedItem as string) ?? "bearer";
+    public string Cp4dUrl => _cp4dUrl.Text.Trim();
+    public string Cp4dUsername => _cp4dUser.Text.Trim();
+    public string Cp4dPassword => _cp4dPassword.Password;
+
+    public ModelRegistrationDialog(string service, string alias, string modelName, string endpoint, string apiKey,
+        string authType, string cp4dUrl, string cp4dUsername, string cp4dPassword)
+    {
+        Title = $"모델 등록 — {service}";
+        Width = 440;
+        SizeToContent = SizeToContent.Height;
+        ResizeMode = ResizeMode.NoResize;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        SetResourceReference(BackgroundProperty, "LauncherBackground");
+
+        var form = new StackPanel { Margin = new Thickness(18) };
+        _alias = Field(form, "별칭", alias);
+        _model = Field(form, "모델 이름", modelName);
+        _endpoint = Field(form, "엔드포인트 (비우면 서비스 기본값)", endpoint);
+        _apiKey = Secret(form, "API 키", apiKey);
+        Label(form, "인증 방식");
+        _authType = new ComboBox { ItemsSource = new[] { "bearer", "cp4d" }, SelectedItem = authType == "cp4d" ? "cp4d" : "bearer", Margin = new Thickness(0, 0, 0, 8) };
+        form.Children.Add(_authType);
+        _cp4dUrl = Field(form, "Cp4d URL", cp4dUrl);
+        _cp4dUser = Field(form, "Cp4d 사용자", cp4dUsername);
+        _cp4dPassword = Secret(form, "Cp4d 비밀번호", cp4dPassword);
+
+        var ok = new Button { Content = "확인", Width = 80, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
+        var cancel = new Button { Content = "취소", Width = 80, IsCancel = true };
+        ok.Click += (_, _) =>
+        {
+            if (ModelAlias.Length == 0 || ModelName.Length == 0)
+            {
+                CustomMessageBox.Show("별칭과 모델 이름을 입력하세요.", "모델 등록", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            DialogResult = true;
+        };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
+        buttons.Children.Add(ok);
+        buttons.Children.Add(cancel);
+        form.Children.Add(buttons);
+        Content = form;
+    }
+
+    private static void Label(Panel form, string text)
+    {
+        var t = new TextBlock { Text = text, Margin = new Thickness(0, 0, 0, 3) };
+        t.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryText");
+        form.Children.Add(t);
+    }
+
+    private static TextBox Field(Panel form, string label, string value)
+    {
+        Label(form, label);
+        var box = new TextBox { Text = value, Margin = new Thickness(0, 0, 0, 8) };
+        form.Children.Add(box);
+        return box;
+    }
+
+    private static PasswordBox Secret(Panel form, string label, string value)
+    {
+        Label(form, label);
+        var box = new PasswordBox { Password = value, Margin = new Thickness(0, 0, 0, 8) };
+        form.Children.Add(box);
+        return box;
+    }
+}

@@ -1,0 +1,74 @@
+/*
+ * The work-time reminder: a small topmost card with a quote and today's usage time. It opens in
+ * the screen corner that the reminder settings name and closes itself after their display time,
+ * or on a click.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using TortaRio.Services;
+
+namespace TortaRio.Views;
+
+public sealed class ReminderPopupWindow : Window
+{
+    public ReminderPopupWindow(string text, string author, TimeSpan usage, SettingsService settings)
+    {
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Topmost = true;
+        ShowActivated = false;
+        Width = 340;
+        SizeToContent = SizeToContent.Height;
+
+        var stack = new StackPanel();
+        stack.Children.Add(Line($"⏰ 오늘 사용 시간 {(int)usage.TotalHours}시간 {usage.Minutes}분", 12, "SecondaryText"));
+        var quote = Line(text, 14, "PrimaryText");
+        quote.Margin = new Thickness(0, 8, 0, 4);
+        stack.Children.Add(quote);
+        if (!string.IsNullOrWhiteSpace(author))
+        {
+            var by = Line("— " + author, 12, "SecondaryText");
+            by.HorizontalAlignment = HorizontalAlignment.Right;
+            stack.Children.Add(by);
+        }
+        var card = new Border
+        {
+            CornerRadius = new CornerRadius(12),
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(16, 12, 16, 12),
+            Child = stack,
+            Cursor = Cursors.Hand,
+        };
+        card.SetResourceReference(Border.BackgroundProperty, "LauncherBackground");
+        card.SetResourceReference(Border.BorderBrushProperty, "BorderColor");
+        Content = card;
+        MouseLeftButtonUp += (_, _) => Close();
+
+        var corner = settings.Settings.Reminder.Corner ?? "bottom-right";
+        Loaded += (_, _) =>
+        {
+            var area = SystemParameters.WorkArea;
+            const double margin = 16;
+            Left = corner.EndsWith("left") ? area.Left + margin : area.Right - ActualWidth - margin;
+            Top = corner.StartsWith("top") ? area.Top + margin : area.Bottom - ActualHeight - margin;
+        };
+
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(1, settings.Settings.Reminder.DisplaySeconds)) };
+        timer.Tick += (_, _) => { timer.Stop(); Close(); };
+        Loaded += (_, _) => timer.Start();
+        Closed += (_, _) => timer.Stop();
+    }
+
+    private static TextBlock Line(string text, double size, string brushKey)
+    {
+        var t = new TextBlock { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap };
+        t.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
+        return t;
+    }
+}

@@ -1,0 +1,85 @@
+/*
+ * Runs the MCP and LSP clients against real servers from the registries, through the tools that
+ * the agent calls: @modelcontextprotocol/server-filesystem over stdio (npm, on PATH as
+ * mcp-server-filesystem) and clangd (Debian) for a small C file. .ci/run installs both.
+ */
+using System.Text.Json;
+using FluentAssertions;
+using TortaRio.Models;
+using TortaRio.Services;
+using TortaRio.Services.Agent;
+using Xunit;
+
+namespace TortaRio.Tests.Services.Agent;
+
+public sealed class McpLspClientTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("tortario-mcp-lsp-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
+
+    [Fact]
+    public async Task McpClient_ListsAndCallsFilesystemServerTools()
+    {
+        var file = Path.Combine(_dir, "hello.txt");
+        await File.WriteAllTextAsync(file, "hello from mcp");
+        using var client = new McpClientService(new McpServerEntry
+        {
+            Name = "fs", Command = "mcp-server-filesystem", Args = [_dir],
+        });
+
+        (await client.ConnectAsync()).Should().BeTrue(client.LastError);
+        var def = client.Tools.Single(t => t.Name == "read_text_file");
+        def.ServerName.Should().Be("fs");
+        def.Parameters["path"].Required.Should().BeTrue();
+
+        var tool = new McpTool(client, def);
+        tool.Name.Should().Be("mcp_fs_read_text_file");
+        var ok = await tool.ExecuteAsync(Json($$"""{"path":{{JsonSerializer.Serialize(file)}}}"""), new AgentContext());
+        ok.Success.Should().BeTrue();
+        ok.Output.Should().Contain("hello from mcp");
+
+        // A path outside the allowed folder comes back as a tool error (isError), not as text.
+        var denied = await tool.ExecuteAsync(Json("""{"path":"/etc/hostname"}"""), new AgentContext());
+        denied.Success.Should().BeFalse();
+
+        // The server declares no resources capability: the list is empty instead of a protocol error.
+        var list = await new McpListResourcesTool(() => [client]).ExecuteAsync(Json("{}"), new AgentContext());
+        list.Output.Should().Contain("[fs] 0개 리소스");
+    }
+
+    [Fact]
+    public async Task McpClient_ConnectFailsForMissingCommand()
+    {
+        using var client = new McpClientService(new McpServerEntry { Name = "none", Command = "no-such-mcp-server-xyz" });
+        (await client.ConnectAsync()).Should().BeFalse();
+        var result = await new McpTool(client, new McpToolDefinition { ServerName = "none", Name = "x" })
+            .ExecuteAsync(Json("{}"), new AgentContext());
+        result.Success.Should().BeFalse();
+    }
+
+    [Fact]
+    public async Task LspTool_FindsDefinitionReferencesAndSymbolsThroughClangd()
+    {
+        var file = Path.Combine(_dir, "m.c");
+        await File.WriteAllTextAsync(file, "int add(int a, int b) { return a + b; }\nint main(void) { return add(1, 2); }\n");
+        using var tool = new LspTool();
+        var context = new AgentContext { WorkFolder = _dir };
+        var path = JsonSerializer.Serialize(file);
+
+        var def = await tool.ExecuteAsync(Json($$"""{"action":"goto_definition","file_path":{{path}},"line":1,"character":25}"""), context);
+        def.Success.Should().BeTrue(def.Output);
+        def.Output.Should().Contain("m.c:1:5").And.Contain(">>>    1: int add");
+
+        var refs = await tool.ExecuteAsync(Json($$"""{"action":"find_references","file_path":{{path}},"line":0,"character":4}"""), context);
+        refs.Output.Should().Contain("총 2개 참조").And.Contain("m.c:2:25");
+
+        var symbols = await tool.ExecuteAsync(Json($$"""{"action":"symbols","file_path":{{path}}}"""), context);
+        symbols.Output.Should().Contain("[Function] add").And.Contain("[Function] main");
+    }
+}
