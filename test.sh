@@ -13,7 +13,7 @@ dotnet test 006_TortaRioTests/TortaRio.Tests.csproj -f net10.0 --no-build -nolog
 net10=${PIPESTATUS[0]}
 
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-xvfb-run -a mono "$runner" 006_TortaRioTests/bin/Debug/net48/TortaRio.Tests.dll -noshadow 2>&1 | tee "$log/mono.txt"
+xvfb-run -a mono "$runner" 006_TortaRioTests/bin/Debug/net48/TortaRio.Tests.dll -noshadow -parallel none 2>&1 | tee "$log/mono.txt"
 mono=${PIPESTATUS[0]}
 
 num() { grep -oE "$1" "$2" | grep -oE '[0-9]+' | awk '{s+=$1} END {print s+0}'; }

@@ -18,10 +18,10 @@ public class AppSettings
     /// <summary>임시 파일·로그 정리 주기 (일).</summary>
     public int CleanupPeriodDays { get; set; } = 30;
 
-    /// <summary>AI 기능 사용 여부.</summary>
-    public bool AiEnabled { get; set; } = true;
+    /// <summary>AI 기능 사용 여부. 켜려면 설정 창에서 비밀번호 확인을 거칩니다.</summary>
+    public bool AiEnabled { get; set; }
 
-    /// <summary>사내 모드 (외부 호스트 차단).</summary>
+    /// <summary>사내 모드 (외부 호스트 차단). 끄려면 비밀번호 확인을 거칩니다.</summary>
     public bool InternalModeEnabled { get; set; } = true;
 
     /// <summary>운영 모드 (internal / external).</summary>

@@ -8,6 +8,8 @@ public class ChatConversation
     public DateTime CreatedAt { get; set; } = DateTime.Now;
     public DateTime UpdatedAt { get; set; } = DateTime.Now;
     public bool Pinned { get; set; }
+    /// <summary>대화 목록에서 사용자가 옮긴 순서.</summary>
+    public int PinOrder { get; set; }
     public string Category { get; set; } = "일반";
     public string Tab { get; set; } = "Chat";
     public string SystemCommand { get; set; } = "";

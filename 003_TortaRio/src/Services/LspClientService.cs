@@ -2,8 +2,9 @@
  * JSON-RPC 2.0 client for one language server over stdio, with the Content-Length framing that
  * LSP uses. StartAsync starts the server that serves the language (clangd, typescript-language-
  * server, pylsp, csharp-ls, jdtls) and runs initialize/initialized with the work folder as root.
- * Each query opens the file once (textDocument/didOpen) and asks for definition, references or
- * document symbols; answers come back as LspLocation / LspWorkspaceSymbol.
+ * Each query opens the file once (textDocument/didOpen), resends it when it has changed on disk
+ * (didChange), and asks for definition, references or document symbols; answers come back as
+ * LspLocation / LspWorkspaceSymbol.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -36,7 +37,8 @@ public class LspClientService : IDisposable
 
     private readonly string _language;
     private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> _pending = new();
-    private readonly HashSet<string> _opened = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>열린 문서 → (마지막으로 보낸 수정 시각, 버전).</summary>
+    private readonly Dictionary<string, (DateTime WriteTime, int Version)> _opened = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private Process? _process;
     private int _nextId;
@@ -156,10 +158,23 @@ public class LspClientService : IDisposable
         return await RequestAsync(method, p, ct);
     }
 
+    /// <summary>처음이면 didOpen, 파일이 그 뒤 바뀌었으면 didChange 로 전체 내용을 다시 보낸다.</summary>
     private async Task EnsureOpenAsync(string filePath, CancellationToken ct)
     {
         var full = Path.GetFullPath(filePath);
-        if (!_opened.Add(full)) return;
+        var writeTime = File.GetLastWriteTimeUtc(full);
+        if (_opened.TryGetValue(full, out var open))
+        {
+            if (open.WriteTime == writeTime) return;
+            _opened[full] = (writeTime, open.Version + 1);
+            await NotifyAsync("textDocument/didChange", new JsonObject
+            {
+                ["textDocument"] = new JsonObject { ["uri"] = ToUri(full), ["version"] = open.Version + 1 },
+                ["contentChanges"] = new JsonArray(new JsonObject { ["text"] = await File.ReadAllTextAsync(full, ct) }),
+            }, ct);
+            return;
+        }
+        _opened[full] = (writeTime, 1);
         var ext = Path.GetExtension(full).ToLowerInvariant();
         var languageId = _language switch
         {

@@ -32,6 +32,7 @@ public sealed class Launcher
         var context = new ContextManager(settings);
         var clipboardHistory = new ClipboardHistoryService(settings);
         var llm = new LlmService(settings);
+        var templateService = new SnippetTemplateService(settings, llm);
         foreach (var handler in new IActionHandler[]
         {
             new CalculatorHandler(),
@@ -79,6 +80,7 @@ public sealed class Launcher
             new EverythingHandler(),
             new HelpHandler(settings),
             new QuickLinkHandler(settings),
+            new AiSnippetHandler(settings, templateService),
             new AbbrHandler(),
             new AgeHandler(),
             new ApHandler(),
@@ -274,6 +276,13 @@ public class HandlerCommandTests
     {
         L.Settings.Settings.Snippets.Add(new SnippetEntry { Key = "sig", Name = "서명", Content = "{{date}} 홍길동" });
         (await L.Ask(";sig")).Should().Contain(i => i.Title.Contains("서명"));
+    }
+
+    [Fact]
+    public async Task Ai_snippet_offers_the_template_of_its_keyword()
+    {
+        L.Settings.Settings.AiSnippetTemplates.Add(new AiSnippetTemplate { Keyword = "mail", Name = "메일 초안", Prompt = "{input} 메일" });
+        (await L.Ask("ai mail 회의 일정")).Should().Contain(i => i.Title.Contains("메일 초안") && i.Subtitle.Contains("회의 일정"));
     }
 
     [Fact]

@@ -2,7 +2,8 @@
  * Drives SettingsService against its real settings.dat: values set in every area that the
  * settings window edits come back from a fresh Load, a legacy plaintext settings.json is migrated
  * to 1.2 and replaced by settings.dat, and an unreadable settings.dat is kept as .bak while Load
- * falls back to defaults. Any settings files present before a test are restored afterwards.
+ * falls back to defaults. Any settings files present before a test are restored afterwards, and
+ * the tests run apart from the parallel ones, which load the same file.
  */
 using System.IO;
 using TortaRio.Models;
@@ -12,6 +13,8 @@ using Xunit;
 
 namespace TortaRio.Tests.Services;
 
+[CollectionDefinition(nameof(SettingsStorageTests), DisableParallelization = true)]
+[Collection(nameof(SettingsStorageTests))]
 public sealed class SettingsStorageTests : IDisposable
 {
     private static readonly string DatPath = SettingsService.SettingsPath;

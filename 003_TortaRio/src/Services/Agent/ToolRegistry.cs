@@ -3,8 +3,9 @@
  * the earlier tool. CreateDefault builds the standard set, including a background agent service
  * that a delegate tool receives. Callers read either the whole set or a filtered view.
  * GetActiveTools drops names on a disabled list, and the overload that takes an environment also
- * drops conditional tools that report themselves disabled. Dispose disposes every tool that
- * implements IDisposable and empties the map.
+ * drops conditional tools that report themselves disabled. ConnectMcpServersAsync connects the
+ * enabled MCP servers and registers each of their tools as an McpTool. Dispose disposes every tool
+ * that implements IDisposable, closes the MCP connections and empties the map.
  */
 using System.Linq;
 
@@ -78,11 +79,39 @@ public class ToolRegistry : IDisposable
             .AsReadOnly();
     }
 
+    /// <summary>연결된 MCP 서버 클라이언트 (ConnectMcpServersAsync 가 채움).</summary>
+    private readonly List<McpClientService> _mcpClients = new();
+
+    /// <summary>
+    /// 활성화된 MCP 서버마다 연결하고, 서버가 알려준 도구를 McpTool 로 등록합니다.
+    /// 연결에 실패한 서버는 건너뜁니다. 반환값은 연결된 서버 수.
+    /// </summary>
+    public async Task<int> ConnectMcpServersAsync(IEnumerable<TortaRio.Models.McpServerEntry> servers, CancellationToken ct = default)
+    {
+        var connected = 0;
+        foreach (var server in servers.Where(s => s.Enabled))
+        {
+            var client = new McpClientService(server);
+            if (!await client.ConnectAsync(ct))
+            {
+                client.Dispose();
+                continue;
+            }
+            _mcpClients.Add(client);
+            foreach (var def in client.Tools)
+                Register(new McpTool(client, def));
+            connected++;
+        }
+        return connected;
+    }
+
     public void Dispose()
     {
         // Tools that don't implement IDisposable are left alone.
         foreach (var tool in _tools.Values)
             if (tool is IDisposable d) d.Dispose();
+        foreach (var client in _mcpClients) client.Dispose();
+        _mcpClients.Clear();
         // Clearing afterwards keeps disposed tools from being returned by Get or All.
         _tools.Clear();
     }
@@ -156,6 +185,25 @@ public class ToolRegistry : IDisposable
         registry.Register(new DiffPreviewTool());
         registry.Register(new CheckpointTool());
         registry.Register(new PlaybookTool());
+        registry.Register(new TodoWriteTool());
+        registry.Register(new TaskCreateTool());
+        registry.Register(new TaskGetTool());
+        registry.Register(new TaskListTool());
+        registry.Register(new TaskUpdateTool());
+        registry.Register(new TaskOutputTool());
+        registry.Register(new TaskStopTool());
+        registry.Register(new TeamCreateTool());
+        registry.Register(new TeamDeleteTool());
+        registry.Register(new CronCreateTool());
+        registry.Register(new CronListTool());
+        registry.Register(new CronDeleteTool());
+        registry.Register(new EnterPlanModeTool());
+        registry.Register(new ExitPlanModeTool());
+        registry.Register(new EnterWorktreeTool());
+        registry.Register(new ExitWorktreeTool());
+        registry.Register(new McpListResourcesTool(() => registry._mcpClients));
+        registry.Register(new McpReadResourceTool(() => registry._mcpClients));
+        registry.Register(new ToolSearchTool(() => registry.All));
         // One repository instance goes to both the background service and the delegate tool, so
         // both work on the same object.
         var agentTypeMemory = new AgentTypeMemoryRepository();

@@ -81,5 +81,11 @@ public sealed class McpLspClientTests : IDisposable
 
         var symbols = await tool.ExecuteAsync(Json($$"""{"action":"symbols","file_path":{{path}}}"""), context);
         symbols.Output.Should().Contain("[Function] add").And.Contain("[Function] main");
+
+        // An edit on disk after the file was opened reaches the server (didChange).
+        await File.WriteAllTextAsync(file, "int sub(int a, int b) { return a - b; }\n");
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(5));
+        var changed = await tool.ExecuteAsync(Json($$"""{"action":"symbols","file_path":{{path}}}"""), context);
+        changed.Output.Should().Contain("[Function] sub").And.NotContain("[Function] add");
     }
 }

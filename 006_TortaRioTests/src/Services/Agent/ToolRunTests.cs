@@ -1,0 +1,211 @@
+/*
+ * Runs each tool that ToolRegistry.CreateDefault registers once, on a small input of its own kind,
+ * in a throwaway work folder with Auto permission. (ToolRegistry itself comes into the build with
+ * App, which MemoryTool and SkillManagerTool read, so the tools are built here as it builds them.) Tools that need Windows (cmd.exe, the
+ * clipboard, toasts, the shell), a window, the network or a language model are left out here;
+ * lsp, mcp and the task/team/cron/plan/worktree tools have their own tests.
+ */
+using System.Text.Json;
+using FluentAssertions;
+using TortaRio.Services.Agent;
+using Xunit;
+
+namespace TortaRio.Tests.Services.Agent;
+
+public sealed class ToolRunTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("tortario-tools-").FullName;
+    private readonly Dictionary<string, IAgentTool> _tools = new IAgentTool[]
+    {
+        new FileReadTool(), new FileWriteTool(), new FileEditTool(), new GlobTool(), new GrepTool(), new FolderMapTool(),
+        new DocumentReaderTool(), new ExcelSkill(), new DocxSkill(), new CsvSkill(), new MarkdownSkill(), new HtmlSkill(),
+        new ChartSkill(), new BatchSkill(), new PptxSkill(), new DocumentPlannerTool(), new DocumentAssemblerTool(),
+        new DocumentReviewTool(), new FormatConvertTool(), new DevEnvDetectTool(), new BuildRunTool(), new GitTool(),
+        new SubAgentTool(), new WaitAgentsTool(), new TestLoopTool(), new CodeReviewTool(), new ProjectRuleTool(),
+        new JsonTool(), new RegexTool(), new DiffTool(), new EnvTool(), new ZipTool(), new HttpTool(), new SqlTool(),
+        new Base64Tool(), new HashTool(), new DateTimeTool(), new SnippetRunnerTool(), new DataPivotTool(),
+        new TemplateRenderTool(), new TextSummarizeTool(), new FileWatchTool(), new ImageAnalyzeTool(), new FileManageTool(),
+        new FileInfoTool(), new MultiReadTool(), new UserAskTool(), new MathTool(), new XmlTool(), new EncodingTool(),
+        new TaskTrackerTool(), new SuggestActionsTool(), new DiffPreviewTool(), new CheckpointTool(), new PlaybookTool(),
+    }.ToDictionary(t => t.Name);
+
+    public ToolRunTests()
+    {
+        _tools["tool_search"] = new ToolSearchTool(() => _tools.Values);
+        File.WriteAllText(Path.Combine(_dir, "a.txt"), "hello world\nsecond line\n");
+        File.WriteAllText(Path.Combine(_dir, "data.csv"), "team,score\nred,3\nblue,5\nred,4\n");
+        File.WriteAllText(Path.Combine(_dir, "doc.md"), "# Title\n\n## Intro\n\nSome text here.\n");
+        File.WriteAllBytes(Path.Combine(_dir, "empty.db"), []);
+        File.WriteAllText(Path.Combine(_dir, "Makefile"), "test:\n\techo ok\n");
+        // A 1x1 PNG.
+        File.WriteAllBytes(Path.Combine(_dir, "dot.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+    }
+
+    public void Dispose()
+    {
+        foreach (var tool in _tools.Values.OfType<IDisposable>()) tool.Dispose();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private AgentContext Context() => new()
+    {
+        WorkFolder = _dir,
+        Permission = "Auto",
+        UserAskCallback = (_, _, _) => Task.FromResult("yes"),
+    };
+
+    public static TheoryData<string, string, string> Cases => new()
+    {
+        { "file_read", """{"path":"a.txt"}""", "hello world" },
+        { "file_write", """{"path":"new.txt","content":"written"}""", "new.txt" },
+        { "file_edit", """{"path":"a.txt","start_line":2,"new_text":"LINE TWO"}""", "1줄을 1줄로" },
+        { "glob", """{"pattern":"**/*.md"}""", "doc.md" },
+        { "grep", """{"pattern":"hel+o"}""", "a.txt" },
+        { "folder_map", """{"depth":1}""", "data.csv" },
+        { "file_info", """{"path":"a.txt"}""", "줄 수: 2" },
+        { "multi_read", """{"paths":["a.txt","doc.md"]}""", "Some text here." },
+        { "file_manage", """{"action":"mkdir","path":"made"}""", "made" },
+        { "document_read", """{"path":"doc.md"}""", "Some text here." },
+        { "document_review", """{"path":"doc.md"}""", "doc.md" },
+        { "document_plan", """{"topic":"quarterly report"}""", "quarterly report" },
+        { "document_assemble", """{"path":"r.html","title":"R","sections":[{"heading":"H1","content":"body text"}]}""", "r.html" },
+        { "format_convert", """{"source_path":"doc.md","target_format":"html"}""", "doc.html" },
+        { "excel_create", """{"path":"t.xlsx","headers":["a","b"],"rows":[["1","2"]]}""", "t.xlsx" },
+        { "docx_create", """{"path":"t.docx","title":"T","sections":[{"heading":"H","body":"text"}]}""", "t.docx" },
+        { "pptx_create", """{"path":"t.pptx","title":"Deck","slides":[{"title":"S1","content":"point"}]}""", "t.pptx" },
+        { "csv_create", """{"path":"t.csv","headers":["a"],"rows":[["1"]]}""", "t.csv" },
+        { "markdown_create", """{"path":"t.md","content":"# T"}""", "t.md" },
+        { "html_create", """{"path":"t.html","title":"T","body":"<p>x</p>"}""", "t.html" },
+        { "chart_create", """{"path":"c.html","title":"C","charts":[{"type":"bar","title":"B","labels":["a","b"],"datasets":[{"name":"s","values":[1,2]}]}]}""", "c.html" },
+        { "script_create", """{"path":"s.bat","content":"echo hi"}""", "s.bat" },
+        { "data_pivot", """{"source_path":"data.csv","group_by":["team"]}""", "red" },
+        { "template_render", """{"template_text":"Hi {{name}}","variables":{"name":"Kim"}}""", "Hi Kim" },
+        { "text_summarize", """{"text":"Cats sleep a lot. Dogs bark at cats. Birds sing. Cats and dogs play.","sentences":1}""", "요약 (1/4" },
+        { "json_tool", """{"action":"keys","json":"{\"alpha\":1}"}""", "alpha" },
+        { "regex_tool", """{"action":"extract","pattern":"\\d+","text":"a12b34"}""", "12" },
+        { "xml_tool", """{"action":"to_json","xml":"<a><b>1</b></a>"}""", "\"b\"" },
+        { "diff_tool", """{"mode":"text","left":"a\nb","right":"a\nc"}""", "+c" },
+        { "diff_preview", """{"path":"a.txt","new_content":"hello there\n"}""", "hello there" },
+        { "base64_tool", """{"action":"b64encode","text":"hi"}""", "aGk=" },
+        { "hash_tool", """{"mode":"text","input":"abc","algorithm":"sha256"}""", "ba7816bf" },
+        { "datetime_tool", """{"action":"diff","date":"2024-01-01","date2":"2024-01-31"}""", "30" },
+        { "math_eval", """{"expression":"2*(3+4)"}""", "14" },
+        { "encoding_tool", """{"action":"detect","path":"a.txt"}""", "utf-8" },
+        { "env_tool", """{"action":"get","name":"PATH"}""", "PATH=" },
+        { "sql_tool", """{"path":"empty.db","query":"SELECT 1+1 AS two"}""", "| 2 |" },
+        { "zip_tool", """{"action":"compress","zip_path":"a.zip","source_path":"a.txt"}""", "a.zip" },
+        { "snippet_runner", """{"language":"python","code":"print(6*7)"}""", "42" },
+        { "test_loop", """{"command":"python3 -c print(1)"}""", "테스트 통과" },
+        { "git_tool", """{"action":"status"}""", "[git status]" },
+        { "code_review", """{"action":"file_review","target":"a.txt"}""", "Code Review Report" },
+        { "dev_env_detect", """{}""", "개발 환경 감지 보고서" },
+        { "build_run", """{"action":"detect"}""", "Make" },
+        { "file_watch", """{"path":"."}""", "파일 변경 감지" },
+        { "project_rules", """{"action":"append","content":"- keep tests green"}""", "AX.md" },
+        { "task_tracker", """{"action":"add","title":"check it"}""", "check it" },
+        { "suggest_actions", """{"actions":[{"label":"Run tests","command":"test_loop"}]}""", "Run tests" },
+        { "checkpoint", """{"action":"create","name":"before-edit"}""", "before-edit" },
+        { "playbook", """{"action":"save","name":"release","description":"ship it","steps":["build","test"]}""", "release" },
+        { "tool_search", """{"query":"zip"}""", "zip_tool" },
+        { "image_analyze", """{"image_path":"dot.png"}""", "IMAGE_BASE64" },
+        { "user_ask", """{"question":"Proceed?","options":["yes","no"]}""", "사용자 응답: yes" },
+    };
+
+    [Theory]
+    [MemberData(nameof(Cases))]
+    public async Task RegisteredTool_RunsOnSmallInput(string name, string args, string expected)
+    {
+        var result = await _tools[name].ExecuteAsync(JsonDocument.Parse(args).RootElement, Context(), CancellationToken.None);
+        if (name is not ("git_tool"))
+            result.Success.Should().BeTrue(result.Output);
+        result.Output.Should().Contain(expected);
+        if (result.FilePath != null)
+            Path.Exists(result.FilePath).Should().BeTrue(result.FilePath);
+    }
+
+    private IAgentTool Get(string name) => _tools[name];
+
+    private static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
+
+    [Fact]
+    public async Task SpawnAgent_RunsThroughTheHandedInRunner_AndWaitAgentsCollects()
+    {
+        var spawn = (SubAgentTool)Get("spawn_agent")!;
+        var wait = Get("wait_agents")!;
+        (await spawn.ExecuteAsync(Json("""{"task":"t"}"""), Context())).Success.Should().BeFalse("no runner is connected yet");
+
+        spawn.SetSubAgentRunner((type, task, folder, _) => Task.FromResult($"{type}:{task}@{folder}"));
+        var started = await spawn.ExecuteAsync(Json("""{"task":"count files","agent_type":"researcher"}"""), Context());
+        started.Success.Should().BeTrue(started.Output);
+
+        var collected = await wait.ExecuteAsync(Json("{}"), Context(), CancellationToken.None);
+        collected.Output.Should().Contain($"researcher:count files@{_dir}");
+        (await wait.ExecuteAsync(Json("{}"), Context(), CancellationToken.None)).Success.Should().BeFalse("collected agents are removed");
+    }
+
+    [Fact]
+    public async Task TestLoop_FailingRun_EndsWithAutoFixMarker()
+    {
+        var result = await Get("test_loop")!.ExecuteAsync(
+            Json("""{"command":"python3 -c raise(SystemExit(3))"}"""), Context(), CancellationToken.None);
+        result.Output.Should().Contain("exit 3").And.Contain("[AUTO_FIX:");
+    }
+
+    [Fact]
+    public async Task FileEdit_RejectsBadRangeAndDeniedPermission_LeavingFileUnchanged()
+    {
+        var edit = Get("file_edit")!;
+        var path = Path.Combine(_dir, "a.txt");
+        var before = File.ReadAllText(path);
+
+        (await edit.ExecuteAsync(Json("""{"path":"a.txt","start_line":5,"new_text":"x"}"""), Context(), CancellationToken.None))
+            .Success.Should().BeFalse();
+        var denied = new AgentContext { WorkFolder = _dir, Permission = "Deny" };
+        (await edit.ExecuteAsync(Json("""{"path":"a.txt","start_line":1,"new_text":"x"}"""), denied, CancellationToken.None))
+            .Success.Should().BeFalse();
+        File.ReadAllText(path).Should().Be(before);
+
+        // Inserting (end_line = start_line - 1) keeps every old line.
+        await edit.ExecuteAsync(Json("""{"path":"a.txt","start_line":2,"end_line":1,"new_text":"inserted"}"""), Context(), CancellationToken.None);
+        File.ReadAllText(path).Should().Be("hello world\ninserted\nsecond line\n");
+    }
+
+    [Fact]
+    public async Task SqlTool_ChangingStatementNeedsWritePermission()
+    {
+        var ask = new AgentContext { WorkFolder = _dir, Permission = "Ask" };
+        var sql = Get("sql_tool")!;
+        (await sql.ExecuteAsync(Json("""{"path":"empty.db","query":"CREATE TABLE t(x)"}"""), ask, CancellationToken.None))
+            .Success.Should().BeFalse();
+        (await sql.ExecuteAsync(Json("""{"path":"empty.db","query":"SELECT count(*) AS n FROM sqlite_master"}"""), ask, CancellationToken.None))
+            .Output.Should().Contain("| 0 |");
+    }
+
+    [Fact]
+    public async Task HttpTool_CallsServerOnThisMachine_AndRefusesOtherHosts()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://localhost:{port}/");
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync("{\"ok\":true}"u8.ToArray());
+            ctx.Response.Close();
+        });
+
+        var http = Get("http_tool")!;
+        var result = await http.ExecuteAsync(Json($$"""{"method":"GET","url":"http://localhost:{{port}}/ping"}"""), Context(), CancellationToken.None);
+        await serve;
+        result.Output.Should().Contain("HTTP 200").And.Contain("\"ok\": true");
+
+        (await http.ExecuteAsync(Json("""{"method":"GET","url":"http://example.com/"}"""), Context(), CancellationToken.None))
+            .Output.Should().Contain("보안 제한");
+    }
+}
