@@ -2,8 +2,8 @@
  * The app's encryption, also compiled into AxKeyEncryptor (001), which links this file, so that a
  * value the tool encrypts is read by the app. The portable scheme is AES-256-CBC under one app-wide
  * key derived by PBKDF2 (SHA-256, 100,000 iterations), the same on every PC; its text is
- * Base64(IV + ciphertext). The file methods are not portable: they use DPAPI for the current
- * Windows user, so conversation files open only on the PC and account that wrote them.
+ * Base64(IV + ciphertext). The file methods are not portable: their key is derived from this PC's
+ * name and the user's as well, so conversation files open only on the PC and account that wrote them.
  */
 using System;
 using System.IO;
@@ -16,17 +16,22 @@ public static class CryptoService
 {
     private const string AppKey = "TortaRio.AppWideKey";
     private static readonly byte[] Salt = Encoding.UTF8.GetBytes("TortaRio.Settings");
-    private static readonly Lazy<byte[]> Key = new(() =>
+    private static readonly Lazy<byte[]> Key = new(() => DeriveKey(AppKey));
+    private static readonly Lazy<byte[]> LocalKey = new(() => DeriveKey($"{AppKey}|{Environment.MachineName}|{Environment.UserName}"));
+
+    private static byte[] DeriveKey(string secret)
     {
-        using var kdf = new Rfc2898DeriveBytes(AppKey, Salt, 100_000, HashAlgorithmName.SHA256);
+        using var kdf = new Rfc2898DeriveBytes(secret, Salt, 100_000, HashAlgorithmName.SHA256);
         return kdf.GetBytes(32);
-    });
+    }
 
     /// <summary>Portable encryption: Base64(IV + AES-256-CBC ciphertext).</summary>
-    public static string Encrypt(string plainText)
+    public static string Encrypt(string plainText) => Encrypt(plainText, Key.Value);
+
+    private static string Encrypt(string plainText, byte[] key)
     {
         using var aes = Aes.Create();
-        aes.Key = Key.Value;
+        aes.Key = key;
         aes.GenerateIV();
         using var encryptor = aes.CreateEncryptor();
         var data = Encoding.UTF8.GetBytes(plainText);
@@ -38,7 +43,9 @@ public static class CryptoService
     }
 
     /// <summary>Portable decryption; on failure Success is false and Text holds the reason.</summary>
-    public static (bool Success, string Text) Decrypt(string cipherText)
+    public static (bool Success, string Text) Decrypt(string cipherText) => Decrypt(cipherText, Key.Value);
+
+    private static (bool Success, string Text) Decrypt(string cipherText, byte[] key)
     {
         try
         {
@@ -46,7 +53,7 @@ public static class CryptoService
             using var aes = Aes.Create();
             var iv = new byte[aes.BlockSize / 8];
             Array.Copy(raw, iv, iv.Length);
-            using var decryptor = aes.CreateDecryptor(Key.Value, iv);
+            using var decryptor = aes.CreateDecryptor(key, iv);
             var plain = decryptor.TransformFinalBlock(raw, iv.Length, raw.Length - iv.Length);
             return (true, Encoding.UTF8.GetString(plain));
         }
@@ -73,8 +80,12 @@ public static class CryptoService
         => enabled && !string.IsNullOrEmpty(cipherText) ? PortableDecrypt(cipherText) : cipherText;
 
     public static void EncryptToFile(string path, string text)
-        => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
+        => File.WriteAllText(path, Encrypt(text, LocalKey.Value));
 
+    /// <summary>Throws when the file was written on another PC or account, or was changed.</summary>
     public static string DecryptFromFile(string path)
-        => Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser));
+    {
+        var (success, text) = Decrypt(File.ReadAllText(path), LocalKey.Value);
+        return success ? text : throw new CryptographicException(text);
+    }
 }
