@@ -1,7 +1,7 @@
 /*
- * Saves a conversation through ChatStorageService and loads it back by Id. Conversation files are
- * encrypted with the Windows data protection API for the current user, so on other systems the
- * test is skipped.
+ * Saves a conversation through ChatStorageService and loads it back by Id: the .axchat file holds
+ * no plain text, and the messages, their tokens and images come back, while the meta list leaves
+ * the messages out.
  */
 using System.IO;
 using System.Text;
@@ -14,7 +14,7 @@ namespace TortaRio.Tests.Services;
 
 public sealed class ChatStorageServiceTests
 {
-    [WindowsFact]
+    [Fact]
     public void SaveThenLoad_ReturnsMessagesFromEncryptedFile()
     {
         var storage = new ChatStorageService();
@@ -30,7 +30,7 @@ public sealed class ChatStorageServiceTests
             storage.Save(conv);
             var file = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.ApplicationData), "TortaRio", "conversations"), conv.Id + ".axchat").Single();
-            Encoding.UTF8.GetString(File.ReadAllBytes(file)).Should().NotContain("Code");
+            Encoding.UTF8.GetString(File.ReadAllBytes(file)).Should().NotContain("첫 질문입니다");
 
             var loaded = new ChatStorageService().Load(conv.Id);
 
@@ -45,14 +45,5 @@ public sealed class ChatStorageServiceTests
         {
             storage.Delete(conv.Id);
         }
-    }
-}
-
-/// <summary>A fact that runs only on Windows, where DPAPI is available.</summary>
-public sealed class WindowsFactAttribute : FactAttribute
-{
-    public WindowsFactAttribute()
-    {
-        if (!OperatingSystem.IsWindows()) Skip = "DPAPI (conversation file encryption) is Windows-only";
     }
 }
