@@ -448,6 +448,7 @@ public partial class App : System.Windows.Application
         _indexService?.Dispose();
         _sessionTracking?.Dispose();
         _worktimeReminder?.Dispose();
+        _sharedLlm?.Dispose();
         _trayIcon?.Dispose();
         try { _singleInstanceMutex?.ReleaseMutex(); } catch { }
         _singleInstanceMutex?.Dispose();

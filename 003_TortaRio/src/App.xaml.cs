@@ -54,7 +54,11 @@ public partial class App : Application
         public struct INPUT { public uint type; public InputUnion u; }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit)]
-        public struct InputUnion { [System.Runtime.InteropServices.FieldOffset(0)] public KEYBDINPUT ki; }
+        public struct InputUnion { [System.Runtime.InteropServices.FieldOffset(0)] public MOUSEINPUT mi; [System.Runtime.InteropServices.FieldOffset(0)] public KEYBDINPUT ki; }
+
+        // The largest member of the union: without it INPUT is smaller than SendInput's cbSize check allows.
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        public struct MOUSEINPUT { public int dx; public int dy; public uint mouseData; public uint dwFlags; public uint time; public nint dwExtraInfo; }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
         public struct KEYBDINPUT { public ushort wVk; public ushort wScan; public uint dwFlags; public uint time; public nint dwExtraInfo; }
@@ -458,10 +462,10 @@ public partial class App : Application
                 // 단일 기능만 활성화된 경우 팝업을 건너뛰고 LLM 입력창에 바로 컨텍스트 전달
                 if (enabledCmds.Count == 1)
                 {
-                    // FirstOrDefault yields a default element with an empty Key when the
+                    // FirstOrDefault yields a default element with an empty name when the
                     // configured key is unknown, and the check below rejects it.
-                    var match = TextActionPopup.AvailableCommands.FirstOrDefault(c => c.Key == enabledCmds[0]);
-                    if (!string.IsNullOrEmpty(match.Key))
+                    var match = TextActionPopup.AvailableCommands.FirstOrDefault(c => c.name == enabledCmds[0]);
+                    if (!string.IsNullOrEmpty(match.name))
                     {
                         // Example: with TextActionCommands = ["summarize"] this yields Summarize,
                         // and ExecuteTextAction puts "! " plus the summary prompt and the text

@@ -20,6 +20,10 @@ public class InstallerTests : IDisposable
     private const string RegRun = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "TortaRio");
 
+    // Mono keeps HKCU in one folder per user: another run's install would show as an existing one (the upgrade screen), so runs take turns.
+    private static readonly FileStream Turn = new(Path.Combine(Path.GetTempPath(), "TortaRio.InstallerTests.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+    static InstallerTests() { while (true) try { Turn.Lock(0, 1); return; } catch (IOException) { Thread.Sleep(200); } }
+
     [Fact]
     public void Install_LaysOutThePayloadAndWritesTheUninstallEntry()
     {
