@@ -5,11 +5,13 @@ set -uo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 log=$(mktemp -d)
+# ChatWindowSlashPolicyTests call ChatWindow, a WPF Window: WPF does not load on Linux, so they only compile here.
+LINUX_FILTER="FullyQualifiedName!~TortaRio.Tests.Views.ChatWindowSlashPolicyTests"
 
 dotnet build TortaRio.sln -v q -nologo 2>&1 | tee "$log/build.txt" | grep -E " error |Build succeeded|error\(s\)" | sort -u
 [ "${PIPESTATUS[0]}" -eq 0 ] || { echo "build failed"; exit 1; }
 
-dotnet test 006_TortaRioTests/TortaRio.Tests.csproj -f net10.0 --no-build -nologo 2>&1 | tee "$log/net10.txt" | grep -vE "warning"
+dotnet test 006_TortaRioTests/TortaRio.Tests.csproj -f net10.0 --no-build -nologo --filter "$LINUX_FILTER" 2>&1 | tee "$log/net10.txt" | grep -vE "warning"
 net10=${PIPESTATUS[0]}
 
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

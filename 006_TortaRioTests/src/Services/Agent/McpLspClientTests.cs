@@ -24,32 +24,33 @@ public sealed class McpLspClientTests : IDisposable
     private static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
 
     [Fact]
-    public async Task McpClient_ListsAndCallsFilesystemServerTools()
+    public async Task Registry_ConnectsMcpServer_ListsAndCallsItsTools()
     {
         var file = Path.Combine(_dir, "hello.txt");
         await File.WriteAllTextAsync(file, "hello from mcp");
-        using var client = new McpClientService(new McpServerEntry
-        {
-            Name = "fs", Command = "mcp-server-filesystem", Args = [_dir],
-        });
+        using var registry = ToolRegistry.CreateDefault();
 
-        (await client.ConnectAsync()).Should().BeTrue(client.LastError);
-        var def = client.Tools.Single(t => t.Name == "read_text_file");
-        def.ServerName.Should().Be("fs");
-        def.Parameters["path"].Required.Should().BeTrue();
+        var connected = await registry.ConnectMcpServersAsync(
+        [
+            new McpServerEntry { Name = "fs", Command = "mcp-server-filesystem", Args = [_dir] },
+            new McpServerEntry { Name = "off", Command = "mcp-server-filesystem", Args = [_dir], Enabled = false },
+        ]);
+        connected.Should().Be(1);
+        registry.Get("mcp_off_read_text_file").Should().BeNull();
+        var tool = registry.Get("mcp_fs_read_text_file");
+        tool.Should().NotBeNull();
+        tool!.Parameters.Required.Should().Contain("path");
 
-        var tool = new McpTool(client, def);
-        tool.Name.Should().Be("mcp_fs_read_text_file");
-        var ok = await tool.ExecuteAsync(Json($$"""{"path":{{JsonSerializer.Serialize(file)}}}"""), new AgentContext());
+        var ok = await tool.ExecuteAsync(Json($$"""{"path":{{JsonSerializer.Serialize(file)}}}"""), new AgentContext(), CancellationToken.None);
         ok.Success.Should().BeTrue();
         ok.Output.Should().Contain("hello from mcp");
 
         // A path outside the allowed folder comes back as a tool error (isError), not as text.
-        var denied = await tool.ExecuteAsync(Json("""{"path":"/etc/hostname"}"""), new AgentContext());
+        var denied = await tool.ExecuteAsync(Json("""{"path":"/etc/hostname"}"""), new AgentContext(), CancellationToken.None);
         denied.Success.Should().BeFalse();
 
         // The server declares no resources capability: the list is empty instead of a protocol error.
-        var list = await new McpListResourcesTool(() => [client]).ExecuteAsync(Json("{}"), new AgentContext());
+        var list = await registry.Get("mcp_list_resources")!.ExecuteAsync(Json("{}"), new AgentContext(), CancellationToken.None);
         list.Output.Should().Contain("[fs] 0개 리소스");
     }
 
