@@ -1,8 +1,8 @@
 /*
  * Runs each tool that ToolRegistry.CreateDefault registers once, on a small input of its own kind,
- * in a throwaway work folder with Auto permission. (ToolRegistry itself comes into the build with
- * App, which MemoryTool and SkillManagerTool read, so the tools are built here as it builds them.) Tools that need Windows (cmd.exe, the
- * clipboard, toasts, the shell), a window, the network or a language model are left out here;
+ * in a throwaway work folder with Auto permission. Tools that need Windows (cmd.exe, the
+ * clipboard, toasts, the shell), a window or a language model are left out here (http_tool runs
+ * against a listener on this machine);
  * lsp, mcp and the task/team/cron/plan/worktree tools have their own tests.
  */
 using System.Text.Json;
@@ -15,23 +15,10 @@ namespace TortaRio.Tests.Services.Agent;
 public sealed class ToolRunTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("tortario-tools-").FullName;
-    private readonly Dictionary<string, IAgentTool> _tools = new IAgentTool[]
-    {
-        new FileReadTool(), new FileWriteTool(), new FileEditTool(), new GlobTool(), new GrepTool(), new FolderMapTool(),
-        new DocumentReaderTool(), new ExcelSkill(), new DocxSkill(), new CsvSkill(), new MarkdownSkill(), new HtmlSkill(),
-        new ChartSkill(), new BatchSkill(), new PptxSkill(), new DocumentPlannerTool(), new DocumentAssemblerTool(),
-        new DocumentReviewTool(), new FormatConvertTool(), new DevEnvDetectTool(), new BuildRunTool(), new GitTool(),
-        new SubAgentTool(), new WaitAgentsTool(), new TestLoopTool(), new CodeReviewTool(), new ProjectRuleTool(),
-        new JsonTool(), new RegexTool(), new DiffTool(), new EnvTool(), new ZipTool(), new HttpTool(), new SqlTool(),
-        new Base64Tool(), new HashTool(), new DateTimeTool(), new SnippetRunnerTool(), new DataPivotTool(),
-        new TemplateRenderTool(), new TextSummarizeTool(), new FileWatchTool(), new ImageAnalyzeTool(), new FileManageTool(),
-        new FileInfoTool(), new MultiReadTool(), new UserAskTool(), new MathTool(), new XmlTool(), new EncodingTool(),
-        new TaskTrackerTool(), new SuggestActionsTool(), new DiffPreviewTool(), new CheckpointTool(), new PlaybookTool(),
-    }.ToDictionary(t => t.Name);
+    private readonly ToolRegistry _registry = ToolRegistry.CreateDefault();
 
     public ToolRunTests()
     {
-        _tools["tool_search"] = new ToolSearchTool(() => _tools.Values);
         File.WriteAllText(Path.Combine(_dir, "a.txt"), "hello world\nsecond line\n");
         File.WriteAllText(Path.Combine(_dir, "data.csv"), "team,score\nred,3\nblue,5\nred,4\n");
         File.WriteAllText(Path.Combine(_dir, "doc.md"), "# Title\n\n## Intro\n\nSome text here.\n");
@@ -44,7 +31,7 @@ public sealed class ToolRunTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var tool in _tools.Values.OfType<IDisposable>()) tool.Dispose();
+        _registry.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -116,7 +103,7 @@ public sealed class ToolRunTests : IDisposable
     [MemberData(nameof(Cases))]
     public async Task RegisteredTool_RunsOnSmallInput(string name, string args, string expected)
     {
-        var result = await _tools[name].ExecuteAsync(JsonDocument.Parse(args).RootElement, Context(), CancellationToken.None);
+        var result = await Get(name).ExecuteAsync(JsonDocument.Parse(args).RootElement, Context(), CancellationToken.None);
         if (name is not ("git_tool"))
             result.Success.Should().BeTrue(result.Output);
         result.Output.Should().Contain(expected);
@@ -124,7 +111,7 @@ public sealed class ToolRunTests : IDisposable
             Path.Exists(result.FilePath).Should().BeTrue(result.FilePath);
     }
 
-    private IAgentTool Get(string name) => _tools[name];
+    private IAgentTool Get(string name) => _registry.Get(name) ?? throw new KeyNotFoundException($"{name} is not registered");
 
     private static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
 
