@@ -60,6 +60,7 @@ public partial class ChatWindow : Window
 
         // Agent 서비스 초기화
         _toolRegistry = TortaRio.Services.Agent.ToolRegistry.CreateDefault();
+        _ = _toolRegistry.ConnectMcpServersAsync(settings.Settings.Llm.McpServers);
         _agentLoop = new TortaRio.Services.Agent.AgentLoopService(_llm, _toolRegistry, settings)
         {
             Dispatcher = action => System.Windows.Application.Current.Dispatcher.Invoke(action),

@@ -251,7 +251,8 @@ public partial class AgentLoopService
 
     /// <summary>
     /// Registers RunSubAgentAsync with the registry's "delegate" tool only when that tool is a
-    /// DelegateAgentTool. Otherwise delegation is left without a runner.
+    /// DelegateAgentTool (and with "spawn_agent" when it is a SubAgentTool). Otherwise delegation is
+    /// left without a runner.
     /// </summary>
     public AgentLoopService(LlmService llm, ToolRegistry tools, SettingsService settings, SessionManager? sessionManager = null)
     {
@@ -263,6 +264,7 @@ public partial class AgentLoopService
         // Sub-Agent 실행 콜백 등록
         _delegateAgentTool = tools.Get("delegate") as DelegateAgentTool;
         _delegateAgentTool?.SetSubAgentRunner(RunSubAgentAsync);
+        (tools.Get("spawn_agent") as SubAgentTool)?.SetSubAgentRunner(RunSubAgentAsync);
     }
 
     /// <summary>에이전트 일시정지. 다음 LLM 호출 전에 대기합니다.</summary>
