@@ -24,7 +24,7 @@ public class AxKeyEncryptorTests
         typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, args);
 
     [Fact]
-    public void GeminiSettingsJson_OnClipboard_HoldsValuesTheAppDecrypts()
+    public void GeminiSettingsJson_OnClipboard_HoldsValuesTheAppDecrypts() => UiThread.Invoke(() =>
     {
         using var form = new MainForm();
         Get<System.Windows.Forms.TextBox>(form, "_geminiApiKey").Text = "gm-key-1";
@@ -36,10 +36,10 @@ public class AxKeyEncryptorTests
         llm.GetProperty("service").GetString().Should().Be("gemini");
         CryptoService.DecryptIfEnabled(llm.GetProperty("encryptedApiKey").GetString()!, true).Should().Be("gm-key-1");
         CryptoService.DecryptIfEnabled(llm.GetProperty("encryptedModel").GetString()!, true).Should().Be("gemini-2.0-flash");
-    }
+    });
 
     [Fact]
-    public void DecryptTab_DecryptsAndRoundTrips_AndLogsEmptyInputInRed()
+    public void DecryptTab_DecryptsAndRoundTrips_AndLogsEmptyInputInRed() => UiThread.Invoke(() =>
     {
         using var form = new MainForm();
         var input = Get<System.Windows.Forms.TextBox>(form, "_decryptInput");
@@ -56,5 +56,5 @@ public class AxKeyEncryptorTests
         var log = Get<RichTextBox>(form, "_outputBox");
         log.Select(log.Text.LastIndexOf("[복호화] 입력이 비어 있습니다.", StringComparison.Ordinal), 1);
         log.SelectionColor.Should().Be(Color.FromArgb(255, 90, 90));
-    }
+    });
 }

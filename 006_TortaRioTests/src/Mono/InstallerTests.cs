@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -57,24 +56,12 @@ public class InstallerTests : IDisposable
 
     private static void Click(Form f, string text) => f.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
 
-    // Mono's WinForms keeps one UI thread: every run of the form goes to the same one.
-    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
-
-    private static BlockingCollection<Action> StartUiThread()
-    {
-        var jobs = new BlockingCollection<Action>();
-        var t = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        return jobs;
-    }
-
     // Runs a fresh SetupForm until it closes, answering each CustomMessageBox with the next answer.
     private static void Run(Action<Form> start, params DialogResult[] answers)
     {
         var queue = new Queue<DialogResult>(answers);
         var done = new ManualResetEventSlim();
-        UiThread.Add(() =>
+        UiThread.Post(() =>
         {
             var form = new SetupForm();
             Form? answered = null;
