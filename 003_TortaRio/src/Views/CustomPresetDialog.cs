@@ -5,6 +5,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using static TortaRio.Views.DialogForm;
 
 namespace TortaRio.Views;
 
@@ -55,20 +56,5 @@ public sealed class CustomPresetDialog : Window
         buttons.Children.Add(cancel);
         form.Children.Add(buttons);
         Content = form;
-    }
-
-    private static void Label(Panel form, string text)
-    {
-        var t = new TextBlock { Text = text, Margin = new Thickness(0, 0, 0, 3) };
-        t.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryText");
-        form.Children.Add(t);
-    }
-
-    private static TextBox Field(Panel form, string label, string value)
-    {
-        Label(form, label);
-        var box = new TextBox { Text = value, Margin = new Thickness(0, 0, 0, 8) };
-        form.Children.Add(box);
-        return box;
     }
 }
