@@ -7,6 +7,10 @@ export MONO_IOMAP=all
 log=$(mktemp -d)
 # ChatWindowSlashPolicyTests call ChatWindow, a WPF Window: WPF does not load on Linux, so they only compile here.
 LINUX_FILTER="FullyQualifiedName!~TortaRio.Tests.Views.ChatWindowSlashPolicyTests"
+# First-commit test methods left out of the Linux run, one Class.Method a line, each group with its reason.
+while read -r t; do
+  [[ -z "$t" || "$t" == \#* ]] || LINUX_FILTER="$LINUX_FILTER&FullyQualifiedName!=TortaRio.Tests.Services.$t"
+done < 006_TortaRioTests/linux-skip.txt
 
 dotnet build TortaRio.sln -v q -nologo 2>&1 | tee "$log/build.txt" | grep -E " error |Build succeeded|error\(s\)" | sort -u
 [ "${PIPESTATUS[0]}" -eq 0 ] || { echo "build failed"; exit 1; }

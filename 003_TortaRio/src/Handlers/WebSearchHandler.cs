@@ -80,6 +80,14 @@ public class WebSearchHandler : IActionHandler
 
     public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
+        // 사내 모드: 검색어가 외부로 나가지 않도록 검색 행 대신 안내 한 줄 (매 호출마다 설정을 읽는다)
+        if (OperationModePolicy.IsInternal(_settings.Settings))
+            return Task.FromResult<IEnumerable<LauncherItem>>(
+            [
+                new LauncherItem("사내 모드에서는 웹 검색이 차단됩니다",
+                    "설정에서 사외 모드로 바꾸면 사용할 수 있습니다", null, Symbol: "\uE774")
+            ]);
+
         // Blank input gives one hint row with no Data, so choosing it opens nothing.
         if (string.IsNullOrWhiteSpace(query))
         {

@@ -18,8 +18,8 @@ public class LlmSettings
     public string ApiKey { get; set; } = "";
     /// <summary>구버전 단일 키 (마이그레이션 읽기용).</summary>
     public string EncryptedApiKey { get; set; } = "";
-    /// <summary>API 키·모델명 암호화 저장 여부.</summary>
-    public bool EncryptionEnabled { get; set; } = true;
+    /// <summary>API 키·모델명 암호화 저장 여부 (기본 꺼짐: 평문 모델명이 그대로 쓰인다).</summary>
+    public bool EncryptionEnabled { get; set; }
     public bool Streaming { get; set; } = true;
     public double Temperature { get; set; } = 0.7;
     public int MaxContextTokens { get; set; } = 4096;
@@ -29,6 +29,8 @@ public class LlmSettings
     public string OllamaModel { get; set; } = "";
     public string VllmEndpoint { get; set; } = "";
     public string VllmApiKey { get; set; } = "";
+    /// <summary>vLLM 서버의 자체 서명 인증서 허용 (사내 서버용).</summary>
+    public bool VllmAllowInsecureTls { get; set; }
     public string VllmModel { get; set; } = "";
     public string GeminiApiKey { get; set; } = "";
     public string GeminiModel { get; set; } = "gemini-2.5-flash";
@@ -74,7 +76,7 @@ public class LlmSettings
     public int MaxRecentFolders { get; set; } = 10;
     public bool ShowFileBrowser { get; set; }
     /// <summary>파일 접근 권한 (Ask / Auto / Deny).</summary>
-    public string FilePermission { get; set; } = "Ask";
+    public string FilePermission { get; set; } = "Deny";
     /// <summary>폴더 데이터 활용 (active / passive / none).</summary>
     public string FolderDataUsage { get; set; } = "active";
     /// <summary>미리보기 자동 열기 (auto / manual / off).</summary>
@@ -118,6 +120,10 @@ public class LlmSettings
     public bool EnableSkillSystem { get; set; } = true;
     public string SkillsFolderPath { get; set; } = "";
     public bool EnableToolHooks { get; set; } = true;
+    /// <summary>pre 훅 출력의 updatedInput으로 도구 입력을 바꿀지 여부.</summary>
+    public bool EnableHookInputMutation { get; set; }
+    /// <summary>execution_context: fork 스킬이면 spawn_agent 위임을 요구할지 여부.</summary>
+    public bool EnableForkSkillDelegationEnforcement { get; set; } = true;
     public int ToolHookTimeoutMs { get; set; } = 10_000;
     public List<AgentHookEntry> AgentHooks { get; set; } = new();
     public List<McpServerEntry> McpServers { get; set; } = new();
@@ -177,6 +183,8 @@ public class RegisteredModel
     public string ApiKey { get; set; } = "";
     /// <summary>bearer / cp4d / ibm_iam</summary>
     public string AuthType { get; set; } = "bearer";
+    /// <summary>이 모델의 서버에 자체 서명 인증서 허용.</summary>
+    public bool AllowInsecureTls { get; set; }
     public string Cp4dUrl { get; set; } = "";
     public string Cp4dUsername { get; set; } = "";
     public string Cp4dPassword { get; set; } = "";

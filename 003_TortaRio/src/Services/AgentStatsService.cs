@@ -3,9 +3,9 @@
  * to build totals and breakdowns. RecordSession serializes a record and appends it on a background
  * task, so the caller never waits and failures are only logged. Aggregate calls LoadRecords, which
  * applies an optional day window and skips unreadable lines, then BuildSummary sums counters and
- * groups them by tool, model, tab and day. Writing and reading share the file path and serializer
- * options, so the property names written must match those read back. GetFileSize and Clear act on
- * that same file.
+ * groups them by tool, model, tab, task type and day. Writing and reading share the file path and
+ * serializer options, so the property names written must match those read back. GetFileSize and
+ * Clear act on that same file.
  */
 using System.IO;
 using System.Text.Json;
@@ -106,6 +106,8 @@ public static class AgentStatsService
         var tabFreq = new Dictionary<string, int>();
         var dailyCount = new Dictionary<string, int>();
         var dailyTokens = new Dictionary<string, int>();
+        var taskTypeFreq = new Dictionary<string, int>();
+        var taskTypeRetry = new Dictionary<string, (int Recovered, int Blocked)>();
 
         int totalCalls = 0, totalInput = 0, totalOutput = 0;
         long totalDuration = 0;
@@ -126,6 +128,12 @@ public static class AgentStatsService
                 modelFreq[r.Model] = modelFreq.GetValueOrDefault(r.Model) + 1;
             if (!string.IsNullOrEmpty(r.Tab))
                 tabFreq[r.Tab] = tabFreq.GetValueOrDefault(r.Tab) + 1;
+            if (!string.IsNullOrEmpty(r.TaskType))
+            {
+                taskTypeFreq[r.TaskType] = taskTypeFreq.GetValueOrDefault(r.TaskType) + 1;
+                var (rec, blk) = taskTypeRetry.GetValueOrDefault(r.TaskType);
+                taskTypeRetry[r.TaskType] = (rec + r.RecoveredAfterFailureCount, blk + r.RepeatedFailureBlockedCount);
+            }
 
             // The day key comes from the record's own timestamp. For example, two sessions on one
             // date with 100+50 and 20+30 tokens give a count of 2 and 200 tokens.
@@ -149,7 +157,19 @@ public static class AgentStatsService
             TabBreakdown   = tabFreq,
             DailySessions  = dailyCount,
             DailyTokens    = dailyTokens,
+            TaskTypeBreakdown = taskTypeFreq,
+            RetryQualityByTaskType = taskTypeRetry.ToDictionary(kv => kv.Key,
+                kv => CalculateRetryQualityRate(kv.Value.Recovered, kv.Value.Blocked)),
         };
+    }
+
+    /// <summary>
+    /// 재시도 품질: 실패 뒤 회복한 횟수 / (회복 + 반복 실패로 차단된 횟수). 신호가 없으면 1.0.
+    /// </summary>
+    private static double CalculateRetryQualityRate(int recovered, int blocked)
+    {
+        var total = recovered + blocked;
+        return total <= 0 ? 1.0 : (double)recovered / total;
     }
 
     /// <summary>통계 파일 크기 (바이트).</summary>
@@ -187,6 +207,12 @@ public static class AgentStatsService
         /// Defaults to empty when the key is absent, so BuildSummary can iterate it directly.
         /// </summary>
         [JsonPropertyName("tools")] public List<string> UsedTools { get; init; } = [];
+        /// <summary>작업 유형 (bugfix, feature, refactor, review, docs, general).</summary>
+        [JsonPropertyName("task")]  public string TaskType { get; init; } = "";
+        /// <summary>도구 실패 뒤 다음 시도에서 회복한 횟수.</summary>
+        [JsonPropertyName("recovered")] public int RecoveredAfterFailureCount { get; init; }
+        /// <summary>같은 실패가 반복되어 차단된 횟수.</summary>
+        [JsonPropertyName("blocked")]   public int RepeatedFailureBlockedCount { get; init; }
     }
 
     /// <summary>집계 요약.</summary>
@@ -206,5 +232,9 @@ public static class AgentStatsService
         public Dictionary<string, int> TabBreakdown { get; init; } = new();
         public Dictionary<string, int> DailySessions { get; init; } = new();
         public Dictionary<string, int> DailyTokens { get; init; } = new();
+        /// <summary>작업 유형별 세션 수. TaskType이 빈 레코드는 빠집니다.</summary>
+        public Dictionary<string, int> TaskTypeBreakdown { get; init; } = new();
+        /// <summary>작업 유형별 재시도 품질 (CalculateRetryQualityRate).</summary>
+        public Dictionary<string, double> RetryQualityByTaskType { get; init; } = new();
     }
 }

@@ -181,11 +181,11 @@ public sealed class ChatSessionStateService
         return conv;
     }
 
-    public ChatConversation CreateBranchConversation(ChatConversation source, int atIndex, int branchCount, string? branchHint = null, string? branchContextMessage = null, string? branchContextRunId = null)
+    public ChatConversation CreateBranchConversation(ChatConversation source, int messageIndex, int sourceMessageOrdinal, string? branchReason = null, string? contextLabel = null, string? runId = null)
     {
-        var branchLabel = string.IsNullOrWhiteSpace(branchHint)
-            ? $"분기 {branchCount}"
-            : $"분기 {branchCount} · {Truncate(branchHint, 18)}";
+        var branchLabel = string.IsNullOrWhiteSpace(branchReason)
+            ? $"분기 {sourceMessageOrdinal}"
+            : $"분기 {sourceMessageOrdinal} · {Truncate(branchReason, 18)}";
         var branch = new ChatConversation
         {
             Title = source.Title + " (" + branchLabel + ")",
@@ -195,7 +195,7 @@ public sealed class ChatSessionStateService
             SystemCommand = source.SystemCommand,
             ParentId = source.Id,
             BranchLabel = branchLabel,
-            BranchAtIndex = atIndex,
+            BranchAtIndex = messageIndex,
             ConversationFailedOnlyFilter = source.ConversationFailedOnlyFilter,
             ConversationRunningOnlyFilter = source.ConversationRunningOnlyFilter,
             ConversationSortMode = source.ConversationSortMode,
@@ -210,7 +210,7 @@ public sealed class ChatSessionStateService
             }).ToList()
         };
 
-        for (int i = 0; i <= atIndex && i < source.Messages.Count; i++)
+        for (int i = 0; i <= messageIndex && i < source.Messages.Count; i++)
         {
             var m = source.Messages[i];
             branch.Messages.Add(new ChatMessage
@@ -231,15 +231,15 @@ public sealed class ChatSessionStateService
             });
         }
 
-        if (!string.IsNullOrWhiteSpace(branchContextMessage))
+        if (!string.IsNullOrWhiteSpace(contextLabel))
         {
             branch.Messages.Add(new ChatMessage
             {
                 Role = "assistant",
-                Content = branchContextMessage.Trim(),
+                Content = contextLabel.Trim(),
                 Timestamp = DateTime.Now,
                 MetaKind = "branch_context",
-                MetaRunId = branchContextRunId
+                MetaRunId = runId
             });
         }
 
@@ -267,19 +267,19 @@ public sealed class ChatSessionStateService
         RememberConversation(tab, null);
     }
 
-    public ChatConversation SetCurrentConversation(string tab, ChatConversation conversation, IChatStorageService? storage = null, bool remember = true)
+    public ChatConversation SetCurrentConversation(string tab, ChatConversation conversation, IChatStorageService? storage = null, bool restoreMessages = true)
     {
         var normalizedTab = NormalizeTab(tab);
         conversation.Tab = normalizedTab;
         NormalizeLoadedConversation(conversation);
         CurrentConversation = conversation;
-        if (remember && !string.IsNullOrWhiteSpace(conversation.Id))
+        if (restoreMessages && !string.IsNullOrWhiteSpace(conversation.Id))
             RememberConversation(normalizedTab, conversation.Id);
         try { storage?.Save(conversation); } catch { }
         return conversation;
     }
 
-    public ChatMessage AppendMessage(string tab, ChatMessage message, IChatStorageService? storage = null, bool useForTitle = false)
+    public ChatMessage AppendMessage(string tab, ChatMessage message, IChatStorageService? storage = null, bool useForTitle = false, bool saveImmediately = true)
     {
         var conv = EnsureCurrentConversation(tab);
         conv.Messages.Add(message);
@@ -289,7 +289,7 @@ public sealed class ChatSessionStateService
         {
             conv.Title = message.Content.Length > 30 ? message.Content[..30] + "…" : message.Content;
         }
-        TouchConversation(storage, tab);
+        TouchConversation(saveImmediately ? storage : null, tab);
         return message;
     }
 

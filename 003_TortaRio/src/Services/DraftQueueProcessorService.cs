@@ -22,14 +22,14 @@ public sealed class DraftQueueProcessorService
     /// <param name="tab">대상 탭 ID.</param>
     /// <param name="storage">채팅 저장소.</param>
     /// <param name="preferredDraftId">우선 실행할 항목 ID.</param>
-    /// <param name="taskRuns">실행 큐 서비스.</param>
+    /// <param name="taskRunService">실행 큐 서비스.</param>
     /// <returns>시작한 드래프트. 대상이 없으면 null.</returns>
     public DraftQueueItem? TryStartNext(
         ChatSessionStateService session,
         string tab,
         IChatStorageService? storage = null,
         string? preferredDraftId = null,
-        TaskRunService? taskRuns = null)
+        TaskRunService? taskRunService = null)
     {
         if (session == null)
             return null;
@@ -53,7 +53,7 @@ public sealed class DraftQueueProcessorService
         if (!session.MarkDraftRunning(tab, next.Id, storage))
             return null;
 
-        taskRuns?.StartQueueRun(tab, next.Id, next.Text);
+        taskRunService?.StartQueueRun(tab, next.Id, next.Text);
         return session.GetDraftQueueItems(tab)
                    .FirstOrDefault(x => string.Equals(x.Id, next.Id, StringComparison.OrdinalIgnoreCase))
                ?? next;
@@ -83,39 +83,39 @@ public sealed class DraftQueueProcessorService
     /// <param name="tab">대상 탭 ID.</param>
     /// <param name="draftId">드래프트 ID.</param>
     /// <param name="error">오류 메시지.</param>
-    /// <param name="cancelled">사용자 중단 여부.</param>
-    /// <param name="maxAutoRetries">자동 재시도 상한.</param>
+    /// <param name="retryOnFailure">재시도 대기 없이 곧바로 대기열로 되돌릴지 여부(사용자 중단 등).</param>
+    /// <param name="maxRetryCount">자동 재시도 상한.</param>
     /// <param name="storage">채팅 저장소.</param>
-    /// <param name="taskRuns">실행 큐 서비스.</param>
+    /// <param name="taskRunService">실행 큐 서비스.</param>
     /// <returns>상태 전이에 성공하면 true.</returns>
     public bool HandleFailure(
         ChatSessionStateService session,
         string tab,
         string draftId,
         string? error,
-        bool cancelled = false,
-        int maxAutoRetries = 3,
+        bool retryOnFailure = false,
+        int maxRetryCount = 3,
         IChatStorageService? storage = null,
-        TaskRunService? taskRuns = null)
+        TaskRunService? taskRunService = null)
     {
         if (session == null)
             return false;
 
-        if (cancelled)
+        if (retryOnFailure)
         {
             var resetToQueued = session.ResetDraftToQueued(tab, draftId, storage);
             if (resetToQueued)
-                taskRuns?.CompleteQueueRun(tab, draftId, string.IsNullOrWhiteSpace(error) ? "대기열 작업 중단" : error, "cancelled");
+                taskRunService?.CompleteQueueRun(tab, draftId, string.IsNullOrWhiteSpace(error) ? "대기열 작업 중단" : error, "cancelled");
             return resetToQueued;
         }
 
-        var handled = session.ScheduleDraftRetry(tab, draftId, error, maxAutoRetries, storage);
+        var handled = session.ScheduleDraftRetry(tab, draftId, error, maxRetryCount, storage);
         if (handled)
         {
             var item = session.GetDraftQueueItems(tab)
                 .FirstOrDefault(x => string.Equals(x.Id, draftId, StringComparison.OrdinalIgnoreCase));
             var blocked = item?.NextRetryAt != null;
-            taskRuns?.CompleteQueueRun(
+            taskRunService?.CompleteQueueRun(
                 tab,
                 draftId,
                 string.IsNullOrWhiteSpace(error) ? blocked ? "재시도 대기" : "대기열 작업 실패" : error,

@@ -3,7 +3,9 @@
  * HttpClient. It returns the full reply text, a stream of text pieces, or a list of text and
  * tool-call blocks for an agent loop. The backend, model, endpoint and key are chosen at call time
  * from settings, a per-model registry and a temporary route override that stays in force until it
- * is cleared. Plain sends can walk a fallback list, and the non-streaming Ollama and Gemini sends
+ * is cleared; a separate stack of inference overrides (pushed and popped around a skill's run) can
+ * also set service, model, temperature and reasoning effort. Self-signed certificates are accepted
+ * only for the active endpoint's host, and only when its settings allow it. Plain sends can walk a fallback list, and the non-streaming Ollama and Gemini sends
  * retry on rate limits and timeouts. Replies are parsed defensively, token counts land in
  * LastTokenUsage, and tool results and earlier tool calls travel through the history as JSON
  * strings that each tool builder turns back into its backend's native format.
@@ -15,6 +17,7 @@ using System.Text;
 using System.Text.Json;
 using TortaRio.Models;
 using TortaRio.Services.Agent;
+using SharedContentBlock = TortaRio.Services.ContentBlock;
 
 namespace TortaRio.Services;
 
@@ -23,7 +26,7 @@ namespace TortaRio.Services;
 /// - Ollama/vLLM: tool_calls API, 400 응답 시 ToolCallNotSupportedException 발생 (호출부에서 fallback 필요)
 /// - Gemini/Claude: 각 서비스의 도구 호출 형식 사용
 /// </summary>
-public class LlmService : IDisposable
+public class LlmService : ILlmService
 {
     /// <summary>
     /// One client serves every request of this instance and has a ten-minute overall timeout. When
@@ -76,9 +79,36 @@ public class LlmService : IDisposable
         _modelOverride = null;
     }
 
+    // ── 추론 오버라이드 (스킬 런타임 정책) ─────────────────────────────────
+    // 라우팅 오버라이드와 별개의 층. Push/Pop으로 쌓이며, 위층부터 값이 있는 항목이 우선한다.
+    // Pop은 맨 위 한 층만 걷어내므로 라우팅 오버라이드는 그대로 남는다.
+    private sealed record InferenceOverride(string? Service, string? Model, double? Temperature, string? ReasoningEffort);
+    private readonly List<InferenceOverride> _inferenceOverrides = new();
+
+    /// <summary>스킬 정책 등이 정한 서비스·모델·온도·추론 강도를 일시 적용. null 항목은 아래 층을 따른다.</summary>
+    public void PushInferenceOverride(
+        string? service = null, string? model = null, double? temperature = null, string? reasoningEffort = null)
+        => _inferenceOverrides.Add(new InferenceOverride(service, model, temperature, reasoningEffort));
+
+    /// <summary>마지막으로 쌓은 추론 오버라이드를 해제한다. 쌓인 것이 없으면 아무 일도 하지 않는다.</summary>
+    public void PopInferenceOverride()
+    {
+        if (_inferenceOverrides.Count > 0) _inferenceOverrides.RemoveAt(_inferenceOverrides.Count - 1);
+    }
+
+    private T? TopInferenceOverride<T>(Func<InferenceOverride, T?> pick)
+        => Enumerable.Reverse(_inferenceOverrides).Select(pick).FirstOrDefault(v => v != null);
+
+    /// <summary>추론 오버라이드의 온도, 없으면 settings 온도.</summary>
+    private double ResolveTemperature()
+        => TopInferenceOverride(o => o.Temperature) ?? _settings.Settings.Llm.Temperature;
+
+    /// <summary>추론 오버라이드의 추론 강도 (low/medium/high). 설정값이 없으므로 오버라이드가 없으면 null.</summary>
+    private string? ResolveReasoningEffort() => TopInferenceOverride(o => o.ReasoningEffort);
+
     /// <summary>오버라이드를 반영한 현재 서비스와 모델을 반환합니다.</summary>
     /// <returns>현재 실제 사용 중인 서비스와 모델 (로깅용).</returns>
-    public (string Service, string Model) GetCurrentModelInfo()
+    public (string service, string model) GetCurrentModelInfo()
     {
         // Reports the same pair the next request would use, because it calls the same resolvers
         // the senders call. For a stored local model, the name returned is the decrypted one.
@@ -88,15 +118,15 @@ public class LlmService : IDisposable
     }
 
     /// <summary>오버라이드가 있으면 우선 적용, 없으면 settings 사용.</summary>
-    private string ResolveService() => _serviceOverride ?? _settings.Settings.Llm.Service;
+    private string ResolveService()
+        => TopInferenceOverride(o => o.Service) ?? _serviceOverride ?? _settings.Settings.Llm.Service;
 
     /// <summary>모델 오버라이드가 있으면 우선 적용, 없으면 settings 모델 사용.</summary>
     private string ResolveModel()
     {
         // An override model is returned exactly as given and is never decrypted, unlike a stored
         // local model name, so PushRouteOverride must receive a plain model name.
-        if (_modelOverride != null) return _modelOverride;
-        return ResolveModelName();
+        return TopInferenceOverride(o => o.Model) ?? _modelOverride ?? ResolveModelName();
     }
 
     /// <summary>특정 서비스의 API 키를 해석 (멀티 엔드포인트 지원).</summary>
@@ -140,8 +170,33 @@ public class LlmService : IDisposable
     public LlmService(SettingsService settings)
     {
         _settings = settings;
-        _http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+        // 인증서 오류는 현재 연결 설정이 자체 서명 인증서를 허용하고, 요청 호스트가 그 엔드포인트일 때만 무시한다.
+        var handler = new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (req, _, _, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || AllowsInsecureTlsFor(req.RequestUri)
+        };
+        _http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
         LoadSystemPrompt();
+    }
+
+    private bool AllowsInsecureTlsFor(Uri? requestUri)
+    {
+        var (endpoint, _, allowInsecureTls) = ResolveServerInfo();
+        return allowInsecureTls && requestUri != null
+            && Uri.TryCreate(endpoint, UriKind.Absolute, out var ep)
+            && string.Equals(ep.Host, requestUri.Host, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>활성 연결 설정의 스냅샷. API 키는 값 대신 있는지 여부만 담는다.</summary>
+    public RuntimeConnectionSnapshot GetRuntimeConnectionSnapshot()
+    {
+        var service = ResolveService();
+        var (endpoint, apiKey, allowInsecureTls) = ResolveServerInfo();
+        // 송신 경로와 같은 폴백: 등록·전역 설정이 비면 서비스별 엔드포인트와 키
+        if (string.IsNullOrEmpty(endpoint)) endpoint = ResolveEndpointForService(service);
+        if (string.IsNullOrEmpty(apiKey)) apiKey = ResolveApiKeyForService(service);
+        return new RuntimeConnectionSnapshot(service, ResolveModel(), endpoint, allowInsecureTls, !string.IsNullOrEmpty(apiKey));
     }
 
     /// <summary>
@@ -178,7 +233,7 @@ public class LlmService : IDisposable
     /// 현재 서비스와 모델에 맞는 엔드포인트 + API 키를 결정합니다.
     /// RegisteredModels에서 일치 항목을 먼저 조회하고, 없으면 글로벌 설정으로 폴백합니다.
     /// </summary>
-    private (string endpoint, string apiKey) ResolveServerInfo()
+    private (string endpoint, string apiKey, bool allowInsecureTls) ResolveServerInfo()
     {
         var llm = _settings.Settings.Llm;
         // Service and model come from the same resolvers the senders use, so a route override also
@@ -201,15 +256,17 @@ public class LlmService : IDisposable
             var key = !string.IsNullOrEmpty(registered.ApiKey)
                 ? CryptoService.DecryptIfEnabled(registered.ApiKey, llm.EncryptionEnabled)
                 : GetDefaultApiKey(llm, service);
-            return (ep, key);
+            // 항목의 플래그가 꺼져 있어도 vLLM 전역 허용은 유지된다 (둘 중 하나만 켜져도 허용).
+            var insecure = registered.AllowInsecureTls || (service.Equals("vllm", StringComparison.OrdinalIgnoreCase) && llm.VllmAllowInsecureTls);
+            return (ep, key, insecure);
         }
 
         // 폴백: 글로벌 설정
         return service.ToLowerInvariant() switch
         {
-            "vllm" => (llm.VllmEndpoint, CryptoService.DecryptIfEnabled(llm.VllmApiKey, llm.EncryptionEnabled)),
-            "ollama" => (llm.OllamaEndpoint, CryptoService.DecryptIfEnabled(llm.OllamaApiKey, llm.EncryptionEnabled)),
-            _ => ("", "") // gemini, claude는 별도 경로
+            "vllm" => (llm.VllmEndpoint, CryptoService.DecryptIfEnabled(llm.VllmApiKey, llm.EncryptionEnabled), llm.VllmAllowInsecureTls),
+            "ollama" => (llm.OllamaEndpoint, CryptoService.DecryptIfEnabled(llm.OllamaApiKey, llm.EncryptionEnabled), false),
+            _ => ("", "", false) // gemini, claude는 별도 경로
         };
     }
 
@@ -264,7 +321,7 @@ public class LlmService : IDisposable
         }
 
         // 기본 요청 방식 — 설정된 ApiKey 사용
-        var (_, apiKey) = ResolveServerInfo();
+        var (_, apiKey, _) = ResolveServerInfo();
         // An empty key becomes null, so ApplyAuthHeaderAsync sends no Authorization header at all
         // rather than an empty Bearer value.
         return string.IsNullOrEmpty(apiKey) ? null : apiKey;
@@ -407,7 +464,7 @@ public class LlmService : IDisposable
             yield return chunk;
     }
 
-    public async Task<(bool Ok, string Message)> TestConnectionAsync()
+    public async Task<(bool ok, string message)> TestConnectionAsync()
     {
         try
         {
@@ -485,7 +542,7 @@ public class LlmService : IDisposable
     {
         var llm = _settings.Settings.Llm;
         // 레지스트리에서 현재 모델에 맞는 엔드포인트 우선 사용
-        var (endpoint, _) = ResolveServerInfo();
+        var (endpoint, _, _) = ResolveServerInfo();
         // An empty resolved endpoint, as for a non-local active service, falls back to the general
         // Endpoint setting.
         var ep = string.IsNullOrEmpty(endpoint) ? llm.Endpoint : endpoint;
@@ -509,7 +566,7 @@ public class LlmService : IDisposable
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
         var llm = _settings.Settings.Llm;
-        var (endpoint, _) = ResolveServerInfo();
+        var (endpoint, _, _) = ResolveServerInfo();
         var ep = string.IsNullOrEmpty(endpoint) ? llm.Endpoint : endpoint;
         // Ollama streams newline-delimited JSON objects rather than server-sent events, so each
         // line is parsed whole, with no data: prefix to strip.
@@ -577,7 +634,7 @@ public class LlmService : IDisposable
             model = ResolveModelName(),
             messages = msgList,
             stream,
-            options = new { temperature = llm.Temperature }
+            options = new { temperature = ResolveTemperature() }
         };
     }
 
@@ -586,7 +643,7 @@ public class LlmService : IDisposable
     private async Task<string> SendOpenAiCompatibleAsync(List<ChatMessage> messages, CancellationToken ct)
     {
         var llm = _settings.Settings.Llm;
-        var (endpoint, _) = ResolveServerInfo();
+        var (endpoint, _, _) = ResolveServerInfo();
         var ep = string.IsNullOrEmpty(endpoint) ? llm.Endpoint : endpoint;
         var body = BuildOpenAiBody(messages, stream: false);
         // Trailing slashes are trimmed before the path is appended, so an endpoint ending in one
@@ -620,7 +677,7 @@ public class LlmService : IDisposable
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
         var llm = _settings.Settings.Llm;
-        var (endpoint, _) = ResolveServerInfo();
+        var (endpoint, _, _) = ResolveServerInfo();
         var ep = string.IsNullOrEmpty(endpoint) ? llm.Endpoint : endpoint;
         var body = BuildOpenAiBody(messages, stream: true);
         var url = ep.TrimEnd('/') + "/v1/chat/completions";
@@ -685,14 +742,23 @@ public class LlmService : IDisposable
     {
         var llm = _settings.Settings.Llm;
         var msgList = BuildMessageList(messages, openAiVision: true);
-        return new
+        var body = new
         {
             model = ResolveModelName(),
             messages = msgList,
             stream,
-            temperature = llm.Temperature,
+            temperature = ResolveTemperature(),
             max_tokens = llm.MaxContextTokens
         };
+        return ResolveReasoningEffort() is { } effort ? WithBodyField(body, "reasoning_effort", effort) : body;
+    }
+
+    /// <summary>요청 본문에 선택 항목 하나를 더한다 (값이 있을 때만 보내는 항목용).</summary>
+    private static object WithBodyField(object body, string key, object value)
+    {
+        var node = System.Text.Json.JsonSerializer.SerializeToNode(body)!.AsObject();
+        node[key] = System.Text.Json.JsonSerializer.SerializeToNode(value);
+        return node;
     }
 
     // ─── Gemini ────────────────────────────────────
@@ -831,13 +897,13 @@ public class LlmService : IDisposable
             {
                 system_instruction = systemInstruction,
                 contents,
-                generationConfig = new { temperature = llm.Temperature, maxOutputTokens = llm.MaxContextTokens }
+                generationConfig = new { temperature = ResolveTemperature(), maxOutputTokens = llm.MaxContextTokens }
             };
 
         return new
         {
             contents,
-            generationConfig = new { temperature = llm.Temperature, maxOutputTokens = llm.MaxContextTokens }
+            generationConfig = new { temperature = ResolveTemperature(), maxOutputTokens = llm.MaxContextTokens }
         };
     }
 
@@ -988,7 +1054,7 @@ public class LlmService : IDisposable
             {
                 model,
                 max_tokens = llm.MaxContextTokens,
-                temperature = llm.Temperature,
+                temperature = ResolveTemperature(),
                 system = _systemPrompt,
                 messages = msgList,
                 stream
@@ -998,7 +1064,7 @@ public class LlmService : IDisposable
         {
             model,
             max_tokens = llm.MaxContextTokens,
-            temperature = llm.Temperature,
+            temperature = ResolveTemperature(),
             messages = msgList,
             stream
         };
@@ -1335,6 +1401,57 @@ public class LlmService : IDisposable
     /// </summary>
     public void Dispose() => _http.Dispose();
 
+    // ─── ILlmService ───────────────────────────────────────────────
+
+    (string provider, string model) ILlmService.GetCurrentModelInfo() => GetCurrentModelInfo();
+
+    string ILlmService.SystemPrompt => _systemPrompt ?? "";
+
+    /// <summary>실행 프로필을 고르는 설정이 없으므로 기본(balanced) 정책.</summary>
+    public ModelExecutionProfileCatalog.ExecutionPolicy GetActiveExecutionPolicy()
+        => ModelExecutionProfileCatalog.Get("");
+
+    /// <summary>
+    /// 응답 블록을 에이전트 공용 ContentBlock으로 옮긴다. prefetch 콜백이 있으면 도구 호출마다
+    /// 실행을 미리 시작해 PrefetchedExecutionTask에 담는다 (콜백이 대상이 아닌 도구에 null을 줄 수 있다).
+    /// </summary>
+    async Task<List<SharedContentBlock>> ILlmService.SendWithToolsAsync(
+        List<ChatMessage> messages,
+        IReadOnlyCollection<IAgentTool> tools,
+        CancellationToken ct,
+        bool forceToolCall,
+        Func<SharedContentBlock, Task<ToolPrefetchResult>>? prefetchToolCallAsync)
+    {
+        var result = new List<SharedContentBlock>();
+        foreach (var b in await SendWithToolsAsync(messages, tools, ct, forceToolCall))
+        {
+            var block = new SharedContentBlock { Type = b.Type, Text = b.Text, ToolName = b.ToolName, ToolId = b.ToolId, ToolInput = b.ToolInput };
+            if (block.Type == "tool_use" && prefetchToolCallAsync != null)
+                block.PrefetchedExecutionTask = prefetchToolCallAsync(block);
+            result.Add(block);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// 도구 호출 응답을 이벤트로 내보낸다. 도구 경로는 한 번에 응답을 받으므로 텍스트, 도구 호출,
+    /// 완료 순으로 이어진다.
+    /// </summary>
+    async IAsyncEnumerable<ToolStreamEvent> ILlmService.StreamWithToolsAsync(
+        List<ChatMessage> messages,
+        IReadOnlyCollection<IAgentTool> tools,
+        bool forceToolCall,
+        Func<SharedContentBlock, Task<ToolPrefetchResult>>? prefetchToolCallAsync,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
+    {
+        var blocks = await ((ILlmService)this).SendWithToolsAsync(messages, tools, ct, forceToolCall, prefetchToolCallAsync);
+        foreach (var block in blocks)
+            yield return block.Type == "tool_use"
+                ? new ToolStreamEvent(ToolStreamEventKind.ToolCallReady, "", block)
+                : new ToolStreamEvent(ToolStreamEventKind.TextDelta, block.Text);
+        yield return new ToolStreamEvent(ToolStreamEventKind.Completed);
+    }
+
     // ─── Function Calling ──────────────────────────────────────────
 
     /// <summary>응답 블록. Text 또는 ToolUse.</summary>
@@ -1358,7 +1475,8 @@ public class LlmService : IDisposable
     public async Task<List<ContentBlock>> SendWithToolsAsync(
         List<ChatMessage> messages,
         IReadOnlyCollection<IAgentTool> tools,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        bool forceToolCall = false)
     {
         var activeService = ResolveService(); // PromptRouter 오버라이드 반영
         // Unlike the plain send, unknown service names are rejected here instead of being sent the
@@ -1367,9 +1485,9 @@ public class LlmService : IDisposable
         EnsureAllowedInOperationMode(activeService);
         return activeService.ToLowerInvariant() switch
         {
-            "claude" => await SendClaudeWithToolsAsync(messages, tools, ct),
-            "gemini" => await SendGeminiWithToolsAsync(messages, tools, ct),
-            "ollama" or "vllm" => await SendOpenAiWithToolsAsync(messages, tools, ct),
+            "claude" => await SendClaudeWithToolsAsync(messages, tools, ct, forceToolCall),
+            "gemini" => await SendGeminiWithToolsAsync(messages, tools, ct, forceToolCall),
+            "ollama" or "vllm" => await SendOpenAiWithToolsAsync(messages, tools, ct, forceToolCall),
             _ => throw new NotSupportedException($"서비스 '{activeService}'는 아직 Function Calling을 지원하지 않습니다.")
         };
     }
@@ -1398,7 +1516,8 @@ public class LlmService : IDisposable
     private async Task<List<ContentBlock>> SendClaudeWithToolsAsync(
         List<ChatMessage> messages,
         IReadOnlyCollection<IAgentTool> tools,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool forceToolCall = false)
     {
         var llm = _settings.Settings.Llm;
         var apiKey = llm.ApiKey;
@@ -1406,6 +1525,7 @@ public class LlmService : IDisposable
             throw new InvalidOperationException("Claude API 키가 설정되지 않았습니다.");
 
         var body = BuildClaudeToolBody(messages, tools);
+        if (forceToolCall) body = WithBodyField(body, "tool_choice", new { type = "any" });
         var json = System.Text.Json.JsonSerializer.Serialize(body);
 
         using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages");
@@ -1583,7 +1703,7 @@ public class LlmService : IDisposable
             {
                 model,
                 max_tokens = Math.Max(llm.MaxContextTokens, 4096),
-                temperature = llm.Temperature,
+                temperature = ResolveTemperature(),
                 system = systemPrompt,
                 messages = msgList,
                 tools = toolDefs,
@@ -1594,7 +1714,7 @@ public class LlmService : IDisposable
         {
             model,
             max_tokens = Math.Max(llm.MaxContextTokens, 4096),
-            temperature = llm.Temperature,
+            temperature = ResolveTemperature(),
             messages = msgList,
             tools = toolDefs,
             stream = false
@@ -1606,7 +1726,8 @@ public class LlmService : IDisposable
     private async Task<List<ContentBlock>> SendGeminiWithToolsAsync(
         List<ChatMessage> messages,
         IReadOnlyCollection<IAgentTool> tools,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool forceToolCall = false)
     {
         var llm = _settings.Settings.Llm;
         var apiKey = ResolveApiKeyForService("gemini");
@@ -1615,6 +1736,7 @@ public class LlmService : IDisposable
 
         var model = ResolveModel(); // PromptRouter 오버라이드 반영
         var body = BuildGeminiToolBody(messages, tools);
+        if (forceToolCall) body = WithBodyField(body, "toolConfig", new { functionCallingConfig = new { mode = "ANY" } });
         var json = System.Text.Json.JsonSerializer.Serialize(body);
         var url = $"https://generativelanguage.googleapis.com/v1beta/models/{model}:generateContent?key={apiKey}";
 
@@ -1779,7 +1901,7 @@ public class LlmService : IDisposable
         {
             ["contents"] = contents,
             ["tools"] = new[] { new { functionDeclarations } },
-            ["generationConfig"] = new { temperature = _settings.Settings.Llm.Temperature, maxOutputTokens = _settings.Settings.Llm.MaxContextTokens }
+            ["generationConfig"] = new { temperature = ResolveTemperature(), maxOutputTokens = _settings.Settings.Llm.MaxContextTokens }
         };
 
         if (systemMsg != null)
@@ -1795,18 +1917,22 @@ public class LlmService : IDisposable
     private async Task<List<ContentBlock>> SendOpenAiWithToolsAsync(
         List<ChatMessage> messages,
         IReadOnlyCollection<IAgentTool> tools,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool forceToolCall = false)
     {
         var llm = _settings.Settings.Llm;
         var service = ResolveService(); // PromptRouter 오버라이드 반영
         var body = BuildOpenAiToolBody(messages, tools);
-        var (endpoint, _) = ResolveServerInfo();
+        var (endpoint, _, _) = ResolveServerInfo();
         // The registry endpoint comes first. If it is empty, the per-service endpoint from
         // ResolveEndpointForService is used, not the general Endpoint setting.
         var ep = string.IsNullOrEmpty(endpoint) ? ResolveEndpointForService(service) : endpoint;
 
         // vLLM: /v1/chat/completions, Ollama: /api/chat (tools 지원 버전)
         var isOllama = service.ToLowerInvariant() == "ollama";
+        // vLLM(OpenAI 호환)만 도구 호출 강제와 추론 강도를 받는다
+        if (!isOllama && forceToolCall) body = WithBodyField(body, "tool_choice", "required");
+        if (!isOllama && ResolveReasoningEffort() is { } effort) body = WithBodyField(body, "reasoning_effort", effort);
         // ollama uses its native chat route and vllm the OpenAI-compatible route, and
         // BuildOpenAiToolBody shapes the body to match.
         var url = isOllama
@@ -2066,7 +2192,7 @@ public class LlmService : IDisposable
                 messages = msgList,
                 tools = toolDefs,
                 stream = false,
-                options = new { temperature = llm.Temperature }
+                options = new { temperature = ResolveTemperature() }
             };
         }
 
@@ -2077,7 +2203,7 @@ public class LlmService : IDisposable
             messages = msgList,
             tools = toolDefs,
             stream = false,
-            temperature = llm.Temperature,
+            temperature = ResolveTemperature(),
             max_tokens = llm.MaxContextTokens
         };
     }

@@ -121,14 +121,14 @@ public sealed class TaskRunService
     /// <summary>
     /// A denied request is stored as failed; there is no separate denied status.
     /// </summary>
-    public void CompletePermissionRequest(string runId, string toolName, string summary, bool granted)
+    public void CompletePermissionRequest(string runId, string toolName, string summary, bool granted = true)
         => Complete(GetPermissionTaskKey(new AgentEvent { RunId = runId, ToolName = toolName }), summary, granted ? "completed" : "failed");
 
     /// <summary>
     /// Hooks are reported only after they ran, so the entry is upserted and completed in the same
     /// call and never stays active; the upsert gives Complete an entry to act on.
     /// </summary>
-    public void RecordHookResult(string runId, string toolName, string summary, bool success, string? filePath = null)
+    public void RecordHookResult(string runId, string toolName, string summary, bool success = true, string? filePath = null)
     {
         StartOrUpdate(GetHookTaskKey(new AgentEvent { RunId = runId, ToolName = toolName }), "hook", string.IsNullOrWhiteSpace(toolName) ? "hook" : (toolName + " hook"), summary, "running", filePath);
         Complete(GetHookTaskKey(new AgentEvent { RunId = runId, ToolName = toolName }), summary, success ? "completed" : "failed");
@@ -145,7 +145,7 @@ public sealed class TaskRunService
     /// Started, an active entry is created first so Complete finds it; ids are compared
     /// case-insensitively.
     /// </summary>
-    public void CompleteBackgroundRun(string id, string title, string summary, bool success)
+    public void CompleteBackgroundRun(string id, string title, string summary, bool success = true)
     {
         var taskId = BuildBackgroundTaskId(id);
         if (!ActiveTasks.Any(x => string.Equals(x.Id, taskId, StringComparison.OrdinalIgnoreCase)))

@@ -150,8 +150,11 @@ public partial class ChatWindow : Window
             var cmd = $"/{skill.Name}";
             if (!input.StartsWith(cmd, StringComparison.OrdinalIgnoreCase)) continue;
             string msg = input[cmd.Length..].Trim();
-            // With no argument the skill's Label becomes the message.
-            return (skill.SystemPrompt, string.IsNullOrEmpty(msg) ? skill.Label : msg);
+            // With no argument the skill's Label becomes the message. The skill's runtime policy,
+            // when it has one, follows its prompt for the agent loop to read.
+            var directive = SkillService.BuildRuntimeDirective(skill);
+            var prompt = directive.Length == 0 ? skill.SystemPrompt : skill.SystemPrompt + "\n\n" + directive;
+            return (prompt, string.IsNullOrEmpty(msg) ? skill.Label : msg);
         }
 
         // Input that matches nothing goes out as-is, with no system prompt.

@@ -2,7 +2,8 @@
  * One query per launcher command, typed as a user types it and routed by the app's own
  * CommandResolver to the handler that App registers for its prefix; where the handler checks its
  * input, a mistyped query too. Each row names a different handler. Commands whose query needs
- * Windows (registry, window list, services, event log, clipboard) are left to the README's list.
+ * Windows (registry, window list, services, event log, clipboard, the running WPF App, the OCR
+ * engine) are left to the README's list.
  */
 using FluentAssertions;
 using TortaRio.Core;
@@ -26,7 +27,11 @@ public sealed class Launcher
     private Launcher()
     {
         var settings = Settings;
+        // A first run's Load: settings.dat that another test class saved is set aside meanwhile.
+        var saved = File.Exists(SettingsService.SettingsPath) ? File.ReadAllBytes(SettingsService.SettingsPath) : null;
+        File.Delete(SettingsService.SettingsPath);
         settings.Load();
+        if (saved != null) File.WriteAllBytes(SettingsService.SettingsPath, saved);
         Index = new IndexService(settings);
         Commands = new CommandResolver(new FuzzyEngine(Index), settings);
         var context = new ContextManager(settings);
@@ -36,6 +41,7 @@ public sealed class Launcher
         foreach (var handler in new IActionHandler[]
         {
             new CalculatorHandler(),
+            new SystemCommandHandler(settings),
             new SnippetHandler(settings),
             new ClipboardHistoryHandler(clipboardHistory),
             new WorkspaceHandler(context, settings),
@@ -79,6 +85,7 @@ public sealed class Launcher
             new ScaffoldHandler(),
             new EverythingHandler(),
             new HelpHandler(settings),
+            new ChatHandler(settings),
             new QuickLinkHandler(settings),
             new AiSnippetHandler(settings, templateService),
             new AbbrHandler(),
@@ -96,6 +103,7 @@ public sealed class Launcher
             new CsvHandler(),
             new CurrencyHandler(),
             new DictHandler(),
+            new DnsQueryHandler(),
             new DockerHandler(),
             new DriveHandler(),
             new EventLogHandler(),
@@ -105,21 +113,27 @@ public sealed class Launcher
             new FontHandler(),
             new FormHandler(),
             new GitignoreHandler(),
+            new GitHandler(),
             new HexHandler(),
             new HostsHandler(),
+            new HotkeyHandler(settings),
+            new HttpTesterHandler(),
             new JwtHandler(),
             new KeyHandler(),
             new LeaveHandler(),
             new LogHandler(),
             new MacroHandler(settings),
+            new NetDiagHandler(),
             new NotifHandler(),
             new NpmHandler(),
             new NumHandler(),
+            new OcrHandler(),
             new PasswordGenHandler(),
             new PasteHandler(clipboardHistory),
             new PathHandler(),
             new PermHandler(),
             new PhraseHandler(),
+            new PingHandler(),
             new PipHandler(),
             new PkgHandler(),
             new PomoHandler(),
@@ -159,6 +173,8 @@ public sealed class Launcher
         (await Commands.ResolveAsync(input, CancellationToken.None)).ToList();
 }
 
+// Runs apart from the classes that save settings.dat while Launcher loads it.
+[Collection("SettingsStorageTests")]
 public class HandlerCommandTests
 {
     private static readonly Launcher L = Launcher.Instance;
@@ -168,13 +184,14 @@ public class HandlerCommandTests
     [InlineData("= 2*(3+", "계산할 수 없습니다")]
     [InlineData("calc sqrt 144", "√144 = 12")]
     [InlineData("calc foo 3", "알 수 없는 함수")]
+    [InlineData("/timer 1h30m 회의", "타이머 1시간 30분 — 회의")]
+    [InlineData("/timer 30m1h", "형식 오류")]
     [InlineData("#", "클립보드 히스토리가 없습니다")]
     [InlineData("~save 업무", "현재 창 배치를 '업무'으로 저장")]
     [InlineData("@blog", "내 블로그")]
     [InlineData("cd home", "%USERPROFILE%")]
     [InlineData("> echo hi", "실행: echo hi")]
     [InlineData("$upper", "대문자 변환")]
-    [InlineData("?n 날씨", "Naver에서 '날씨' 검색")]
     [InlineData("kill dotnet", "dotnet")]
     [InlineData("media next", "다음 곡")]
     [InlineData("media zzz", "알 수 없는 미디어 명령")]
@@ -224,6 +241,7 @@ public class HandlerCommandTests
     [InlineData("jwt eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxMjMifQ.sig", "HS256")]
     [InlineData("key vim", "Vim 단축키")]
     [InlineData("leave remaining", "잔여 연차")]
+    [InlineData("net ip", "로컬 IP 정보")]
     [InlineData("notif", "알림")]
     [InlineData("npm install", "npm install")]
     [InlineData("num 1234567", "1,234,567")]
@@ -232,6 +250,8 @@ public class HandlerCommandTests
     [InlineData("perm 755", "rwxr-xr-x")]
     [InlineData("perm 999", "인식할 수 없는 입력")]
     [InlineData("phrase 인사", "안녕하세요")]
+    [InlineData("ping scan 10.1.2", "네트워크 스캔: 10.1.2.1~254")]
+    [InlineData("ping trace", "대상 주소 입력")]
     [InlineData("pip install", "pip3 install")]
     [InlineData("pomo", "뽀모도로 타이머")]
     [InlineData("proc dotnet", "dotnet")]
@@ -276,6 +296,20 @@ public class HandlerCommandTests
     {
         L.Settings.Settings.Snippets.Add(new SnippetEntry { Key = "sig", Name = "서명", Content = "{{date}} 홍길동" });
         (await L.Ask(";sig")).Should().Contain(i => i.Title.Contains("서명"));
+    }
+
+    [Fact]
+    public async Task Web_search_answers_in_external_mode()
+    {
+        L.Settings.Settings.OperationMode = "external";
+        (await L.Ask("?n 날씨")).Should().Contain(i => i.Title.Contains("Naver에서 '날씨' 검색"));
+    }
+
+    [Fact]
+    public async Task Hotkey_lists_the_assignment_its_query_names()
+    {
+        L.Settings.Settings.CustomHotkeys.Add(new HotkeyAssignment { Hotkey = "Ctrl+Alt+N", Target = "notepad.exe", Label = "메모장" });
+        (await L.Ask("hotkey 메모")).Should().Contain(i => i.Title == "[Ctrl+Alt+N]  메모장" && i.Subtitle == "notepad.exe");
     }
 
     [Fact]

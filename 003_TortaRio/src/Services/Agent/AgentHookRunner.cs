@@ -168,13 +168,15 @@ public static class AgentHookRunner
             var output = stdOut.ToString().TrimEnd();
             var error = stdErr.ToString().TrimEnd();
 
-            // A hook that prints a JSON payload reports its "message" rather than the raw JSON.
-            if (exitCode == 0 && TryParseStructuredPayload(output, out _, out _, out _, out var payloadMessage)
+            // A hook that prints a JSON payload reports its "message" rather than the raw JSON, and
+            // hands on its updatedInput for the caller to apply.
+            JsonElement? updatedInput = null;
+            if (exitCode == 0 && TryParseStructuredPayload(output, out updatedInput, out _, out _, out var payloadMessage)
                 && !string.IsNullOrEmpty(payloadMessage))
                 output = payloadMessage;
 
             return exitCode == 0
-                ? new(hook.Name, true, string.IsNullOrEmpty(output) ? "(정상 완료)" : output)
+                ? new(hook.Name, true, string.IsNullOrEmpty(output) ? "(정상 완료)" : output, updatedInput)
                 : new(hook.Name, false, $"종료 코드 {exitCode}: {(string.IsNullOrEmpty(error) ? output : error)}");
         }
         catch (Exception ex)
@@ -259,5 +261,5 @@ public static class AgentHookRunner
         => string.IsNullOrEmpty(value) ? "" : (value.Length > maxLen ? value[..maxLen] : value);
 }
 
-/// <summary>훅 실행 결과.</summary>
-public record HookExecutionResult(string HookName, bool Success, string Output);
+/// <summary>훅 실행 결과. UpdatedInput: pre 훅이 JSON으로 돌려준 새 도구 입력 (없으면 null).</summary>
+public record HookExecutionResult(string HookName, bool Success, string Output, JsonElement? UpdatedInput = null);

@@ -180,6 +180,19 @@ public partial class AgentLoopService
     /// </summary>
     private AgentEventLog? _eventLog;
     private DelegateAgentTool? _delegateAgentTool;
+    /// <summary>Sends the model requests of the loop, retrying transient errors and context overflows.</summary>
+    private readonly StreamingToolExecutionCoordinator _coordinator;
+    /// <summary>The run's skill runtime policy, or null when the conversation holds none.</summary>
+    private SkillRuntimeOverrides? _runtimeOverrides;
+    /// <summary>Names of the tools offered in the current iteration (before the skill's allowed-tools filter).</summary>
+    private List<string> _activeToolNames = new();
+    /// <summary>The run's task type (ClassifyTaskType); it tags failure patterns stored in memory.</summary>
+    private string _taskType = "general";
+    private bool _forkDelegated;
+    private int _forkEnforcementAttempts;
+    /// <summary>The last rejected (unknown or disallowed) tool name and how many times in a row it was asked for.</summary>
+    private string? _rejectedToolName;
+    private int _rejectedToolRepeats;
 
     /// <summary>
     /// Null when the WPF application object is missing or is not an App. The repeated-failure
@@ -260,6 +273,11 @@ public partial class AgentLoopService
         _tools = tools;
         _settings = settings;
         _sessionManager = sessionManager;
+        _coordinator = new StreamingToolExecutionCoordinator(llm, ResolveRequestedToolName,
+            (name, input, ctx, _, token) => _tools.Get(name)?.ExecuteAsync(input, ctx, token)
+                ?? Task.FromResult(ToolResult.Fail($"알 수 없는 도구: {name}")),
+            (type, toolName, summary) => EmitEvent(type, toolName, summary),
+            IsContextOverflowError, ForceContextRecovery, IsTransientLlmError, ComputeTransientLlmBackoffDelayMs);
 
         // Sub-Agent 실행 콜백 등록
         _delegateAgentTool = tools.Get("delegate") as DelegateAgentTool;
@@ -359,6 +377,37 @@ public partial class AgentLoopService
         // it.
         var context = BuildContext(activeTabSnapshot);
 
+        // Retry counters of the model calls, shared over the run.
+        var runState = new RunState();
+        // Skill runtime policy: model/effort overrides for this run, allowed tools, hooks, fork.
+        _runtimeOverrides = ResolveSkillRuntimeOverrides(messages);
+        _forkDelegated = false;
+        _forkEnforcementAttempts = 0;
+        _rejectedToolName = null;
+        _rejectedToolRepeats = 0;
+        ResetEvidenceGates();
+        ResetFailureTracking();
+        var inferenceOverridden = _runtimeOverrides is { } ro
+            && (ro.Service != null || ro.Model != null || ro.ReasoningEffort != null || ro.Temperature != null);
+        if (inferenceOverridden)
+            _llm.PushInferenceOverride(service: _runtimeOverrides!.Service, model: _runtimeOverrides.Model,
+                temperature: _runtimeOverrides.Temperature, reasoningEffort: _runtimeOverrides.ReasoningEffort);
+
+        // Code/Cowork runs get their task type's guidance and the failure patterns remembered for it.
+        _taskType = ClassifyTaskType(userQuery, activeTabSnapshot);
+        // The retry budget of failed tools follows the task type and its recent retry quality.
+        maxRetry = ResolveRunMaxRetry(maxRetry, _taskType);
+        if (activeTabSnapshot is "Code" or "Cowork")
+        {
+            InjectTaskTypeGuidance(messages, _taskType);
+            var failureGuidance = llm.EnableAgentMemory ? LoadFailurePatternGuidance(_taskType) : "";
+            // The latest patterns replace those an earlier run of this conversation added.
+            messages.RemoveAll(m => m.Role == "user" && (m.Content ?? "").StartsWith(FailurePatternGuidancePrefix, StringComparison.Ordinal));
+            if (failureGuidance.Length > 0)
+                messages.Insert(Math.Max(0, messages.FindLastIndex(m => m.Role == "user")),
+                    new ChatMessage { Role = "user", Content = failureGuidance });
+        }
+
         try
         {
             // plan mode가 always이면 실행 전에 계획을 생성
@@ -401,6 +450,7 @@ public partial class AgentLoopService
                         // cancel is treated as feedback text and sent back to the model.
                         var decision = await UserDecisionCallback(planText,
                             ["승인", "수정 요청", "취소"]);
+                        ApplyApprovedPlanDecision(ref decision, ref planText, ref planSteps);
                         if (decision == "취소")
                         {
                             EmitEvent(AgentEventType.Complete, "", "사용자가 작업을 취소했습니다");
@@ -423,6 +473,7 @@ public partial class AgentLoopService
                                 if (planSteps.Count > 0)
                                     EmitEvent(AgentEventType.Planning, "", $"수정된 계획: {planSteps.Count}단계", steps: planSteps);
                                 decision = await UserDecisionCallback(planText, ["승인", "수정 요청", "취소"]);
+                                ApplyApprovedPlanDecision(ref decision, ref planText, ref planSteps);
                                 if (decision == "취소")
                                 {
                                     EmitEvent(AgentEventType.Complete, "", "사용자가 작업을 취소했습니다");
@@ -536,8 +587,18 @@ public partial class AgentLoopService
                     };
                     // Tools are filtered per iteration with the current settings and a git flag.
                     // The flag is true only when WorkFolder contains a .git directory.
-                    var activeTools = _tools.GetActiveTools(llm.DisabledTools, toolEnv);
-                    blocks = await _llm.SendWithToolsAsync(messages, activeTools, ct);
+                    // The Code tab also leaves out the tool groups its settings switch off.
+                    var disabledTools = activeTabSnapshot == "Code"
+                        ? llm.DisabledTools.Concat(AgentTabSettingsResolver.EnumerateCodeTabDisabledTools(llm.Code))
+                        : llm.DisabledTools;
+                    var activeTools = _tools.GetActiveTools(disabledTools, toolEnv);
+                    _activeToolNames = activeTools.Select(t => t.Name).ToList();
+                    // A skill's allowed_tools narrows what the model is offered.
+                    if (_runtimeOverrides is { AllowedToolNames.Count: > 0 } policy)
+                        activeTools = activeTools.Where(t => policy.AllowedToolNames.Contains(t.Name)).ToList();
+                    var sent = await _coordinator.SendWithToolsWithRecoveryAsync(messages, activeTools, ct, "LLM", runState);
+                    blocks = sent.Select(b => new LlmService.ContentBlock
+                        { Type = b.Type, Text = b.Text, ToolName = b.ToolName, ToolId = b.ToolId, ToolInput = b.ToolInput }).ToList();
                 }
                 catch (NotSupportedException)
                 {
@@ -680,6 +741,7 @@ public partial class AgentLoopService
                         {
                             var decision = await UserDecisionCallback(textResponse,
                                 ["승인", "수정 요청", "취소"]);
+                            ApplyApprovedPlanDecision(ref decision, ref textResponse, ref planSteps);
                             if (decision == "취소")
                             {
                                 EmitEvent(AgentEventType.Complete, "", "사용자가 작업을 취소했습니다");
@@ -713,6 +775,17 @@ public partial class AgentLoopService
                 // TOOL USE가 없는 경우. (TOOL CALL AND TEXT는 TOOL CALL로 처리)
                 if (toolCalls.Count == 0)
                 {
+                    // A short reply that only says its output was withheld or hit a token limit is no
+                    // answer: the tool results are shrunk and the model asked again, within the run's
+                    // context recovery budget (shared with the request-error recovery, at most 2).
+                    if (textResponse.Length <= 500 && IsLikelyWithheldOrOverflowResponse(textResponse) && runState.ContextRecoveryAttempts < 2
+                        && ForceContextRecovery(messages))
+                    {
+                        runState.ContextRecoveryAttempts++;
+                        EmitEvent(AgentEventType.Thinking, "", $"응답이 한도 초과로 보류되어 대화를 압축한 후 재시도합니다 ({runState.ContextRecoveryAttempts}/2)");
+                        continue;
+                    }
+
                     // 계획은 있지만 도구 호출 없이 종료 → 실행 유도 재시도
                     if (planSteps.Count > 0 && totalToolCalls == 0 && planExecutionRetry < 2)
                     {
@@ -744,6 +817,17 @@ public partial class AgentLoopService
                             Content = "html_create 도구를 호출하지 않았습니다. document_plan 결과의 body 골격을 바탕으로 각 섹션에 충분한 내용을 채워서 html_create 도구를 지금 즉시 호출하세요. 설명 없이 도구 호출만 하세요."
                         });
                         EmitEvent(AgentEventType.Thinking, "", $"html_create 미호출 재시도 {postDocumentPlanRetry}/{Defaults.MaxPostDocPlanRetries}...");
+                        continue;
+                    }
+
+                    // 변경 뒤 최종 답변: 근거가 부족하고 재시도가 남은 게이트는 후속 프롬프트를 보내고 루프를 잇는다.
+                    var gatePrompt = iteration < maxIterations
+                        ? EvaluateFinalAnswerGates(messages, textResponse, activeTabSnapshot, userQuery, totalToolCalls) : null;
+                    if (gatePrompt != null)
+                    {
+                        if (!string.IsNullOrEmpty(textResponse))
+                            messages.Add(new ChatMessage { Role = "assistant", Content = textResponse });
+                        messages.Add(new ChatMessage { Role = "user", Content = gatePrompt });
                         continue;
                     }
 
@@ -965,6 +1049,7 @@ public partial class AgentLoopService
         }
         finally
         {
+            if (inferenceOverridden) _llm.PopInferenceOverride();
             // The SessionEnd record is written in the background, like the other log entries, and
             // also runs on early returns.
             if (_eventLog != null)
@@ -1028,7 +1113,10 @@ public partial class AgentLoopService
                     InputTokens = statsInputTokens,
                     OutputTokens = statsOutputTokens,
                     DurationMs = durationMs,
-                    UsedTools = statsUsedTools
+                    UsedTools = statsUsedTools,
+                    TaskType = _taskType,
+                    RecoveredAfterFailureCount = _recoveredAfterFailureCount,
+                    RepeatedFailureBlockedCount = _repeatedFailureBlockedCount
                 });
 
                 var showStats = llm.ShowTotalCallStats;
@@ -1042,6 +1130,8 @@ public partial class AgentLoopService
                     var summary = $"📊 전체 통계: LLM {iteration}회 호출 | 도구 {totalToolCalls}회 (성공 {statsSuccessCount}, 실패 {statsFailCount}) | " +
                                   $"토큰 {statsInputTokens:N0}→{statsOutputTokens:N0} (합계 {totalTokens:N0}) | " +
                                   $"소요 {durationSec:F1}초 | 사용 도구: {toolList}";
+                    var topFailures = BuildTopFailureSummary(_toolFailureCounts);
+                    if (topFailures.Length > 0) summary += $" | 실패 도구: {topFailures}";
                     EmitEvent(AgentEventType.StepDone, "total_stats", summary);
                 }
             }
@@ -1261,6 +1351,38 @@ public partial class AgentLoopService
         return toolName is "html_create" or "docx_create" or "excel_create" or "pptx_create" or "document_assemble" or "csv_create";
     }
 
+    /// <summary>
+    /// Whether a tool result is checked by RunPostToolVerificationAsync: in the Code tab a successful
+    /// code change with code verification on, elsewhere a successful document tool with Cowork
+    /// verification on.
+    /// </summary>
+    private static bool ShouldRunPostToolVerification(string activeTab, string toolName, bool success,
+        bool codeVerificationEnabled, bool coworkVerificationEnabled)
+        => success && (activeTab == "Code"
+            ? codeVerificationEnabled && IsCodeVerificationTarget(toolName)
+            : coworkVerificationEnabled && IsDocumentCreationTool(toolName));
+
+    /// <summary>
+    /// Developer step approval answer: "건너뛰기" skips the call (with the tool result to send),
+    /// "중단" stops the run (with the final message); anything else runs the tool.
+    /// </summary>
+    private static (bool shouldContinue, string? stopMessage, string toolResult) EvaluateDevStepDecision(string? choice)
+        => choice switch
+        {
+            "중단" => (false, "사용자가 개발자 모드에서 실행을 중단했습니다.", ""),
+            "건너뛰기" => (true, null, "[SKIPPED by developer] 사용자가 이 도구 실행을 건너뛰었습니다."),
+            _ => (false, null, ""),
+        };
+
+    /// <summary>Risky-tool approval answer: "건너뛰기" skips the call, "취소" stops the run; anything else runs the tool.</summary>
+    private static (bool shouldContinue, string? stopMessage, string toolResult) EvaluateScopeDecision(string? choice)
+        => choice switch
+        {
+            "취소" => (false, "사용자가 작업을 취소했습니다.", ""),
+            "건너뛰기" => (true, null, "[SKIPPED] 사용자가 이 작업을 건너뛰었습니다."),
+            _ => (false, null, ""),
+        };
+
     /// <summary>Code 탭에서 검증이 필요한 코드 생성/수정 도구</summary>
     private static bool IsCodeVerificationTarget(string toolName)
     {
@@ -1306,6 +1428,8 @@ public partial class AgentLoopService
         // Every message appended in this method is tracked here and removed later by reference,
         // leaving the conversation as it was before.
         var addedMessages = new List<ChatMessage> { verificationPrompt };
+        // What was checked stays in the conversation as a short report, also when no issue was found.
+        string? verificationReport = null;
 
         try
         {
@@ -1399,6 +1523,8 @@ public partial class AgentLoopService
                 var hasIssues = verifyResponse.Contains("문제") || verifyResponse.Contains("수정") ||
                                 verifyResponse.Contains("누락") || verifyResponse.Contains("오류") ||
                                 verifyResponse.Contains("잘못") || verifyResponse.Contains("부족");
+                verificationReport = BuildVerificationReport(string.IsNullOrEmpty(filePath) ? toolName : Path.GetFileName(filePath),
+                    filePath, isCodeTab, verifyResponse, hasIssues, verifyToolCalls.Count);
                 // Issues are detected by keywords in the report, such as "문제" (problem), "누락"
                 // (missing) or "오류" (error). When one is found, the side exchange is replaced by a
                 // single fix request that the main loop acts on next.
@@ -1409,7 +1535,7 @@ public partial class AgentLoopService
                     messages.Add(new ChatMessage
                     {
                         Role = "user",
-                        Content = $"[System] 방금 생성한 {fileRef}에 대한 자동 검증 결과, 다음 문제가 발견되었습니다:\n{verifyResponse}\n\n위 문제를 수정해 주세요."
+                        Content = $"[System] 방금 생성한 {fileRef}에 대한 자동 검증 결과, 다음 문제가 발견되었습니다:\n{verifyResponse}\n\n{verificationReport}\n\n위 문제를 수정해 주세요."
                     });
                     // Returns early because the side messages were already removed before the fix
                     // request was added.
@@ -1427,6 +1553,8 @@ public partial class AgentLoopService
         // 문제 없음 또는 검증 실패: 검증 중 추가된 메시지 정리
         foreach (var msg in addedMessages)
             messages.Remove(msg);
+        if (verificationReport != null)
+            messages.Add(new ChatMessage { Role = "user", Content = verificationReport });
     }
 
     /// <summary>
@@ -1439,11 +1567,11 @@ public partial class AgentLoopService
         return new AgentContext
         {
             Settings = _settings.Settings,
-            WorkFolder = llm.WorkFolder ?? "",
+            WorkFolder = ResolveActiveWorkFolder(llm.WorkFolder ?? ""),
             Permission = llm.FilePermission,
             BlockedPaths = llm.BlockedPaths,
             BlockedExtensions = llm.BlockedExtensions,
-            AskPermission = AskPermissionCallback,
+            AskPermission = AskPermissionCallback is null ? null : AskPermissionWithEventsAsync,
             UserDecision = UserDecisionCallback,
             UserAskCallback = UserAskCallback,
             ToolPermissions = llm.ToolPermissions ?? new(),
@@ -1453,10 +1581,32 @@ public partial class AgentLoopService
         };
     }
 
+    /// <summary>
+    /// The worktree that enter_worktree made active under this work folder (kept in
+    /// .ax/worktree_state.json), so a new run goes on where the last one left off.
+    /// </summary>
+    private static string ResolveActiveWorkFolder(string workFolder)
+    {
+        if (string.IsNullOrWhiteSpace(workFolder) || !Directory.Exists(workFolder)) return workFolder;
+        var active = WorktreeStateStore.Load(WorktreeStateStore.ResolveRoot(workFolder)).Active;
+        return !string.IsNullOrWhiteSpace(active) && Directory.Exists(active) ? active : workFolder;
+    }
+
+    /// <summary>Asks AskPermissionCallback and reports the request and the answer as permission events.</summary>
+    private async Task<bool> AskPermissionWithEventsAsync(string toolName, string target)
+    {
+        EmitEvent(AgentEventType.PermissionRequest, toolName, target, filePath: target);
+        var granted = AskPermissionCallback != null && await AskPermissionCallback(toolName, target);
+        EmitEvent(granted ? AgentEventType.PermissionGranted : AgentEventType.PermissionDenied, toolName, target,
+            filePath: target, success: granted);
+        return granted;
+    }
+
     /// <summary>이벤트 발생시키기 (UI 스레드 호출 보장)</summary>
     private void EmitEvent(AgentEventType type, string toolName, string summary,
         string? filePath = null, int stepCurrent = 0, int stepTotal = 0, List<string>? steps = null,
-        long elapsedMs = 0, int inputTokens = 0, int outputTokens = 0, string? toolInput = null, int iteration = 0)
+        long elapsedMs = 0, int inputTokens = 0, int outputTokens = 0, string? toolInput = null, int iteration = 0,
+        bool? success = null)
     {
         // AgentLogLevel에 따라 이벤트 필터링
         var logLevel = _settings.Settings.Llm.AgentLogLevel;
@@ -1470,15 +1620,15 @@ public partial class AgentLoopService
         if (logLevel != "debug")
             toolInput = null;
 
-        // Success is false only for Error events, so a failed tool result is marked by using the
-        // Error type.
+        // Without an explicit success, it is false only for Error events, so a failed tool result
+        // is marked by using the Error type.
         var evt = new AgentEvent
         {
             Type = type,
             ToolName = toolName,
             Summary = summary,
             FilePath = filePath,
-            Success = type != AgentEventType.Error,
+            Success = success ?? type != AgentEventType.Error,
             StepCurrent = stepCurrent,
             StepTotal = stepTotal,
             Steps = steps,
@@ -1550,7 +1700,7 @@ public partial class AgentLoopService
             }
 
             // 새 파일 생성 감지 (기존 파일 덮어쓰기가 아닌 경우)
-            if (toolName == "file_write" && call.ToolInput?.TryGetProperty("file_path", out var fp) == true)
+            if (toolName == "file_write" && call.ToolInput?.TryGetProperty("path", out var fp) == true)
             {
                 var filePath = fp.GetString();
                 if (!string.IsNullOrEmpty(filePath))
@@ -1567,8 +1717,8 @@ public partial class AgentLoopService
             if (toolName is "excel_create" or "docx_create" or "html_create" or "csv_create" or "script_create")
             {
                 // Asks about document generation at both normal and detailed. The path is read
-                // from "file_path" and is shown as empty when the field is absent.
-                var outPath = call.ToolInput?.TryGetProperty("file_path", out var op) == true ? op.GetString() : "";
+                // from "path", the tools' own parameter, and is shown as empty when it is absent.
+                var outPath = call.ToolInput?.TryGetProperty("path", out var op) == true ? op.GetString() : "";
                 return "문서를 생성하시겠습니까?\n\n도구: " + toolName + "\n경로: " + outPath;
             }
 
@@ -1589,7 +1739,7 @@ public partial class AgentLoopService
             // returned a prompt above.
             if (toolName is "file_write" or "file_edit")
             {
-                var filePath = call.ToolInput?.TryGetProperty("file_path", out var fp) == true ? fp.GetString() : "";
+                var filePath = call.ToolInput?.TryGetProperty("path", out var fp) == true ? fp.GetString() : "";
                 return "파일을 수정하시겠습니까?\n\n경로: " + filePath;
             }
         }
@@ -1671,14 +1821,39 @@ public partial class AgentLoopService
         // post hooks, statistics, cap expansion, then result handling. Each approval can skip the
         // call or end the run.
         var llm = _settings.Settings.Llm;
-        var tool = _tools.Get(call.ToolName);
-        // An unknown tool still gets a tool-result message, so the model's tool_use id is
-        // answered. It does not count toward TotalToolCalls.
-        if (tool is null)
+        // The requested name is matched to an active tool (aliases, normalized form); a name that
+        // stays unknown, or that the skill policy does not allow, is answered with a recovery
+        // prompt. Repeating the same rejected name ends the run.
+        var (resolvedCall, rejection, abortResponse) = ResolveToolCall(call);
+        call = resolvedCall;
+        if (rejection != null)
         {
-            var errMsg = $"알 수 없는 도구: {call.ToolName}";
-            EmitEvent(AgentEventType.Error, call.ToolName, errMsg);
-            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, errMsg));
+            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, rejection));
+            if (abortResponse != null)
+            {
+                EmitEvent(AgentEventType.Complete, "", "반복된 도구 오류로 작업을 중단했습니다");
+                return (ToolCallAction.Return, abortResponse);
+            }
+            return (ToolCallAction.Continue, null);
+        }
+        var tool = _tools.Get(call.ToolName)!;
+
+        // A fork skill is meant to run in a sub-agent: other tools wait until spawn_agent is used.
+        if (ShouldEnforceForkExecution(_runtimeOverrides?.RequireForkExecution == true && llm.EnableForkSkillDelegationEnforcement,
+                _forkDelegated, call.ToolName, _forkEnforcementAttempts, MaxForkEnforcementAttempts))
+        {
+            _forkEnforcementAttempts++;
+            EmitEvent(AgentEventType.Thinking, call.ToolName, $"fork 스킬: spawn_agent 위임 요청 ({_forkEnforcementAttempts}/{MaxForkEnforcementAttempts})");
+            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName,
+                "[System:ForkExecution] 이 스킬은 execution_context: fork 입니다. 작업을 직접 실행하지 말고 spawn_agent로 서브 에이전트에 위임하세요."));
+            return (ToolCallAction.Continue, null);
+        }
+
+        // The same call with the same input that already failed MaxRetry times in a row is not run again.
+        var repeatedFailure = CheckRepeatedFailedCall(call, state.MaxRetry);
+        if (repeatedFailure != null)
+        {
+            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, repeatedFailure));
             return (ToolCallAction.Continue, null);
         }
 
@@ -1723,16 +1898,16 @@ public partial class AgentLoopService
             var devChoice = await UserDecisionCallback(
                 $"[DEV] 도구 '{call.ToolName}' 실행을 승인하시겠습니까?\n{FormatToolCallSummary(call)}",
                 ["승인", "건너뛰기", "중단"]);
-            if (devChoice == "중단")
+            var (devSkip, devStop, devToolResult) = EvaluateDevStepDecision(devChoice);
+            if (devStop != null)
             {
                 EmitEvent(AgentEventType.Complete, "", "[DEV] 사용자가 실행을 중단했습니다");
-                return (ToolCallAction.Return, "사용자가 개발자 모드에서 실행을 중단했습니다.");
+                return (ToolCallAction.Return, devStop);
             }
             // A skipped call gets a tool-result message so the model sees that it did not run.
-            if (devChoice == "건너뛰기")
+            if (devSkip)
             {
-                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName,
-                    "[SKIPPED by developer] 사용자가 이 도구 실행을 건너뛰었습니다."));
+                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, devToolResult));
                 return (ToolCallAction.Continue, null);
             }
         }
@@ -1743,21 +1918,23 @@ public partial class AgentLoopService
         if (decisionMessage != null && UserDecisionCallback is not null)
         {
             var userChoice = await UserDecisionCallback(decisionMessage, ["승인", "건너뛰기", "취소"]);
-            if (userChoice == "취소")
+            var (scopeSkip, scopeStop, scopeToolResult) = EvaluateScopeDecision(userChoice);
+            if (scopeStop != null)
             {
                 EmitEvent(AgentEventType.Complete, "", "사용자가 작업을 취소했습니다");
-                return (ToolCallAction.Return, "사용자가 작업을 취소했습니다.");
+                return (ToolCallAction.Return, scopeStop);
             }
-            if (userChoice == "건너뛰기")
+            if (scopeSkip)
             {
-                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName,
-                    "[SKIPPED] 사용자가 이 작업을 건너뛰었습니다."));
+                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, scopeToolResult));
                 return (ToolCallAction.Continue, null);
             }
         }
 
-        // Hook: pre_tool_use
-        await RunToolHooksAsync(llm, call, context, "pre", ct);
+        // Hook: pre_tool_use — with input mutation on, a hook's updatedInput replaces the arguments.
+        var updatedInput = await RunToolHooksAsync(llm, call, context, "pre", ct);
+        if (updatedInput is not null)
+            call = new LlmService.ContentBlock { Type = call.Type, ToolName = call.ToolName, ToolId = call.ToolId, ToolInput = updatedInput };
 
         // The timer covers only the tool execution, not hooks or approvals.
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -1779,6 +1956,8 @@ public partial class AgentLoopService
             result = ToolResult.Fail($"도구 실행 오류: {ex.Message}");
         }
         sw.Stop();
+        if (result.Success && call.ToolName is "spawn_agent" or "delegate") _forkDelegated = true;
+        RecordEvidenceToolResult(call.ToolName, result);
 
         // Post hooks receive the result, including failed ones, before it is logged or counted.
         await RunToolHooksAsync(llm, call, context, "post", ct, result);
@@ -1848,23 +2027,18 @@ public partial class AgentLoopService
         {
             // With MaxRetry 3, failures one to three get a reflection prompt and the fourth
             // consecutive failure gets the stop-retrying message. A success in between resets the
-            // count.
-            state.ConsecutiveErrors++;
-            if (state.ConsecutiveErrors <= state.MaxRetry)
+            // count. The same call failing MaxRetry times, or a failure that retrying cannot mend,
+            // gets the stop-retrying message at once.
+            var failureResponse = BuildToolFailureResponse(call, result, state, activeTabSnapshot, out var stopRetrying);
+            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, failureResponse));
+            if (!stopRetrying)
             {
                 // Self-Reflection: 실패 분석 유도
-                var reflectionPrompt = $"[Tool '{call.ToolName}' failed: {TruncateOutput(result.Output ?? "", 500)}]\n" +
-                    $"Analyze why this failed. Consider: wrong parameters, wrong file path, missing prerequisites. " +
-                    $"Try a different approach. (Error {state.ConsecutiveErrors}/{state.MaxRetry})";
-                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, reflectionPrompt));
                 EmitEvent(AgentEventType.Thinking, "", $"Self-Reflection: 실패 분석 후 재시도 ({state.ConsecutiveErrors}/{state.MaxRetry})");
             }
             else
             {
                 // MaxRetryOnError 초과 시 사용자에게 알림
-                messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName,
-                    $"[FAILED after {state.MaxRetry} retries] {TruncateOutput(result.Output ?? "", 500)}\n" +
-                    $"Stop retrying this tool. Explain the error to the user and suggest alternative approaches."));
                 // 에이전트 메모리: 반복 실패 기록
                 try
                 {
@@ -1873,8 +2047,9 @@ public partial class AgentLoopService
                     var agentMemory = CurrentMemoryService();
                     if (agentMemory != null && _settings.Settings.Llm.EnableAgentMemory)
                     {
+                        // One pattern line that the next run of the same task type reads back.
                         agentMemory.Add("correction",
-                            $"도구 '{call.ToolName}' 반복 실패: {TruncateOutput(result.Output ?? "", 200)}",
+                            BuildFailureMemoryContent(call.ToolName, result, _taskType, result.FilePath, state.ConsecutiveErrors, state.MaxRetry),
                             $"conv:{_conversationId}", context.WorkFolder);
                     }
                 }
@@ -1885,7 +2060,7 @@ public partial class AgentLoopService
         {
             // Only successful output passes through ToolResultSizer with a 50000 limit. Failures
             // send only the reflection or stop text.
-            state.ConsecutiveErrors = 0;
+            NoteToolSuccess(state);
 
             // 툴 결과 사이즈 체크 + 파일 저장
             var sizeInfo = Agent.ToolResultSizer.Apply(result.Output ?? "", call.ToolName, 50000);
@@ -1927,9 +2102,8 @@ public partial class AgentLoopService
             if (result.Success && IsTerminalDocumentTool(call.ToolName) && toolCalls.Count == 1)
             {
                 // 검증 단계 (Cowork: 문서 도구, Code: 파일 변경 도구)
-                var shouldVerify = activeTabSnapshot == "Code"
-                    ? (llm.Code.EnableCodeVerification && IsCodeVerificationTarget(call.ToolName))
-                    : (llm.EnableCoworkVerification && IsDocumentCreationTool(call.ToolName));
+                var shouldVerify = ShouldRunPostToolVerification(activeTabSnapshot, call.ToolName, result.Success,
+                    llm.Code.EnableCodeVerification, llm.EnableCoworkVerification);
                 // Verification runs before the run ends, so that a fix request it adds is still
                 // saved with the session.
                 if (shouldVerify) await RunPostToolVerificationAsync(messages, call.ToolName, result, context, ct);
@@ -1941,9 +2115,8 @@ public partial class AgentLoopService
             }
 
             // 검증 단계 (Cowork: 문서 도구, Code: 파일 변경 도구)
-            if (activeTabSnapshot == "Code"
-                ? (llm.Code.EnableCodeVerification && IsCodeVerificationTarget(call.ToolName) && result.Success)
-                : (llm.EnableCoworkVerification && IsDocumentCreationTool(call.ToolName) && result.Success))
+            if (ShouldRunPostToolVerification(activeTabSnapshot, call.ToolName, result.Success,
+                    llm.Code.EnableCodeVerification, llm.EnableCoworkVerification))
                 await RunPostToolVerificationAsync(messages, call.ToolName, result, context, ct);
         }
         // Verification may also have run for non-terminal successes, or for terminal tools that
@@ -1951,31 +2124,44 @@ public partial class AgentLoopService
         return (ToolCallAction.Continue, null);
     }
 
-    /// <summary>Pre/Post tool use 훅 실행</summary>
-    private async Task RunToolHooksAsync(LlmSettings llm, LlmService.ContentBlock call, AgentContext context,
+    /// <summary>
+    /// Pre/Post tool use 훅 실행. Returns the last updatedInput of a successful pre hook when
+    /// EnableHookInputMutation is on, otherwise null.
+    /// </summary>
+    private async Task<JsonElement?> RunToolHooksAsync(LlmSettings llm, LlmService.ContentBlock call, AgentContext context,
         string phase, CancellationToken ct, ToolResult? result = null)
     {
         // Skipped when hooks are disabled or none are configured. Pre hooks get null output and
         // false success.
-        if (!llm.EnableToolHooks || llm.AgentHooks.Count == 0) return;
+        if (!llm.EnableToolHooks || llm.AgentHooks.Count == 0) return null;
+        JsonElement? updatedInput = null;
         try
         {
-            // Input is passed as raw JSON text and output is cut to 2048 characters. Failed hooks
-            // become Error events but never block the tool.
+            // The skill policy's hook names and filters narrow the hooks for this call.
+            var hooks = GetRuntimeHooksForCall(llm.AgentHooks, _runtimeOverrides, call.ToolName, phase);
+            // Input is passed as raw JSON text and output is cut to 2048 characters. Every run
+            // becomes a HookResult event, failed ones also an Error event, but never blocks the tool.
             var hookResults = await AgentHookRunner.RunAsync(
-                llm.AgentHooks, call.ToolName, phase,
+                hooks, call.ToolName, phase,
                 call.ToolInput.ToString(),
                 result != null ? TruncateOutput(result.Output, 2048) : null,
                 result?.Success ?? false,
                 context.WorkFolder, llm.ToolHookTimeoutMs, ct);
 
-            foreach (var hr in hookResults.Where(r => !r.Success))
-                EmitEvent(AgentEventType.Error, call.ToolName, $"[Hook:{hr.HookName}] {hr.Output}");
+            foreach (var hr in hookResults)
+            {
+                EmitEvent(AgentEventType.HookResult, call.ToolName, $"[Hook:{hr.HookName}] {hr.Output}", success: hr.Success);
+                if (!hr.Success)
+                    EmitEvent(AgentEventType.Error, call.ToolName, $"[Hook:{hr.HookName}] {hr.Output}");
+                if (phase == "pre" && hr.Success && llm.EnableHookInputMutation && hr.UpdatedInput is { ValueKind: JsonValueKind.Object })
+                    updatedInput = hr.UpdatedInput;
+            }
         }
         catch (Exception ex)
         {
             LogService.Warn($"[AgentLoop] {phase}ToolUse 훅 실패: {ex.Message}");
         }
+        return updatedInput;
     }
 
     /// <summary>Sub-Agent 실행 (delegate 도구에서 호출됨)</summary>
@@ -2029,6 +2215,9 @@ public partial class AgentLoopService
             // still answered below.
             if (tool is null)
                 return (call, ToolResult.Fail($"알 수 없는 도구: {call.ToolName}"), 0L);
+            // So does a tool that the skill policy does not allow.
+            if (_runtimeOverrides is { AllowedToolNames.Count: > 0 } policy && !policy.AllowedToolNames.Contains(call.ToolName))
+                return (call, ToolResult.Fail(BuildDisallowedToolRecoveryPrompt(call.ToolName, policy.AllowedToolNames, _activeToolNames)), 0L);
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
@@ -2070,6 +2259,7 @@ public partial class AgentLoopService
             if (!result.Success)
             {
                 state.ConsecutiveErrors++;
+                _toolFailureCounts[call.ToolName] = _toolFailureCounts.GetValueOrDefault(call.ToolName) + 1;
                 // Past maxRetry consecutive failures, a further failure note for the same call is
                 // appended. Within the limit no reflection prompt is added.
                 if (state.ConsecutiveErrors > maxRetry)

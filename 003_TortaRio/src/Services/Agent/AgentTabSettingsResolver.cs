@@ -20,8 +20,11 @@ internal static class AgentTabSettingsResolver
 
     public static IEnumerable<string> EnumerateCodeTabDisabledTools(CodeSettings code)
     {
-        yield return "enter_plan_mode";
-        yield return "exit_plan_mode";
+        if (!code.EnablePlanModeTools)
+        {
+            yield return "enter_plan_mode";
+            yield return "exit_plan_mode";
+        }
         if (!code.EnableWorktreeTools)
         {
             yield return "enter_worktree";

@@ -147,8 +147,7 @@ public sealed class AxAgentExecutionEngine
             if (session.CurrentConversation == null ||
                 string.Equals(session.CurrentConversation.Id, conversation.Id, StringComparison.Ordinal))
             {
-                // No storage is handed on, so the message is added without saving it now.
-                session.AppendMessage(tab, message);
+                session.AppendMessage(tab, message, storage, saveImmediately: false);
             }
             else
             {

@@ -1,9 +1,11 @@
 /*
  * Shrinks a chat history in place before a model call once its estimated token count reaches 65%
- * of a per-model input limit. CondenseIfNeededAsync first shortens long older messages through
+ * of the input limit: the per-model limit, capped by the caller's token budget (the whole limit
+ * when proactive compaction is off). CondenseIfNeededAsync first shortens long older messages through
  * TruncateToolResults and re-estimates. Only if the count is still over the threshold does it ask
  * the model to summarize older messages through SummarizeOldMessagesAsync, which rebuilds the
- * list. The six most recent messages are never altered by either step.
+ * list. The most recent messages (six unless the caller says otherwise) are left alone by both
+ * steps, except that tool results among them are shortened when the caller asks for it.
  */
 using System.Text;
 using TortaRio.Models;
@@ -50,11 +52,18 @@ public static class ContextCondenser
     /// 메시지 목록을 LLM 호출 전 압축합니다.
     /// 보수적 임계값(모델 제한의 65%)으로 시작하여 여유 공간을 확보합니다.
     /// </summary>
+    /// <param name="maxTokens">토큰 예산. 0보다 크면 모델 제한 대신 이 값이 상한이 된다.</param>
+    /// <param name="includeRecentToolResults">최근 보존 구간의 도구 결과도 축약할지 여부.</param>
+    /// <param name="recentTurns">압축 대상에서 제외할 최근 메시지 수.</param>
+    /// <param name="proactiveMemoryEnabled">선제적 압축(한도의 65%에서 시작). 끄면 한도에 닿을 때만 압축.</param>
     public static async Task<bool> CondenseIfNeededAsync(
         List<ChatMessage> messages,
         LlmService llm,
-        int maxOutputTokens,
-        CancellationToken ct = default)
+        int maxTokens,
+        CancellationToken ct = default,
+        bool includeRecentToolResults = false,
+        int recentTurns = RecentKeepCount,
+        bool proactiveMemoryEnabled = true)
     {
         // With fewer than six messages the method returns false without estimating tokens.
         if (messages.Count < RecentKeepCount) return false;
@@ -62,8 +71,9 @@ public static class ContextCondenser
         // 설정 정보 획득
         var (service, model) = llm.GetCurrentModelInfo();
         int inputLimit = GetModelInputLimit(service, model);
+        if (maxTokens > 0) inputLimit = Math.Min(inputLimit, maxTokens);
         // Example: a 180,000 limit gives a threshold of 117,000; the 16,000 fallback gives 10,400.
-        int threshold = (int)(inputLimit * 0.65);
+        int threshold = proactiveMemoryEnabled ? (int)(inputLimit * 0.65) : inputLimit;
 
         int currentTokens = TokenEstimator.EstimateMessages(messages);
         if (currentTokens < threshold) return false;
@@ -71,14 +81,14 @@ public static class ContextCondenser
         bool didCompress = false;
 
         // 1단계: 도구 결과 축약
-        didCompress |= TruncateToolResults(messages);
+        didCompress |= TruncateToolResults(messages, recentTurns, includeRecentToolResults);
         // If truncation alone brings the estimate under the threshold, the model is never called
         // for a summary.
         currentTokens = TokenEstimator.EstimateMessages(messages);
         if (currentTokens < threshold) return didCompress;
 
         // 2단계: LLM 기반 중간 메시지 요약 (가장 큰 잔여 비용 제거)
-        didCompress |= await SummarizeOldMessagesAsync(messages, llm, ct);
+        didCompress |= await SummarizeOldMessagesAsync(messages, llm, ct, recentTurns);
 
         if (didCompress)
         {
@@ -92,20 +102,29 @@ public static class ContextCondenser
     }
 
     /// <summary>
+    /// 모델이 컨텍스트 한도 초과로 거절했을 때의 즉시 복구: 최근 것까지 모든 도구 결과를 축약합니다 (LLM 호출 없음).
+    /// </summary>
+    public static bool ForceTruncateToolResults(List<ChatMessage> messages)
+        => TruncateToolResults(messages, RecentKeepCount, includeRecentToolResults: true);
+
+    /// <summary>
     /// 도구 결과(tool_result)가 포함된 메시지를 축약합니다.
     /// 도구 결과는 토큰 소비가 가장 크므로 우선 처리.
     /// </summary>
-    private static bool TruncateToolResults(List<ChatMessage> messages)
+    private static bool TruncateToolResults(
+        List<ChatMessage> messages, int recentKeep = RecentKeepCount, bool includeRecentToolResults = false)
     {
         bool truncated = false;
-        // Only messages before cutoff are edited; with 10 messages cutoff is 4, so indices 0 to 3
-        // qualify.
-        int cutoff = Math.Max(0, messages.Count - RecentKeepCount);
+        // Messages before cutoff are edited; with 10 messages and six kept, cutoff is 4, so indices
+        // 0 to 3 qualify. After cutoff only tool results are edited, and only when asked.
+        int cutoff = Math.Max(0, messages.Count - recentKeep);
 
-        for (int i = 0; i < cutoff; i++)
+        for (int i = 0; i < messages.Count; i++)
         {
             var msg = messages[i];
             if (msg.Content == null) continue;
+            if (i >= cutoff && !(includeRecentToolResults && msg.Content.StartsWith("{\"type\":\"tool_result\"")))
+                continue;
 
             // tool_result 블록 포함 메시지 (JSON)
             if (msg.Content.StartsWith("{\"type\":\"tool_result\""))
@@ -219,7 +238,7 @@ public static class ContextCondenser
     /// system 메시지 + 최근 N개는 보존.
     /// </summary>
     private static async Task<bool> SummarizeOldMessagesAsync(
-        List<ChatMessage> messages, LlmService llm, CancellationToken ct)
+        List<ChatMessage> messages, LlmService llm, CancellationToken ct, int recentKeep = RecentKeepCount)
     {
         // 시스템 메시지 분리
         var systemMsg = messages.FirstOrDefault(m => m.Role == "system");
@@ -227,7 +246,7 @@ public static class ContextCondenser
 
         // 시스템 이후 메시지들
         var nonSystemMessages = messages.Where(m => m.Role != "system").ToList();
-        int keepCount = Math.Min(RecentKeepCount, nonSystemMessages.Count);
+        int keepCount = Math.Min(recentKeep, nonSystemMessages.Count);
 
         // 보존할 최근 메시지와 요약 대상
         var recentMessages = nonSystemMessages.Skip(nonSystemMessages.Count - keepCount).ToList();

@@ -44,6 +44,10 @@ public class HttpTool : IAgentTool
         var headersJson = args.TryGetProperty("headers", out var h) ? h.GetString() ?? "" : "";
         var timeout = args.TryGetProperty("timeout", out var t) && int.TryParse(t.GetString(), out var ts) ? Math.Min(ts, 120) : 30;
 
+        // 사내모드: 권한 확인을 거치지 않고 직접 불려도 HTTP 요청을 막는다
+        if (OperationModePolicy.IsInternal(context.OperationMode))
+            return ToolResult.Fail("사내모드에서는 HTTP 요청이 차단됩니다. 사외모드로 바꾼 뒤 다시 시도하세요.");
+
         // 보안: localhost/사내 네트워크만 허용
         if (!IsAllowedHost(url))
             return ToolResult.Fail("보안 제한: localhost, 127.0.0.1, 사내 네트워크(10.x, 172.16-31.x, 192.168.x)만 허용됩니다.");

@@ -93,8 +93,9 @@ public class AgentContext
     /// <summary>Cowork 작업 폴더.</summary>
     public string WorkFolder { get; set; } = "";
 
-    /// <summary>운영 모드 (internal / external) — AppSettings.OperationMode 와 같은 값.</summary>
-    public string OperationMode { get; init; } = "internal";
+    /// <summary>운영 모드 (internal / external) — 따로 주지 않으면 Settings의 AppSettings.OperationMode, 그것도 없으면 internal.</summary>
+    public string OperationMode { get => _operationMode ?? Settings?.OperationMode ?? OperationModePolicy.InternalMode; init => _operationMode = value; }
+    private readonly string? _operationMode;
 
     /// <summary>기본 권한 레벨 (Ask, Auto, Deny).</summary>
     public string Permission { get; init; } = "Ask";
@@ -208,5 +209,80 @@ public class AgentContext
 
         // 콜백 없으면 Ask 모드에서 거부
         return false;
+    }
+
+    /// <summary>
+    /// 도구 실행 권한 확인. 사내 모드의 외부 전송 도구를 먼저 막고, 실효 권한에 따라
+    /// 허용·차단하며, 권한 요청(Default)일 때만 AskPermission으로 사용자에게 묻습니다.
+    /// </summary>
+    public async Task<bool> CheckToolPermissionAsync(string toolName, string target)
+    {
+        if (OperationModePolicy.IsInternal(OperationMode)
+            && OperationModePolicy.IsBlockedAgentToolInInternalMode(toolName, target))
+            return false;
+
+        var perm = ResolveToolPermission(toolName, target, out var fromRule);
+        // 계획 모드와 전역 Deny(읽기 전용)는 변경 도구만 막고, 도구별 deny 규칙은 그 도구를 막는다.
+        if (perm == PermissionModeCatalog.Deny && fromRule) return false;
+        if (perm is PermissionModeCatalog.Plan or PermissionModeCatalog.Deny)
+            return !PlanModeHandler.IsWriteTool(toolName);
+        if (perm == PermissionModeCatalog.Default)
+            return AskPermission != null && await AskPermission(toolName, target);
+        return true; // AcceptEdits, BypassPermissions, DontAsk
+    }
+
+    /// <summary>
+    /// 도구와 대상(경로·명령)에 적용되는 권한 모드의 정규 이름.
+    /// ToolPermissions 규칙 키: "도구", "도구@패턴", "도구|패턴", "도구(패턴)" (도구 자리의 *는 모든 도구).
+    /// 패턴 규칙이 도구 규칙보다, deny 패턴이 다른 패턴보다, 긴 패턴이 짧은 패턴보다 우선합니다.
+    /// </summary>
+    public string GetEffectiveToolPermission(string toolName, string target)
+        => ResolveToolPermission(toolName, target, out _);
+
+    private string ResolveToolPermission(string toolName, string target, out bool fromRule)
+    {
+        string? toolRule = null;
+        (string Pattern, string Mode)? best = null;
+        foreach (var (key, value) in ToolPermissions)
+        {
+            var (ruleTool, pattern) = SplitPermissionKey(key);
+            if (pattern == null)
+            {
+                if (string.Equals(ruleTool, toolName, StringComparison.OrdinalIgnoreCase)) toolRule = value;
+                continue;
+            }
+            if (ruleTool != "*" && !string.Equals(ruleTool, toolName, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!GlobMatcher.IsMatch(target ?? "", pattern)) continue;
+
+            var mode = PermissionModeCatalog.NormalizeToolOverride(value);
+            bool isDeny = mode == PermissionModeCatalog.Deny;
+            if (best is not { } b
+                || (isDeny && b.Mode != PermissionModeCatalog.Deny)
+                || (isDeny == (b.Mode == PermissionModeCatalog.Deny) && pattern.Length > b.Pattern.Length))
+                best = (pattern, mode);
+        }
+
+        fromRule = best != null || toolRule != null;
+        var perm = best?.Mode
+            ?? (toolRule != null ? PermissionModeCatalog.NormalizeToolOverride(toolRule) : PermissionModeCatalog.NormalizeGlobalMode(Permission));
+
+        // 권한 요청 모드는 변경하기 전에만 묻는다: 변경하지 않는 도구는 확인 없이 진행
+        if (perm == PermissionModeCatalog.Default && !PlanModeHandler.IsWriteTool(toolName))
+            return PermissionModeCatalog.AcceptEdits;
+        // 편집 자동 승인은 명령 실행 도구(process/bash/build_run)를 확인 대상으로 남긴다
+        if (perm == PermissionModeCatalog.AcceptEdits && PermissionDecisionService.IsBashTool(toolName))
+            return PermissionModeCatalog.Default;
+        return perm;
+    }
+
+    /// <summary>"tool@pattern", "tool|pattern", "tool(pattern)" → (tool, pattern); 패턴이 없으면 null.</summary>
+    private static (string Tool, string? Pattern) SplitPermissionKey(string key)
+    {
+        key = key.Trim();
+        var paren = key.IndexOf('(');
+        if (paren > 0 && key.EndsWith(')'))
+            return (key[..paren].Trim(), key[(paren + 1)..^1].Trim());
+        var sep = key.IndexOfAny(['@', '|']);
+        return sep > 0 ? (key[..sep].Trim(), key[(sep + 1)..].Trim()) : (key, null);
     }
 }

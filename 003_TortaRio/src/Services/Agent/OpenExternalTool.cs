@@ -41,6 +41,9 @@ public class OpenExternalTool : IAgentTool
 
         try
         {
+            if (OperationModePolicy.IsInternal(context.OperationMode) && OperationModePolicy.IsExternalUrl(target))
+                return Task.FromResult(ToolResult.Fail($"사내모드에서는 외부 URL을 열 수 없습니다: {target}"));
+
             // URL인 경우
             if (target.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                 target.StartsWith("https://", StringComparison.OrdinalIgnoreCase))

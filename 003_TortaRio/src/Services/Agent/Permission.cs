@@ -159,6 +159,9 @@ public class PlanModeHandler : PermissionHandler
 
     public PlanModeHandler(PermissionMode mode) => _mode = mode;
 
+    /// <summary>계획 모드가 막는 쓰기(변경) 도구인지.</summary>
+    internal static bool IsWriteTool(string toolName) => _writeTools.Contains(toolName);
+
     public override PermissionDecision? Handle(string toolName, string input)
     {
         // This set also has "file_delete", "process", "bash" and "build_run", which the

@@ -48,7 +48,7 @@ public class PermissionDecisionService
         return result ?? PermissionDecision.Ask;
     }
 
-    private static bool IsBashTool(string toolName)
+    internal static bool IsBashTool(string toolName)
     {
         return toolName switch
         {

@@ -84,6 +84,32 @@ public class SkillDefinition
     /// <summary>version YAML 키.</summary>
     public string Version { get; init; } = "";
 
+    // ── 런타임 정책 필드 (SkillService.BuildRuntimeDirective) ─────────────
+
+    /// <summary>Context의 다른 이름 — 정책의 execution_context.</summary>
+    public string ExecutionContext { get => Context; init => Context = value; }
+
+    /// <summary>ModelOverride의 다른 이름 — 정책의 preferred_model.</summary>
+    public string Model { get => ModelOverride; init => ModelOverride = value; }
+
+    /// <summary>agent YAML 키 — 스킬을 맡길 에이전트 이름 (정책의 preferred_agent).</summary>
+    public string Agent { get; init; } = "";
+
+    /// <summary>effort YAML 키 — 추론 강도 (low | medium | high, 정책의 reasoning_effort).</summary>
+    public string Effort { get; init; } = "";
+
+    /// <summary>disable-model-invocation YAML 키 — 모델이 스스로 이 스킬을 부르지 않습니다.</summary>
+    public bool DisableModelInvocation { get; init; }
+
+    /// <summary>hooks 블록의 훅 이름 목록 (쉼표 구분).</summary>
+    public string Hooks { get; init; } = "";
+
+    /// <summary>hooks 블록의 훅 필터 목록 (쉼표 구분, name@timing@tool, *는 전체).</summary>
+    public string HookFilters { get; init; } = "";
+
+    /// <summary>sample: true — 예제 스킬.</summary>
+    public bool IsSample { get; init; }
+
     /// <summary>
     /// Fork 컨텍스트 모드 여부.
     /// true: 대화 히스토리를 상속받지 않는 격리 에이전트로 실행합니다.

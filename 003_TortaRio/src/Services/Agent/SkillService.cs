@@ -271,9 +271,9 @@ public static class SkillService
     }
 
     private static SkillDefinition? ParseSkillFile(string filePath)
-        => ParseSkillFile(filePath, namespacedName: null);
+        => ParseNamespacedSkillFile(filePath, namespacedName: null);
 
-    private static SkillDefinition? ParseSkillFile(string filePath, string? namespacedName)
+    private static SkillDefinition? ParseNamespacedSkillFile(string filePath, string? namespacedName)
     {
         var content = File.ReadAllText(filePath, Encoding.UTF8);
 
@@ -288,12 +288,16 @@ public static class SkillService
 
         var meta = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         string? currentObjKey = null;
+        var hookLines = new List<string>();
 
         foreach (var line in frontmatter.Split('\n'))
         {
             // YAML 중첩 객체 처리: "metadata:" 이후 "  label:" 형태의 들여쓰기 라인
             if (currentObjKey != null && (line.StartsWith("  ") || line.StartsWith("\t")))
             {
+                // hooks: 블록은 목록(- name)과 여러 단계를 담으므로 줄째 따로 모읍니다.
+                if (currentObjKey.Equals("hooks", StringComparison.OrdinalIgnoreCase))
+                    hookLines.Add(line);
                 var innerLine = line.TrimStart();
                 var innerColon = innerLine.IndexOf(':');
                 if (innerColon > 0)
@@ -349,6 +353,11 @@ public static class SkillService
         var userInvocable = !(meta.GetValueOrDefault("user-invocable", "true") ?? "true")
                                 .Equals("false", StringComparison.OrdinalIgnoreCase);
 
+        var (hookNames, hookFilters) = ParseHookBlock(hookLines);
+        if (hookNames.Length == 0)
+            hookNames = string.Join(", ", SplitList(meta.GetValueOrDefault("hooks", "") ?? ""));
+        bool IsTrue(string key) => (meta.GetValueOrDefault(key, "") ?? "").Equals("true", StringComparison.OrdinalIgnoreCase);
+
         return new SkillDefinition
         {
             Id              = resolvedName,
@@ -371,7 +380,97 @@ public static class SkillService
             Arguments       = namedArgs,
             WhenToUse       = meta.GetValueOrDefault("when_to_use", meta.GetValueOrDefault("when-to-use", "") ?? "") ?? "",
             Version         = meta.GetValueOrDefault("version", "") ?? "",
+            Agent           = meta.GetValueOrDefault("agent", "") ?? "",
+            Effort          = meta.GetValueOrDefault("effort", "") ?? "",
+            DisableModelInvocation = IsTrue("disable-model-invocation") || IsTrue("disable_model_invocation"),
+            Hooks           = hookNames,
+            HookFilters     = hookFilters,
+            IsSample        = IsTrue("sample"),
         };
+    }
+
+    /// <summary>
+    /// hooks: 블록을 훅 이름 목록과 name@timing@tool 필터로 바꿉니다. 첫 단계의 pre/post 키는 모든
+    /// 도구(*)에, 그 밖의 키는 도구 이름으로 그 아래의 pre/post에 적용됩니다. 한 줄 값("a, b")과
+    /// 도구 아래의 목록은 이름마다 필터를 하나씩 만들고, 도구 없이 timing 아래에 둔 목록은 그 timing의
+    /// 훅 전체(*@timing@*)로 둡니다 — 이름은 hook_names가 따로 제한합니다.
+    /// </summary>
+    private static (string Hooks, string HookFilters) ParseHookBlock(List<string> lines)
+    {
+        var names = new List<string>();
+        var filters = new List<string>();
+        string tool = "*", timing = "";
+        var toolIndent = -1;
+
+        void Add(string name, bool listed)
+        {
+            name = name.Trim().Trim('"', '\'');
+            if (name.Length == 0 || timing.Length == 0) return;
+            if (!names.Contains(name)) names.Add(name);
+            var filter = listed && tool == "*" ? $"*@{timing}@*" : $"{name}@{timing}@{tool}";
+            if (!filters.Contains(filter)) filters.Add(filter);
+        }
+
+        foreach (var line in lines)
+        {
+            var trimmed = line.Trim();
+            if (trimmed.Length == 0) continue;
+            if (trimmed.StartsWith('-'))
+            {
+                Add(trimmed[1..], listed: true);
+                continue;
+            }
+            var colon = trimmed.IndexOf(':');
+            if (colon <= 0) continue;
+            var key = trimmed[..colon].Trim();
+            var indent = line.Length - line.TrimStart().Length;
+            if (key.Equals("pre", StringComparison.OrdinalIgnoreCase) || key.Equals("post", StringComparison.OrdinalIgnoreCase))
+            {
+                // 도구 키와 같은 깊이 이하로 돌아온 timing은 다시 모든 도구에 적용됩니다.
+                if (indent <= toolIndent) { tool = "*"; toolIndent = -1; }
+                timing = key.ToLowerInvariant();
+                foreach (var name in trimmed[(colon + 1)..].Trim().Trim('[', ']').Split(','))
+                    Add(name, listed: false);
+            }
+            else
+            {
+                tool = key;
+                toolIndent = indent;
+                timing = "";
+            }
+        }
+        return (string.Join(", ", names), string.Join(", ", filters));
+    }
+
+    private static IEnumerable<string> SplitList(string value) =>
+        value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+    /// <summary>
+    /// 스킬의 실행 메타데이터를 에이전트 루프가 읽는 "[Skill Runtime Policy]" 블록("- key: value" 줄)으로
+    /// 만듭니다. allowed_tools는 내장 도구명을 tortario 도구명으로 바꾼 집합(정렬)입니다.
+    /// 메타데이터가 하나도 없으면 빈 문자열을 돌려줍니다.
+    /// </summary>
+    public static string BuildRuntimeDirective(SkillDefinition skill)
+    {
+        var lines = new List<string>();
+        void Add(string key, string value)
+        {
+            if (!string.IsNullOrWhiteSpace(value)) lines.Add($"- {key}: {value.Trim()}");
+        }
+
+        Add("execution_context", skill.ExecutionContext);
+        Add("preferred_agent", skill.Agent);
+        Add("reasoning_effort", skill.Effort);
+        Add("preferred_model", skill.Model);
+        Add("allowed_tools", string.Join(", ", SplitList(skill.AllowedTools)
+            .Select(t => ToolNameMap.GetValueOrDefault(t, t))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(t => t, StringComparer.Ordinal)));
+        Add("hook_names", string.Join(", ", SplitList(skill.Hooks)));
+        Add("hook_filters", string.Join(", ", SplitList(skill.HookFilters)));
+        if (skill.DisableModelInvocation) lines.Add("- disable_model_invocation: true");
+
+        return lines.Count == 0 ? "" : "[Skill Runtime Policy]\n" + string.Join("\n", lines);
     }
 
     /// <summary>\uXXXX 유니코드 이스케이프 표현을 실제 유니코드 문자로 변환합니다.</summary>
@@ -545,7 +644,7 @@ public static class SkillService
                     // 중첩 경로 기반 네임스페이스 생성 (AGENT_LOOP.md §24)
                     var relative = Path.GetRelativePath(rootFolder, subDir).Replace('\\', '/');
                     var namespaced = relative.Replace('/', ':');
-                    var skill = ParseSkillFile(skillPath, namespacedName: namespaced);
+                    var skill = ParseNamespacedSkillFile(skillPath, namespacedName: namespaced);
                     if (skill != null && seen.Add(skill.Name))
                         allSkills.Add(skill);
                 }

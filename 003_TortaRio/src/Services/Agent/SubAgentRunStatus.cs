@@ -5,6 +5,7 @@ namespace TortaRio.Services.Agent;
 public enum SubAgentRunStatus
 {
     Started,
+    Running = Started,
     Completed,
     Failed
 }

@@ -99,6 +99,24 @@ public class AgentLoopTests : IDisposable
         events.IndexOf(hookEvents[1]).Should().BeInRange(events.IndexOf(hookEvents[0]) + 1, toolResult - 1);
     }
 
+    [Fact]
+    public async Task CodeChange_WithoutEvidence_FinalAnswerGetsTheCodeQualityGate()
+    {
+        // The balanced policy's code verification gate answers the first final text after an
+        // unverified change to a Services file with a follow-up, and the loop asks the model again.
+        var target = Path.Combine(_workDir, "Services", "OrderService.cs");
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        using var server = new FakeOllamaServer(FakeOllamaServer.ToolCall("file_write", new { path = target, content = "class OrderService {}" }), FakeOllamaServer.Text("OrderService를 수정했습니다."));
+        var (loop, _) = CreateLoop(server, s => { s.Settings.Llm.FilePermission = "Auto"; s.Settings.Llm.Code.EnableCodeVerification = false; });
+        loop.ActiveTab = "Code";
+
+        var result = await loop.RunAsync(UserSays("OrderService에 할인 기능을 추가해줘"));
+
+        result.Should().Be("OrderService를 수정했습니다.");
+        server.Requests.Should().HaveCountGreaterThan(2);
+        server.Requests[2].Should().Contain("CodeQualityGate");
+    }
+
     private (AgentLoopService Loop, List<AgentEvent> Events) CreateLoop(FakeOllamaServer server, Action<SettingsService>? configure = null)
     {
         var settings = new SettingsService();

@@ -39,6 +39,7 @@ public sealed class ToolRunTests : IDisposable
     {
         WorkFolder = _dir,
         Permission = "Auto",
+        OperationMode = "external",
         UserAskCallback = (_, _, _) => Task.FromResult("yes"),
     };
 
