@@ -302,7 +302,8 @@ public class HandlerCommandTests
     public async Task Web_search_answers_in_external_mode()
     {
         L.Settings.Settings.OperationMode = "external";
-        (await L.Ask("?n 날씨")).Should().Contain(i => i.Title.Contains("Naver에서 '날씨' 검색"));
+        try { (await L.Ask("?n 날씨")).Should().Contain(i => i.Title.Contains("Naver에서 '날씨' 검색")); }
+        finally { L.Settings.Settings.OperationMode = "internal"; }
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public partial class AgentLoopService
     /// <summary>The loop stores a failed call as a reflection or stop text, a refused one as a system or skip notice.</summary>
     private static bool IsEvidenceFailureContent(string content)
         => (content.StartsWith("[Tool '", StringComparison.Ordinal) && content.Contains("' failed:"))
-           || content.StartsWith("[FAILED after", StringComparison.Ordinal)
+           || content.StartsWith("[FAILED ", StringComparison.Ordinal)
            || content.StartsWith("[SKIPPED", StringComparison.Ordinal)
            || content.StartsWith("[System:", StringComparison.Ordinal);
 
@@ -269,12 +269,26 @@ public partial class AgentLoopService
             return prompt();
         }
 
+        // The run ends with no work done: a requested document that was never made (no tool call at
+        // all), or a code task in the Code tab with no successful change or build/test. An
+        // analysis-only request is exempt.
+        var asksForWork = !ShouldSkipTerminalEvidenceGateForAnalysisQuery(userQuery, taskPolicy);
+        var missingDocument = asksForWork && IsDocumentCreationRequest(userQuery)
+            && ShouldRequestDocumentArtifact(_taskType, _lastArtifactPath, toolProgressCount);
+        var missingCodeWork = asksForWork && activeTab == "Code" && _taskType is ("bugfix" or "feature" or "refactor")
+            && !HasAnySuccessfulProgressToolResult(messages);
+        var terminalPrompt = Gate("TerminalEvidenceGate",
+            ResolveTerminalEvidenceGateMaxRetries(policy.TerminalEvidenceGateMaxRetries.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+            missingDocument || missingCodeWork,
+            () => missingDocument
+                ? "[System:TerminalEvidenceGate] 요청한 결과물은 문서 파일입니다. 텍스트로만 답하지 말고 html_create, docx_create 같은 생성 도구로 실제 파일을 만드세요."
+                : "[System:TerminalEvidenceGate] 파일 변경이나 build/test 실행 같은 작업 근거 없이 완료를 보고했습니다. 요청한 작업을 도구(file_edit, build_run 등)로 실행하거나, 실행할 수 없다면 그 이유를 밝히세요.\n"
+                  + taskPolicy.FollowUpTaskLine);
+        if (terminalPrompt != null) return terminalPrompt;
+
         if (policy.EnableDocumentVerificationGate && _taskType == "docs")
         {
-            var docPrompt = Gate("DocumentArtifactGate", policy.DocumentVerificationGateMaxRetries,
-                    ShouldRequestDocumentArtifact(_taskType, _lastArtifactPath, toolProgressCount) && IsDocumentCreationRequest(userQuery),
-                    () => "[System:DocumentArtifactGate] 요청한 결과물은 문서 파일입니다. 텍스트로만 답하지 말고 html_create, docx_create 같은 생성 도구로 실제 파일을 만드세요.")
-                ?? Gate("DocumentVerificationGate", policy.DocumentVerificationGateMaxRetries,
+            var docPrompt = Gate("DocumentVerificationGate", policy.DocumentVerificationGateMaxRetries,
                     HasMaterializedArtifact(_lastArtifactPath) && !HasDocumentVerificationEvidenceAfterLastArtifact(messages),
                     () => $"[System:DocumentVerificationGate] 생성한 문서 '{_lastArtifactPath}'를 file_read 또는 document_read로 읽어 구조와 내용을 확인한 뒤 보고하세요.")
                 ?? Gate("FinalReportGate", policy.FinalReportGateMaxRetries,

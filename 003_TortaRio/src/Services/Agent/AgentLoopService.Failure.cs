@@ -13,7 +13,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using TortaRio.Models;
 
 namespace TortaRio.Services.Agent;
 

@@ -358,8 +358,8 @@ public partial class AgentLoopService
         // Makes plan extraction happen once per run. The auto-mode feedback path resets it so that
         // the regenerated answer is parsed again.
         bool planExtracted = false;
-        // Counts re-prompts when a plan exists but the model answered without tools. At most two
-        // are made before the text answer is accepted.
+        // Counts re-prompts when a plan exists but the model answered without tools. At most the
+        // policy's PlanExecutionRetryMax (2 when balanced) are made before the text answer is accepted.
         int planExecutionRetry = 0;
 
         // document_plan 후속 html_create 강제용
@@ -387,6 +387,7 @@ public partial class AgentLoopService
         _rejectedToolRepeats = 0;
         ResetEvidenceGates();
         ResetFailureTracking();
+        ResetProgressTracking(llm);
         var inferenceOverridden = _runtimeOverrides is { } ro
             && (ro.Service != null || ro.Model != null || ro.ReasoningEffort != null || ro.Temperature != null);
         if (inferenceOverridden)
@@ -525,6 +526,10 @@ public partial class AgentLoopService
                 // Releases right after the wait so the gate blocks only while PauseAsync holds the
                 // slot. The catch ignores a release past capacity.
                 try { _pauseSemaphore.Release(); } catch (SemaphoreFullException) { }
+
+                // 비진행 감지: 변경·실행 없는 호출이 이어지면 복구 요청, 복구 뒤에도 이어지면 중단
+                if (CheckNoProgress(messages) is { } noProgressResponse)
+                    return noProgressResponse;
 
                 // 사전 컴팩션: 토큰 한도 80% 초과 시 대화 압축
                 if (llm.MaxContextTokens > 0)
@@ -787,10 +792,10 @@ public partial class AgentLoopService
                     }
 
                     // 계획은 있지만 도구 호출 없이 종료 → 실행 유도 재시도
-                    if (planSteps.Count > 0 && totalToolCalls == 0 && planExecutionRetry < 2)
+                    if (planSteps.Count > 0 && totalToolCalls == 0 && planExecutionRetry < _progressLimits.PlanExecutionRetryMax)
                     {
                         // Applies only when a plan exists and no tool has run yet in this run. The
-                        // counter limits this to two re-prompts.
+                        // counter limits the re-prompts to PlanExecutionRetryMax.
                         planExecutionRetry++;
                         if (!string.IsNullOrEmpty(textResponse))
                             messages.Add(new ChatMessage { Role = "assistant", Content = textResponse });
@@ -799,7 +804,7 @@ public partial class AgentLoopService
                             Role = "user",
                             Content = "도구를 호출하지 않았습니다. 계획 1단계를 지금 즉시 도구(tool call)로 실행하세요. 설명 없이 도구 호출만 하세요."
                         });
-                        EmitEvent(AgentEventType.Thinking, "", $"도구 미호출 감지 — 실행 재시도 {planExecutionRetry}/2...");
+                        EmitEvent(AgentEventType.Thinking, "", $"도구 미호출 감지 — 실행 재시도 {planExecutionRetry}/{_progressLimits.PlanExecutionRetryMax}...");
                         continue;
                     }
 
@@ -939,17 +944,19 @@ public partial class AgentLoopService
                 messages.Add(new ChatMessage { Role = "assistant", Content = assistantContent });
 
                 // ── 병렬 실행: 읽기 전용 도구만 동시에 실행 ─────────────────────
-                var parallelEnabled = llm.EnableParallelTools && toolCalls.Count > 1;
-                // Concurrency is considered only when the setting is on and the reply asked for
-                // two or more tools.
+                var executionPolicy = _llm.GetActiveExecutionPolicy();
+                var parallelEnabled = llm.EnableParallelTools && executionPolicy.EnableParallelReadBatch && toolCalls.Count > 1;
+                // Concurrency is considered only when the setting and the execution policy allow
+                // it and the reply asked for two or more tools.
                 if (parallelEnabled)
                 {
-                    // Example: file_read, file_write and grep_tool give a concurrent batch of
-                    // file_read and grep_tool, and file_write runs afterwards on its own.
-                    var (parallelBatch, sequentialBatch) = ClassifyToolCalls(toolCalls);
-                    // A single read-only call has already been moved to the sequential list by
-                    // ClassifyToolCalls.
-                    if (parallelBatch.Count > 1)
+                    // Example: file_read, grep_tool, file_write and file_read give a concurrent
+                    // batch of the first file_read and grep_tool (at most MaxParallelReadBatch);
+                    // file_write and the later file_read then run in their order.
+                    var (useParallel, parallelBatch, sequentialBatch) =
+                        CreateParallelExecutionPlan(parallelEnabled, toolCalls, executionPolicy.MaxParallelReadBatch);
+                    // A single leading read-only call stays in the sequential list.
+                    if (useParallel)
                     {
                         var pState = new ParallelState
                         {
@@ -1042,7 +1049,8 @@ public partial class AgentLoopService
             if (iteration >= maxIterations)
             {
                 EmitEvent(AgentEventType.Error, "", $"최대 반복 횟수 도달 ({maxIterations}회)");
-                return "⚠ 에이전트가 최대 반복 횟수에 도달했습니다.";
+                return BuildIterationLimitFallbackResponse(maxIterations, TaskTypePolicy.FromTaskType(_taskType), totalToolCalls,
+                    statsSuccessCount, statsFailCount, _lastArtifactPath, statsUsedTools, _toolCallCounts, messages);
             }
 
             return "(취소됨)";
@@ -1856,6 +1864,12 @@ public partial class AgentLoopService
             messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, repeatedFailure));
             return (ToolCallAction.Continue, null);
         }
+        // So is a read-only call that already succeeded ReadOnlySignatureLoopThreshold times in a row.
+        if (CheckReadOnlySignatureLoop(call) is { } readOnlyLoop)
+        {
+            messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName, readOnlyLoop));
+            return (ToolCallAction.Continue, null);
+        }
 
         // 단계 계산
         if (state.PlanSteps.Count > 0)
@@ -1942,7 +1956,7 @@ public partial class AgentLoopService
         try
         {
             var input = call.ToolInput ?? JsonDocument.Parse("{}").RootElement;
-            result = await tool.ExecuteAsync(input, context, ct);
+            result = await ExecuteToolWithTimeoutAsync(tool, input, context, ct);
         }
         catch (OperationCanceledException)
         {
@@ -1958,6 +1972,7 @@ public partial class AgentLoopService
         sw.Stop();
         if (result.Success && call.ToolName is "spawn_agent" or "delegate") _forkDelegated = true;
         RecordEvidenceToolResult(call.ToolName, result);
+        NoteProgressToolResult(call, result);
 
         // Post hooks receive the result, including failed ones, before it is logged or counted.
         await RunToolHooksAsync(llm, call, context, "post", ct, result);
@@ -2210,6 +2225,9 @@ public partial class AgentLoopService
         // shared context.
         var tasks = calls.Select(async call =>
         {
+            // An alias (Read) runs as the tool it names (file_read).
+            call = new LlmService.ContentBlock { Type = call.Type, ToolId = call.ToolId, ToolInput = call.ToolInput,
+                ToolName = ResolveRequestedToolName(call.ToolName, _activeToolNames) };
             var tool = _tools.Get(call.ToolName);
             // An unknown tool becomes a failed result with 0 ms elapsed, so its tool_use id is
             // still answered below.
@@ -2223,7 +2241,7 @@ public partial class AgentLoopService
             try
             {
                 var input = call.ToolInput ?? System.Text.Json.JsonDocument.Parse("{}").RootElement;
-                var result = await tool.ExecuteAsync(input, context, ct);
+                var result = await ExecuteToolWithTimeoutAsync(tool, input, context, ct);
                 sw.Stop();
                 return (call, result, sw.ElapsedMilliseconds);
             }
@@ -2250,6 +2268,7 @@ public partial class AgentLoopService
             if (result.Success) state.StatsSuccessCount++; else state.StatsFailCount++;
             if (!statsUsedTools.Contains(call.ToolName)) statsUsedTools.Add(call.ToolName);
             state.TotalToolCalls++;
+            NoteProgressToolResult(call, result);
 
             // Output is cut to 4000 characters here, without ToolResultSizer or reflection
             // prompts.

@@ -117,6 +117,23 @@ public class AgentLoopTests : IDisposable
         server.Requests[2].Should().Contain("CodeQualityGate");
     }
 
+    [Fact]
+    public async Task SameFailingCall_IsNotRunAgainOnceItFailedMaxRetryTimes()
+    {
+        // The model asks three times for the same missing file. With a retry budget of 1 (2 after a
+        // poor recent retry quality) the third identical call is refused without running the tool.
+        var missing = new { path = Path.Combine(_workDir, "missing.txt") };
+        using var server = new FakeOllamaServer(FakeOllamaServer.ToolCall("file_read", missing), FakeOllamaServer.ToolCall("file_read", missing),
+            FakeOllamaServer.ToolCall("file_read", missing), FakeOllamaServer.Text("파일이 없어 중단합니다."));
+        var (loop, events) = CreateLoop(server, s => s.Settings.Llm.MaxRetryOnError = 1);
+
+        var result = await loop.RunAsync(UserSays("missing.txt를 읽어줘"));
+
+        result.Should().Be("파일이 없어 중단합니다.");
+        events.Count(e => e.Type == AgentEventType.ToolCall && e.ToolName == "file_read").Should().BeLessThan(3);
+        server.Requests[3].Should().Contain("[System:RepeatedFailure]");
+    }
+
     private (AgentLoopService Loop, List<AgentEvent> Events) CreateLoop(FakeOllamaServer server, Action<SettingsService>? configure = null)
     {
         var settings = new SettingsService();
