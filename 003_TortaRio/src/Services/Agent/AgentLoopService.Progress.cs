@@ -34,6 +34,8 @@ public partial class AgentLoopService
     /// <summary>Successful calls since the last progress, and recovery prompts sent for the streak.</summary>
     private int _consecutiveNonMutatingSuccessTools;
     private int _noProgressRecoveryRetries;
+    /// <summary>The streak length at which the last recovery prompt went out.</summary>
+    private int _noProgressPromptedCount;
     /// <summary>Signature of the last call and how many times in a row that read-only call succeeded.</summary>
     private string? _lastReadOnlySignature;
     private int _consecutiveReadOnlySuccessTools;
@@ -88,6 +90,7 @@ public partial class AgentLoopService
             ResolvePlanExecutionRetryMax(Env("TORTARIO_PLAN_EXECUTION_RETRY_MAX") ?? policy.PlanExecutionRetryMax.ToString(CultureInfo.InvariantCulture)));
         _consecutiveNonMutatingSuccessTools = 0;
         _noProgressRecoveryRetries = 0;
+        _noProgressPromptedCount = 0;
         _lastReadOnlySignature = null;
         _consecutiveReadOnlySuccessTools = 0;
         _lastProgressFilePath = null;
@@ -211,6 +214,8 @@ public partial class AgentLoopService
     {
         var limits = _progressLimits;
         var count = _consecutiveNonMutatingSuccessTools;
+        // No call since the last recovery prompt (a gate or plan re-prompt came between): the prompt stands.
+        if (_noProgressRecoveryRetries > 0 && count == _noProgressPromptedCount) return null;
         if (ShouldAbortNoProgressExecution(count, _noProgressRecoveryRetries, limits.NoProgressAbort, limits.NoProgressRecoveryMaxRetries))
         {
             var response = BuildNoProgressAbortResponse(TaskTypePolicy.FromTaskType(_taskType), count, _noProgressRecoveryRetries,
@@ -222,6 +227,7 @@ public partial class AgentLoopService
         if (!ShouldTriggerNoProgressExecutionRecovery(count, _noProgressRecoveryRetries, limits.NoProgressRecovery, limits.NoProgressRecoveryMaxRetries))
             return null;
         _noProgressRecoveryRetries++;
+        _noProgressPromptedCount = count;
         EmitEvent(AgentEventType.Thinking, "", $"비진행 감지 — 복구 요청 ({_noProgressRecoveryRetries}/{limits.NoProgressRecoveryMaxRetries})");
         messages.Add(new ChatMessage
         {

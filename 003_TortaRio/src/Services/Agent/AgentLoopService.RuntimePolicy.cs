@@ -17,7 +17,7 @@ public partial class AgentLoopService
     private const string SkillRuntimePolicyHeader = "[Skill Runtime Policy]";
     /// <summary>Tool calls refused for a fork skill before the loop lets other tools run anyway.</summary>
     private const int MaxForkEnforcementAttempts = 2;
-    /// <summary>Times the same rejected (unknown or disallowed) tool may be asked for before the run stops.</summary>
+    /// <summary>Replies in a row that may ask for the same rejected (unknown or disallowed) tool before the run stops.</summary>
     private const int MaxRejectedToolRepeats = 3;
 
     /// <summary>One hook_filters entry name@timing@tool; "!" before the name excludes. Specificity counts the fields that are not "*".</summary>
@@ -194,9 +194,9 @@ public partial class AgentLoopService
     /// Matches a tool call to an active tool and checks it against the skill policy. Returns the call
     /// under the resolved name, or a recovery prompt for the model (with an Error event) when the
     /// tool is unknown or not allowed, and an abort response once the same rejected name has been
-    /// asked for <see cref="MaxRejectedToolRepeats"/> times in a row.
+    /// asked for in <see cref="MaxRejectedToolRepeats"/> replies in a row (several calls of one reply count once).
     /// </summary>
-    private (LlmService.ContentBlock call, string? rejection, string? abortResponse) ResolveToolCall(LlmService.ContentBlock call)
+    private (LlmService.ContentBlock call, string? rejection, string? abortResponse) ResolveToolCall(LlmService.ContentBlock call, int iteration)
     {
         var active = _activeToolNames.Count > 0 ? _activeToolNames : _tools.All.Select(t => t.Name).ToList();
         var resolvedName = ResolveRequestedToolName(call.ToolName, active);
@@ -212,7 +212,9 @@ public partial class AgentLoopService
                 : (new LlmService.ContentBlock { Type = call.Type, ToolName = resolvedName, ToolId = call.ToolId, ToolInput = call.ToolInput }, null, null);
         }
 
-        _rejectedToolRepeats = string.Equals(_rejectedToolName, call.ToolName, StringComparison.OrdinalIgnoreCase) ? _rejectedToolRepeats + 1 : 1;
+        _rejectedToolRepeats = !string.Equals(_rejectedToolName, call.ToolName, StringComparison.OrdinalIgnoreCase) ? 1
+            : iteration == _rejectedToolIteration ? _rejectedToolRepeats : _rejectedToolRepeats + 1;
+        _rejectedToolIteration = iteration;
         _rejectedToolName = call.ToolName;
         EmitEvent(AgentEventType.Error, call.ToolName, disallowed
             ? $"허용되지 않은 도구: {call.ToolName} (스킬 정책)"

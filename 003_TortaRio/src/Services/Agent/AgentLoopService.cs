@@ -190,9 +190,10 @@ public partial class AgentLoopService
     private string _taskType = "general";
     private bool _forkDelegated;
     private int _forkEnforcementAttempts;
-    /// <summary>The last rejected (unknown or disallowed) tool name and how many times in a row it was asked for.</summary>
+    /// <summary>The last rejected (unknown or disallowed) tool name, in how many replies in a row it was asked for, and the last of them.</summary>
     private string? _rejectedToolName;
     private int _rejectedToolRepeats;
+    private int _rejectedToolIteration;
 
     /// <summary>
     /// Null when the WPF application object is missing or is not an App. The repeated-failure
@@ -1832,7 +1833,7 @@ public partial class AgentLoopService
         // The requested name is matched to an active tool (aliases, normalized form); a name that
         // stays unknown, or that the skill policy does not allow, is answered with a recovery
         // prompt. Repeating the same rejected name ends the run.
-        var (resolvedCall, rejection, abortResponse) = ResolveToolCall(call);
+        var (resolvedCall, rejection, abortResponse) = ResolveToolCall(call, iteration);
         call = resolvedCall;
         if (rejection != null)
         {
