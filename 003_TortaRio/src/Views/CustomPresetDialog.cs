@@ -23,14 +23,7 @@ public sealed class CustomPresetDialog : Window
 
     public CustomPresetDialog(string name, string description, string systemPrompt, string color, string symbol, string tab)
     {
-        Title = "사용자 프리셋";
-        Width = 460;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "LauncherBackground");
-
-        var form = new StackPanel { Margin = new Thickness(18) };
+        var form = Begin(this, "사용자 프리셋", 460);
         _name = Field(form, "이름", name);
         _description = Field(form, "설명", description);
         _prompt = Field(form, "시스템 프롬프트", systemPrompt);
@@ -44,17 +37,11 @@ public sealed class CustomPresetDialog : Window
         _tab = new ComboBox { ItemsSource = new[] { "Chat", "Cowork", "Code" }, SelectedItem = tab is "Cowork" or "Code" ? tab : "Chat", Margin = new Thickness(0, 0, 0, 8) };
         form.Children.Add(_tab);
 
-        var ok = new Button { Content = "확인", Width = 80, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "취소", Width = 80, IsCancel = true };
-        ok.Click += (_, _) =>
+        Finish(this, form, () =>
         {
-            if (PresetName.Length == 0) { _name.Focus(); return; }
-            DialogResult = true;
-        };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        form.Children.Add(buttons);
-        Content = form;
+            if (PresetName.Length > 0) return true;
+            _name.Focus();
+            return false;
+        });
     }
 }

@@ -27,14 +27,7 @@ public sealed class ModelRegistrationDialog : Window
     public ModelRegistrationDialog(string service, string alias, string modelName, string endpoint, string apiKey,
         string authType, string cp4dUrl, string cp4dUsername, string cp4dPassword)
     {
-        Title = $"모델 등록 — {service}";
-        Width = 440;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "LauncherBackground");
-
-        var form = new StackPanel { Margin = new Thickness(18) };
+        var form = Begin(this, $"모델 등록 — {service}", 440);
         _alias = Field(form, "별칭", alias);
         _model = Field(form, "모델 이름", modelName);
         _endpoint = Field(form, "엔드포인트 (비우면 서비스 기본값)", endpoint);
@@ -46,22 +39,12 @@ public sealed class ModelRegistrationDialog : Window
         _cp4dUser = Field(form, "Cp4d 사용자", cp4dUsername);
         _cp4dPassword = Secret(form, "Cp4d 비밀번호", cp4dPassword);
 
-        var ok = new Button { Content = "확인", Width = 80, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "취소", Width = 80, IsCancel = true };
-        ok.Click += (_, _) =>
+        Finish(this, form, () =>
         {
-            if (ModelAlias.Length == 0 || ModelName.Length == 0)
-            {
-                CustomMessageBox.Show("별칭과 모델 이름을 입력하세요.", "모델 등록", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            DialogResult = true;
-        };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        form.Children.Add(buttons);
-        Content = form;
+            if (ModelAlias.Length > 0 && ModelName.Length > 0) return true;
+            CustomMessageBox.Show("별칭과 모델 이름을 입력하세요.", "모델 등록", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        });
     }
 
     private static PasswordBox Secret(Panel form, string label, string value)
