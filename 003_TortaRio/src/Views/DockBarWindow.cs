@@ -12,7 +12,7 @@ using TortaRio.Services;
 
 namespace TortaRio.Views;
 
-public sealed class DockBarWindow : Window
+public sealed class DockBarWindow : FloatingWindow
 {
     /// <summary>Every tool the bar can show: settings key, icon and label.</summary>
     public static readonly IReadOnlyList<(string Key, string Emoji, string Label)> AvailableItems =
@@ -38,23 +38,9 @@ public sealed class DockBarWindow : Window
 
     public DockBarWindow()
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Topmost = true;
         SizeToContent = SizeToContent.WidthAndHeight;
 
-        _frame = new Border
-        {
-            CornerRadius = new CornerRadius(12),
-            BorderThickness = new Thickness(1.5),
-            Padding = new Thickness(8, 4, 8, 4),
-            Child = _panel,
-        };
-        _frame.SetResourceReference(Border.BackgroundProperty, "LauncherBackground");
-        Content = _frame;
+        _frame = SetFrame(_panel, 12, 1.5, new Thickness(8, 4, 8, 4));
 
         MouseLeftButtonDown += (_, e) =>
         {

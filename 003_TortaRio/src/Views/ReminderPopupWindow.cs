@@ -12,16 +12,10 @@ using TortaRio.Services;
 
 namespace TortaRio.Views;
 
-public sealed class ReminderPopupWindow : Window
+public sealed class ReminderPopupWindow : FloatingWindow
 {
     public ReminderPopupWindow(string text, string author, TimeSpan usage, SettingsService settings)
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Topmost = true;
         ShowActivated = false;
         Width = 340;
         SizeToContent = SizeToContent.Height;
@@ -37,17 +31,7 @@ public sealed class ReminderPopupWindow : Window
             by.HorizontalAlignment = HorizontalAlignment.Right;
             stack.Children.Add(by);
         }
-        var card = new Border
-        {
-            CornerRadius = new CornerRadius(12),
-            BorderThickness = new Thickness(1),
-            Padding = new Thickness(16, 12, 16, 12),
-            Child = stack,
-            Cursor = Cursors.Hand,
-        };
-        card.SetResourceReference(Border.BackgroundProperty, "LauncherBackground");
-        card.SetResourceReference(Border.BorderBrushProperty, "BorderColor");
-        Content = card;
+        SetFrame(stack, 12, 1, new Thickness(16, 12, 16, 12)).Cursor = Cursors.Hand;
         MouseLeftButtonUp += (_, _) => Close();
 
         var corner = settings.Settings.Reminder.Corner ?? "bottom-right";

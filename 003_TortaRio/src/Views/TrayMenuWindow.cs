@@ -10,7 +10,7 @@ using System.Windows.Media;
 
 namespace TortaRio.Views;
 
-public sealed class TrayMenuWindow : Window
+public sealed class TrayMenuWindow : FloatingWindow
 {
     private readonly StackPanel _items = new();
 
@@ -19,25 +19,9 @@ public sealed class TrayMenuWindow : Window
 
     public TrayMenuWindow()
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Topmost = true;
         SizeToContent = SizeToContent.WidthAndHeight;
 
-        var frame = new Border
-        {
-            CornerRadius = new CornerRadius(10),
-            BorderThickness = new Thickness(1),
-            Padding = new Thickness(6),
-            MinWidth = 240,
-            Child = _items,
-        };
-        frame.SetResourceReference(Border.BackgroundProperty, "LauncherBackground");
-        frame.SetResourceReference(Border.BorderBrushProperty, "BorderColor");
-        Content = frame;
+        SetFrame(_items, 10, 1, new Thickness(6)).MinWidth = 240;
 
         Deactivated += (_, _) => Hide();
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Hide(); };
