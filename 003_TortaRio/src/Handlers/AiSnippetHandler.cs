@@ -1,7 +1,8 @@
 /*
  * The "ai " prefix: AI snippets. "ai <keyword> <text>" finds the prompt templates of the settings
  * whose keyword or name contains the keyword; Enter fills the text into the chosen template, asks
- * the LLM through SnippetTemplateService and copies the answer to the clipboard.
+ * the LLM through SnippetTemplateService and copies the answer to the clipboard. With AI off
+ * (AiEnabled false) it offers and runs nothing, as ChatHandler does.
  */
 using TortaRio.Models;
 using TortaRio.Services;
@@ -10,10 +11,14 @@ namespace TortaRio.Handlers;
 
 public class AiSnippetHandler : IActionHandler
 {
+    private readonly SettingsService _settings;
     private readonly SnippetTemplateService _templates;
 
-    // The settings reach the templates through the service, which reads them itself.
-    public AiSnippetHandler(SettingsService settings, SnippetTemplateService templates) => _templates = templates;
+    public AiSnippetHandler(SettingsService settings, SnippetTemplateService templates)
+    {
+        _settings = settings;
+        _templates = templates;
+    }
 
     public string Prefix => "ai ";
 
@@ -21,6 +26,8 @@ public class AiSnippetHandler : IActionHandler
 
     public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
+        if (!_settings.Settings.AiEnabled)
+            return Task.FromResult<IEnumerable<LauncherItem>>(Array.Empty<LauncherItem>());
         var parts = query.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
         var keyword = parts.Length > 0 ? parts[0] : "";
         var argument = parts.Length > 1 ? parts[1] : "";
@@ -36,7 +43,7 @@ public class AiSnippetHandler : IActionHandler
 
     public async Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {
-        if (item.Data is not (AiSnippetTemplate template, string argument)) return;
+        if (!_settings.Settings.AiEnabled || item.Data is not (AiSnippetTemplate template, string argument)) return;
         try
         {
             var result = await _templates.GenerateAsync(template, argument, ct);

@@ -29,7 +29,7 @@ public sealed class Launcher
         var settings = Settings;
         // A first run's Load: settings.dat that another test class saved is set aside meanwhile.
         var saved = File.Exists(SettingsService.SettingsPath) ? File.ReadAllBytes(SettingsService.SettingsPath) : null;
-        File.Delete(SettingsService.SettingsPath);
+        if (saved != null) File.Delete(SettingsService.SettingsPath);
         settings.Load();
         if (saved != null) File.WriteAllBytes(SettingsService.SettingsPath, saved);
         Index = new IndexService(settings);
@@ -314,10 +314,14 @@ public class HandlerCommandTests
     }
 
     [Fact]
-    public async Task Ai_snippet_offers_the_template_of_its_keyword()
+    public async Task Ai_snippet_offers_the_template_of_its_keyword_only_when_ai_is_on()
     {
         L.Settings.Settings.AiSnippetTemplates.Add(new AiSnippetTemplate { Keyword = "mail", Name = "메일 초안", Prompt = "{input} 메일" });
-        (await L.Ask("ai mail 회의 일정")).Should().Contain(i => i.Title.Contains("메일 초안") && i.Subtitle.Contains("회의 일정"));
+        L.Settings.Settings.AiEnabled = false;
+        (await L.Ask("ai mail 회의 일정")).Should().NotContain(i => i.Data is ValueTuple<AiSnippetTemplate, string>);
+        L.Settings.Settings.AiEnabled = true;
+        try { (await L.Ask("ai mail 회의 일정")).Should().Contain(i => i.Title.Contains("메일 초안") && i.Subtitle.Contains("회의 일정")); }
+        finally { L.Settings.Settings.AiEnabled = false; }
     }
 
     [Fact]
