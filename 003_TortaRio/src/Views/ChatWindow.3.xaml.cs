@@ -130,9 +130,10 @@ public partial class ChatWindow : Window
         // 고정 슬래시 명령
         foreach (var (cmd, (_, prompt, _)) in SlashCommandCatalog.Commands)
         {
-            // This is a plain prefix test with no word boundary, so the first built-in command the
-            // input begins with wins, even when more text follows directly.
-            if (!input.StartsWith(cmd, StringComparison.OrdinalIgnoreCase)) continue;
+            // The command must end the input or be followed by white space, so "/statusline" is
+            // not read as "/status".
+            if (!input.StartsWith(cmd, StringComparison.OrdinalIgnoreCase)
+                || input.Length > cmd.Length && !char.IsWhiteSpace(input[cmd.Length])) continue;
             // The "__HELP__" prompt marks help: no system prompt is sent and the input is returned
             // unchanged.
             if (prompt == "__HELP__") return (null, input); // /help는 시스템 프롬프트 없이 원문 반환
