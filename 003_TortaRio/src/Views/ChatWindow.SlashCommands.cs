@@ -8,6 +8,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using TortaRio.Models;
 using TortaRio.Services;
+using TortaRio.Services.Agent;
+using TortaRio.Services.Agent.SlashCommands;
 
 namespace TortaRio.Views;
 
@@ -485,5 +487,73 @@ public partial class ChatWindow
         int sp = text.IndexOf(' ');
         var first = sp < 0 ? text : text[..sp];
         return (lower ? first.ToLowerInvariant() : first, sp < 0 ? "" : text[(sp + 1)..].Trim());
+    }
+}
+
+/// <summary>
+/// The table's action tokens: a token whose command the registry holds runs it against the window
+/// (IAgentChatContext); the others run the window's own action, or answer that they have none.
+/// </summary>
+public partial class ChatWindow : IAgentChatContext
+{
+    private readonly InputRouter _inputRouter = new(SlashCommandRegistry.CreateDefault());
+
+    SettingsService IAgentChatContext.Settings => _settings;
+    LlmService IAgentChatContext.Llm => _llm;
+    string IAgentChatContext.WorkFolder => GetCurrentWorkFolder();
+    IReadOnlyList<SkillDefinition> IAgentChatContext.LoadedSkills => SkillService.Skills;
+    void IAgentChatContext.UpdateSessionHeader() { UpdateModelLabel(); UpdatePlanModeUI(); }
+    void IAgentChatContext.ClearConversation() => RemoveMessagesFrom(0);
+
+    Task IAgentChatContext.SendSystemMessageAsync(string message)
+    {
+        AddMessageBubble("system", message);
+        EmptyState.Visibility = Visibility.Collapsed;
+        ForceScrollToEnd();
+        return Task.CompletedTask;
+    }
+
+    async Task IAgentChatContext.CompactConversationAsync(CancellationToken ct)
+    {
+        ChatConversation? conv;
+        lock (_convLock) conv = _currentConversation;
+        if (conv == null) return;
+        // A budget of one token puts every conversation over it, so the condenser always runs.
+        await ContextCondenser.CondenseIfNeededAsync(conv.Messages, _llm, 1, ct);
+        _storage.Save(conv);
+        RenderMessages();
+    }
+
+    private async Task RunSlashActionAsync(string token, string text)
+    {
+        IAgentChatContext ctx = this;
+        var route = _inputRouter.Route(text);
+        if (route.Type == InputRouteType.SlashCommand)
+        {
+            await route.Command!.ExecuteAsync(route.CommandArgs, ctx, CancellationToken.None);
+            return;
+        }
+        switch (token)
+        {
+            case "__NEW__": ExecuteCommand("new_conversation"); break;
+            // 테마는 설정 창에서 고릅니다.
+            case "__THEME__": ExecuteCommand("open_settings"); break;
+            case "__EXPORT__": ExecuteCommand("export_conversation"); break;
+            case "__STATS__": ExecuteCommand("open_statistics"); break;
+            case "__RENAME__":
+                ChatTitle_MouseDown(ChatTitle, null!);
+                var title = StripCommand(text, "/rename");
+                if (title.Length > 0) { ChatTitleEdit.Text = title; CommitTitleEdit(); }
+                break;
+            case "__STATUS__":
+                await ctx.SendSystemMessageAsync($"상태: {StatusLabel.Text} · 모델: {ModelLabel.Text} · 플랜: {PlanModeValue.Text} · 권한: {PermissionLabel.Text}");
+                break;
+            case "__COST__":
+                await ctx.SendSystemMessageAsync(StatusTokens.Text.Length > 0 ? $"토큰 · 비용: {StatusTokens.Text}" : "아직 표시할 사용량이 없습니다.");
+                break;
+            default:
+                await ctx.SendSystemMessageAsync($"{text.Split(' ')[0]}: 이 버전에서는 동작이 없는 명령입니다.");
+                break;
+        }
     }
 }

@@ -394,6 +394,15 @@ public partial class ChatWindow
         ClearPromptCardPlaceholder();
         // slashSystem, when present, becomes a system message in the request below.
         var (slashSystem, displayText) = ParseSlashCommand(text);
+        // An action token of the command table (__CLEAR__, __MODEL__ ...) never goes to the model:
+        // the command runs here. /verify sends its verification prompt in the token's place.
+        if (slashSystem == "__VERIFY__") slashSystem = BuildVerifySystemPrompt("/verify");
+        else if (slashSystem?.StartsWith("__", StringComparison.Ordinal) == true)
+        {
+            InputBox.Text = "";
+            await RunSlashActionAsync(slashSystem, text);
+            return;
+        }
         // originTab is captured before any await, so the conversation id is recorded at the end
         // under the tab the send started from.
         var originTab = _activeTab;
