@@ -31,6 +31,7 @@ public partial class App : System.Windows.Application
     public ClipboardHistoryService? ClipboardHistoryService => _clipboardHistory;
     /// <summary>에이전트 메모리 서비스 — HelpHandler, ChatHandler 등에서 키워드 학습에 사용.</summary>
     public AgentMemoryService? MemoryService => _memoryService;
+    public Services.Agent.ToolRegistry? ToolRegistry => _chatWindow?.ToolRegistry;
     /// <summary>
     /// Created by whichever runs first, PrewarmChatWindow at idle or OpenAiChat on first use; both
     /// check for null, so only one instance ever exists, and OnExit force-closes it.

@@ -294,6 +294,7 @@ public partial class ChatWindow : Window
     private readonly ChatStorageService _storage;
     private readonly LlmService _llm;
     private readonly ToolRegistry _toolRegistry;
+    internal ToolRegistry ToolRegistry => _toolRegistry;
     private readonly AgentLoopService _agentLoop;
     private readonly ModelRouterService _router;
     /// <summary>
