@@ -28,7 +28,7 @@ public class TimeZoneHandler : IActionHandler
         ("베이징",      "China Standard Time",         "🇨🇳", new[]{"beijing","베이징","상하이","shanghai","cst","중국"}),
         ("방콕",        "SE Asia Standard Time",       "🇹🇭", new[]{"bangkok","방콕","ict","태국"}),
         ("두바이",      "Arabian Standard Time",       "🇦🇪", new[]{"dubai","두바이","gst","uae"}),
-        ("모스크바",    "Russia Time Zone 2",          "🇷🇺", new[]{"moscow","모스크바","msk","러시아"}),
+        ("모스크바",    "Russian Standard Time",       "🇷🇺", new[]{"moscow","모스크바","msk","러시아"}),
         ("파리",        "Romance Standard Time",       "🇫🇷", new[]{"paris","파리","cet","프랑스"}),
         ("런던",        "GMT Standard Time",           "🇬🇧", new[]{"london","런던","gmt","영국"}),
         ("뉴욕",        "Eastern Standard Time",       "🇺🇸", new[]{"new york","뉴욕","nyc","est","동부"}),

@@ -292,6 +292,14 @@ public class HandlerCommandTests
     }
 
     [Fact]
+    public async Task Tz_shows_moscow_time_and_its_difference_from_seoul()
+    {
+        var items = await L.Ask("tz moscow");
+        items.Should().Contain(i => System.Text.RegularExpressions.Regex.IsMatch(i.Title, @"모스크바  \d\d:\d\d"));
+        items.Should().Contain(i => i.Title == "서울보다 -6시간");
+    }
+
+    [Fact]
     public async Task Snippet_is_found_by_its_key()
     {
         L.Settings.Settings.Snippets.Add(new SnippetEntry { Key = "sig", Name = "서명", Content = "{{date}} 홍길동" });
