@@ -1359,5 +1359,6 @@ public partial class LauncherWindow : Window
 
     private void ShowNotification(string message)
     {
+        ShowToast(message);
     }
 }
