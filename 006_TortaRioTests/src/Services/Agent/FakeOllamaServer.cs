@@ -76,8 +76,9 @@ internal sealed class FakeOllamaServer : IDisposable
 
     public void Dispose()
     {
-        _listener.Stop();
-        _listener.Close();
+        // On Linux, unbinding can fail with "address already in use" while other tests' servers
+        // come and go on nearby ports; every answer has been given by then.
+        try { _listener.Close(); } catch (HttpListenerException) { }
         _loop.Wait(TimeSpan.FromSeconds(2));
     }
 }
