@@ -274,7 +274,7 @@ public partial class AgentLoopService
             ? "- 진행: 파일 변경 또는 빌드/테스트 실행 결과가 있습니다."
             : "- 진행: 아직 파일 변경이나 빌드/테스트 실행 결과가 없습니다.");
         var lastText = messages.LastOrDefault(m => m.Role == "assistant" && !string.IsNullOrWhiteSpace(m.Content)
-            && !m.Content.StartsWith("{\"blocks\"", StringComparison.Ordinal))?.Content.Trim();
+            && !m.Content.StartsWith("{\"_tool_use_blocks\"", StringComparison.Ordinal))?.Content.Trim();
         if (lastText != null)
             sb.AppendLine($"- 마지막 응답: {(lastText.Length > 300 ? lastText[..300] + "…" : lastText)}");
         sb.Append("다음 행동: 이어서 진행하려면 \"계속\"이라고 요청하거나, 작업을 작게 나눠 다시 요청하세요.");

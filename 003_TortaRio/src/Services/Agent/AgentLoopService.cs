@@ -933,7 +933,7 @@ public partial class AgentLoopService
 
                 // Tool Call이 있는 경우: assistant 메시지에 모든 ContentBlock 기록
                 var contentBlocks = new List<object>();
-                // The assistant turn is stored as JSON of the form {"blocks":[...]}. Text comes
+                // The assistant turn is stored as JSON of the form {"_tool_use_blocks":[...]}. Text comes
                 // first, then every tool_use with its id, so that later tool-result messages can
                 // be matched to it.
                 if (!string.IsNullOrEmpty(textResponse))
@@ -941,7 +941,7 @@ public partial class AgentLoopService
                 foreach (var tc in toolCalls)
                     contentBlocks.Add(new { type = "tool_use", id = tc.ToolId, name = tc.ToolName, input = tc.ToolInput });
 
-                var assistantContent = System.Text.Json.JsonSerializer.Serialize(new { blocks = contentBlocks });
+                var assistantContent = System.Text.Json.JsonSerializer.Serialize(new { _tool_use_blocks = contentBlocks });
                 messages.Add(new ChatMessage { Role = "assistant", Content = assistantContent });
 
                 // ── 병렬 실행: 읽기 전용 도구만 동시에 실행 ─────────────────────
@@ -1464,7 +1464,7 @@ public partial class AgentLoopService
             // 검증 중 추가 도구 호출이 있으면 실행 (file_read 등)
             if (verifyToolCalls.Count > 0)
             {
-                // The verification assistant turn is built in the same blocks JSON shape as in the
+                // The verification assistant turn is built in the same _tool_use_blocks JSON shape as in the
                 // main loop.
                 var contentBlocks = new List<object>();
                 if (!string.IsNullOrEmpty(verifyResponse))
@@ -1472,7 +1472,7 @@ public partial class AgentLoopService
                 foreach (var tc in verifyToolCalls)
                     contentBlocks.Add(new { type = "tool_use", id = tc.ToolId, name = tc.ToolName, input = tc.ToolInput });
 
-                var assistantContent = System.Text.Json.JsonSerializer.Serialize(new { blocks = contentBlocks });
+                var assistantContent = System.Text.Json.JsonSerializer.Serialize(new { _tool_use_blocks = contentBlocks });
                 var assistantMsg = new ChatMessage { Role = "assistant", Content = assistantContent };
                 messages.Add(assistantMsg);
                 addedMessages.Add(assistantMsg);

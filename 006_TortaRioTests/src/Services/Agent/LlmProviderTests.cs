@@ -1,0 +1,68 @@
+/*
+ * Each provider's request as LlmService builds it, against FakeCloudServer: an agent run on the
+ * cloud providers sends its earlier tool call back as that protocol's tool-call part. One class,
+ * because the fake is the process's default proxy while it lives.
+ */
+using System.IO;
+using FluentAssertions;
+using TortaRio.Models;
+using TortaRio.Services;
+using TortaRio.Services.Agent;
+
+namespace TortaRio.Tests.Services.Agent;
+
+public class LlmProviderTests : IDisposable
+{
+    private readonly string _workDir = Path.Combine(Path.GetTempPath(), "tortario-provider-" + Guid.NewGuid().ToString("N"));
+
+    public LlmProviderTests() => Directory.CreateDirectory(_workDir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_workDir, true); } catch (IOException) { }
+    }
+
+    [Theory]
+    [InlineData("claude", """{"content":[{"type":"tool_use","id":"toolu_1","name":"file_read","input":{"path":"PATH"}}]}""",
+        """{"content":[{"type":"text","text":"It says purple umbrella."}]}""", "\"type\":\"tool_use\",\"id\":\"toolu_1\"")]
+    [InlineData("gemini", """{"candidates":[{"content":{"parts":[{"functionCall":{"name":"file_read","args":{"path":"PATH"}}}]}}]}""",
+        """{"candidates":[{"content":{"parts":[{"text":"It says purple umbrella."}]}}]}""", "\"functionCall\":{\"name\":\"file_read\"")]
+    public async Task AgentRun_ReadsAFileWithATool_AndAnswersWithWhatItRead(string service, string toolCall, string answer, string toolCallPart)
+    {
+        var file = Path.Combine(_workDir, "note.txt");
+        File.WriteAllText(file, "purple umbrella");
+        using var server = new FakeCloudServer(toolCall.Replace("PATH", file), answer);
+        var settings = Settings(service, server);
+        settings.Settings.Llm.WorkFolder = _workDir;
+        settings.Settings.Llm.MaxAgentIterations = 4;
+        settings.Settings.Llm.PlanMode = "off";
+        settings.Settings.Llm.EnableToolHooks = false;
+        settings.Settings.Llm.EnableAutoRouter = false;
+        var loop = new AgentLoopService(new LlmService(settings), ToolRegistry.CreateDefault(), settings) { ActiveTab = "Chat" };
+
+        var result = await loop.RunAsync(new List<ChatMessage> { new() { Role = "user", Content = "note.txt를 읽어줘" } });
+
+        result.Should().Be("It says purple umbrella.");
+        server.Requests[1].Should().Contain(toolCallPart).And.Contain("purple umbrella");
+    }
+
+    private static SettingsService Settings(string service, FakeCloudServer server)
+    {
+        var settings = new SettingsService();
+        var llm = settings.Settings.Llm;
+        settings.Settings.OperationMode = "external";
+        llm.Service = service;
+        llm.Model = "test-model";
+        llm.Endpoint = llm.OllamaEndpoint = llm.VllmEndpoint = server.Endpoint;
+        llm.ApiKey = llm.GeminiApiKey = "test-key";
+        // The fake's certificate is self-signed, which the app accepts for a registered model that
+        // allows it on its host.
+        if (service is "claude" or "gemini")
+            llm.RegisteredModels.Add(new RegisteredModel
+            {
+                Service = service, Alias = "test-model", AllowInsecureTls = true,
+                Endpoint = service == "claude" ? "https://api.anthropic.com" : "https://generativelanguage.googleapis.com",
+            });
+        return settings;
+    }
+}
