@@ -37,7 +37,7 @@ public class LlmService : ILlmService
     private readonly SettingsService _settings;
     /// <summary>
     /// Holds the trimmed text of the prompt file, or stays null when the file is missing. The plain
-    /// request builders add a system part only when this is non-empty.
+    /// request builders send it when the conversation has no system message of its own.
     /// </summary>
     private string _systemPrompt;
 
@@ -865,15 +865,16 @@ public class LlmService : ILlmService
         var llm = _settings.Settings.Llm;
         var contents = new List<object>();
         object? systemInstruction = null;
-        if (!string.IsNullOrEmpty(_systemPrompt))
+        // As in the tool builders, the conversation's first system message comes before the
+        // prompt file text; it is sent as a separate system_instruction, not as a turn.
+        var systemPrompt = messages.FirstOrDefault(m => m.Role == "system")?.Content ?? _systemPrompt;
+        if (!string.IsNullOrEmpty(systemPrompt))
         {
-            systemInstruction = new { parts = new[] { new { text = _systemPrompt } } };
+            systemInstruction = new { parts = new[] { new { text = systemPrompt } } };
         }
 
         foreach (var m in messages)
         {
-            // System messages from the conversation are dropped here. Only the prompt file text is
-            // sent, as a separate system_instruction.
             if (m.Role == "system") continue;
             // Gemini knows only the user and model roles, so assistant maps to model and every
             // other role, tool results included, is sent as user.
@@ -1046,16 +1047,17 @@ public class LlmService : ILlmService
 
         var model = ResolveModel(); // PromptRouter 오버라이드 반영
 
-        // The system prompt goes in the top-level system field, not in the message list. The field
-        // is left out when the prompt is empty, because a null property would otherwise be
-        // written.
-        if (!string.IsNullOrEmpty(_systemPrompt))
+        // The system prompt (the conversation's first system message, else the prompt file) goes
+        // in the top-level system field, not in the message list. The field is left out when the
+        // prompt is empty, because a null property would otherwise be written.
+        var systemPrompt = messages.FirstOrDefault(m => m.Role == "system")?.Content ?? _systemPrompt;
+        if (!string.IsNullOrEmpty(systemPrompt))
             return new
             {
                 model,
                 max_tokens = llm.MaxContextTokens,
                 temperature = ResolveTemperature(),
-                system = _systemPrompt,
+                system = systemPrompt,
                 messages = msgList,
                 stream
             };
@@ -1074,13 +1076,14 @@ public class LlmService : ILlmService
 
     private List<object> BuildMessageList(List<ChatMessage> messages, bool openAiVision = false)
     {
-        // Shared by the Ollama and OpenAI-compatible builders. The prompt file text always comes
-        // first, and system messages from the conversation are dropped, so at most one system
-        // entry is sent.
+        // Shared by the Ollama and OpenAI-compatible builders. The conversation's first system
+        // message, else the prompt file text, comes first, and the conversation's system messages
+        // are not repeated below, so at most one system entry is sent.
         var list = new List<object>();
         // 시스템 프롬프트를 메시지 리스트 최상단에 system role로 추가
-        if (!string.IsNullOrEmpty(_systemPrompt))
-            list.Add(new { role = "system", content = _systemPrompt });
+        var systemPrompt = messages.FirstOrDefault(m => m.Role == "system")?.Content ?? _systemPrompt;
+        if (!string.IsNullOrEmpty(systemPrompt))
+            list.Add(new { role = "system", content = systemPrompt });
 
         foreach (var m in messages)
         {

@@ -1,7 +1,8 @@
 /*
  * Each provider's request as LlmService builds it, against FakeCloudServer: an agent run on the
- * cloud providers sends its earlier tool call back as that protocol's tool-call part. One class,
- * because the fake is the process's default proxy while it lives.
+ * cloud providers sends its earlier tool call back as that protocol's tool-call part, and a plain
+ * chat send carries the conversation's system message. One class, because the fake is the
+ * process's default proxy while it lives.
  */
 using System.IO;
 using FluentAssertions;
@@ -44,6 +45,26 @@ public class LlmProviderTests : IDisposable
 
         result.Should().Be("It says purple umbrella.");
         server.Requests[1].Should().Contain(toolCallPart).And.Contain("purple umbrella");
+    }
+
+    [Theory]
+    [InlineData("ollama", """{"message":{"role":"assistant","content":"ok"},"done":true}""")]
+    [InlineData("vllm", """{"choices":[{"message":{"content":"ok"}}]}""")]
+    [InlineData("claude", """{"content":[{"type":"text","text":"ok"}]}""")]
+    [InlineData("gemini", """{"candidates":[{"content":{"parts":[{"text":"ok"}]}}]}""")]
+    public async Task ChatSend_CarriesTheConversationsSystemMessage(string service, string reply)
+    {
+        using var server = new FakeCloudServer(reply);
+        using var llm = new LlmService(Settings(service, server));
+
+        var answer = await llm.SendAsync(new List<ChatMessage>
+        {
+            new() { Role = "system", Content = "Answer in one line." },
+            new() { Role = "user", Content = "hi" },
+        });
+
+        answer.Should().Be("ok");
+        server.Requests.Single().Should().Contain("Answer in one line.");
     }
 
     private static SettingsService Settings(string service, FakeCloudServer server)
