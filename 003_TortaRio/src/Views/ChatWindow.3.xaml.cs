@@ -125,7 +125,7 @@ public partial class ChatWindow : Window
 
     // 시스템 프롬프트와 실제 입력을 분리하여 반환.
     // LLM 에는 systemPrompt 가 실리고, UI 메시지와 세션 저장에는 원문만 표시됩니다.
-    private static (string? systemPrompt, string userMessage) ParseSlashCommand(string input)
+    private (string? systemPrompt, string userMessage) ParseSlashCommand(string input)
     {
         // 고정 슬래시 명령
         foreach (var (cmd, (_, prompt, _)) in SlashCommandCatalog.Commands)
@@ -150,10 +150,13 @@ public partial class ChatWindow : Window
             var cmd = $"/{skill.Name}";
             if (!input.StartsWith(cmd, StringComparison.OrdinalIgnoreCase)) continue;
             string msg = input[cmd.Length..].Trim();
-            // With no argument the skill's Label becomes the message. The skill's runtime policy,
-            // when it has one, follows its prompt for the agent loop to read.
+            // With no argument the skill's Label becomes the message. The prompt gets the typed
+            // arguments and its inline commands' output (run off the UI thread in the chat's work
+            // folder); the skill's runtime policy, when it has one, follows for the agent loop.
             var directive = SkillService.BuildRuntimeDirective(skill);
-            var prompt = directive.Length == 0 ? skill.SystemPrompt : skill.SystemPrompt + "\n\n" + directive;
+            var folder = GetCurrentWorkFolder();
+            var body = Task.Run(() => SkillService.PrepareSkillBodyAsync(skill, msg, folder, CancellationToken.None)).GetAwaiter().GetResult();
+            var prompt = directive.Length == 0 ? body : body + "\n\n" + directive;
             return (prompt, string.IsNullOrEmpty(msg) ? skill.Label : msg);
         }
 

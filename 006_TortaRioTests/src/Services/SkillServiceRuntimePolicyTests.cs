@@ -69,6 +69,18 @@ public class SkillServiceRuntimePolicyTests
     }
 
     [Fact]
+    public async Task PrepareSkillBody_FillsArgumentsWithTheTypedText()
+    {
+        // The chat window's skills loop hands the prompt through this with the text typed after
+        // "/review" and the chat's work folder.
+        var skill = new SkillDefinition { Name = "review", SystemPrompt = "Review $ARGUMENTS carefully." };
+
+        var body = await SkillService.PrepareSkillBodyAsync(skill, "src/App.cs tests", Path.GetTempPath(), CancellationToken.None);
+
+        body.Should().Be("Review src/App.cs tests carefully.");
+    }
+
+    [Fact]
     public void ParseSkillFile_HooksMapAndList_AreNormalizedIntoHooksField()
     {
         // The "N" format gives 32 hex digits with no hyphens, so each run gets its own directory
