@@ -63,6 +63,9 @@ public class MainForm : Form
     private TextBox _decryptInput = null!;
     private TextBox _decryptResult = null!;
 
+    // 토스트 알림용 공용 툴팁
+    private readonly ToolTip _toast = new ToolTip();
+
     // ────────────── 생성자 ──────────────
     public MainForm()
     {
@@ -100,12 +103,14 @@ public class MainForm : Form
             e.Graphics.FillRectangle(brush, headerPanel.ClientRectangle);
 
             using var titleFont = new Font("Segoe UI", 14f, FontStyle.Bold);
+            using var titleBrush = new SolidBrush(TextPrimary);
             e.Graphics.DrawString("🔐  TortaRio — Settings Encryptor", titleFont,
-                new SolidBrush(TextPrimary), 20, 8);
+                titleBrush, 20, 8);
 
             using var subFont = new Font("Segoe UI", 8.5f);
+            using var subBrush = new SolidBrush(TextSecondary);
             e.Graphics.DrawString("AES-256-CBC 앱 공용 키 암호화 · 모든 PC에서 동일 복호화 · 개발자 전용",
-                subFont, new SolidBrush(TextSecondary), 48, 36);
+                subFont, subBrush, 48, 36);
         };
         Controls.Add(headerPanel);
 
@@ -194,9 +199,10 @@ public class MainForm : Form
         // 헤더를 맨 위로
         Controls.SetChildIndex(statusPanel, 0);
         Controls.SetChildIndex(headerPanel, 0);
-        mainPanel.Controls.SetChildIndex(_outputBox, 0);
-        mainPanel.Controls.SetChildIndex(outputLabel, 0);
+        Controls.SetChildIndex(mainPanel, 0);
         mainPanel.Controls.SetChildIndex(_tabs, 0);
+        mainPanel.Controls.SetChildIndex(outputLabel, 0);
+        mainPanel.Controls.SetChildIndex(_outputBox, 0);
 
         // 초기 상태
         AppendLog("TortaRio Settings Encryptor 시작됨", AccentGreen);
@@ -629,7 +635,7 @@ public class MainForm : Form
         AppendLog("", TextSecondary);
 
         // 토스트 알림 (간단한 방식)
-        var toast = new ToolTip();
+        var toast = _toast;
         toast.Show($"{serviceName} 설정이 클립보드에 복사됨!", this,
             Width / 2 - 100, Height - 60, 2000);
     }
@@ -702,7 +708,7 @@ public class MainForm : Form
             if (!string.IsNullOrEmpty(target.Text))
             {
                 Clipboard.SetText(target.Text);
-                var toast = new ToolTip();
+                var toast = _toast;
                 toast.Show("복사됨!", btn, 0, -20, 1200);
             }
         };
@@ -743,7 +749,7 @@ public class MainForm : Form
 
         using var textBrush = new SolidBrush(selected ? TextPrimary : TextSecondary);
         var font = selected ? new Font("Segoe UI", 10f, FontStyle.Bold) : new Font("Segoe UI", 9.5f);
-        var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         e.Graphics.DrawString(page.Text, font, textBrush, e.Bounds, sf);
         font.Dispose();
     }

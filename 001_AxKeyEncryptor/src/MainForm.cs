@@ -56,6 +56,7 @@ public class MainForm : Form
 
     // ── Decryption tab controls ──
     private TextBox _decryptInput = null!, _decryptResult = null!;
+    private readonly ToolTip _tip = new ToolTip();
 
     public MainForm()
     {
@@ -94,11 +95,13 @@ public class MainForm : Form
                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
             e.Graphics.FillRectangle(brush, headerPanel.ClientRectangle);
             using var titleFont = new Font("Segoe UI", 14f, FontStyle.Bold);
+            using var titleBrush = new SolidBrush(TextPrimary);
             e.Graphics.DrawString("🔐  TortaRio — Settings Encryptor", titleFont,
-                new SolidBrush(TextPrimary), 20, 8);
+                titleBrush, 20, 8);
             using var subFont = new Font("Segoe UI", 8.5f);
+            using var subBrush = new SolidBrush(TextSecondary);
             e.Graphics.DrawString("AES-256-CBC 앱 공용 키 암호화 · 모든 PC에서 동일 복호화 · 개발자 전용",
-                subFont, new SolidBrush(TextSecondary), 48, 36);
+                subFont, subBrush, 48, 36);
         };
         Controls.Add(headerPanel);
 
@@ -612,8 +615,7 @@ public class MainForm : Form
         AppendLog("", TextSecondary);
 
         // Show tooltip
-        var tip = new ToolTip();
-        tip.Show($"{serviceName} 설정이 클립보드에 복사됨!", this, Width / 2 - 100, Height - 60, 2000);
+        _tip.Show($"{serviceName} 설정이 클립보드에 복사됨!", this, Width / 2 - 100, Height - 60, 2000);
     }
 
     private void AppendLog(string text, Color color)
@@ -677,8 +679,7 @@ public class MainForm : Form
         btn.Click += (s, e) => {
             if (!string.IsNullOrEmpty(target.Text)) {
                 Clipboard.SetText(target.Text);
-                var tip = new ToolTip();
-                tip.Show("복사됨!", btn, 0, -20, 1200);
+                _tip.Show("복사됨!", btn, 0, -20, 1200);
             }
         };
         return btn;
@@ -726,7 +727,7 @@ public class MainForm : Form
         var font = selected
             ? new Font("Segoe UI", 10f, FontStyle.Bold)
             : new Font("Segoe UI", 9.5f);
-        var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         e.Graphics.DrawString(page.Text, font, textBrush, e.Bounds, sf);
         // The font is created per paint and disposed by hand, because it is picked conditionally
         // and not declared with using.
