@@ -59,7 +59,7 @@ public class ContextManager
             // 900 give Width 800.
             GetWindowRect(hWnd, out RECT rect);
 
-            WINDOWPLACEMENT wp;
+            var wp = new WINDOWPLACEMENT { length = (uint)Marshal.SizeOf<WINDOWPLACEMENT>() };
             GetWindowPlacement(hWnd, out wp);
             // Only placement values 1, 2 and 3 are mapped by name. Any other value is stored as
             // Normal.
@@ -134,13 +134,13 @@ public class ContextManager
             // are.
             ct.ThrowIfCancellationRequested();
 
-            // Matches the first top-level window, visible or not, whose process path equals the
-            // saved executable. Titles play no part, so snapshots of the same executable resolve
-            // to the same window.
+            // Matches the first visible top-level window whose process path equals the saved
+            // executable, falling back to the first hidden one. Titles play no part, so snapshots
+            // of the same executable resolve to the same window.
             var hWnd = FindMatchingWindow(snapshot);
             // A program is started only when no window matches and its saved path exists as a
-            // file. A cancellation during the wait is caught here as a start failure, and the next
-            // loop check then throws it.
+            // file. A cancellation during the wait is not treated as a start failure and is
+            // rethrown.
             if (hWnd == IntPtr.Zero && File.Exists(snapshot.Exe))
             {
                 try
@@ -148,7 +148,7 @@ public class ContextManager
                     Process.Start(new ProcessStartInfo(snapshot.Exe) { UseShellExecute = true });
                     hWnd = await WaitForWindowAsync(snapshot.Exe, TimeSpan.FromSeconds(3), ct);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     results.Add($"⚠ {snapshot.Title}: 실행 실패 ({ex.Message})");
                     LogService.Warn($"앱 실행 실패: {snapshot.Exe} - {ex.Message}");
@@ -229,6 +229,8 @@ public class ContextManager
         var profile = _settings.Settings.Profiles
             .FirstOrDefault(p => p.Name.Equals(oldName, StringComparison.OrdinalIgnoreCase));
         if (profile is null) return false;
+        if (_settings.Settings.Profiles.Any(p => !ReferenceEquals(p, profile) &&
+                p.Name.Equals(newName, StringComparison.OrdinalIgnoreCase))) return false;
 
         // Only the first profile matching oldName is renamed, and newName is stored exactly as
         // given.
@@ -242,6 +244,7 @@ public class ContextManager
     private static IntPtr FindMatchingWindow(WindowSnapshot snapshot)
     {
         var found = IntPtr.Zero;
+        var hidden = IntPtr.Zero;
         EnumWindows((hWnd, _) =>
         {
             var exePath = GetProcessPath(hWnd);
@@ -249,30 +252,35 @@ public class ContextManager
             // is returned when nothing matches.
             if (string.Equals(exePath, snapshot.Exe, StringComparison.OrdinalIgnoreCase))
             {
+                if (!IsWindowVisible(hWnd))
+                {
+                    if (hidden == IntPtr.Zero) hidden = hWnd;
+                    return true;
+                }
                 found = hWnd;
                 return false; // 중지
             }
             return true;
         }, IntPtr.Zero);
 
-        return found;
+        return found != IntPtr.Zero ? found : hidden;
     }
 
     private static async Task<IntPtr> WaitForWindowAsync(string exePath, TimeSpan timeout, CancellationToken ct)
     {
         // Polls every 200 ms until the deadline, so a three-second timeout makes about fifteen
-        // checks. Cancellation ends the wait by throwing, either at the check or inside
-        // Task.Delay.
+        // checks. Only a visible match ends it early; a hidden one is returned at the deadline.
+        // Cancellation ends the wait by throwing, either at the check or inside Task.Delay.
         var deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
         {
             ct.ThrowIfCancellationRequested();
             // Only Exe is set because matching reads nothing else from the snapshot.
             var hWnd = FindMatchingWindow(new WindowSnapshot { Exe = exePath });
-            if (hWnd != IntPtr.Zero) return hWnd;
+            if (hWnd != IntPtr.Zero && IsWindowVisible(hWnd)) return hWnd;
             await Task.Delay(200, ct);
         }
-        return IntPtr.Zero;
+        return FindMatchingWindow(new WindowSnapshot { Exe = exePath });
     }
 
     // ─── Win32 유틸 ───────────────────────────────────────────
@@ -294,7 +302,7 @@ public class ContextManager
             // A zero process id means the window could not be tied to a process, and it is treated
             // like an unreadable path.
             if (pid == 0) return "";
-            var proc = Process.GetProcessById((int)pid);
+            using var proc = Process.GetProcessById((int)pid);
             // Empty when the main module is null or reading it throws, which callers treat as a
             // window to skip.
             return proc.MainModule?.FileName ?? "";
