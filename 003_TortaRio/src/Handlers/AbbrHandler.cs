@@ -231,6 +231,12 @@ public class AbbrHandler : IActionHandler
         return [];
     }
 
+    private static List<CustomAbbr> LoadCustomForSave() =>
+        System.IO.File.Exists(CustomPath)
+            ? System.Text.Json.JsonSerializer.Deserialize<List<CustomAbbr>>(
+                System.IO.File.ReadAllText(CustomPath)) ?? []
+            : [];
+
     private static void SaveCustom(List<CustomAbbr> list)
     {
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(CustomPath)!);
@@ -409,12 +415,12 @@ public class AbbrHandler : IActionHandler
                     () => System.Windows.Clipboard.SetText(text));
                 Services.NotificationService.Notify("Abbr", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { Services.NotificationService.Notify("Abbr", "클립보드에 복사하지 못했습니다."); }
         }
         else if (item.Data is ("add", string payload))
         {
             var parts = payload.Split('|', 3);
-            var list  = LoadCustom();
+            var list  = LoadCustomForSave();
             list.RemoveAll(c => c.Short.Equals(parts[0], StringComparison.OrdinalIgnoreCase));
             list.Add(new CustomAbbr
             {
@@ -427,7 +433,7 @@ public class AbbrHandler : IActionHandler
         }
         else if (item.Data is ("del", string target))
         {
-            var list = LoadCustom();
+            var list = LoadCustomForSave();
             list.RemoveAll(c => c.Short.Equals(target, StringComparison.OrdinalIgnoreCase));
             SaveCustom(list);
             Services.NotificationService.Notify("약어", target.ToUpper() + " 삭제 완료");
