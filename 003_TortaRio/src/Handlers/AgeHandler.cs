@@ -107,7 +107,7 @@ public class AgeHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Age", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("Age", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
@@ -189,7 +189,9 @@ public class AgeHandler : IActionHandler
             var parts = normalized.Split(new[] { '월', '일' });
             if (parts.Length >= 2 &&
                 int.TryParse(parts[0].Trim(), out var m) &&
-                int.TryParse(parts[1].Trim(), out var d))
+                int.TryParse(parts[1].Trim(), out var d) &&
+                m >= 1 && m <= 12 &&
+                d >= 1 && d <= DateTime.DaysInMonth(DateTime.Today.Year, m))
             {
                 result = new DateTime(DateTime.Today.Year, m, d);
                 return true;
