@@ -115,7 +115,16 @@ public class ApHandler : IActionHandler
         }
 
         // 변환 실행 (즉시 미리보기)
-        var transformed = Transform(clip, q);
+        string? transformed;
+        try
+        {
+            transformed = Transform(clip, q);
+        }
+        catch (FormatException ex)
+        {
+            items.Add(new LauncherItem(ex.Message, "클립보드는 변경되지 않습니다", null, null, null, "\uE7BA"));
+            return Task.FromResult<IEnumerable<LauncherItem>>(items);
+        }
         if (transformed is not null)
         {
             var preview2 = transformed.Length > 120 ? transformed[..117].Replace("\n", " ") + "…" : transformed.Replace("\n", " ");
@@ -213,7 +222,7 @@ public class ApHandler : IActionHandler
     {
         try
         {
-            var doc = System.Text.Json.JsonDocument.Parse(text);
+            using var doc = System.Text.Json.JsonDocument.Parse(text);
             using var ms = new System.IO.MemoryStream();
             using var writer = new System.Text.Json.Utf8JsonWriter(ms, new System.Text.Json.JsonWriterOptions { Indented = true });
             doc.WriteTo(writer);
@@ -222,7 +231,7 @@ public class ApHandler : IActionHandler
         }
         catch
         {
-            return "유효하지 않은 JSON입니다.";
+            throw new FormatException("유효하지 않은 JSON입니다.");
         }
     }
 
@@ -245,7 +254,7 @@ public class ApHandler : IActionHandler
         }
         catch
         {
-            return "유효하지 않은 Base64입니다.";
+            throw new FormatException("유효하지 않은 Base64입니다.");
         }
     }
 }
