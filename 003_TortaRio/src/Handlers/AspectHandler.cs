@@ -98,7 +98,7 @@ public class AspectHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Aspect", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("Aspect", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
@@ -108,6 +108,7 @@ public class AspectHandler : IActionHandler
     {
         var items = new List<LauncherItem>();
         int gcd = Gcd(w, h);
+        if (gcd == 0) gcd = 1;
         int rw = w / gcd;
         int rh = h / gcd;
         string ratio = $"{rw}:{rh}";
@@ -139,8 +140,8 @@ public class AspectHandler : IActionHandler
             items.Add(new LauncherItem("── 같은 비율 기타 해상도 ──", "", null, null, null, "\uE7F4"));
             foreach (var factor in new[] { 0.25, 0.5, 0.75, 1.25, 1.5, 2.0 })
             {
-                int sw = (int)Math.Round(w * factor / gcd) * gcd;
-                int sh = (int)Math.Round(h * factor / gcd) * gcd;
+                int sw = (int)Math.Round(w * factor);
+                int sh = (int)Math.Round(h * factor);
                 if (sw > 0 && sh > 0)
                     items.Add(new LauncherItem(
                         $"{sw} × {sh}  ({factor:P0})",
@@ -156,7 +157,7 @@ public class AspectHandler : IActionHandler
     private static List<LauncherItem> BuildFromRatio(int rw, int rh)
     {
         var items = new List<LauncherItem>();
-        var matched = Presets.FirstOrDefault(p => p.Ratio == $"{rw}:{rh}");
+        var matched = Presets.FirstOrDefault(p => TryParseRatio(p.Ratio, out int a, out int b) && a == rw && b == rh);
         if (matched != null)
         {
             items.Add(new LauncherItem(
