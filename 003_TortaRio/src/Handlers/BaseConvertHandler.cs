@@ -92,7 +92,10 @@ public class BaseConvertHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 Services.NotificationService.Notify("BaseConvert", "클립보드에 복사했습니다.");
             }
-            catch {}
+            catch
+            {
+                Services.NotificationService.Notify("BaseConvert", "클립보드에 복사하지 못했습니다.");
+            }
         }
         return Task.CompletedTask;
     }
@@ -156,6 +159,10 @@ public class BaseConvertHandler : IActionHandler
                 Symbol: "\uE8C4", Data: ("copy", $"0x{code:X2}"));
             yield return new LauncherItem($"BIN: {Convert.ToString(code, 2).PadLeft(8,'0')}", $"2진수",
                 Symbol: "\uE8C4", Data: ("copy", Convert.ToString(code,2).PadLeft(8,'0')));
+        }
+        else if (long.TryParse(input, out _))
+        {
+            yield return new LauncherItem("범위 초과", "ASCII 코드는 0~127 사이여야 합니다", Symbol: "\uE783");
         }
         else
         {
