@@ -61,8 +61,12 @@ public class BatchHandler : IActionHandler
     {
         if (item.Data is AliasEntry entry)
         {
-            var parts = Environment.ExpandEnvironmentVariables(entry.Target).Split(' ', 2);
-            Process.Start(new ProcessStartInfo(parts[0])
+            var target = Environment.ExpandEnvironmentVariables(entry.Target);
+            var close = target.StartsWith('"') ? target.IndexOf('"', 1) : -1;
+            var parts = close > 0
+                ? new[] { target[1..close], target[(close + 1)..].TrimStart() }
+                : target.Split(' ', 2);
+            using var process = Process.Start(new ProcessStartInfo(parts[0])
             {
                 Arguments = parts.Length > 1 ? parts[1] : "",
                 UseShellExecute = entry.ShowWindow,
