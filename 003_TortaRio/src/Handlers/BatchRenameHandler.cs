@@ -58,7 +58,7 @@ public class BatchRenameHandler : IActionHandler
                     var pattern = System.IO.Path.GetFileName(dataStr);
                     if (!string.IsNullOrWhiteSpace(dir) && System.IO.Directory.Exists(dir))
                     {
-                        var files = System.IO.Directory.GetFiles(dir, pattern ?? "*");
+                        var files = System.IO.Directory.GetFiles(dir, string.IsNullOrEmpty(pattern) ? "*" : pattern);
                         Array.Sort(files);
                         win.AddFiles(files);
                     }
