@@ -74,7 +74,14 @@ public class BatchTextHandler : IActionHandler
             if (System.Windows.Application.Current?.Dispatcher.Invoke(() => Clipboard.ContainsText()) == true)
                 clip = System.Windows.Application.Current.Dispatcher.Invoke(() => Clipboard.GetText());
         }
-        catch { }
+        catch (Exception ex)
+        {
+            return Task.FromResult<IEnumerable<LauncherItem>>(new[]
+            {
+                new LauncherItem($"클립보드 읽기 오류: {ex.Message}", "잠시 후 다시 시도하세요",
+                    null, null, null, "\uEA39"),
+            });
+        }
 
         if (string.IsNullOrEmpty(clip))
         {
@@ -214,7 +221,11 @@ public class BatchTextHandler : IActionHandler
             {
                 System.Windows.Application.Current?.Dispatcher.Invoke(() => Clipboard.SetText(result));
             }
-            catch { }
+            catch (Exception ex)
+            {
+                NotificationService.Notify("일괄 처리 실패", $"클립보드 복사 실패: {ex.Message}");
+                return Task.CompletedTask;
+            }
             NotificationService.Notify("일괄 처리 완료", "변환 결과가 클립보드에 복사되었습니다");
         }
         return Task.CompletedTask;
