@@ -92,12 +92,18 @@ public class BatchTextHandler : IActionHandler
         {
             // WPF clipboard calls go through the application dispatcher because the clipboard must
             // be used on the UI thread. When Application.Current is null, the comparison with true
-            // is false and clip stays null. A clipboard exception is swallowed and gives the same
-            // outcome.
+            // is false and clip stays null. A clipboard exception is reported as its own error
+            // row.
             if (System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.ContainsText()) == true)
                 clip = System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.GetText());
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            return Task.FromResult<IEnumerable<LauncherItem>>(new[]
+            {
+                new LauncherItem($"클립보드 읽기 오류: {ex.Message}", "잠시 후 다시 시도하세요", null, null, null, "\uEA39")
+            });
+        }
 
         if (string.IsNullOrEmpty(clip))
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
@@ -243,11 +249,16 @@ public class BatchTextHandler : IActionHandler
         {
             try
             {
-                System.Windows.Application.Current?.Dispatcher.Invoke(
-                    () => System.Windows.Clipboard.SetText(text));
+                if (System.Windows.Application.Current is { } app)
+                {
+                    app.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
+                    Services.NotificationService.Notify("일괄 처리 완료", "변환 결과가 클립보드에 복사되었습니다");
+                }
             }
-            catch (Exception) { }
-            Services.NotificationService.Notify("일괄 처리 완료", "변환 결과가 클립보드에 복사되었습니다");
+            catch (Exception ex)
+            {
+                Services.NotificationService.Notify("일괄 처리 실패", $"클립보드에 복사하지 못했습니다: {ex.Message}");
+            }
         }
         return Task.CompletedTask;
     }
