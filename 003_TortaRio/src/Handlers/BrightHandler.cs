@@ -98,10 +98,10 @@ public class BrightHandler : IActionHandler
         try
         {
             level = Math.Clamp(level, 0, 100);
-            RunPowerShell(
+            var result = RunPowerShell(
                 $"$m = Get-CimInstance -Namespace root/WMI -ClassName WmiMonitorBrightnessMethods -ErrorAction Stop; " +
-                $"Invoke-CimMethod -InputObject $m -MethodName WmiSetBrightness -Arguments @{{Timeout=1; Brightness={level}}}");
-            return true;
+                $"$null = Invoke-CimMethod -InputObject $m -MethodName WmiSetBrightness -Arguments @{{Timeout=1; Brightness={level}}} -ErrorAction Stop; 'ok'");
+            return result.Trim() == "ok";
         }
         catch { return false; }
     }
