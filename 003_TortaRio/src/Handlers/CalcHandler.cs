@@ -90,6 +90,8 @@ public class CalcHandler : IActionHandler
                 case "cbrt":
                     return Result(items, $"∛{arg1}", Math.Cbrt(arg1), "cbrt");
                 case "log":
+                    if (tokens.Length >= 3 && double.TryParse(tokens[2], System.Globalization.NumberStyles.Float,
+                            System.Globalization.CultureInfo.InvariantCulture, out _)) break;
                     if (arg1 <= 0) { items.Add(ErrorItem("log 입력값은 양수여야 합니다")); break; }
                     return Result(items, $"log₁₀({arg1})", Math.Log10(arg1), "log10");
                 case "log2":
@@ -145,7 +147,7 @@ public class CalcHandler : IActionHandler
                 case "pow":
                     return Result(items, $"{a1}^{a2}", Math.Pow(a1, a2), "pow");
                 case "log":
-                    if (a1 <= 0 || a2 <= 0 || a2 == 1) { items.Add(ErrorItem("밑과 진수는 양수, 밑 ≠ 1 이어야 합니다")); break; }
+                    if (a1 <= 0 || a2 <= 0 || a1 == 1) { items.Add(ErrorItem("밑과 진수는 양수, 밑 ≠ 1 이어야 합니다")); break; }
                     return Result(items, $"log_({a1}) {a2}", Math.Log(a2, a1), "log");
                 case "atan2":
                     return Result(items, $"atan2({a1},{a2}) °", RadToDeg(Math.Atan2(a1, a2)), "atan2", isAngle: true);
@@ -176,6 +178,9 @@ public class CalcHandler : IActionHandler
             }
         }
 
+        if (items.Count > 0)
+            return Task.FromResult<IEnumerable<LauncherItem>>(items);
+
         items.Add(new LauncherItem($"알 수 없는 함수: '{fn}'", "calc sin/cos/tan/sqrt/log/ln/pow/factorial/gcd/lcm/abs/ceil/floor/round/deg/rad", null, null, null, Symbol: "\uE783"));
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }
@@ -189,7 +194,7 @@ public class CalcHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 TortaRio.Services.NotificationService.Notify("Calc", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { TortaRio.Services.NotificationService.Notify("Calc", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
