@@ -192,10 +192,18 @@ public class CleanHandler : IActionHandler
     private static LauncherItem MakeCleanItem(string sub, string icon, string label, long size)
     {
         var cmd = $"clean {sub}";
+        var path = sub switch
+        {
+            "temp" => Path.GetTempPath(),
+            "logs" => GetAppLogPath(),
+            "downloads" => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
+            _ => ""
+        };
+        var action = sub == "downloads" ? "list_downloads" : "clean_" + sub;
         return new LauncherItem(
             cmd,
             $"{label}  ·  {FormatBytes(size)}",
-            null, ("clean_" + sub, ""), null, Symbol: icon);
+            null, (action, path), null, Symbol: icon);
     }
 
     private static long GetDirSize(string path)
@@ -203,7 +211,7 @@ public class CleanHandler : IActionHandler
         if (!Directory.Exists(path)) return 0;
         try
         {
-            return Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
+            return Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Sum(f =>
                 {
                     try { return new FileInfo(f).Length; } catch { return 0L; }
@@ -252,7 +260,7 @@ public class CleanHandler : IActionHandler
     private static int SafeCountFiles(string path)
     {
         if (!Directory.Exists(path)) return 0;
-        try { return Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Count(); }
+        try { return Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Count(); }
         catch { return 0; }
     }
 
