@@ -125,7 +125,7 @@ public class ClipboardHandler : IActionHandler
         string command, string input, int timeoutMs, CancellationToken ct)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(timeoutMs);
+        cts.CancelAfter(timeoutMs > 0 ? timeoutMs : 5000);
 
         var parts     = command.Split(' ', 2);
         var startInfo = new ProcessStartInfo(parts[0])
@@ -140,10 +140,12 @@ public class ClipboardHandler : IActionHandler
         };
 
         using var proc = Process.Start(startInfo)!;
+        using var reg  = cts.Token.Register(() => { try { proc.Kill(true); } catch { } });
+        var outputTask = proc.StandardOutput.ReadToEndAsync(cts.Token);
         await proc.StandardInput.WriteAsync(input);
         proc.StandardInput.Close();
 
-        return await proc.StandardOutput.ReadToEndAsync(cts.Token);
+        return await outputTask;
     }
 
     // 내장 변환기 구현
@@ -171,7 +173,7 @@ public class ClipboardHandler : IActionHandler
     {
         try
         {
-            var doc     = JsonDocument.Parse(input);
+            using var doc = JsonDocument.Parse(input);
             var options = new JsonSerializerOptions { WriteIndented = true };
             return JsonSerializer.Serialize(doc, options);
         }
