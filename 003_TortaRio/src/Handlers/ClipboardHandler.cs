@@ -114,9 +114,9 @@ public class ClipboardHandler : IActionHandler
     private static async Task<string> RunScriptAsync(string command, string input, int timeoutMs, CancellationToken ct)
     {
         // The linked source cancels when the caller cancels or when the transformer's timeout
-        // passes; only the final output read observes it.
+        // passes; the output read observes it and the process is ended when it fires.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(timeoutMs);
+        cts.CancelAfter(timeoutMs > 0 ? timeoutMs : 5000);
 
         // The command is split at the first space, so "python fmt.py -x" runs "python" with the
         // arguments "fmt.py -x".
@@ -133,12 +133,14 @@ public class ClipboardHandler : IActionHandler
         };
 
         using var proc = System.Diagnostics.Process.Start(psi)!;
+        using var reg = cts.Token.Register(() => { try { proc.Kill(true); } catch { } });
+        var outputTask = proc.StandardOutput.ReadToEndAsync(cts.Token);
         await proc.StandardInput.WriteAsync(input);
         // Closing standard input marks the end of input, so a command that reads until EOF can
         // finish and write its output.
         proc.StandardInput.Close();
 
-        return await proc.StandardOutput.ReadToEndAsync(cts.Token);
+        return await outputTask;
     }
 
     internal static string? ExecuteBuiltin(string key, string input)
@@ -170,7 +172,7 @@ public class ClipboardHandler : IActionHandler
         {
             // If parsing fails the input is returned unchanged, so the original text is still
             // pasted.
-            var doc = JsonDocument.Parse(input);
+            using var doc = JsonDocument.Parse(input);
             return JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true });
         }
         catch { return input; } // 파싱 실패 시 수정하지 않음
