@@ -84,7 +84,8 @@ public class ColorHandler : IActionHandler
     private static readonly Regex _rgbRe   = new(@"^(?:rgb\s*\()?\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})\s*\)?$", RegexOptions.IgnoreCase);
     private static readonly Regex _rgbaRe  = new(@"^rgba\s*\(\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*([\d.]+)\s*\)$", RegexOptions.IgnoreCase);
     /// <summary>
-    /// The "%" signs are optional and the values are not range-checked before conversion.
+    /// The "%" signs are optional; saturation and lightness are clamped to 0–100 and the hue is
+    /// wrapped at 360 before conversion.
     /// </summary>
     private static readonly Regex _hslRe   = new(@"^hsl\s*\(\s*([\d.]+)\s*,\s*([\d.]+)%?\s*,\s*([\d.]+)%?\s*\)$", RegexOptions.IgnoreCase);
 
@@ -147,12 +148,11 @@ public class ColorHandler : IActionHandler
 
         // 3) RGBA: rgba(r,g,b,a)
         var rgbaM = _rgbaRe.Match(q);
-        if (rgbaM.Success)
+        if (rgbaM.Success && double.TryParse(rgbaM.Groups[4].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var alpha))
         {
             var r = int.Parse(rgbaM.Groups[1].Value);
             var g = int.Parse(rgbaM.Groups[2].Value);
             var b = int.Parse(rgbaM.Groups[3].Value);
-            var alpha = double.Parse(rgbaM.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
             // Alpha is scaled from 0–1 to a byte and truncated: 0.5 gives (int)127.5 = 127 (0x7F).
             // The clamp keeps values above 1 at 255.
             byte a = (byte)Math.Clamp((int)(alpha * 255), 0, 255);
@@ -165,11 +165,14 @@ public class ColorHandler : IActionHandler
 
         // 4) HSL: hsl(h,s%,l%)
         var hslM = _hslRe.Match(q);
-        if (hslM.Success)
+        if (hslM.Success
+            && double.TryParse(hslM.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var h)
+            && double.TryParse(hslM.Groups[2].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var sPct)
+            && double.TryParse(hslM.Groups[3].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var lPct))
         {
-            var h = double.Parse(hslM.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            var s = double.Parse(hslM.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / 100.0;
-            var l = double.Parse(hslM.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) / 100.0;
+            var s = Math.Clamp(sPct / 100.0, 0.0, 1.0);
+            var l = Math.Clamp(lPct / 100.0, 0.0, 1.0);
+            h %= 360.0;
             // HslToRgb takes the hue in degrees and saturation and lightness as 0–1 fractions,
             // which is why the percentages were divided by 100 above.
             var (r, g, b2) = HslToRgb(h, s, l);
@@ -180,13 +183,15 @@ public class ColorHandler : IActionHandler
         // 5) 색상 이름 (정확히 일치)
         if (_namedColors.TryGetValue(q, out var namedHex))
         {
-            // Only the first six digits of the stored hex are read, and alpha is always passed as
+            // An 8-digit stored hex is read alpha first (AARRGGBB); otherwise alpha is passed as
             // 255.
             var hex2 = namedHex.TrimStart('#');
-            int r = Convert.ToInt32(hex2[..2], 16);
-            int g = Convert.ToInt32(hex2[2..4], 16);
-            int b = Convert.ToInt32(hex2[4..6], 16);
-            AddColorItems(items, r, g, b, 255, namedHex.ToUpperInvariant());
+            int o = hex2.Length == 8 ? 2 : 0;
+            byte a = hex2.Length == 8 ? Convert.ToByte(hex2[..2], 16) : (byte)255;
+            int r = Convert.ToInt32(hex2[o..(o + 2)], 16);
+            int g = Convert.ToInt32(hex2[(o + 2)..(o + 4)], 16);
+            int b = Convert.ToInt32(hex2[(o + 4)..(o + 6)], 16);
+            AddColorItems(items, r, g, b, a, namedHex.ToUpperInvariant());
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -232,11 +237,11 @@ public class ColorHandler : IActionHandler
         // the hex parser reads it. Opaque colours keep the 6-digit form.
         var hex8   = a == 255 ? hex6 : $"#{a:X2}{r:X2}{g:X2}{b:X2}";
         // The byte alpha is mapped back to a fraction: 127 gives 127/255 ≈ 0.498.
-        var rgb    = a == 255 ? $"rgb({r}, {g}, {b})" : $"rgba({r}, {g}, {b}, {a / 255.0:G3})";
+        var rgb    = a == 255 ? $"rgb({r}, {g}, {b})" : FormattableString.Invariant($"rgba({r}, {g}, {b}, {a / 255.0:G3})");
         var (hh, hs, hl) = RgbToHsl(r, g, b);
-        var hsl    = $"hsl({hh:G3}, {hs*100:G3}%, {hl*100:G3}%)";
+        var hsl    = FormattableString.Invariant($"hsl({hh:G3}, {hs*100:G3}%, {hl*100:G3}%)");
         var (vh, vs, vv) = RgbToHsv(r, g, b);
-        var hsv    = $"hsv({vh:G3}, {vs*100:G3}%, {vv*100:G3}%)";
+        var hsv    = FormattableString.Invariant($"hsv({vh:G3}, {vs*100:G3}%, {vv*100:G3}%)");
 
         items.Add(new LauncherItem($"HEX  →  {hex8.ToUpperInvariant()}", $"{source}  ·  Enter로 복사", null, hex8.ToUpperInvariant(), null, Symbol: "\uE771"));
         items.Add(new LauncherItem($"RGB  →  {rgb}",  $"{source}  ·  Enter로 복사", null, rgb,  null, Symbol: "\uE771"));
