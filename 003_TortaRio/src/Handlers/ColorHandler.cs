@@ -7,6 +7,7 @@
  * no format is matched against parts of colour names, and if nothing matches, a single hint item
  * is returned.
  */
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using TortaRio.SDK;
@@ -154,12 +155,12 @@ public class ColorHandler : IActionHandler
 
         // ── RGBA 입력 ──
         var rgbaMatch = _rgbaRe.Match(q);
-        if (rgbaMatch.Success)
+        if (rgbaMatch.Success
+            && double.TryParse(rgbaMatch.Groups[4].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double alpha))
         {
             int r = int.Parse(rgbaMatch.Groups[1].Value);
             int g = int.Parse(rgbaMatch.Groups[2].Value);
             int b = int.Parse(rgbaMatch.Groups[3].Value);
-            double alpha = double.Parse(rgbaMatch.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
             // Alpha is a 0–1 fraction scaled to a byte by truncation. For example, 0.5 gives
             // 127.5, which becomes 127, and AddColorItems then shows it as 0.498. Values above 1
             // are clamped to 255.
@@ -173,13 +174,16 @@ public class ColorHandler : IActionHandler
 
         // ── HSL 입력: hsl(h, s%, l%) ──
         var hslMatch = _hslRe.Match(q);
-        if (hslMatch.Success)
+        if (hslMatch.Success
+            && double.TryParse(hslMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)
+            && double.TryParse(hslMatch.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double sPct) && sPct <= 100
+            && double.TryParse(hslMatch.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double lPct) && lPct <= 100)
         {
             // Invariant culture is used so that '.' is always the decimal separator, whatever the
             // user's locale.
-            double h = double.Parse(hslMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            double s = double.Parse(hslMatch.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / 100;
-            double l = double.Parse(hslMatch.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) / 100;
+            double s = sPct / 100;
+            double l = lPct / 100;
+            h %= 360;
             // For hsl(20,100%,50%), HslToRgb returns (255, 85, 0), the same colour as #FF5500.
             var (r, g, b) = HslToRgb(h, s, l);
             AddColorItems(results, r, g, b, 255, $"hsl({h:G},{s * 100:G}%,{l * 100:G}%)");
@@ -244,16 +248,16 @@ public class ColorHandler : IActionHandler
         // Alpha shows up only in the HEX and RGB forms, as #AARRGGBB and rgba. The HSL and HSV
         // strings are computed from r, g and b alone, so they ignore alpha.
         var hex = a == 255 ? $"#{r:X2}{g:X2}{b:X2}" : $"#{a:X2}{r:X2}{g:X2}{b:X2}";
-        var rgbStr = a == 255 ? $"rgb({r}, {g}, {b})" : $"rgba({r}, {g}, {b}, {a / 255.0:G3})";
+        var rgbStr = a == 255 ? $"rgb({r}, {g}, {b})" : FormattableString.Invariant($"rgba({r}, {g}, {b}, {a / 255.0:G3})");
 
         var (hh, ss, ll) = RgbToHsl(r, g, b);
         // The conversions return s and l as 0–1 fractions, which are multiplied by 100 for
         // display. G3 keeps at most three significant digits, so 20, 100 and 50 print without
         // decimals.
-        var hslStr = $"hsl({hh:G3}, {ss * 100:G3}%, {ll * 100:G3}%)";
+        var hslStr = FormattableString.Invariant($"hsl({hh:G3}, {ss * 100:G3}%, {ll * 100:G3}%)");
 
         var (hh2, ss2, vv) = RgbToHsv(r, g, b);
-        var hsvStr = $"hsv({hh2:G3}, {ss2 * 100:G3}%, {vv * 100:G3}%)";
+        var hsvStr = FormattableString.Invariant($"hsv({hh2:G3}, {ss2 * 100:G3}%, {vv * 100:G3}%)");
 
         items.Add(new LauncherItem(
             $"HEX  →  {hex.ToUpperInvariant()}",
