@@ -86,8 +86,11 @@ public class ContactHandler : IActionHandler
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
-            // 인코딩: 이름|부서|전화|이메일|메모
-            var encoded = $"{addName}|{addDept}|{addPhone}|{addEmail}|{addMemo}";
+            // 인코딩: 이름·부서·전화·이메일·메모를 JSON 으로
+            var encoded = JsonSerializer.Serialize(new Contact
+            {
+                Name = addName, Dept = addDept, Phone = addPhone, Email = addEmail, Memo = addMemo,
+            }, JsonOpts);
             items.Add(new LauncherItem(
                 $"연락처 추가: {addName}",
                 $"{addDept}  {addPhone}  {addEmail}  · Enter로 추가",
@@ -165,7 +168,8 @@ public class ContactHandler : IActionHandler
                 var email = t[1] as string;
                 if (!string.IsNullOrWhiteSpace(email))
                 {
-                    CopyToClipboard(email);
+                    try { CopyToClipboard(email); }
+                    catch { break; }
                     Services.NotificationService.Notify("연락처", $"{email} 복사");
                 }
                 break;
@@ -174,7 +178,8 @@ public class ContactHandler : IActionHandler
                 var phone = t[1] as string;
                 if (!string.IsNullOrWhiteSpace(phone))
                 {
-                    CopyToClipboard(phone);
+                    try { CopyToClipboard(phone); }
+                    catch { break; }
                     Services.NotificationService.Notify("연락처", $"{phone} 복사");
                 }
                 break;
@@ -183,7 +188,8 @@ public class ContactHandler : IActionHandler
                 var text = t[1] as string;
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    CopyToClipboard(text);
+                    try { CopyToClipboard(text); }
+                    catch { break; }
                     Services.NotificationService.Notify("연락처", $"{text} 복사");
                 }
                 break;
@@ -191,18 +197,20 @@ public class ContactHandler : IActionHandler
             case "add":
                 var encoded = t[1] as string;
                 if (string.IsNullOrWhiteSpace(encoded)) break;
-                var fields = encoded.Split('|');
-                if (fields.Length < 5) break;
-                var newContact = new Contact
+                var newContact = JsonSerializer.Deserialize<Contact>(encoded, JsonOpts);
+                if (newContact is null) break;
+                List<Contact> list;
+                try { list = ReadContacts(); }
+                catch
                 {
-                    Name  = fields[0], Dept  = fields[1],
-                    Phone = fields[2], Email = fields[3], Memo = fields[4],
-                };
-                var list = LoadContacts();
+                    Services.NotificationService.Notify("연락처", "연락처 파일을 읽을 수 없습니다");
+                    break;
+                }
                 // 같은 이름 덮어쓰기
                 list.RemoveAll(c => c.Name == newContact.Name);
                 list.Add(newContact);
-                SaveContacts(list);
+                try { SaveContacts(list); }
+                catch { break; }
                 Services.NotificationService.Notify("연락처", $"{newContact.Name} 추가됨");
                 break;
 
@@ -212,7 +220,8 @@ public class ContactHandler : IActionHandler
                 var before = LoadContacts();
                 if (before.RemoveAll(c => c.Name == delName) > 0)
                 {
-                    SaveContacts(before);
+                    try { SaveContacts(before); }
+                    catch { break; }
                     Services.NotificationService.Notify("연락처", $"{delName} 삭제됨");
                 }
                 break;
@@ -233,6 +242,13 @@ public class ContactHandler : IActionHandler
         catch { return new List<Contact>(); }
     }
 
+    private static List<Contact> ReadContacts()
+    {
+        if (!File.Exists(DataPath)) return new List<Contact>();
+        var json = File.ReadAllText(DataPath, System.Text.Encoding.UTF8);
+        return JsonSerializer.Deserialize<List<Contact>>(json, JsonOpts) ?? new List<Contact>();
+    }
+
     // ─── 모델 ──────────────────────────────────────────────────────────────
 
     private sealed class Contact
@@ -251,7 +267,11 @@ public class ContactHandler : IActionHandler
             Directory.CreateDirectory(Path.GetDirectoryName(DataPath)!);
             File.WriteAllText(DataPath, JsonSerializer.Serialize(contacts, JsonOpts), System.Text.Encoding.UTF8);
         }
-        catch { }
+        catch
+        {
+            Services.NotificationService.Notify("연락처", "연락처를 저장하지 못했습니다");
+            throw;
+        }
     }
 
     private static LauncherItem MakeContactItem(Contact c)
@@ -315,6 +335,10 @@ public class ContactHandler : IActionHandler
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 System.Windows.Clipboard.SetText(text));
         }
-        catch { }
+        catch
+        {
+            Services.NotificationService.Notify("연락처", "클립보드에 복사하지 못했습니다");
+            throw;
+        }
     }
 }
