@@ -143,7 +143,10 @@ public class CronHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 TortaRio.Services.NotificationService.Notify("Cron", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                TortaRio.Services.NotificationService.Notify("Cron", "클립보드 복사에 실패했습니다.");
+            }
         }
         return Task.CompletedTask;
     }
@@ -213,8 +216,9 @@ public class CronHandler : IActionHandler
         while (results.Count < count && cur < limit)
         {
             if (MatchesMonth(cron.Month, cur.Month) &&
-                MatchesDay(cron.Day, cur.Day) &&
-                MatchesDayOfWeek(cron.DayOfWeek, (int)cur.DayOfWeek) &&
+                (cron.Day != "*" && cron.DayOfWeek != "*"
+                    ? MatchesDay(cron.Day, cur.Day) || MatchesDayOfWeek(cron.DayOfWeek, (int)cur.DayOfWeek)
+                    : MatchesDay(cron.Day, cur.Day) && MatchesDayOfWeek(cron.DayOfWeek, (int)cur.DayOfWeek)) &&
                 MatchesHour(cron.Hour, cur.Hour) &&
                 MatchesMinute(cron.Minute, cur.Minute))
             {
@@ -286,7 +290,7 @@ public class CronHandler : IActionHandler
         // 흔한 패턴 — 요약 표현
         if (c.Minute == "0" && c.Hour == "0" && c.Day == "*" && c.Month == "*" && c.DayOfWeek == "*")
             return "매일 자정(00:00)";
-        if (c.Minute == "0" && c.Hour == "*")
+        if (c.Minute == "0" && c.Hour == "*" && c.Day == "*" && c.Month == "*" && c.DayOfWeek == "*")
             return "매 시간 정각";
         if (c.Minute == "*" && c.Hour == "*" && c.Day == "*" && c.Month == "*" && c.DayOfWeek == "*")
             return "매 분 실행";
