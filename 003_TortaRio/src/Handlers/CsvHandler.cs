@@ -137,7 +137,7 @@ public class CsvHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("CSV", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("CSV", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
@@ -268,7 +268,7 @@ public class CsvHandler : IActionHandler
         var lines = text.Split('\n');
 
         // 구분자 감지: TAB vs COMMA
-        var firstLine = lines[0];
+        var firstLine = lines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l)) ?? "";
         var delim     = firstLine.Count(c => c == '\t') > firstLine.Count(c => c == ',') ? '\t' : ',';
 
         using var reader = new System.IO.StringReader(text);
