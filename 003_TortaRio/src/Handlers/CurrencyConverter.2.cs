@@ -88,7 +88,7 @@ internal static class CurrencyConverter
                     Data: displayConverted),
             };
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // 사용자가 빠르게 쿼리 변경 시 이전 요청 취소 → 빈 결과 반환해 UI 정상 유지
             return Array.Empty<LauncherItem>();

@@ -106,7 +106,7 @@ internal static class CurrencyConverter
             };
             return items;
         }
-        catch (OperationCanceledException) { return []; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return []; }
         catch (Exception ex)
         {
             // Cancellation returns an empty list above. Any other failure, including a malformed
