@@ -91,7 +91,7 @@ public class CurrencyHandler : IActionHandler
         }
 
         var fromCode = parts.Length >= 2 ? ResolveCode(parts[1]) : "KRW";
-        var toCode   = parts.Length >= 3 ? ResolveCode(parts[2]) : null;
+        var toCode   = parts.Length >= 3 ? (ResolveCode(parts[2]) ?? parts[2]) : null;
 
         if (fromCode == null)
         {
