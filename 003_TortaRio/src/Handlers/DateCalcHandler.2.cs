@@ -38,27 +38,37 @@ public class DateCalcHandler : IActionHandler
             var dow = today.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
             items.Add(Item($"{today:yyyy-MM-dd} ({dow})", $"{today:HH:mm:ss}  ·  {today:yyyy-MM-dd}"));
             items.Add(Item($"유닉스 타임스탬프: {new DateTimeOffset(today).ToUnixTimeSeconds()}", "현재 시각의 Unix epoch"));
-            items.Add(Item($"올해 {today.DayOfYear}일째 / 남은 일: {(new DateTime(today.Year, 12, 31) - today).Days}일",
+            items.Add(Item($"올해 {today.DayOfYear}일째 / 남은 일: {(new DateTime(today.Year, 12, 31) - today.Date).Days}일",
                            $"ISO 주차: {System.Globalization.ISOWeek.GetWeekOfYear(today)}주"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
         // ── +N / -N (일 단위) ─────────────────────────────────────────────
         var shiftM = Regex.Match(q, @"^([+-])(\d+)([dDwWmMyY])$");
-        if (shiftM.Success)
+        if (shiftM.Success && int.TryParse(shiftM.Groups[2].Value, out var parsedN))
         {
             bool forward = shiftM.Groups[1].Value == "+";
-            int  n       = int.Parse(shiftM.Groups[2].Value) * (forward ? 1 : -1);
+            int  n       = parsedN * (forward ? 1 : -1);
             char unit    = shiftM.Groups[3].Value.ToLowerInvariant()[0];
 
-            var result = unit switch
+            DateTime result;
+            try
             {
-                'd' => today.AddDays(n),
-                'w' => today.AddDays(n * 7),
-                'm' => today.AddMonths(n),
-                'y' => today.AddYears(n),
-                _   => today,
-            };
+                result = unit switch
+                {
+                    'd' => today.AddDays(n),
+                    'w' => today.AddDays(n * 7.0),
+                    'm' => today.AddMonths(n),
+                    'y' => today.AddYears(n),
+                    _   => today,
+                };
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                items.Add(new LauncherItem("날짜 형식을 인식할 수 없습니다", "예: +30d, -100d, 2026-12-25, 1711584000, unix",
+                    null, null, null, Symbol: "\uE7BA"));
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
+            }
 
             var dow  = result.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
             // Only the date parts are subtracted, so the time of day never changes the day count.
