@@ -56,22 +56,33 @@ public class DateCalcHandler : IActionHandler
         // 날짜 ±N일 계산: +30d, -100d
         var calcMatch = Regex.Match(q, @"^([+-])(\d+)([dDwWmMyY])$");
         // The unit letter is lower-cased, so "M" means months, and there is no minutes unit.
-        if (calcMatch.Success)
+        if (calcMatch.Success && int.TryParse(calcMatch.Groups[2].Value, out var parsedNum))
         {
             var sign = calcMatch.Groups[1].Value == "+" ? 1 : -1;
-            var num = int.Parse(calcMatch.Groups[2].Value) * sign;
+            var num = parsedNum * sign;
             var unit = calcMatch.Groups[3].Value.ToLowerInvariant();
 
             // AddMonths and AddYears move to the last valid day when needed, for example 31
             // January +1m gives the end of February.
-            var result = unit switch
+            DateTime result;
+            try
             {
-                "d" => now.AddDays(num),
-                "w" => now.AddDays(num * 7),
-                "m" => now.AddMonths(num),
-                "y" => now.AddYears(num),
-                _ => now,
-            };
+                result = unit switch
+                {
+                    "d" => now.AddDays(num),
+                    "w" => now.AddDays(num * 7.0),
+                    "m" => now.AddMonths(num),
+                    "y" => now.AddYears(num),
+                    _ => now,
+                };
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                items.Add(new LauncherItem("날짜 형식을 인식할 수 없습니다",
+                    "예: +30d, -100d, 2026-12-25, 1711584000, unix",
+                    Symbol: "\uE7BA"));
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
+            }
             var dow = result.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
             // Only dates are compared, so the time of day never changes the day count.
             var diff = (result.Date - now.Date).Days;
