@@ -168,9 +168,12 @@ public class DiffHandler : IActionHandler
             try
             {
                 Application.Current?.Dispatcher.Invoke(() => Clipboard.SetText(text));
+                NotificationService.Notify("비교 결과", "클립보드에 복사되었습니다");
             }
-            catch { }
-            NotificationService.Notify("비교 결과", "클립보드에 복사되었습니다");
+            catch (Exception ex)
+            {
+                NotificationService.Notify("비교 실패", ex.Message);
+            }
         }
     }
 
