@@ -192,9 +192,9 @@ public class DiffHandler : IActionHandler
         // Summary lines carry no Data, so executing them does nothing.
         if (item.Data is string text && !string.IsNullOrWhiteSpace(text))
         {
-            // A clipboard failure is swallowed and the success notification is still shown.
+            // A clipboard failure is reported instead of the success notification.
             try { System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text)); }
-            catch (Exception) { }
+            catch (Exception ex) { Services.NotificationService.Notify("비교 실패", ex.Message); return; }
             Services.NotificationService.Notify("비교 결과", "클립보드에 복사되었습니다");
         }
     }
