@@ -142,9 +142,9 @@ public class DnsQueryHandler : IActionHandler
             var entry = await Dns.GetHostEntryAsync(ip, ct);
             return new() { entry.HostName };
         }
-        catch
+        catch (SocketException ex) when (ex.SocketErrorCode is SocketError.HostNotFound or SocketError.NoData)
         {
-            return new() { $"PTR 레코드 없음: {ip}" };
+            return new();
         }
     }
 
@@ -221,7 +221,7 @@ public class DnsQueryHandler : IActionHandler
             }
         }
 
-        return results.Count > 0 ? results : new() { $"조회 결과 없음 ({type})" };
+        return results;
     }
 
     private static bool IsInternalHost(string host)
