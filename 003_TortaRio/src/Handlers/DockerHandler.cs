@@ -158,16 +158,24 @@ public class DockerHandler : IActionHandler
         {
             if (IsValidContainerRef(id))
             {
-                RunDockerSilent($"stop {id}");
-                NotificationService.Notify("Docker", $"중지: {id}");
+                try
+                {
+                    RunDockerSilent($"stop {id}");
+                    NotificationService.Notify("Docker", $"중지: {id}");
+                }
+                catch { NotificationService.Notify("Docker", $"중지 실패: {id}"); }
             }
         }
         else if (item.Data is ("start", string id2))
         {
             if (IsValidContainerRef(id2))
             {
-                RunDockerSilent($"start {id2}");
-                NotificationService.Notify("Docker", $"시작: {id2}");
+                try
+                {
+                    RunDockerSilent($"start {id2}");
+                    NotificationService.Notify("Docker", $"시작: {id2}");
+                }
+                catch { NotificationService.Notify("Docker", $"시작 실패: {id2}"); }
             }
         }
         else if (item.Data is ("logs", string name))
@@ -205,7 +213,7 @@ public class DockerHandler : IActionHandler
         var list = new List<DockerContainer>();
         try
         {
-            var flag = all || (!running && stopped) ? "-a" : running ? "" : "--filter status=exited";
+            var flag = all || (!running && !stopped) ? "-a" : running ? "" : "--filter status=exited";
             var output = RunDockerOutput($"ps {flag} --format \"{{{{.ID}}}}\\t{{{{.Names}}}}\\t{{{{.Image}}}}\\t{{{{.Status}}}}\\t{{{{.Ports}}}}\"");
             foreach (var line in output.Split('\n'))
             {
@@ -259,13 +267,15 @@ public class DockerHandler : IActionHandler
 
     private static void RunDockerSilent(string args)
     {
+        bool ok;
         try
         {
             var psi = new System.Diagnostics.ProcessStartInfo { FileName = "docker", Arguments = args, UseShellExecute = false, CreateNoWindow = true };
             using var p = System.Diagnostics.Process.Start(psi);
-            p?.WaitForExit(10000);
+            ok = p != null && p.WaitForExit(10000) && p.ExitCode == 0;
         }
-        catch { }
+        catch { ok = false; }
+        if (!ok) throw new InvalidOperationException($"docker {args} 실패");
     }
 
     private static bool IsDockerAvailable()
