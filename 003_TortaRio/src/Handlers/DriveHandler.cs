@@ -96,7 +96,7 @@ public class DriveHandler : IActionHandler
             }
             catch
             {
-                return new DriveInfo2(d.Name, "", d.DriveFormat, d.DriveType, 0, 0, 0, false);
+                return new DriveInfo2(d.Name, "", "", d.DriveType, 0, 0, 0, false);
             }
         }).ToList();
 
