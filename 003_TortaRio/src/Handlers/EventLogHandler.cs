@@ -58,7 +58,8 @@ public class EventLogHandler : IActionHandler
                 try
                 {
                     using var eventLog = new EventLog(log);
-                    for (int i = eventLog.Entries.Count - 1; i >= 0 && allEntries.Count < 40; i--)
+                    int startCount = allEntries.Count;
+                    for (int i = eventLog.Entries.Count - 1; i >= 0 && allEntries.Count - startCount < 40; i--)
                     {
                         var entry = eventLog.Entries[i];
                         if (entry.TimeGenerated < cutoff) break;
