@@ -156,15 +156,15 @@ public class FavoriteHandler : IActionHandler
     private void EnsureLoaded()
     {
         if (_loaded) return;
-        // Set before the read, so a missing or unreadable file is never retried and the cache
-        // stays empty.
-        _loaded = true;
+        // Set only once the file is read or known to be missing, so an unreadable file is
+        // retried on next use.
         try
         {
-            if (!File.Exists(FavFile)) return;
+            if (!File.Exists(FavFile)) { _loaded = true; return; }
             var json = File.ReadAllText(FavFile);
             // A JSON literal null deserializes to an empty list.
             _cache = JsonSerializer.Deserialize<List<FavEntry>>(json, JsonOpts) ?? new();
+            _loaded = true;
         }
         catch (Exception ex) { LogService.Warn($"즐겨찾기 로드 실패: {ex.Message}"); }
     }
@@ -188,6 +188,7 @@ public class FavoriteHandler : IActionHandler
 
     private void Save()
     {
+        if (!_loaded) return;
         try
         {
             // Creates the TortaRio folder on the first save.
