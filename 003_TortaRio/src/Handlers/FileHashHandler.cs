@@ -124,7 +124,7 @@ public class FileHashHandler : IActionHandler
         var fi = new FileInfo(filePath);
         var sizeMb = fi.Length / 1024.0 / 1024.0;
 
-        if (algo == "sha256" && parts.Length == 1)
+        if (!(parts.Length == 2 && Algos.Contains(parts[0].ToLowerInvariant())))
         {
             items.Add(new LauncherItem(fileName, $"{sizeMb:F1} MB", null, null, null, "\uE8F4"));
             foreach (var a in Algos)
