@@ -138,10 +138,18 @@ public class FlowHandler : IActionHandler
         // ── add ────────────────────────────────────────────────
         if (item.Data is ("add", string name, List<string> commands))
         {
-            var list = Load();
-            list.RemoveAll(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            list.Add(new FlowEntry(name, commands, DateTime.Now));
-            Save(list);
+            try
+            {
+                var list = LoadOrThrow();
+                list.RemoveAll(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                list.Add(new FlowEntry(name, commands, DateTime.Now));
+                Save(list);
+            }
+            catch (Exception ex)
+            {
+                NotificationService.Notify("flow", $"플로우 저장 실패: {ex.Message}");
+                return Task.CompletedTask;
+            }
             NotificationService.Notify("flow", $"'{name}' 플로우가 저장되었습니다. ({commands.Count}단계)");
             return Task.CompletedTask;
         }
@@ -149,9 +157,17 @@ public class FlowHandler : IActionHandler
         // ── del ────────────────────────────────────────────────
         if (item.Data is ("del", string delName))
         {
-            var list = Load();
-            list.RemoveAll(f => f.Name.Equals(delName, StringComparison.OrdinalIgnoreCase));
-            Save(list);
+            try
+            {
+                var list = LoadOrThrow();
+                list.RemoveAll(f => f.Name.Equals(delName, StringComparison.OrdinalIgnoreCase));
+                Save(list);
+            }
+            catch (Exception ex)
+            {
+                NotificationService.Notify("flow", $"플로우 삭제 실패: {ex.Message}");
+                return Task.CompletedTask;
+            }
             NotificationService.Notify("flow", $"'{delName}' 플로우가 삭제되었습니다.");
             return Task.CompletedTask;
         }
@@ -187,11 +203,16 @@ public class FlowHandler : IActionHandler
     {
         try
         {
-            if (!File.Exists(DataPath)) return [];
-            var json = File.ReadAllText(DataPath);
-            return JsonSerializer.Deserialize<List<FlowEntry>>(json) ?? [];
+            return LoadOrThrow();
         }
         catch { return []; }
+    }
+
+    private static List<FlowEntry> LoadOrThrow()
+    {
+        if (!File.Exists(DataPath)) return [];
+        var json = File.ReadAllText(DataPath);
+        return JsonSerializer.Deserialize<List<FlowEntry>>(json) ?? [];
     }
 
     private static void Save(List<FlowEntry> list)
@@ -202,7 +223,7 @@ public class FlowHandler : IActionHandler
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(DataPath, JsonSerializer.Serialize(list, JsonOpt));
         }
-        catch { }
+        catch { throw; }
     }
 
     private sealed record FlowEntry(
