@@ -156,7 +156,10 @@ public class FormHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 Services.NotificationService.Notify("업무 양식", "양식을 클립보드에 복사했습니다.");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Services.NotificationService.Notify("업무 양식", $"클립보드 복사에 실패했습니다: {ex.Message}");
+            }
         }
         return Task.CompletedTask;
     }
