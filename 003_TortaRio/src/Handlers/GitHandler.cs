@@ -48,7 +48,8 @@ public class GitHandler : IActionHandler
             if (!string.IsNullOrEmpty(workDir))
             {
                 var branch = await RunGitAsync("branch --show-current", workDir, ct);
-                var statusLines = (await RunGitAsync("status --short", workDir, ct))?.Split('\n',
+                var statusText = await RunGitAsync("status --short", workDir, ct);
+                var statusLines = (statusText == "(출력 없음)" ? "" : statusText)?.Split('\n',
                     StringSplitOptions.RemoveEmptyEntries).Length ?? 0;
 
                 items.Add(new LauncherItem(
@@ -89,7 +90,7 @@ public class GitHandler : IActionHandler
             {
                 // 미리보기 결과
                 string? preview = null;
-                if (!string.IsNullOrEmpty(workDir))
+                if (!string.IsNullOrEmpty(workDir) && cmd != "pull")
                     preview = await RunGitAsync(args, workDir, ct);
 
                 var displayLabel = preview != null ? TruncateLines(preview, 3) : label;
@@ -103,8 +104,6 @@ public class GitHandler : IActionHandler
         {
             // 임의 git 명령 실행
             string? preview = null;
-            if (!string.IsNullOrEmpty(workDir))
-                preview = await RunGitAsync(q, workDir, ct);
 
             items.Add(new LauncherItem(
                 $"git {query.Trim()}",
@@ -201,8 +200,10 @@ public class GitHandler : IActionHandler
             using var proc = Process.Start(psi);
             if (proc == null) return null;
 
-            string output = await proc.StandardOutput.ReadToEndAsync(ct);
-            string error  = await proc.StandardError.ReadToEndAsync(ct);
+            var outputTask = proc.StandardOutput.ReadToEndAsync(ct);
+            var errorTask  = proc.StandardError.ReadToEndAsync(ct);
+            string output = await outputTask;
+            string error  = await errorTask;
             await proc.WaitForExitAsync(ct);
 
             var result = output.Trim();

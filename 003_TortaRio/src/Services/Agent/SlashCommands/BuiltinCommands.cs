@@ -96,8 +96,10 @@ public class CommitCommand : ISlashCommand
                 psi.ArgumentList.Add(arg);
             using var proc = Process.Start(psi);
             if (proc == null) return (-1, "");
-            var output = await proc.StandardOutput.ReadToEndAsync(ct);
-            var error = await proc.StandardError.ReadToEndAsync(ct);
+            var outputTask = proc.StandardOutput.ReadToEndAsync(ct);
+            var errorTask = proc.StandardError.ReadToEndAsync(ct);
+            var output = await outputTask;
+            var error = await errorTask;
             await proc.WaitForExitAsync(ct);
             return (proc.ExitCode, output + error);
         }
