@@ -95,7 +95,7 @@ public class HexHandler : IActionHandler
         }
 
         // hex 문자열 디코딩 시도 (공백/하이픈/콜론 허용)
-        var clean = parts[0].Replace(" ", "").Replace("-", "").Replace(":", "");
+        var clean = q.Replace(" ", "").Replace("-", "").Replace(":", "");
         if (clean.Length >= 2 && clean.Length % 2 == 0 && IsAllHex(clean))
         {
             results.AddRange(BuildFromHexString(clean));
