@@ -125,7 +125,7 @@ public class HttpTesterHandler : IActionHandler
                 new HttpMethod(method), url);
             request.Headers.TryAddWithoutValidation("User-Agent", "TortaRio/2.0 HTTP-Tester");
 
-            var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             sw.Stop();
 
             sb.AppendLine($"URL:       {url}");
@@ -181,12 +181,15 @@ public class HttpTesterHandler : IActionHandler
 
     private static bool IsInternalUrl(string url)
     {
-        var lower = url.ToLowerInvariant();
-        return lower.Contains("://localhost") ||
-               lower.Contains("://127.0.0.1") ||
-               lower.Contains("://192.168.")   ||
-               lower.Contains("://10.")         ||
-               Regex.IsMatch(lower, @"://172\.(1[6-9]|2\d|3[01])\.");
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;
+        var lower = uri.Host.ToLowerInvariant();
+        if (lower == "localhost") return true;
+        if (!System.Net.IPAddress.TryParse(lower, out var ip) ||
+            ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;
+        return lower == "127.0.0.1" ||
+               lower.StartsWith("192.168.")   ||
+               lower.StartsWith("10.")         ||
+               Regex.IsMatch(lower, @"^172\.(1[6-9]|2\d|3[01])\.");
     }
 
     private static string TruncateUrl(string url)
