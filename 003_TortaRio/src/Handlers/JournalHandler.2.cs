@@ -130,9 +130,9 @@ public class JournalHandler : IActionHandler
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                     Clipboard.SetText(text));
+                NotificationService.Notify("업무 일지", "클립보드에 복사되었습니다");
             }
-            catch { }
-            NotificationService.Notify("업무 일지", "클립보드에 복사되었습니다");
+            catch { NotificationService.Notify("업무 일지", "클립보드 복사에 실패했습니다"); }
         }
         return Task.CompletedTask;
     }
