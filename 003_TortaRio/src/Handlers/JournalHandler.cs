@@ -68,8 +68,10 @@ public class JournalHandler : IActionHandler
         if (item.Data is string text && !string.IsNullOrWhiteSpace(text))
         {
             // The clipboard is set through the WPF dispatcher because it has to be touched on the
-            // UI thread. Clipboard errors are swallowed.
-            try { System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text)); } catch (Exception) { }NotificationService.Notify("업무 일지","클립보드에 복사되었습니다");
+            // UI thread. A failed copy is reported in the notice instead of the success message.
+            bool copied = false;
+            try { if (System.Windows.Application.Current is { } app) { app.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text)); copied = true; } } catch (Exception) { }
+            NotificationService.Notify("업무 일지", copied ? "클립보드에 복사되었습니다" : "클립보드 복사에 실패했습니다");
         } return Task.CompletedTask;
     }
 }
