@@ -70,6 +70,7 @@ public class JsonSkillHandler : IActionHandler
     private readonly JsonSkillDefinition _def;
     private readonly HttpClient _http = new();
     private List<LauncherItem>? _cache;
+    private string? _cacheQuery;
     private DateTime _cacheExpiry = DateTime.MinValue;
 
     public string? Prefix => _def.Prefix;
@@ -93,7 +94,7 @@ public class JsonSkillHandler : IActionHandler
     public async Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
         // 캐시 확인
-        if (_cache != null && DateTime.Now < _cacheExpiry)
+        if (_cache != null && _cacheQuery == query && DateTime.Now < _cacheExpiry)
             return _cache;
 
         if (_def.Request == null || _def.Response == null)
@@ -130,6 +131,7 @@ public class JsonSkillHandler : IActionHandler
             if (_def.Cache?.Ttl > 0)
             {
                 _cache = items;
+                _cacheQuery = query;
                 _cacheExpiry = DateTime.Now.AddSeconds(_def.Cache.Ttl);
             }
 
