@@ -21,6 +21,7 @@ public class JsonSkillHandler : IActionHandler
     /// </summary>
     private List<LauncherItem>? _cache;
     private DateTime _cacheExpiry = DateTime.MinValue;
+    private string? _cacheQuery;
     public string Prefix   => _def.Prefix;
     public PluginMetadata Metadata => new(_def.Id, _def.Name, _def.Version, "JSON Skill");
     public JsonSkillHandler(JsonSkillDefinition def)
@@ -35,7 +36,7 @@ public class JsonSkillHandler : IActionHandler
     }
     public async Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
-        if (_cache is not null && DateTime.Now < _cacheExpiry) return _cache;
+        if (_cache is not null && _cacheQuery == query && DateTime.Now < _cacheExpiry) return _cache;
         if (_def.Request is null || _def.Response is null) return Enumerable.Empty<LauncherItem>();
         try
         {
@@ -60,6 +61,7 @@ public class JsonSkillHandler : IActionHandler
             if (_def.Cache?.Ttl > 0)
             {
                 _cache       = items;
+                _cacheQuery  = query;
                 _cacheExpiry = DateTime.Now.AddSeconds(_def.Cache.Ttl);
             }
             return items;
