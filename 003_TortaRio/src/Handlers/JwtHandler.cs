@@ -190,7 +190,7 @@ public class JwtHandler : IActionHandler
     {
         try
         {
-            var doc = JsonDocument.Parse(payloadJson);
+            using var doc = JsonDocument.Parse(payloadJson);
             if (!doc.RootElement.TryGetProperty("exp", out var expEl)) return null;
             if (!expEl.TryGetInt64(out var exp)) return null;
 
@@ -230,7 +230,7 @@ public class JwtHandler : IActionHandler
     {
         try
         {
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             return JsonSerializer.Serialize(doc.RootElement,
                 new JsonSerializerOptions { WriteIndented = true });
         }
