@@ -137,7 +137,10 @@ public class KeyHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Key", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("Key", "클립보드에 복사하지 못했습니다. 다시 시도하세요.");
+            }
         }
         return Task.CompletedTask;
     }
