@@ -40,6 +40,8 @@ public class LeaveHandler : IActionHandler
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
+    private static bool _loadFailed;
+
     // ─── 데이터 모델 ──────────────────────────────────────────────────────
 
     private sealed class LeaveData
@@ -129,12 +131,13 @@ public class LeaveHandler : IActionHandler
             string dateStr = tokens[1];
             if (!DateOnly.TryParseExact(dateStr, new[] { "yyyy-MM-dd", "yyyy/MM/dd" },
                 System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out _))
+                System.Globalization.DateTimeStyles.None, out var parsedDate))
             {
                 items.Add(new LauncherItem("날짜 형식 오류",
                     "yyyy-MM-dd 형식으로 입력하세요", null, null, null, "\uE783"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
+            dateStr = parsedDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
             double days = 1.0;
             string note = "";
@@ -170,7 +173,10 @@ public class LeaveHandler : IActionHandler
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
-            string delDate = tokens[1];
+            string delDate = DateOnly.TryParseExact(tokens[1], new[] { "yyyy-MM-dd", "yyyy/MM/dd" },
+                System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out var parsedDel)
+                ? parsedDel.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : tokens[1];
             var rec = data.Records.FirstOrDefault(r => r.Date == delDate);
             if (rec == null)
                 items.Add(new LauncherItem(delDate + " 기록 없음",
@@ -322,22 +328,29 @@ public class LeaveHandler : IActionHandler
     {
         try
         {
+            _loadFailed = false;
             if (!File.Exists(DataPath)) return new LeaveData();
             string json = File.ReadAllText(DataPath, System.Text.Encoding.UTF8);
             return JsonSerializer.Deserialize<LeaveData>(json, JsonOpts) ?? new LeaveData();
         }
-        catch { return new LeaveData(); }
+        catch { _loadFailed = true; return new LeaveData(); }
     }
 
     private static void SaveData(LeaveData data)
     {
         try
         {
+            if (_loadFailed)
+                throw new IOException("연차 데이터 파일을 읽을 수 없어 저장하지 않았습니다.");
             Directory.CreateDirectory(Path.GetDirectoryName(DataPath)!);
             File.WriteAllText(DataPath,
                 JsonSerializer.Serialize(data, JsonOpts),
                 System.Text.Encoding.UTF8);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            NotificationService.Notify("연차 관리", $"저장 실패: {ex.Message}");
+            throw;
+        }
     }
 }
