@@ -334,7 +334,7 @@ public partial class LogHandler : IActionHandler
         {
             var line = lines[i];
             bool startsEx = line.Contains("Exception") || line.Contains("Error:") ||
-                            line.Contains("at ") || line.TrimStart().StartsWith("Caused by");
+                            line.TrimStart().StartsWith("at ") || line.TrimStart().StartsWith("Caused by");
 
             if (!inBlock && startsEx)
             {
@@ -381,6 +381,9 @@ public partial class LogHandler : IActionHandler
 
     private static string DetectLevel(string line)
     {
+        foreach (var (lvl, pats) in LevelPatterns)
+            if (pats.Any(pat => (pat.StartsWith('[') || pat.EndsWith(':')) && line.Contains(pat, StringComparison.Ordinal)))
+                return lvl;
         foreach (var (lvl, pats) in LevelPatterns)
             if (pats.Any(pat => line.Contains(pat, StringComparison.Ordinal)))
                 return lvl;
