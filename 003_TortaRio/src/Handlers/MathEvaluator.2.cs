@@ -65,7 +65,7 @@ internal static class MathEvaluator
             if (_i < _s.Length && _s[_i] == '^')
             {
                 _i++;
-                var exp = ParseUnary();
+                var exp = ParsePower();
                 return Math.Pow(baseVal, exp);
             }
             return baseVal;

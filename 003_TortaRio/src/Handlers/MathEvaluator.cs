@@ -30,8 +30,7 @@ internal static class MathEvaluator
         private int _i; // 현재 위치
 
         /// <summary>
-        /// Anything left after a full expression is an error, so "2)" throws on ')' and "2^3^2"
-        /// throws on the second '^'.
+        /// Anything left after a full expression is an error, so "2)" throws on ')'.
         /// </summary>
         public double Parse() { var v = ParseExpr(); if (_i < _s.Length) throw new InvalidOperationException($"예기치 않은 문자: '{_s[_i]}'"); return v; }
 
@@ -61,13 +60,12 @@ internal static class MathEvaluator
             return v;
         }
 
-        // power = unary (^ unary)?
+        // power = unary (^ power)?
         private double ParsePower()
         {
             var v = ParseUnary();
-            // Only one exponent is taken per operand, and the exponent goes through ParseUnary, so
-            // "2^-3" gives 0.125.
-            if (_i < _s.Length && _s[_i] == '^') { _i++; var r = ParseUnary(); return Math.Pow(v, r); }
+            // The exponent is itself a power, so "2^3^2" gives 2^9 and "2^-3" gives 0.125.
+            if (_i < _s.Length && _s[_i] == '^') { _i++; var r = ParsePower(); return Math.Pow(v, r); }
             return v;
         }
 
