@@ -297,7 +297,7 @@ public class NetDiagHandler : IActionHandler
                         reply.RoundtripTime,
                         reply.Status.ToString()));
                 }
-                catch
+                catch (Exception ex) when (ex is not PingException { InnerException: SocketException })
                 {
                     results.Add((false, -1, "Timeout"));
                 }
@@ -343,11 +343,15 @@ public class NetDiagHandler : IActionHandler
             return true;
 
         // 로컬/사내 주소만 허용
-        return host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-            || host.StartsWith("127.", StringComparison.Ordinal)
-            || host.StartsWith("192.168.", StringComparison.Ordinal)
-            || host.StartsWith("10.", StringComparison.Ordinal)
-            || host.StartsWith("172.", StringComparison.Ordinal);
+        if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
+            return true;
+        if (!IPAddress.TryParse(host, out var addr) || addr.AddressFamily != AddressFamily.InterNetwork)
+            return false;
+        var b = addr.GetAddressBytes();
+        return b[0] == 127
+            || (b[0] == 192 && b[1] == 168)
+            || b[0] == 10
+            || (b[0] == 172 && b[1] >= 16 && b[1] <= 31);
     }
 
     private static void TryCopyToClipboard(string text)

@@ -289,11 +289,7 @@ public class PingHandler : IActionHandler
     {
         var settings = (System.Windows.Application.Current as App)?.SettingsService?.Settings;
         if (settings?.InternalModeEnabled != true) return null;
-        if (host.StartsWith("192.168.", StringComparison.Ordinal) ||
-            host.StartsWith("10.", StringComparison.Ordinal) ||
-            host.StartsWith("172.", StringComparison.Ordinal) ||
-            host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-            host.StartsWith("127.", StringComparison.Ordinal))
+        if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
             return null;
         if (IPAddress.TryParse(host, out _)) return null;
         return new LauncherItem("사내 모드 — 외부 도메인 차단",
