@@ -79,6 +79,10 @@ public class NpmHandler : IActionHandler
                 });
                 break;
 
+            case "uninstall":
+                items.Add(new("제거할 패키지 이름을 입력하세요", "npm uninstall <패키지>", null, null, null, "\uE756"));
+                break;
+
             case "run" when !string.IsNullOrWhiteSpace(arg):
                 AddSection(items, $"스크립트 실행: {arg}", new[] {
                     new PmCmd("npm",  $"npm run {arg}",   $"npm run {arg}"),
@@ -231,7 +235,7 @@ public class NpmHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(cmd));
                 NotificationService.Notify("NPM", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("NPM", "클립보드 복사에 실패했습니다."); }
         }
         if (item.Data is ("run", string runCmd))
             RunInTerminal(runCmd);
