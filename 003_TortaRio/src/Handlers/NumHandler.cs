@@ -88,7 +88,7 @@ public class NumHandler : IActionHandler
         }
 
         // 진수 변환 (정수)
-        if (value >= 0 && value <= long.MaxValue)
+        if (value >= 0 && value <= long.MaxValue && value == Math.Floor(value))
         {
             var lv = (long)value;
             var hex  = $"0x{lv:X}";
@@ -200,11 +200,13 @@ public class NumHandler : IActionHandler
     {
         if (n == 0) return "";
         var sb = new StringBuilder();
-        long 조 = n / 1_000_000_000_000L;
+        long 경 = n / 10_000_000_000_000_000L;
+        long 조 = (n % 10_000_000_000_000_000L) / 1_000_000_000_000L;
         long 억 = (n % 1_000_000_000_000L) / 100_000_000L;
         long 만 = (n % 100_000_000L) / 10_000L;
         long 일 = n % 10_000L;
 
+        if (경 > 0) { sb.Append(KoUnder1만(경)); sb.Append("경 "); }
         if (조 > 0) { sb.Append(KoUnder1만(조)); sb.Append("조 "); }
         if (억 > 0) { sb.Append(KoUnder1만(억)); sb.Append("억 "); }
         if (만 > 0) { sb.Append(KoUnder1만(만)); sb.Append("만 "); }
