@@ -144,7 +144,8 @@ public class OcrHandler : IActionHandler
                     {
                         enc.Save(ms);
                         ms.Position = 0;
-                        clipBmp = new Bitmap(ms);
+                        using (var tmp = new Bitmap(ms))
+                            clipBmp = new Bitmap(tmp);
                     }
                 }
             }
