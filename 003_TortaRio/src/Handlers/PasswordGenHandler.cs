@@ -136,7 +136,10 @@ public class PasswordGenHandler : IActionHandler
                     System.Windows.Clipboard.SetText(pw));
                 NotificationService.Notify("비밀번호", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("비밀번호", "클립보드 복사에 실패했습니다. 다시 시도하세요.");
+            }
         }
         return Task.CompletedTask;
     }
@@ -213,13 +216,9 @@ public class PasswordGenHandler : IActionHandler
 
     private static int EstimateEntropy(string pw)
     {
-        // 대략적 엔트로피 추정
-        var hasLower   = pw.Any(char.IsLower);
-        var hasUpper   = pw.Any(char.IsUpper);
-        var hasDigit   = pw.Any(char.IsDigit);
-        var hasSpecial = pw.Any(c => !char.IsLetterOrDigit(c));
-        int poolSize = (hasLower ? 26:0)+(hasUpper?26:0)+(hasDigit?10:0)+(hasSpecial?32:0);
-        if (poolSize == 0) poolSize = 36; // fallback
-        return (int)(pw.Length * Math.Log2(poolSize));
+        // 대략적 엔트로피 추정 (단어 선택 + 숫자 + 구분자)
+        var parts = pw.Split('-', '_', '.', '!');
+        int words = Math.Max(parts.Length - 1, 0);
+        return (int)(words * Math.Log2(WordList.Length) + Math.Log2(9000) + Math.Log2(4));
     }
 }
