@@ -112,7 +112,10 @@ public class PathHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Path", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("Path", "클립보드에 복사하지 못했습니다.");
+            }
         }
         return Task.CompletedTask;
     }
