@@ -36,9 +36,9 @@ public class PhraseHandler : IActionHandler
         ("report",    "보고",    new[]{"보고","보고서","report"}),
         ("request",   "요청",    new[]{"요청","협조","request"}),
         ("closing",   "마무리",  new[]{"마무리","감사","closing"}),
-        ("approval",  "승인결재",new[]{"승인","결재","approval"}),
+        ("approval",  "승인결재",new[]{"승인","결재","승인결재","approval"}),
         ("meeting",   "회의",    new[]{"회의","미팅","meeting"}),
-        ("apology",   "사과지연",new[]{"사과","지연","사죄","apology"}),
+        ("apology",   "사과지연",new[]{"사과","지연","사죄","사과지연","apology"}),
     };
 
     private static List<PhraseEntry> BuildPhrases()
