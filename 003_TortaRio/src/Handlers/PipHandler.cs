@@ -157,7 +157,10 @@ public class PipHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 NotificationService.Notify("pip", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("pip", "클립보드에 복사하지 못했습니다.");
+            }
         }
         return Task.CompletedTask;
     }
