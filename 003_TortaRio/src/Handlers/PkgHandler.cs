@@ -217,6 +217,7 @@ public partial class PkgHandler : IActionHandler
         };
 
         proc.Start();
+        using var killReg = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
         var output = await proc.StandardOutput.ReadToEndAsync(ct);
         await proc.WaitForExitAsync(ct);
         return output;
