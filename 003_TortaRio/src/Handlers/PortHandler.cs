@@ -194,6 +194,7 @@ public class PortHandler : IActionHandler
                 // unknown label.
                 try { _procCache[p.Id] = p.ProcessName; }
                 catch (Exception) { /* 프로세스 접근 거부 시 건너뜀 */ }
+                finally { p.Dispose(); }
             }
         }
         catch (Exception ex)
