@@ -44,10 +44,7 @@ public class ProcHandler : IActionHandler
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
             var target = parts[1];
-            var killed = KillProcess(target);
-            items.Add(killed
-                ? new LauncherItem($"✓ '{target}' 종료 완료", "프로세스가 종료되었습니다", null, null, null, "\uE74D")
-                : new LauncherItem($"'{target}' 프로세스를 찾을 수 없습니다", "실행 중인지 확인하세요", null, null, null, "\uE783"));
+            items.Add(new LauncherItem($"'{target}' 프로세스 종료", "Enter: 강제 종료", null, ("kill", target), null, "\uE74D"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -135,6 +132,12 @@ public class ProcHandler : IActionHandler
             }
             catch { }
         }
+        else if (item.Data is ("kill", string target))
+        {
+            var killed = KillProcess(target);
+            TortaRio.Services.NotificationService.Notify("프로세스",
+                killed ? $"'{target}' 종료 완료" : $"'{target}' 프로세스를 종료하지 못했습니다");
+        }
         return Task.CompletedTask;
     }
 
@@ -171,11 +174,12 @@ public class ProcHandler : IActionHandler
         if (procs.Length == 0)
             procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name));
         if (procs.Length == 0) return false;
+        var ok = true;
         foreach (var p in procs)
         {
-            try { p.Kill(); } catch { }
+            try { p.Kill(); } catch { ok = false; }
         }
-        return true;
+        return ok;
     }
 
     private static string FormatBytes(long bytes)
