@@ -121,7 +121,7 @@ public class ProcessHandler : IActionHandler
         {
             try
             {
-                var proc = Process.GetProcessById(pid);
+                using var proc = Process.GetProcessById(pid);
                 proc.Kill(entireProcessTree: false);
                 killed++;
             }
