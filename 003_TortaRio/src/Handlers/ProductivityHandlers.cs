@@ -72,7 +72,8 @@ public class WebSearchSummaryHandler : IActionHandler
 
         if (isUrl)
         {
-            string url = q.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? q : "https://" + q;
+            string url = q.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                      || q.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? q : "https://" + q;
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
             {
                 new LauncherItem(
@@ -335,7 +336,8 @@ public class WorkspaceHandler : IActionHandler
             // time.
             var profiles = _settings.Settings.Profiles
                 .Select(p => new LauncherItem(
-                    $"~{p.Name}", $"{p.Windows.Count}개 창  |  {p.CreatedAt:MM/dd HH:mm}", null, p, null, "\uE8A1")).ToList();
+                    $"~{p.Name}", $"{p.Windows.Count}개 창  |  {p.CreatedAt:MM/dd HH:mm}", null,
+                    new WorkspaceAction(WorkspaceActionType.Restore, p.Name), null, "\uE8A1")).ToList();
 
             if (profiles.Count == 0)
                 profiles.Add(new LauncherItem("저장된 프로필 없음", "~save <이름> 으로 현재 배치를 저장하세요", null, null, null, "\uE946"));

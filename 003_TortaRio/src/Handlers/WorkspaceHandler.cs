@@ -37,8 +37,7 @@ public class WorkspaceHandler : IActionHandler
         // repeated spaces add no empty parts.
         var parts = query.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-        // A blank query lists every profile; these items hold the profile itself as Data, not a
-        // WorkspaceAction, so ExecuteAsync ignores them.
+        // A blank query lists every profile; Enter on one restores it.
         if (parts.Length == 0 || string.IsNullOrEmpty(query))
         {
             // 저장된 프로필 목록
@@ -47,7 +46,7 @@ public class WorkspaceHandler : IActionHandler
                     $"~{p.Name}",
                     $"{p.Windows.Count}개 창  |  {p.CreatedAt:MM/dd HH:mm}",
                     null,
-                    Data: p,
+                    Data: new WorkspaceAction(WorkspaceActionType.Restore, p.Name),
                     Badge: null,
                     BadgeIcon: "\uE8A1"))
                 .ToList();
@@ -135,7 +134,7 @@ public class WorkspaceHandler : IActionHandler
 
     public async Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {
-        // The profile list and the hint item end here with no action.
+        // The hint item ends here with no action.
         if (item.Data is not WorkspaceAction action) return;
 
         switch (action.Type)
