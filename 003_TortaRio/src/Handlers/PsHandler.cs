@@ -200,7 +200,10 @@ public class PsHandler : IActionHandler
                         () => System.Windows.Clipboard.SetText(cmd));
                     NotificationService.Notify("PS", "클립보드에 복사했습니다.");
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    NotificationService.Notify("PS", $"클립보드 복사 실패: {ex.Message}");
+                }
                 break;
             case "run":
                 RunInPowerShell(cmd);
@@ -221,7 +224,7 @@ public class PsHandler : IActionHandler
                 Process.Start(new ProcessStartInfo
                 {
                     FileName        = wt,
-                    Arguments       = "PowerShell -NoExit -Command \"" + cmd.Replace("\"", "\\\"") + "\"",
+                    Arguments       = "PowerShell -NoExit -Command \"" + cmd.Replace("\"", "\\\"").Replace(";", "\\;") + "\"",
                     UseShellExecute = true,
                 });
             else
@@ -232,7 +235,10 @@ public class PsHandler : IActionHandler
                     UseShellExecute = true,
                 });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            NotificationService.Notify("PS", $"PowerShell 실행 실패: {ex.Message}");
+        }
     }
 
     private static string TruncateStr(string s, int max) =>
