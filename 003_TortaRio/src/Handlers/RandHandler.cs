@@ -248,14 +248,14 @@ public class RandHandler : IActionHandler
             int minV = 1;
             if (parts.Length >= 2 && int.TryParse(parts[1], out var hi3)) { minV = maxVal; maxVal = hi3; }
             if (minV > maxVal) { (minV, maxVal) = (maxVal, minV); }
-            var n1 = _rng.Next(minV, maxVal + 1);
+            var n1 = (int)_rng.NextInt64(minV, (long)maxVal + 1);
             return Task.FromResult<IEnumerable<LauncherItem>>([
                 new($"{n1}", $"{minV}~{maxVal} 랜덤 숫자  · Enter 복사", Data: ("copy", n1.ToString()), Symbol: "\uE8D0"),
                 new("── 추가 결과 ──", "", Symbol: "\uE8D0"),
-                new($"{_rng.Next(minV, maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
-                new($"{_rng.Next(minV, maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
-                new($"{_rng.Next(minV, maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
-                new($"{_rng.Next(minV, maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
+                new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
+                new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
+                new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
+                new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
             ]);
         }
 
@@ -289,7 +289,7 @@ public class RandHandler : IActionHandler
         "lower"                         => "abcdefghijklmnopqrstuvwxyz",
         "upper"                         => "ABCDEFGHIJKLMNOPQRSTUVWXYZ",
         "special"                       => "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789!@#$%^&*",
-        _                               => "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789",
+        _                               => "",
     };
 
     private static string RandStr(int len, string charset)
