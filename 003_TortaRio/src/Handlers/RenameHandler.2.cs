@@ -77,7 +77,7 @@ public class RenameHandler : IActionHandler
                 .Replace("{orig}", orig);
 
             // 확장자가 없으면 원본 확장자 추가
-            if (!Path.HasExtension(newFileName))
+            if (!Path.HasExtension(template[(template.LastIndexOf('}') + 1)..]))
                 newFileName += ext;
 
             newNames.Add((Path.GetFileName(files[i]), newFileName));

@@ -114,7 +114,8 @@ public class RenameHandler : IActionHandler
                 .Replace("{n}", (i + 1).ToString())
                 .Replace("{date}", today)
                 .Replace("{orig}", origName);
-            if (!Path.HasExtension(nameWithoutExt))
+            var templateTail = template[(template.LastIndexOf('}') + 1)..];
+            if (!Path.HasExtension(templateTail))
                 nameWithoutExt += ext;
             previews.Add((Path.GetFileName(files[i]), nameWithoutExt));
         }
