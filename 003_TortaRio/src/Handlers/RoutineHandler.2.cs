@@ -124,7 +124,7 @@ public class RoutineHandler : IActionHandler
                 executed++;
                 await Task.Delay(300, ct); // 단계 간 300ms 대기
             }
-            catch (Exception ex) { LogService.Warn($"루틴 단계 실행 실패: {step.Label} — {ex.Message}"); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { LogService.Warn($"루틴 단계 실행 실패: {step.Label} — {ex.Message}"); }
         }
         NotificationService.Notify("루틴 완료", $"[{routine.Name}] {executed}/{routine.Steps.Length}단계 실행 완료");
     }
@@ -141,6 +141,7 @@ public class RoutineHandler : IActionHandler
                 if (user != null)
                     foreach (var r in user)
                     {
+                        if (r?.Name is null || r.Steps is null) continue;
                         result.RemoveAll(x => x.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase));
                         result.Add(r);
                     }

@@ -199,11 +199,11 @@ public class RoutineHandler : IActionHandler
                 // Counts only steps that got through the switch without throwing, so a 3-step
                 // routine with one failing launch reports 2/3.
                 executed++;
-                // The 300 ms pause spaces out launches; if ct is cancelled the delay throws, the
-                // catch logs it, and the loop goes on to the next step.
+                // The 300 ms pause spaces out launches; if ct is cancelled the delay throws and
+                // the routine stops without running the remaining steps.
                 await Task.Delay(300, ct);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A failing step is logged and skipped rather than ending the routine.
                 LogService.Warn($"루틴 단계 실행 실패: {step.Label} — {ex.Message}");
@@ -229,6 +229,7 @@ public class RoutineHandler : IActionHandler
                 {
                     foreach (var r in custom)
                     {
+                        if (r?.Name is null || r.Steps is null) continue;
                         // A user routine replaces any routine with the same name, ignoring case,
                         // and is appended at the end; a later duplicate in the file replaces an
                         // earlier one.
