@@ -214,7 +214,7 @@ public class ScaffoldHandler : IActionHandler
                 template = JsonSerializer.Deserialize<ScaffoldTemplate>(json);
             }
             catch { }
-            if (template != null) yield return template;
+            if (template is { Name: not null, Description: not null, Paths: not null }) yield return template;
         }
     }
 }
