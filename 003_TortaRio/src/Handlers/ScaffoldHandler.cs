@@ -185,7 +185,7 @@ public class ScaffoldHandler : IActionHandler
             catch (Exception)
             {
             }
-            if (tmpl != null) yield return tmpl;
+            if (tmpl != null && tmpl.Name != null && tmpl.Description != null && tmpl.Paths != null) yield return tmpl;
         }
     }
 
