@@ -173,34 +173,40 @@ public class ScreenCaptureHandler : IActionHandler
 
         var scrollTarget = FindScrollableChild(hwnd);
         var frames = new List<System.Drawing.Bitmap>();
-
-        frames.Add(CaptureWindow(hwnd, w, h, rect));
-
-        const int maxScrolls = 14;
-        for (int i = 0; i < maxScrolls; i++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
+            frames.Add(CaptureWindow(hwnd, w, h, rect));
 
-            // 스크롤 전송 방식: WM_VSCROLL 우선, 없으면 PageDown 키 시뮬레이션
-            if (scrollTarget != IntPtr.Zero)
-                SendMessage(scrollTarget, WM_VSCROLL, (IntPtr)SB_PAGEDOWN, IntPtr.Zero);
-            else
-                SendPageDown(hwnd);
-            await Task.Delay(ScrollDelayMs, ct);
+            const int maxScrolls = 14;
+            for (int i = 0; i < maxScrolls; i++)
+            {
+                ct.ThrowIfCancellationRequested();
 
-            if (!GetWindowRect(hwnd, out var freshRect)) break;
+                // 스크롤 전송 방식: WM_VSCROLL 우선, 없으면 PageDown 키 시뮬레이션
+                if (scrollTarget != IntPtr.Zero)
+                    SendMessage(scrollTarget, WM_VSCROLL, (IntPtr)SB_PAGEDOWN, IntPtr.Zero);
+                else
+                    SendPageDown(hwnd);
+                await Task.Delay(ScrollDelayMs, ct);
 
-            var newFrame = CaptureWindow(hwnd, w, h, freshRect);
-            if (frames.Count > 0 && AreSimilar(frames[^1], newFrame))
-            { newFrame.Dispose(); break; }
+                if (!GetWindowRect(hwnd, out var freshRect)) break;
 
-            frames.Add(newFrame);
+                var newFrame = CaptureWindow(hwnd, w, h, freshRect);
+                if (frames.Count > 0 && AreSimilar(frames[^1], newFrame))
+                { newFrame.Dispose(); break; }
+
+                frames.Add(newFrame);
+            }
+
+            using var stitched = StitchFrames(frames, h);
+            foreach (var f in frames) f.Dispose();
+            CopyToClipboard(stitched);
+            NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
         }
-
-        using var stitched = StitchFrames(frames, h);
-        foreach (var f in frames) f.Dispose();
-        CopyToClipboard(stitched);
-        NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
+        finally
+        {
+            foreach (var f in frames) f.Dispose();
+        }
     }
 
     private static System.Drawing.Bitmap CaptureWindow(IntPtr hwnd, int w, int h, RECT rect)
@@ -443,6 +449,7 @@ public class ScreenCaptureHandler : IActionHandler
         catch (Exception ex)
         {
             LogService.Warn("클립보드 이미지 복사 실패: " + ex.Message);
+            throw;
         }
     }
 
