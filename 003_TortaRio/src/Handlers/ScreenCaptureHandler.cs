@@ -239,6 +239,8 @@ public class ScreenCaptureHandler : IActionHandler
         // key messages go to the top-level window.
         var scrollTarget = FindScrollableChild(hwnd);
         var frames = new List<Bitmap>();
+        try
+        {
         // Every frame uses the original w and h, so AreSimilar always compares equal sizes.
         frames.Add(CaptureWindow(hwnd, w, h, rect));
 
@@ -272,6 +274,8 @@ public class ScreenCaptureHandler : IActionHandler
         foreach (var f in frames) f.Dispose();
         CopyToClipboard(stitched);
         NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
+        }
+        finally { foreach (var f in frames) f.Dispose(); }
     }
 
     // ── 헬퍼 메서드 ───────────────────────────────────────────────────────
@@ -578,8 +582,9 @@ public class ScreenCaptureHandler : IActionHandler
         }
         catch (System.Exception ex)
         {
-            // Failures are only logged, and the calling mode still shows its success notice.
+            // Failures are logged and rethrown, so CaptureDirectAsync shows a failure notice.
             TortaRio.Services.LogService.Warn("클립보드 이미지 복사 실패: " + ex.Message);
+            throw;
         }
     }
 
