@@ -198,6 +198,9 @@ public partial class SqlHandler : IActionHandler
     [GeneratedRegex(@"\s*([(),])\s*")]
     private static partial Regex SpaceAroundParensRegex();
 
+    [GeneratedRegex(@"('(?:[^']|'')*'|""(?:[^""]|"""")*""|`[^`]*`)")]
+    private static partial Regex LiteralRegex();
+
     [GeneratedRegex(@"\s+,")]
     private static partial Regex SpaceBeforeCommaRegex();
 
@@ -209,12 +212,12 @@ public partial class SqlHandler : IActionHandler
 
     private static string Format(string sql)
     {
-        // 줄바꿈·탭 → 공백 정규화
-        var s = WhitespaceRegex().Replace(sql.Replace('\n', ' ').Replace('\r', ' '), " ").Trim();
+        // 줄바꿈·탭은 토크나이저에서 구분자로 처리 (리터럴 내부는 유지)
+        var s = sql.Trim();
 
         var sb      = new StringBuilder();
         var indent  = 0;
-        var tokens  = Tokenize(s);
+        var tokens  = MergeKeywords(Tokenize(s));
 
         foreach (var token in tokens)
         {
@@ -260,10 +263,15 @@ public partial class SqlHandler : IActionHandler
 
     private static string Minify(string sql)
     {
-        var s = WhitespaceRegex().Replace(sql.Replace('\n', ' ').Replace('\r', ' '), " ").Trim();
-        s = SpaceAroundParensRegex().Replace(s, "$1");
-        s = SpaceBeforeCommaRegex().Replace(s, ",");
-        return s;
+        // 리터럴(홀수 조각)은 그대로 두고 그 밖의 공백만 정리
+        var parts = LiteralRegex().Split(sql);
+        for (var i = 0; i < parts.Length; i += 2)
+        {
+            var s = WhitespaceRegex().Replace(parts[i], " ");
+            s = SpaceAroundParensRegex().Replace(s, "$1");
+            parts[i] = SpaceBeforeCommaRegex().Replace(s, ",");
+        }
+        return string.Concat(parts).Trim();
     }
 
     private static string TransformKeywords(string sql, bool toUpper)
@@ -271,9 +279,9 @@ public partial class SqlHandler : IActionHandler
         var result = sql;
         foreach (var kw in Keywords.OrderByDescending(k => k.Length))
         {
-            var pattern = @"\b" + Regex.Escape(kw) + @"\b";
+            var pattern = @"('(?:[^']|'')*'|""(?:[^""]|"""")*""|`[^`]*`)|\b" + Regex.Escape(kw) + @"\b";
             var replacement = toUpper ? kw.ToUpperInvariant() : kw.ToLowerInvariant();
-            result = Regex.Replace(result, pattern, replacement, RegexOptions.IgnoreCase);
+            result = Regex.Replace(result, pattern, m => m.Groups[1].Success ? m.Value : replacement, RegexOptions.IgnoreCase);
         }
         return result;
     }
@@ -376,7 +384,11 @@ public partial class SqlHandler : IActionHandler
             if (inStr)
             {
                 buf.Append(c);
-                if (c == quote) inStr = false;
+                if (c == quote)
+                {
+                    if (i + 1 < sql.Length && sql[i + 1] == quote) { buf.Append(sql[++i]); continue; }
+                    inStr = false;
+                }
                 continue;
             }
 
@@ -394,7 +406,7 @@ public partial class SqlHandler : IActionHandler
                 continue;
             }
 
-            if (c == ' ')
+            if (char.IsWhiteSpace(c))
             {
                 if (buf.Length > 0) { tokens.Add(buf.ToString().Trim()); buf.Clear(); }
                 continue;
@@ -405,6 +417,19 @@ public partial class SqlHandler : IActionHandler
 
         if (buf.Length > 0) tokens.Add(buf.ToString().Trim());
         return tokens.Where(t => !string.IsNullOrEmpty(t)).ToList();
+    }
+
+    private static List<string> MergeKeywords(List<string> tokens)
+    {
+        var merged = new List<string>();
+        foreach (var t in tokens)
+        {
+            if (merged.Count > 0 && NewlineKeywords.Contains(merged[^1] + " " + t))
+                merged[^1] = merged[^1] + " " + t;
+            else
+                merged.Add(t);
+        }
+        return merged;
     }
 
     private static string BuildSelectTemplate(string table) =>
