@@ -157,8 +157,14 @@ public class SshHandler : IActionHandler
             case ("add_connect", SshHostEntry entry):
             {
                 if (string.IsNullOrEmpty(entry.Name)) entry.Name = entry.Host;
-                _settings.Settings.SshHosts.Add(entry);
-                _settings.Save();
+                if (!_settings.Settings.SshHosts.Any(h =>
+                        h.Host.Equals(entry.Host, StringComparison.OrdinalIgnoreCase) &&
+                        h.User.Equals(entry.User, StringComparison.OrdinalIgnoreCase) &&
+                        h.Port == entry.Port))
+                {
+                    _settings.Settings.SshHosts.Add(entry);
+                    _settings.Save();
+                }
                 ConnectSsh(entry);
                 break;
             }
