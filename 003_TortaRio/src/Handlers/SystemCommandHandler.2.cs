@@ -31,7 +31,7 @@ public class SystemCommandHandler : IActionHandler
         // 타이머 명령: /timer 5m, /timer 30s, /timer 1h30m
         if (q.StartsWith("timer"))
         {
-            var rest = q["timer".Length..].Trim();
+            var rest = query.Trim()["timer".Length..].Trim();
             var tItems = new List<LauncherItem>();
             if (string.IsNullOrEmpty(rest))
             {
@@ -65,7 +65,7 @@ public class SystemCommandHandler : IActionHandler
         // 알람 명령: /alarm 14:30, /alarm 9:00
         if (q.StartsWith("alarm"))
         {
-            var rest = q["alarm".Length..].Trim();
+            var rest = query.Trim()["alarm".Length..].Trim();
             var aItems = new List<LauncherItem>();
             if (string.IsNullOrEmpty(rest))
             {

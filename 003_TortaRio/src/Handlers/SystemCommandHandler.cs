@@ -51,8 +51,6 @@ public class SystemCommandHandler : IActionHandler
     public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct)
     {
         var cfg = _settings.Settings.SystemCommands;
-        // Lowercasing happens before splitting, so timer and alarm labels keep the lowercased
-        // text.
         var q   = query.Trim().ToLowerInvariant();
 
         // ── /timer [Xm/Xh/Xs] [레이블] — 다중 단위 지원 (예: 1h30m, 45m, 90s) ──
@@ -60,7 +58,7 @@ public class SystemCommandHandler : IActionHandler
         {
             // Any query starting with "timer" lands here, including words that only begin with it;
             // for "timerx" the rest is "x", which fails to parse.
-            var rest = q["timer".Length..].Trim();
+            var rest = query.Trim()["timer".Length..].Trim();
 
             var results = new List<LauncherItem>();
             if (string.IsNullOrEmpty(rest))
@@ -106,7 +104,7 @@ public class SystemCommandHandler : IActionHandler
         // ── /alarm HH:MM [레이블] ────────────────────────────────
         if (q.StartsWith("alarm"))
         {
-            var rest = q["alarm".Length..].Trim();
+            var rest = query.Trim()["alarm".Length..].Trim();
             var results = new List<LauncherItem>();
 
             if (string.IsNullOrEmpty(rest))
