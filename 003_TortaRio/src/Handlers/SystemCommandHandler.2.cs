@@ -156,10 +156,13 @@ public class SystemCommandHandler : IActionHandler
         totalSeconds = 0;
         var m = _timerRe.Match(s.ToLowerInvariant());
         if (!m.Success) return false;
-        int h  = m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0;
-        int mi = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
-        int se = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
-        totalSeconds = h * 3600 + mi * 60 + se;
+        if (!long.TryParse(m.Groups[1].Success ? m.Groups[1].Value : "0", out var h)) return false;
+        if (!long.TryParse(m.Groups[2].Success ? m.Groups[2].Value : "0", out var mi)) return false;
+        if (!long.TryParse(m.Groups[3].Success ? m.Groups[3].Value : "0", out var se)) return false;
+        // Task.Delay accepts at most int.MaxValue milliseconds.
+        double total = h * 3600.0 + mi * 60.0 + se;
+        if (total > int.MaxValue / 1000) return false;
+        totalSeconds = (int)total;
         return true;
     }
 

@@ -229,10 +229,13 @@ public class SystemCommandHandler : IActionHandler
         if (!match.Success) return false;
         // Groups that are absent count as zero, and h, m and s must appear in that order. "1h30m"
         // gives 3600 + 1800 = 5400 seconds, while "30m1h" does not match.
-        int h = match.Groups[1].Success ? int.Parse(match.Groups[1].Value) : 0;
-        int m = match.Groups[2].Success ? int.Parse(match.Groups[2].Value) : 0;
-        int s2 = match.Groups[3].Success ? int.Parse(match.Groups[3].Value) : 0;
-        totalSeconds = h * 3600 + m * 60 + s2;
+        if (!long.TryParse(match.Groups[1].Success ? match.Groups[1].Value : "0", out var h)) return false;
+        if (!long.TryParse(match.Groups[2].Success ? match.Groups[2].Value : "0", out var m)) return false;
+        if (!long.TryParse(match.Groups[3].Success ? match.Groups[3].Value : "0", out var s2)) return false;
+        // Task.Delay accepts at most int.MaxValue milliseconds.
+        double total = h * 3600.0 + m * 60.0 + s2;
+        if (total > int.MaxValue / 1000) return false;
+        totalSeconds = (int)total;
         return true;
     }
 
