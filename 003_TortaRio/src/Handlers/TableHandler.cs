@@ -131,7 +131,7 @@ public class TableHandler : IActionHandler
         if (item.Data is ("copy", string text))
         {
             try { System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text)); NotificationService.Notify("Table", "클립보드에 복사했습니다."); }
-            catch { }
+            catch { NotificationService.Notify("Table", "클립보드 복사에 실패했습니다."); }
         }
         return Task.CompletedTask;
     }
@@ -197,6 +197,7 @@ public class TableHandler : IActionHandler
     private static string ToMarkdown(List<List<string>> rows)
     {
         if (rows.Count == 0) return "";
+        rows = rows.Select(r => r.Select(c => c.Replace("|", "\\|")).ToList()).ToList();
         var sb        = new StringBuilder();
         var colCount  = rows.Max(r => r.Count);
 
@@ -288,8 +289,12 @@ public class TableHandler : IActionHandler
             var av = colIdx < a.Count ? a[colIdx] : "";
             var bv = colIdx < b.Count ? b[colIdx] : "";
             // 숫자 정렬 시도
-            if (double.TryParse(av, out var ad) && double.TryParse(bv, out var bd))
+            var aNum = double.TryParse(av, out var ad);
+            var bNum = double.TryParse(bv, out var bd);
+            if (aNum && bNum)
                 return ad.CompareTo(bd);
+            if (aNum != bNum)
+                return aNum ? -1 : 1;
             return string.Compare(av, bv, StringComparison.OrdinalIgnoreCase);
         });
         var result = new List<List<string>> { header };
