@@ -158,7 +158,10 @@ public partial class TextCaseHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Text", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("Text", "클립보드에 복사하지 못했습니다. 다시 시도하세요.");
+            }
         }
         return Task.CompletedTask;
     }
