@@ -150,7 +150,14 @@ public class TimerHandler : IActionHandler
     {
         try
         {
-            await Task.Delay(duration, token);
+            var maxChunk = TimeSpan.FromMilliseconds(int.MaxValue);
+            var remaining = duration;
+            while (remaining > TimeSpan.Zero)
+            {
+                var chunk = remaining > maxChunk ? maxChunk : remaining;
+                await Task.Delay(chunk, token);
+                remaining -= chunk;
+            }
             lock (_lock)
             {
                 _timers.RemoveAll(t => t.Id == id);
