@@ -45,9 +45,9 @@ public class TodayHandler : IActionHandler
         [new(2025, 12, 25)] = "크리스마스",
         // 2026
         [new(2026, 1, 1)]   = "신정",
-        [new(2026, 2, 17)]  = "설날연휴",
-        [new(2026, 2, 18)]  = "설날",
-        [new(2026, 2, 19)]  = "설날연휴",
+        [new(2026, 2, 16)]  = "설날연휴",
+        [new(2026, 2, 17)]  = "설날",
+        [new(2026, 2, 18)]  = "설날연휴",
         [new(2026, 3, 1)]   = "삼일절",
         [new(2026, 3, 2)]   = "대체공휴일",
         [new(2026, 5, 5)]   = "어린이날",
@@ -202,7 +202,7 @@ public class TodayHandler : IActionHandler
                     () => System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("오늘", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("오늘", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
