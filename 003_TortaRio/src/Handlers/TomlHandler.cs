@@ -167,7 +167,7 @@ public class TomlHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text));
                 TortaRio.Services.NotificationService.Notify("TOML", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { TortaRio.Services.NotificationService.Notify("TOML", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
@@ -183,17 +183,36 @@ public class TomlHandler : IActionHandler
         var current = root;
         var lines = src.Split('\n');
         string? parseError = null;
+        string? multiQuote = null;
+        int arrayDepth = 0;
         for (int i = 0; i < lines.Length; i++)
         {
+            // 여러 줄 문자열·배열의 이어지는 줄
+            if (multiQuote != null)
+            {
+                if (lines[i].Contains(multiQuote)) multiQuote = null;
+                continue;
+            }
             var line = StripComment(lines[i]).Trim();
             if (string.IsNullOrWhiteSpace(line)) continue;
+            if (arrayDepth > 0)
+            {
+                arrayDepth += line.Count(c => c == '[') - line.Count(c => c == ']');
+                continue;
+            }
+
+            if (line.StartsWith("[") && !line.EndsWith("]"))
+            {
+                if (parseError == null) parseError = $"줄 {i + 1}: 닫히지 않은 섹션 헤더";
+                continue;
+            }
 
             if (line.StartsWith("[["))
             {
                 // array of tables
                 var keys = line.Trim('[', ']').Trim().Split('.');
                 current = root;
-                foreach (var k in keys)
+                foreach (var k in keys[..^1])
                 {
                     if (!current.TryGetValue(k, out var v) || v is not TomlTable t)
                     {
@@ -202,6 +221,14 @@ public class TomlHandler : IActionHandler
                     }
                     current = t;
                 }
+                if (!current.TryGetValue(keys[^1], out var av) || av is not TomlArray arr)
+                {
+                    arr = new TomlArray();
+                    current[keys[^1]] = arr;
+                }
+                var entry = new TomlTable();
+                arr.Add(entry);
+                current = entry;
                 continue;
             }
 
@@ -228,6 +255,16 @@ public class TomlHandler : IActionHandler
                 var val   = line[(eqIdx + 1)..].Trim();
                 try { current[key] = ParseTomlValue(val); }
                 catch (System.Exception pvEx) { if (parseError == null) parseError = $"줄 {i + 1}: {pvEx.Message}"; }
+                if (val.StartsWith("\"\"\"") || val.StartsWith("'''"))
+                {
+                    if (!val[3..].Contains(val[..3])) multiQuote = val[..3];
+                }
+                else if (val.StartsWith('['))
+                    arrayDepth = val.Count(c => c == '[') - val.Count(c => c == ']');
+            }
+            else if (parseError == null)
+            {
+                parseError = $"줄 {i + 1}: '=' 가 없는 줄";
             }
         }
         if (parseError != null)
