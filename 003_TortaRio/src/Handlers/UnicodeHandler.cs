@@ -45,8 +45,8 @@ public class UnicodeHandler : IActionHandler
         (0x30A0, 0x30FF, "Katakana"),
         (0x4E00, 0x9FFF, "CJK Unified Ideographs"),
         (0xAC00, 0xD7AF, "Hangul Syllables"),
-        (0xE000, 0xF8FF, "Private Use Area"),
         (0xF000, 0xF0FF, "Segoe MDL2 Assets (PUA)"),
+        (0xE000, 0xF8FF, "Private Use Area"),
         (0x1F300, 0x1F5FF, "Miscellaneous Symbols and Pictographs"),
         (0x1F600, 0x1F64F, "Emoticons"),
         (0x1F680, 0x1F6FF, "Transport and Map Symbols"),
@@ -166,7 +166,7 @@ public class UnicodeHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("Unicode", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("Unicode", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
