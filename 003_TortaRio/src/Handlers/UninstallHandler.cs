@@ -130,9 +130,11 @@ public class UninstallHandler : IActionHandler
                 }
                 else
                 {
-                    // An unquoted command splits at the first space, so 'un.exe /S' gives un.exe
-                    // and /S. With no space, the whole string is the program.
-                    var spaceIdx = str.IndexOf(' ');
+                    // An unquoted command splits at the first space after '.exe' (or the first
+                    // space if there is no '.exe'), so 'un.exe /S' gives un.exe and /S. With no
+                    // such space, the whole string is the program.
+                    var exeIdx = str.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                    var spaceIdx = exeIdx > 0 ? str.IndexOf(' ', exeIdx) : str.IndexOf(' ');
                     if (spaceIdx > 0) { exePath = str[..spaceIdx]; args = str[(spaceIdx + 1)..]; }
                     else { exePath = str; args = ""; }
                 }
@@ -203,14 +205,14 @@ public class UninstallHandler : IActionHandler
                             // KB 업데이트 항목 제외
                             if (name.StartsWith("KB", StringComparison.OrdinalIgnoreCase) && name.Length < 12) continue;
 
-                            // 중복 제거 (HKLM + HKCU 동일 앱)
-                            if (!seen.Add(name)) continue;
-
                             // 시스템 컴포넌트 제외
                             var sysComp = subKey.GetValue("SystemComponent");
                             // A registry DWORD arrives boxed as int, and only the value 1 hides an
                             // entry.
                             if (sysComp is int v && v == 1) continue;
+
+                            // 중복 제거 (HKLM + HKCU 동일 앱)
+                            if (!seen.Add(name)) continue;
 
                             // Publisher and version stay null when the value is absent or not a
                             // string.
