@@ -12,7 +12,7 @@ internal static class UnitConverter
 {
     // "100 km in miles" / "1G to B"
     private static readonly Regex Pattern = new(
-        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ]+)\s+(?:in|to)\s+([a-z°/²³µ]+)$",
+        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ][a-z°/²³µ0-9]*)\s+(?:in|to)\s+([a-z°/²³µ][a-z°/²³µ0-9]*)$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // 기준 단위(SI). 카테고리별로 1 단위 = N(기준) 의 N 값을 가짐.
