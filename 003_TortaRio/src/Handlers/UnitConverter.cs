@@ -19,7 +19,7 @@ internal static class UnitConverter
 {
     // 단위 쌍: from in to to  (to = inches, from = yards 등)
     private static readonly Regex Pattern = new(
-        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ]+)\s+(?:in|to)\s+([a-z°/²³µ]+)$",
+        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ][a-z0-9°/²³µ]*)\s+(?:in|to)\s+([a-z°/²³µ][a-z0-9°/²³µ]*)$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // 기본 단위 → 기준단위 배수 테이블 (각 카테고리별)
