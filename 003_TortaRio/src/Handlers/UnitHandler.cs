@@ -61,7 +61,7 @@ public class UnitHandler : IActionHandler
         new(["fps","ft/s"],      0.3048,    UnitCategory.Speed,       "피트/초 (ft/s)"),
 
         // 데이터 (기준: byte)
-        new(["b","bit","비트"],      0.125,     UnitCategory.Data,           "비트 (bit)"),
+        new(["bit","b","비트"],      0.125,     UnitCategory.Data,           "비트 (bit)"),
         new(["byte","바이트"],       1.0,       UnitCategory.Data,           "바이트 (byte)"),
         new(["kb","킬로바이트"],     1024.0,    UnitCategory.Data,           "킬로바이트 (KB)"),
         new(["mb","메가바이트"],     1048576.0, UnitCategory.Data,           "메가바이트 (MB)"),
@@ -202,7 +202,7 @@ public class UnitHandler : IActionHandler
     public Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {
         if (item.Data is ("copy", string text))
-            try { Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text)); NotificationService.Notify("Unit", "클립보드에 복사했습니다."); } catch { }
+            try { Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text)); NotificationService.Notify("Unit", "클립보드에 복사했습니다."); } catch { NotificationService.Notify("Unit", "클립보드에 복사하지 못했습니다."); }
         return Task.CompletedTask;
     }
 
