@@ -21,7 +21,7 @@ public class UrlAliasHandler : IActionHandler
     /// <summary>URL 실행에 허용된 스킴 목록.</summary>
     private static readonly HashSet<string> AllowedSchemes = new(StringComparer.OrdinalIgnoreCase)
     {
-        "http", "https", "ftp", "ftps", "ms-settings", "mailto", "file"
+        "http", "https", "ftp", "ftps", "ms-settings", "mailto"
     };
 
     public string Prefix => "@";
