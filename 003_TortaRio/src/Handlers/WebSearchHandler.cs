@@ -105,7 +105,7 @@ public class WebSearchHandler : IActionHandler
         // URL 감지: http(s):// 또는 도메인.확장자
         if (IsUrl(trimmed))
         {
-            var url = trimmed.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? trimmed : $"https://{trimmed}";
+            var url = trimmed.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? trimmed : $"https://{trimmed}";
             var urlFavicon = GetFaviconPathForUrl(url);
             items.Add(new LauncherItem(
                 $"열기: {trimmed}",
