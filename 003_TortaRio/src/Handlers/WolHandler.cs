@@ -132,19 +132,33 @@ public class WolHandler : IActionHandler
                 var idx = pair.IndexOf('|');
                 var name = pair[..idx];
                 var macVal = pair[(idx + 1)..];
-                var list = LoadHosts();
-                list.RemoveAll(h => h.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-                list.Add(new WolHost { Name = name, Mac = macVal });
-                SaveHosts(list);
-                NotificationService.Notify("WoL", $"'{name}' ({macVal}) 저장됨");
+                try
+                {
+                    var list = ReadHosts();
+                    list.RemoveAll(h => h.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                    list.Add(new WolHost { Name = name, Mac = macVal });
+                    SaveHosts(list);
+                    NotificationService.Notify("WoL", $"'{name}' ({macVal}) 저장됨");
+                }
+                catch (Exception ex)
+                {
+                    NotificationService.Notify("WoL", $"저장 실패: {ex.Message}");
+                }
                 break;
             }
             case ("delete", string nm):
             {
-                var list = LoadHosts();
-                list.RemoveAll(h => h.Name.Equals(nm, StringComparison.OrdinalIgnoreCase));
-                SaveHosts(list);
-                NotificationService.Notify("WoL", $"'{nm}' 삭제됨");
+                try
+                {
+                    var list = ReadHosts();
+                    list.RemoveAll(h => h.Name.Equals(nm, StringComparison.OrdinalIgnoreCase));
+                    SaveHosts(list);
+                    NotificationService.Notify("WoL", $"'{nm}' 삭제됨");
+                }
+                catch (Exception ex)
+                {
+                    NotificationService.Notify("WoL", $"삭제 실패: {ex.Message}");
+                }
                 break;
             }
             case ("copy", string text):
@@ -154,7 +168,7 @@ public class WolHandler : IActionHandler
                     Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                     NotificationService.Notify("WoL", "클립보드에 복사했습니다.");
                 }
-                catch { }
+                catch { NotificationService.Notify("WoL", "클립보드에 복사하지 못했습니다."); }
                 break;
             }
         }
@@ -214,21 +228,22 @@ public class WolHandler : IActionHandler
     {
         try
         {
-            if (!System.IO.File.Exists(StorePath)) return new();
-            var json = System.IO.File.ReadAllText(StorePath);
-            return JsonSerializer.Deserialize<List<WolHost>>(json) ?? new();
+            return ReadHosts();
         }
         catch { return new(); }
     }
 
+    private static List<WolHost> ReadHosts()
+    {
+        if (!System.IO.File.Exists(StorePath)) return new();
+        var json = System.IO.File.ReadAllText(StorePath);
+        return JsonSerializer.Deserialize<List<WolHost>>(json) ?? new();
+    }
+
     private static void SaveHosts(List<WolHost> hosts)
     {
-        try
-        {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(StorePath)!);
-            System.IO.File.WriteAllText(StorePath, JsonSerializer.Serialize(hosts, new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch { }
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(StorePath)!);
+        System.IO.File.WriteAllText(StorePath, JsonSerializer.Serialize(hosts, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     private class WolHost
