@@ -231,7 +231,10 @@ public class WorkTimeHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("근무시간", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch
+            {
+                NotificationService.Notify("근무시간", "클립보드 복사에 실패했습니다.");
+            }
         }
         return Task.CompletedTask;
     }
