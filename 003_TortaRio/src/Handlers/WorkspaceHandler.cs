@@ -117,7 +117,7 @@ public class WorkspaceHandler : IActionHandler
 
         // 프로필 이름으로 검색
         var matches = _settings.Settings.Profiles
-            .Where(p => p.Name.Contains(query, StringComparison.OrdinalIgnoreCase))
+            .Where(p => p.Name.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase))
             .Select(p => new LauncherItem(
                 $"~{p.Name} 복원",
                 $"{p.Windows.Count}개 창  |  {p.CreatedAt:MM/dd HH:mm}",
