@@ -128,16 +128,16 @@ public class WslHandler : IActionHandler
             {
                 var name = t[1] as string;
                 if (name == null) break;
-                RunWslSilent($"--terminate \"{name}\"");
-                TortaRio.Services.NotificationService.Notify("WSL", $"{name} 종료됨");
+                if (RunWslSilent($"--terminate \"{name}\""))
+                    TortaRio.Services.NotificationService.Notify("WSL", $"{name} 종료됨");
                 break;
             }
             case "set_default":
             {
                 var name = t[1] as string;
                 if (name == null || name.Contains('"')) break;
-                RunWslSilent($"--set-default \"{name}\"");
-                TortaRio.Services.NotificationService.Notify("WSL", $"기본 distro → {name}");
+                if (RunWslSilent($"--set-default \"{name}\""))
+                    TortaRio.Services.NotificationService.Notify("WSL", $"기본 distro → {name}");
                 break;
             }
             case "open_url":
@@ -157,13 +157,13 @@ public class WslHandler : IActionHandler
                     Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                     TortaRio.Services.NotificationService.Notify("WSL", "복사됨");
                 }
-                catch { /* 복사 실패 무시 */ }
+                catch { TortaRio.Services.NotificationService.Notify("WSL", "복사 실패"); }
                 break;
             }
             case "shutdown":
             {
-                RunWslSilent("--shutdown");
-                TortaRio.Services.NotificationService.Notify("WSL", "WSL 전체 종료 요청됨");
+                if (RunWslSilent("--shutdown"))
+                    TortaRio.Services.NotificationService.Notify("WSL", "WSL 전체 종료 요청됨");
                 break;
             }
         }
@@ -237,7 +237,7 @@ public class WslHandler : IActionHandler
                 FileName        = wtExe,
                 Arguments       = $"wsl {args}",
                 UseShellExecute = false,
-            });
+            })?.Dispose();
             return;
         }
         Process.Start(new ProcessStartInfo
@@ -245,10 +245,10 @@ public class WslHandler : IActionHandler
             FileName        = "wsl",
             Arguments       = args,
             UseShellExecute = true,
-        });
+        })?.Dispose();
     }
 
-    private static void RunWslSilent(string args)
+    private static bool RunWslSilent(string args)
     {
         try
         {
@@ -260,9 +260,9 @@ public class WslHandler : IActionHandler
                 CreateNoWindow  = true,
             };
             using var p = Process.Start(psi);
-            p?.WaitForExit(5000);
+            return p != null && p.WaitForExit(5000) && p.ExitCode == 0;
         }
-        catch { /* WSL 실행 실패 무시 */ }
+        catch { return false; }
     }
 
     private static string? FindExe(string name)
