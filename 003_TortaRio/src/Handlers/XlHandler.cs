@@ -265,7 +265,8 @@ public class XlHandler : IActionHandler
         // 카테고리 필터
         var qLower = q.ToLowerInvariant();
         var cat = Categories.FirstOrDefault(c =>
-            c.Aliases.Any(a => a == qLower || qLower.StartsWith(a)));
+            c.Aliases.Any(a => a == qLower || qLower.StartsWith(a)) &&
+            (qLower == c.Key || !Funcs.Any(f => f.Name.Equals(qLower, StringComparison.OrdinalIgnoreCase) && f.Category != c.Key)));
 
         if (cat.Key != null)
         {
@@ -330,7 +331,7 @@ public class XlHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 Services.NotificationService.Notify("Excel 함수", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { Services.NotificationService.Notify("Excel 함수", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
