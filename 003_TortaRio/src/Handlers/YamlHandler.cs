@@ -238,7 +238,7 @@ public partial class YamlHandler : IActionHandler
             Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
             NotificationService.Notify("YAML", "클립보드에 복사했습니다.");
         }
-        catch { }
+        catch { NotificationService.Notify("YAML", "클립보드에 복사하지 못했습니다."); }
         return Task.CompletedTask;
     }
 
@@ -297,7 +297,17 @@ public partial class YamlHandler : IActionHandler
                     string subError = "";
                     var subVal = ParseBlock(subLines, indent + 2, ref subError, out subConsumed);
                     list.Add(subVal);
-                    i += 1 + subConsumed;
+                    i += subConsumed;
+                }
+                else if (Regex.IsMatch(itemContent, @"^(?:[\w\-]+|""[^""]*""|'[^']*')\s*:(\s|$)"))
+                {
+                    // 매핑 항목 ("- key: value" + 이어지는 들여쓴 키)
+                    var subLines = new List<string> { new string(' ', indent + 2) + itemContent };
+                    subLines.AddRange(lines.Skip(i + 1)
+                        .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent));
+                    string subError = "";
+                    list.Add(ParseBlock(subLines, indent + 2, ref subError, out var subConsumed));
+                    i += subConsumed - 1;
                 }
                 else
                 {
@@ -330,7 +340,7 @@ public partial class YamlHandler : IActionHandler
                 else
                 {
                     // 인라인 값 (주석 제거)
-                    var valPart = rest.Split('#')[0].Trim();
+                    var valPart = StripComment(rest).Trim();
                     dict[key] = ParseScalar(valPart);
                     i++;
                 }
@@ -354,6 +364,19 @@ public partial class YamlHandler : IActionHandler
         if (long.TryParse(s, out var l)) return l;
         if (double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
         return s.Trim('"', '\'');
+    }
+
+    private static string StripComment(string s)
+    {
+        char quote = '\0';
+        for (int j = 0; j < s.Length; j++)
+        {
+            var c = s[j];
+            if (quote != '\0') { if (c == quote) quote = '\0'; }
+            else if (j == 0 && (c == '"' || c == '\'')) quote = c;
+            else if (c == '#' && (j == 0 || char.IsWhiteSpace(s[j - 1]))) return s[..j];
+        }
+        return s;
     }
 
     // ─── 분석 ────────────────────────────────────────────────────────────────
@@ -391,7 +414,7 @@ public partial class YamlHandler : IActionHandler
             return GetByPath(val!, parts[1..]);
         }
 
-        if (node is List<object?> list && int.TryParse(parts[0], out var idx) && idx < list.Count)
+        if (node is List<object?> list && int.TryParse(parts[0], out var idx) && idx >= 0 && idx < list.Count)
             return GetByPath(list[idx]!, parts[1..]);
 
         return null;
