@@ -66,7 +66,7 @@ public class ZipHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
-        var parts   = raw.Split(' ', 3);
+        var parts   = SplitArgs(raw);
         var sub     = parts[0].ToLowerInvariant();
 
         // zip extract <파일> [대상폴더]
@@ -110,7 +110,8 @@ public class ZipHandler : IActionHandler
             }
 
             var outPath = parts.Length >= 3 ? parts[2].Trim('"') : folder.TrimEnd('\\', '/') + ".zip";
-            var count   = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Length;
+            var count   = Directory.EnumerateFiles(folder, "*",
+                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).Count();
             items.Add(new LauncherItem($"압축 — {count}개 파일", Path.GetFileName(folder) + " → " + Path.GetFileName(outPath),
                 null, ("compress", folder, outPath), Symbol: "\uE8B7"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
@@ -198,7 +199,8 @@ public class ZipHandler : IActionHandler
                 {
                     using var za  = ZipFile.OpenRead(zipPath);
                     var lines     = string.Join("\n", za.Entries.Select(e => e.FullName));
-                    TryCopyToClipboard(lines);
+                    System.Windows.Application.Current.Dispatcher.Invoke(
+                        () => System.Windows.Clipboard.SetText(lines));
                     NotificationService.Notify("Zip", $"{za.Entries.Count}개 항목을 클립보드에 복사했습니다.");
                 }
                 catch (Exception ex)
@@ -240,6 +242,26 @@ public class ZipHandler : IActionHandler
         catch { return null; }
     }
 
+    private static string[] SplitArgs(string raw)
+    {
+        var head = raw.Split(' ', 2);
+        if (head.Length < 2) return head;
+        var rest = head[1].Trim();
+        if (rest.StartsWith('"'))
+        {
+            var end = rest.IndexOf('"', 1);
+            if (end > 0)
+            {
+                var tail = rest[(end + 1)..].Trim();
+                return tail.Length > 0
+                    ? new[] { head[0], rest[..(end + 1)], tail }
+                    : new[] { head[0], rest[..(end + 1)] };
+            }
+        }
+        if (File.Exists(rest) || Directory.Exists(rest)) return new[] { head[0], rest };
+        return raw.Split(' ', 3);
+    }
+
     private static void TryCopyToClipboard(string text)
     {
         try
@@ -247,6 +269,6 @@ public class ZipHandler : IActionHandler
             System.Windows.Application.Current.Dispatcher.Invoke(
                 () => System.Windows.Clipboard.SetText(text));
         }
-        catch { }
+        catch { NotificationService.Notify("Zip", "클립보드에 복사하지 못했습니다."); }
     }
 }
