@@ -134,6 +134,7 @@ public class AgentLoopService
                 }
                 catch (Exception planErr)
                 {
+                    messages.Remove(planInstruction);
                     EmitEvent(AgentEventType.Error, "", $"LLM 오류: {planErr.Message}");
                     return $"⚠ LLM 오류: {planErr.Message}";
                 }
@@ -178,7 +179,11 @@ public class AgentLoopService
                                 {
                                     planText = await _llm.SendAsync(messages, ct);
                                 }
-                                catch { break; }
+                                catch (Exception replanErr)
+                                {
+                                    EmitEvent(AgentEventType.Error, "", $"LLM 오류: {replanErr.Message}");
+                                    return $"⚠ LLM 오류: {replanErr.Message}";
+                                }
 
                                 planSteps = TaskDecomposer.ExtractSteps(planText);
                                 if (planSteps.Count > 0)
@@ -429,6 +434,7 @@ public class AgentLoopService
                             else if (approval is not (null or "승인"))
                             {
                                 // 수정 요청 → 피드백을 메시지에 추가하고 재계획
+                                messages.Add(new ChatMessage { Role = "assistant", Content = planText });
                                 messages.Add(new ChatMessage
                                 {
                                     Role = "user",
@@ -649,6 +655,7 @@ public class AgentLoopService
                     if (toolCalls.Count == 0) continue;
                 }
 
+                bool usageCounted = false;
                 foreach (var call in toolCalls)
                 {
                     if (ct.IsCancellationRequested) break;
@@ -808,8 +815,12 @@ public class AgentLoopService
                     // 통계 추적 카운터 업데이트
                     if (result.Success) statsSuccessCount++;
                     else statsFailCount++;
-                    statsInputTokens += usage?.PromptTokens ?? 0;
-                    statsOutputTokens += usage?.CompletionTokens ?? 0;
+                    if (!usageCounted)
+                    {
+                        statsInputTokens += usage?.PromptTokens ?? 0;
+                        statsOutputTokens += usage?.CompletionTokens ?? 0;
+                        usageCounted = true;
+                    }
                     if (!statsUsedTools.Contains(call.ToolName))
                         statsUsedTools.Add(call.ToolName);
 
@@ -825,7 +836,7 @@ public class AgentLoopService
                     // Self-correction: 많은 도구를 호출해도 완료하지 못하면 반복 횟수 자동 확장
                     if (totalToolCalls > 15 && maxIterations < baseMax * 2)
                     {
-                        maxIterations = Math.Min(baseMax * 2, 50);
+                        maxIterations = Math.Max(maxIterations, Math.Min(baseMax * 2, 50));
                     }
 
                     // test_loop 자동 수정 감지
@@ -835,7 +846,7 @@ public class AgentLoopService
                         var expectedIterations = baseMax + maxFilesToFix * 3; // 파일당 ~3회 반복 예상
                         if (maxIterations < expectedIterations)
                         {
-                            maxIterations = Math.Min(expectedIterations, 60);
+                            maxIterations = Math.Max(maxIterations, Math.Min(expectedIterations, 60));
                         }
                     }
 
@@ -1101,7 +1112,7 @@ public class AgentLoopService
                 foreach (var tc in toolCalls)
                 {
                     var tool = _tools.Get(tc.ToolName);
-                    if (tool == null)
+                    if (tool == null || !VerificationAllowedTools.Contains(tc.ToolName))
                     {
                         var errMsg = LlmService.CreateToolResultMessage(tc.ToolId, tc.ToolName, "검증 단계에서는 읽기 도구만 사용 가능합니다.");
                         messages.Add(errMsg); addedMessages.Add(errMsg);
@@ -1266,7 +1277,7 @@ public class AgentLoopService
             // 파일 생성/쓰기 (새 파일만)
             if (toolName == "file_write")
             {
-                var path = input.HasValue && input.Value.TryGetProperty("file_path", out var pathEl) ? pathEl.GetString() : "";
+                var path = input.HasValue && (input.Value.TryGetProperty("path", out var pathEl) || input.Value.TryGetProperty("file_path", out pathEl)) ? pathEl.GetString() : "";
                 if (!string.IsNullOrEmpty(path) && !File.Exists(Path.IsPathRooted(path) ? path : Path.Combine(context.WorkFolder, path ?? "")))
                 {
                     return $"새 파일을 생성하시겠습니까?\n\n경로: {path}";
@@ -1275,7 +1286,7 @@ public class AgentLoopService
             // 문서 생성 도구
             if (toolName is "excel_create" or "docx_create" or "html_create" or "csv_create" or "script_create")
             {
-                var path = input.HasValue && input.Value.TryGetProperty("file_path", out var pathEl) ? pathEl.GetString() : "";
+                var path = input.HasValue && (input.Value.TryGetProperty("path", out var pathEl) || input.Value.TryGetProperty("file_path", out pathEl)) ? pathEl.GetString() : "";
                 return $"문서를 생성하시겠습니까?\n\n도구: {toolName}\n경로: {path}";
             }
             // build/test 실행
@@ -1619,8 +1630,9 @@ public class AgentLoopService
 
             state.TotalToolCalls++;
 
-            messages.Add(LlmService.CreateToolResultMessage(
-                call.ToolId, call.ToolName, TruncateOutput(result.Output, 4000)));
+            if (result.Success || state.ConsecutiveErrors + 1 <= maxRetry)
+                messages.Add(LlmService.CreateToolResultMessage(
+                    call.ToolId, call.ToolName, TruncateOutput(result.Output, 4000)));
 
             if (!result.Success)
             {

@@ -120,6 +120,7 @@ public partial class AgentLoopService
         public int StatsFailCount;
         public int StatsInputTokens;
         public int StatsOutputTokens;
+        public bool UsageCounted;
         /// <summary>
         /// The same list instance as RunAsync's statsUsedTools, so names added here need no
         /// copy-back.
@@ -427,12 +428,11 @@ public partial class AgentLoopService
                                "각 단계에 사용할 도구와 대상을 구체적으로 명시하세요. " +
                                "계획만 제시하고 실행은 하지 마세요."
                 };
-                // The planning instruction is added only for this call and removed afterwards. If
-                // the call throws, the method returns before the removal.
+                // The planning instruction is added only for this call and removed afterwards.
                 messages.Add(planInstruction);
                 string planText;
                 try { planText = await _llm.SendAsync(messages, ct); }
-                catch (Exception ex) { EmitEvent(AgentEventType.Error, "", $"LLM 오류: {ex.Message}"); return $"⚠ LLM 오류: {ex.Message}"; }
+                catch (Exception ex) { messages.Remove(planInstruction); EmitEvent(AgentEventType.Error, "", $"LLM 오류: {ex.Message}"); return $"⚠ LLM 오류: {ex.Message}"; }
 
                 // 도구 없는 지시 메시지는 부수효과 없이 제거
                 messages.Remove(planInstruction);
@@ -466,11 +466,11 @@ public partial class AgentLoopService
                             messages.Add(new ChatMessage { Role = "assistant", Content = planText });
                             messages.Add(new ChatMessage { Role = "user", Content = $"{decision}\n위 피드백을 반영하여 실행 계획을 다시 작성하세요." });
                             // Each pass regenerates the plan, re-extracts steps and asks again. A
-                            // failing model call ends the retries and the last plan text is kept.
+                            // failing model call ends the run.
                             for (var retry = 0; retry < Defaults.MaxPlanRegenerationRetries; retry++)
                             {
                                 try { planText = await _llm.SendAsync(messages, ct); }
-                                catch (Exception ex) { LogService.Warn($"[AgentLoop] 계획 재생성 실패: {ex.Message}"); break; }
+                                catch (Exception ex) { LogService.Warn($"[AgentLoop] 계획 재생성 실패: {ex.Message}"); EmitEvent(AgentEventType.Error, "", $"LLM 오류: {ex.Message}"); return $"⚠ LLM 오류: {ex.Message}"; }
                                 planSteps = TaskDecomposer.ExtractSteps(planText);
                                 if (planSteps.Count > 0)
                                     EmitEvent(AgentEventType.Planning, "", $"수정된 계획: {planSteps.Count}단계", steps: planSteps);
@@ -756,6 +756,7 @@ public partial class AgentLoopService
                             if (decision is not (null or "승인"))
                             {
                                 // 수정 요청 → 사용자 피드백을 반영하여 계획 재생성
+                                messages.Add(new ChatMessage { Role = "assistant", Content = textResponse });
                                 messages.Add(new ChatMessage { Role = "user", Content = decision });
                                 EmitEvent(AgentEventType.Thinking, "", "사용자 피드백 반영 중...");
                                 // Clearing the flag lets the next reply be parsed as the revised
@@ -1479,10 +1480,10 @@ public partial class AgentLoopService
 
                 foreach (var tc in verifyToolCalls)
                 {
-                    // Looks the tool up in the full registry by name. Only unknown names get the
-                    // read-only notice as their result.
+                    // Looks the tool up in the full registry by name. Unknown and non-read-only
+                    // names get the read-only notice as their result.
                     var tool = _tools.Get(tc.ToolName);
-                    if (tool == null)
+                    if (tool == null || !VerificationAllowedTools.Contains(tc.ToolName))
                     {
                         var errMsg = LlmService.CreateToolResultMessage(tc.ToolId, tc.ToolName, $"검증 단계에서는 읽기 도구만 사용 가능합니다.");
                         messages.Add(errMsg);
@@ -1985,8 +1986,7 @@ public partial class AgentLoopService
                 $"[DEV] 결과: {(result.Success ? "성공" : "실패")}\n{TruncateOutput(result.Output, Defaults.LogSummaryMaxLength * 2 + 100)}");
         }
 
-        // Usage comes from the latest model response, so each tool call of that response adds the
-        // same token figures.
+        // Usage comes from the latest model response, so it is added once per response.
         var lastUsage = _llm.LastTokenUsage;
         EmitEvent(result.Success ? AgentEventType.ToolResult : AgentEventType.Error,
             call.ToolName, TruncateOutput(result.Output, Defaults.LogSummaryMaxLength), filePath: result.FilePath,
@@ -1996,8 +1996,12 @@ public partial class AgentLoopService
 
         // 통계 집계
         if (result.Success) state.StatsSuccessCount++; else state.StatsFailCount++;
-        state.StatsInputTokens += lastUsage?.PromptTokens ?? 0;
-        state.StatsOutputTokens += lastUsage?.CompletionTokens ?? 0;
+        if (!state.UsageCounted)
+        {
+            state.StatsInputTokens += lastUsage?.PromptTokens ?? 0;
+            state.StatsOutputTokens += lastUsage?.CompletionTokens ?? 0;
+            state.UsageCounted = true;
+        }
         // Each tool name is added once per run, in the order of first use.
         if (!state.StatsUsedTools.Contains(call.ToolName))
             state.StatsUsedTools.Add(call.ToolName);
@@ -2017,23 +2021,24 @@ public partial class AgentLoopService
             _ = _eventLog.AppendAsync(AgentEventLogType.ToolResult,
                 System.Text.Json.JsonSerializer.Serialize(new { tool = call.ToolName, success = result.Success, outputLen = result.Output?.Length ?? 0 }));
 
-        // After more than 15 calls the cap becomes min(2 * BaseMax, 50). For example, base 25
-        // gives 50, base 10 gives 20 and base 40 gives 50.
+        // After more than 15 calls the cap becomes min(2 * BaseMax, 50), never lower than it is.
+        // For example, base 25 gives 50, base 10 gives 20 and base 40 gives 50.
         state.TotalToolCalls++;
 
         // 동적 MaxAgentIterations 확장: tool call이 임계값을 초과하면 상한 상향
         if (state.TotalToolCalls > 15 && state.MaxIterations < state.BaseMax * 2)
-            state.MaxIterations = Math.Min(state.BaseMax * 2, 50);
+            state.MaxIterations = Math.Max(state.MaxIterations, Math.Min(state.BaseMax * 2, 50));
 
         // test_loop AUTO_FIX 연동: 수정-빌드-테스트 사이클에 필요한 반복 횟수 확보
         if (call.ToolName == "test_loop" && result.Output?.Contains("[AUTO_FIX:") == true)
         {
             // The cap is raised only when the test_loop output contains the AUTO_FIX marker.
-            // Example: base 25 with 5 cycles needs 25 + 15 = 40, and the result is capped at 60.
+            // Example: base 25 with 5 cycles needs 25 + 15 = 40, and the result is capped at 60
+            // without going below the current cap.
             var testFixMax = llm.MaxTestFixIterations > 0 ? llm.MaxTestFixIterations : Defaults.MaxTestFixIterations;
             var neededForTestFix = state.BaseMax + testFixMax * 3;
             if (state.MaxIterations < neededForTestFix)
-                state.MaxIterations = Math.Min(neededForTestFix, 60);
+                state.MaxIterations = Math.Max(state.MaxIterations, Math.Min(neededForTestFix, 60));
         }
 
         // 안전 지연 (도구 간 간격)
@@ -2273,15 +2278,16 @@ public partial class AgentLoopService
 
             // Output is cut to 4000 characters here, without ToolResultSizer or reflection
             // prompts.
-            messages.Add(LlmService.CreateToolResultMessage(
-                call.ToolId, call.ToolName, TruncateOutput(result.Output, 4000)));
+            if (result.Success || state.ConsecutiveErrors + 1 <= maxRetry)
+                messages.Add(LlmService.CreateToolResultMessage(
+                    call.ToolId, call.ToolName, TruncateOutput(result.Output, 4000)));
 
             if (!result.Success)
             {
                 state.ConsecutiveErrors++;
                 _toolFailureCounts[call.ToolName] = _toolFailureCounts.GetValueOrDefault(call.ToolName) + 1;
-                // Past maxRetry consecutive failures, a further failure note for the same call is
-                // appended. Within the limit no reflection prompt is added.
+                // Past maxRetry consecutive failures, a failure note takes the place of the call's
+                // result. Within the limit no reflection prompt is added.
                 if (state.ConsecutiveErrors > maxRetry)
                 {
                     messages.Add(LlmService.CreateToolResultMessage(call.ToolId, call.ToolName,
