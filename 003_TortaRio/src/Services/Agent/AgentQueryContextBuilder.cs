@@ -136,6 +136,7 @@ public static class AgentQueryContextBuilder
         var recentFiles = messages
             .SelectMany(m => m.AttachedFiles ?? Enumerable.Empty<string>())
             .Where(path => !string.IsNullOrWhiteSpace(path))
+            .Reverse()
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(5)
             .ToList();
@@ -155,6 +156,7 @@ public static class AgentQueryContextBuilder
             .Where(m => m.Role == "user")
             .Select(m => TryExtractToolResultToolName(m, out var toolName) ? toolName : "")
             .Where(toolName => !string.IsNullOrWhiteSpace(toolName))
+            .Reverse()
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(4)
             .ToList();
