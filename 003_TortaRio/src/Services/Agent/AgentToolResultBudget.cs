@@ -32,7 +32,9 @@ public static class AgentToolResultBudget
         if (nonSystemIndexes.Count <= protectedRecentNonSystemMessages)
             return result;
 
-        var protectedStart = nonSystemIndexes[Math.Max(0, nonSystemIndexes.Count - protectedRecentNonSystemMessages)];
+        var protectedStart = protectedRecentNonSystemMessages <= 0
+            ? messages.Count
+            : nonSystemIndexes[Math.Max(0, nonSystemIndexes.Count - protectedRecentNonSystemMessages)];
         var aggregateChars = 0;
 
         for (var i = 0; i < protectedStart; i++)
