@@ -159,6 +159,7 @@ public sealed class AxAgentExecutionEngine
                 }
                 catch
                 {
+                    throw;
                 }
             }
 
