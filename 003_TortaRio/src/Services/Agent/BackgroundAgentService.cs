@@ -79,6 +79,7 @@ public class BackgroundAgentService
             task.Status = BackgroundAgentStatus.Running;
             try
             {
+                ct.ThrowIfCancellationRequested();
                 // 에이전트 메모리 로드 후 컨텍스트에 추가
                 var memory = await _memoryRepo.LoadMemoryAsync(agentType);
                 var fullContext = string.IsNullOrEmpty(memory)
@@ -108,7 +109,7 @@ public class BackgroundAgentService
             {
                 _running.TryRemove(id, out _);
             }
-        }, ct);
+        }, CancellationToken.None);
 
         return id;
     }
