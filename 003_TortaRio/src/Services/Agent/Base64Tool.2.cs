@@ -57,6 +57,10 @@ public class Base64Tool : IAgentTool
 
         var path = fp.GetString() ?? "";
         if (!Path.IsPathRooted(path)) path = Path.Combine(context.WorkFolder, path);
+        path = Path.GetFullPath(path);
+        var root = Path.GetFullPath(string.IsNullOrEmpty(context.WorkFolder) ? "." : context.WorkFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            return ToolResult.Fail($"Path is outside the work folder: {path}");
         if (!File.Exists(path)) return ToolResult.Fail($"File not found: {path}");
 
         var info = new FileInfo(path);
