@@ -70,7 +70,7 @@ public class BatchSkill : IAgentTool
         {
             var matched = pattern.Contains(".*")
                 ? Regex.IsMatch(content, pattern, RegexOptions.IgnoreCase)
-                : lowerContent.Contains(pattern.ToLowerInvariant());
+                : Regex.IsMatch(content, @"(?<![\w-])" + Regex.Escape(pattern), RegexOptions.IgnoreCase);
             if (matched)
                 return ToolResult.Fail($"시스템 수준 명령이 포함되어 차단됨: {pattern.Trim()}");
         }

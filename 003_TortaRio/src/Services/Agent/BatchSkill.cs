@@ -66,7 +66,7 @@ public class BatchSkill : IAgentTool
         {
             var hit = blocked.Contains(".*")
                 ? Regex.IsMatch(content, blocked, RegexOptions.IgnoreCase)
-                : contentLower.Contains(blocked.ToLowerInvariant());
+                : Regex.IsMatch(content, @"(?<![\w-])" + Regex.Escape(blocked), RegexOptions.IgnoreCase);
             if (hit)
                 return ToolResult.Fail($"시스템 수준 명령이 포함되어 차단됨: {blocked.Trim()}");
         }
