@@ -112,14 +112,14 @@ public class BuildRunTool : IAgentTool
                 _ => projectInfo.BuildCommand, // 기본값: 빌드
             };
 
-            if (cmd == null)
+            if (string.IsNullOrEmpty(cmd))
                 return ToolResult.Fail($"이 프로젝트 타입({projectInfo.Type})에서 '{action}' 작업은 지원되지 않습니다.");
         }
 
         // ── 보안 검증 ───────────────────────────────────────────────────────────────────
         foreach (var pattern in DangerousPatterns)
         {
-            if (cmd.Contains(pattern, StringComparison.OrdinalIgnoreCase))
+            if (action == "custom" && cmd.Contains(pattern, StringComparison.OrdinalIgnoreCase))
                 return ToolResult.Fail($"차단된 명령 패턴: {pattern}");
         }
 
@@ -151,6 +151,7 @@ public class BuildRunTool : IAgentTool
 
             using var proc = Process.Start(psi);
             if (proc == null) return ToolResult.Fail("프로세스 시작 실패");
+            using var killReg = cts.Token.Register(() => { try { proc.Kill(true); } catch { } });
 
             var stdoutTask = proc.StandardOutput.ReadToEndAsync(cts.Token);
             var stderrTask = proc.StandardError.ReadToEndAsync(cts.Token);
@@ -173,6 +174,10 @@ public class BuildRunTool : IAgentTool
             return proc.ExitCode == 0
                 ? ToolResult.Ok(sb.ToString())
                 : ToolResult.Fail(sb.ToString());
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            return ToolResult.Fail($"빌드가 취소되었습니다: {cmd}");
         }
         catch (OperationCanceledException)
         {
