@@ -124,14 +124,14 @@ public class BuildRunTool : IAgentTool
                 _ => project.BuildCommand
             };
 
-            if (command == null)
+            if (string.IsNullOrEmpty(command))
                 return ToolResult.Fail($"이 프로젝트 타입({project.Type})에서 '{action}' 작업은 지원되지 않습니다.");
         }
 
         // 위험 명령 차단
         foreach (var pattern in DangerousPatterns)
         {
-            if (command.Contains(pattern, StringComparison.OrdinalIgnoreCase))
+            if (action == "custom" && command.Contains(pattern, StringComparison.OrdinalIgnoreCase))
                 return ToolResult.Fail($"차단된 명령 패턴: {pattern}");
         }
 
@@ -166,7 +166,15 @@ public class BuildRunTool : IAgentTool
             // stdout과 stderr를 동시에 읽기 — 데드락 방지.
             var stdoutTask = proc.StandardOutput.ReadToEndAsync(cts.Token);
             var stderrTask = proc.StandardError.ReadToEndAsync(cts.Token);
-            await proc.WaitForExitAsync(cts.Token);
+            try
+            {
+                await proc.WaitForExitAsync(cts.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                try { proc.Kill(entireProcessTree: true); } catch { }
+                throw;
+            }
 
             var stdout = await stdoutTask;
             var stderr = await stderrTask;
@@ -184,6 +192,10 @@ public class BuildRunTool : IAgentTool
             return proc.ExitCode == 0
                 ? ToolResult.Ok(sb.ToString())
                 : ToolResult.Fail(sb.ToString());
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            return ToolResult.Fail($"빌드가 취소되었습니다: {command}");
         }
         catch (OperationCanceledException)
         {
