@@ -414,7 +414,10 @@ public class ChartSkill : IAgentTool
             // Palette colors repeat by modulo, so the eleventh slice reuses the first color.
             var color = i < Palette.Length ? Palette[i] : Palette[i % Palette.Length];
 
-            sb.AppendLine($"<path d=\"M{cx},{cy} L{x1:F1},{y1:F1} A{r},{r} 0 {largeArc},1 {x2:F1},{y2:F1} Z\" fill=\"{color}\"/>");
+            if (pct >= 1)
+                sb.AppendLine($"<circle cx=\"{cx}\" cy=\"{cy}\" r=\"{r}\" fill=\"{color}\"/>");
+            else
+                sb.AppendLine($"<path d=\"M{cx},{cy} L{x1:F1},{y1:F1} A{r},{r} 0 {largeArc},1 {x2:F1},{y2:F1} Z\" fill=\"{color}\"/>");
             startAngle = endAngle;
         }
 
@@ -654,7 +657,7 @@ public class ChartSkill : IAgentTool
 /* Vertical Bar Chart */
 .vbar-chart { margin: 16px 0; }
 .vbar-bars { display: flex; align-items: flex-end; gap: 8px; height: 220px; padding: 0 8px; border-bottom: 2px solid #E5E7EB; }
-.vbar-group { flex: 1; display: flex; gap: 3px; align-items: flex-end; position: relative; }
+.vbar-group { flex: 1; display: flex; gap: 3px; align-items: flex-end; position: relative; height: 100%; }
 .vbar-bar { flex: 1; min-width: 18px; border-radius: 4px 4px 0 0; transition: opacity 0.2s; cursor: default; }
 .vbar-bar:hover { opacity: 0.8; }
 .vbar-label { text-align: center; font-size: 11px; color: #6B7280; margin-top: 6px; position: absolute; bottom: -24px; left: 0; right: 0; }
