@@ -1,5 +1,5 @@
 /*
- * Splits a shell command line at &&, ||, ; and single | into separate commands, ignoring
+ * Splits a shell command line at &&, ||, ;, newlines, single & and single | into separate commands, ignoring
  * separators inside quotes or parentheses, so each piece can be judged on its own.
  * EvaluateCompound passes every piece from Parse to a caller-supplied judge and folds the answers
  * into one decision, while IsDangerousCommand is a separate substring check over the whole text.
@@ -60,8 +60,16 @@ public static class CompoundCommandParser
                     continue;
                 }
 
-                // ; 감지
-                if (c == ';')
+                // ; 또는 줄바꿈 감지
+                if (c == ';' || c == '\n' || c == '\r')
+                {
+                    FlushCurrent(result, current);
+                    continue;
+                }
+
+                // 단일 & (백그라운드)도 명령 분리로 처리 — 2>&1, &> 같은 리다이렉션은 제외
+                char prev = i > 0 ? command[i - 1] : '\0';
+                if (c == '&' && next != '&' && next != '>' && prev != '>' && prev != '<')
                 {
                     FlushCurrent(result, current);
                     continue;
