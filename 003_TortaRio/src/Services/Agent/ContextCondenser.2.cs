@@ -186,8 +186,12 @@ public static class ContextCondenser
         var nonSystemMessages = messages.Where(m => m.Role != "system").ToList();
 
         var recentKeep = Math.Min(RecentKeepCount, nonSystemMessages.Count);
-        var recentMessages = nonSystemMessages.Skip(nonSystemMessages.Count - recentKeep).ToList();
-        var oldMessages = nonSystemMessages.Take(nonSystemMessages.Count - recentKeep).ToList();
+        var splitIndex = nonSystemMessages.Count - recentKeep;
+        while (splitIndex > 0 && (nonSystemMessages[splitIndex].Role == "assistant"
+               || (nonSystemMessages[splitIndex].Content ?? "").StartsWith("{\"type\":\"tool_result\"")))
+            splitIndex--;
+        var recentMessages = nonSystemMessages.Skip(splitIndex).ToList();
+        var oldMessages = nonSystemMessages.Take(splitIndex).ToList();
 
         if (oldMessages.Count < 3) return false; // 요약할 만큼 충분하지 않음
 

@@ -249,10 +249,14 @@ public static class ContextCondenser
         int keepCount = Math.Min(recentKeep, nonSystemMessages.Count);
 
         // 보존할 최근 메시지와 요약 대상
-        var recentMessages = nonSystemMessages.Skip(nonSystemMessages.Count - keepCount).ToList();
-        // Recent holds the last up to six non-system messages in order; old holds everything
-        // before them.
-        var oldMessages = nonSystemMessages.Take(nonSystemMessages.Count - keepCount).ToList();
+        int splitIndex = nonSystemMessages.Count - keepCount;
+        while (splitIndex > 0 && (nonSystemMessages[splitIndex].Role == "assistant"
+               || (nonSystemMessages[splitIndex].Content ?? "").StartsWith("{\"type\":\"tool_result\"")))
+            splitIndex--;
+        var recentMessages = nonSystemMessages.Skip(splitIndex).ToList();
+        // Recent holds the last up to six non-system messages in order, extended back so it starts
+        // with a plain user message; old holds everything before them.
+        var oldMessages = nonSystemMessages.Take(splitIndex).ToList();
 
         // At least three old messages are needed, so with six kept there must be nine or more
         // non-system messages.
