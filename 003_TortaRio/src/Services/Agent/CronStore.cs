@@ -12,16 +12,9 @@ internal static class CronStore
     {
         var p = GetPath(root);
         if (!File.Exists(p)) return [];
-        try
-        {
-            var raw = TextFileCodec.ReadAllText(p);
-            var jobs = JsonSerializer.Deserialize<List<CronJob>>(raw.Text);
-            return jobs ?? [];
-        }
-        catch
-        {
-            return [];
-        }
+        var raw = TextFileCodec.ReadAllText(p);
+        var jobs = JsonSerializer.Deserialize<List<CronJob>>(raw.Text);
+        return jobs ?? [];
     }
 
     internal static void Save(string root, List<CronJob> jobs)
