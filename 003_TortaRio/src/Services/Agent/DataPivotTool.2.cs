@@ -155,9 +155,14 @@ public class DataPivotTool : IAgentTool
         var fields = new List<string>();
         var current = new StringBuilder();
         var inQuotes = false;
-        foreach (var ch in line)
+        for (var i = 0; i < line.Length; i++)
         {
-            if (ch == '"') { inQuotes = !inQuotes; continue; }
+            var ch = line[i];
+            if (ch == '"')
+            {
+                if (inQuotes && i + 1 < line.Length && line[i + 1] == '"') { current.Append('"'); i++; continue; }
+                inQuotes = !inQuotes; continue;
+            }
             if (ch == ',' && !inQuotes) { fields.Add(current.ToString().Trim()); current.Clear(); continue; }
             current.Append(ch);
         }
@@ -168,7 +173,7 @@ public class DataPivotTool : IAgentTool
     private static List<Dictionary<string, string>> LoadJson(string path)
     {
         var json = File.ReadAllText(path, Encoding.UTF8);
-        var doc = JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
 
         // 배열이면 직접 사용, 객체면 "data" 프로퍼티 찾기
         JsonElement arr;
@@ -289,8 +294,16 @@ public class DataPivotTool : IAgentTool
         var col = sortBy.TrimStart('-');
 
         return desc
-            ? data.OrderByDescending(r => GetSortKey(r, col)).ToList()
-            : data.OrderBy(r => GetSortKey(r, col)).ToList();
+            ? data.OrderByDescending(r => GetSortKey(r, col), Comparer<object>.Create(CompareSortKeys)).ToList()
+            : data.OrderBy(r => GetSortKey(r, col), Comparer<object>.Create(CompareSortKeys)).ToList();
+    }
+
+    private static int CompareSortKeys(object? a, object? b)
+    {
+        if (a is double x && b is double y) return x.CompareTo(y);
+        if (a is double) return -1;
+        if (b is double) return 1;
+        return string.Compare(a as string, b as string);
     }
 
     private static object GetSortKey(Dictionary<string, string> row, string col)
@@ -334,7 +347,7 @@ public class DataPivotTool : IAgentTool
         sb.AppendLine(string.Join(",", columns));
         foreach (var row in data)
         {
-            var cells = columns.Select(c => row.TryGetValue(c, out var v) ? $"\"{v}\"" : "\"\"");
+            var cells = columns.Select(c => row.TryGetValue(c, out var v) ? $"\"{v.Replace("\"", "\"\"")}\"" : "\"\"");
             sb.AppendLine(string.Join(",", cells));
         }
         return sb.ToString();
