@@ -191,8 +191,8 @@ public class DataPivotTool : IAgentTool
 
     /// <summary>
     /// Splits on commas that fall outside double quotes, so "a,b" stays one field. A quote
-    /// character only toggles the quoted state and is never copied into the field, and every field
-    /// is trimmed of surrounding whitespace.
+    /// character toggles the quoted state, a doubled quote inside quotes gives one quote, and every
+    /// field is trimmed of surrounding whitespace.
     /// </summary>
     private static List<string> ParseCsvLine(string line)
     {
@@ -205,6 +205,7 @@ public class DataPivotTool : IAgentTool
             char c = line[i];
             if (c == '"')
             {
+                if (inQuotes && i + 1 < line.Length && line[i + 1] == '"') { current.Append('"'); i++; continue; }
                 inQuotes = !inQuotes;
                 continue;
             }
@@ -387,9 +388,18 @@ public class DataPivotTool : IAgentTool
         var col = sortBy.TrimStart('-');
 
         return descending
-            ? data.OrderByDescending(r => GetSortKey(r, col)).ToList()
-            : data.OrderBy(r => GetSortKey(r, col)).ToList();
+            ? data.OrderByDescending(r => GetSortKey(r, col), SortKeyComparer).ToList()
+            : data.OrderBy(r => GetSortKey(r, col), SortKeyComparer).ToList();
     }
+
+    // Numbers order before text; numbers compare as doubles and text compares as strings.
+    private static readonly IComparer<object> SortKeyComparer = Comparer<object>.Create((a, b) =>
+    {
+        if (a is double da && b is double db) return da.CompareTo(db);
+        if (a is double) return -1;
+        if (b is double) return 1;
+        return string.Compare((string)a, (string)b);
+    });
 
     /// <summary>
     /// Numeric cells sort as doubles, so 9 comes before 10. Other cells sort as their text, and a
@@ -425,7 +435,7 @@ public class DataPivotTool : IAgentTool
                 var csv = new StringBuilder();
                 csv.AppendLine(string.Join(",", headers));
                 foreach (var row in data)
-                    csv.AppendLine(string.Join(",", headers.Select(h => row.TryGetValue(h, out var v) ? $"\"{v}\"" : "\"\"")));
+                    csv.AppendLine(string.Join(",", headers.Select(h => row.TryGetValue(h, out var v) ? $"\"{v.Replace("\"", "\"\"")}\"" : "\"\"")));
                 return csv.ToString();
 
             default: // table
