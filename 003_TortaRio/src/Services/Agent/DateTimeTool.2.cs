@@ -66,7 +66,7 @@ public class DateTimeTool : IAgentTool
             $"UTC:    {utcNow:yyyy-MM-dd HH:mm:ss}\n" +
             $"ISO:    {now:O}\n" +
             $"Epoch:  {new DateTimeOffset(utcNow).ToUnixTimeSeconds()}\n" +
-            $"Week:   {CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(now, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)}");
+            $"Week:   {ISOWeek.GetWeekOfYear(now)}");
     }
 
     private static ToolResult Parse(JsonElement args)
@@ -131,7 +131,7 @@ public class DateTimeTool : IAgentTool
             "seconds" => dt.AddSeconds(amount),
             "months" => dt.AddMonths((int)amount),
             "years" => dt.AddYears((int)amount),
-            _ => dt.AddDays(amount),
+            _ => throw new ArgumentException($"Unknown unit: '{unit}'"),
         };
 
         return ToolResult.Ok(
