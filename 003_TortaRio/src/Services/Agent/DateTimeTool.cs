@@ -102,14 +102,14 @@ public class DateTimeTool : IAgentTool
         // carries a zero offset, so no time-zone conversion takes part.
         var epoch = new DateTimeOffset(utc).ToUnixTimeSeconds();
 
-        // The week number uses the invariant calendar with weeks starting on Monday. Week 1 is the
-        // first week that has at least four days in the new year.
+        // The week number is the ISO 8601 week: weeks start on Monday, and week 1 is the week that
+        // holds the year's first Thursday.
         return ToolResult.Ok(
             $"Local:  {local:yyyy-MM-dd HH:mm:ss (ddd)} ({TimeZoneInfo.Local.DisplayName})\n" +
             $"UTC:    {utc:yyyy-MM-dd HH:mm:ss}\n" +
             $"ISO:    {local:O}\n" +
             $"Epoch:  {epoch}\n" +
-            $"Week:   {System.Globalization.CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(local, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)}");
+            $"Week:   {System.Globalization.ISOWeek.GetWeekOfYear(local)}");
     }
 
     private static ToolResult Parse(JsonElement args)
@@ -184,7 +184,7 @@ public class DateTimeTool : IAgentTool
 
         // Days through seconds accept fractional amounts. Months and years are cast to int, which
         // truncates toward zero: 1.9 months adds one month and -1.5 years subtracts one year. An
-        // unknown unit falls back to days, but the output still echoes the unit string as given.
+        // unknown unit is an error.
         var result = unit switch
         {
             "days" => dt.AddDays(amount),
@@ -193,7 +193,7 @@ public class DateTimeTool : IAgentTool
             "seconds" => dt.AddSeconds(amount),
             "months" => dt.AddMonths((int)amount),
             "years" => dt.AddYears((int)amount),
-            _ => dt.AddDays(amount)
+            _ => throw new ArgumentException($"Unknown unit: '{unit}'")
         };
 
         return ToolResult.Ok(
