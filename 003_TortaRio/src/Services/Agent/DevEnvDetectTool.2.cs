@@ -104,7 +104,7 @@ public class DevEnvDetectTool : IAgentTool
     private static void DetectCommand(StringBuilder sb, string name, string versionCmd, string? envVar)
     {
         var envPath = envVar != null ? Environment.GetEnvironmentVariable(envVar) : null;
-        var onPath = RunQuick("where.exe", name);
+        var onPath = RunQuick("where.exe", versionCmd.Split(' ', 2)[0]);
 
         var version = "";
         if (onPath != null)
@@ -128,7 +128,7 @@ public class DevEnvDetectTool : IAgentTool
     {
         try
         {
-            var psi = new ProcessStartInfo(exe, args)
+            var psi = new ProcessStartInfo("cmd.exe", $"/c {exe} {args}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -174,7 +174,7 @@ public class DevEnvDetectTool : IAgentTool
                 .OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\SxS\VS7");
             if (key != null)
             {
-                foreach (var name in key.GetValueNames().OrderByDescending(n => n))
+                foreach (var name in key.GetValueNames().OrderByDescending(n => Version.TryParse(n, out var v) ? v : new Version()))
                 {
                     var path = key.GetValue(name)?.ToString();
                     if (!string.IsNullOrEmpty(path) && Directory.Exists(path))
@@ -186,7 +186,7 @@ public class DevEnvDetectTool : IAgentTool
                 .OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\SxS\VS7");
             if (key32 != null)
             {
-                foreach (var name in key32.GetValueNames().OrderByDescending(n => n))
+                foreach (var name in key32.GetValueNames().OrderByDescending(n => Version.TryParse(n, out var v) ? v : new Version()))
                 {
                     var path = key32.GetValue(name)?.ToString();
                     if (!string.IsNullOrEmpty(path) && Directory.Exists(path))

@@ -75,8 +75,9 @@ public class DevEnvDetectTool : IAgentTool
         if (category is "all" or "runtimes")
         {
             sb.AppendLine("## Language Runtimes");
-            // The name argument is both the display label and what where.exe searches for. The
-            // environment variable is only a fallback, shown when the command is not found.
+            // The name argument is the display label, and where.exe searches for the executable of
+            // the version command. The environment variable is only a fallback, shown when the
+            // command is not found.
             DetectCommand(sb, "dotnet", "dotnet --version", "DOTNET_ROOT");
             DetectCommand(sb, "python", "python --version", "PYTHON_HOME");
             DetectCommand(sb, "conda", "conda --version", "CONDA_PREFIX");
@@ -126,7 +127,7 @@ public class DevEnvDetectTool : IAgentTool
 
         // where.exe may print several matching paths, one per line, and only the first is shown.
         // The version command runs only after the tool has been found.
-        string? cmdPath = RunQuick("where.exe", name);
+        string? cmdPath = RunQuick("where.exe", versionCmd.Split(' ', 2)[0]);
         string version = "";
 
         if (cmdPath != null)
@@ -154,9 +155,10 @@ public class DevEnvDetectTool : IAgentTool
     {
         try
         {
-            // Output is redirected and no window is created, so the probe runs hidden. Any start
-            // failure, such as a missing executable, lands in the catch and returns null.
-            var psi = new ProcessStartInfo(exe, args)
+            // Output is redirected and no window is created, so the probe runs hidden. The command
+            // runs through cmd.exe so batch and cmd scripts on the PATH also start. Any start
+            // failure lands in the catch and returns null.
+            var psi = new ProcessStartInfo("cmd.exe", $"/c {exe} {args}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -195,13 +197,13 @@ public class DevEnvDetectTool : IAgentTool
         try
         {
             // Each value under the VS7 key maps a version name to an install folder. Names are
-            // tried in descending string order, and the first whose folder still exists wins. The
+            // tried in descending version order, and the first whose folder still exists wins. The
             // native registry view is checked first, then WOW6432Node, then devenv on the PATH; a
             // registry error skips straight to that last step.
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\SxS\VS7");
             if (key != null)
             {
-                foreach (var name in key.GetValueNames().OrderByDescending(n => n))
+                foreach (var name in key.GetValueNames().OrderByDescending(n => Version.TryParse(n, out var v) ? v : new Version()))
                 {
                     var path = key.GetValue(name)?.ToString();
                     if (!string.IsNullOrEmpty(path) && Directory.Exists(path))
@@ -214,7 +216,7 @@ public class DevEnvDetectTool : IAgentTool
                 @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\SxS\VS7");
             if (key2 != null)
             {
-                foreach (var name in key2.GetValueNames().OrderByDescending(n => n))
+                foreach (var name in key2.GetValueNames().OrderByDescending(n => Version.TryParse(n, out var v) ? v : new Version()))
                 {
                     var path = key2.GetValue(name)?.ToString();
                     if (!string.IsNullOrEmpty(path) && Directory.Exists(path))
