@@ -92,7 +92,7 @@ public class DocumentAssemblerTool : IAgentTool
             string assembled = format switch
             {
                 "docx" => AssembleDocx(path, title, sections, headerText, footerText),
-                "markdown" => AssembleMarkdown(path, title, sections),
+                "markdown" => AssembleMarkdown(path, title, sections, toc),
                 _ => AssembleHtml(path, title, sections, mood, toc, coverSubtitle),
             };
 
@@ -261,13 +261,58 @@ public class DocumentAssemblerTool : IAgentTool
             body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
         }
 
+        // 머리글/바닥글
+        if (!string.IsNullOrWhiteSpace(headerText) || !string.IsNullOrWhiteSpace(footerText))
+        {
+            var sectPr = new DocumentFormat.OpenXml.Wordprocessing.SectionProperties();
+            if (!string.IsNullOrWhiteSpace(headerText))
+            {
+                var headerPart = mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.HeaderPart>();
+                headerPart.Header = new DocumentFormat.OpenXml.Wordprocessing.Header(
+                    new DocumentFormat.OpenXml.Wordprocessing.Paragraph(
+                        new DocumentFormat.OpenXml.Wordprocessing.Run(
+                            new DocumentFormat.OpenXml.Wordprocessing.Text(headerText))));
+                sectPr.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.HeaderReference
+                {
+                    Type = DocumentFormat.OpenXml.Wordprocessing.HeaderFooterValues.Default,
+                    Id = mainPart.GetIdOfPart(headerPart)
+                });
+            }
+            if (!string.IsNullOrWhiteSpace(footerText))
+            {
+                var footerPart = mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.FooterPart>();
+                var footerPara = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
+                var footerPieces = footerText.Split("{page}");
+                for (int i = 0; i < footerPieces.Length; i++)
+                {
+                    if (i > 0)
+                        footerPara.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.SimpleField(
+                            new DocumentFormat.OpenXml.Wordprocessing.Run(
+                                new DocumentFormat.OpenXml.Wordprocessing.Text("1"))) { Instruction = " PAGE " });
+                    if (footerPieces[i].Length > 0)
+                        footerPara.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Run(
+                            new DocumentFormat.OpenXml.Wordprocessing.Text(footerPieces[i])
+                            {
+                                Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve
+                            }));
+                }
+                footerPart.Footer = new DocumentFormat.OpenXml.Wordprocessing.Footer(footerPara);
+                sectPr.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.FooterReference
+                {
+                    Type = DocumentFormat.OpenXml.Wordprocessing.HeaderFooterValues.Default,
+                    Id = mainPart.GetIdOfPart(footerPart)
+                });
+            }
+            body.AppendChild(sectPr);
+        }
+
         return "  ✓ DOCX 조립 완료";
     }
 
     // ─── Markdown 조립 ───
 
     private string AssembleMarkdown(string path, string title,
-        List<(string Heading, string Content, int Level)> sections)
+        List<(string Heading, string Content, int Level)> sections, bool toc)
     {
         var sb = new StringBuilder();
         sb.AppendLine($"# {title}");
@@ -275,13 +320,13 @@ public class DocumentAssemblerTool : IAgentTool
         sb.AppendLine($"*작성일: {DateTime.Now:yyyy-MM-dd}*");
         sb.AppendLine();
 
-        if (sections.Count > 1)
+        if (toc && sections.Count > 1)
         {
             sb.AppendLine("## 목차");
             sb.AppendLine();
             foreach (var (heading, _, _) in sections)
             {
-                var anchor = heading.Replace(" ", "-").ToLowerInvariant();
+                var anchor = System.Text.RegularExpressions.Regex.Replace(heading.Trim().ToLowerInvariant(), @"[^\w\- ]", "").Replace(" ", "-");
                 sb.AppendLine($"- [{heading}](#{anchor})");
             }
             sb.AppendLine();
