@@ -140,7 +140,7 @@ public class DocumentAssemblerTool : IAgentTool
                     resultMsg = AssembleDocx(fullPath, title, sections, headerText, footerText);
                     break;
                 case "markdown":
-                    resultMsg = AssembleMarkdown(fullPath, title, sections);
+                    resultMsg = AssembleMarkdown(fullPath, title, sections, useToc);
                     break;
                 default:
                     resultMsg = AssembleHtml(fullPath, title, sections, mood, useToc, coverSubtitle);
@@ -325,12 +325,39 @@ public class DocumentAssemblerTool : IAgentTool
             body.AppendChild(new Paragraph()); // 섹션 간 빈 줄
         }
 
+        // 머리글/바닥글
+        if (!string.IsNullOrWhiteSpace(headerText) || !string.IsNullOrWhiteSpace(footerText))
+        {
+            var sectPr = new SectionProperties();
+            if (!string.IsNullOrWhiteSpace(headerText))
+            {
+                var headerPart = mainPart.AddNewPart<HeaderPart>();
+                headerPart.Header = new Header(new Paragraph(new Run(new Text(headerText))));
+                sectPr.AppendChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(headerPart) });
+            }
+            if (!string.IsNullOrWhiteSpace(footerText))
+            {
+                var footerPart = mainPart.AddNewPart<FooterPart>();
+                var footerPara = new Paragraph();
+                var footerPieces = footerText.Split("{page}");
+                for (int i = 0; i < footerPieces.Length; i++)
+                {
+                    if (i > 0) footerPara.AppendChild(new SimpleField(new Run(new Text("1"))) { Instruction = " PAGE " });
+                    if (footerPieces[i].Length > 0)
+                        footerPara.AppendChild(new Run(new Text(footerPieces[i]) { Space = SpaceProcessingModeValues.Preserve }));
+                }
+                footerPart.Footer = new Footer(footerPara);
+                sectPr.AppendChild(new FooterReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(footerPart) });
+            }
+            body.AppendChild(sectPr);
+        }
+
         return $"  ✓ DOCX 조립 완료";
     }
 
     /// <summary>Markdown 형식으로 조립.</summary>
     private string AssembleMarkdown(string path, string title,
-        List<(string heading, string content, int level)> sections)
+        List<(string heading, string content, int level)> sections, bool toc)
     {
         var sb = new StringBuilder();
         // The title is written as given, so Markdown characters in it take effect.
@@ -340,15 +367,13 @@ public class DocumentAssemblerTool : IAgentTool
         sb.AppendLine();
 
         // 목차
-        if (sections.Count > 1)
+        if (toc && sections.Count > 1)
         {
             sb.AppendLine("## 목차");
             sb.AppendLine();
             foreach (var (heading, _, _) in sections)
             {
-                // Anchors only swap spaces for hyphens and lowercase; punctuation stays, so "1.
-                // 개요" becomes "1.-개요".
-                var anchor = heading.Replace(" ", "-").ToLowerInvariant();
+                var anchor = Regex.Replace(heading.Trim().ToLowerInvariant(), @"[^\w\- ]", "").Replace(" ", "-");
                 sb.AppendLine($"- [{heading}](#{anchor})");
             }
             sb.AppendLine();
