@@ -491,7 +491,7 @@ public class DocumentPlannerTool : IAgentTool
                 result.Add(new SectionPlan
                 {
                     Id = $"sec-{i + 1}",
-                    Heading = $"{i + 1}. {custom[i].TrimStart("0123456789. ".ToCharArray())}",
+                    Heading = $"{i + 1}. {System.Text.RegularExpressions.Regex.Replace(custom[i], @"^\d+(?:\.\d+)*[.)](?!\d)\s*", "")}",
                     Level = 1,
                     KeyPoints = [custom[i] + " 관련 핵심 내용을 상세히 작성"]
                 });
