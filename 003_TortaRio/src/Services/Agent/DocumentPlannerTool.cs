@@ -11,6 +11,7 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -616,13 +617,13 @@ public class DocumentPlannerTool : IAgentTool
             var result = new List<SectionPlan>();
             for (int i = 0; i < userSections.Length; i++)
             {
-                // Leading digits, dots and spaces are stripped before renumbering, so an entry "2.
+                // A leading number followed by a dot is stripped before renumbering, so an entry "2.
                 // 현황" becomes "2. 현황" rather than "2. 2. 현황". The key point still quotes the entry
                 // as written.
                 result.Add(new SectionPlan
                 {
                     Id = $"sec-{i + 1}",
-                    Heading = $"{i + 1}. {userSections[i].TrimStart("0123456789. ".ToCharArray())}",
+                    Heading = $"{i + 1}. {Regex.Replace(userSections[i], @"^\d+\.(?!\d)\s*", "")}",
                     Level = 1,
                     KeyPoints = [$"{userSections[i]} 관련 핵심 내용을 상세히 작성"],
                 });
