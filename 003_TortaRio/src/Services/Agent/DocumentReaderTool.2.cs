@@ -352,7 +352,7 @@ public class DocumentReaderTool : IAgentTool
         // BibTeX 엔트리 파싱
         var entryRegex = new Regex(@"@(\w+)\s*\{\s*([^,\s]+)\s*,\s*(.*?)\n\s*\}",
             RegexOptions.Singleline);
-        var fieldRegex = new Regex(@"(\w+)\s*=\s*[\{""](.*?)[\}""]",
+        var fieldRegex = new Regex(@"(\w+)\s*=\s*(?:\{(?<v>(?>[^{}]+|\{(?<d>)|\}(?<-d>))*(?(d)(?!)))\}|""(?<v>[^""]*)"")",
             RegexOptions.Singleline);
 
         var entries = entryRegex.Matches(text);
@@ -375,7 +375,7 @@ public class DocumentReaderTool : IAgentTool
             foreach (Match field in fieldRegex.Matches(body))
             {
                 var fieldName = field.Groups[1].Value.ToLower();
-                var fieldValue = field.Groups[2].Value.Trim();
+                var fieldValue = field.Groups["v"].Value.Trim();
                 if (fieldName is "author" or "volume" or "number" or "title"
                     or "pages" or "journal" or "booktitle" or "publisher"
                     or "year" or "doi" or "url")
@@ -522,6 +522,8 @@ public class DocumentReaderTool : IAgentTool
             var values = new List<string>();
             foreach (var cell in cells)
             {
+                int col = GetColumnIndex(cell.CellReference?.Value);
+                while (col > values.Count) values.Add("");
                 values.Add(GetCellValue(cell, sharedStrings));
             }
             sb.AppendLine(string.Join("\t", values));
@@ -529,6 +531,18 @@ public class DocumentReaderTool : IAgentTool
         }
 
         return Truncate(sb.ToString(), maxChars);
+    }
+
+    private static int GetColumnIndex(string? cellRef)
+    {
+        if (string.IsNullOrEmpty(cellRef)) return -1;
+        int col = 0;
+        foreach (var ch in cellRef)
+        {
+            if (!char.IsLetter(ch)) break;
+            col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+        }
+        return col - 1;
     }
 
     private static string GetCellValue(Cell cell, List<SharedStringItem> sharedStrings)
@@ -568,7 +582,7 @@ public class DocumentReaderTool : IAgentTool
 
     private static int GetIntValue(JsonElement el, int defaultValue)
     {
-        if (el.ValueKind == JsonValueKind.Number) return el.GetInt32();
+        if (el.ValueKind == JsonValueKind.Number) return el.TryGetInt32(out var n) ? n : defaultValue;
         if (el.ValueKind == JsonValueKind.String && int.TryParse(el.GetString(), out var v)) return v;
         return defaultValue;
     }

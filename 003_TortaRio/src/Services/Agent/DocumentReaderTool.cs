@@ -414,11 +414,11 @@ public class DocumentReaderTool : IAgentTool
             @"@(\w+)\s*\{\s*([^,\s]+)\s*,\s*(.*?)\n\s*\}",
             System.Text.RegularExpressions.RegexOptions.Singleline);
 
-        // A field value starts at an opening brace or quote and ends, lazily, at the first closing
-        // brace or quote after it. Field names are lowercased before filtering, so "Title" and
-        // "TITLE" both count as title.
+        // A field value runs from an opening brace to its matching closing brace, or between
+        // quotes. Field names are lowercased before filtering, so "Title" and "TITLE" both count
+        // as title.
         var fieldPattern = new System.Text.RegularExpressions.Regex(
-            @"(\w+)\s*=\s*[\{""](.*?)[\}""]",
+            @"(\w+)\s*=\s*(?:\{(?<v>(?>[^{}]+|\{(?<d>)|\}(?<-d>))*(?(d)(?!)))\}|""(?<v>[^""]*)"")",
             System.Text.RegularExpressions.RegexOptions.Singleline);
 
         // An entry body runs from "@type{key," to the first closing brace that begins a line,
@@ -443,7 +443,7 @@ public class DocumentReaderTool : IAgentTool
             foreach (System.Text.RegularExpressions.Match f in fields)
             {
                 var fieldName = f.Groups[1].Value.ToLower();
-                var fieldValue = f.Groups[2].Value.Trim();
+                var fieldValue = f.Groups["v"].Value.Trim();
                 // 핵심 필드만 출력
                 if (fieldName is "author" or "title" or "journal" or "booktitle" or "year" 
                     or "volume" or "number" or "pages" or "doi" or "publisher" or "url")
@@ -605,11 +605,13 @@ public class DocumentReaderTool : IAgentTool
 
         foreach (var row in rows)
         {
-            // Only cells stored in the XML are emitted, joined by tabs in stored order.
+            // Cells are joined by tabs; cells the XML leaves out before a stored one come out empty.
             var cells = row.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>().ToList();
             var values = new List<string>();
             foreach (var cell in cells)
             {
+                int col = GetColumnIndex(cell.CellReference?.Value);
+                while (col > values.Count) values.Add("");
                 values.Add(GetCellValue(cell, sharedStrings));
             }
             doc.AppendLine(string.Join("\t", values));
@@ -617,6 +619,18 @@ public class DocumentReaderTool : IAgentTool
         }
 
         return Truncate(doc.ToString(), maxChars);
+    }
+
+    private static int GetColumnIndex(string? cellRef)
+    {
+        if (string.IsNullOrEmpty(cellRef)) return -1;
+        int col = 0;
+        foreach (var ch in cellRef)
+        {
+            if (!char.IsLetter(ch)) break;
+            col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+        }
+        return col - 1;
     }
 
     private static string GetCellValue(DocumentFormat.OpenXml.Spreadsheet.Cell cell, List<DocumentFormat.OpenXml.Spreadsheet.SharedStringItem> sharedStrings)
