@@ -87,10 +87,10 @@ public class DocumentReviewTool : IAgentTool
         var dateMatches = datePattern.Matches(content);
         foreach (Match dm in dateMatches)
         {
-            // Korean date markers and spaces become dashes before the trailing dash is trimmed:
-            // "2024년 3월 5일" becomes "2024--3--5". Values that TryParse rejects are skipped without
-            // an issue.
-            var dateStr = Regex.Replace(dm.Value, @"[년월일\s]", "-").TrimEnd('-');
+            // Each run of Korean date markers, spaces and dashes becomes one dash before the trailing
+            // dash is trimmed: "2024년 3월 5일" becomes "2024-3-5". Values that TryParse rejects are
+            // skipped without an issue.
+            var dateStr = Regex.Replace(dm.Value, @"[-년월일\s]+", "-").TrimEnd('-');
             if (DateTime.TryParse(dateStr, out var dt))
             {
                 // A date more than a year after the local current time is a warning, and one older
