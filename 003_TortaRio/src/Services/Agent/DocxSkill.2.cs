@@ -391,7 +391,7 @@ public class DocxSkill : IAgentTool
         foreach (var item in items.EnumerateArray())
         {
             var prefix = style == "number" ? $"{num}. " : "• ";
-            var text = item.GetString() ?? item.ToString();
+            var text = item.ValueKind == JsonValueKind.String ? item.GetString() ?? "" : item.ToString();
 
             var para = new Paragraph(
                 new ParagraphProperties
@@ -474,9 +474,11 @@ public class DocxSkill : IAgentTool
                 {
                     var parts = text.Split("{page}");
                     paragraph.Append(CreateFooterRun(parts[0]));
-                    paragraph.Append(CreatePageNumberRun());
-                    if (parts.Length > 1)
-                        paragraph.Append(CreateFooterRun(parts[1]));
+                    for (int i = 1; i < parts.Length; i++)
+                    {
+                        paragraph.Append(CreatePageNumberRun());
+                        paragraph.Append(CreateFooterRun(parts[i]));
+                    }
                 }
                 else
                 {

@@ -164,6 +164,12 @@ public class DocxSkill : IAgentTool
 
             // Writes the main document part. The header and footer parts were already given their
             // content when they were created.
+            var finalSectionProps = body.GetFirstChild<SectionProperties>();
+            if (finalSectionProps != null)
+            {
+                finalSectionProps.Remove();
+                body.Append(finalSectionProps);
+            }
             mainPart.Document.Save();
 
             var summary = new List<string>();
@@ -376,7 +382,7 @@ public class DocxSkill : IAgentTool
         int idx = 1;
         foreach (var item in items.EnumerateArray())
         {
-            var text = item.GetString() ?? item.ToString();
+            var text = item.ValueKind == JsonValueKind.String ? item.GetString() ?? "" : item.ToString();
             // Any style other than "number" falls back to a bullet.
             var prefix = style == "number" ? $"{idx}. " : "• ";
             var para = new Paragraph(new ParagraphProperties(
@@ -450,8 +456,11 @@ public class DocxSkill : IAgentTool
                     // field placed between them. A leading "{page}" makes the first run empty.
                     var parts = fText.Split("{page}");
                     footerPara.Append(CreateFooterRun(parts[0]));
-                    footerPara.Append(CreatePageNumberRun());
-                    if (parts.Length > 1) footerPara.Append(CreateFooterRun(parts[1]));
+                    for (int i = 1; i < parts.Length; i++)
+                    {
+                        footerPara.Append(CreatePageNumberRun());
+                        footerPara.Append(CreateFooterRun(parts[i]));
+                    }
                 }
                 else
                 {
