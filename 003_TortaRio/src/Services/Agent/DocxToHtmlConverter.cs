@@ -54,8 +54,8 @@ internal static class DocxToHtmlConverter
             if (s.Contains("heading4") || s == "4")     return $"<h4>{content}</h4>";
             if (s.Contains("heading5") || s == "5")     return $"<h5>{content}</h5>";
             if (s.Contains("heading6") || s == "6")     return $"<h6>{content}</h6>";
-            if (s.Contains("title"))                     return $"<h1 class='title'>{content}</h1>";
             if (s.Contains("subtitle"))                  return $"<p class='subtitle'>{content}</p>";
+            if (s.Contains("title"))                     return $"<h1 class='title'>{content}</h1>";
             if (s.Contains("listparagraph") || s.Contains("list")) return $"<li>{content}</li>";
         }
 
@@ -105,7 +105,7 @@ internal static class DocxToHtmlConverter
 
             var color = rp?.Color?.Val?.Value;
             if (!string.IsNullOrEmpty(color) && color != "000000" && color != "auto")
-                text = $"<span style='color:#{color}'>{text}</span>";
+                text = $"<span style='color:#{Escape(color)}'>{text}</span>";
 
             sb.Append(text);
         }
