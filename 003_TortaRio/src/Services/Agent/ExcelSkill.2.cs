@@ -40,6 +40,8 @@ public class ExcelSkill : IAgentTool
         var sheetName = args.TryGetProperty("sheet_name", out var snEl) ? snEl.GetString() ?? "Sheet1" : "Sheet1";
         var style = args.TryGetProperty("style", out var stEl) ? stEl.GetString() ?? "styled" : "styled";
         var isStyled = style != "plain";
+        if (args.TryGetProperty("freeze_header", out var fhKind) && fhKind.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            return ToolResult.Fail("Excel 생성 실패: freeze_header must be true or false");
         var freezeHeader = args.TryGetProperty("freeze_header", out var fhEl) ? fhEl.GetBoolean() : isStyled;
 
         var resolved = FileReadTool.ResolvePath(path, context.WorkFolder);
@@ -127,7 +129,7 @@ public class ExcelSkill : IAgentTool
                     if (valStr.StartsWith('='))
                     {
                         // Formula
-                        cell.CellFormula = new CellFormula(valStr);
+                        cell.CellFormula = new CellFormula(valStr.Substring(1));
                         cell.DataType = null;
                     }
                     else if (val.ValueKind == JsonValueKind.Number)
@@ -329,7 +331,7 @@ public class ExcelSkill : IAgentTool
                 var funcName = func.GetString()?.ToUpper() ?? "SUM";
                 var dataStart = 2; // first data row
                 var dataEnd = dataStart + dataRowCount - 1;
-                cell.CellFormula = new CellFormula($"={funcName}({colLetter}{dataStart}:{colLetter}{dataEnd})");
+                cell.CellFormula = new CellFormula($"{funcName}({colLetter}{dataStart}:{colLetter}{dataEnd})");
             }
 
             row.Append(cell);
