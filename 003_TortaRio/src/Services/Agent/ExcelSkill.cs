@@ -50,8 +50,8 @@ public class ExcelSkill : IAgentTool
 
     public async Task<ToolResult> ExecuteAsync(JsonElement args, AgentContext context, CancellationToken ct)
     {
-        // These reads run before the try block, so a missing path or a non-boolean freeze_header
-        // throws out of ExecuteAsync instead of becoming a Fail result.
+        // These reads run before the try block, so a missing path throws out of ExecuteAsync
+        // instead of becoming a Fail result. A non-boolean freeze_header returns Fail.
         var path = args.GetProperty("path").GetString() ?? "";
         var sheetName = args.TryGetProperty("sheet_name", out var sn) ? sn.GetString() ?? "Sheet1" : "Sheet1";
         var style = args.TryGetProperty("style", out var st) ? st.GetString() ?? "styled" : "styled";
@@ -60,6 +60,8 @@ public class ExcelSkill : IAgentTool
         var isStyled = style != "plain";
         // When freeze_header is absent, freezing follows the style, so plain sheets are not frozen
         // by default.
+        if (args.TryGetProperty("freeze_header", out var fhKind) && fhKind.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            return ToolResult.Fail("Excel 생성 실패: freeze_header must be true or false");
         var freezeHeader = args.TryGetProperty("freeze_header", out var fh) ? fh.GetBoolean() : isStyled;
 
         path = FileReadTool.ResolvePath(path, context.WorkFolder);
@@ -168,7 +170,7 @@ public class ExcelSkill : IAgentTool
                     if (cellStr.StartsWith('='))
                     {
                         // Formula
-                        cell.CellFormula = new CellFormula(cellStr);
+                        cell.CellFormula = new CellFormula(cellStr.Substring(1));
                         cell.DataType = null; // Let Excel calculate
                     }
                     else if (cellVal.ValueKind == JsonValueKind.Number)
@@ -422,11 +424,11 @@ public class ExcelSkill : IAgentTool
             if (formulas.ValueKind == JsonValueKind.Object && formulas.TryGetProperty(colLetter, out var formula))
             {
                 // A JSON null falls back to SUM. For example, "average" on column C with three
-                // data rows becomes =AVERAGE(C2:C4). With zero data rows the range is C2:C1.
+                // data rows becomes AVERAGE(C2:C4). With zero data rows the range is C2:C1.
                 var funcName = formula.GetString()?.ToUpper() ?? "SUM";
                 var firstRow = 2;
                 var lastRow = firstRow + dataRowCount - 1;
-                cell.CellFormula = new CellFormula($"={funcName}({colLetter}{firstRow}:{colLetter}{lastRow})");
+                cell.CellFormula = new CellFormula($"{funcName}({colLetter}{firstRow}:{colLetter}{lastRow})");
             }
 
             row.Append(cell);
