@@ -141,16 +141,18 @@ public class FileManageTool : IAgentTool
     }
 
     /// <summary>
-    /// Copies a folder tree depth first. Files at each level are copied with overwrite, then each
-    /// subfolder recurses into a same-named folder under dst, so an existing dst is merged into
-    /// rather than replaced.
+    /// Copies a folder tree. The tree is listed before anything is created, so a dst inside src is
+    /// not copied into itself. Files are copied with overwrite into same-named folders under dst,
+    /// so an existing dst is merged into rather than replaced.
     /// </summary>
     private static void CopyDirectory(string src, string dst)
     {
+        var subDirs = Directory.GetDirectories(src, "*", SearchOption.AllDirectories);
+        var files = Directory.GetFiles(src, "*", SearchOption.AllDirectories);
         Directory.CreateDirectory(dst);
-        foreach (var f in Directory.GetFiles(src))
-            File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
-        foreach (var d in Directory.GetDirectories(src))
-            CopyDirectory(d, Path.Combine(dst, Path.GetFileName(d)));
+        foreach (var d in subDirs)
+            Directory.CreateDirectory(Path.Combine(dst, Path.GetRelativePath(src, d)));
+        foreach (var f in files)
+            File.Copy(f, Path.Combine(dst, Path.GetRelativePath(src, f)), true);
     }
 }
