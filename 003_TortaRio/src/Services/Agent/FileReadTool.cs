@@ -32,8 +32,12 @@ public class FileReadTool : IAgentTool
             return Task.FromResult(ToolResult.Fail("path가 필요합니다."));
 
         var path = pathEl.GetString() ?? "";
-        var offset = args.TryGetProperty("offset", out var o) ? o.GetInt32() : 1;
-        var limit = args.TryGetProperty("limit", out var l) ? l.GetInt32() : 500;
+        var offset = 1;
+        if (args.TryGetProperty("offset", out var o) && (o.ValueKind != JsonValueKind.Number || !o.TryGetInt32(out offset)))
+            return Task.FromResult(ToolResult.Fail("offset은 정수여야 합니다."));
+        var limit = 500;
+        if (args.TryGetProperty("limit", out var l) && (l.ValueKind != JsonValueKind.Number || !l.TryGetInt32(out limit)))
+            return Task.FromResult(ToolResult.Fail("limit은 정수여야 합니다."));
 
         var fullPath = ResolvePath(path, context.WorkFolder);
 
