@@ -63,7 +63,9 @@ public class FileWatchTool : IAgentTool
 
     public Task<ToolResult> ExecuteAsync(JsonElement args, AgentContext context, CancellationToken ct)
     {
-        var rawPath = args.GetProperty("path").GetString() ?? "";
+        if (!args.TryGetProperty("path", out var pathEl))
+            return Task.FromResult(ToolResult.Fail("필수 인자 누락: path"));
+        var rawPath = pathEl.GetString() ?? "";
         var pattern = args.TryGetProperty("pattern", out var pe) ? pe.GetString() ?? "*" : "*";
         var sinceRaw = args.TryGetProperty("since", out var se) ? se.GetString() ?? "24h" : "24h";
         // A missing recursive or include_size argument means true.
