@@ -81,11 +81,17 @@ public class FileWatcherService : IDisposable
         // "input/data/*.csv" → dir="input/data", filter="*.csv"
         var normalized = glob.Replace('/', '\\');
         var parts      = normalized.Split('\\');
-        // Segments before the first one containing "*" form the folder, and the rest form the
-        // filter. If there is no "*" at all, the whole pattern becomes the folder and the filter
+        // Segments before the first one containing "*" form the folder, and the last of the rest
+        // forms the filter. If there is no "*" at all, an existing file path is split into its
+        // folder and file name; otherwise the whole pattern becomes the folder and the filter
         // falls back to "*".
         var dirParts   = parts.TakeWhile(p => !p.Contains('*')).ToArray();
         var filterParts = parts.SkipWhile(p => !p.Contains('*')).ToArray();
+        if (filterParts.Length == 0 && dirParts.Length > 0 && File.Exists(normalized))
+        {
+            filterParts = new[] { dirParts[^1] };
+            dirParts    = dirParts[..^1];
+        }
 
         var dir    = dirParts.Length > 0 ? string.Join('\\', dirParts) : ".";
         // A relative folder is resolved against the process's current directory, not against any
@@ -93,7 +99,7 @@ public class FileWatcherService : IDisposable
         if (!Path.IsPathRooted(dir))
             dir = Path.GetFullPath(dir);
 
-        var filter = filterParts.Length > 0 ? string.Join('\\', filterParts) : "*";
+        var filter = filterParts.Length > 0 ? filterParts[^1] : "*";
         return (dir, filter);
     }
 
