@@ -70,7 +70,13 @@ public class GrepTool : IAgentTool
             if (File.Exists(baseDir))
                 files = new[] { baseDir };
             else if (Directory.Exists(baseDir))
-                files = Directory.EnumerateFiles(baseDir, effectiveGlob, SearchOption.AllDirectories);
+                files = Directory.EnumerateFiles(baseDir, effectiveGlob, new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    MatchType = MatchType.Win32,
+                    AttributesToSkip = 0
+                });
             else
                 return Task.FromResult(ToolResult.Fail($"경로가 존재하지 않습니다: {baseDir}"));
 
