@@ -60,7 +60,7 @@ public class HashTool : IAgentTool
                 source = $"text ({data.Length} bytes)";
             }
 
-            using HashAlgorithm algo = algoName switch
+            using HashAlgorithm algo = algoName.ToLowerInvariant() switch
             {
                 "md5" => MD5.Create(),
                 "sha1" => SHA1.Create(),
@@ -75,7 +75,8 @@ public class HashTool : IAgentTool
             // SHA-256 output is always 64 hex characters.
             var hex = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
 
-            return Task.FromResult(ToolResult.Ok($"{algoName.ToUpperInvariant()}({source}):\n{hex}"));
+            var label = algo switch { MD5 => "MD5", SHA1 => "SHA1", SHA512 => "SHA512", _ => "SHA256" };
+            return Task.FromResult(ToolResult.Ok($"{label}({source}):\n{hex}"));
         }
         catch (Exception ex)
         {
