@@ -102,7 +102,7 @@ public static class HookEnvironmentBuilder
         {
             try
             {
-                var doc = System.Text.Json.JsonDocument.Parse(toolInput);
+                using var doc = System.Text.Json.JsonDocument.Parse(toolInput);
                 // When the input has both keys, path wins over file_path.
                 if (doc.RootElement.TryGetProperty("path", out var p))
                     return p.GetString();
