@@ -31,9 +31,9 @@ public class HttpTool : IAgentTool
     };
 
     // 재사용 가능한 HttpClient (GC 압력 방지)
-    private static readonly HttpClient _client = new()
+    private static readonly HttpClient _client = new(new HttpClientHandler { AllowAutoRedirect = false })
     {
-        Timeout = TimeSpan.FromSeconds(30),
+        Timeout = System.Threading.Timeout.InfiniteTimeSpan,
     };
 
     public async Task<ToolResult> ExecuteAsync(JsonElement args, AgentContext context, CancellationToken ct = default)
