@@ -66,6 +66,9 @@ public class AgentContext
             // match anywhere in the full path; a pattern made only of asterisks becomes empty and
             // is skipped.
             var blocked = bp.Replace("*", "");
+            if (blocked.StartsWith("~"))
+                blocked = (Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + blocked.Substring(1))
+                    .Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             if (!string.IsNullOrEmpty(blocked) && full.Contains(blocked, StringComparison.OrdinalIgnoreCase))
                 return false;
         }

@@ -153,6 +153,9 @@ public class AgentContext
         {
             // *.key → 확장자 매칭은 위에서 이미 처리, *~/.ssh/* 등 디렉터리 패턴 처리
             var dirPart = pattern.Replace("*", "");
+            if (dirPart.StartsWith("~"))
+                dirPart = (Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + dirPart.Substring(1))
+                    .Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
             if (!string.IsNullOrEmpty(dirPart) && full.Contains(dirPart, StringComparison.OrdinalIgnoreCase))
                 return false;
         }
