@@ -73,7 +73,11 @@ public class ImageAnalyzeTool : IAgentTool
             var comparePath = FileReadTool.ResolvePath(cpProp.GetString() ?? "", context.WorkFolder);
             if (File.Exists(comparePath) && context.IsPathAllowed(comparePath))
             {
+                if (!IsImageExtension(Path.GetExtension(comparePath).ToLowerInvariant()))
+                    return ToolResult.Fail($"지원하지 않는 이미지 형식: {Path.GetExtension(comparePath)}");
                 var bytes2 = await File.ReadAllBytesAsync(comparePath, ct);
+                if (bytes2.Length > 10 * 1024 * 1024)
+                    return ToolResult.Fail("이미지 크기가 10MB를 초과합니다.");
                 base64_2 = Convert.ToBase64String(bytes2);
                 var ext2 = Path.GetExtension(comparePath).ToLowerInvariant();
                 mimeType_2 = ext2 switch
@@ -82,6 +86,7 @@ public class ImageAnalyzeTool : IAgentTool
                     ".jpg" or ".jpeg" => "image/jpeg",
                     ".gif" => "image/gif",
                     ".webp" => "image/webp",
+                    ".bmp" => "image/bmp",
                     _ => "image/png",
                 };
             }

@@ -91,7 +91,11 @@ public class ImageAnalyzeTool : IAgentTool
             var comparePath = FileReadTool.ResolvePath(cpEl.GetString() ?? "", context.WorkFolder);
             if (File.Exists(comparePath) && context.IsPathAllowed(comparePath))
             {
+                if (!IsImageExtension(Path.GetExtension(comparePath).ToLowerInvariant()))
+                    return ToolResult.Fail($"지원하지 않는 이미지 형식: {Path.GetExtension(comparePath)}");
                 var compareBytes = await File.ReadAllBytesAsync(comparePath, ct);
+                if (compareBytes.Length > 10 * 1024 * 1024) // 10MB limit
+                    return ToolResult.Fail("이미지 크기가 10MB를 초과합니다.");
                 compareBase64 = Convert.ToBase64String(compareBytes);
                 var compareExt = Path.GetExtension(comparePath).ToLowerInvariant();
                 compareMime = compareExt switch
@@ -100,6 +104,7 @@ public class ImageAnalyzeTool : IAgentTool
                     ".jpg" or ".jpeg" => "image/jpeg",
                     ".gif" => "image/gif",
                     ".webp" => "image/webp",
+                    ".bmp" => "image/bmp",
                     _ => "image/png",
                 };
             }
