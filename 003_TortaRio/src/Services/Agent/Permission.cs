@@ -155,6 +155,7 @@ public class PlanModeHandler : PermissionHandler
         "file_edit", "file_write", "file_delete", "script_create",
         "process", "bash", "build_run",
         "docx_create", "html_create", "xlsx_create", "pptx_create",
+        "csv_create",
     };
 
     public PlanModeHandler(PermissionMode mode) => _mode = mode;
@@ -165,7 +166,7 @@ public class PlanModeHandler : PermissionHandler
     public override PermissionDecision? Handle(string toolName, string input)
     {
         // This set also has "file_delete", "process", "bash" and "build_run", which the
-        // accept-edits set lacks, while "csv_create" is only in that set.
+        // accept-edits set lacks.
         if (_mode == PermissionMode.Plan && _writeTools.Contains(toolName))
             return PermissionDecision.Deny;
 
