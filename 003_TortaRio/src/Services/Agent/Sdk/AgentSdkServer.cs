@@ -1,7 +1,8 @@
 /*
  * Runs the host protocol: each input line holds one JSON request, which is dispatched by type and
- * answered with one JSON output line echoing its id as requestId. Requests are handled one at a
- * time in read order, and Initialize is required before UserMessage. While RunAsync runs, the
+ * answered with one JSON output line echoing its id as requestId. Requests are handled in read
+ * order; a UserMessage turn runs while later requests are read, and a new turn first waits for the
+ * previous one. Initialize is required before UserMessage. While RunAsync runs, the
  * server also subscribes to the agent's event collection and turns each new event into a message
  * with no requestId. All writes, both replies and events, pass through one semaphore so that lines
  * never interleave.
@@ -41,6 +42,7 @@ public class AgentSdkServer : IDisposable
     /// the loop all cancel it.
     /// </summary>
     private CancellationTokenSource? _currentTurnCts;
+    private Task _currentTurn = Task.CompletedTask;
     private TextReader _input;
     private TextWriter _output;
 
@@ -128,6 +130,8 @@ public class AgentSdkServer : IDisposable
                     await SendErrorAsync("HANDLER_ERROR", ex.Message, request.Id);
                 }
             }
+            // A turn still running at the end of input is finished before the loop returns.
+            await _currentTurn;
         }
         finally
         {
@@ -143,8 +147,8 @@ public class AgentSdkServer : IDisposable
 
     private async Task HandleRequestAsync(SdkControlRequest request, CancellationToken ct)
     {
-        // Each case is awaited, so a UserMessage turn delays every later request until that turn
-        // completes.
+        // Each case is awaited except a UserMessage turn, which runs while later requests such as
+        // Interrupt are read; a new turn waits for the previous one to complete.
         switch (request.Type)
         {
             case SdkControlRequestType.Initialize:
@@ -152,7 +156,8 @@ public class AgentSdkServer : IDisposable
                 break;
 
             case SdkControlRequestType.UserMessage:
-                await HandleUserMessageAsync(request, ct);
+                await _currentTurn;
+                _currentTurn = RunUserMessageTurnAsync(request, ct);
                 break;
 
             case SdkControlRequestType.SetModel:
@@ -326,6 +331,19 @@ public class AgentSdkServer : IDisposable
             // Nulled after disposal, so an Interrupt with no turn running does nothing.
             _currentTurnCts?.Dispose();
             _currentTurnCts = null;
+        }
+    }
+
+    private async Task RunUserMessageTurnAsync(SdkControlRequest request, CancellationToken ct)
+    {
+        try
+        {
+            await HandleUserMessageAsync(request, ct);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex)
+        {
+            await SendErrorAsync("HANDLER_ERROR", ex.Message, request.Id);
         }
     }
 
