@@ -49,7 +49,7 @@ public class SdkHookCallbackHandler
         var requestId = Guid.NewGuid().ToString("N")[..8];
         var tcs = new TaskCompletionSource<bool>();
         // Cancelling the caller's token resolves the request as denied rather than throwing.
-        ct.Register(() => tcs.TrySetResult(false));
+        using var ctRegistration = ct.Register(() => tcs.TrySetResult(false));
 
         lock (_pendingPermissions)
         {
