@@ -247,7 +247,7 @@ public static class SkillService
             else
             {
                 // 레거시 단일 파일: 스킬 .md만
-                string entryName = skill.Name + "/" + Path.GetFileName(skill.FilePath);
+                string entryName = Path.GetFileName(skill.FilePath);
                 zip.CreateEntryFromFile(skill.FilePath, entryName, CompressionLevel.Optimal);
             }
 
@@ -330,7 +330,7 @@ public static class SkillService
             if (imported > 0)
             {
                 LogService.Info($"스킬 가져오기 완료: {imported}개 스킬 ({zipPath})");
-                LoadSkills(); // 재로드
+                LoadSkills(_lastFolder); // 재로드
             }
 
             return imported;
@@ -361,7 +361,7 @@ public static class SkillService
     }
 
     // 도구 이름 매핑 테이블 (소스 → 대상)
-    private static readonly Dictionary<string, string> ToolNameMap = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> ToolNameMap = new(StringComparer.Ordinal)
     {
         // Claude Code 도구 매핑
         ["Bash"] = "process", ["bash"] = "process",
