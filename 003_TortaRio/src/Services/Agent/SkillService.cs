@@ -156,9 +156,9 @@ public static class SkillService
         foreach (var (external, tortario) in ToolNameMap)
         {
             // 코드 블록 내 도구명 치환: `Bash` → `process`
-            skillBody = skillBody.Replace($"`{external}`", $"`{tortario}`");
+            skillBody = skillBody.Replace($"`{external}`", $"`{tortario}`", StringComparison.OrdinalIgnoreCase);
             // 괄호 내 치환: (Bash) → (process)
-            skillBody = skillBody.Replace($"({external})", $"({tortario})");
+            skillBody = skillBody.Replace($"({external})", $"({tortario})", StringComparison.OrdinalIgnoreCase);
         }
 
         return skillBody;
@@ -496,7 +496,7 @@ public static class SkillService
                 return null;
             }
 
-            var zipName  = $"{skill.Name}.skill.zip";
+            var zipName  = $"{skill.Name.Replace(':', '-')}.skill.zip";
             var zipPath  = Path.Combine(outputDir, zipName);
 
             if (File.Exists(zipPath)) File.Delete(zipPath);
@@ -522,8 +522,8 @@ public static class SkillService
             }
             else
             {
-                // 단일 파일: 해당 파일만 압축 (스킬명 폴더 하위에 위치)
-                var entryName = $"{skill.Name}/{Path.GetFileName(skill.FilePath)}";
+                // 단일 파일: 해당 파일만 압축 (가져오면 스킬 폴더 최상위에 위치)
+                var entryName = Path.GetFileName(skill.FilePath);
                 zip.CreateEntryFromFile(skill.FilePath, entryName, CompressionLevel.Optimal);
             }
 
@@ -612,7 +612,7 @@ public static class SkillService
             if (imported > 0)
             {
                 LogService.Info($"스킬 가져오기 완료: {imported}개 스킬 ({zipPath})");
-                LoadSkills(); // 가져온 즉시 스킬 목록 갱신
+                LoadSkills(_lastFolder); // 가져온 즉시 스킬 목록 갱신
             }
 
             return imported;
@@ -656,7 +656,14 @@ public static class SkillService
             else
             {
                 // SKILL.md가 없으면 더 깊이 탐색 (Claude Code {scope}/{skill}, OpenCode command/** 등)
-                LoadSkillsRecursive(rootFolder, subDir, allSkills, seen);
+                try
+                {
+                    LoadSkillsRecursive(rootFolder, subDir, allSkills, seen);
+                }
+                catch (Exception ex)
+                {
+                    LogService.Warn($"스킬 폴더 탐색 실패 [{subDir}]: {ex.Message}");
+                }
             }
         }
     }
