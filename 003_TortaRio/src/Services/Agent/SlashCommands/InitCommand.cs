@@ -206,7 +206,7 @@ public class InitCommand : ISlashCommand
                 // such line when it resumes.
                 if (count >= maxItems)
                 {
-                    sb.AppendLine($"{indent}... ({entries.Count - count}+ more)");
+                    sb.AppendLine($"{indent}... ({entries.Count - entries.IndexOf(entry)}+ more)");
                     break;
                 }
 
