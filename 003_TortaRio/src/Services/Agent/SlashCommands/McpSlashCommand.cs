@@ -51,12 +51,18 @@ public class McpSlashCommand : ISlashCommand
             return;
         }
 
+        if (serverName != null && (action == "enable" || action == "disable")
+            && !mcpServers.Exists(s => s.Name.Equals(serverName, StringComparison.OrdinalIgnoreCase)))
+        {
+            await ctx.SendSystemMessageAsync($"MCP 서버를 찾을 수 없습니다: {serverName}");
+            return;
+        }
+
         switch (action)
         {
             case "enable":
                 // Without a server name every server is changed and the message says all. A name
-                // that matches no server changes nothing, but the settings are still saved and the
-                // same confirmation is shown.
+                // that matches no server is reported above and nothing is saved.
                 ToggleServers(mcpServers, serverName, true);
                 ctx.Settings.Save();
                 await ctx.SendSystemMessageAsync($"MCP 서버 활성화: {serverName ?? "전체"}");
