@@ -32,13 +32,13 @@ public class PermissionsCommand : ISlashCommand
             {
                 var modeName = args[1].Trim();
                 // Matching ignores case, so mode plan and mode Plan both succeed. The name is
-                // saved as the user typed it, not as the enum spells it.
-                if (Enum.TryParse<PermissionMode>(modeName, true, out var mode))
+                // saved as the enum spells it, not as the user typed it.
+                if (Enum.TryParse<PermissionMode>(modeName, true, out var mode) && Enum.IsDefined(typeof(PermissionMode), mode))
                 {
-                    llm.DefaultAgentPermission = modeName;
+                    llm.DefaultAgentPermission = mode.ToString();
                     ctx.Settings.Save();
                     ctx.UpdateSessionHeader();
-                    await ctx.SendSystemMessageAsync($"권한 모드가 **{modeName}**(으)로 변경되었습니다.");
+                    await ctx.SendSystemMessageAsync($"권한 모드가 **{mode}**(으)로 변경되었습니다.");
                     return;
                 }
                 await ctx.SendSystemMessageAsync(
