@@ -123,7 +123,9 @@ public class ReviewCommand : ISlashCommand
             using var proc = Process.Start(psi);
             if (proc == null) return "";
 
+            var errorTask = proc.StandardError.ReadToEndAsync(ct);
             var output = await proc.StandardOutput.ReadToEndAsync(ct);
+            await errorTask;
             await proc.WaitForExitAsync(ct);
             return output;
         }
