@@ -89,7 +89,7 @@ internal sealed class StreamingToolExecutionCoordinator : IToolExecutionCoordina
                 await foreach (var evt in _llm.StreamWithToolsAsync(messages, tools, forceToolCall, prefetchToolCallAsync, ct).WithCancellation(ct))
                 {
                     await onStreamEventAsync(evt);
-                    if (evt.Kind == ToolStreamEventKind.TextDelta && !string.IsNullOrWhiteSpace(evt.Text))
+                    if (evt.Kind == ToolStreamEventKind.TextDelta && !string.IsNullOrEmpty(evt.Text))
                     {
                         streamedAnyPartialState = true;
                         textBuilder.Append(evt.Text);
