@@ -82,7 +82,9 @@ public sealed class TaskCreateTool : IAgentTool
         var priority = args.SafeTryGetProperty("priority", out var p) ? (p.SafeGetString() ?? "medium").Trim().ToLowerInvariant() : "medium";
         if (!TaskBoardStore.IsValidPriority(priority)) priority = "medium";
 
-        var tasks = TaskBoardStore.Load(context.WorkFolder);
+        var tasks = LoadExisting(context.WorkFolder);
+        if (tasks == null)
+            return Task.FromResult(ToolResult.Fail("task board could not be read."));
         var id = TaskBoardStore.NextId(tasks);
         tasks.Add(new TaskBoardStore.TaskItem
         {
@@ -96,6 +98,21 @@ public sealed class TaskCreateTool : IAgentTool
         });
         TaskBoardStore.Save(context.WorkFolder, tasks);
         return Task.FromResult(ToolResult.Ok($"Created task #{id}: {title} [{priority}]"));
+    }
+
+    private static List<TaskBoardStore.TaskItem>? LoadExisting(string workFolder)
+    {
+        var path = TaskBoardStore.GetStorePath(workFolder);
+        if (!File.Exists(path)) return [];
+        try
+        {
+            var loaded = TextFileCodec.ReadAllText(path);
+            return JsonSerializer.Deserialize<List<TaskBoardStore.TaskItem>>(loaded.Text) ?? [];
+        }
+        catch
+        {
+            return null;
+        }
     }
 }
 
@@ -119,7 +136,8 @@ public sealed class TaskGetTool : IAgentTool
         if (string.IsNullOrWhiteSpace(context.WorkFolder) || !Directory.Exists(context.WorkFolder))
             return Task.FromResult(ToolResult.Fail("valid WorkFolder is required."));
 
-        var id = idEl.GetInt32();
+        if (idEl.ValueKind != JsonValueKind.Number || !idEl.TryGetInt32(out var id))
+            return Task.FromResult(ToolResult.Fail("id must be an integer."));
         var task = TaskBoardStore.Load(context.WorkFolder).FirstOrDefault(t => t.Id == id);
         if (task == null)
             return Task.FromResult(ToolResult.Fail($"Task #{id} not found."));

@@ -75,7 +75,8 @@ public sealed class TaskUpdateTool : IAgentTool
         if (string.IsNullOrWhiteSpace(context.WorkFolder) || !Directory.Exists(context.WorkFolder))
             return Task.FromResult(ToolResult.Fail("valid WorkFolder is required."));
 
-        var id = idEl.GetInt32();
+        if (idEl.ValueKind != JsonValueKind.Number || !idEl.TryGetInt32(out var id))
+            return Task.FromResult(ToolResult.Fail("id must be an integer."));
         var tasks = TaskBoardStore.Load(context.WorkFolder);
         var task = tasks.FirstOrDefault(t => t.Id == id);
         if (task == null)
@@ -136,7 +137,8 @@ public sealed class TaskOutputTool : IAgentTool
         if (string.IsNullOrWhiteSpace(context.WorkFolder) || !Directory.Exists(context.WorkFolder))
             return Task.FromResult(ToolResult.Fail("valid WorkFolder is required."));
 
-        var id = idEl.GetInt32();
+        if (idEl.ValueKind != JsonValueKind.Number || !idEl.TryGetInt32(out var id))
+            return Task.FromResult(ToolResult.Fail("id must be an integer."));
         var output = (outEl.SafeGetString() ?? "").Trim();
         if (string.IsNullOrWhiteSpace(output))
             return Task.FromResult(ToolResult.Fail("output is empty."));
@@ -177,7 +179,8 @@ public sealed class TaskStopTool : IAgentTool
         if (string.IsNullOrWhiteSpace(context.WorkFolder) || !Directory.Exists(context.WorkFolder))
             return Task.FromResult(ToolResult.Fail("valid WorkFolder is required."));
 
-        var id = idEl.GetInt32();
+        if (idEl.ValueKind != JsonValueKind.Number || !idEl.TryGetInt32(out var id))
+            return Task.FromResult(ToolResult.Fail("id must be an integer."));
         var reason = args.SafeTryGetProperty("reason", out var reasonEl)
             ? (reasonEl.SafeGetString() ?? "").Trim()
             : "";
