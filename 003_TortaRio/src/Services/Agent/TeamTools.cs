@@ -31,7 +31,7 @@ internal static class TeamStore
             var read = TextFileCodec.ReadAllText(path);
             return JsonSerializer.Deserialize<List<Member>>(read.Text) ?? [];
         }
-        catch { return []; }
+        catch (Exception ex) { throw new InvalidOperationException($"Failed to read team file: {path}", ex); }
     }
 
     internal static void Save(string root, List<Member> members)
@@ -70,7 +70,9 @@ public sealed class TeamCreateTool : IAgentTool
             return Task.FromResult(ToolResult.Fail("valid WorkFolder is required."));
 
         var role = args.SafeTryGetProperty("role", out var rEl) ? (rEl.SafeGetString() ?? "worker").Trim() : "worker";
-        var members = TeamStore.Load(context.WorkFolder);
+        List<TeamStore.Member> members;
+        try { members = TeamStore.Load(context.WorkFolder); }
+        catch (Exception ex) { return Task.FromResult(ToolResult.Fail($"Failed to load team file: {ex.Message}")); }
         var member = new TeamStore.Member
         {
             Name = name,
@@ -107,7 +109,9 @@ public sealed class TeamDeleteTool : IAgentTool
         if (string.IsNullOrWhiteSpace(id) && string.IsNullOrWhiteSpace(name))
             return Task.FromResult(ToolResult.Fail("id or name is required."));
 
-        var members = TeamStore.Load(context.WorkFolder);
+        List<TeamStore.Member> members;
+        try { members = TeamStore.Load(context.WorkFolder); }
+        catch (Exception ex) { return Task.FromResult(ToolResult.Fail($"Failed to load team file: {ex.Message}")); }
         var removed = members.RemoveAll(m =>
             (!string.IsNullOrWhiteSpace(id) && string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase)) ||
             (!string.IsNullOrWhiteSpace(name) && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)));
