@@ -664,6 +664,9 @@ h3.numbered::before { content: counter(section) '-' counter(subsection) '. '; }
             int lastOpenTag = before.LastIndexOf('<');
             int lastCloseTag = before.LastIndexOf('>');
             if (lastOpenTag > lastCloseTag) return path; // 태그 내부 — 원본 반환
+            // style 요소 안의 텍스트는 CSS이므로 치환 안 함
+            int lastStyleOpen = before.LastIndexOf("<style", StringComparison.OrdinalIgnoreCase);
+            if (lastStyleOpen > before.LastIndexOf("</style", StringComparison.OrdinalIgnoreCase)) return path;
 
             return $"<span style=\"color:#3B82F6;font-weight:500;\">{path}</span>";
         });

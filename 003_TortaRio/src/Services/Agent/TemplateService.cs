@@ -807,6 +807,9 @@ h3.numbered::before { content: counter(section) '-' counter(subsection) '. '; }
                 // still matches because it follows 's'. The last '<' lies after the last '>', so
                 // the text is returned untouched and the href stays intact.
                 if (lastOpen > lastClose) return path; // inside a tag
+                // Text inside a style element is CSS, not visible content, so it is left untouched.
+                var lastStyleOpen = before.LastIndexOf("<style", StringComparison.OrdinalIgnoreCase);
+                if (lastStyleOpen > before.LastIndexOf("</style", StringComparison.OrdinalIgnoreCase)) return path;
             }
             // The path goes into the span exactly as it appeared in the html, and the colour and
             // weight are inline, so the highlight works whatever theme stylesheet the page
