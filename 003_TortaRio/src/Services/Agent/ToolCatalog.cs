@@ -246,7 +246,9 @@ public sealed class ToolSearchTool : IAgentTool
             return Task.FromResult(ToolResult.Fail("query is required."));
 
         var limit = args.SafeTryGetProperty("limit", out var lProp)
-            ? Math.Clamp(lProp.GetInt32(), 1, 30)
+                    && lProp.ValueKind == System.Text.Json.JsonValueKind.Number
+                    && lProp.TryGetInt32(out var lValue)
+            ? Math.Clamp(lValue, 1, 30)
             : 10;
         var includeDescription = args.SafeTryGetProperty("include_description", out var dProp)
                                  && dProp.ValueKind == System.Text.Json.JsonValueKind.True;
