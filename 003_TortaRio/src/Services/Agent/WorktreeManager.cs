@@ -163,7 +163,12 @@ public class WorktreeManager : IDisposable
             // A 30-second limit is linked to the caller's token. If either ends the wait, the
             // catch reports failure.
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(30));
-            await process.WaitForExitAsync(timeoutCts.Token);
+            try { await process.WaitForExitAsync(timeoutCts.Token); }
+            catch (OperationCanceledException)
+            {
+                try { process.Kill(entireProcessTree: true); } catch (Exception) { }
+                throw;
+            }
             return (process.ExitCode == 0, sb.ToString());
         }
         catch (Exception)
