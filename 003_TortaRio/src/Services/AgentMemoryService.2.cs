@@ -105,7 +105,7 @@ public class AgentMemoryService
                     double usageBonus = Math.Min(e.UseCount * 0.05, 0.3);
                     // 최근성 보너스 (7일 이내 +0.1)
                     double recencyBonus = (DateTime.Now - e.LastUsedAt).TotalDays < 7 ? 0.1 : 0;
-                    return (entry: e, score: tfidf + usageBonus + recencyBonus);
+                    return (entry: e, score: matchCount > 0 ? tfidf + usageBonus + recencyBonus : 0);
                 })
                 .Where(x => x.score > 0.1)
                 .OrderByDescending(x => x.score)

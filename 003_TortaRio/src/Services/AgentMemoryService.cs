@@ -152,7 +152,7 @@ public class AgentMemoryService
                     // 최신성 보너스 (7일 이내 0.1)
                     var recencyBonus = (DateTime.Now - e.LastUsedAt).TotalDays < 7 ? 0.1 : 0;
 
-                    return (entry: e, score: baseScore + freqBonus + recencyBonus);
+                    return (entry: e, score: hits > 0 ? baseScore + freqBonus + recencyBonus : 0);
                 })
                 .Where(x => x.score > 0.1)
                 .OrderByDescending(x => x.score)
