@@ -10,6 +10,7 @@ public static class AgentStatsService
     private static readonly string StatsDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TortaRio", "stats");
     private static readonly string StatsFile = Path.Combine(StatsDir, "agent_stats.json");
+    private static readonly object _fileLock = new();
 
     private static readonly JsonSerializerOptions _jsonOpts = new()
     {
@@ -69,7 +70,8 @@ public static class AgentStatsService
                     Directory.CreateDirectory(StatsDir);
 
                 var line = JsonSerializer.Serialize(record, _jsonOpts);
-                File.AppendAllText(StatsFile, line + "\n");
+                lock (_fileLock)
+                    File.AppendAllText(StatsFile, line + "\n");
             }
             catch (Exception ex)
             {
