@@ -25,6 +25,8 @@ public static class AgentStatsService
 
     private static readonly string StatsFile = Path.Combine(StatsDir, "agent_stats.json");
 
+    private static readonly object _writeLock = new();
+
     /// <summary>
     /// Shared by writing and reading. With WriteIndented false each record stays on one line, which
     /// the line-by-line reader depends on. CamelCase applies only to properties without a
@@ -52,7 +54,10 @@ public static class AgentStatsService
                 var line = JsonSerializer.Serialize(record, _jsonOpts);
                 // The trailing newline ends each record, so every line of the file holds exactly
                 // one record.
-                File.AppendAllText(StatsFile, line + "\n");
+                lock (_writeLock)
+                {
+                    File.AppendAllText(StatsFile, line + "\n");
+                }
             }
             catch (Exception ex)
             {
