@@ -202,6 +202,9 @@ public class HandlerCommandTests
     [InlineData("emoji zzzz", "맞는 이모지가 없습니다")]
     [InlineData("color #FF5733", "rgb(255, 87, 51)")]
     [InlineData("color notacolor", "인식할 수 없는 색상")]
+    [InlineData("color rgba(1,2,3,1.2.3)", "인식할 수 없는 색상")]
+    [InlineData("color transparent", "rgba(0, 0, 0, 0)")]
+    [InlineData("color hsl(0, 150%, 50%)", "rgb(255, 0, 0)")]
     [InlineData("note 회의 10시", "메모 저장: 회의 10시")]
     [InlineData("port 8080", "포트 8080")]
     [InlineData("env PATH", "PATH")]
@@ -210,6 +213,7 @@ public class HandlerCommandTests
     [InlineData("snap zzz", "알 수 없는 레이아웃")]
     [InlineData("pick", "스포이드")]
     [InlineData("date +30d", "오늘로부터 30일 후")]
+    [InlineData("date +99999y", "날짜 형식을 인식할 수 없습니다")]
     [InlineData("journal", "업무 일지")]
     [InlineData("routine", "[morning]")]
     [InlineData("diff", "비교할 텍스트가 부족합니다")]
@@ -232,6 +236,7 @@ public class HandlerCommandTests
     [InlineData("cron 0 9 * * 1-5", "월~금요일 9시 0분")]
     [InlineData("cron 0 9 *", "파싱 실패")]
     [InlineData("currency 100 usd", "₩137,000 KRW")]
+    [InlineData("currency 100 usd xyz", "지원하지 않는 대상 통화")]
     [InlineData("dict 가르치다", "지식·기술을 알려 주다")]
     [InlineData("drive", "드라이브")]
     [InlineData("flow add 출근 today > todo", "플로우 저장: 출근")]
@@ -330,6 +335,31 @@ public class HandlerCommandTests
         L.Settings.Settings.AiEnabled = true;
         try { (await L.Ask("ai mail 회의 일정")).Should().Contain(i => i.Title.Contains("메일 초안") && i.Subtitle.Contains("회의 일정")); }
         finally { L.Settings.Settings.AiEnabled = false; }
+    }
+
+    [Fact]
+    public async Task Cron_with_day_and_weekday_runs_on_either()
+    {
+        var runs = (await L.Ask("cron 0 9 1 * 1")).Select(i => i.Data).OfType<(string, string)>()
+            .Where(d => d.Item2.Length == 19).Select(d => DateTime.Parse(d.Item2, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        runs.Should().HaveCount(5).And.OnlyContain(d => d.Day == 1 || d.DayOfWeek == DayOfWeek.Monday);
+    }
+
+    [Fact]
+    public async Task Contact_added_with_a_bar_in_its_name_keeps_the_name_whole()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TortaRio", "contacts.json");
+        var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        try
+        {
+            const string input = "contact add 홍|길동 개발팀";
+            await L.Commands.ExecuteAsync((await L.Ask(input)).Single(), input, CancellationToken.None);
+            (await L.Ask("contact 홍|길동")).Should().Contain(i => i.Title == "홍|길동  ·  개발팀");
+        }
+        finally
+        {
+            if (saved != null) File.WriteAllBytes(path, saved); else File.Delete(path);
+        }
     }
 
     [Fact]
