@@ -331,4 +331,28 @@ public class AgentParityToolsTests
             }
         }
     }
+
+    [Fact]
+    public async Task CronCreate_OnUnreadableCronFile_LeavesTheFileAsItWas()
+    {
+        var workDir = Directory.CreateTempSubdirectory("ax-cron-broken-").FullName;
+        try
+        {
+            var cronFile = Path.Combine(workDir, ".ax", "cron.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(cronFile)!);
+            const string partlyWritten = "[{\"id\":\"a1\",\"name\":\"nightly\",\"schedule\":\"daily 02:00\"";
+            File.WriteAllText(cronFile, partlyWritten);
+            var context = new AgentContext { WorkFolder = workDir, Permission = "Auto", OperationMode = "external" };
+
+            var create = () => new CronCreateTool().ExecuteAsync(
+                JsonDocument.Parse("{\"name\":\"weekly\",\"schedule\":\"mon 09:00\",\"command\":\"report\"}").RootElement, context);
+
+            await create.Should().ThrowAsync<JsonException>();
+            File.ReadAllText(cronFile).Should().Be(partlyWritten);
+        }
+        finally
+        {
+            try { Directory.Delete(workDir, true); } catch (IOException) { }
+        }
+    }
 }
