@@ -160,6 +160,30 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task DataPivot_SortsMixedNumberAndBlankCells_AndKeepsQuotesInCsv()
+    {
+        File.WriteAllText(Path.Combine(_dir, "mixed.csv"), "name,score\n\"say \"\"hi\"\"\",10\nblank,\nthree,3\n");
+
+        var result = await Get("data_pivot").ExecuteAsync(
+            Json("""{"source_path":"mixed.csv","sort_by":"score","output_format":"csv"}"""), Context(), CancellationToken.None);
+
+        result.Success.Should().BeTrue(result.Output);
+        result.Output.Should().Contain("\"say \"\"hi\"\"\"");
+        result.Output.IndexOf("three").Should().BeLessThan(result.Output.IndexOf("say"));
+    }
+
+    [Fact]
+    public async Task ChartCreate_PieWithOneSlice_DrawsAFullCircle()
+    {
+        var result = await Get("chart_create").ExecuteAsync(
+            Json("""{"path":"pie.html","title":"P","charts":[{"type":"pie","title":"All","labels":["only"],"datasets":[{"name":"s","values":[5]}]}]}"""),
+            Context(), CancellationToken.None);
+
+        result.Success.Should().BeTrue(result.Output);
+        File.ReadAllText(Path.Combine(_dir, "pie.html")).Should().Contain("<circle cx=\"150\" cy=\"150\" r=\"120\"");
+    }
+
+    [Fact]
     public async Task SqlTool_ChangingStatementNeedsWritePermission()
     {
         var ask = new AgentContext { WorkFolder = _dir, Permission = "Ask" };
