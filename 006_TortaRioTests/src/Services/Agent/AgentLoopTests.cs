@@ -134,6 +134,19 @@ public class AgentLoopTests : IDisposable
         server.Requests[3].Should().Contain("[System:RepeatedFailure]");
     }
 
+    [Fact]
+    public async Task PlanFirst_FailedPlanningCall_LeavesNoPlanInstructionInTheConversation()
+    {
+        using var server = new FakeOllamaServer(500, """{"error":"model unavailable"}""");
+        var (loop, _) = CreateLoop(server, s => s.Settings.Llm.PlanMode = "always");
+        var messages = UserSays("보고서 목차를 만들어줘");
+
+        var result = await loop.RunAsync(messages);
+
+        result.Should().Contain("LLM 오류");
+        messages.Should().NotContain(m => m.Content.StartsWith("[System] 도구를 호출하지 마세요"));
+    }
+
     private (AgentLoopService Loop, List<AgentEvent> Events) CreateLoop(FakeOllamaServer server, Action<SettingsService>? configure = null)
     {
         var settings = new SettingsService();
