@@ -6,6 +6,7 @@
  * lsp, mcp and the task/team/cron/plan/worktree tools have their own tests.
  */
 using System.Text.Json;
+using DocumentFormat.OpenXml.Packaging;
 using FluentAssertions;
 using TortaRio.Services.Agent;
 using Xunit;
@@ -219,5 +220,77 @@ public sealed class ToolRunTests : IDisposable
 
         (await http.ExecuteAsync(Json("""{"method":"GET","url":"http://example.com/"}"""), Context(), CancellationToken.None))
             .Output.Should().Contain("보안 제한");
+    }
+
+    [Fact]
+    public async Task FileManage_CopyFolderIntoItsOwnSubfolder_CopiesTheTreeOnce()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "proj", "sub"));
+        File.WriteAllText(Path.Combine(_dir, "proj", "x.txt"), "x");
+        File.WriteAllText(Path.Combine(_dir, "proj", "sub", "y.txt"), "y");
+
+        var result = await Get("file_manage").ExecuteAsync(
+            Json("""{"action":"copy","path":"proj","destination":"proj/sub/copy"}"""), Context(), CancellationToken.None);
+
+        result.Success.Should().BeTrue(result.Output);
+        var copy = Path.Combine(_dir, "proj", "sub", "copy");
+        File.ReadAllText(Path.Combine(copy, "x.txt")).Should().Be("x");
+        File.ReadAllText(Path.Combine(copy, "sub", "y.txt")).Should().Be("y");
+        Directory.Exists(Path.Combine(copy, "sub", "copy")).Should().BeFalse();
+    }
+
+    [Fact]
+    public async Task DocxCreate_WithHeaderFooterAndListValues_WritesAValidDocument()
+    {
+        var result = await Get("docx_create").ExecuteAsync(Json("""
+            {"path":"h.docx","title":"T","header":"Head","footer":"p{page} of {page} end",
+             "sections":[{"heading":"H","body":"text"},{"type":"list","items":["a",2]}]}
+            """), Context(), CancellationToken.None);
+
+        result.Success.Should().BeTrue(result.Output);
+        using var doc = WordprocessingDocument.Open(result.FilePath!, false);
+        var body = doc.MainDocumentPart!.Document.Body!;
+        body.LastChild.Should().BeOfType<DocumentFormat.OpenXml.Wordprocessing.SectionProperties>();
+        body.InnerText.Should().Contain("• 2");
+        var footer = doc.MainDocumentPart.FooterParts.Single().Footer;
+        footer.InnerText.Should().Contain(" of ").And.EndWith(" end");
+    }
+
+    [Fact]
+    public async Task ExcelCreate_FormulaCells_AreStoredWithoutTheEqualsSign()
+    {
+        var result = await Get("excel_create").ExecuteAsync(Json("""
+            {"path":"f.xlsx","headers":["a","b"],"rows":[["1","=A2*2"]],"summary_row":{"label":"합계","columns":{"B":"SUM"}}}
+            """), Context(), CancellationToken.None);
+
+        result.Success.Should().BeTrue(result.Output);
+        using var doc = SpreadsheetDocument.Open(result.FilePath!, false);
+        doc.WorkbookPart!.WorksheetParts.Single().Worksheet
+            .Descendants<DocumentFormat.OpenXml.Spreadsheet.CellFormula>().Select(f => f.Text)
+            .Should().Equal("A2*2", "SUM(B2:B2)");
+    }
+
+    [Fact]
+    public async Task DocumentRead_KeepsNestedBibTeXBracesAndSpreadsheetColumns()
+    {
+        File.WriteAllText(Path.Combine(_dir, "refs.bib"), "@article{k1,\n  title = {The {Linux} Kernel},\n  year = {2020}\n}\n");
+        (await Get("document_read").ExecuteAsync(Json("""{"path":"refs.bib"}"""), Context(), CancellationToken.None))
+            .Output.Should().Contain("title: The {Linux} Kernel").And.Contain("year: 2020");
+
+        // A row that stores A1 and C1 only, as spreadsheet apps do for an empty B1.
+        using (var xlsx = SpreadsheetDocument.Create(Path.Combine(_dir, "gap.xlsx"), DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+        {
+            var wb = xlsx.AddWorkbookPart();
+            wb.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
+            var ws = wb.AddNewPart<WorksheetPart>();
+            ws.Worksheet = new DocumentFormat.OpenXml.Spreadsheet.Worksheet(new DocumentFormat.OpenXml.Spreadsheet.SheetData(
+                new DocumentFormat.OpenXml.Spreadsheet.Row(
+                    new DocumentFormat.OpenXml.Spreadsheet.Cell { CellReference = "A1", CellValue = new("1") },
+                    new DocumentFormat.OpenXml.Spreadsheet.Cell { CellReference = "C1", CellValue = new("3") }) { RowIndex = 1 }));
+            wb.Workbook.AppendChild(new DocumentFormat.OpenXml.Spreadsheet.Sheets(
+                new DocumentFormat.OpenXml.Spreadsheet.Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "S" }));
+        }
+        (await Get("document_read").ExecuteAsync(Json("""{"path":"gap.xlsx"}"""), Context(), CancellationToken.None))
+            .Output.Should().Contain("1\t\t3");
     }
 }
