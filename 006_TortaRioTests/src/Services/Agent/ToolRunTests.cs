@@ -293,4 +293,27 @@ public sealed class ToolRunTests : IDisposable
         (await Get("document_read").ExecuteAsync(Json("""{"path":"gap.xlsx"}"""), Context(), CancellationToken.None))
             .Output.Should().Contain("1\t\t3");
     }
+
+    [Fact]
+    public async Task DocumentAssemble_DocxGetsHeaderAndFooter_MarkdownFollowsTocAndAnchors()
+    {
+        var assemble = Get("document_assemble");
+        var docx = await assemble.ExecuteAsync(Json("""
+            {"path":"a.docx","title":"R","format":"docx","header":"Head","footer":"Page {page}",
+             "sections":[{"heading":"H","content":"body"}]}
+            """), Context(), CancellationToken.None);
+        docx.Success.Should().BeTrue(docx.Output);
+        using (var doc = WordprocessingDocument.Open(docx.FilePath!, false))
+        {
+            doc.MainDocumentPart!.HeaderParts.Single().Header.InnerText.Should().Be("Head");
+            doc.MainDocumentPart.FooterParts.Single().Footer.InnerText.Should().StartWith("Page ");
+            doc.MainDocumentPart.Document.Body!.LastChild.Should().BeOfType<DocumentFormat.OpenXml.Wordprocessing.SectionProperties>();
+        }
+
+        const string sections = """[{"heading":"1. 개요","content":"a"},{"heading":"2. 현황","content":"b"}]""";
+        var withToc = await assemble.ExecuteAsync(Json($$"""{"path":"t.md","title":"R","format":"markdown","sections":{{sections}}}"""), Context(), CancellationToken.None);
+        File.ReadAllText(withToc.FilePath!).Should().Contain("- [1. 개요](#1-개요)");
+        var noToc = await assemble.ExecuteAsync(Json($$"""{"path":"n.md","title":"R","format":"markdown","toc":false,"sections":{{sections}}}"""), Context(), CancellationToken.None);
+        File.ReadAllText(noToc.FilePath!).Should().NotContain("목차");
+    }
 }
