@@ -355,4 +355,35 @@ public class AgentParityToolsTests
             try { Directory.Delete(workDir, true); } catch (IOException) { }
         }
     }
+
+    [Fact]
+    public async Task TaskAndTeamTools_UnreadableBoardFile_ShouldFailAndKeepTheFile()
+    {
+        var workDir = Path.Combine(Path.GetTempPath(), "ax-board-broken-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(workDir, ".ax"));
+        try
+        {
+            var context = new AgentContext { WorkFolder = workDir, Permission = "Auto", OperationMode = "external" };
+            var taskFile = Path.Combine(workDir, ".ax", "taskboard.json");
+            var teamFile = Path.Combine(workDir, ".ax", "team.json");
+            const string broken = "[{\"id\":1,\"title\":\"kept\"";
+            File.WriteAllText(taskFile, broken);
+            File.WriteAllText(teamFile, broken);
+
+            (await new TaskCreateTool().ExecuteAsync(JsonDocument.Parse("{\"title\":\"new\"}").RootElement, context))
+                .Success.Should().BeFalse();
+            (await new TeamCreateTool().ExecuteAsync(JsonDocument.Parse("{\"name\":\"worker-2\"}").RootElement, context))
+                .Success.Should().BeFalse();
+            File.ReadAllText(taskFile).Should().Be(broken);
+            File.ReadAllText(teamFile).Should().Be(broken);
+
+            // An id sent as a string is a failed result, not an exception.
+            (await new TaskGetTool().ExecuteAsync(JsonDocument.Parse("{\"id\":\"1\"}").RootElement, context))
+                .Success.Should().BeFalse();
+        }
+        finally
+        {
+            try { Directory.Delete(workDir, recursive: true); } catch { }
+        }
+    }
 }
