@@ -118,6 +118,18 @@ public sealed class ToolRunTests : IDisposable
     private static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
 
     [Fact]
+    public async Task PptxCreate_DarkTableWithNumbers_FillsBackgroundAndKeepsCells()
+    {
+        var result = await Get("pptx_create").ExecuteAsync(Json("""
+            {"path":"dark.pptx","theme":"dark","slides":[{"layout":"table","title":"T","headers":["n",true],"rows":[[1,2.5]]}]}
+            """), Context(), CancellationToken.None);
+        result.Success.Should().BeTrue(result.Output);
+        using var doc = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(Path.Combine(_dir, "dark.pptx"), false);
+        var xml = doc.PresentationPart!.SlideParts.Single().Slide.OuterXml;
+        xml.Should().Contain("1F2937").And.Contain("2.5");
+    }
+
+    [Fact]
     public async Task SpawnAgent_RunsThroughTheHandedInRunner_AndWaitAgentsCollects()
     {
         var spawn = (SubAgentTool)Get("spawn_agent")!;
