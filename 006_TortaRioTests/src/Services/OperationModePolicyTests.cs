@@ -280,4 +280,11 @@ public class OperationModePolicyTests
         writeAllowed.Should().BeFalse();
         readAllowed.Should().BeTrue();
     }
+
+    [Fact]
+    public void PlanMode_DeniesCsvCreate()
+    {
+        var service = new PermissionDecisionService(PermissionMode.Plan, [], []);
+        service.Decide("csv_create", "E:\\work\\t.csv").Should().Be(PermissionDecision.Deny);
+    }
 }
