@@ -91,7 +91,7 @@ public class BmiHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 Services.NotificationService.Notify("BMI", "클립보드에 복사했습니다.");
             }
-            catch {}
+            catch { Services.NotificationService.Notify("BMI", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

@@ -272,7 +272,7 @@ public class CalHandler : IActionHandler
                     () => System.Windows.Clipboard.SetText(text));
                 TortaRio.Services.NotificationService.Notify("달력", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { TortaRio.Services.NotificationService.Notify("달력", "클립보드에 복사하지 못했습니다."); }
         }
 
         return Task.CompletedTask;

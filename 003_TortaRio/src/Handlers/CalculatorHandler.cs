@@ -100,11 +100,10 @@ public class CalculatorHandler : IActionHandler
         {
             try
             {
-                // SetText runs on the current thread with no dispatcher hop, and a failure is
-                // swallowed silently.
+                // SetText runs on the current thread with no dispatcher hop.
                 Clipboard.SetText(result);
             }
-            catch (Exception) { }
+            catch (Exception) { Services.NotificationService.Notify("Calculator", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

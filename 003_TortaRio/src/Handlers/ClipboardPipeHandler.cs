@@ -161,9 +161,9 @@ public class ClipboardPipeHandler : IActionHandler
             try
             {
                 Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(result));
+                NotificationService.Notify("파이프라인 완료", "변환 결과가 클립보드에 복사되었습니다");
             }
-            catch (Exception) { /* suppressed */ }
-            NotificationService.Notify("파이프라인 완료", "변환 결과가 클립보드에 복사되었습니다");
+            catch (Exception) { NotificationService.Notify("파이프라인 완료", "변환 결과를 클립보드에 복사하지 못했습니다"); }
         }
         return Task.CompletedTask;
     }

@@ -167,7 +167,7 @@ public class DictHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("dict", "뜻풀이가 클립보드에 복사되었습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("dict", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

@@ -227,9 +227,9 @@ public class EncodeHandler : IActionHandler
         if (item.Data is string value)
         {
             // Clipboard failures, such as the clipboard being held by another program, are
-            // swallowed so they never surface from the handler.
+            // reported in a notice instead of surfacing from the handler.
             try { System.Windows.Clipboard.SetText(value); }
-            catch (Exception) { }
+            catch (Exception) { Services.NotificationService.Notify("Encoder", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

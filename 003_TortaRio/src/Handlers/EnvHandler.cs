@@ -118,7 +118,7 @@ public class EnvHandler : IActionHandler
         if (item.Data is string value)
         {
             try { System.Windows.Clipboard.SetText(value); }
-            catch (Exception) { }
+            catch (Exception) { Services.NotificationService.Notify("Env", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

@@ -93,7 +93,7 @@ public class FontHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 NotificationService.Notify("Font", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("Font", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

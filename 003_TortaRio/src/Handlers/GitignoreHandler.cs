@@ -446,7 +446,7 @@ Temporary Items
                 Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(content));
                 Services.NotificationService.Notify("Gitignore", ".gitignore 내용을 복사했습니다.");
             }
-            catch { }
+            catch { Services.NotificationService.Notify("Gitignore", "클립보드에 복사하지 못했습니다."); }
         }
         else if (action == "gen" && t[1] is string key)
         {
@@ -458,7 +458,7 @@ Temporary Items
                         System.Windows.Clipboard.SetText(tmpl.Content.Trim()));
                     Services.NotificationService.Notify("Gitignore", $"[{key}] .gitignore 복사됨");
                 }
-                catch { }
+                catch { Services.NotificationService.Notify("Gitignore", "클립보드에 복사하지 못했습니다."); }
             }
         }
 

@@ -441,11 +441,11 @@ public class HelpHandler : IActionHandler
         if (!string.IsNullOrWhiteSpace(example))
         {
             // Clipboard access goes through the UI thread. Any exception, such as the clipboard
-            // being held by another process, is swallowed, so a failed copy leaves the clipboard
-            // unchanged without error. Entries with an empty Example (most keyboard rows) skip the
+            // being held by another process, is reported in a notice, and the clipboard stays
+            // unchanged. Entries with an empty Example (most keyboard rows) skip the
             // copy entirely.
             try { Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(example)); }
-            catch (Exception) { }
+            catch (Exception) { NotificationService.Notify("Help", "클립보드에 복사하지 못했습니다."); }
         }
 
         // The method always completes synchronously; no work is awaited.

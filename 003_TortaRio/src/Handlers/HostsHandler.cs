@@ -137,7 +137,7 @@ public class HostsHandler : IActionHandler
                     Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(value));
                     NotificationService.Notify("Hosts", "클립보드에 복사했습니다.");
                 }
-                catch { }
+                catch { NotificationService.Notify("Hosts", "클립보드에 복사하지 못했습니다."); }
                 break;
 
             case "copy_path":
@@ -146,7 +146,7 @@ public class HostsHandler : IActionHandler
                     Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(value));
                     NotificationService.Notify("Hosts", "경로가 복사되었습니다.");
                 }
-                catch { }
+                catch { NotificationService.Notify("Hosts", "클립보드에 복사하지 못했습니다."); }
                 break;
 
             case "copy_all":
@@ -156,7 +156,7 @@ public class HostsHandler : IActionHandler
                     Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(content));
                     NotificationService.Notify("Hosts", $"hosts 파일 내용 복사됨 ({content.Split('\n').Length}줄)");
                 }
-                catch { }
+                catch { NotificationService.Notify("Hosts", "클립보드에 복사하지 못했습니다."); }
                 break;
 
             case "open":

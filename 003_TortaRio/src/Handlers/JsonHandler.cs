@@ -74,7 +74,7 @@ new LauncherItem("포맷 (Pretty Print) 복사",
     public Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {
         if (item.Data is string text)
-            try { System.Windows.Clipboard.SetText(text); } catch (Exception) { }
+            try { System.Windows.Clipboard.SetText(text); } catch (Exception) { NotificationService.Notify("JSON", "클립보드에 복사하지 못했습니다."); }
         return Task.CompletedTask;
     }
 }

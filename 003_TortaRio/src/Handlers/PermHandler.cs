@@ -257,7 +257,7 @@ public class PermHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(val));
                 Services.NotificationService.Notify("Perm", $"클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { Services.NotificationService.Notify("Perm", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

@@ -168,7 +168,7 @@ public class PingHandler : IActionHandler
                         System.Windows.Clipboard.SetText(value));
                     Services.NotificationService.Notify("Ping", "복사됨");
                 }
-                catch { }
+                catch { Services.NotificationService.Notify("Ping", "복사 실패"); }
                 break;
         }
         return Task.CompletedTask;

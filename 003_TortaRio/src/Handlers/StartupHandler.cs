@@ -117,7 +117,7 @@ public class StartupHandler : IActionHandler
                 Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(cmd));
                 Services.NotificationService.Notify("Startup", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { Services.NotificationService.Notify("Startup", "클립보드에 복사하지 못했습니다."); }
         }
         else if (item.Data is ("open_folder", string path))
         {

@@ -369,7 +369,7 @@ public partial class StrHandler : IActionHandler
                 System.Windows.Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text));
                 NotificationService.Notify("Str", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("Str", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

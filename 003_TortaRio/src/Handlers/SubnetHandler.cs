@@ -65,7 +65,7 @@ public class SubnetHandler : IActionHandler
         if (item.Data is ("copy", string text))
         {
             try { System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(text)); NotificationService.Notify("Subnet", "클립보드에 복사했습니다."); }
-            catch { }
+            catch { NotificationService.Notify("Subnet", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

@@ -107,7 +107,7 @@ public class TimeZoneHandler : IActionHandler
         if (item.Data is ("copy_time", string text))
         {
             try { Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text)); Services.NotificationService.Notify("시간대", "클립보드에 복사했습니다."); }
-            catch { }
+            catch { Services.NotificationService.Notify("시간대", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

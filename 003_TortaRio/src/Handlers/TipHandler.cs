@@ -98,7 +98,7 @@ public class TipHandler : IActionHandler
         if (item.Data is ("copy", string text))
         {
             try { Application.Current.Dispatcher.Invoke(() => Clipboard.SetText(text)); Services.NotificationService.Notify("Tip", "클립보드에 복사했습니다."); }
-            catch { }
+            catch { Services.NotificationService.Notify("Tip", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }

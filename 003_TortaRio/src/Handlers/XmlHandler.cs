@@ -101,7 +101,7 @@ public class XmlHandler : IActionHandler
                     System.Windows.Clipboard.SetText(text));
                 NotificationService.Notify("XML", "클립보드에 복사했습니다.");
             }
-            catch { }
+            catch { NotificationService.Notify("XML", "클립보드에 복사하지 못했습니다."); }
         }
         return Task.CompletedTask;
     }
