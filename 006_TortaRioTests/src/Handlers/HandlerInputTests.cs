@@ -1,7 +1,7 @@
 /*
  * Launcher queries whose input a handler once read wrongly: a chained power, a 17-digit or a
- * fractional number, a date typed with slashes, a file path with a space; and a JSON skill asked
- * two different queries within its cache time.
+ * fractional number, a date typed with slashes, a file path with a space, a log with a base, a
+ * negative root; and a JSON skill asked two different queries within its cache time.
  */
 using System.IO;
 using System.Net;
@@ -85,5 +85,13 @@ public class HandlerInputTests
 
         (await skill.GetItemsAsync("apple", CancellationToken.None)).Should().ContainSingle(i => i.Title == "apple");
         (await skill.GetItemsAsync("banana", CancellationToken.None)).Should().ContainSingle(i => i.Title == "banana");
+    }
+
+    [Fact]
+    public async Task Calc_log_takes_a_base_and_a_range_error_shows_alone()
+    {
+        (await L.Ask("calc log 2 8")).Should().Contain(i => i.Title == "log_(2) 8 = 3");
+        (await L.Ask("calc log 10 1")).Should().Contain(i => i.Title == "log_(10) 1 = 0");
+        (await L.Ask("calc sqrt -4")).Should().NotContain(i => i.Title.StartsWith("알 수 없는 함수"));
     }
 }
