@@ -4,7 +4,8 @@
  * directly with no shared setup or state, so the tests run independently and in any order. Failure
  * handling differs by command: $ts, $epoch and unknown or empty keys yield null, while $json hands
  * the input back unchanged. Several tests check only containment or a pattern rather than an exact
- * string, which leaves the exact layout of the output open.
+ * string, which leaves the exact layout of the output open. One fact runs a script transformer
+ * through the private TransformAsync.
  */
 using Xunit;
 using FluentAssertions;
@@ -243,5 +244,17 @@ public class ClipboardTransformTests
     {
         // An empty key is treated like any unregistered key and must yield null rather than throw.
         ClipboardHandler.ExecuteBuiltin("", "input").Should().BeNull();
+    }
+
+    // ── 스크립트 ────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Script_with_no_timeout_set_returns_its_output()
+    {
+        var t = new TortaRio.Models.ClipboardTransformer { Key = "cat", Type = "script", Command = "cat", Timeout = 0 };
+        var transform = typeof(ClipboardHandler).GetMethod("TransformAsync",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var result = await (Task<string?>)transform.Invoke(null, new object[] { t, "hello", CancellationToken.None })!;
+        result.Should().Be("hello");
     }
 }
