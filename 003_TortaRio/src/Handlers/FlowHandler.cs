@@ -217,13 +217,9 @@ public class FlowHandler : IActionHandler
 
     private static void Save(List<FlowEntry> list)
     {
-        try
-        {
-            var dir = Path.GetDirectoryName(DataPath)!;
-            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(DataPath, JsonSerializer.Serialize(list, JsonOpt));
-        }
-        catch { throw; }
+        var dir = Path.GetDirectoryName(DataPath)!;
+        if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+        File.WriteAllText(DataPath, JsonSerializer.Serialize(list, JsonOpt));
     }
 
     private sealed record FlowEntry(

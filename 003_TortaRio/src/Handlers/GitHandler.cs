@@ -103,11 +103,9 @@ public class GitHandler : IActionHandler
         else
         {
             // 임의 git 명령 실행
-            string? preview = null;
-
             items.Add(new LauncherItem(
                 $"git {query.Trim()}",
-                preview != null ? TruncateLines(preview, 3) : "실행 후 결과 클립보드 복사",
+                "실행 후 결과 클립보드 복사",
                 null, ("custom", workDir ?? "", query.Trim()), null, "\uE9F5"));
         }
 

@@ -153,14 +153,7 @@ public sealed class AxAgentExecutionEngine
             {
                 conversation.Messages.Add(message);
                 conversation.UpdatedAt = DateTime.Now;
-                try
-                {
-                    storage?.Save(conversation);
-                }
-                catch
-                {
-                    throw;
-                }
+                storage?.Save(conversation);
             }
 
             return message;

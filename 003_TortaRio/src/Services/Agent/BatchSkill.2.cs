@@ -65,7 +65,6 @@ public class BatchSkill : IAgentTool
             return ToolResult.Fail($"경로 접근 차단: {fullPath}");
 
         // 시스템 수준 명령 패턴 검사
-        var lowerContent = content.ToLowerInvariant();
         foreach (var pattern in BlockedCommands)
         {
             var matched = pattern.Contains(".*")

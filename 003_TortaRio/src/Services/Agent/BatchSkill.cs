@@ -61,7 +61,6 @@ public class BatchSkill : IAgentTool
             return ToolResult.Fail($"경로 접근 차단: {fullPath}");
 
         // 본문 위험 명령 검사
-        var contentLower = content.ToLowerInvariant();
         foreach (var blocked in BlockedCommands)
         {
             var hit = blocked.Contains(".*")
