@@ -147,6 +147,8 @@ public class AgentTriggerService : IDisposable
             int intervalMinutes = rule.IntervalMinutes ?? 60;
             if ((now - rule.LastRun.Value).TotalMinutes < intervalMinutes) return false;
         }
+        if (rule.ActiveHourStart.HasValue && rule.ActiveHourEnd.HasValue && rule.ActiveHourEnd.Value < rule.ActiveHourStart.Value)
+            return now.Hour >= rule.ActiveHourStart.Value || now.Hour < rule.ActiveHourEnd.Value;
         if (rule.ActiveHourStart.HasValue && now.Hour < rule.ActiveHourStart.Value) return false;
         if (rule.ActiveHourEnd.HasValue && now.Hour >= rule.ActiveHourEnd.Value) return false;
         return true;
