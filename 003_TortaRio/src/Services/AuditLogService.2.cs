@@ -103,8 +103,12 @@ public static class AuditLogService
             foreach (string line in lines)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var entry = JsonSerializer.Deserialize<AuditEntry>(line, _jsonOpts);
-                if (entry != null) entries.Add(entry);
+                try
+                {
+                    var entry = JsonSerializer.Deserialize<AuditEntry>(line, _jsonOpts);
+                    if (entry != null) entries.Add(entry);
+                }
+                catch (JsonException) { }
             }
         }
         catch { }
