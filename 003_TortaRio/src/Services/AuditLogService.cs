@@ -114,13 +114,17 @@ public static class AuditLogService
 
         try
         {
-            // A malformed line throws out of the loop, so entries before it are returned and all
-            // later lines are dropped.
+            // A malformed line is skipped, so valid entries before and after it are still
+            // returned.
             foreach (var line in File.ReadAllLines(filePath, Encoding.UTF8))
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var entry = JsonSerializer.Deserialize<AuditEntry>(line, _jsonOpts);
-                if (entry != null) entries.Add(entry);
+                try
+                {
+                    var entry = JsonSerializer.Deserialize<AuditEntry>(line, _jsonOpts);
+                    if (entry != null) entries.Add(entry);
+                }
+                catch (JsonException) { }
             }
         }
         catch { }
