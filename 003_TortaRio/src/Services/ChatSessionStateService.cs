@@ -257,8 +257,12 @@ public sealed class ChatSessionStateService
             RememberConversation(normalizedTab, null);
             return;
         }
-        try { storage.Save(conv); } catch { }
-        RememberConversation(normalizedTab, conv.Id);
+        try
+        {
+            storage.Save(conv);
+            RememberConversation(normalizedTab, conv.Id);
+        }
+        catch { }
     }
 
     public void ClearCurrentConversation(string tab)
@@ -368,6 +372,7 @@ public sealed class ChatSessionStateService
             Success = evt.Success,
             StepCurrent = evt.StepCurrent,
             StepTotal = evt.StepTotal,
+            Iteration = evt.Iteration,
             Steps = evt.Steps?.ToList(),
             ElapsedMs = evt.ElapsedMs,
             InputTokens = evt.InputTokens,
@@ -420,7 +425,9 @@ public sealed class ChatSessionStateService
             Status = status,
             Summary = summary,
             LastIteration = evt.Iteration,
-            StartedAt = evt.Timestamp,
+            StartedAt = conv.AgentRunHistory.FirstOrDefault(x =>
+                !string.IsNullOrWhiteSpace(x.RunId) &&
+                string.Equals(x.RunId, evt.RunId, StringComparison.OrdinalIgnoreCase))?.StartedAt ?? evt.Timestamp,
             UpdatedAt = DateTime.Now
         };
 
