@@ -128,9 +128,17 @@ public class ChatStorageService
     {
         // 캐시가 유효하면 즉시 반환
         if (!_metaDirty && _metaCache != null)
-            return _metaCache.OrderByDescending(c => c.Pinned)
-                             .ThenByDescending(c => c.UpdatedAt)
-                             .ToList();
+        {
+            Lock.EnterReadLock();
+            try
+            {
+                if (!_metaDirty && _metaCache != null)
+                    return _metaCache.OrderByDescending(c => c.Pinned)
+                                     .ThenByDescending(c => c.UpdatedAt)
+                                     .ToList();
+            }
+            finally { Lock.ExitReadLock(); }
+        }
 
         var result = new List<ChatConversation>();
         if (!Directory.Exists(ConversationsDir)) { _metaCache = result; _metaDirty = false; return result; }
