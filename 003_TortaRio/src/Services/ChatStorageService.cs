@@ -377,6 +377,7 @@ public class ChatStorageService : IChatStorageService
                         // deleted.
                         if (conv != null && conv.Pinned) continue;
                         File.Delete(f.Path);
+                        if (conv != null) RemoveFromMetaCache(conv.Id);
                         deleted++;
                     }
                     catch { }
