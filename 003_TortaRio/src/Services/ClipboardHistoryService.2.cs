@@ -51,6 +51,9 @@ public class ClipboardHistoryService : IDisposable
     /// </summary>
     private readonly List<ClipboardEntry> _history = [];
     private readonly SettingsService _settings;
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
+    private long _saveSeq;
+    private long _writtenSeq;
     private HwndSource? _msgSource;
     /// <summary>
     /// This is a one-shot flag. It skips exactly the next clipboard update, whatever that update
@@ -187,6 +190,11 @@ public class ClipboardHistoryService : IDisposable
         // Clearing both fields lets Initialize get past its first two guards and run the full
         // start-up again.
         _disposed = false;
+        if (_msgSource != null)
+        {
+            RemoveClipboardFormatListener(_msgSource.Handle);
+            _msgSource.Dispose();
+        }
         _msgSource = null;
         Initialize();
         LogService.Info("클립보드 히스토리 서비스 재초기화 완료");
@@ -271,9 +279,10 @@ public class ClipboardHistoryService : IDisposable
             int max = _settings.Settings.ClipboardHistory.MaxItems;
             lock (_lock)
             {
-                // Saved order is newest first, so Take(max) keeps the newest entries. Pinned
-                // entries beyond the limit are not restored.
-                foreach (var s in saved.Take(max))
+                _history.Clear();
+                // Saved order is newest first, so the first max entries are the newest. Pinned
+                // entries beyond the limit are restored as well.
+                foreach (var s in saved.Where((e, i) => i < max || e.IsPinned))
                 {
                     if (!string.IsNullOrEmpty(s.ImageBase64))
                     {
@@ -330,12 +339,20 @@ public class ClipboardHistoryService : IDisposable
             // The snapshot, serialization and encryption run synchronously on the calling thread
             // before the first await. Only the file write is asynchronous.
             var json = JsonSerializer.Serialize(BuildSnapshot(), JsonOpts);
+            long seq = Interlocked.Increment(ref _saveSeq);
             var plainBytes = Encoding.UTF8.GetBytes(json);
             var encrypted = ProtectedData.Protect(plainBytes, null, DataProtectionScope.CurrentUser);
             var dir = Path.GetDirectoryName(HistoryPath)!;
             Directory.CreateDirectory(dir);
             // ConfigureAwait(false) means the rest of the method does not need the UI dispatcher.
-            await File.WriteAllBytesAsync(HistoryPath, encrypted).ConfigureAwait(false);
+            await _saveGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (seq < _writtenSeq) return;
+                await File.WriteAllBytesAsync(HistoryPath, encrypted).ConfigureAwait(false);
+                _writtenSeq = seq;
+            }
+            finally { _saveGate.Release(); }
         }
         catch (Exception ex) { LogService.Warn("클립보드 히스토리 저장 실패: " + ex.Message); }
     }
@@ -345,13 +362,20 @@ public class ClipboardHistoryService : IDisposable
         try
         {
             var json = JsonSerializer.Serialize(BuildSnapshot(), JsonOpts);
+            long seq = Interlocked.Increment(ref _saveSeq);
             var plainBytes = Encoding.UTF8.GetBytes(json);
             var encrypted = ProtectedData.Protect(plainBytes, null, DataProtectionScope.CurrentUser);
             var dir = Path.GetDirectoryName(HistoryPath)!;
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(HistoryPath, encrypted);
+            _saveGate.Wait();
+            try
+            {
+                File.WriteAllBytes(HistoryPath, encrypted);
+                _writtenSeq = seq;
+            }
+            finally { _saveGate.Release(); }
         }
-        catch { }
+        catch (Exception ex) { LogService.Warn("클립보드 히스토리 저장 실패: " + ex.Message); }
     }
 
     private List<SavedClipEntry> BuildSnapshot()
