@@ -66,6 +66,8 @@ public class ClipboardHistoryService : IDisposable
     /// History and BuildSnapshot.
     /// </summary>
     private readonly object _lock = new();
+    // Lets only one background file write run at a time, in call order.
+    private readonly System.Threading.SemaphoreSlim _saveGate = new(1, 1);
     /// <summary>
     /// The newest entry sits at index 0: capture and PromoteEntry insert there, and trimming
     /// removes unpinned entries from the end.
@@ -302,6 +304,7 @@ public class ClipboardHistoryService : IDisposable
             var max = _settings.Settings.ClipboardHistory.MaxItems;
             lock (_lock)
             {
+                _history.Clear();
                 foreach (var item in list.Take(max))
                 {
                     // Image records come back with the decoded thumbnail as their image; the
@@ -367,7 +370,7 @@ public class ClipboardHistoryService : IDisposable
 
     /// <summary>
     /// Snapshot, serialization and encryption run synchronously on the caller's thread; only the
-    /// file write is awaited, and the whole file is rewritten each time.
+    /// wait for an earlier write and the file write are awaited, and the whole file is rewritten each time.
     /// </summary>
     private async System.Threading.Tasks.Task SaveHistoryAsync()
     {
@@ -379,7 +382,15 @@ public class ClipboardHistoryService : IDisposable
             var encrypted = ProtectedData.Protect(plainBytes, null, DataProtectionScope.CurrentUser);
             var dir = Path.GetDirectoryName(HistoryPath)!;
             Directory.CreateDirectory(dir);
-            await File.WriteAllBytesAsync(HistoryPath, encrypted).ConfigureAwait(false);
+            await _saveGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await File.WriteAllBytesAsync(HistoryPath, encrypted).ConfigureAwait(false);
+            }
+            finally
+            {
+                _saveGate.Release();
+            }
         }
         catch (Exception ex)
         {
