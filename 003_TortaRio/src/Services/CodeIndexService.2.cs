@@ -409,6 +409,14 @@ public class CodeIndexService : IDisposable
                 while (reader.Read())
                     docTf[reader.GetString(0)] = reader.GetInt32(1);
             }
+            using (var cmd = _db.CreateCommand())
+            {
+                cmd.CommandText = "SELECT t.token, d.df FROM tokens t JOIN doc_freq d ON d.token = t.token WHERE t.chunk_id = @cid";
+                cmd.Parameters.AddWithValue("@cid", chunkId);
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read())
+                    dfMap[reader.GetString(0)] = reader.GetInt32(1);
+            }
 
             // 간단한 TF-IDF 코사인 유사도
             var score = ComputeTfIdfSimilarity(queryTokens, docTf, dfMap);
