@@ -74,13 +74,13 @@ public sealed class DraftQueueService
         var at = now ?? DateTime.Now;
         var source = items?.ToList() ?? [];
         var next = GetNextQueuedItem(source, at);
-        var nextBlocked = source.Where(IsBlocked).Select(x => x.NextRetryAt).Where(x => x.HasValue).OrderBy(x => x).FirstOrDefault();
+        var nextBlocked = source.Where(x => IsQueued(x) && !CanRunNow(x, at)).Select(x => x.NextRetryAt).Where(x => x.HasValue).OrderBy(x => x).FirstOrDefault();
         return new DraftQueueSummary
         {
             TotalCount = source.Count,
             QueuedCount = source.Count(x => CanRunNow(x, at)),
             RunningCount = source.Count(x => string.Equals(x.State, "running", StringComparison.OrdinalIgnoreCase)),
-            BlockedCount = source.Count(IsBlocked),
+            BlockedCount = source.Count(x => IsQueued(x) && !CanRunNow(x, at)),
             FailedCount = source.Count(x => string.Equals(x.State, "failed", StringComparison.OrdinalIgnoreCase)),
             CompletedCount = source.Count(x => string.Equals(x.State, "completed", StringComparison.OrdinalIgnoreCase)),
             NextItem = next,
