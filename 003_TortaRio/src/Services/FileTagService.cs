@@ -117,12 +117,14 @@ public class FileTagService
         }
         catch (Exception ex)
         {
+            if (ex is not JsonException) _loaded = false;
             LogService.Warn($"[FileTagService] 로드 실패: {ex.Message}");
         }
     }
 
     private void Save()
     {
+        if (!_loaded) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(TagFile)!);
