@@ -146,8 +146,8 @@ public static class IntentDetector
             var catScore = 0.0;
             foreach (var (kw, weight) in keywords)
             {
-                // 한영 혼합: 한국어는 단어 경계 없이 포함 여부만 확인
-                var isKorean = IsKorean(kw);
+                // 한영 혼합: 두 글자 이상의 한국어는 단어 경계 없이 포함 여부만 확인
+                var isKorean = IsKorean(kw) && kw.Length > 1;
                 var matched = isKorean
                     ? lower.Contains(kw.ToLowerInvariant())
                     : words.Contains(kw.ToLowerInvariant());
