@@ -243,13 +243,22 @@ public class LlmService : IDisposable
                 var parts = fallback.Split(':', 2);
                 var fbService = parts[0].Trim();
                 var fbModel   = parts.Length > 1 ? parts[1].Trim() : "";
+                var prevService = _serviceOverride;
+                var prevModel   = _modelOverride;
                 try
                 {
                     LogService.Warn($"모델 폴백: {activeService} → {fbService} ({ex.Message})");
                     LastFallbackInfo = $"{activeService} → {fbService}";
+                    _serviceOverride = fbService;
+                    _modelOverride   = string.IsNullOrEmpty(fbModel) ? null : fbModel;
                     return await SendWithServiceAsync(fbService, messages, ct);
                 }
                 catch { /* 다음 폴백 시도 */ }
+                finally
+                {
+                    _serviceOverride = prevService;
+                    _modelOverride   = prevModel;
+                }
             }
             throw; // 모든 폴백 실패
         }
@@ -299,19 +308,19 @@ public class LlmService : IDisposable
             switch (llm.Service.ToLowerInvariant())
             {
                 case "ollama":
-                    var resp = await _http.GetAsync($"{llm.Endpoint.TrimEnd('/')}/api/tags");
+                    var resp = await _http.GetAsync($"{(string.IsNullOrEmpty(llm.OllamaEndpoint) ? llm.Endpoint : llm.OllamaEndpoint).TrimEnd('/')}/api/tags");
                     return resp.IsSuccessStatusCode
                         ? (true, "Ollama 연결 성공")
                         : (false, ClassifyHttpError(resp));
 
                 case "vllm":
-                    var vllmResp = await _http.GetAsync($"{llm.Endpoint.TrimEnd('/')}/v1/models");
+                    var vllmResp = await _http.GetAsync($"{(string.IsNullOrEmpty(llm.VllmEndpoint) ? llm.Endpoint : llm.VllmEndpoint).TrimEnd('/')}/v1/models");
                     return vllmResp.IsSuccessStatusCode
                         ? (true, "vLLM 연결 성공")
                         : (false, ClassifyHttpError(vllmResp));
 
                 case "gemini":
-                    var geminiKey = llm.ApiKey;
+                    var geminiKey = ResolveApiKeyForService("gemini");
                     if (string.IsNullOrEmpty(geminiKey)) return (false, "API 키가 설정되지 않았습니다");
                     var geminiUrl = $"https://generativelanguage.googleapis.com/v1beta/models?key={geminiKey}";
                     var gResp = await _http.GetAsync(geminiUrl);
@@ -413,7 +422,7 @@ public class LlmService : IDisposable
 
         return new
         {
-            model = ResolveModelName(),
+            model = ResolveModel(),
             messages = msgList,
             stream,
             options = new
@@ -500,7 +509,7 @@ public class LlmService : IDisposable
 
         return new
         {
-            model = ResolveModelName(),
+            model = ResolveModel(),
             messages = msgList,
             stream,
             temperature = llm.Temperature,
@@ -738,7 +747,7 @@ public class LlmService : IDisposable
                         // Anthropic Streaming에서 usage는 message_start.message 하위에 오지만,
                         // message_delta 이벤트의 경우 최상위 usage 객체가 output_tokens 누적치를 제공함.
                         // claudeInputTokens은 message_start에서 이미 보존됨.
-                        TryParseClaudeUsageFromElement(topUsage);
+                        if (topUsage.TryGetProperty("output_tokens", out var topOut)) LastTokenUsage = new TokenUsage(claudeInputTokens, topOut.GetInt32());
                 }
             }
             catch (JsonException ex) { LogService.Warn($"Claude 스트리밍 JSON 파싱 오류: {ex.Message}"); }
@@ -1383,7 +1392,7 @@ public class LlmService : IDisposable
             {
                 try
                 {
-                    var doc = JsonDocument.Parse(m.Content);
+                    using var doc = JsonDocument.Parse(m.Content);
                     var root = doc.RootElement;
                     var toolName = root.TryGetProperty("tool_name", out var tn) ? tn.GetString() ?? "" : "";
                     var resultContent = root.TryGetProperty("content", out var rc) ? rc.GetString() ?? "" : "";
@@ -1405,7 +1414,7 @@ public class LlmService : IDisposable
             {
                 try
                 {
-                    var doc = JsonDocument.Parse(m.Content);
+                    using var doc = JsonDocument.Parse(m.Content);
                     if (doc.RootElement.TryGetProperty("_tool_use_blocks", out var blocksEl))
                     {
                         var geminiParts = new List<object>();
