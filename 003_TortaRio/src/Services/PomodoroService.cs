@@ -12,6 +12,8 @@ internal sealed class PomodoroService
         "TortaRio", "pomodoro.json");
 
     private System.Threading.Timer? _ticker;
+    private readonly object _sync = new();
+    private int _tickerGen;
 
     private PomodoroService()
     {
@@ -38,20 +40,26 @@ internal sealed class PomodoroService
     /// <summary>일시정지 (Remaining 유지, 재시작 시 계속)</summary>
     public void Stop()
     {
-        StopTicker();
-        IsRunning = false;
-        SaveState();
+        lock (_sync)
+        {
+            StopTicker();
+            IsRunning = false;
+            SaveState();
+        }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>완전 초기화 — Mode=Idle, Remaining=FocusDuration, IsRunning=false</summary>
     public void Reset()
     {
-        StopTicker();
-        Mode = PomodoroMode.Idle;
-        IsRunning = false;
-        Remaining = TimeSpan.FromMinutes(FocusMinutes);
-        SaveState();
+        lock (_sync)
+        {
+            StopTicker();
+            Mode = PomodoroMode.Idle;
+            IsRunning = false;
+            Remaining = TimeSpan.FromMinutes(FocusMinutes);
+            SaveState();
+        }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -69,39 +77,57 @@ internal sealed class PomodoroService
 
     private void StartMode(PomodoroMode mode)
     {
-        StopTicker();
-        var modeChanged = Mode != mode;
-        Mode = mode;
-        IsRunning = true;
-        if (Remaining <= TimeSpan.Zero || modeChanged)
-            Remaining = TimeSpan.FromMinutes(mode == PomodoroMode.Focus ? FocusMinutes : BreakMinutes);
-        StartTicker();
-        SaveState();
+        lock (_sync)
+        {
+            StopTicker();
+            var modeChanged = Mode != mode;
+            Mode = mode;
+            IsRunning = true;
+            if (Remaining <= TimeSpan.Zero || modeChanged)
+                Remaining = TimeSpan.FromMinutes(mode == PomodoroMode.Focus ? FocusMinutes : BreakMinutes);
+            StartTicker();
+            SaveState();
+        }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void StartTicker()
     {
-        _ticker = new System.Threading.Timer(_ => Tick(), null, 1000, 1000);
+        var gen = ++_tickerGen;
+        _ticker = new System.Threading.Timer(_ => Tick(gen), null, 1000, 1000);
     }
 
     private void StopTicker()
     {
+        _tickerGen++;
         _ticker?.Dispose();
         _ticker = null;
     }
 
-    private void Tick()
+    private void Tick(int gen)
     {
-        if (Remaining <= TimeSpan.Zero)
+        bool finished;
+        PomodoroMode mode;
+        lock (_sync)
         {
-            Stop();
-            var label = Mode == PomodoroMode.Focus ? "집중" : "휴식";
-            NotificationCenterService.Show("뽀모도로 타이머", label + " 시간이 종료되었습니다.", NotificationType.Info);
-            return;
+            if (gen != _tickerGen) return;
+            mode = Mode;
+            finished = Remaining <= TimeSpan.Zero;
+            if (finished)
+            {
+                StopTicker();
+                IsRunning = false;
+                SaveState();
+            }
+            else
+                Remaining -= TimeSpan.FromSeconds(1);
         }
-        Remaining -= TimeSpan.FromSeconds(1);
         StateChanged?.Invoke(this, EventArgs.Empty);
+        if (finished)
+        {
+            var label = mode == PomodoroMode.Focus ? "집중" : "휴식";
+            NotificationCenterService.Show("뽀모도로 타이머", label + " 시간이 종료되었습니다.", NotificationType.Info);
+        }
     }
 
     // ── persistence ─────────────────────────────────────────────────────────
