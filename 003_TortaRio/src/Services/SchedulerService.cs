@@ -12,6 +12,7 @@ public sealed class SchedulerService : IDisposable
 {
     private readonly SettingsService _settings;
     private System.Threading.Timer? _timer;
+    private readonly object _timerLock = new();
     private bool _disposed;
 
     public SchedulerService(SettingsService settings)
@@ -23,29 +24,38 @@ public sealed class SchedulerService : IDisposable
 
     public void Start()
     {
-        if (_disposed) return;
-        if (_timer != null) return;
-        _timer = new System.Threading.Timer(OnTick, null,
-            TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30));
-        LogService.Info("SchedulerService 시작");
+        lock (_timerLock)
+        {
+            if (_disposed) return;
+            if (_timer != null) return;
+            _timer = new System.Threading.Timer(OnTick, null,
+                TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30));
+            LogService.Info("SchedulerService 시작");
+        }
     }
 
     public void Stop()
     {
-        if (_timer == null) return;
-        _timer.Dispose();
-        _timer = null;
-        LogService.Info("SchedulerService 중지");
+        lock (_timerLock)
+        {
+            if (_timer == null) return;
+            _timer.Dispose();
+            _timer = null;
+            LogService.Info("SchedulerService 중지");
+        }
     }
 
     /// <summary>스케줄이 비활성화된 경우 타이머를 중지하여 불필요한 폴링을 방지.</summary>
     public void Refresh()
     {
-        if (_disposed) return;
-        if (HasEnabledSchedules())
-            Start();
-        else
-            Stop();
+        lock (_timerLock)
+        {
+            if (_disposed) return;
+            if (HasEnabledSchedules())
+                Start();
+            else
+                Stop();
+        }
     }
 
     public void Dispose()
@@ -61,10 +71,13 @@ public sealed class SchedulerService : IDisposable
     {
         try
         {
-            if (!HasEnabledSchedules())
+            lock (_timerLock)
             {
-                Stop();
-                return;
+                if (!HasEnabledSchedules())
+                {
+                    Stop();
+                    return;
+                }
             }
 
             var now = DateTime.Now;
