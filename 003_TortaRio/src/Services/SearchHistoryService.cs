@@ -16,6 +16,7 @@ internal static class SearchHistoryService
 
     private const int MaxItems = 50;
     private static readonly object SyncLock = new();
+    private static readonly SemaphoreSlim SaveGate = new(1, 1);
     private static List<string> _history = new();
     private static bool _loaded;
 
@@ -46,7 +47,7 @@ internal static class SearchHistoryService
     public static IReadOnlyList<string> GetAll()
     {
         EnsureLoaded();
-        lock (SyncLock) { return _history.AsReadOnly(); }
+        lock (SyncLock) { return new List<string>(_history).AsReadOnly(); }
     }
 
     /// <summary>히스토리를 전체 삭제합니다.</summary>
@@ -83,6 +84,7 @@ internal static class SearchHistoryService
 
     private static async Task SaveAsync()
     {
+        await SaveGate.WaitAsync();
         try
         {
             List<string> snapshot;
@@ -95,6 +97,10 @@ internal static class SearchHistoryService
         catch (Exception ex)
         {
             LogService.Warn("search_history.json 저장 실패: " + ex.Message);
+        }
+        finally
+        {
+            SaveGate.Release();
         }
     }
 }
