@@ -204,7 +204,7 @@ public class SettingsService
                 },
                 new()
                 {
-                    Key = "~home",
+                    Key = "cd home",
                     Type = "folder",
                     Target = "%USERPROFILE%",
                     Description = "홈 폴더",
