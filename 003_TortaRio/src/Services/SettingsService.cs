@@ -247,7 +247,7 @@ public class SettingsService : ISettingsService
                 },
                 new()
                 {
-                    Key = "~home",
+                    Key = "cd home",
                     Type = "folder",
                     Target = "%USERPROFILE%",
                     Description = "홈 폴더",
