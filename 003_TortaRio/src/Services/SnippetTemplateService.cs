@@ -19,6 +19,7 @@ public class SnippetTemplateService
     private readonly SettingsService _settings;
     private readonly LlmService _llm;
     private readonly Dictionary<string, string> _cache = new(); // key → result (최대 20개)
+    private readonly Queue<string> _cacheOrder = new(); // 삽입 순서
     private const int MaxCacheSize = 20;
 
     public SnippetTemplateService(SettingsService settings, LlmService llm)
@@ -63,9 +64,10 @@ public class SnippetTemplateService
         {
             // Evicting one entry before each insert keeps the cache at MaxCacheSize entries at
             // most.
-            var oldest = _cache.Keys.First();
+            var oldest = _cacheOrder.Dequeue();
             _cache.Remove(oldest);
         }
+        if (!_cache.ContainsKey(cacheKey)) _cacheOrder.Enqueue(cacheKey);
         _cache[cacheKey] = result;
         return result;
     }
@@ -78,9 +80,9 @@ public class SnippetTemplateService
         // "Translate hello".
         var arg = argument.Trim();
         // {0}, {query}, {input} 모두 argument로 치환
-        prompt = Regex.Replace(prompt, @"\{0\}",    arg);
-        prompt = Regex.Replace(prompt, @"\{query\}", arg);
-        prompt = Regex.Replace(prompt, @"\{input\}", arg);
+        prompt = Regex.Replace(prompt, @"\{0\}",    _ => arg);
+        prompt = Regex.Replace(prompt, @"\{query\}", _ => arg);
+        prompt = Regex.Replace(prompt, @"\{input\}", _ => arg);
         return prompt;
     }
 }
