@@ -91,8 +91,8 @@ public sealed class TaskRunService
         => _store.RestoreRecent(recent);
 
     /// <summary>
-    /// Builds a throwaway AgentEvent only to reuse the key helper; run r1 gives agent:r1, and an
-    /// empty run id gives agent:main.
+    /// Builds a throwaway AgentEvent only to reuse the key helper; run r1 gives agent:r1:main, and
+    /// an empty run id gives agent:main.
     /// </summary>
     public void StartAgentRun(string runId, string summary)
         => StartOrUpdate(GetAgentTaskKey(new AgentEvent { RunId = runId }), "agent", "main", summary);
@@ -338,18 +338,17 @@ public sealed class TaskRunService
                 CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "permission:" : "permission:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "task completed" : evt.Summary, "completed");
                 CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "hook:" : "hook:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "task completed" : evt.Summary, "completed");
                 break;
-            // The agent entry is upserted first so it exists before it is completed as failed,
-            // while the run's other entries end as cancelled rather than failed.
+            // The agent entry is upserted first so it exists before it is completed as cancelled,
+            // and the run's other entries end as cancelled as well.
             case AgentEventType.StopRequested:
                 StartOrUpdate(GetAgentTaskKey(evt), "agent", "main", string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, "running", evt.FilePath);
-                CompleteAgentRun(evt.RunId, string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, false);
+                Complete(GetAgentTaskKey(evt), string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, "cancelled");
                 CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "tool:" : "tool:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, "cancelled");
                 CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "permission:" : "permission:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, "cancelled");
                 CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "hook:" : "hook:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "agent stop requested" : evt.Summary, "cancelled");
                 break;
             // An error that names a tool fails only that tool's entry. A run-level error fails the
-            // agent entry and the run's permission and hook entries; this branch does not close
-            // tool entries.
+            // agent entry and the run's tool, permission and hook entries.
             case AgentEventType.Error:
                 if (!string.IsNullOrWhiteSpace(evt.ToolName))
                 {
@@ -358,6 +357,7 @@ public sealed class TaskRunService
                 else
                 {
                     CompleteAgentRun(evt.RunId, string.IsNullOrWhiteSpace(evt.Summary) ? "error occurred" : evt.Summary, false);
+                    CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "tool:" : "tool:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "error occurred" : evt.Summary, "failed");
                     CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "permission:" : "permission:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "error occurred" : evt.Summary, "failed");
                     CompleteByPrefix(string.IsNullOrWhiteSpace(evt.RunId) ? "hook:" : "hook:" + evt.RunId + ":", string.IsNullOrWhiteSpace(evt.Summary) ? "error occurred" : evt.Summary, "failed");
                 }
@@ -396,11 +396,11 @@ public sealed class TaskRunService
     }
 
     /// <summary>
-    /// Live agent keys have no tool segment: run r1 gives agent:r1, while the replay helper
-    /// BuildScopedId gives agent:r1:main.
+    /// Live agent keys match the replay helper BuildScopedId: run r1 gives agent:r1:main, and no
+    /// run id gives agent:main.
     /// </summary>
     private static string GetAgentTaskKey(AgentEvent evt)
-        => !string.IsNullOrWhiteSpace(evt.RunId) ? "agent:" + evt.RunId : "agent:main";
+        => !string.IsNullOrWhiteSpace(evt.RunId) ? "agent:" + evt.RunId + ":main" : "agent:main";
 
     /// <summary>
     /// Tool, permission and hook keys share one layout: kind:runId:tool, or kind:tool without a run
