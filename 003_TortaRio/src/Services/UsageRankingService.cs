@@ -25,6 +25,7 @@ internal static class UsageRankingService
     private static Dictionary<string, int> _counts = new(StringComparer.OrdinalIgnoreCase);
     private static bool _loaded = false;
     private static readonly object _lock = new();
+    private static readonly SemaphoreSlim _saveGate = new(1, 1);
 
     /// <summary>항목 실행 횟수 증가 후 저장</summary>
     public static void RecordExecution(string key)
@@ -95,6 +96,7 @@ internal static class UsageRankingService
 
     private static async Task SaveAsync()
     {
+        await _saveGate.WaitAsync();
         try
         {
             Dictionary<string, int> snapshot;
@@ -111,6 +113,10 @@ internal static class UsageRankingService
         catch (Exception ex)
         {
             LogService.Warn($"usage.json 저장 실패: {ex.Message}");
+        }
+        finally
+        {
+            _saveGate.Release();
         }
     }
 }
