@@ -2,12 +2,13 @@
  * Keeps one DailyUsageStats for the current day in memory and writes it to a per-day JSON file
  * after every change, while GetStats builds a run of days from memory and those files. Every
  * public method first calls EnsureInitialized, which loads the day's file and deletes old files
- * once per process. All access to _today goes through _lock. Saves serialize a copy taken under
+ * once per day. All access to _today goes through _lock. Saves serialize a copy taken under
  * the lock, so the file write happens outside it.
  */
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using TortaRio.Models;
 
@@ -33,6 +34,7 @@ internal static class UsageStatisticsService
     private static DailyUsageStats _today = new();
     private static bool _initialized;
     private static readonly object _lock = new();
+    private static readonly SemaphoreSlim _saveGate = new(1, 1);
     /// <summary>
     /// The comparison is strict, so a file dated exactly thirty days back is kept and one dated
     /// thirty-one days back is deleted.
@@ -179,15 +181,15 @@ internal static class UsageStatisticsService
     //  Private — 초기화 및 파일 관리
     // ═══════════════════════════════════════════════════════
 
-    /// <summary>최초 호출 시 오늘 파일 로드 + 30일 초과 파일 삭제</summary>
+    /// <summary>최초 호출 및 날짜 변경 시 오늘 파일 로드 + 30일 초과 파일 삭제</summary>
     private static void EnsureInitialized()
     {
         // Double-checked: the outer test skips the lock on every call after setup, and the inner
         // one stops two first callers from both loading.
-        if (_initialized) return;
+        if (_initialized && _today.Date == System.DateTime.Today.ToString("yyyy-MM-dd")) return;
         lock (_lock)
         {
-            if (_initialized) return; // double-check
+            if (_initialized && _today.Date == System.DateTime.Today.ToString("yyyy-MM-dd")) return; // double-check
             try
             {
                 Directory.CreateDirectory(_statsDir);
@@ -212,7 +214,7 @@ internal static class UsageStatisticsService
             {
                 LogService.Warn($"통계 서비스 초기화 실패: {ex.Message}");
                 // Any load failure still leaves a usable empty record, and _initialized is set
-                // below either way, so initialization is never retried.
+                // below either way, so initialization is not retried that day.
                 _today = new DailyUsageStats { Date = System.DateTime.Today.ToString("yyyy-MM-dd") };
             }
             _initialized = true;
@@ -246,6 +248,7 @@ internal static class UsageStatisticsService
     /// <summary>오늘 통계를 파일에 비동기 저장</summary>
     private static async Task SaveTodayAsync()
     {
+        await _saveGate.WaitAsync();
         try
         {
             DailyUsageStats snapshot;
@@ -260,6 +263,10 @@ internal static class UsageStatisticsService
         catch (System.Exception ex)
         {
             LogService.Warn($"통계 저장 실패: {ex.Message}");
+        }
+        finally
+        {
+            _saveGate.Release();
         }
     }
 
