@@ -1,6 +1,7 @@
 /*
- * Keeps one in-memory DailyUsageStats for the day loaded at first use. Counters are bumped under a
- * shared lock, and after each change a snapshot is written to a per-date JSON file without waiting
+ * Keeps one in-memory DailyUsageStats for the current day, loaded at first use and reloaded when the
+ * date changes. Counters are bumped under a shared lock, and after each change a snapshot is written
+ * to a per-date JSON file, one write at a time, without waiting
  * for the write to finish. Loading happens lazily in EnsureInitialized, which every public method
  * calls first, and that same pass deletes dated files older than the retention window. GetStats
  * merges the live record with the files on disk into a day-by-day list. Missing or unreadable days
@@ -33,6 +34,7 @@ internal static class UsageStatisticsService
     /// </summary>
     private static DailyUsageStats _today = new();
     private static readonly object _lock = new();
+    private static readonly SemaphoreSlim _saveGate = new(1, 1);
     /// <summary>
     /// Set after the load attempt whether it succeeded or failed, so a failed read leaves the
     /// service running on an empty record instead of retrying on every call.
@@ -50,10 +52,10 @@ internal static class UsageStatisticsService
     {
         // Double-checked: the unlocked test skips locking once loaded, and the second test inside
         // the lock stops a thread that waited on the lock from loading a second time.
-        if (_initialized) return;
+        if (_initialized && _today.Date == DateTime.Today.ToString("yyyy-MM-dd")) return;
         lock (_lock)
         {
-            if (_initialized) return;
+            if (_initialized && _today.Date == DateTime.Today.ToString("yyyy-MM-dd")) return;
             try
             {
                 Directory.CreateDirectory(_statsDir);
@@ -70,8 +72,8 @@ internal static class UsageStatisticsService
                 {
                     _today = new DailyUsageStats { Date = dateKey };
                 }
-                // Runs only inside the one-time initialization, so old files are purged once per
-                // process.
+                // Runs only inside initialization, so old files are purged once per process and
+                // again whenever the date rolls over.
                 PurgeOldFiles();
             }
             catch (Exception ex)
@@ -223,6 +225,7 @@ internal static class UsageStatisticsService
 
     private static async Task SaveTodayAsync()
     {
+        await _saveGate.WaitAsync();
         try
         {
             DailyUsageStats snapshot;
@@ -237,6 +240,7 @@ internal static class UsageStatisticsService
             await File.WriteAllTextAsync(path, json);
         }
         catch (Exception ex) { LogService.Warn($"통계 저장 실패: {ex.Message}"); }
+        finally { _saveGate.Release(); }
     }
 
     /// <summary>
