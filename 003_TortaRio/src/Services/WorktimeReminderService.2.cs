@@ -199,16 +199,16 @@ public sealed class WorktimeReminderService : IDisposable
     private void OnPeriodicTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
         if (_disposed) return;
-        // Disabling reminders in settings stops the timer at its next tick, unless RestartTimer is
-        // called first.
-        if (!_settings.Settings.Reminder.Enabled)
-        {
-            StopPeriodicTimer();
-            return;
-        }
         // WPF Dispatcher로 UI 스레드에서 실행
         lock (_lock)
         {
+            // Disabling reminders in settings stops the timer at its next tick, unless RestartTimer is
+            // called first.
+            if (!_settings.Settings.Reminder.Enabled)
+            {
+                StopPeriodicTimer();
+                return;
+            }
             ResetForNewDayIfNeeded();
             // ShowPopup only records the time and queues work on the dispatcher, so this timer
             // thread never touches WPF objects.
@@ -222,10 +222,13 @@ public sealed class WorktimeReminderService : IDisposable
     /// </summary>
     public void RestartTimer()
     {
-        if (_settings.Settings.Reminder.Enabled)
-            StartPeriodicTimer();
-        else
-            StopPeriodicTimer();
+        lock (_lock)
+        {
+            if (_settings.Settings.Reminder.Enabled)
+                StartPeriodicTimer();
+            else
+                StopPeriodicTimer();
+        }
     }
 
     /// <summary>오늘 누적 PC 사용 시간을 확인하고 격려 팝업을 표시합니다.</summary>
