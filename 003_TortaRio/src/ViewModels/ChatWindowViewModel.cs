@@ -229,7 +229,10 @@ public class ConversationItemViewModel : ViewModelBase
     public bool Pinned
     {
         get => _pinned;
-        set => SetProperty(ref _pinned, value);
+        set { if (SetProperty(ref _pinned, value))
+        {
+            OnPropertyChanged(nameof(IconText));
+        } }
     }
 
     /// <summary>분기 대화의 원본 대화 ID. 루트 대화는 null입니다.</summary>
