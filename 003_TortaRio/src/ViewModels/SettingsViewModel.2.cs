@@ -75,7 +75,7 @@ public class SnippetRowModel : INotifyPropertyChanged
     private string _key = "", _name = "", _content = "";
     public string Key { get => _key; set { _key = value; OnPropertyChanged(); } }
     public string Name { get => _name; set { _name = value; OnPropertyChanged(); } }
-    public string Content { get => _content; set { _content = value; OnPropertyChanged(); } }
+    public string Content { get => _content; set { _content = value; OnPropertyChanged(); OnPropertyChanged(nameof(Preview)); } }
     /// <summary>
     /// The cutoff is 50 here. A 51-character text becomes 47 characters plus an ellipsis.
     /// </summary>
