@@ -1217,6 +1217,9 @@ public class SettingsViewModel : INotifyPropertyChanged
             // With encryption on, the stored internal key is never shown. Instead the field holds
             // the marker "(저장됨)" when a key exists, and Save treats that marker as unchanged so
             // the stored encrypted value is kept.
+            // A key kept only in the shared encrypted field is carried into the active service.
+            if (string.IsNullOrEmpty(llm.OllamaApiKey) && !string.IsNullOrEmpty(llm.EncryptedApiKey) && llm.Service == "ollama") llm.OllamaApiKey = llm.EncryptedApiKey;
+            if (string.IsNullOrEmpty(llm.VllmApiKey) && !string.IsNullOrEmpty(llm.EncryptedApiKey) && llm.Service == "vllm") llm.VllmApiKey = llm.EncryptedApiKey;
             _ollamaApiKey = string.IsNullOrEmpty(llm.OllamaApiKey) ? "" : "(저장됨)";
             _vllmApiKey = string.IsNullOrEmpty(llm.VllmApiKey) ? "" : "(저장됨)";
         }
@@ -1672,10 +1675,10 @@ public class SettingsViewModel : INotifyPropertyChanged
         settings.Llm.ClaudeApiKey = _claudeApiKey;
 
         // API 키 암복호화 저장 (내부망 서비스만 — Gemini/Claude는 직접 접근)
-        if (!string.IsNullOrEmpty(_ollamaApiKey) && _ollamaApiKey != "(저장됨)")
-            settings.Llm.OllamaApiKey = CryptoService.EncryptIfEnabled(_ollamaApiKey, settings.Llm.EncryptionEnabled);
-        if (!string.IsNullOrEmpty(_vllmApiKey) && _vllmApiKey != "(저장됨)")
-            settings.Llm.VllmApiKey = CryptoService.EncryptIfEnabled(_vllmApiKey, settings.Llm.EncryptionEnabled);
+        if (_ollamaApiKey != "(저장됨)")
+            settings.Llm.OllamaApiKey = string.IsNullOrEmpty(_ollamaApiKey) ? "" : CryptoService.EncryptIfEnabled(_ollamaApiKey, settings.Llm.EncryptionEnabled);
+        if (_vllmApiKey != "(저장됨)")
+            settings.Llm.VllmApiKey = string.IsNullOrEmpty(_vllmApiKey) ? "" : CryptoService.EncryptIfEnabled(_vllmApiKey, settings.Llm.EncryptionEnabled);
 
         // 현재 선택된 서비스의 Endpoint/Model/ApiKey도 동기화
         switch (_llmService)
