@@ -54,6 +54,7 @@ public partial class AboutWindow : Window
             var purpose = S("purpose", ref root);
             var copyright = S("copyright", ref root);
             var blogUrl = S("blogUrl", ref root);
+            if (!string.IsNullOrWhiteSpace(blogUrl)) _blogUrl = blogUrl;
 
             if (!string.IsNullOrWhiteSpace(appName)) AppNameText.Text = appName;
             if (!string.IsNullOrWhiteSpace(company)) CompanyNameText.Text = company;
@@ -164,9 +165,10 @@ public partial class AboutWindow : Window
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
+    private string? _blogUrl;
     private void Blog_Click(object sender, RoutedEventArgs e)
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.blog-author.example") { UseShellExecute = true }); }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_blogUrl ?? "https://www.blog-author.example") { UseShellExecute = true }); }
         catch { }
     }
 }
