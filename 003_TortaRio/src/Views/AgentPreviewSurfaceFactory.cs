@@ -58,7 +58,7 @@ internal static class AgentPreviewSurfaceFactory
         var outer = new Border
         {
             Background = Brushes.Transparent,
-            BorderBrush = new SolidColorBrush(Color.FromArgb(32, 128, 128, 128)),
+            BorderBrush = borderBrush ?? new SolidColorBrush(Color.FromArgb(32, 128, 128, 128)),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(8, 6, 8, 6),
