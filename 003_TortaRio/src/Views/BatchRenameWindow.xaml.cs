@@ -56,7 +56,7 @@ public partial class BatchRenameWindow : Window
         if (regexMode)
         {
             // 정규식 모드: "/find-pattern/replace/" 형식 파싱
-            var m = Regex.Match(pattern, @"^/(.+)/([^/]*)/?$");
+            var m = Regex.Match(pattern, @"^/(.+?)/([^/]*)/?$");
             if (m.Success)
             {
                 var findPat = m.Groups[1].Value;
@@ -68,7 +68,7 @@ public partial class BatchRenameWindow : Window
                         result += ext;
                     return result;
                 }
-                catch { return "⚠ 정규식 오류"; }
+                catch { return originalName + ext; } // 정규식 오류 시 원본 유지
             }
             return originalName + ext; // 패턴 미완성 시 원본 유지
         }
@@ -102,7 +102,7 @@ public partial class BatchRenameWindow : Window
                 .Replace("{ext}",  ext.TrimStart('.'));
 
             // 확장자 기본 보존
-            if (keepExt && !string.IsNullOrEmpty(ext) && !Path.HasExtension(result))
+            if (keepExt && !string.IsNullOrEmpty(ext) && !result.EndsWith(ext, StringComparison.OrdinalIgnoreCase))
                 result += ext;
 
             return result;
