@@ -24,8 +24,9 @@ public partial class ChatWindow : Window
         var accentBrush = GetChatBrush("AccentColor", "#4B5EFC");
         var llm = _settings.Settings.Llm;
 
-        var checkColor = new SolidColorBrush(Microsoft.Win32.Registry.CurrentUser
-            .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")
+        using var personalizeKey = Microsoft.Win32.Registry.CurrentUser
+            .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+        var checkColor = new SolidColorBrush(personalizeKey
             ?.GetValue("SystemUsesLightTheme") is int v && v == 0
                 ? Color.FromRgb(0x6C, 0x7C, 0xFF)
                 : Color.FromRgb(0x4B, 0x5E, 0xFC));
@@ -116,8 +117,8 @@ public partial class ChatWindow : Window
                 }
             };
             item.MouseLeftButtonUp += (_, __) => {
-                if (closeOnClick) popup.IsOpen = false;
                 onClick();
+                if (closeOnClick) popup.IsOpen = false;
             };
             return item;
         }
