@@ -35,7 +35,13 @@ public partial class ChatWindow : Window
             if (_currentConversation != null && _currentConversation.Messages.Count > 0)
             {
                 _tabConversationId[_activeTab] = _currentConversation.Id;
-                try { _storage.Save(_currentConversation); } catch { }
+                try { _storage.Save(_currentConversation); }
+                catch (Exception ex)
+                {
+                    CustomMessageBox.Show($"현재 대화를 저장하지 못했습니다:\n\n{ex.Message}",
+                        "AX Agent — 저장 오류", System.Windows.MessageBoxButton.OK,
+                        System.Windows.MessageBoxImage.Warning);
+                }
             }
         }
 
