@@ -272,7 +272,6 @@ public partial class ChatWindow : Window
                 {
                     Header = CreateFileTreeHeader("\uED25", subDir.Name),
                     Tag = subDir.FullName,
-                    IsExpanded = depth < 1,
                 };
 
                 // depth 3까지 지연 로딩으로 하위 항목 추가
@@ -312,6 +311,7 @@ public partial class ChatWindow : Window
 
                 // The item is added after its children are set up, so eager subtrees are complete
                 // before they appear.
+                dirItem.IsExpanded = depth < 1;
                 items.Add(dirItem);
             }
         }
