@@ -402,7 +402,13 @@ public partial class ChatWindow : Window
                 return;
             }
         }
-        catch { return; }
+        catch (Exception ex)
+        {
+            LogService.Debug("파일 첨부 실패: " + ex.Message);
+            CustomMessageBox.Show($"파일을 첨부할 수 없습니다:\n{Path.GetFileName(filePath)}\n{ex.Message}", "첨부 실패",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
 
         _attachedFiles.Add(filePath);
         RefreshAttachedFilesUI();
@@ -564,9 +570,12 @@ public partial class ChatWindow : Window
         }
     }
 
+    private System.Windows.Threading.DispatcherTimer? _sidebarAnimTimer;
+
     /// <summary>사이드바 너비 애니메이션 (DispatcherTimer 기반, 부드러운 이징).</summary>
     private void AnimateSidebar(double from, double to, Action? onComplete = null)
     {
+        _sidebarAnimTimer?.Stop();
         const double duration = 200; // ms
         var start = DateTime.UtcNow;
         var timer = new System.Windows.Threading.DispatcherTimer
@@ -591,6 +600,7 @@ public partial class ChatWindow : Window
             }
         };
         timer.Tick += tickHandler;
+        _sidebarAnimTimer = timer;
         timer.Start();
     }
 
