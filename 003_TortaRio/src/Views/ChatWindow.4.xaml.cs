@@ -110,11 +110,14 @@ public partial class ChatWindow : Window
         {
             ChatConversation conv;
             lock (_convLock) { conv = _currentConversation!; }
-            // The save runs outside the first lock. Any storage exception is swallowed, so the
-            // rename stays in memory and on screen even if the save fails.
+            // The save runs outside the first lock. A storage exception is reported with a toast,
+            // and the rename stays in memory and on screen even if the save fails.
             _storage.Save(conv);
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            ShowToast($"제목을 저장하지 못했습니다: {ex.Message}", "\uE783", 3000);
+        }
 
         // The list is refreshed even when the save failed, so the sidebar shows the new title
         // either way.
