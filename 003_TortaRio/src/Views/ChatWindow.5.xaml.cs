@@ -480,10 +480,15 @@ public partial class ChatWindow : Window
                 return;
             }
         }
-        catch (Exception) { return; }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"파일을 첨부할 수 없습니다:\n{Path.GetFileName(filePath)}\n{ex.Message}", "첨부 실패",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
 
-        // Reached only when no exception occurred; a missing file or a read error above returns
-        // silently with nothing attached.
+        // Reached only when no exception occurred; a missing file or a read error above shows a
+        // warning and returns with nothing attached.
         _attachedFiles.Add(filePath);
         RefreshAttachedFilesUI();
     }
