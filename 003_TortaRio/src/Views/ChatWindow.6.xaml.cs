@@ -449,6 +449,17 @@ public partial class ChatWindow : Window
             // 우클릭한 대화로 전환 후 컨텍스트 메뉴 표시
             if (!isSelected)
             {
+                if (_isStreaming)
+                {
+                    _streamCts?.Cancel();
+                    _cursorTimer.Stop();
+                    _typingTimer.Stop();
+                    _elapsedTimer.Stop();
+                    _activeStreamText = null;
+                    _elapsedLabel = null;
+                    _isStreaming = false;
+                }
+
                 var conv = _storage.Load(item.Id);
                 if (conv != null)
                 {
@@ -457,6 +468,7 @@ public partial class ChatWindow : Window
                     _tabConversationId[_activeTab] = conv.Id;
                     UpdateChatTitle();
                     RenderMessages();
+                    RefreshConversationList();
                 }
             }
             // The menu is queued at Input priority, so it opens after the current mouse event has
