@@ -298,6 +298,7 @@ public partial class ChatWindow : Window
             var completed = await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromMinutes(5)));
             if (completed != tcs.Task)
             {
+                tcs.TrySetResult("취소");
                 await Dispatcher.InvokeAsync(() => { _planViewerWindow?.Hide(); });
                 return "취소";
             }
