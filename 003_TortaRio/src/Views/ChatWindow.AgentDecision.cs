@@ -316,6 +316,7 @@ public partial class ChatWindow
                 {
                     _planViewerWindow?.Hide();
                 });
+                tcs.TrySetResult("취소");
                 return "취소";
             }
 
@@ -358,7 +359,7 @@ public partial class ChatWindow
                 {
                     // 바로 앞 구분선도 제거
                     if (i > 0 && MoodIconPanel.Children[i - 1] is Border prevSep && prevSep.Tag?.ToString() == "PlanSep")
-                        MoodIconPanel.Children.RemoveAt(i - 1);
+                        MoodIconPanel.Children.RemoveAt(--i);
                     // 버튼 제거 (sep도 같이 제거했으면 인덱스 조정)
                     if (i < MoodIconPanel.Children.Count)
                         MoodIconPanel.Children.RemoveAt(Math.Min(i, MoodIconPanel.Children.Count - 1));
