@@ -459,6 +459,7 @@ public partial class ChatWindow
                     // with the environment from EnsureWebViewInitializedAsync rather than an
                     // implicit default one.
                     await EnsureWebViewInitializedAsync();
+                    if (!string.Equals(filePath, _activePreviewTab, StringComparison.OrdinalIgnoreCase)) return;
                     // For an absolute path this produces a file URI, so the page loads straight
                     // from disk and relative links resolve against its folder.
                     PreviewWebView.Source = new Uri(filePath);
@@ -472,6 +473,7 @@ public partial class ChatWindow
 
                 case ".md":
                     await EnsureWebViewInitializedAsync();
+                    if (!string.Equals(filePath, _activePreviewTab, StringComparison.OrdinalIgnoreCase)) return;
                     var mdText = File.ReadAllText(filePath);
                     // Markdown is cut to 50,000 characters before rendering, which bounds the size
                     // of the HTML string handed to the WebView.
@@ -509,12 +511,16 @@ public partial class ChatWindow
         }
     }
 
+    private System.Threading.Tasks.TaskCompletionSource<bool>? _webViewInitPending;
+
     /// <summary>WebView2 초기화 — 사용자 데이터 폴더 지정</summary>
     private async System.Threading.Tasks.Task EnsureWebViewInitializedAsync()
     {
         // The flag makes initialisation happen once per window. It is set only after success, so a
         // failed attempt is tried again on the next HTML or Markdown load.
         if (_webViewInitialized) return;
+        if (_webViewInitPending != null) { await _webViewInitPending.Task; return; }
+        _webViewInitPending = new System.Threading.Tasks.TaskCompletionSource<bool>();
         try
         {
             // Creating the environment on WebView2DataFolder keeps browser data in that folder
@@ -530,6 +536,12 @@ public partial class ChatWindow
             // NavigateToString on the control as it stands.
             Services.LogService.Warn($"WebView2 초기화 실패: {ex.Message}");
         }
+        finally
+        {
+            var pending = _webViewInitPending;
+            _webViewInitPending = null;
+            pending?.TrySetResult(true);
+        }
     }
 
     /// <summary>CSV 파일 로드 — 간단한 파서</summary>
@@ -539,8 +551,8 @@ public partial class ChatWindow
         {
             // Every line is read into memory, even though at most 500 data rows are shown.
             var lines = File.ReadAllLines(filePath);
-            // An empty file returns before any table is built, leaving the grid's items unchanged.
-            if (lines.Length == 0) return;
+            // An empty file clears the grid's items and returns before any table is built.
+            if (lines.Length == 0) { PreviewDataGrid.ItemsSource = null; return; }
 
             var dt = new System.Data.DataTable();
             // The first line is the header, and each parsed value becomes a column name. DataTable
@@ -926,11 +938,15 @@ public partial class ChatWindow
                 {
                     // Markdown is read and rendered inside Loaded, after the window is shown. The
                     // limit here is 100,000 characters, twice the inline panel's.
-                    var mdText = File.ReadAllText(filePath);
-                    if (mdText.Length > 100000) mdText = mdText[..100000];
-                    var mdHtml = TemplateService.RenderMarkdownToHtml(mdText, mdMood);
-                    await mdWv.EnsureCoreWebView2Async();
-                    mdWv.NavigateToString(mdHtml);
+                    try
+                    {
+                        var mdText = File.ReadAllText(filePath);
+                        if (mdText.Length > 100000) mdText = mdText[..100000];
+                        var mdHtml = TemplateService.RenderMarkdownToHtml(mdText, mdMood);
+                        await mdWv.EnsureCoreWebView2Async();
+                        mdWv.NavigateToString(mdHtml);
+                    }
+                    catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Markdown 미리보기 로드 오류: {ex.Message}"); }
                 };
                 content = mdWv;
                 break;
