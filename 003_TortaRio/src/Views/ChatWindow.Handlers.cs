@@ -154,15 +154,22 @@ public partial class ChatWindow
                 catRow.Child = g;
                 catRow.MouseEnter += (s, _) => { if (s is Border b) b.Background = hoverBg; };
                 catRow.MouseLeave += (s, _) => { if (s is Border b) b.Background = Brushes.Transparent; };
-                // A click assigns the key to whichever conversation is currently open, under the
-                // lock, and closes the menu. Nothing is written to storage here.
+                // A click assigns the key to the clicked conversation, saves it, keeps the open
+                // copy in step under the lock, refreshes the list and closes the menu.
                 catRow.MouseLeftButtonUp += (_, _) =>
                 {
+                    var target = _storage.Load(conversationId);
+                    if (target != null)
+                    {
+                        target.Category = key;
+                        _storage.Save(target);
+                    }
                     lock (_convLock)
                     {
-                        if (_currentConversation != null)
+                        if (_currentConversation != null && _currentConversation.Id == conversationId)
                             _currentConversation.Category = key;
                     }
+                    RefreshConversationList();
                     popup.IsOpen = false;
                 };
                 panel.Children.Add(catRow);
