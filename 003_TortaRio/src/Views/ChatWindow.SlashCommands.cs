@@ -252,6 +252,7 @@ internal sealed class ToolApprovalWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             }
         };
+        closeBtn.MouseLeftButtonDown += (_, e) => e.Handled = true;
         closeBtn.MouseLeftButtonUp += (_, _) => { _result = "취소"; Close(); };
         closeBtn.MouseEnter += (_, _) => closeBtn.Background = new SolidColorBrush(Color.FromArgb(32, 255, 255, 255));
         closeBtn.MouseLeave += (_, _) => closeBtn.Background = Brushes.Transparent;
