@@ -623,6 +623,7 @@ public partial class ChatWindow
             _isStreaming = false;
             BtnSend.IsEnabled  = true;
             BtnStop.Visibility = Visibility.Collapsed;
+            BtnPause.Visibility = Visibility.Collapsed;
             BtnSend.Visibility = Visibility.Visible;
             // The token source is disposed and nulled once the turn ends.
             _streamCts?.Dispose();
