@@ -307,9 +307,13 @@ public partial class ChatWindow
         // every outcome.
         FinalizeStreamingContainer(streamContainer, streamText, assistantMsg.Content, assistantMsg);
         AutoScrollIfNeeded();
-        // A failed save is only logged at debug level; the reply stays on screen and in memory.
+        // A failed save is logged and shown as a toast; the reply stays on screen and in memory.
         try { _storage.Save(conv); }
-        catch (Exception ex) { LogService.Debug($"대화 저장 실패: {ex.Message}"); }
+        catch (Exception ex)
+        {
+            LogService.Debug($"대화 저장 실패: {ex.Message}");
+            ShowToast($"대화 저장 실패: {ex.Message}", "\uE783", 2000);
+        }
         // A conversation with no tab is recorded under the currently active tab.
         _tabConversationId[conv.Tab ?? _activeTab] = conv.Id;
         RefreshConversationList();
