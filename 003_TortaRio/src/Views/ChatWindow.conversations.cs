@@ -19,6 +19,8 @@ public partial class ChatWindow
 {
     // ─── Category Management ─────────────────────────────────────────────────
 
+    private int _convMenuSortOrder;
+
     public void RefreshConversationList()
     {
         var all = _storage.LoadAllMeta();
@@ -106,7 +108,7 @@ public partial class ChatWindow
         // Group by date
         var today = DateTime.Today;
         // 오늘 항목
-        var todayItems = items.Where(i => i.UpdatedAt.Date == today).ToList();
+        var todayItems = items.Where(i => i.UpdatedAt.Date >= today).ToList();
         // 이전 항목
         var olderItems = items.Where(i => i.UpdatedAt.Date < today).ToList();
         var allGroups = new List<(string Group, ConversationMeta Meta)>();
@@ -166,7 +168,7 @@ public partial class ChatWindow
             // 버튼 제거 후 나머지 전체 렌더
             ConversationPanel.Children.Clear();
             var today = DateTime.Today;
-            var todayItems = all.Where(i => i.UpdatedAt.Date == today).ToList();
+            var todayItems = all.Where(i => i.UpdatedAt.Date >= today).ToList();
             var olderItems = all.Where(i => i.UpdatedAt.Date < today).ToList();
             if (todayItems.Count > 0) { AddGroupHeader("오늘"); foreach (var item in todayItems) AddConversationItem(item); }
             if (olderItems.Count > 0) { AddGroupHeader("이전"); foreach (var item in olderItems) AddConversationItem(item); }
@@ -363,8 +365,6 @@ public partial class ChatWindow
                 Opacity = 0.2,
             });
 
-            int convSortOrder = 0;
-
             // ── 대화 관리 항목 ──
             var convConv = _storage.Load(capturedId);
 
@@ -391,13 +391,13 @@ public partial class ChatWindow
             itemPanel.Children.Add(MenuItem("\uE8FD", "상단으로 정렬", () =>
             {
                 var conv = _storage.Load(capturedId); if (conv == null) return;
-                conv.PinOrder = ++convSortOrder; _storage.Save(conv); RefreshConversationList();
+                conv.PinOrder = ++_convMenuSortOrder; _storage.Save(conv); RefreshConversationList();
                 ShowToast("'" + Helpers.Truncate(conv.Title, 12) + "' 상단 정렬됨", LucideIcons.Pin);
             }));
             itemPanel.Children.Add(MenuItem("\uE74A", "하단으로 정렬", () =>
             {
                 var conv = _storage.Load(capturedId); if (conv == null) return;
-                conv.PinOrder = int.MaxValue - (++convSortOrder); _storage.Save(conv); RefreshConversationList();
+                conv.PinOrder = int.MaxValue - (++_convMenuSortOrder); _storage.Save(conv); RefreshConversationList();
                 ShowToast("'" + Helpers.Truncate(conv.Title, 12) + "' 하단 정렬됨", LucideIcons.ChevronDown);
             }));
 
@@ -497,7 +497,7 @@ public partial class ChatWindow
                     {
                         conv.Title = newTitle;
                         _storage.Save(conv);
-                        _currentConversation = conv;
+                        lock (_convLock) { if (_currentConversation?.Id == conversationId) _currentConversation = conv; }
                     }
                     // 원래 TextBlock 복원 및 텍스트 갱신
                     parent.Children.RemoveAt(idx);
