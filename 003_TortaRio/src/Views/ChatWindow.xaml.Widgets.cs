@@ -32,9 +32,16 @@ public partial class ChatWindow
         hideTimer.Tick += (_, _) =>
         {
             hideTimer.Stop();
+            if (_progressElapsedTimer != null) return;
             var fade = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(300));
             fade.Completed += (_, _) =>
             {
+                if (_progressElapsedTimer != null)
+                {
+                    AgentProgressBar.BeginAnimation(OpacityProperty, null);
+                    AgentProgressBar.Opacity = 1;
+                    return;
+                }
                 AgentProgressBar.Visibility = Visibility.Collapsed;
                 AgentProgressBar.Opacity = 1;
                 ProgressFill.BeginAnimation(WidthProperty, null);
@@ -406,7 +413,7 @@ public partial class ChatWindow
             case TortaRio.Services.Agent.AgentEventType.Error:
                 SetStatus("오류 발생", spinning: false); StopStatusAnimation(); break;
             case TortaRio.Services.Agent.AgentEventType.Paused:
-                SetStatus("⏸ 일시정지", spinning: false); break;
+                SetStatus("⏸ 일시정지", spinning: false); StopStatusAnimation(); break;
             case TortaRio.Services.Agent.AgentEventType.Resumed:
                 SetStatus("▶ 재개됨", spinning: true); break;
         }
