@@ -489,15 +489,15 @@ public partial class HelpDetailWindow : Window
                 if (_currentPage < _categories.Count - 1) NavigateToPage(_currentPage + 1);
                 e.Handled = true;
                 break;
-            case Key.D1:
+            case Key.D1 when e.OriginalSource is not TextBox:
                 SwitchTopMenu(TopMenu.Overview);
                 e.Handled = true;
                 break;
-            case Key.D2:
+            case Key.D2 when e.OriginalSource is not TextBox:
                 SwitchTopMenu(TopMenu.Shortcuts);
                 e.Handled = true;
                 break;
-            case Key.D3:
+            case Key.D3 when e.OriginalSource is not TextBox:
                 SwitchTopMenu(TopMenu.Prefixes);
                 e.Handled = true;
                 break;
