@@ -463,15 +463,15 @@ public partial class HelpDetailWindow : Window
                 break;
             // Matches only the main-row digit keys; numpad digits are different Key values and do
             // nothing here.
-            case Key.D1:
+            case Key.D1 when !SearchBox.IsKeyboardFocusWithin:
                 SwitchTopMenu(TopMenu.Overview);
                 e.Handled = true;
                 break;
-            case Key.D2:
+            case Key.D2 when !SearchBox.IsKeyboardFocusWithin:
                 SwitchTopMenu(TopMenu.Shortcuts);
                 e.Handled = true;
                 break;
-            case Key.D3:
+            case Key.D3 when !SearchBox.IsKeyboardFocusWithin:
                 SwitchTopMenu(TopMenu.Prefixes);
                 e.Handled = true;
                 break;
