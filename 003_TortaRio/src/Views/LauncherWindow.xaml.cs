@@ -18,6 +18,7 @@ public partial class LauncherWindow : Window
 {
     private readonly LauncherViewModel _vm;
     private System.Windows.Threading.DispatcherTimer? _indexStatusTimer;
+    private System.Windows.Threading.DispatcherTimer? _toastTimer;
     private System.Windows.Media.Animation.Storyboard? _iconStoryboard;
     private System.Windows.Threading.DispatcherTimer? _rainbowTimer;
     private static readonly Random _iconRng = new();
@@ -1139,12 +1140,12 @@ public partial class LauncherWindow : Window
         var sb = (Storyboard)FindResource("ToastFadeIn");
         sb.Begin(this);
 
-        _indexStatusTimer?.Stop();
-        _indexStatusTimer = new System.Windows.Threading.DispatcherTimer
+        _toastTimer?.Stop();
+        _toastTimer = new System.Windows.Threading.DispatcherTimer
             { Interval = TimeSpan.FromSeconds(2) };
-        _indexStatusTimer.Tick += (_, _) =>
+        _toastTimer.Tick += (_, _) =>
         {
-            _indexStatusTimer.Stop();
+            _toastTimer.Stop();
             var fadeOut = (Storyboard)FindResource("ToastFadeOut");
             EventHandler? onCompleted = null;
             onCompleted = (__, ___) =>
@@ -1155,7 +1156,7 @@ public partial class LauncherWindow : Window
             fadeOut.Completed += onCompleted;
             fadeOut.Begin(this);
         };
-        _indexStatusTimer.Start();
+        _toastTimer.Start();
     }
 
     /// <summary>
