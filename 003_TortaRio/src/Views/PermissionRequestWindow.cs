@@ -614,13 +614,19 @@ internal sealed class PermissionRequestWindow : Window
             });
         }
 
-        var previewBox = AgentPreviewSurfaceFactory.CreatePreviewBox(
-            string.Join("\n", rendering.Children.OfType<TextBlock>().Select(tb => tb.Text)),
-            primary,
-            secondary,
-            border,
-            uiProfile.PreviewMaxHeight,
-            true);
+        var previewBox = new Border
+        {
+            BorderBrush = border,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(8, 6, 8, 6),
+            Child = new ScrollViewer
+            {
+                MaxHeight = uiProfile.PreviewMaxHeight,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Content = rendering
+            }
+        };
         return AgentPreviewSurfaceFactory.CreateSurface(
             title,
             summary,
@@ -1009,7 +1015,7 @@ internal sealed class PermissionRequestWindow : Window
     {
         if (uiProfile.Key == "simple")
         {
-            if (!defaultTitle.Contains("Permission", StringComparison.OrdinalIgnoreCase))
+            if (!defaultTitle.Contains("권한", StringComparison.OrdinalIgnoreCase))
                 return defaultTitle;
 
             return "권한 확인";
