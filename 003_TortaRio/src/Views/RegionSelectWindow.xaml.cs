@@ -43,10 +43,11 @@ public partial class RegionSelectWindow : Window
         _screenBounds = screenBounds;
 
         // 창을 해당 화면에 배치
-        Left = screenBounds.X;
-        Top = screenBounds.Y;
-        Width = screenBounds.Width;
-        Height = screenBounds.Height;
+        var dpiInit = VisualTreeHelper.GetDpi(this);
+        Left = screenBounds.X / dpiInit.DpiScaleX;
+        Top = screenBounds.Y / dpiInit.DpiScaleY;
+        Width = screenBounds.Width / dpiInit.DpiScaleX;
+        Height = screenBounds.Height / dpiInit.DpiScaleY;
 
         // 배경에 스크린샷 배치 (원본 그대로 → 선택 영역은 밝게, 나머지는 어둡게 오버레이)
         RootCanvas.Background = CreateFrozenBrush(fullScreenshot);
