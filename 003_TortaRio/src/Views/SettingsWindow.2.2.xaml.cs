@@ -363,13 +363,13 @@ public partial class SettingsWindow : Window
             if (toggleStyle != null) toggle.Style = toggleStyle;
             toggle.Checked += (_, _) =>
             {
-                if (!enabled.Contains(capturedKey)) enabled.Add(capturedKey);
+                if (!enabled.Contains(capturedKey, StringComparer.OrdinalIgnoreCase)) enabled.Add(capturedKey);
                 svc.Save();
             };
             toggle.Unchecked += (_, _) =>
             {
                 if (enabled.Count <= 1) { toggle.IsChecked = true; return; } // 최소 1개 유지
-                enabled.RemoveAll(x => x == capturedKey);
+                enabled.RemoveAll(x => string.Equals(x, capturedKey, StringComparison.OrdinalIgnoreCase));
                 svc.Save();
             };
             Grid.SetColumn(toggle, 1);
