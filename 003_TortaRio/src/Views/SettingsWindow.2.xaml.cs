@@ -515,7 +515,7 @@ public partial class SettingsWindow : System.Windows.Window, System.Windows.Mark
             // saved at once.
             chk.Checked += (_, _) =>
             {
-                if (!enabled.Contains(capturedKey))
+                if (!enabled.Contains(capturedKey, StringComparer.OrdinalIgnoreCase))
                     enabled.Add(capturedKey);
                 svc.Save();
             };
@@ -527,7 +527,7 @@ public partial class SettingsWindow : System.Windows.Window, System.Windows.Mark
                 // present and only saves. With two or more entries, every copy of the key is
                 // removed and the list is saved.
                 if (enabled.Count <= 1) { chk.IsChecked = true; return; }
-                enabled.RemoveAll(x => x == capturedKey);
+                enabled.RemoveAll(x => string.Equals(x, capturedKey, StringComparison.OrdinalIgnoreCase));
                 svc.Save();
             };
 
