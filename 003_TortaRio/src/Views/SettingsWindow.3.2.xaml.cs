@@ -60,8 +60,9 @@ public partial class SettingsWindow : System.Windows.Window
         {
             // SettingsVM의 현재 값 기준으로 새 설정 생성 후 테스트
             var llm = new LlmService(_vm.Service);
-            var (success, message) = await llm.TestConnectionAsync();
-            llm.Dispose();
+            bool success; string message;
+            try { (success, message) = await llm.TestConnectionAsync(); }
+            finally { llm.Dispose(); }
 
             CustomMessageBox.Show(message, success ? "연결 성공" : "연결 실패",
                 MessageBoxButton.OK,
