@@ -79,11 +79,10 @@ public partial class SettingsWindow : Window
         {
             // A new LlmService is built from _vm.Service on every click, so the test uses the
             // settings currently shown and not the ones saved earlier.
-            var llm = new LlmService(_vm.Service);
+            using var llm = new LlmService(_vm.Service);
             // The message is shown in both cases. The ok flag only picks the title and the icon,
             // information for success and warning for failure.
             var (ok, msg) = await llm.TestConnectionAsync();
-            llm.Dispose();
             CustomMessageBox.Show(msg, ok ? "연결 성공" : "연결 실패",
                 MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
