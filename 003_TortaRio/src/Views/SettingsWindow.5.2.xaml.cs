@@ -100,6 +100,7 @@ public partial class SettingsWindow : Window
             toggleBtn.Click += (_, _) =>
             {
                 servers[idx].Enabled = !servers[idx].Enabled;
+                SyncMcpServersBox();
                 BuildMcpServerCards();
             };
             btnPanel.Children.Add(toggleBtn);
@@ -119,6 +120,7 @@ public partial class SettingsWindow : Window
             deleteBtn.Click += (_, _) =>
             {
                 servers.RemoveAt(idx);
+                SyncMcpServersBox();
                 BuildMcpServerCards();
             };
             btnPanel.Children.Add(deleteBtn);
@@ -129,6 +131,17 @@ public partial class SettingsWindow : Window
             card.Child = grid;
             McpServerListPanel.Children.Add(card);
         }
+    }
+
+    private void SyncMcpServersBox()
+    {
+        if (McpServersBox == null) return;
+        try
+        {
+            McpServersBox.Text = System.Text.Json.JsonSerializer.Serialize(_vm.Service.Settings.Llm.McpServers,
+                new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        }
+        catch { }
     }
 
     private void BtnOpenAuditLog_Click(object sender, RoutedEventArgs e)
