@@ -146,6 +146,7 @@ public partial class SettingsWindow : Window
                 // Flips the flag in the settings list and rebuilds all cards, because badge, icon,
                 // tooltip and color are fixed when a card is built.
                 servers[idx].Enabled = !servers[idx].Enabled;
+                SyncMcpServersBox();
                 BuildMcpServerCards();
             };
             actionPanel.Children.Add(toggleBtn);
@@ -170,6 +171,7 @@ public partial class SettingsWindow : Window
                 // needed to give every remaining card a fresh index; keeping the old cards would
                 // leave their captured idx pointing at the wrong server or past the end.
                 servers.RemoveAt(idx);
+                SyncMcpServersBox();
                 BuildMcpServerCards();
             };
             actionPanel.Children.Add(removeBtn);
@@ -180,6 +182,19 @@ public partial class SettingsWindow : Window
             card.Child = grid;
             McpServerListPanel.Children.Add(card);
         }
+    }
+
+    /// <summary>Rewrites the server JSON box from the current server list.</summary>
+    private void SyncMcpServersBox()
+    {
+        if (McpServersBox is null) return;
+        McpServersBox.Text = System.Text.Json.JsonSerializer.Serialize(
+            _vm.Service.Settings.Llm.McpServers,
+            new System.Text.Json.JsonSerializerOptions
+            {
+                WriteIndented = true,
+                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            });
     }
 
     /// <summary>
