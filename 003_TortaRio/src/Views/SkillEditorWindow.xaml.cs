@@ -461,6 +461,13 @@ public partial class SkillEditorWindow : Window
             return;
         }
 
+        if (GetCheckedTools().Count == 0)
+        {
+            StatusText.Text = "⚠ 도구를 하나 이상 선택하세요.";
+            StatusText.Foreground = new SolidColorBrush(Color.FromRgb(0xF8, 0x71, 0x71));
+            return;
+        }
+
         // 파일 경로 결정
         string filePath;
         if (_editingSkill != null)
