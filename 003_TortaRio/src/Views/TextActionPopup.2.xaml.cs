@@ -47,7 +47,7 @@ public partial class TextActionPopup : Window
         }
 
         BuildMenuItems();
-        PositionAtCursor();
+        SourceInitialized += (_, _) => PositionAtCursor();
         Loaded += (_, _) =>
         {
             Focus();
