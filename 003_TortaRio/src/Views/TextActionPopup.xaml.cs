@@ -43,6 +43,7 @@ public partial class TextActionPopup : Window
     /// Window_KeyDown never divides by zero.
     /// </summary>
     private readonly List<(ActionResult action, string icon, string label)> _items;
+    private bool _isClosing;
 
     public TextActionPopup(string selectedText, List<string>? enabledCommands = null)
     {
@@ -72,7 +73,8 @@ public partial class TextActionPopup : Window
 
         // Rows must exist before any call to UpdateSelection, which colours them by position.
         BuildMenuItems();
-        PositionAtCursor();
+        SourceInitialized += (_, _) => PositionAtCursor();
+        Closing += (_, _) => _isClosing = true;
 
         // Focus is taken on load so that Window_KeyDown receives the arrow keys; the first
         // highlight falls on index 0, the launcher entry.
@@ -238,7 +240,7 @@ public partial class TextActionPopup : Window
     {
         // Clicking anywhere else dismisses the popup with SelectedAction still None; the IsVisible
         // check avoids calling Close on a window that is no longer shown.
-        if (IsVisible) Close();
+        if (IsVisible && !_isClosing) Close();
     }
 
     // ─── 지원 명령어 정의 ─────────────────────────────────────────────────
