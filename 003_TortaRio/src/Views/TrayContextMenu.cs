@@ -157,17 +157,16 @@ internal static class TrayContextMenu
         // failing.
         if (menu.Items.Count == 0) return;
         var scale = GetDpiScale();
-        // Dp returns at least 1, so even the default left and right values of 0 each become 1
-        // pixel here.
-        int t = Dp(top, scale), b = Dp(bottom, scale);
-        int l = Dp(left, scale), r = Dp(right, scale);
+        // Dp returns at least 1, so a requested value of 0 is kept as 0 here instead.
+        int t = top == 0 ? 0 : Dp(top, scale), b = bottom == 0 ? 0 : Dp(bottom, scale);
+        int l = left == 0 ? 0 : Dp(left, scale), r = right == 0 ? 0 : Dp(right, scale);
         // 좌우 여유
         foreach (System.Windows.Forms.ToolStripItem item in menu.Items)
         {
             var m = item.Margin;
-            // Horizontal space is added to each item's existing margin, so every call widens the
-            // items again; with the defaults, each call adds 1 pixel on each side.
-            item.Margin = new System.Windows.Forms.Padding(m.Left + l, m.Top, m.Right + r, m.Bottom);
+            // Horizontal space replaces each item's side margins, so repeating the call does not
+            // widen the items.
+            item.Margin = new System.Windows.Forms.Padding(l, m.Top, r, m.Bottom);
         }
         // 상단 여유
         var first = menu.Items[0];
