@@ -172,7 +172,11 @@ internal sealed class UserAskDialog : Window
         this._customInput.TextChanged += ( _, _ ) =>
         {
             if (string.IsNullOrEmpty( this._customInput.Text ))
+            {
+                if (selectedBorder == null)
+                    this._selectedResponse = "";
                 return;
+            }
             if (selectedBorder != null)
             {
                 selectedBorder.BorderBrush = Brushes.Transparent;
@@ -267,6 +271,8 @@ internal sealed class UserAskDialog : Window
       }
       if (e.Key != Key.Return || this._customInput.IsFocused)
           return;
+      if (string.IsNullOrWhiteSpace( this._selectedResponse ) && !string.IsNullOrWhiteSpace( defaultValue ))
+          this._selectedResponse = defaultValue;
       this.DialogResult = true;
       this.Close();
   };
