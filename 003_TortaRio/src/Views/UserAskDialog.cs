@@ -247,8 +247,8 @@ internal sealed class UserAskDialog : Window
                 selectedBorder = b;
                 _selectedResponse = capturedOption;
                 // The response is set before the box is cleared. Clearing raises TextChanged, but
-                // that handler ignores empty text, so this option stays selected and the response
-                // is kept.
+                // that handler keeps the response for empty text while an option is highlighted,
+                // so this option stays selected and the response is kept.
                 if (_customInput != null) _customInput.Text = "";
             };
             _optionPanel.Children.Add(optBorder);
@@ -283,7 +283,7 @@ internal sealed class UserAskDialog : Window
             Text = defaultValue,
         };
         // Any non-empty text deselects the highlighted option and becomes the response. An empty
-        // box changes nothing here.
+        // box clears the response only when no option is highlighted.
         _customInput.TextChanged += (_, __) =>
         {
             if (!string.IsNullOrEmpty(_customInput.Text))
@@ -297,6 +297,10 @@ internal sealed class UserAskDialog : Window
                     selectedBorder = null;
                 }
                 _selectedResponse = _customInput.Text;
+            }
+            else if (selectedBorder == null)
+            {
+                _selectedResponse = "";
             }
         };
         main.Children.Add(_customInput);
