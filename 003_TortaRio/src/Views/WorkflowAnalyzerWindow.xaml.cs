@@ -24,7 +24,7 @@ public partial class WorkflowAnalyzerWindow : Window
     private int _maxIteration;
     private int _successCount;
     private int _failCount;
-    private readonly DateTime _startTime = DateTime.Now;
+    private DateTime _startTime = DateTime.Now;
     private string _logLevel = "simple";
     private bool _autoScroll = true;
     private string _activeTab = "timeline";
@@ -119,6 +119,8 @@ public partial class WorkflowAnalyzerWindow : Window
     {
         TimelinePanel.Children.Clear();
         DetailPanel.Visibility = Visibility.Collapsed;
+        DetailPanel.Tag = null;
+        _startTime = DateTime.Now;
         _totalToolCalls = _totalInputTokens = _totalOutputTokens = 0;
         _maxIteration = _successCount = _failCount = 0;
         _waterfallEntries.Clear();
@@ -775,7 +777,7 @@ public partial class WorkflowAnalyzerWindow : Window
     private void UpdateSummaryCards()
     {
         double elapsed = (DateTime.Now - _startTime).TotalSeconds;
-        CardElapsed.Text = elapsed >= 60 ? $"{elapsed / 60:F0}m {elapsed % 60:F0}s" : $"{elapsed:F1}s";
+        CardElapsed.Text = elapsed >= 60 ? $"{Math.Floor(elapsed / 60):F0}m {Math.Floor(elapsed % 60):F0}s" : $"{elapsed:F1}s";
         CardIterations.Text = _maxIteration.ToString();
 
         int totalTokens = _totalInputTokens + _totalOutputTokens;
@@ -834,8 +836,8 @@ public partial class WorkflowAnalyzerWindow : Window
         if (msg == WM_NCHITTEST)
         {
             var pt = PointFromScreen(new Point(
-                (short)(lParam.ToInt32() & 0xFFFF),
-                (short)((lParam.ToInt32() >> 16) & 0xFFFF)));
+                (short)(lParam.ToInt64() & 0xFFFF),
+                (short)((lParam.ToInt64() >> 16) & 0xFFFF)));
             double w = ActualWidth, h = ActualHeight;
             const double E = 8;
 
