@@ -142,7 +142,7 @@ class Program
             Color.FromArgb(45, 255, 255, 255), Color.Transparent);
         // The glint fades from faint white at the top-left corner toward the centre and is painted
         // only on the triangle under the table edge.
-        g.FillPolygon(spec, new[] { gTopLeft, gTopRight, gTopCenter });
+        g.FillPolygon(spec, new[] { gTopLeft, gTopRight, gCenter });
 
         return bmp;
     }
