@@ -181,6 +181,8 @@ public class AgentTriggerService : IDisposable
             return false;
 
         // 시간대 제한 (예: 09:00~18:00)
+        if (rule.ActiveHourStart is { } startHour && rule.ActiveHourEnd is { } endHour && endHour < startHour)
+            return now.Hour >= startHour || now.Hour < endHour;
         if (rule.ActiveHourStart is { } start && now.Hour < start) return false;
         if (rule.ActiveHourEnd is { } end && now.Hour >= end) return false;
 
