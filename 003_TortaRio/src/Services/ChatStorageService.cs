@@ -156,9 +156,19 @@ public class ChatStorageService : IChatStorageService
     {
         // 캐시가 유효하면 즉시 반환 (디스크 I/O 없음)
         if (!_metaDirty && _metaCache != null)
-            return _metaCache.OrderByDescending(c => c.Pinned)
-                             .ThenByDescending(c => c.UpdatedAt)
-                             .ToList();
+        {
+            Lock.EnterReadLock();
+            try
+            {
+                return _metaCache.OrderByDescending(c => c.Pinned)
+                                 .ThenByDescending(c => c.UpdatedAt)
+                                 .ToList();
+            }
+            finally
+            {
+                Lock.ExitReadLock();
+            }
+        }
 
         var result = new List<ChatConversation>();
         if (!Directory.Exists(ConversationsDir))
