@@ -458,6 +458,13 @@ PRAGMA synchronous=NORMAL;";
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read()) docTokens[reader.GetString(0)] = reader.GetInt32(1);
             }
+            using (var cmd = _db.CreateCommand())
+            {
+                cmd.CommandText = "SELECT t.token, d.df FROM tokens t JOIN doc_freq d ON d.token = t.token WHERE t.chunk_id = @cid";
+                cmd.Parameters.AddWithValue("@cid", cid);
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read()) dfMap[reader.GetString(0)] = reader.GetInt32(1);
+            }
 
             double score = ComputeTfIdfSimilarity(queryTokens, docTokens, dfMap);
             // Scores at or below 0.01 are discarded.
@@ -534,8 +541,6 @@ PRAGMA synchronous=NORMAL;";
             }
         }
 
-        // dfMap holds only query tokens, so chunk tokens outside the query use df 0 and get the
-        // largest idf, ln(1+N). This only changes the chunk's magnitude.
         foreach (var (token, dtf) in docTf)
         {
             int df = dfMap.GetValueOrDefault(token, 0);
