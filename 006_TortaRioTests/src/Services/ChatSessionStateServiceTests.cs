@@ -161,6 +161,37 @@ public class ChatSessionStateServiceTests
     }
 
     [Fact]
+    public void AppendExecutionEvent_KeepsIteration()
+    {
+        var sut = new ChatSessionStateService();
+
+        sut.AppendExecutionEvent("Code", new AgentEvent
+        {
+            RunId = "run-it",
+            Type = AgentEventType.ToolResult,
+            ToolName = "file_read",
+            Summary = "read",
+            Timestamp = DateTime.Now,
+            Iteration = 3
+        });
+
+        sut.CurrentConversation!.ExecutionEvents[0].Iteration.Should().Be(3);
+    }
+
+    [Fact]
+    public void AppendAgentRun_UpsertKeepsOriginalStartedAt()
+    {
+        var sut = new ChatSessionStateService();
+        var ts = DateTime.Now;
+
+        sut.AppendAgentRun("Code", new AgentEvent { RunId = "run-start", Type = AgentEventType.Running, Timestamp = ts, Iteration = 1 }, "running", "running");
+        sut.AppendAgentRun("Code", new AgentEvent { RunId = "run-start", Type = AgentEventType.Completed, Timestamp = ts.AddSeconds(5), Iteration = 2 }, "completed", "completed");
+
+        // The later event updates the record, but the run still started at the first event.
+        sut.CurrentConversation!.AgentRunHistory[0].StartedAt.Should().Be(ts);
+    }
+
+    [Fact]
     public void EnqueueDraft_AndToggleExecutionHistory_UpdateConversationState()
     {
         var sut = new ChatSessionStateService();

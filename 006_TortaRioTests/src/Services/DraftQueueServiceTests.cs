@@ -141,4 +141,19 @@ public class DraftQueueServiceTests
         summary.NextItem.Should().NotBeNull();
         summary.NextItem!.Text.Should().Be("ready");
     }
+
+    [Fact]
+    public void GetSummary_UsesGivenTimeForBlockedItems()
+    {
+        var service = new DraftQueueService();
+        var item = service.CreateItem("retry", "next");
+        item.NextRetryAt = DateTime.Now.AddMinutes(2);
+
+        // At a time past NextRetryAt the item is ready, so it is queued and not blocked.
+        var summary = service.GetSummary(new[] { item }, item.NextRetryAt.Value.AddMinutes(1));
+
+        summary.QueuedCount.Should().Be(1);
+        summary.BlockedCount.Should().Be(0);
+        summary.NextReadyAt.Should().BeNull();
+    }
 }
