@@ -245,9 +245,14 @@ public class ClipboardHistoryService : IDisposable
     /// <summary>둠칫 종료 등 리소스 정리 후 초기 상태로 재실행이 필요할 때 호출.</summary>
     public void Reinitialize()
     {
-        // Clears the disposed flag and drops the window reference so that Initialize's guards let
-        // it run again.
+        // Clears the disposed flag and releases the running window, if any, so that Initialize's
+        // guards let it run again.
         _disposed   = false;
+        if (_msgSource != null)
+        {
+            RemoveClipboardFormatListener(_msgSource.Handle);
+            _msgSource.Dispose();
+        }
         _msgSource  = null;
         Initialize();
         LogService.Info("클립보드 히스토리 서비스 재초기화 완료");
