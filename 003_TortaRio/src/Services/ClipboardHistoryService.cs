@@ -304,13 +304,13 @@ public class ClipboardHistoryService : IDisposable
             var list = JsonSerializer.Deserialize<List<SavedClipEntry>>(json, JsonOpts);
             if (list == null) return;
 
-            // The saved list is newest first, so Take keeps the newest entries: with a limit of 50
-            // and 60 saved, the oldest 10 are dropped whether pinned or not.
+            // The saved list is newest first, so the first max entries are the newest: with a limit
+            // of 50 and 60 saved, the oldest 10 are dropped unless pinned.
             var max = _settings.Settings.ClipboardHistory.MaxItems;
             lock (_lock)
             {
                 _history.Clear();
-                foreach (var item in list.Take(max))
+                foreach (var item in list.Where((e, i) => i < max || e.IsPinned))
                 {
                     // Image records come back with the decoded thumbnail as their image; the
                     // full-size file is only referenced by its path.
