@@ -404,8 +404,8 @@ public class ClipboardHistoryService : IDisposable
     }
 
     /// <summary>
-    /// The same steps as SaveHistoryAsync but blocking, for use from Dispose; errors are ignored
-    /// without logging.
+    /// The same steps as SaveHistoryAsync but blocking, for use from Dispose; it waits for a
+    /// background write still in progress, and errors are logged.
     /// </summary>
     private void SaveHistorySync()
     {
@@ -416,9 +416,14 @@ public class ClipboardHistoryService : IDisposable
             var plainBytes = Encoding.UTF8.GetBytes(json);
             var encrypted = ProtectedData.Protect(plainBytes, null, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath)!);
-            File.WriteAllBytes(HistoryPath, encrypted);
+            _saveGate.Wait();
+            try { File.WriteAllBytes(HistoryPath, encrypted); }
+            finally { _saveGate.Release(); }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            LogService.Warn($"클립보드 히스토리 저장 실패: {ex.Message}");
+        }
     }
 
     /// <summary>
