@@ -391,6 +391,8 @@ public class LlmService : ILlmService
                 // A failing fallback is swallowed and the loop moves on. Once every entry has
                 // failed, the bare throw rethrows the original failure, not the last fallback's
                 // error.
+                // 모델·엔드포인트·키도 폴백 서비스 기준으로 해석되도록 일시 적용 (finally에서 해제)
+                PushInferenceOverride(fbService, string.IsNullOrEmpty(fbModel) ? null : fbModel);
                 try
                 {
                     LogService.Warn($"모델 폴백: {activeService} → {fbService} ({ex.Message})");
@@ -406,6 +408,10 @@ public class LlmService : ILlmService
                 {
                     // 이 폴백도 실패 → 다음 폴백 시도
                     continue;
+                }
+                finally
+                {
+                    PopInferenceOverride();
                 }
             }
 
