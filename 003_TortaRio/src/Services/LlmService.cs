@@ -637,7 +637,7 @@ public class LlmService : ILlmService
         var msgList = BuildMessageList(messages);
         return new
         {
-            model = ResolveModelName(),
+            model = ResolveModel(),
             messages = msgList,
             stream,
             options = new { temperature = ResolveTemperature() }
@@ -750,7 +750,7 @@ public class LlmService : ILlmService
         var msgList = BuildMessageList(messages, openAiVision: true);
         var body = new
         {
-            model = ResolveModelName(),
+            model = ResolveModel(),
             messages = msgList,
             stream,
             temperature = ResolveTemperature(),
