@@ -475,22 +475,22 @@ public class LlmService : ILlmService
         try
         {
             var llm = _settings.Settings.Llm;
-            // The probe reads the settings service, the general Endpoint and the general ApiKey
-            // directly. Route overrides, registry entries and the per-service endpoint and key
-            // fields play no part here.
+            // The probe reads the settings service, the service's own endpoint as the requests do
+            // (the general Endpoint only when that is empty) and the general ApiKey directly. Route
+            // overrides and registry entries play no part here.
             switch (llm.Service.ToLowerInvariant())
             {
                 case "ollama":
                     // Listing the installed models serves as a cheap reachability check. Any
                     // non-success status becomes a message through ClassifyHttpError, without
                     // reading the response body.
-                    var resp = await _http.GetAsync(llm.Endpoint.TrimEnd('/') + "/api/tags");
+                    var resp = await _http.GetAsync((string.IsNullOrEmpty(llm.OllamaEndpoint) ? llm.Endpoint : llm.OllamaEndpoint).TrimEnd('/') + "/api/tags");
                     return resp.IsSuccessStatusCode
                         ? (true, "Ollama 연결 성공")
                         : (false, ClassifyHttpError(resp));
 
                 case "vllm":
-                    var vResp = await _http.GetAsync(llm.Endpoint.TrimEnd('/') + "/v1/models");
+                    var vResp = await _http.GetAsync((string.IsNullOrEmpty(llm.VllmEndpoint) ? llm.Endpoint : llm.VllmEndpoint).TrimEnd('/') + "/v1/models");
                     return vResp.IsSuccessStatusCode
                         ? (true, "vLLM 연결 성공")
                         : (false, ClassifyHttpError(vResp));
