@@ -476,8 +476,9 @@ public class LlmService : ILlmService
         {
             var llm = _settings.Settings.Llm;
             // The probe reads the settings service, the service's own endpoint as the requests do
-            // (the general Endpoint only when that is empty) and the general ApiKey directly. Route
-            // overrides and registry entries play no part here.
+            // (the general Endpoint only when that is empty) and the key the requests use: the
+            // Gemini key for Gemini, the general ApiKey for Claude. Route overrides and registry
+            // entries play no part here.
             switch (llm.Service.ToLowerInvariant())
             {
                 case "ollama":
@@ -496,7 +497,7 @@ public class LlmService : ILlmService
                         : (false, ClassifyHttpError(vResp));
 
                 case "gemini":
-                    var gKey = llm.ApiKey;
+                    var gKey = ResolveApiKeyForService("gemini");
                     // A missing key is reported before any network call is made.
                     if (string.IsNullOrEmpty(gKey)) return (false, "API 키가 설정되지 않았습니다");
                     var gResp = await _http.GetAsync(
