@@ -997,8 +997,9 @@ public class LlmService : ILlmService
             {
                 using var doc = JsonDocument.Parse(data);
                 // Each event names its kind in type, and text arrives only in content_block_delta
-                // events; other kinds yield nothing. Usage found in message_start or message_delta
-                // replaces LastTokenUsage in full whenever it holds a positive count.
+                // events; other kinds yield nothing. Usage found in message_start replaces
+                // LastTokenUsage whenever it holds a positive count; message_delta updates only the
+                // output count and keeps the input count from message_start.
                 var type = doc.RootElement.GetProperty("type").GetString();
                 if (type == "content_block_delta")
                 {
@@ -1012,8 +1013,9 @@ public class LlmService : ILlmService
                     if (doc.RootElement.TryGetProperty("message", out var msgEl) &&
                         msgEl.TryGetProperty("usage", out var usageEl))
                         TryParseClaudeUsageFromElement(usageEl);
-                    else if (doc.RootElement.TryGetProperty("usage", out var deltaUsage))
-                        TryParseClaudeUsageFromElement(deltaUsage);
+                    else if (doc.RootElement.TryGetProperty("usage", out var deltaUsage) &&
+                             deltaUsage.TryGetProperty("output_tokens", out var deltaOut))
+                        LastTokenUsage = new TokenUsage(LastTokenUsage?.PromptTokens ?? 0, deltaOut.GetInt32());
                 }
             }
             catch (JsonException ex)
