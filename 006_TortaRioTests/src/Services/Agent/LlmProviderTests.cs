@@ -67,6 +67,73 @@ public class LlmProviderTests : IDisposable
         server.Requests.Single().Should().Contain("Answer in one line.");
     }
 
+    [Fact]
+    public async Task ChatSend_FallbackEntry_UsesItsOwnServerAndModel()
+    {
+        using var server = new FakeCloudServer("""{"message":{"role":"assistant","content":"ok"},"done":true}""");
+        var settings = Settings("vllm", server);
+        settings.Settings.Llm.VllmEndpoint = "http://127.0.0.1:1";
+        settings.Settings.Llm.FallbackModels = new List<string> { "ollama:fallback-model" };
+        using var llm = new LlmService(settings);
+
+        var answer = await llm.SendAsync(new List<ChatMessage> { new() { Role = "user", Content = "hi" } });
+
+        answer.Should().Be("ok");
+        server.Requests.Single().Should().Contain("\"model\":\"fallback-model\"");
+    }
+
+    [Fact]
+    public async Task ChatSend_RouteOverride_SendsTheRoutedModel()
+    {
+        using var server = new FakeCloudServer("""{"message":{"role":"assistant","content":"ok"},"done":true}""");
+        using var llm = new LlmService(Settings("ollama", server));
+        llm.PushRouteOverride("ollama", "routed-model");
+
+        await llm.SendAsync(new List<ChatMessage> { new() { Role = "user", Content = "hi" } });
+
+        server.Requests.Single().Should().Contain("\"model\":\"routed-model\"");
+    }
+
+    [Fact]
+    public async Task TestConnection_Ollama_ProbesTheOllamaEndpoint()
+    {
+        using var server = new FakeCloudServer("""{"models":[]}""");
+        var settings = Settings("ollama", server);
+        settings.Settings.Llm.Endpoint = "http://127.0.0.1:1";
+        using var llm = new LlmService(settings);
+
+        var (ok, _) = await llm.TestConnectionAsync();
+
+        ok.Should().BeTrue();
+    }
+
+    [Fact]
+    public async Task TestConnection_Gemini_UsesTheGeminiKey()
+    {
+        using var server = new FakeCloudServer("""{"models":[]}""");
+        var settings = Settings("gemini", server);
+        settings.Settings.Llm.ApiKey = "";
+        using var llm = new LlmService(settings);
+
+        var (ok, _) = await llm.TestConnectionAsync();
+
+        ok.Should().BeTrue();
+    }
+
+    [Fact]
+    public async Task ClaudeStream_MessageDelta_KeepsTheInputTokenCount()
+    {
+        using var server = new FakeCloudServer(
+            "data: {\"type\":\"message_start\",\"message\":{\"usage\":{\"input_tokens\":25,\"output_tokens\":1}}}\n\n" +
+            "data: {\"type\":\"content_block_delta\",\"delta\":{\"type\":\"text_delta\",\"text\":\"ok\"}}\n\n" +
+            "data: {\"type\":\"message_delta\",\"usage\":{\"output_tokens\":7}}\n\n");
+        using var llm = new LlmService(Settings("claude", server));
+
+        await foreach (var _ in llm.StreamAsync(new List<ChatMessage> { new() { Role = "user", Content = "hi" } })) { }
+
+        llm.LastTokenUsage.Should().Be(new TokenUsage(25, 7));
+    }
+
     private static SettingsService Settings(string service, FakeCloudServer server)
     {
         var settings = new SettingsService();
