@@ -200,11 +200,11 @@ public sealed class WorktimeReminderService : IDisposable
     {
         if (_disposed) return;
         var s = _settings.Settings.Reminder;
-        // Turning reminders off in settings lets the next tick stop the timer itself.
-        if (!s.Enabled) { StopPeriodicTimer(); return; }
         // lock으로 _lastShownAt 읽기/쓰기 보호 — SessionSwitch 핸들러와의 race condition 방지
         lock (_lock)
         {
+            // Turning reminders off in settings lets the next tick stop the timer itself.
+            if (!s.Enabled) { StopPeriodicTimer(); return; }
             ResetForNewDayIfNeeded();
             ShowPopup();
         }
@@ -217,8 +217,11 @@ public sealed class WorktimeReminderService : IDisposable
         // Call after reminder settings change; a new interval takes effect only through a newly
         // created timer.
         var s = _settings.Settings.Reminder;
-        if (s.Enabled) StartPeriodicTimer();
-        else           StopPeriodicTimer();
+        lock (_lock)
+        {
+            if (s.Enabled) StartPeriodicTimer();
+            else           StopPeriodicTimer();
+        }
     }
 
     // ── 팝업 표시 ────────────────────────────────────────────────────────────
