@@ -26,6 +26,7 @@ internal static class UsageRankingService
     private static Dictionary<string, int> _counts = new(StringComparer.OrdinalIgnoreCase);
     private static bool _loaded = false;
     private static readonly object _lock = new();
+    private static readonly System.Threading.SemaphoreSlim _saveGate = new(1, 1);
 
     /// <summary>명령어 실행 기록. 키는 command keyword (예: "에이전트", "에이닷").</summary>
     public static void RecordExecution(string key)
@@ -89,6 +90,7 @@ internal static class UsageRankingService
 
     private static async System.Threading.Tasks.Task SaveAsync()
     {
+        await _saveGate.WaitAsync();
         try
         {
             Dictionary<string, int> snapshot;
@@ -98,5 +100,6 @@ internal static class UsageRankingService
             await File.WriteAllTextAsync(_dataFile, json);
         }
         catch (Exception ex) { LogService.Warn($"usage.json 저장 실패: {ex.Message}"); }
+        finally { _saveGate.Release(); }
     }
 }
