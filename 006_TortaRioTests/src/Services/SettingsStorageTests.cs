@@ -130,7 +130,7 @@ public sealed class SettingsStorageTests : IDisposable
 
         File.ReadAllText(BakPath).Should().Be("not a cipher text");
         svc.Settings.Hotkey.Should().Be("Alt+Space");
-        svc.Settings.Aliases.Should().Contain(a => a.Key == "~home");
+        svc.Settings.Aliases.Should().Contain(a => a.Key == "cd home");
         new SettingsService().Invoking(x => x.Load()).Should().NotThrow();
     }
 }
