@@ -711,4 +711,43 @@ public class TaskRunServiceTests
         service.ActiveTasks.Should().BeEmpty();
         service.RecentTasks.Should().Contain(t => t.Kind == "agent");
     }
+
+    [Fact]
+    public void ApplyAgentEvent_StopRequestedMarksAgentCancelled()
+    {
+        var service = new TaskRunService();
+
+        service.ApplyAgentEvent(new AgentEvent { RunId = "run-1", Type = AgentEventType.Thinking, Summary = "thinking" });
+        service.ApplyAgentEvent(new AgentEvent { RunId = "run-1", Type = AgentEventType.StopRequested, Summary = "stop" });
+
+        // Replay of the same history gives cancelled, so the live path must too.
+        service.RecentTasks.Should().ContainSingle(t => t.Kind == "agent").Which.Status.Should().Be("cancelled");
+    }
+
+    [Fact]
+    public void ApplyAgentEvent_RunLevelErrorClosesRunningTools()
+    {
+        var service = new TaskRunService();
+
+        service.ApplyAgentEvent(new AgentEvent { RunId = "run-1", Type = AgentEventType.ToolCall, ToolName = "grep", Summary = "searching" });
+        service.ApplyAgentEvent(new AgentEvent { RunId = "run-1", Type = AgentEventType.Error, Summary = "boom" });
+
+        service.ActiveTasks.Should().BeEmpty();
+        service.RecentTasks.Should().Contain(t => t.Kind == "tool" && t.Status == "failed");
+    }
+
+    [Fact]
+    public void ApplyAgentEvent_CompleteEndsAgentRestoredFromHistory()
+    {
+        var service = new TaskRunService();
+        service.RestoreRecentFromExecutionEvents(new[]
+        {
+            new ChatExecutionEvent { Timestamp = DateTime.Now.AddSeconds(-1), RunId = "run-1", Type = "Thinking", Summary = "thinking", Iteration = 1 }
+        });
+
+        // The run goes on live after the restore, and its Complete must end the restored entry.
+        service.ApplyAgentEvent(new AgentEvent { RunId = "run-1", Type = AgentEventType.Complete, Summary = "done" });
+
+        service.ActiveTasks.Should().BeEmpty();
+    }
 }
