@@ -352,6 +352,7 @@ public partial class SettingsWindow : Window, IComponentConnector, IStyleConnect
         };
 
         _vm.Service.Settings.Llm.McpServers.Add(entry);
+        SyncMcpServersBox();
         BuildMcpServerCards();
     }
 }
