@@ -290,6 +290,7 @@ public partial class SettingsWindow : Window
         // New servers start enabled, and both the name and the command are trimmed.
         var entry = new Models.McpServerEntry { Name = name, Command = dlg2.ResponseText.Trim(), Enabled = true };
         _vm.Service.Settings.Llm.McpServers.Add(entry);
+        SyncMcpServersBox();
         // BuildMcpServerCards runs only after the entry is already in McpServers.
         BuildMcpServerCards();
     }
