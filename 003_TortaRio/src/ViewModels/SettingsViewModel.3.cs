@@ -582,7 +582,10 @@ public class SettingsViewModel : INotifyPropertyChanged
             // With encryption on, the stored key text is not shown. A non-empty key appears as the
             // placeholder "(저장됨)" and an empty one as empty text. Save recognises the placeholder
             // and does not pass it to CryptoService, so opening and saving the window keeps the
-            // stored key as it was.
+            // stored key as it was. A key kept only in the shared encrypted field is carried into
+            // the active service.
+            if (string.IsNullOrEmpty(llm.OllamaApiKey) && !string.IsNullOrEmpty(llm.EncryptedApiKey) && llm.Service == "ollama") llm.OllamaApiKey = llm.EncryptedApiKey;
+            if (string.IsNullOrEmpty(llm.VllmApiKey) && !string.IsNullOrEmpty(llm.EncryptedApiKey) && llm.Service == "vllm") llm.VllmApiKey = llm.EncryptedApiKey;
             _ollamaApiKey = string.IsNullOrEmpty(llm.OllamaApiKey) ? "" : "(저장됨)";
             _vllmApiKey = string.IsNullOrEmpty(llm.VllmApiKey) ? "" : "(저장됨)";
         }
@@ -1046,15 +1049,14 @@ public class SettingsViewModel : INotifyPropertyChanged
         // typed, without the placeholder handling used for the internal services.
         s.Llm.GeminiApiKey = _geminiApiKey;
         s.Llm.ClaudeApiKey = _claudeApiKey;
-        // 내부: 새 키가 입력된 경우만 교체
-        if (!string.IsNullOrEmpty(_ollamaApiKey) && _ollamaApiKey != "(저장됨)")
-            s.Llm.OllamaApiKey = CryptoService.EncryptIfEnabled(_ollamaApiKey, s.Llm.EncryptionEnabled);
-        // This check and the Ollama check above replace a stored internal key only when the box
-        // holds new text; empty text or the "(저장됨)" placeholder leaves the saved key as it was.
-        // New text goes through CryptoService.EncryptIfEnabled with the current EncryptionEnabled
-        // flag.
-        if (!string.IsNullOrEmpty(_vllmApiKey) && _vllmApiKey != "(저장됨)")
-            s.Llm.VllmApiKey = CryptoService.EncryptIfEnabled(_vllmApiKey, s.Llm.EncryptionEnabled);
+        // 내부: "(저장됨)" 표시가 아니면 교체 (빈 값은 키 삭제)
+        if (_ollamaApiKey != "(저장됨)")
+            s.Llm.OllamaApiKey = string.IsNullOrEmpty(_ollamaApiKey) ? "" : CryptoService.EncryptIfEnabled(_ollamaApiKey, s.Llm.EncryptionEnabled);
+        // This check and the Ollama check above keep a stored internal key only for the "(저장됨)"
+        // placeholder; empty text clears it. New text goes through CryptoService.EncryptIfEnabled
+        // with the current EncryptionEnabled flag.
+        if (_vllmApiKey != "(저장됨)")
+            s.Llm.VllmApiKey = string.IsNullOrEmpty(_vllmApiKey) ? "" : CryptoService.EncryptIfEnabled(_vllmApiKey, s.Llm.EncryptionEnabled);
 
         // 하위호환: 기존 Endpoint/Model/EncryptedApiKey/ApiKey는 현재 서비스 값으로 세팅
         switch (_llmService)
