@@ -664,8 +664,11 @@ public partial class ChatWindow : Window
         }
     }
 
+    private DispatcherTimer? _sidebarAnimTimer;
+
     private void AnimateSidebar(double from, double to, System.Action? onComplete = null)
     {
+        _sidebarAnimTimer?.Stop();
         // Duration is in milliseconds; DispatcherTimer ticks on the UI thread, so the column width
         // can be set directly.
         const double duration = 200;
@@ -692,6 +695,7 @@ public partial class ChatWindow : Window
             }
         };
         timer.Tick += tickHandler;
+        _sidebarAnimTimer = timer;
         timer.Start();
     }
 }
