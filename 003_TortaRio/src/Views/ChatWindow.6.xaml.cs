@@ -129,7 +129,7 @@ public partial class ChatWindow : Window
         var today = DateTime.Today;
         // Today's items are placed ahead of older ones whatever their input order, and each group
         // keeps its own internal order.
-        var todayItems = items.Where(i => i.UpdatedAt.Date == today).ToList();
+        var todayItems = items.Where(i => i.UpdatedAt.Date >= today).ToList();
         var olderItems = items.Where(i => i.UpdatedAt.Date < today).ToList();
 
         // 페이지네이션: 첫 페이지 크기만큼만 표시
@@ -201,7 +201,7 @@ public partial class ChatWindow : Window
                 // Grouping uses the date at click time, so after midnight the split between today
                 // and earlier can differ from the one on the first page.
                 var today = DateTime.Today;
-                var todayItems = all.Where(i => i.UpdatedAt.Date == today).ToList();
+                var todayItems = all.Where(i => i.UpdatedAt.Date >= today).ToList();
                 var olderItems = all.Where(i => i.UpdatedAt.Date < today).ToList();
                 if (todayItems.Count > 0)
                 {
