@@ -161,9 +161,17 @@ public partial class ChatWindow : Window
         hideTimer.Tick += (_, _) =>
         {
             hideTimer.Stop();
+            // A new run shown in the meantime has restarted the elapsed timer; its strip stays.
+            if (_progressElapsedTimer != null) return;
             var fadeOut = new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(300));
             fadeOut.Completed += (_, _) =>
             {
+                if (_progressElapsedTimer != null)
+                {
+                    AgentProgressBar.BeginAnimation(OpacityProperty, null);
+                    AgentProgressBar.Opacity = 1.0;
+                    return;
+                }
                 // The bar is collapsed only after the fade ends, so it stays visible while its
                 // opacity falls.
                 AgentProgressBar.Visibility = Visibility.Collapsed;
