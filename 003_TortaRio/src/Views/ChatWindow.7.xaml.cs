@@ -98,7 +98,7 @@ public partial class ChatWindow : Window
         };
 
         // Event types not listed here leave the label unchanged. Passing spinning: false does not
-        // stop a spin already running; only Complete and Error stop it.
+        // stop a spin already running; only Complete, Error and Paused stop it.
         switch (evt.Type)
         {
             case AgentEventType.Thinking:
@@ -134,6 +134,7 @@ public partial class ChatWindow : Window
                 break;
             case AgentEventType.Paused:
                 SetStatus("⏸ 일시정지", spinning: false);
+                StopStatusAnimation();
                 break;
             case AgentEventType.Resumed:
                 SetStatus("▶ 재개됨", spinning: true);
