@@ -636,7 +636,8 @@ public partial class ChatWindow
         FinalizeStreamingContainer(streamContainer, streamText, assistantMsg.Content, assistantMsg);
         AutoScrollIfNeeded();
 
-        // A save failure is only logged; the conversation stays in memory and is still listed.
+        // A save failure is logged and shown as a toast; the conversation stays in memory and is
+        // still listed.
         try
         {
             _storage.Save(conv);
@@ -644,6 +645,7 @@ public partial class ChatWindow
         catch (Exception ex)
         {
             LogService.Debug("대화 저장 실패: " + ex.Message);
+            ShowToast("대화 저장 실패: " + ex.Message, "\uE783", 2000);
         }
         // Keyed by originTab rather than _activeTab.
         _tabConversationId[originTab] = conv.Id;
