@@ -121,6 +121,7 @@ internal sealed class PermissionRequestWindow : Window
         };
         closeBtn.MouseEnter += (s, _) => ((Border)s).Background = hoverBg;
         closeBtn.MouseLeave += (s, _) => ((Border)s).Background = Brushes.Transparent;
+        closeBtn.MouseLeftButtonDown += (_, e) => e.Handled = true;
         closeBtn.MouseLeftButtonUp += (_, _) => CloseWith(PermissionPromptResult.Reject);
         header.Children.Add(closeBtn);
         panel.Children.Add(header);
