@@ -10,6 +10,7 @@ public partial class TextActionPopup : Window
 {
     private int _selectedIndex;
     private readonly List<(ActionResult Action, string Icon, string Label)> _items;
+    private bool _isClosing;
 
     /// <summary>선택된 액션 결과 (AX Commander 열기 포함)</summary>
     public ActionResult SelectedAction { get; private set; }
@@ -48,6 +49,7 @@ public partial class TextActionPopup : Window
 
         BuildMenuItems();
         SourceInitialized += (_, _) => PositionAtCursor();
+        Closing += (_, _) => _isClosing = true;
         Loaded += (_, _) =>
         {
             Focus();
@@ -193,7 +195,7 @@ public partial class TextActionPopup : Window
 
     private void Window_Deactivated(object sender, EventArgs e)
     {
-        if (IsVisible) Close();
+        if (IsVisible && !_isClosing) Close();
     }
 
     // ─── Enum ──────────────────────────────────────────────────────────────
