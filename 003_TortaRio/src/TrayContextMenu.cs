@@ -114,12 +114,12 @@ internal static class TrayContextMenu
     {
         if (menu.Items.Count == 0) return;
         float dpiScale = GetDpiScale();
-        int t = Dp(top, dpiScale), b = Dp(bottom, dpiScale);
-        int l = Dp(left, dpiScale), r = Dp(right, dpiScale);
+        int t = top == 0 ? 0 : Dp(top, dpiScale), b = bottom == 0 ? 0 : Dp(bottom, dpiScale);
+        int l = left == 0 ? 0 : Dp(left, dpiScale), r = right == 0 ? 0 : Dp(right, dpiScale);
         foreach (ToolStripItem item in menu.Items)
         {
             var m = item.Margin;
-            item.Margin = new Padding(m.Left + l, m.Top, m.Right + r, m.Bottom);
+            item.Margin = new Padding(l, m.Top, r, m.Bottom);
         }
         var first = menu.Items[0];
         first.Margin = new Padding(first.Margin.Left, t, first.Margin.Right, first.Margin.Bottom);
