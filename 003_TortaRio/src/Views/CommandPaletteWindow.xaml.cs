@@ -14,6 +14,7 @@ public partial class CommandPaletteWindow : Window
 {
     private readonly Action<string>? _onExecute;
     public string? SelectedCommand { get; private set; }
+    private bool _isClosing;
 
     // 등록된 전체 커맨드 목록
     private readonly List<CommandEntry> _commands = new();
@@ -25,6 +26,7 @@ public partial class CommandPaletteWindow : Window
         RegisterCommands();
         RenderItems("");
         Loaded += (_, _) => SearchBox.Focus();
+        Closing += (_, _) => _isClosing = true;
     }
 
     private void RegisterCommands()
@@ -139,7 +141,7 @@ public partial class CommandPaletteWindow : Window
         }
     }
 
-    private void Window_Deactivated(object sender, EventArgs e) => Close();
+    private void Window_Deactivated(object sender, EventArgs e) { if (!_isClosing) Close(); }
 
     /// <summary>등록된 커맨드 항목.</summary>
     private record CommandEntry(string Label, string Category, string Icon, string CommandId);
