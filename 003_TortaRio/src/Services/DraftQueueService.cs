@@ -74,13 +74,13 @@ public sealed class DraftQueueService
         var at = now ?? DateTime.Now;
         var source = items?.ToList() ?? [];
         var next = GetNextQueuedItem(source, at);
-        var nextBlocked = source.Where(x => IsQueued(x) && !CanRunNow(x, at)).Select(x => x.NextRetryAt).Where(x => x.HasValue).OrderBy(x => x).FirstOrDefault();
+        var nextBlocked = source.Where(x => IsBlocked(x, at)).Select(x => x.NextRetryAt).Where(x => x.HasValue).OrderBy(x => x).FirstOrDefault();
         return new DraftQueueSummary
         {
             TotalCount = source.Count,
             QueuedCount = source.Count(x => CanRunNow(x, at)),
             RunningCount = source.Count(x => string.Equals(x.State, "running", StringComparison.OrdinalIgnoreCase)),
-            BlockedCount = source.Count(x => IsQueued(x) && !CanRunNow(x, at)),
+            BlockedCount = source.Count(x => IsBlocked(x, at)),
             FailedCount = source.Count(x => string.Equals(x.State, "failed", StringComparison.OrdinalIgnoreCase)),
             CompletedCount = source.Count(x => string.Equals(x.State, "completed", StringComparison.OrdinalIgnoreCase)),
             NextItem = next,
@@ -198,7 +198,7 @@ public sealed class DraftQueueService
     private static bool IsQueued(DraftQueueItem? item)
         => string.Equals(item?.State, "queued", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsBlocked(DraftQueueItem item) => IsQueued(item) && item.NextRetryAt != null && item.NextRetryAt > DateTime.Now;
+    private static bool IsBlocked(DraftQueueItem item, DateTime at) => IsQueued(item) && item.NextRetryAt != null && item.NextRetryAt > at;
 
     private static string NormalizePriority(string? priority) => priority switch
     {
