@@ -394,6 +394,39 @@ public partial class ChatWindow : Window
             }
         };
 
+        // Switching to this row's conversation, shared by the left and the right click.
+        void SwitchToThisConversation()
+        {
+            // A running stream is cancelled and its timers and live text references cleared
+            // before a different conversation is loaded and rendered.
+            if (_isStreaming)
+            {
+                _streamCts?.Cancel();
+                _cursorTimer.Stop();
+                _typingTimer.Stop();
+                _elapsedTimer.Stop();
+                _activeStreamText = null;
+                _elapsedLabel = null;
+                _isStreaming = false;
+            }
+
+            // The full conversation is reloaded from storage and nothing changes if it cannot
+            // be found; an empty Tab takes the active tab, and _tabConversationId records this
+            // conversation as the active tab's current one.
+            var conv = _storage.Load(item.Id);
+            if (conv != null)
+            {
+                if (string.IsNullOrEmpty(conv.Tab)) conv.Tab = _activeTab;
+                lock (_convLock) _currentConversation = conv;
+                _tabConversationId[_activeTab] = conv.Id;
+                UpdateChatTitle();
+                RenderMessages();
+                // Rebuilding the list moves the highlight, since every row's isSelected was
+                // fixed at build time; it also replaces this row.
+                RefreshConversationList();
+            }
+        }
+
         // Pressing the already-selected row starts renaming instead of reloading it.
         border.MouseLeftButtonDown += (_, _) =>
         {
@@ -406,34 +439,7 @@ public partial class ChatWindow : Window
                     return;
                 }
 
-                // A running stream is cancelled and its timers and live text references cleared
-                // before a different conversation is loaded and rendered.
-                if (_isStreaming)
-                {
-                    _streamCts?.Cancel();
-                    _cursorTimer.Stop();
-                    _typingTimer.Stop();
-                    _elapsedTimer.Stop();
-                    _activeStreamText = null;
-                    _elapsedLabel = null;
-                    _isStreaming = false;
-                }
-
-                // The full conversation is reloaded from storage and nothing changes if it cannot
-                // be found; an empty Tab takes the active tab, and _tabConversationId records this
-                // conversation as the active tab's current one.
-                var conv = _storage.Load(item.Id);
-                if (conv != null)
-                {
-                    if (string.IsNullOrEmpty(conv.Tab)) conv.Tab = _activeTab;
-                    lock (_convLock) _currentConversation = conv;
-                    _tabConversationId[_activeTab] = conv.Id;
-                    UpdateChatTitle();
-                    RenderMessages();
-                    // Rebuilding the list moves the highlight, since every row's isSelected was
-                    // fixed at build time; it also replaces this row.
-                    RefreshConversationList();
-                }
+                SwitchToThisConversation();
             }
             catch (Exception ex)
             {
@@ -448,29 +454,7 @@ public partial class ChatWindow : Window
             me.Handled = true;
             // 우클릭한 대화로 전환 후 컨텍스트 메뉴 표시
             if (!isSelected)
-            {
-                if (_isStreaming)
-                {
-                    _streamCts?.Cancel();
-                    _cursorTimer.Stop();
-                    _typingTimer.Stop();
-                    _elapsedTimer.Stop();
-                    _activeStreamText = null;
-                    _elapsedLabel = null;
-                    _isStreaming = false;
-                }
-
-                var conv = _storage.Load(item.Id);
-                if (conv != null)
-                {
-                    if (string.IsNullOrEmpty(conv.Tab)) conv.Tab = _activeTab;
-                    lock (_convLock) _currentConversation = conv;
-                    _tabConversationId[_activeTab] = conv.Id;
-                    UpdateChatTitle();
-                    RenderMessages();
-                    RefreshConversationList();
-                }
-            }
+                SwitchToThisConversation();
             // The menu is queued at Input priority, so it opens after the current mouse event has
             // finished.
             Dispatcher.BeginInvoke(new Action(() => ShowConversationMenu(item.Id)), DispatcherPriority.Input);

@@ -187,14 +187,27 @@ public partial class SettingsWindow : Window
     /// <summary>Rewrites the server JSON box from the current server list.</summary>
     private void SyncMcpServersBox()
     {
-        if (McpServersBox is null) return;
-        McpServersBox.Text = System.Text.Json.JsonSerializer.Serialize(
-            _vm.Service.Settings.Llm.McpServers,
-            new System.Text.Json.JsonSerializerOptions
+        if (McpServersBox is not null)
+        {
+            try
             {
-                WriteIndented = true,
-                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-            });
+                // Serializes the server list as indented JSON; the relaxed encoder leaves
+                // non-ASCII text such as Korean names unescaped, so the box stays readable. If
+                // serialization throws, the box shows an empty array instead.
+                var json = System.Text.Json.JsonSerializer.Serialize(
+                    _vm.Service.Settings.Llm.McpServers,
+                    new System.Text.Json.JsonSerializerOptions
+                    {
+                        WriteIndented = true,
+                        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+                    });
+                McpServersBox.Text = json;
+            }
+            catch
+            {
+                McpServersBox.Text = "[]";
+            }
+        }
     }
 
     /// <summary>
@@ -370,27 +383,7 @@ public partial class SettingsWindow : Window
         // GUI 카드 패널 빌드
         BuildFallbackModelsPanel();
 
-        if (McpServersBox is not null)
-        {
-            try
-            {
-                // Serializes the server list as indented JSON; the relaxed encoder leaves
-                // non-ASCII text such as Korean names unescaped, so the box stays readable. If
-                // serialization throws, the box shows an empty array instead.
-                var json = System.Text.Json.JsonSerializer.Serialize(
-                    llm.McpServers,
-                    new System.Text.Json.JsonSerializerOptions
-                    {
-                        WriteIndented = true,
-                        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-                    });
-                McpServersBox.Text = json;
-            }
-            catch
-            {
-                McpServersBox.Text = "[]";
-            }
-        }
+        SyncMcpServersBox();
 
         // GUI 카드 UI 빌드
         BuildMcpServerCards();
