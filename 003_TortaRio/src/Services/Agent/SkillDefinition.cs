@@ -67,7 +67,7 @@ public class SkillDefinition
     /// </summary>
     public bool IsAvailable { get; set; } = true;
 
-    // ── P1 확장 필드 (v2 포팅) ────────────────────────────────────────────
+    // ── 확장 필드 ────────────────────────────────────────────
 
     /// <summary>경로 조건부 활성화 패턴 목록 (쉼표 구분 또는 YAML 리스트 형식). 예: "src/**/*.ts"</summary>
     public string Paths { get; init; } = "";
@@ -113,7 +113,7 @@ public class SkillDefinition
     /// <summary>
     /// Fork 컨텍스트 모드 여부.
     /// true: 대화 히스토리를 상속받지 않는 격리 에이전트로 실행합니다.
-    /// (sub_agent 호출 패턴 — docs/03 참조)
+    /// (sub_agent 호출 패턴)
     /// </summary>
     public bool IsForkContext => "fork".Equals(Context, StringComparison.OrdinalIgnoreCase);
 

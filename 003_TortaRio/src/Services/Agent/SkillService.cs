@@ -100,7 +100,7 @@ public static class SkillService
     public static SkillDefinition? Find(string name) =>
         _skills.FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>내장 도구명 → tortario 도구명 매핑 (AGENT_LOOP.md §23 참조).</summary>
+    /// <summary>내장 도구명 → tortario 도구명 매핑.</summary>
     private static readonly Dictionary<string, string> ToolNameMap = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Bash"] = "process",
@@ -641,7 +641,7 @@ public static class SkillService
             {
                 try
                 {
-                    // 중첩 경로 기반 네임스페이스 생성 (AGENT_LOOP.md §24)
+                    // 중첩 경로 기반 네임스페이스 생성
                     var relative = Path.GetRelativePath(rootFolder, subDir).Replace('\\', '/');
                     var namespaced = relative.Replace('/', ':');
                     var skill = ParseNamespacedSkillFile(skillPath, namespacedName: namespaced);

@@ -59,7 +59,7 @@ public class ToolRegistry : IDisposable
     }
 
     /// <summary>
-    /// W9: F2 — 환경 인식 도구 필터링.
+    /// 환경 인식 도구 필터링.
     /// IConditionalTool을 구현한 도구는 IsEnabled(env)로 런타임 필터링.
     /// 일반 IAgentTool은 항상 포함.
     /// </summary>

@@ -12,7 +12,7 @@ using System.IO;
 namespace TortaRio.Services.Agent;
 
 /// <summary>
-/// Git Worktree 기반 서브에이전트 격리 (§10.6.8, 옵션 D).
+/// Git Worktree 기반 서브에이전트 격리.
 ///
 /// 배경:
 ///   이전 구현은 WorkFolder 포크 (.tortario/sandbox-{label}/{random}).
@@ -22,7 +22,7 @@ namespace TortaRio.Services.Agent;
 ///     3. 거대한 .sln 경로 복사 비용 (대형 솔루션 30-60초)
 ///     4. 포크 삭제 실무 실패 (NTFS 잠금)
 ///
-///   옵션 D로 교체: git worktree add 명령으로
+///   교체: git worktree add 명령으로
 ///     - 별도 디렉토리에 HEAD 체크아웃
 ///     - 별도 브랜치 생성 (ax/{agent-type}-{short-id})
 ///     - 모든 변경은 브랜치에 격리 커밋
@@ -30,9 +30,9 @@ namespace TortaRio.Services.Agent;
 ///     - 완료 후 merge 또는 브랜치 유지
 ///
 /// 규칙 (CLAUDE.md):
-///   Phase A: git worktree add {TEMP}/ax-worktree-{id} -b {branch}
-///   Phase B (후속): pre-commit hook으로 worktree 경로 내 커밋 자동화
-///   Phase C: merge 또는 abandon 결정
+///   git worktree add {TEMP}/ax-worktree-{id} -b {branch}
+///   (후속) pre-commit hook으로 worktree 경로 내 커밋 자동화
+///   merge 또는 abandon 결정
 ///
 /// 실패 시 폴백:
 ///   - git 명령 실패 시 null 반환 → 호출측이 공유 매니저로 폴백
