@@ -44,8 +44,7 @@ public class PermissionDecisionService
             });
         }
 
-        var result = _chain.Handle(toolName, input);
-        return result ?? PermissionDecision.Ask;
+        return _chain.Handle(toolName, input) ?? PermissionDecision.Ask;
     }
 
     internal static bool IsBashTool(string toolName)
