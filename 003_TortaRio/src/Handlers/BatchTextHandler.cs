@@ -16,7 +16,7 @@ using TortaRio.SDK;
 namespace TortaRio.Handlers;
 
 /// <summary>
-/// 텍스트 일괄 변환 핸들러 (Phase 53).
+/// 텍스트 일괄 변환 핸들러.
 /// batch 키워드로 클립보드의 각 줄(line)에 변환을 일괄 적용.
 /// 명령어 형식: batch [명령] [인자] — Enter 시 결과가 클립보드에 복사됨.
 ///
