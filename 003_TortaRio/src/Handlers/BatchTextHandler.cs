@@ -52,7 +52,7 @@ public class BatchTextHandler : IActionHandler
     /// text. The switch in GetItemsAsync never reads this array, so adding a verb means editing
     /// both places.
     /// </summary>
-    private static readonly (string Cmd, string Language)[] Commands = new[]
+    private static readonly (string Cmd, string Desc)[] Commands = new[]
     {
         ("prefix [텍스트]", "각 줄 앞에 텍스트 추가"),
         ("suffix [텍스트]", "각 줄 뒤에 텍스트 추가"),
@@ -78,7 +78,7 @@ public class BatchTextHandler : IActionHandler
         if (string.IsNullOrWhiteSpace(cmd))
         {
             var helpItems = Commands.Select(c =>
-                new LauncherItem($"batch {c.Cmd}", c.Language, null, null, null, "\uE8D2"))
+                new LauncherItem($"batch {c.Cmd}", c.Desc, null, null, null, "\uE8D2"))
                 .ToList();
             helpItems.Insert(0, new LauncherItem("텍스트 일괄 처리",
                 "클립보드 텍스트의 각 줄에 변환 적용  ·  명령 입력",
