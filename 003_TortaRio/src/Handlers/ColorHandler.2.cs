@@ -110,22 +110,22 @@ public class ColorHandler : IActionHandler
             if (hex.Length == 3)
                 hex = $"{hex[0]}{hex[0]}{hex[1]}{hex[1]}{hex[2]}{hex[2]}";
             byte a = 255;
-            int r, g, b2;
+            int r, g, b;
             // Alpha comes first in the 8-digit form: "80FF5500" gives a=128, r=255, g=85, b=0.
             if (hex.Length == 8)
             {
                 a  = Convert.ToByte(hex[..2], 16);
                 r  = Convert.ToInt32(hex[2..4], 16);
                 g  = Convert.ToInt32(hex[4..6], 16);
-                b2 = Convert.ToInt32(hex[6..8], 16);
+                b  = Convert.ToInt32(hex[6..8], 16);
             }
             else
             {
                 r  = Convert.ToInt32(hex[..2], 16);
                 g  = Convert.ToInt32(hex[2..4], 16);
-                b2 = Convert.ToInt32(hex[4..6], 16);
+                b  = Convert.ToInt32(hex[4..6], 16);
             }
-            AddColorItems(items, r, g, b2, a, $"#{hex.ToUpperInvariant()}");
+            AddColorItems(items, r, g, b, a, $"#{hex.ToUpperInvariant()}");
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -175,8 +175,8 @@ public class ColorHandler : IActionHandler
             h %= 360.0;
             // HslToRgb takes the hue in degrees and saturation and lightness as 0–1 fractions,
             // which is why the percentages were divided by 100 above.
-            var (r, g, b2) = HslToRgb(h, s, l);
-            AddColorItems(items, r, g, b2, 255, $"hsl({h:G},{s*100:G}%,{l*100:G}%)");
+            var (r, g, b) = HslToRgb(h, s, l);
+            AddColorItems(items, r, g, b, 255, $"hsl({h:G},{s*100:G}%,{l*100:G}%)");
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -185,12 +185,12 @@ public class ColorHandler : IActionHandler
         {
             // An 8-digit stored hex is read alpha first (AARRGGBB); otherwise alpha is passed as
             // 255.
-            var hex2 = namedHex.TrimStart('#');
-            int o = hex2.Length == 8 ? 2 : 0;
-            byte a = hex2.Length == 8 ? Convert.ToByte(hex2[..2], 16) : (byte)255;
-            int r = Convert.ToInt32(hex2[o..(o + 2)], 16);
-            int g = Convert.ToInt32(hex2[(o + 2)..(o + 4)], 16);
-            int b = Convert.ToInt32(hex2[(o + 4)..(o + 6)], 16);
+            var hex = namedHex.TrimStart('#');
+            int offset = hex.Length == 8 ? 2 : 0;
+            byte a = hex.Length == 8 ? Convert.ToByte(hex[..2], 16) : (byte)255;
+            int r = Convert.ToInt32(hex[offset..(offset + 2)], 16);
+            int g = Convert.ToInt32(hex[(offset + 2)..(offset + 4)], 16);
+            int b = Convert.ToInt32(hex[(offset + 4)..(offset + 6)], 16);
             AddColorItems(items, r, g, b, a, namedHex.ToUpperInvariant());
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
