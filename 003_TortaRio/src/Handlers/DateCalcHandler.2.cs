@@ -85,9 +85,9 @@ public class DateCalcHandler : IActionHandler
         {
             // Values above 9,999,999,999 (the largest 10-digit number) are treated as milliseconds
             // and divided by 1000. For example, 1711584000000 becomes 1711584000 seconds.
-            var tsMs = unixTs > 9_999_999_999L ? unixTs / 1000 : unixTs;
+            var unixSeconds = unixTs > 9_999_999_999L ? unixTs / 1000 : unixTs;
             // The UTC instant is shown in the machine's local time zone.
-            var dt   = DateTimeOffset.FromUnixTimeSeconds(tsMs).LocalDateTime;
+            var dt   = DateTimeOffset.FromUnixTimeSeconds(unixSeconds).LocalDateTime;
             var dow  = dt.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
             items.Add(Item($"{dt:yyyy-MM-dd HH:mm:ss} ({dow})", $"Unix {unixTs} → 로컬 시간"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
