@@ -104,13 +104,13 @@ public class DateCalcHandler : IActionHandler
 
         // ── 날짜 파싱 → 요일 + D-day ─────────────────────────────────────
         if (DateTime.TryParseExact(q, DateFormats, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out var dt2))
+                System.Globalization.DateTimeStyles.None, out var parsedDate))
         {
-            var dow  = dt2.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
-            var diff = (dt2.Date - today.Date).Days;
+            var dow  = parsedDate.ToString("dddd", new System.Globalization.CultureInfo("ko-KR"));
+            var diff = (parsedDate.Date - today.Date).Days;
             // Future dates show D-N, past dates show D+N, and the same day shows as today.
             var rel  = diff > 0 ? $"D-{diff} (앞으로 {diff}일)" : diff == 0 ? "오늘" : $"D+{Math.Abs(diff)} ({Math.Abs(diff)}일 지남)";
-            items.Add(Item($"{dt2:yyyy-MM-dd} ({dow})", rel));
+            items.Add(Item($"{parsedDate:yyyy-MM-dd} ({dow})", rel));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
