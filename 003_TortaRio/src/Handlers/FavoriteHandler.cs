@@ -134,18 +134,18 @@ public class FavoriteHandler : IActionHandler
         }
 
         // Reached for entry items only. Usage and "not found" items have null Data and do nothing.
-        if (item.Data is string path2)
+        if (item.Data is string entryPath)
         {
-            if (Directory.Exists(path2) || File.Exists(path2))
+            if (Directory.Exists(entryPath) || File.Exists(entryPath))
             {
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path2) { UseShellExecute = true }); }
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(entryPath) { UseShellExecute = true }); }
                 catch (Exception ex) { LogService.Warn($"즐겨찾기 열기 실패: {ex.Message}"); }
             }
             else
             {
                 // Clipboard access is run through the application dispatcher. It is skipped when
                 // there is no current Application, and any failure is swallowed.
-                try { Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(path2)); }
+                try { Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(entryPath)); }
                 catch { }
             }
         }
