@@ -166,16 +166,16 @@ public class DockerHandler : IActionHandler
                 catch { NotificationService.Notify("Docker", $"중지 실패: {id}"); }
             }
         }
-        else if (item.Data is ("start", string id2))
+        else if (item.Data is ("start", string startId))
         {
-            if (IsValidContainerRef(id2))
+            if (IsValidContainerRef(startId))
             {
                 try
                 {
-                    RunDockerSilent($"start {id2}");
-                    NotificationService.Notify("Docker", $"시작: {id2}");
+                    RunDockerSilent($"start {startId}");
+                    NotificationService.Notify("Docker", $"시작: {startId}");
                 }
-                catch { NotificationService.Notify("Docker", $"시작 실패: {id2}"); }
+                catch { NotificationService.Notify("Docker", $"시작 실패: {startId}"); }
             }
         }
         else if (item.Data is ("logs", string name))
@@ -183,10 +183,10 @@ public class DockerHandler : IActionHandler
             if (IsValidContainerRef(name))
                 RunInTerminal($"docker logs -f {name}");
         }
-        else if (item.Data is ("shell", string name2))
+        else if (item.Data is ("shell", string shellName))
         {
-            if (IsValidContainerRef(name2))
-                RunInTerminal($"docker exec -it {name2} sh");
+            if (IsValidContainerRef(shellName))
+                RunInTerminal($"docker exec -it {shellName} sh");
         }
         else if (item.Data is ("copy", string text))
         {
