@@ -77,14 +77,14 @@ public class DriveHandler : IActionHandler
 
     // ─── 데이터 수집 ─────────────────────────────────────────────────────────
 
-    private static List<DriveInfo2> GetDrives() =>
+    private static List<DriveSnapshot> GetDrives() =>
         DriveInfo.GetDrives().Select(d =>
         {
             if (!d.IsReady)
-                return new DriveInfo2(d.Name, "", "", d.DriveType, 0, 0, 0, false);
+                return new DriveSnapshot(d.Name, "", "", d.DriveType, 0, 0, 0, false);
             try
             {
-                return new DriveInfo2(
+                return new DriveSnapshot(
                     Name: d.Name,
                     VolumeLabel: d.VolumeLabel,
                     DriveFormat: d.DriveFormat,
@@ -96,11 +96,11 @@ public class DriveHandler : IActionHandler
             }
             catch
             {
-                return new DriveInfo2(d.Name, "", "", d.DriveType, 0, 0, 0, false);
+                return new DriveSnapshot(d.Name, "", "", d.DriveType, 0, 0, 0, false);
             }
         }).ToList();
 
-    private static IEnumerable<LauncherItem> BuildDetailItems(DriveInfo2 d)
+    private static IEnumerable<LauncherItem> BuildDetailItems(DriveSnapshot d)
     {
         double usagePercent = d.TotalSize > 0 ? (double)d.UsedSpace / d.TotalSize * 100 : 0;
         var bar = MakeBar(usagePercent, 20);
@@ -135,7 +135,7 @@ public class DriveHandler : IActionHandler
             null, ("copy", FormatBytes(d.AvailableFree)), Symbol: "\uEDA2");
     }
 
-    private static LauncherItem MakeDriveSummaryItem(DriveInfo2 d)
+    private static LauncherItem MakeDriveSummaryItem(DriveSnapshot d)
     {
         if (!d.IsReady)
             return new LauncherItem(d.Name, "준비 안됨 (" + DriveTypeName(d.DriveType) + ")",
@@ -186,7 +186,7 @@ public class DriveHandler : IActionHandler
 
     // ─── 내부 레코드 ─────────────────────────────────────────────────────────
 
-    private record DriveInfo2(
+    private record DriveSnapshot(
         string Name, string VolumeLabel, string DriveFormat, DriveType DriveType,
         long TotalSize, long AvailableFree, long UsedSpace, bool IsReady);
 }
