@@ -127,9 +127,9 @@ public class ApHandler : IActionHandler
         }
         if (transformed is not null)
         {
-            var preview2 = transformed.Length > 120 ? transformed[..117].Replace("\n", " ") + "…" : transformed.Replace("\n", " ");
+            var resultPreview = transformed.Length > 120 ? transformed[..117].Replace("\n", " ") + "…" : transformed.Replace("\n", " ");
             var label    = Commands.FirstOrDefault(c => c.cmd == q).label ?? q;
-            items.Add(new LauncherItem(label + " 결과", preview2 + "  · Enter: 클립보드 갱신",
+            items.Add(new LauncherItem(label + " 결과", resultPreview + "  · Enter: 클립보드 갱신",
                 null, ("result", transformed), null, "\uE77F"));
         }
         else
