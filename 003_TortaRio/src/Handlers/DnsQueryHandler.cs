@@ -229,9 +229,9 @@ public class DnsQueryHandler : IActionHandler
         if (host == "localhost" || host == "127.0.0.1") return true;
         if (IPAddress.TryParse(host, out var ip))
         {
-            var b = ip.ToString();
-            return b.StartsWith("192.168.") || b.StartsWith("10.") ||
-                   System.Text.RegularExpressions.Regex.IsMatch(b, @"^172\.(1[6-9]|2\d|3[01])\.");
+            var ipText = ip.ToString();
+            return ipText.StartsWith("192.168.") || ipText.StartsWith("10.") ||
+                   System.Text.RegularExpressions.Regex.IsMatch(ipText, @"^172\.(1[6-9]|2\d|3[01])\.");
         }
         return false;
     }
