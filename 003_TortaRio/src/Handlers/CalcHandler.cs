@@ -44,18 +44,15 @@ public class CalcHandler : IActionHandler
         // 상수
         if (fn == "pi")
         {
-            double v = Math.PI;
-            return Result(items, "π (Pi)", v, "π", isAngle: false);
+            return Result(items, "π (Pi)", Math.PI, "π", isAngle: false);
         }
         if (fn == "e")
         {
-            double v = Math.E;
-            return Result(items, "e (자연상수)", v, "e", isAngle: false);
+            return Result(items, "e (자연상수)", Math.E, "e", isAngle: false);
         }
         if (fn == "phi")
         {
-            double v = 1.6180339887;
-            return Result(items, "φ (황금비)", v, "φ", isAngle: false);
+            return Result(items, "φ (황금비)", 1.6180339887, "φ", isAngle: false);
         }
 
         // 단일 인수 함수
