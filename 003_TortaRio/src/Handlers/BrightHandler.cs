@@ -24,8 +24,8 @@ public class BrightHandler : IActionHandler
         var subAction = query.Trim().ToLowerInvariant();
         var items = new List<LauncherItem>();
 
-        int current = GetCurrentBrightness();
-        if (current < 0)
+        int pct = GetCurrentBrightness();
+        if (pct < 0)
         {
             items.Add(new LauncherItem("밝기 센서를 찾을 수 없습니다",
                 "노트북 내장 디스플레이에서만 동작합니다 (외장 모니터 미지원)",
@@ -33,7 +33,6 @@ public class BrightHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
-        int pct = current;
         var bar = BrightnessBar(pct);
 
         if (string.IsNullOrWhiteSpace(subAction))
