@@ -174,7 +174,6 @@ public class ClipboardHistoryHandler : IActionHandler
                     // already set but no paste sent.
                     await Task.Delay(300, ct);
 
-                    uint _;
                     uint targetThread = GetWindowThreadProcessId(prevWindow, out _);
                     uint currentThread = GetCurrentThreadId();
 
