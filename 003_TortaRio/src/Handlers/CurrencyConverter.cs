@@ -91,7 +91,7 @@ internal static class CurrencyConverter
                 : rate.ToString("N4", System.Globalization.CultureInfo.CurrentCulture);
 
             var display = $"{resultStr} {to}";
-            var items = new List<LauncherItem>
+            return new List<LauncherItem>
             {
                 // Primary row — shows full formula + result. Enter copies result only.
                 new(Title:    $"{amount:N2} {from}  =  {display}",
@@ -104,7 +104,6 @@ internal static class CurrencyConverter
                     Data:     resultStr,
                     Symbol:   "\uE8EF"),
             };
-            return items;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return []; }
         catch (Exception ex)
