@@ -68,8 +68,7 @@ public class EncodeHandler : IActionHandler
         // value.
         var input = q[(spaceIdx + 1)..];
 
-        IEnumerable<LauncherItem> results = HandleEncode(type, input);
-        return Task.FromResult(results);
+        return Task.FromResult(HandleEncode(type, input));
     }
 
     private static IEnumerable<LauncherItem> HandleEncode(string type, string input)
