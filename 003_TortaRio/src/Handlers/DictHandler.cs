@@ -132,15 +132,14 @@ public class DictHandler : IActionHandler
         }
 
         // 국어 사전
-        var kw = input;
         var kHits = KorDict.Where(e =>
-            e.Word.Contains(kw, StringComparison.OrdinalIgnoreCase) ||
-            e.Def.Contains(kw, StringComparison.OrdinalIgnoreCase) ||
-            (e.Synonym?.Contains(kw, StringComparison.OrdinalIgnoreCase) ?? false) ||
-            (e.Note?.Contains(kw, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
+            e.Word.Contains(input, StringComparison.OrdinalIgnoreCase) ||
+            e.Def.Contains(input, StringComparison.OrdinalIgnoreCase) ||
+            (e.Synonym?.Contains(input, StringComparison.OrdinalIgnoreCase) ?? false) ||
+            (e.Note?.Contains(input, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
 
         if (kHits.Count == 0)
-            items.Add(new LauncherItem($"'{kw}' 검색 결과 없음", "내장 국어 사전에 없는 단어입니다",
+            items.Add(new LauncherItem($"'{input}' 검색 결과 없음", "내장 국어 사전에 없는 단어입니다",
                 null, null, null, "\uE783"));
         else
         {
