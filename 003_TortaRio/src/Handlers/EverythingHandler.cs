@@ -178,8 +178,8 @@ public class EverythingHandler : IActionHandler
             // The buffer holds 520 UTF-16 characters, which is 1,040 bytes at two bytes per
             // character, while the length passed to the DLL stays in characters; the one buffer is
             // reused for every result.
-            const int MAX_PATH = 520;
-            var buffer = Marshal.AllocHGlobal(MAX_PATH * 2);
+            const int pathBufferChars = 520;
+            var buffer = Marshal.AllocHGlobal(pathBufferChars * 2);
 
             try
             {
@@ -188,7 +188,7 @@ public class EverythingHandler : IActionHandler
                 for (uint i = 0; i < Math.Min(count, 30); i++)
                 {
                     // 전체 경로 가져오기
-                    Everything_GetResultFullPathNameW(i, buffer, MAX_PATH);
+                    Everything_GetResultFullPathNameW(i, buffer, pathBufferChars);
                     // PtrToStringUni stops at the null terminator the DLL writes, so reusing the
                     // buffer yields only the current result's path.
                     var fullPath = Marshal.PtrToStringUni(buffer) ?? "";
