@@ -128,11 +128,11 @@ public class AspectHandler : IActionHandler
         if (matched != null)
         {
             items.Add(new LauncherItem($"── {matched.Ratio}  {matched.Name} ──", "", null, null, null, "\uE7F4"));
-            foreach (var (rw2, rh2) in matched.Resolutions)
+            foreach (var (pw, ph) in matched.Resolutions)
                 items.Add(new LauncherItem(
-                    $"{rw2} × {rh2}",
-                    FormatPixels(rw2, rh2),
-                    null, ("copy", $"{rw2}x{rh2}"), null, "\uE7F4"));
+                    $"{pw} × {ph}",
+                    FormatPixels(pw, ph),
+                    null, ("copy", $"{pw}x{ph}"), null, "\uE7F4"));
         }
         else
         {
