@@ -39,7 +39,7 @@ public class BatchHandler : IActionHandler
         if (!string.IsNullOrEmpty(query))
         {
             var escaped = query.Replace("\"", "\\\"");
-            var directItem = new AliasEntry
+            var directEntry = new AliasEntry
             {
                 Type = "batch",
                 Target = $"powershell -NoProfile -Command \"{escaped}\"",
@@ -49,7 +49,7 @@ public class BatchHandler : IActionHandler
                 $"실행: {query}",
                 "PowerShell에서 직접 실행",
                 null,
-                directItem,
+                directEntry,
                 null,
                 "\uE756"));
         }
