@@ -916,13 +916,13 @@ public partial class LauncherWindow : Window
                     var noteData = _vm.SelectedItem.Data as string;
                     if (noteData != null && noteData != "__CLEAR__")
                     {
-                        var title2 = _vm.SelectedItem.Title;
-                        if (CustomMessageBox.Show($"'{title2}' 메모를 삭제하시겠습니까?", "TortaRio",
+                        var noteTitle = _vm.SelectedItem.Title;
+                        if (CustomMessageBox.Show($"'{noteTitle}' 메모를 삭제하시겠습니까?", "TortaRio",
                             MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
                         {
                             NoteHandler.DeleteNote(noteData);
-                            var q3 = _vm.InputText ?? "";
-                            _vm.InputText = q3 + " "; _vm.InputText = q3;
+                            var input = _vm.InputText ?? "";
+                            _vm.InputText = input + " "; _vm.InputText = input;
                         }
                         e.Handled = true; return;
                     }
@@ -1257,42 +1257,42 @@ public partial class LauncherWindow : Window
         // 클립보드 항목 선택 중이면 원본 앱에서 열기 (이미지 → 그림판, 텍스트 → 메모장)
         // LargeTypeWindow를 열면 포커스가 원본 앱에서 이탈해 붙여넣기가 실패하므로
         // 반드시 LargeTypeWindow보다 먼저 확인합니다.
-        if (_vm.SelectedItem?.Data is TortaRio.Models.ClipboardEntry cliboardEntry)
+        if (_vm.SelectedItem?.Data is TortaRio.Models.ClipboardEntry clipboardEntry)
         {
             try
             {
                 (Application.Current as App)?.ClipboardHistoryService?.SuppressNextCapture();
-                if (!cliboardEntry.IsText && cliboardEntry.Image != null)
+                if (!clipboardEntry.IsText && clipboardEntry.Image != null)
                 {
                     // 저장된 원본 파일이 있으면 해당 경로 사용 (손상된 Image 객체 우회)
-                    var imgSource = TortaRio.Services.ClipboardHistoryService.LoadOriginalImage(cliboardEntry.OriginalImagePath)
-                                    ?? cliboardEntry.Image;
+                    var imgSource = TortaRio.Services.ClipboardHistoryService.LoadOriginalImage(clipboardEntry.OriginalImagePath)
+                                    ?? clipboardEntry.Image;
                     Clipboard.SetImage(imgSource);
                     string imgViewPath;
                     // 임시 원본 파일이 있으면 직접 열기 (손상된 Image 객체 우회)
-                    if (!string.IsNullOrEmpty(cliboardEntry.OriginalImagePath) &&
-                        System.IO.File.Exists(cliboardEntry.OriginalImagePath))
+                    if (!string.IsNullOrEmpty(clipboardEntry.OriginalImagePath) &&
+                        System.IO.File.Exists(clipboardEntry.OriginalImagePath))
                     {
-                        imgViewPath = cliboardEntry.OriginalImagePath;
+                        imgViewPath = clipboardEntry.OriginalImagePath;
                     }
                     else
                     {
                         // 폴백: Image 객체로 임시 파일 생성
                         imgViewPath = TempFileService.CreateTempFile("clip_image", ".png");
-                        var enc2 = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                        enc2.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(imgSource));
-                        using (var fs2 = new System.IO.FileStream(imgViewPath, System.IO.FileMode.Create))
-                            enc2.Save(fs2);
+                        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(imgSource));
+                        using (var stream = new System.IO.FileStream(imgViewPath, System.IO.FileMode.Create))
+                            encoder.Save(stream);
                     }
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(imgViewPath)
                         { UseShellExecute = true });
                 }
-                else if (!string.IsNullOrEmpty(cliboardEntry.Text))
+                else if (!string.IsNullOrEmpty(clipboardEntry.Text))
                 {
-                    Clipboard.SetText(cliboardEntry.Text);
+                    Clipboard.SetText(clipboardEntry.Text);
                     // TempFileService 경로로 생성 → 앱 종료 시 자동 정리
                     string txtPath = TempFileService.CreateTempFile("clip_text", ".txt");
-                    System.IO.File.WriteAllText(txtPath, cliboardEntry.Text, System.Text.Encoding.UTF8);
+                    System.IO.File.WriteAllText(txtPath, clipboardEntry.Text, System.Text.Encoding.UTF8);
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("notepad.exe", $"\"{txtPath}\"")
                         { UseShellExecute = true });
                 }
