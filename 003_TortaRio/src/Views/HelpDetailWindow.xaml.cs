@@ -262,7 +262,7 @@ public partial class HelpDetailWindow : Window
             // A foreach variable is fresh on each iteration, so each lambda captures its own key
             // and switches to its own tab.
             btn.Click += (_, _) => SwitchTopMenu(key);
-            TopMenuBar.Children.Add((UIElement)btn);
+            TopMenuBar.Children.Add(btn);
         }
     }
 

@@ -44,7 +44,7 @@ public partial class StatisticsWindow : Window
         // own bottom-right sizing loop, so no resize math is done here.
         ReleaseCapture();
         var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        SendMessage(hwnd, WM_NCLBUTTONDOWN, (nint)HTBOTTOMRIGHT, 0);
+        SendMessage(hwnd, WM_NCLBUTTONDOWN, HTBOTTOMRIGHT, 0);
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
