@@ -911,7 +911,7 @@ internal sealed class PermissionRequestWindow : Window
             Margin = new Thickness(0, 0, 8, 0)
         });
 
-        var label2 = new TextBlock
+        var labelBlock = new TextBlock
         {
             Text = label,
             FontSize = 12,
@@ -919,8 +919,8 @@ internal sealed class PermissionRequestWindow : Window
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        Grid.SetColumn(label2, 1);
-        grid.Children.Add(label2);
+        Grid.SetColumn(labelBlock, 1);
+        grid.Children.Add(labelBlock);
 
         var valueBox = new Border
         {

@@ -391,13 +391,13 @@ internal sealed class UserAskDialog : Window
             var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150));
             root.BeginAnimation(OpacityProperty, fadeIn);
 
-            var scaleUp = new DoubleAnimation(0.95, 1.0, TimeSpan.FromMilliseconds(200))
+            var scaleUpX = new DoubleAnimation(0.95, 1.0, TimeSpan.FromMilliseconds(200))
             { EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } };
-            (root.RenderTransform as ScaleTransform)!.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUp);
+            (root.RenderTransform as ScaleTransform)!.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUpX);
 
-            var scaleUp2 = new DoubleAnimation(0.95, 1.0, TimeSpan.FromMilliseconds(200))
+            var scaleUpY = new DoubleAnimation(0.95, 1.0, TimeSpan.FromMilliseconds(200))
             { EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } };
-            (root.RenderTransform as ScaleTransform)!.BeginAnimation(ScaleTransform.ScaleYProperty, scaleUp2);
+            (root.RenderTransform as ScaleTransform)!.BeginAnimation(ScaleTransform.ScaleYProperty, scaleUpY);
         };
 
         // ── 키보드 취소 (Escape) ──
