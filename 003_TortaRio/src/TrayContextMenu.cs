@@ -7,7 +7,6 @@ using TortaRio.Services;
 using FontFamily = System.Drawing.FontFamily;
 using Font = System.Drawing.Font;
 using FontStyle = System.Drawing.FontStyle;
-using Drawing2DGraphicsUnit = System.Drawing.GraphicsUnit;
 
 namespace TortaRio;
 
@@ -85,7 +84,7 @@ internal static class TrayContextMenu
         {
             Renderer = new ModernTrayRenderer(),
             // 폰트: Segoe UI 10pt — DPI 배율에 따라 시스템이 자동 스케일
-            Font = new Font("Segoe UI", 10f, Drawing2DGraphicsUnit.Point),
+            Font = new Font("Segoe UI", 10f, GraphicsUnit.Point),
             ShowImageMargin = true,
             // 이미지 영역: 논리 52×32 → DPI 보정
             ImageScalingSize = new Size(Dp(52, dpiScale), Dp(32, dpiScale)),
