@@ -177,19 +177,19 @@ public partial class TextActionPopup : Window
     {
         GetCursorPos(out var pt);
         var src = PresentationSource.FromVisual(this);
-        double dpi = 1.0, dpimY = 1.0;
+        double scaleX = 1.0, scaleY = 1.0;
         if (src?.CompositionTarget != null)
         {
             // TransformFromDevice turns device pixels into WPF units: at 150% scaling M11 is about
             // 0.667, so a cursor x of 1500 becomes a Left of 1000. Without a presentation source
             // both factors stay 1.0.
-            dpi  = src.CompositionTarget.TransformFromDevice.M11;
-            dpimY = src.CompositionTarget.TransformFromDevice.M22;
+            scaleX = src.CompositionTarget.TransformFromDevice.M11;
+            scaleY = src.CompositionTarget.TransformFromDevice.M22;
         }
 
-        Left = pt.X * dpi;
+        Left = pt.X * scaleX;
         // Adding 10 units places the popup just below the cursor rather than under it.
-        Top  = pt.Y * dpimY + 10;
+        Top  = pt.Y * scaleY + 10;
 
         var work = SystemParameters.WorkArea;
         // 280 matches the XAML Width, and 300 is an assumed height because SizeToContent sets the
@@ -197,7 +197,7 @@ public partial class TextActionPopup : Window
         if (Left + 280 > work.Right)  Left = work.Right  - 280;
         // When there is no room below, the popup is placed so that it ends at the cursor line
         // instead.
-        if (Top  + 300 > work.Bottom) Top  = (pt.Y * dpimY) - 300;
+        if (Top  + 300 > work.Bottom) Top  = (pt.Y * scaleY) - 300;
         if (Left < work.Left) Left = work.Left;
         if (Top  < work.Top)  Top  = work.Top;
     }
