@@ -116,7 +116,7 @@ public partial class AgentSettingsPanel : UserControl
         PanelToolToggles.Children.Clear();
         // The registry is looked up by reflection as a property named ToolRegistry on the App
         // instance. If it is missing or has another type, the list stays cleared.
-        var registry = (CurrentApp as App)?.GetType().GetProperty("ToolRegistry")?.GetValue(CurrentApp) as ToolRegistry;
+        var registry = CurrentApp?.GetType().GetProperty("ToolRegistry")?.GetValue(CurrentApp) as ToolRegistry;
         if (registry == null) return;
 
         // Matching ignores case, so an entry "Grep" disables a tool named "grep". A null list
