@@ -249,10 +249,9 @@ public partial class AgentSettingsPanel : UserControl
         if (_isLoading || sender is not CheckBox chk || chk.Tag is not string toolName) return;
         SaveSetting(s =>
         {
-            var llmRef = s.Llm;
             // The list is created on first use. The Contains check keeps names from repeating, and
             // Remove on a name that is not present changes nothing.
-            llmRef.DisabledTools ??= [];
+            s.Llm.DisabledTools ??= [];
             if (chk.IsChecked == true)
                 s.Llm.DisabledTools.Remove(toolName);
             else if (!s.Llm.DisabledTools.Contains(toolName))
