@@ -40,10 +40,10 @@ internal sealed class InputDialog : Window
 
         // A missing resource key or a value that is not a Brush yields null, which falls through
         // ?? to the fixed colour.
-        var pb = Application.Current.TryFindResource("LauncherBackground") as Brush
+        var panelBg = Application.Current.TryFindResource("LauncherBackground") as Brush
                  ?? new SolidColorBrush(Color.FromRgb(0x1A, 0x1B, 0x2E));
         var borderBrush = Application.Current.TryFindResource("BorderColor") as Brush ?? Brushes.Gray;
-        var pt = Application.Current.TryFindResource("PrimaryText") as Brush ?? Brushes.White;
+        var primaryText = Application.Current.TryFindResource("PrimaryText") as Brush ?? Brushes.White;
         var sec = Application.Current.TryFindResource("SecondaryText") as Brush ?? Brushes.Gray;
         var accentBrush = Application.Current.TryFindResource("AccentColor") as Brush ?? Brushes.CornflowerBlue;
         var itemBg = Application.Current.TryFindResource("ItemBackground") as Brush
@@ -53,7 +53,7 @@ internal sealed class InputDialog : Window
         // shadow, which would otherwise be cut off at the window edge.
         var root = new Border
         {
-            Background = pb, BorderBrush = borderBrush,
+            Background = panelBg, BorderBrush = borderBrush,
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14),
             Margin = new Thickness(16),
             Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 6, Opacity = 0.35,
@@ -71,7 +71,7 @@ internal sealed class InputDialog : Window
         titleRow.Children.Add(new TextBlock
         {
             Text = title, FontSize = 15, FontWeight = FontWeights.SemiBold,
-            Foreground = pt, VerticalAlignment = VerticalAlignment.Center,
+            Foreground = primaryText, VerticalAlignment = VerticalAlignment.Center,
         });
         panel.Children.Add(titleRow);
 
@@ -85,7 +85,7 @@ internal sealed class InputDialog : Window
         {
             Text = defaultValue, FontSize = 13,
             Padding = new Thickness(14, 8, 14, 8),
-            Foreground = pt, Background = Brushes.Transparent,
+            Foreground = primaryText, Background = Brushes.Transparent,
             CaretBrush = accentBrush, BorderThickness = new Thickness(0),
             BorderBrush = Brushes.Transparent,
         };
