@@ -206,8 +206,8 @@ public partial class WorkflowAnalyzerWindow : Window
             long toolStart = currentMs - evt.ElapsedMs;
             _waterfallEntries.Add(new WaterfallEntry(evt.ToolName, toolStart, evt.ElapsedMs, "tool"));
 
-            string tn = evt.ToolName;
-            _toolTimeAccum[tn] = _toolTimeAccum.GetValueOrDefault(tn) + evt.ElapsedMs;
+            string toolName = evt.ToolName;
+            _toolTimeAccum[toolName] = _toolTimeAccum.GetValueOrDefault(toolName) + evt.ElapsedMs;
             _lastEventMs = currentMs;
         }
         else if (evt.Type == AgentEventType.Complete && _lastEventMs > 0)
@@ -839,16 +839,16 @@ public partial class WorkflowAnalyzerWindow : Window
                 (short)(lParam.ToInt64() & 0xFFFF),
                 (short)((lParam.ToInt64() >> 16) & 0xFFFF)));
             double w = ActualWidth, h = ActualHeight;
-            const double E = 8;
+            const double edge = 8;
 
-            if (pt.X < E && pt.Y < E) { handled = true; return HTTOPLEFT; }
-            if (pt.X > w - E && pt.Y < E) { handled = true; return HTTOPRIGHT; }
-            if (pt.X < E && pt.Y > h - E) { handled = true; return HTBOTTOMLEFT; }
-            if (pt.X > w - E && pt.Y > h - E) { handled = true; return HTBOTTOMRIGHT; }
-            if (pt.X < E) { handled = true; return HTLEFT; }
-            if (pt.X > w - E) { handled = true; return HTRIGHT; }
-            if (pt.Y < E) { handled = true; return HTTOP; }
-            if (pt.Y > h - E) { handled = true; return HTBOTTOM; }
+            if (pt.X < edge && pt.Y < edge) { handled = true; return HTTOPLEFT; }
+            if (pt.X > w - edge && pt.Y < edge) { handled = true; return HTTOPRIGHT; }
+            if (pt.X < edge && pt.Y > h - edge) { handled = true; return HTBOTTOMLEFT; }
+            if (pt.X > w - edge && pt.Y > h - edge) { handled = true; return HTBOTTOMRIGHT; }
+            if (pt.X < edge) { handled = true; return HTLEFT; }
+            if (pt.X > w - edge) { handled = true; return HTRIGHT; }
+            if (pt.Y < edge) { handled = true; return HTTOP; }
+            if (pt.Y > h - edge) { handled = true; return HTBOTTOM; }
         }
         return IntPtr.Zero;
     }
