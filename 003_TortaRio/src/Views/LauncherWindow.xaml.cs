@@ -670,7 +670,7 @@ public partial class LauncherWindow : Window
 
         var key = (themeKey ?? "system").ToLowerInvariant();
 
-        // FR-09: custom — 사용자 정의 색상 → 런타임 ResourceDictionary 생성
+        // custom — 사용자 정의 색상 → 런타임 ResourceDictionary 생성
         if (key == "custom" && customColors is not null)
         {
             var customDict = BuildCustomDictionary(customColors);
@@ -703,7 +703,7 @@ public partial class LauncherWindow : Window
         _             => IsSystemDarkMode() ? "Dark" : "Light"
     };
 
-    /// <summary>FR-09: CustomThemeColors → 런타임 ResourceDictionary 생성</summary>
+    /// <summary>CustomThemeColors → 런타임 ResourceDictionary 생성</summary>
     private static ResourceDictionary BuildCustomDictionary(Models.CustomThemeColors c)
     {
         var dict = new ResourceDictionary();
