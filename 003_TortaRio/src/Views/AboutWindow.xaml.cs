@@ -45,15 +45,15 @@ public partial class AboutWindow : Window
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
-            static string S(string key, ref JsonElement r) => r.TryGetProperty(key, out var v) ? v.GetString() ?? "" : "";
+            static string ReadString(string key, ref JsonElement r) => r.TryGetProperty(key, out var v) ? v.GetString() ?? "" : "";
 
-            var appName = S("appName", ref root);
-            var company = S("companyName", ref root);
-            var author = S("authorName", ref root);
-            var title = S("authorTitle", ref root);
-            var purpose = S("purpose", ref root);
-            var copyright = S("copyright", ref root);
-            var blogUrl = S("blogUrl", ref root);
+            var appName = ReadString("appName", ref root);
+            var company = ReadString("companyName", ref root);
+            var author = ReadString("authorName", ref root);
+            var title = ReadString("authorTitle", ref root);
+            var purpose = ReadString("purpose", ref root);
+            var copyright = ReadString("copyright", ref root);
+            var blogUrl = ReadString("blogUrl", ref root);
             if (!string.IsNullOrWhiteSpace(blogUrl)) _blogUrl = blogUrl;
 
             if (!string.IsNullOrWhiteSpace(appName)) AppNameText.Text = appName;
@@ -66,7 +66,7 @@ public partial class AboutWindow : Window
             }
             if (!string.IsNullOrWhiteSpace(blogUrl) && BlogLinkBtn != null)
                 BlogLinkBtn.Content = blogUrl;
-            var contributorsStr = S("contributors", ref root);
+            var contributorsStr = ReadString("contributors", ref root);
             if (!string.IsNullOrWhiteSpace(contributorsStr))
             {
                 ContributorsText.Text = contributorsStr;
