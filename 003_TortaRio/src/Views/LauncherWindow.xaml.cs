@@ -394,18 +394,18 @@ public partial class LauncherWindow : Window
                 break;
             case 13: // brassBell — 회전하며 커지는 등장
                 {
-                    var scx = new DoubleAnimation(-135, 45, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-                    var scy = new DoubleAnimation(0.4, 1.0, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-                    var sx = new DoubleAnimation(0.4, 1.0, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-                    Storyboard.SetTarget(scx, DiamondIcon);
-                    Storyboard.SetTarget(scy, DiamondIcon);
-                    Storyboard.SetTarget(sx, DiamondIcon);
-                    Storyboard.SetTargetProperty(scx, new PropertyPath("RenderTransform.Children[0].Angle"));
-                    Storyboard.SetTargetProperty(scy, new PropertyPath("RenderTransform.Children[1].ScaleX"));
-                    Storyboard.SetTargetProperty(sx, new PropertyPath("RenderTransform.Children[1].ScaleY"));
-                    sb.Children.Add(scx);
-                    sb.Children.Add(scy);
-                    sb.Children.Add(sx);
+                    var angle = new DoubleAnimation(-135, 45, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+                    var scaleX = new DoubleAnimation(0.4, 1.0, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+                    var scaleY = new DoubleAnimation(0.4, 1.0, TimeSpan.FromSeconds(0.9)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
+                    Storyboard.SetTarget(angle, DiamondIcon);
+                    Storyboard.SetTarget(scaleX, DiamondIcon);
+                    Storyboard.SetTarget(scaleY, DiamondIcon);
+                    Storyboard.SetTargetProperty(angle, new PropertyPath("RenderTransform.Children[0].Angle"));
+                    Storyboard.SetTargetProperty(scaleX, new PropertyPath("RenderTransform.Children[1].ScaleX"));
+                    Storyboard.SetTargetProperty(scaleY, new PropertyPath("RenderTransform.Children[1].ScaleY"));
+                    sb.Children.Add(angle);
+                    sb.Children.Add(scaleX);
+                    sb.Children.Add(scaleY);
                 }
                 break;
             case 14: // stagger-wave — 순차 페이드 물결 (0.6초 간격)
@@ -512,10 +512,10 @@ public partial class LauncherWindow : Window
                 AddGroupFlash(sb, new[] { pixels[1], pixels[2] }, 0.8, 4.0);
                 // 엇갈림과 함께 반 바퀴 회전
                 {
-                    var wx = new DoubleAnimation(45, 225, TimeSpan.FromSeconds(4.0)) { EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } };
-                    Storyboard.SetTarget(wx, DiamondIcon);
-                    Storyboard.SetTargetProperty(wx, new PropertyPath("RenderTransform.Children[0].Angle"));
-                    sb.Children.Add(wx);
+                    var angle = new DoubleAnimation(45, 225, TimeSpan.FromSeconds(4.0)) { EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } };
+                    Storyboard.SetTarget(angle, DiamondIcon);
+                    Storyboard.SetTargetProperty(angle, new PropertyPath("RenderTransform.Children[0].Angle"));
+                    sb.Children.Add(angle);
                 }
                 break;
         }
