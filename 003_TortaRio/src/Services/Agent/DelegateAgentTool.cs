@@ -15,7 +15,7 @@ namespace TortaRio.Services.Agent;
 /// 서브에이전트 위임 도구 — 컨텍스트 격리된 에이전트를 생성하여 작업 위임.
 /// 서브에이전트는 독립된 대화에서 실행되며, 토큰 사용량이 격리됨.
 /// 실행은 외부에서 설정한 서브에이전트 실행 델리게이트로 수행.
-/// P1-2: worktree isolation 파라미터 추가 — 격리된 git worktree 생성 후 작업 종료 시 정리.
+/// worktree isolation 파라미터 추가 — 격리된 git worktree 생성 후 작업 종료 시 정리.
 /// </summary>
 public class DelegateAgentTool : IAgentTool, IConditionalTool
 {
@@ -96,7 +96,7 @@ public class DelegateAgentTool : IAgentTool, IConditionalTool
         if (_subAgentRunner == null)
             return ToolResult.Fail("서브에이전트 실행기가 설정되지 않았습니다.");
 
-        // P1-2: worktree 격리 모드
+        // worktree 격리 모드
         Worktree? worktree = null;
         // Worktree isolation needs all three: the worktree value, a manager given to the
         // constructor and a non-empty work folder. If any is missing, the agent runs without
