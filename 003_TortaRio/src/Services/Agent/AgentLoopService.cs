@@ -695,8 +695,7 @@ public partial class AgentLoopService
                     {
                         // A plain reply from the full conversation is the last resort. Its failure
                         // is reported as an error string, not thrown.
-                        var fallback = await _llm.SendAsync(messages, ct);
-                        return fallback;
+                        return await _llm.SendAsync(messages, ct);
                     }
                     catch (Exception fallbackEx)
                     {
@@ -2198,8 +2197,7 @@ public partial class AgentLoopService
                 new() { Role = "system", Content = systemPrompt },
                 new() { Role = "user", Content = task }
             };
-            var response = await _llm.SendAsync(msgs, ct);
-            return response;
+            return await _llm.SendAsync(msgs, ct);
         }
         catch (Exception ex)
         {
