@@ -142,7 +142,7 @@ public class DocxSkill : IAgentTool
 
                 // 일반 섹션 (heading + body)
                 var heading = section.TryGetProperty("heading", out var hd) ? hd.GetString() ?? "" : "";
-                var body_text = section.TryGetProperty("body", out var bd) ? bd.GetString() ?? "" : "";
+                var bodyText = section.TryGetProperty("body", out var bd) ? bd.GetString() ?? "" : "";
                 // Level defaults to 1. Any value of 1 or less gets the large style and any value
                 // of 2 or more gets the smaller style, so 0 and 5 are both accepted.
                 var level = section.TryGetProperty("level", out var lv) ? lv.GetInt32() : 1;
@@ -150,11 +150,11 @@ public class DocxSkill : IAgentTool
                 if (!string.IsNullOrEmpty(heading))
                     body.Append(CreateHeadingParagraph(heading, level));
 
-                if (!string.IsNullOrEmpty(body_text))
+                if (!string.IsNullOrEmpty(bodyText))
                 {
                     // Each newline starts a separate paragraph. Blank lines still become empty
                     // paragraphs, so "a\n\nb" yields three paragraphs.
-                    foreach (var line in body_text.Split('\n'))
+                    foreach (var line in bodyText.Split('\n'))
                         body.Append(CreateBodyParagraph(line));
                 }
 

@@ -81,9 +81,9 @@ public class ExcelSkill : IAgentTool
         {
             var headers = args.GetProperty("headers");
             var rows = args.GetProperty("rows");
-            var dir_ = Path.GetDirectoryName(path);
+            var dir = Path.GetDirectoryName(path);
             // A bare file name has no directory part, so nothing is created for it.
-            if (!string.IsNullOrEmpty(dir_)) Directory.CreateDirectory(dir_);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
             using var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
 
