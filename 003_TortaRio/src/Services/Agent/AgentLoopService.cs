@@ -547,7 +547,7 @@ public partial class AgentLoopService
                     {
                         // The threshold percentage comes from settings, with 80 used when the
                         // setting is not positive.
-                        var autoCompactThreshold = llm.AutoCompactThreshold > 0 ? llm.AutoCompactThreshold : 80;
+                        var autoCompactThreshold = llm.AutoCompactThreshold > 0 ? llm.AutoCompactThreshold : Defaults.AutoCompactThresholdPercent;
                         var monitor = new AutoCompactMonitor(autoCompactThreshold);
                         // Uses the prompt tokens of the previous response. On the first iteration
                         // LastTokenUsage may be null and this check is skipped.
@@ -556,7 +556,7 @@ public partial class AgentLoopService
                             var usagePct = AutoCompactMonitor.CalculateUsagePercent(_llm.LastTokenUsage.PromptTokens, llm.MaxContextTokens);
                             EmitEvent(AgentEventType.Thinking, "", $"⚠ 컨텍스트 사용량 {usagePct}% — 적극적 컴팩션 실행");
                             // 더 공격적인 목표: 한도의 60%로 압축
-                            var targetTokens = (int)(llm.MaxContextTokens * 0.6);
+                            var targetTokens = (int)(llm.MaxContextTokens * Defaults.ContextCompressionTargetRatio);
                             // Aims at 60 percent of the limit. For example, a 100000-token limit
                             // targets 60000 tokens.
                             var compacted = await ContextCondenser.CondenseIfNeededAsync(messages, _llm, targetTokens, ct);
@@ -573,7 +573,7 @@ public partial class AgentLoopService
                 {
                     // The delay is inserted from the second iteration on. A non-positive setting
                     // falls back to 4 seconds, which is 4000 ms.
-                    var delaySec = llm.FreeTierDelaySeconds > 0 ? llm.FreeTierDelaySeconds : 4;
+                    var delaySec = llm.FreeTierDelaySeconds > 0 ? llm.FreeTierDelaySeconds : Defaults.FreeTierDelaySeconds;
                     EmitEvent(AgentEventType.Thinking, "", $"무료 티어 모드: {delaySec}초 대기 중...");
                     await Task.Delay(delaySec * 1000, ct);
                 }
@@ -1498,7 +1498,7 @@ public partial class AgentLoopService
                         var verifyResult = await tool.ExecuteAsync(input, context, ct);
                         // Output is cut to 4000 characters before the model sees it.
                         var toolMsg = LlmService.CreateToolResultMessage(tc.ToolId, tc.ToolName,
-                            TruncateOutput(verifyResult.Output, 4000));
+                            TruncateOutput(verifyResult.Output, Defaults.ToolResultTruncateLength));
                         messages.Add(toolMsg);
                         addedMessages.Add(toolMsg);
                     }
@@ -2025,7 +2025,7 @@ public partial class AgentLoopService
         state.TotalToolCalls++;
 
         // 동적 MaxAgentIterations 확장: tool call이 임계값을 초과하면 상한 상향
-        if (state.TotalToolCalls > 15 && state.MaxIterations < state.BaseMax * 2)
+        if (state.TotalToolCalls > Defaults.ToolCallThresholdForExpansion && state.MaxIterations < state.BaseMax * 2)
             state.MaxIterations = Math.Max(state.MaxIterations, Math.Min(state.BaseMax * 2, 50));
 
         // test_loop AUTO_FIX 연동: 수정-빌드-테스트 사이클에 필요한 반복 횟수 확보
@@ -2265,7 +2265,7 @@ public partial class AgentLoopService
             // Task.WhenAll returns results in input order, which keeps the tool-result messages
             // aligned with the tool_use blocks.
             EmitEvent(result.Success ? AgentEventType.ToolResult : AgentEventType.Error,
-                call.ToolName, TruncateOutput(result.Output, 200), filePath: result.FilePath,
+                call.ToolName, TruncateOutput(result.Output, Defaults.LogSummaryMaxLength), filePath: result.FilePath,
                 elapsedMs: elapsed, iteration: iteration);
 
             // 카운터 갱신
@@ -2278,7 +2278,7 @@ public partial class AgentLoopService
             // prompts.
             if (result.Success || state.ConsecutiveErrors + 1 <= maxRetry)
                 messages.Add(LlmService.CreateToolResultMessage(
-                    call.ToolId, call.ToolName, TruncateOutput(result.Output, 4000)));
+                    call.ToolId, call.ToolName, TruncateOutput(result.Output, Defaults.ToolResultTruncateLength)));
 
             if (!result.Success)
             {
