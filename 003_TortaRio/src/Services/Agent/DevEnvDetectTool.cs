@@ -55,7 +55,7 @@ public class DevEnvDetectTool : IAgentTool
         // heading, which is then cached like any other result.
         var category = args.TryGetProperty("category", out var cp) ? cp.GetString() ?? "all" : "all";
 
-        // C-2: 60초 캐시 — IDE/런타임 설치 상태는 분 단위로 변하지 않으므로 재사용
+        // 60초 캐시 — IDE/런타임 설치 상태는 분 단위로 변하지 않으므로 재사용
         if (_cache.HasValue && _cache.Value.Category == category && (DateTime.UtcNow - _cache.Value.At).TotalSeconds < 60)
             return Task.FromResult(ToolResult.Ok(_cache.Value.Result));
 
@@ -105,7 +105,7 @@ public class DevEnvDetectTool : IAgentTool
         // window counts from the end of detection.
         var result = sb.ToString();
 
-        // C-2: 캐시에 저장
+        // 캐시에 저장
         _cache = (DateTime.UtcNow, category, result);
 
         return Task.FromResult(ToolResult.Ok(result));
