@@ -1,3 +1,0 @@
-using TortaRio.Models;
-
-namespace TortaRio.Services.Agent;
