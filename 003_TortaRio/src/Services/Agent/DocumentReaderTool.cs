@@ -367,31 +367,31 @@ public class DocumentReaderTool : IAgentTool
         // starting from 2, and they are renumbered by position rather than by the captured number.
         var entries = new List<string>();
         // [1], [2], ... 또는 1., 2., ... 패턴
-        var lines = System.Text.RegularExpressions.Regex.Split(text, @"\n\s*\[(\d+)\]\s*");
+        var bracketPieces = System.Text.RegularExpressions.Regex.Split(text, @"\n\s*\[(\d+)\]\s*");
         // More than 3 pieces means at least two "[N]" markers; a single marker yields exactly 3
         // and moves on to the "N." form.
-        if (lines.Length > 3)
+        if (bracketPieces.Length > 3)
         {
             // [N] 형식
-            for (int i = 2; i < lines.Length; i += 2)
+            for (int i = 2; i < bracketPieces.Length; i += 2)
             {
                 // Line breaks become spaces and one pass collapses double spaces. Pieces of 10
                 // characters or fewer are dropped as noise.
-                var entry = lines[i].Trim().Replace("\n", " ").Replace("  ", " ");
+                var entry = bracketPieces[i].Trim().Replace("\n", " ").Replace("  ", " ");
                 if (entry.Length > 10) entries.Add(entry);
             }
             return entries;
         }
 
         // N. 형식
-        var lines2 = System.Text.RegularExpressions.Regex.Split(text, @"\n\s*(\d+)\.\s+");
+        var dotPieces = System.Text.RegularExpressions.Regex.Split(text, @"\n\s*(\d+)\.\s+");
         // The "N." form needs at least three markers (more than 5 pieces), because numbered lines
         // are more often ordinary text.
-        if (lines2.Length > 5)
+        if (dotPieces.Length > 5)
         {
-            for (int i = 2; i < lines2.Length; i += 2)
+            for (int i = 2; i < dotPieces.Length; i += 2)
             {
-                var entry = lines2[i].Trim().Replace("\n", " ").Replace("  ", " ");
+                var entry = dotPieces[i].Trim().Replace("\n", " ").Replace("  ", " ");
                 if (entry.Length > 10) entries.Add(entry);
             }
             return entries;
