@@ -388,8 +388,8 @@ public class CodeReviewTool : IAgentTool
                 current = new DiffFile();
                 files.Add(current);
                 // Extract file path from "diff --git a/path b/path"
-                var match = line.Split(" b/");
-                current.Path = match.Length > 1 ? match[1].Trim() : line;
+                var parts = line.Split(" b/");
+                current.Path = parts.Length > 1 ? parts[1].Trim() : line;
             }
             else if (current != null)
             {
