@@ -15,7 +15,7 @@ namespace TortaRio.Views;
 
 /// <summary>
 /// Agent 진행 이벤트를 표시용 배너로 변환하여 채팅 영역에 삽입합니다.
-/// A등급: 계획→작업 2단계 카드 패턴.
+/// 계획→작업 2단계 카드 패턴.
 /// </summary>
 public partial class ChatWindow
 {

@@ -355,7 +355,7 @@ public partial class ChatWindow : Window
 
         border.Child = grid;
 
-        // #19 호버 스케일 애니메이션: 아이템 호버 시 1→1.02배, 나갈 때 원래 크기
+        // 호버 스케일 애니메이션: 아이템 호버 시 1→1.02배, 나갈 때 원래 크기
         border.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
         // A centered origin makes the scale grow evenly in every direction instead of from the
         // top-left corner.

@@ -58,7 +58,7 @@ public partial class ChatWindow : Window
         sb.AppendLine("2. Create a new file in the target format using the appropriate skill (docx_create, html_create, etc.)");
         sb.AppendLine("3. Preserve the content structure, formatting, and data as closely as possible");
 
-        // Phase 5.4: 출력 형식 프리셋 힌트
+        // 출력 형식 프리셋 힌트
         var outputFormat = llm.DefaultOutputFormat;
         if (!string.IsNullOrEmpty(outputFormat) && outputFormat != "auto")
         {
@@ -74,7 +74,7 @@ public partial class ChatWindow : Window
                 sb.AppendLine($"IMPORTANT: User prefers output format: {fmtHint}. Use this format unless the user specifies otherwise.");
         }
 
-        // Phase A-2: 응답 기분 선택
+        // 응답 기분 선택
         if (!string.IsNullOrEmpty(_selectedMood) && _selectedMood != "modern")
             sb.AppendLine($"When creating HTML documents with html_create, use mood=\"{_selectedMood}\" for the design template.");
         else
@@ -108,13 +108,13 @@ public partial class ChatWindow : Window
 
         sb.Append(LoadProjectContext(workFolder));
 
-        // Phase 6: 프로젝트 규칙 섹션 추가
+        // 프로젝트 규칙 섹션 추가
         sb.Append(BuildProjectRulesSection(workFolder));
 
-        // Phase 12: 에이전트 장기 메모리
+        // 에이전트 장기 메모리
         sb.Append(BuildMemorySection(workFolder));
 
-        // Phase 17: 자가 진화 피드백
+        // 자가 진화 피드백
         sb.Append(BuildFeedbackContext());
         return sb.ToString();
     }

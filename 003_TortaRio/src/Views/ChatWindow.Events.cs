@@ -347,7 +347,7 @@ public partial class ChatWindow
 
     #endregion
 
-    #region P1: 내보내기 버튼 + 메시지 검색
+    #region 내보내기 버튼 + 메시지 검색
 
     private void BtnExport_Click(object sender, RoutedEventArgs e) => ExportConversation();
 
@@ -474,7 +474,7 @@ public partial class ChatWindow
 
     #endregion
 
-    #region P2: 재시도 버튼
+    #region 재시도 버튼
 
     /// <summary>오류 메시지와 함께 재시도 버튼 추가</summary>
 
@@ -550,7 +550,7 @@ public partial class ChatWindow
 
     #endregion
 
-    #region P3: 메시지 우클릭 메뉴
+    #region 메시지 우클릭 메뉴
 
     /// <summary>
     /// Builds a new themed menu for each right-click. The message text and role are captured by the
