@@ -18,9 +18,9 @@ namespace TortaRio.Views;
 
 public partial class ChatWindow
 {
-    private sealed partial class gv
+    private sealed partial class CategoryMenuContext
     {
-        internal ChatWindow bje = null!;
+        internal ChatWindow owner = null!;
         internal System.Windows.Controls.Primitives.Popup popup = null!;
         internal Brush primaryText = null!, accentBrush = null!, hoverBg = null!, borderBrush = null!;
 
@@ -110,30 +110,30 @@ public partial class ChatWindow
 
         internal void SelectAllCategories()
         {
-            bje._selectedCategory = "";
-            bje.UpdateCategoryLabel();
-            bje.RefreshConversationList();
+            owner._selectedCategory = "";
+            owner.UpdateCategoryLabel();
+            owner.RefreshConversationList();
         }
 
         internal void SelectCustomCategory()
         {
-            bje._selectedCategory = "__custom__";
-            bje.UpdateCategoryLabel();
-            bje.RefreshConversationList();
+            owner._selectedCategory = "__custom__";
+            owner.UpdateCategoryLabel();
+            owner.RefreshConversationList();
         }
 
         internal void SelectCustomCategoryFallback()
         {
-            bje._selectedCategory = "__custom__";
-            bje.UpdateCategoryLabel();
-            bje.RefreshConversationList();
+            owner._selectedCategory = "__custom__";
+            owner.UpdateCategoryLabel();
+            owner.RefreshConversationList();
         }
     }
 
     private sealed class CategoryFilterOption
     {
         public string capturedCat;
-        public ChatWindow.gv menu;
+        public ChatWindow.CategoryMenuContext menu;
 
         public CategoryFilterOption()
         {
@@ -141,16 +141,16 @@ public partial class ChatWindow
 
         internal void SelectCategory()
         {
-            menu.bje._selectedCategory = capturedCat;
-            menu.bje.UpdateCategoryLabel();
-            menu.bje.RefreshConversationList();
+            menu.owner._selectedCategory = capturedCat;
+            menu.owner.UpdateCategoryLabel();
+            menu.owner.RefreshConversationList();
         }
     }
 
     private sealed class PresetFilterOption
     {
         public string capturedKey;
-        public ChatWindow.gv menu;
+        public ChatWindow.CategoryMenuContext menu;
 
         public PresetFilterOption()
         {
@@ -158,9 +158,9 @@ public partial class ChatWindow
 
         internal void SelectCategory()
         {
-            menu.bje._selectedCategory = capturedKey;
-            menu.bje.UpdateCategoryLabel();
-            menu.bje.RefreshConversationList();
+            menu.owner._selectedCategory = capturedKey;
+            menu.owner.UpdateCategoryLabel();
+            menu.owner.RefreshConversationList();
         }
     }
 
@@ -269,12 +269,12 @@ public partial class ChatWindow
         {
         }
 
-        internal void OnMenuButtonClick(object a, System.Windows.RoutedEventArgs b)
+        internal void OnMenuButtonClick(object sender, System.Windows.RoutedEventArgs e)
         {
             owner.ShowConversationMenu(capturedId);
         }
 
-        internal void OnMouseEnter(object a, System.Windows.Input.MouseEventArgs b)
+        internal void OnMouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
             if (!isSelected)
             {
@@ -289,7 +289,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnMouseLeave(object a, System.Windows.Input.MouseEventArgs b)
+        internal void OnMouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
             if (!isSelected)
             {
@@ -304,7 +304,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnLeftButtonUp(object a, System.Windows.Input.MouseButtonEventArgs b)
+        internal void OnLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             try
             {
@@ -346,7 +346,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnRightButtonUp(object a, System.Windows.Input.MouseButtonEventArgs me)
+        internal void OnRightButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs me)
         {
             me.Handled = true;
             if (!isSelected)
@@ -404,11 +404,11 @@ public partial class ChatWindow
             titleTb.Text = text;
             try
             {
-                int num = parent.Children.IndexOf(editBox);
-                if (num >= 0)
+                int index = parent.Children.IndexOf(editBox);
+                if (index >= 0)
                 {
-                    parent.Children.RemoveAt(num);
-                    parent.Children.Insert(num, titleTb);
+                    parent.Children.RemoveAt(index);
+                    parent.Children.Insert(index, titleTb);
                 }
             }
             catch
@@ -439,11 +439,11 @@ public partial class ChatWindow
             committed = true;
             try
             {
-                int num = parent.Children.IndexOf(editBox);
-                if (num >= 0)
+                int index = parent.Children.IndexOf(editBox);
+                if (index >= 0)
                 {
-                    parent.Children.RemoveAt(num);
-                    parent.Children.Insert(num, titleTb);
+                    parent.Children.RemoveAt(index);
+                    parent.Children.Insert(index, titleTb);
                 }
             }
             catch
@@ -451,7 +451,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnKeyDown(object a, System.Windows.Input.KeyEventArgs ke)
+        internal void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs ke)
         {
             if (ke.Key == Key.Return)
             {
@@ -465,7 +465,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnLostFocus(object a, System.Windows.RoutedEventArgs b)
+        internal void OnLostFocus(object sender, System.Windows.RoutedEventArgs e)
         {
             Commit();
         }
@@ -606,7 +606,7 @@ public partial class ChatWindow
             }
         }
 
-        internal void OnItemMouseEnter(object s, System.Windows.Input.MouseEventArgs a)
+        internal void OnItemMouseEnter(object s, System.Windows.Input.MouseEventArgs e)
         {
             Border border = s as Border;
             if (border != null)
@@ -664,7 +664,7 @@ public partial class ChatWindow
         {
         }
 
-        internal void OnClick(object a, System.Windows.Input.MouseButtonEventArgs b)
+        internal void OnClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             menu.popup.IsOpen = false;
             ChatConversation chatConversation = menu.owner._storage.Load(menu.conversationId);
@@ -673,10 +673,10 @@ public partial class ChatWindow
                 return;
             }
             chatConversation.Category = capturedKey;
-            TopicPreset byCategory = PresetService.GetByCategory(capturedKey);
-            if (byCategory != null)
+            TopicPreset preset = PresetService.GetByCategory(capturedKey);
+            if (preset != null)
             {
-                chatConversation.SystemCommand = byCategory.SystemPrompt;
+                chatConversation.SystemCommand = preset.SystemPrompt;
             }
             menu.owner._storage.Save(chatConversation);
             lock (menu.owner._convLock)
@@ -684,9 +684,9 @@ public partial class ChatWindow
                 if (menu.owner._currentConversation?.Id == menu.conversationId)
                 {
                     menu.owner._currentConversation.Category = capturedKey;
-                    if (byCategory != null)
+                    if (preset != null)
                     {
-                        menu.owner._currentConversation.SystemCommand = byCategory.SystemPrompt;
+                        menu.owner._currentConversation.SystemCommand = preset.SystemPrompt;
                     }
                 }
             }
@@ -695,13 +695,13 @@ public partial class ChatWindow
             {
                 isCurrentConversation = menu.owner._currentConversation?.Id == menu.conversationId;
             }
-            if (isCurrentConversation && byCategory != null && !string.IsNullOrEmpty(byCategory.Placeholder))
+            if (isCurrentConversation && preset != null && !string.IsNullOrEmpty(preset.Placeholder))
             {
-                menu.owner._promptCardPlaceholder = byCategory.Placeholder;
+                menu.owner._promptCardPlaceholder = preset.Placeholder;
                 menu.owner.UpdateWatermarkVisibility();
                 if (string.IsNullOrEmpty(menu.owner.InputBox.Text))
                 {
-                    menu.owner.InputWatermark.Text = byCategory.Placeholder;
+                    menu.owner.InputWatermark.Text = preset.Placeholder;
                     menu.owner.InputWatermark.Visibility = Visibility.Visible;
                 }
             }
