@@ -256,7 +256,7 @@ public partial class ChatWindow
         {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             MaxWidth = 540,
-            Margin = ((FrameworkElement)wrapper).Margin,
+            Margin = wrapper.Margin,
         };
 
         // 편집 텍스트박스

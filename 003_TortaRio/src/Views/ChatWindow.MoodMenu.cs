@@ -190,7 +190,7 @@ public partial class ChatWindow
         // Label text always uses the secondary theme brush. The icon uses it too, unless a hex
         // color is given, such as #059669 for the log-level button.
         var textBrush = ThemeResourceHelper.Secondary(this);
-        var iconBrush = iconColorHex != null ? BrushFromHex(iconColorHex) : (System.Windows.Media.Brush)textBrush;
+        var iconBrush = iconColorHex != null ? BrushFromHex(iconColorHex) : textBrush;
         var stack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         // A null icon produces a button with a label only.
         if (mdlIcon != null)
