@@ -257,7 +257,6 @@ public partial class ChatWindow
         titleRow.Children.Add(leftPanel);
         titleRow.Children.Add(rightPanel);
 
-        var headerPanel = leftPanel;
         content.Children.Add(titleRow);
 
         // simple 모드: ToolCall 제외, Summary만 간결하게 1줄 표시
@@ -327,7 +326,7 @@ public partial class ChatWindow
                         Margin = new Thickness(6, 0, 0, 0),
                         VerticalAlignment = VerticalAlignment.Center,
                     };
-                    headerPanel.Children.Add(expandIcon);
+                    leftPanel.Children.Add(expandIcon);
 
                     bool isExpanded = false;
                     banner.MouseLeftButtonDown += (_, _) =>

@@ -660,7 +660,6 @@ public partial class ChatWindow : Window
         {
             // Each handler captures its own command value, so every row acts on its own command.
             var (cmd, desc, isSkill) = _slashAllMatches[i];
-            var capturedCmd = cmd;
 
             // 스킬 가용성 확인 (비활성 스킬 시각 구분)
             var skillDef = isSkill ? SkillService.Find(cmd.TrimStart('/')) : null;
@@ -739,7 +738,6 @@ public partial class ChatWindow : Window
             grid.Children.Add(leftPanel);
 
             // ★ 즐겨찾기 토글 버튼
-            var favCapturedCmd = cmd;
             // The favourite button is built for disabled rows as well, so an unavailable skill can
             // still be marked as a favourite.
             var favBtn = new Border
@@ -770,7 +768,7 @@ public partial class ChatWindow : Window
                 // The event is marked handled so clicking the star does not also run the row's
                 // click handler.
                 me.Handled = true; // 부모 item 클릭(슬래시 실행) 방지
-                ToggleSlashFavorite(favCapturedCmd);
+                ToggleSlashFavorite(cmd);
             };
             Grid.SetColumn(favBtn, 1);
             grid.Children.Add(favBtn);
@@ -781,8 +779,7 @@ public partial class ChatWindow : Window
             if (!isDisabled)
             {
                 // 테마 통합 hover 배경 (리소스 참조 유지)
-                var capturedHoverBrush = capturedHoverBg;
-                item.MouseEnter += (_, _) => item.Background = capturedHoverBrush;
+                item.MouseEnter += (_, _) => item.Background = capturedHoverBg;
                 item.MouseLeave += (_, _) => item.Background = System.Windows.Media.Brushes.Transparent;
                 // 클릭 → slash chip 표시 + 팝업 닫기 (/help는 즉시 도움말 표시)
                 item.MouseLeftButtonDown += (_, _) =>
@@ -792,7 +789,7 @@ public partial class ChatWindow : Window
                     SlashPopup.IsOpen = false;
 
                     // /help는 팝업 없이 즉시 도움말 표시
-                    if (capturedCmd.Equals("/help", StringComparison.OrdinalIgnoreCase))
+                    if (cmd.Equals("/help", StringComparison.OrdinalIgnoreCase))
                     {
                         // The input is cleared so the "/help" text does not stay behind after the
                         // help window opens.
@@ -803,7 +800,7 @@ public partial class ChatWindow : Window
                     {
                         // Other commands become a chip, and focus returns to the input so the user
                         // can keep typing the message.
-                        ShowSlashChip(capturedCmd);
+                        ShowSlashChip(cmd);
                         InputBox.Focus();
                     }
                 };

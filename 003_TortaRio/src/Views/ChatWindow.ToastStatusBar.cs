@@ -207,7 +207,6 @@ public partial class ChatWindow : Window
 
     private static SolidColorBrush BrushFromHex(string hex)
     {
-        var c = ThemeResourceHelper.HexColor(hex);
-        return new SolidColorBrush(c);
+        return new SolidColorBrush(ThemeResourceHelper.HexColor(hex));
     }
 }
