@@ -186,10 +186,10 @@ public partial class ChatWindow : Window
     {
         if (StatusTokens == null) return;
 
-        var l = Llm;
+        var llm = Llm;
         // The cost is estimated from the current service and model, so the same token counts can
         // show different costs after a model change.
-        var (inCost, outCost) = TokenEstimator.EstimateCost(inputTokens, outputTokens, l.Service, l.Model);
+        var (inCost, outCost) = TokenEstimator.EstimateCost(inputTokens, outputTokens, llm.Service, llm.Model);
         var totalCost = inCost + outCost;
         // When the total cost is 0, the cost part and its separator are left out, leaving only the
         // two token counts.
