@@ -252,7 +252,7 @@ public partial class ChatWindow
 
         // 사용자 버블의 너비/정렬과 동일한 배치 — 수정란이
         // 표시 중인 말풍선 위치 그대로 확장하도록 강제.
-        var wrapper_editPanel = new StackPanel
+        var editPanel = new StackPanel
         {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             MaxWidth = 540,
@@ -283,7 +283,7 @@ public partial class ChatWindow
             Child = editBox,
             ClipToBounds = true,
         };
-        wrapper_editPanel.Children.Add(editFrame);
+        editPanel.Children.Add(editFrame);
 
         // 편집 취소/전송 버튼 — 오른쪽 정렬해서 말풍선 아래 붙음.
         var btnPanel = new StackPanel
@@ -338,9 +338,9 @@ public partial class ChatWindow
             _ = SubmitEditAsync(idx, newText);
         };
         btnPanel.Children.Add(sendBtn);
-        wrapper_editPanel.Children.Add(btnPanel);
+        editPanel.Children.Add(btnPanel);
 
-        MessagePanel.Children[idx] = wrapper_editPanel;
+        MessagePanel.Children[idx] = editPanel;
 
         // 편집 중 Enter 키로도 전송 가능, Esc로 취소.
         editBox.KeyDown += (_, ke) =>
