@@ -47,7 +47,7 @@ public partial class ChatWindow
             {
                 Width = new GridLength(20.0)
             });
-            TextBlock textBlock = new TextBlock
+            TextBlock iconText = new TextBlock
             {
                 Text = icon,
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
@@ -55,38 +55,38 @@ public partial class ChatWindow
                 Foreground = iconColor,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(textBlock, 0);
-            grid.Children.Add(textBlock);
-            TextBlock textBlock2 = new TextBlock
+            Grid.SetColumn(iconText, 0);
+            grid.Children.Add(iconText);
+            TextBlock labelText = new TextBlock
             {
                 Text = text,
                 FontSize = 12.5,
                 Foreground = primaryText,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(textBlock2, 1);
-            grid.Children.Add(textBlock2);
+            Grid.SetColumn(labelText, 1);
+            grid.Children.Add(labelText);
             if (isSelected)
             {
-                FrameworkElement frameworkElement = TortaRio.Views.ChatWindow.CreateSimpleCheck(accentBrush, 14.0);
-                Grid.SetColumn(frameworkElement, 2);
-                grid.Children.Add(frameworkElement);
+                FrameworkElement checkMark = TortaRio.Views.ChatWindow.CreateSimpleCheck(accentBrush, 14.0);
+                Grid.SetColumn(checkMark, 2);
+                grid.Children.Add(checkMark);
             }
             border.Child = grid;
             border.MouseEnter += delegate(object s, System.Windows.Input.MouseEventArgs _)
             {
-                Border border2 = s as Border;
-                if (border2 != null)
+                Border menuItem = s as Border;
+                if (menuItem != null)
                 {
-                    border2.Background = hoverBg;
+                    menuItem.Background = hoverBg;
                 }
             };
             border.MouseLeave += delegate(object s, System.Windows.Input.MouseEventArgs _)
             {
-                Border border3 = s as Border;
-                if (border3 != null)
+                Border menuItem = s as Border;
+                if (menuItem != null)
                 {
-                    border3.Background = Brushes.Transparent;
+                    menuItem.Background = Brushes.Transparent;
                 }
             };
             border.MouseLeftButtonUp += delegate
@@ -505,7 +505,7 @@ public partial class ChatWindow
             {
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
-            TextBlock textBlock = new TextBlock
+            TextBlock iconText = new TextBlock
             {
                 Text = icon,
                 FontFamily = new FontFamily("Segoe MDL2 Assets"),
@@ -513,32 +513,32 @@ public partial class ChatWindow
                 Foreground = iconColor,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(textBlock, 0);
-            grid.Children.Add(textBlock);
-            TextBlock textBlock2 = new TextBlock
+            Grid.SetColumn(iconText, 0);
+            grid.Children.Add(iconText);
+            TextBlock labelText = new TextBlock
             {
                 Text = text,
                 FontSize = 12.5,
                 Foreground = primaryText,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(textBlock2, 1);
-            grid.Children.Add(textBlock2);
+            Grid.SetColumn(labelText, 1);
+            grid.Children.Add(labelText);
             border.Child = grid;
             border.MouseEnter += delegate(object s, System.Windows.Input.MouseEventArgs _)
             {
-                Border border2 = s as Border;
-                if (border2 != null)
+                Border menuItem = s as Border;
+                if (menuItem != null)
                 {
-                    border2.Background = hoverBg;
+                    menuItem.Background = hoverBg;
                 }
             };
             border.MouseLeave += delegate(object s, System.Windows.Input.MouseEventArgs _)
             {
-                Border border3 = s as Border;
-                if (border3 != null)
+                Border menuItem = s as Border;
+                if (menuItem != null)
                 {
-                    border3.Background = Brushes.Transparent;
+                    menuItem.Background = Brushes.Transparent;
                 }
             };
             border.MouseLeftButtonUp += delegate
