@@ -288,8 +288,6 @@ public partial class ChatWindow : Window
                     // The placeholder child gives the item an expand arrow without reading the
                     // folder yet.
                     dirItem.Items.Add(new TreeViewItem { Header = "로딩 중..." });
-                    var capturedDir = subDir;
-                    var capturedDepth = depth;
                     // The handler fills the item only while its sole child is the placeholder.
                     // That makes it run once, and it also ignores Expanded events that bubble up
                     // from its own children later.
@@ -301,12 +299,12 @@ public partial class ChatWindow : Window
                             tvi.Items.Clear();
                             // A lazily loaded folder gets a fresh counter, so each expansion has
                             // its own budget of about 200 items, separate from the first build.
-                            var tmpCount = 0;
+                            var expandCount = 0;
                             // Because lazy loading covers depths 0 to 2, a chain of expansions
                             // reaches depth 3. There the else branch fills one more level eagerly,
                             // and folders it finds at depth 4 get depth 5 and appear with no
                             // children.
-                            PopulateDirectory(capturedDir, tvi.Items, capturedDepth + 1, ref tmpCount);
+                            PopulateDirectory(subDir, tvi.Items, depth + 1, ref expandCount);
                         }
                     };
                 }
