@@ -138,13 +138,12 @@ public partial class ChatWindow
         {
             foreach (var (key, label, symbol, color) in ChatCategory.All)
             {
-                var capturedKey = key;
                 stack.Children.Add(BuildDropdownItem(
                     symbol, label, BrushFromHex(color),
-                    isSelected: _selectedCategory == capturedKey,
+                    isSelected: _selectedCategory == key,
                     onClick: () =>
                     {
-                        _selectedCategory = capturedKey;
+                        _selectedCategory = key;
                         UpdateCategoryLabel();
                         popup.IsOpen = false;
                     }));
@@ -424,18 +423,17 @@ public partial class ChatWindow
                         b.Background = Brushes.Transparent;
                 };
 
-                var capturedPath = folder;
                 item.MouseLeftButtonUp += (_, _) =>
                 {
                     FolderMenuPopup.IsOpen = false;
-                    SetWorkFolder(capturedPath);
+                    SetWorkFolder(folder);
                 };
 
                 // 우클릭 → 컨텍스트 메뉴
                 item.MouseRightButtonUp += (_, re) =>
                 {
                     re.Handled = true;
-                    ShowRecentFolderContextMenu(capturedPath);
+                    ShowRecentFolderContextMenu(folder);
                 };
 
                 FolderMenuItems.Children.Add(item);

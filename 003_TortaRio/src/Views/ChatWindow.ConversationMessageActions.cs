@@ -561,18 +561,16 @@ public partial class ChatWindow : Window
             {
                 foreach (var (id, label) in GeminiModels)
                 {
-                    var capturedId = id;
-                    modelSection.Children.Add(CreateItem(label, llm.Model == capturedId,
-                        () => SelectModel(capturedId)));
+                    modelSection.Children.Add(CreateItem(label, llm.Model == id,
+                        () => SelectModel(id)));
                 }
             }
             else if (service == "claude")
             {
                 foreach (var (id, label) in ClaudeModels)
                 {
-                    var capturedId = id;
-                    modelSection.Children.Add(CreateItem(label, llm.Model == capturedId,
-                        () => SelectModel(capturedId)));
+                    modelSection.Children.Add(CreateItem(label, llm.Model == id,
+                        () => SelectModel(id)));
                 }
             }
         }
@@ -585,16 +583,15 @@ public partial class ChatWindow : Window
             var current = llm.Service.ToLowerInvariant();
             foreach (var (tag, label) in services)
             {
-                var capturedSvc = tag;
-                serviceItems.Children.Add(CreateItem(label, current == capturedSvc, () =>
+                serviceItems.Children.Add(CreateItem(label, current == tag, () =>
                 {
                     // A service click changes Llm.Service at once and redraws the service list to
                     // move the check. It then rebuilds the model list for the new service, leaving
                     // the popup open.
-                    Llm.Service = capturedSvc;
+                    Llm.Service = tag;
                     UpdateModelLabel();
                     BuildServiceItems();
-                    BuildModelSection(capturedSvc);
+                    BuildModelSection(tag);
                 }, false));
             }
         }

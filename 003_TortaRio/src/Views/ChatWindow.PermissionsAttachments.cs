@@ -183,15 +183,12 @@ public partial class ChatWindow : Window
             content.Children.Add(textPanel);
             menuItem.Content = content;
 
-            // C# foreach variables are already per-iteration, so this copy only makes the capture
-            // explicit.
-            var capturedLevel = level;
             menuItem.Click += (_, _) =>
             {
                 // Saving must follow the assignment because SaveConversationSettings reads
                 // Llm.FilePermission. Repainting first means conv.Permission still holds the old
                 // value during UpdatePermissionUI.
-                Llm.FilePermission = capturedLevel;
+                Llm.FilePermission = level;
                 UpdatePermissionUI();
                 SaveConversationSettings();
                 PermissionPopup.IsOpen = false;
@@ -337,10 +334,9 @@ public partial class ChatWindow : Window
             menuItem.Content = content;
 
             // The save stores this key together with the current Llm.FilePermission and mood.
-            var capturedKey = key;
             menuItem.Click += (_, _) =>
             {
-                _folderDataUsage = capturedKey;
+                _folderDataUsage = key;
                 UpdateDataUsageUI();
                 SaveConversationSettings();
                 DataUsagePopup.IsOpen = false;
@@ -559,9 +555,8 @@ public partial class ChatWindow : Window
                 Padding = new Thickness(4, 2, 4, 2),
                 Margin = new Thickness(2, 0, 0, 0),
             };
-            var capturedFile = file;
             // The click removes this chip's path and rebuilds the whole panel.
-            removeBtn.Click += (_, _) => RemoveAttachedFile(capturedFile);
+            removeBtn.Click += (_, _) => RemoveAttachedFile(file);
             panel.Children.Add(removeBtn);
 
             chip.Child = panel;

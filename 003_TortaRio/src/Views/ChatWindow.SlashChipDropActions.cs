@@ -205,9 +205,6 @@ public partial class ChatWindow : Window
 
         foreach (var (label, icon, prompt) in actions)
         {
-            var capturedIcon   = icon;
-            var capturedLabel  = label;
-            var capturedPrompt = prompt;
 
             var row = new Border
             {
@@ -216,10 +213,10 @@ public partial class ChatWindow : Window
                 Cursor = Cursors.Hand,
             };
             var rowPanel = new StackPanel { Orientation = Orientation.Horizontal };
-            rowPanel.Children.Add(new TextBlock { Text = capturedIcon, FontFamily = ThemeResourceHelper.SegoeMdl2, FontSize = 13,
+            rowPanel.Children.Add(new TextBlock { Text = icon, FontFamily = ThemeResourceHelper.SegoeMdl2, FontSize = 13,
                 Foreground = accentBrush, VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0) });
-            rowPanel.Children.Add(new TextBlock { Text = capturedLabel, FontSize = 13,
+            rowPanel.Children.Add(new TextBlock { Text = label, FontSize = 13,
                 FontWeight = System.Windows.FontWeights.SemiBold,
                 Foreground = primaryBrush, VerticalAlignment = System.Windows.VerticalAlignment.Center });
             row.Child = rowPanel;
@@ -232,7 +229,7 @@ public partial class ChatWindow : Window
             {
                 if (_dropActionPopup != null) _dropActionPopup.IsOpen = false;
                 foreach (var f in files) AddAttachedFile(f);
-                InputBox.Text = capturedPrompt;
+                InputBox.Text = prompt;
                 InputBox.CaretIndex = InputBox.Text.Length;
                 InputBox.Focus();
                 if (Llm.DragDropAutoSend) SendMessageAsync();
