@@ -129,10 +129,9 @@ public partial class ChatWindow : Window
             dropPanel.Children.Add(textPanel);
 
             btn.Content = dropPanel;
-            var capturedLevel = level;
             btn.Click += (_, _) =>
             {
-                _settings.Settings.Llm.FilePermission = capturedLevel;
+                _settings.Settings.Llm.FilePermission = level;
                 UpdatePermissionUI();
                 SaveConversationSettings();
                 PermissionPopup.IsOpen = false;
@@ -276,10 +275,9 @@ public partial class ChatWindow : Window
             dropPanel.Children.Add(textPanel);
 
             btn.Content = dropPanel;
-            var capturedKey = key;
             btn.Click += (_, _) =>
             {
-                _folderDataUsage = capturedKey;
+                _folderDataUsage = key;
                 UpdateDataUsageUI();
                 SaveConversationSettings();
                 DataUsagePopup.IsOpen = false;
@@ -482,8 +480,7 @@ public partial class ChatWindow : Window
                 Padding = new Thickness(4, 2, 4, 2),
                 Margin = new Thickness(2, 0, 0, 0),
             };
-            var capturedFile = file;
-            removeBtn.Click += (_, _) => RemoveAttachedFile(capturedFile);
+            removeBtn.Click += (_, _) => RemoveAttachedFile(file);
             sp.Children.Add(removeBtn);
 
             border.Child = sp;

@@ -179,7 +179,6 @@ public partial class ChatWindow : Window
         for (int i = offset; i < pageEnd; i++)
         {
             var (cmd, desc, isSkill) = _slashAllMatches[i];
-            var capturedCmd = cmd; // closure 캡처 변수
             var skillDef       = isSkill ? SkillService.Find(cmd.TrimStart('/')) : null;
             var isAvailable    = skillDef?.IsAvailable ?? true;
             var isFav          = _settings.Settings.Llm.FavoriteSlashCommands.Contains(cmd, StringComparer.OrdinalIgnoreCase);
@@ -271,13 +270,12 @@ public partial class ChatWindow : Window
                     Opacity = isFav ? 1.0 : 0.4,
                 },
             };
-            var favCapturedCmd = cmd;
             favBtn.MouseEnter += (s, _) => ((Border)s!).Opacity = 0.8;
             favBtn.MouseLeave += (s, _) => ((Border)s!).Opacity = 1.0;
             favBtn.MouseLeftButtonDown += (_, me) =>
             {
                 me.Handled = true; // 항목 클릭 이벤트 전파 방지
-                ToggleSlashFavorite(favCapturedCmd);
+                ToggleSlashFavorite(cmd);
             };
             Grid.SetColumn(favBtn, 1);
             grid.Children.Add(favBtn);
@@ -302,14 +300,14 @@ public partial class ChatWindow : Window
                 {
                     SlashPopup.IsOpen = false;
 
-                    if (capturedCmd.Equals("/help", StringComparison.OrdinalIgnoreCase))
+                    if (cmd.Equals("/help", StringComparison.OrdinalIgnoreCase))
                     {
                         InputBox.Text = "";
                         ShowSlashHelpWindow();
                         return;
                     }
 
-                    ShowSlashChip(capturedCmd);
+                    ShowSlashChip(cmd);
                     InputBox.Focus();
                 };
             }

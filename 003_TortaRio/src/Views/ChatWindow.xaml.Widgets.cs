@@ -138,22 +138,20 @@ public partial class ChatWindow
                 {
                     // 지연 로딩: 플레이스홀더 + Expanded 시 채우기
                     dirItem.Items.Add(new TreeViewItem { Header = "로딩 중..." });
-                    var capturedDir = subDir;
-                    var capturedDepth = depth;
                     dirItem.Expanded += (s, _) =>
                     {
                         if (s is TreeViewItem ti && ti.Items.Count == 1 &&
                             ti.Items[0] is TreeViewItem ph && ph.Header?.ToString() == "로딩 중...")
                         {
                             ti.Items.Clear(); int c = 0;
-                            PopulateDirectory(capturedDir, ti.Items, capturedDepth + 1, ref c);
+                            PopulateDirectory(subDir, ti.Items, depth + 1, ref c);
                         }
                     };
                     // 처음부터 펼쳐진 항목은 Expanded가 이미 지나갔으므로 바로 채우기
                     if (dirItem.IsExpanded)
                     {
                         dirItem.Items.Clear(); int initial = 0;
-                        PopulateDirectory(capturedDir, dirItem.Items, capturedDepth + 1, ref initial);
+                        PopulateDirectory(subDir, dirItem.Items, depth + 1, ref initial);
                     }
                 }
                 else
