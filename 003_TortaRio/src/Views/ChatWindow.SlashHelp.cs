@@ -32,7 +32,7 @@ public partial class ChatWindow
     {
         // The secondary brush colours the icon glyph, the file name and the remove glyph; the hint
         // brush fills the chip.
-        var fg2  = ThemeResourceHelper.Secondary(this);
+        var secondaryFg = ThemeResourceHelper.Secondary(this);
         var hint = ThemeResourceHelper.Hint(this);
 
         var chip = new Border
@@ -66,7 +66,7 @@ public partial class ChatWindow
                 Text              = "\uE8B9",
                 FontFamily        = ThemeResourceHelper.SegoeMdl2,
                 FontSize          = 16,
-                Foreground        = fg2,
+                Foreground        = secondaryFg,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin            = new Thickness(2, 0, 4, 0),
             });
@@ -77,7 +77,7 @@ public partial class ChatWindow
         {
             Text              = attachment.FileName,
             FontSize          = 10,
-            Foreground        = fg2,
+            Foreground        = secondaryFg,
             VerticalAlignment = VerticalAlignment.Center,
             MaxWidth          = 100,
             TextTrimming      = TextTrimming.CharacterEllipsis,
@@ -94,7 +94,7 @@ public partial class ChatWindow
                 Text       = "\uE711",
                 FontFamily = ThemeResourceHelper.SegoeMdl2,
                 FontSize   = 8,
-                Foreground = fg2,
+                Foreground = secondaryFg,
             },
             Background      = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -129,7 +129,7 @@ public partial class ChatWindow
         // Brushes are read once when the dialog opens and kept for its lifetime.
         var bg = ThemeResourceHelper.Background(this);
         var fg = ThemeResourceHelper.Primary(this);
-        var fg2 = ThemeResourceHelper.Secondary(this);
+        var secondaryFg = ThemeResourceHelper.Secondary(this);
         var accent = ThemeResourceHelper.Accent(this);
         var itemBg = ThemeResourceHelper.ItemBg(this);
         var hoverBg = ThemeResourceHelper.HoverBg(this);
@@ -241,19 +241,19 @@ public partial class ChatWindow
         {
             Text = "입력창에 /를 입력하면 사용할 수 있는 명령어가 표시됩니다.\n" +
                    "명령어를 선택한 후 내용을 입력하면 해당 기능이 적용됩니다.",
-            FontSize = 12, Foreground = fg2, TextWrapping = TextWrapping.Wrap,
+            FontSize = 12, Foreground = secondaryFg, TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 16), LineHeight = 20,
         });
 
         // 공통 명령어 섹션
-        AddHelpSection(content, "📌 공통 명령어", "모든 탭(Chat, Cowork, Code)에서 사용 가능", fg, fg2, accent, itemBg, hoverBg,
+        AddHelpSection(content, "📌 공통 명령어", "모든 탭(Chat, Cowork, Code)에서 사용 가능", fg, secondaryFg, accent, itemBg, hoverBg,
             ("/summary",    "텍스트/문서를 핵심 포인트 중심으로 요약합니다."),
             ("/translate",  "텍스트를 영어로 번역합니다. 원문의 톤을 유지합니다."),
             ("/explain",    "내용을 쉽고 자세하게 설명합니다. 예시를 포함합니다."),
             ("/fix",        "맞춤법, 문법, 자연스러운 표현을 교정합니다."));
 
         // 개발 명령어 섹션
-        AddHelpSection(content, "🛠️ 개발 명령어", "Cowork, Code 탭에서만 사용 가능", fg, fg2, accent, itemBg, hoverBg,
+        AddHelpSection(content, "🛠️ 개발 명령어", "Cowork, Code 탭에서만 사용 가능", fg, secondaryFg, accent, itemBg, hoverBg,
             ("/review",    "Git diff를 분석하여 버그, 성능, 보안 이슈를 찾습니다."),
             ("/pr",        "변경사항을 PR 설명 형식(Summary, Changes, Test Plan)으로 요약합니다."),
             ("/test",      "코드에 대한 단위 테스트를 자동 생성합니다."),
@@ -271,7 +271,7 @@ public partial class ChatWindow
             var skillItems = skills.Select(s => ("/" + s.Name, s.Description)).ToArray();
             AddHelpSection(content, "⚡ 스킬 명령어",
                 $"{skills.Count}개 로드됨 — %APPDATA%\\TortaRio\\skills\\에서 추가 가능",
-                fg, fg2, accent, itemBg, hoverBg, skillItems);
+                fg, secondaryFg, accent, itemBg, hoverBg, skillItems);
         }
 
         // 사용 팁
@@ -298,7 +298,7 @@ public partial class ChatWindow
         {
             tipPanel.Children.Add(new TextBlock
             {
-                Text = $"• {tip}", FontSize = 12, Foreground = fg2,
+                Text = $"• {tip}", FontSize = 12, Foreground = secondaryFg,
                 Margin = new Thickness(8, 2, 0, 2), TextWrapping = TextWrapping.Wrap,
                 LineHeight = 18,
             });
@@ -325,7 +325,7 @@ public partial class ChatWindow
     /// yield only the two headings.
     /// </summary>
     private static void AddHelpSection(StackPanel parent, string title, string subtitle,
-        Brush fg, Brush fg2, Brush accent, Brush itemBg, Brush hoverBg,
+        Brush fg, Brush secondaryFg, Brush accent, Brush itemBg, Brush hoverBg,
         params (string cmd, string desc)[] items)
     {
         parent.Children.Add(new TextBlock
@@ -335,7 +335,7 @@ public partial class ChatWindow
         });
         parent.Children.Add(new TextBlock
         {
-            Text = subtitle, FontSize = 11, Foreground = fg2,
+            Text = subtitle, FontSize = 11, Foreground = secondaryFg,
             Margin = new Thickness(0, 0, 0, 8),
         });
 
@@ -364,7 +364,7 @@ public partial class ChatWindow
 
             var descText = new TextBlock
             {
-                Text = desc, FontSize = 12, Foreground = fg2,
+                Text = desc, FontSize = 12, Foreground = secondaryFg,
                 VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap,
             };
             Grid.SetColumn(descText, 1);

@@ -39,8 +39,8 @@ public partial class ChatWindow
         // shown.
         var c = ThemeResourceHelper.Accent(this);
         var bg = ThemeResourceHelper.ItemBg(this);
-        var fg1 = ThemeResourceHelper.Primary(this);
-        var fg2 = ThemeResourceHelper.Secondary(this);
+        var primaryText = ThemeResourceHelper.Primary(this);
+        var secondaryText = ThemeResourceHelper.Secondary(this);
         var border = ThemeResourceHelper.Border(this);
 
         var container = new Border
@@ -57,7 +57,7 @@ public partial class ChatWindow
         {
             Text = "어떻게 수정하면 좋을지 알려주세요:",
             FontSize = 12,
-            Foreground = fg2,
+            Foreground = secondaryText,
             Margin = new Thickness(0, 0, 0, 6),
         });
 
@@ -71,8 +71,8 @@ public partial class ChatWindow
             TextWrapping = TextWrapping.Wrap,
             FontSize = 13,
             Background = ThemeResourceHelper.Background(this),
-            Foreground = fg1,
-            CaretBrush = fg1,
+            Foreground = primaryText,
+            CaretBrush = primaryText,
             BorderBrush = border,
             BorderThickness = new Thickness(1),
             Padding = new Thickness(10, 6, 10, 6),
@@ -126,7 +126,7 @@ public partial class ChatWindow
         {
             Text = "취소",
             FontSize = 12,
-            Foreground = fg2,
+            Foreground = secondaryText,
         };
         cancelBtn.MouseLeftButtonUp += (_, _) =>
             MessagePanel.Children.Remove(container);
@@ -440,13 +440,13 @@ public partial class ChatWindow
         // streaming.
         container.Children.Remove(streamText);
 
-        var fg1 = ThemeResourceHelper.Primary(this);
-        var fg2 = ThemeResourceHelper.Secondary(this);
+        var primaryText = ThemeResourceHelper.Primary(this);
+        var secondaryText = ThemeResourceHelper.Secondary(this);
         var accent = ThemeResourceHelper.Accent(this);
-        var fg3 = ThemeResourceHelper.Hint(this);
+        var hintText = ThemeResourceHelper.Hint(this);
         // Starts fully transparent and fades in over 180 ms, covering the swap from plain text to
         // rendered markdown.
-        var content = MarkdownRenderer.Render(finalContent, fg1, fg2, accent, fg3);
+        var content = MarkdownRenderer.Render(finalContent, primaryText, secondaryText, accent, hintText);
         content.Margin = new Thickness(0, 0, 0, 4);
         content.Opacity = 0;
         container.Children.Add(content);
