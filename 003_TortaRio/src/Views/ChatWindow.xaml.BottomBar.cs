@@ -288,14 +288,14 @@ public partial class ChatWindow
 
             // These brushes are captured separately from the ones in the loop and behave the same
             // way.
-            var hoverBg2 = ThemeResourceHelper.HoverBg(this);
-            var normalBg2 = ThemeResourceHelper.ItemBg(this);
+            var hoverBg = ThemeResourceHelper.HoverBg(this);
+            var normalBg = ThemeResourceHelper.ItemBg(this);
             otherBtn.MouseEnter += (s, _) =>
             {
                 if (s is System.Windows.Controls.Border b && b.RenderTransform is System.Windows.Media.ScaleTransform st)
                 {
                     st.ScaleX = 1.03; st.ScaleY = 1.03;
-                    b.Background = hoverBg2;
+                    b.Background = hoverBg;
                 }
             };
             otherBtn.MouseLeave += (s, _) =>
@@ -303,7 +303,7 @@ public partial class ChatWindow
                 if (s is System.Windows.Controls.Border b && b.RenderTransform is System.Windows.Media.ScaleTransform st)
                 {
                     st.ScaleX = 1.0; st.ScaleY = 1.0;
-                    b.Background = normalBg2;
+                    b.Background = normalBg;
                 }
             };
             // Unlike a preset card, this does not start a new conversation or change the system
@@ -362,13 +362,13 @@ public partial class ChatWindow
 
             // Only a hover brush is captured here, because the add card's resting background is
             // always Transparent.
-            var hoverBg3 = ThemeResourceHelper.HoverBg(this);
+            var hoverBg = ThemeResourceHelper.HoverBg(this);
             addBtn.MouseEnter += (s, _) =>
             {
                 if (s is System.Windows.Controls.Border b && b.RenderTransform is System.Windows.Media.ScaleTransform st)
                 {
                     st.ScaleX = 1.03; st.ScaleY = 1.03;
-                    b.Background = hoverBg3;
+                    b.Background = hoverBg;
                 }
             };
             addBtn.MouseLeave += (s, _) =>
