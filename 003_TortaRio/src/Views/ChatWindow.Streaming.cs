@@ -37,7 +37,7 @@ public partial class ChatWindow
 
         // Theme brushes are read once, so the box keeps the theme that was active when it was
         // shown.
-        var c = ThemeResourceHelper.Accent(this);
+        var accent = ThemeResourceHelper.Accent(this);
         var bg = ThemeResourceHelper.ItemBg(this);
         var primaryText = ThemeResourceHelper.Primary(this);
         var secondaryText = ThemeResourceHelper.Secondary(this);
@@ -88,7 +88,7 @@ public partial class ChatWindow
 
         var retryBtn = new Border
         {
-            Background = c,
+            Background = accent,
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(14, 6, 14, 6),
             Cursor = System.Windows.Input.Cursors.Hand,
