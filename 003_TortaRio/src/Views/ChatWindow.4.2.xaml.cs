@@ -290,18 +290,17 @@ public partial class ChatWindow : Window
                 Margin = new Thickness(0, 2, 0, 0),
             };
 
-            var capturedUserContent = content;
             var secondaryFgUser = TryFindResource("SecondaryText") as Brush ?? Brushes.Gray;
 
             userActionBar.Children.Add(CreateActionButton("\uE8C8", "복사", secondaryFgUser, () =>
             {
-                try { Clipboard.SetText(capturedUserContent); }
+                try { Clipboard.SetText(content); }
                 catch (Exception) { }
             }));
 
             userActionBar.Children.Add(CreateActionButton("\uE70F", "편집", secondaryFgUser, () =>
             {
-                EnterEditMode(wrapper, capturedUserContent);
+                EnterEditMode(wrapper, content);
             }));
 
             // 시간 + 액션바를 같은 행에 배치
@@ -324,11 +323,10 @@ public partial class ChatWindow : Window
             wrapper.MouseLeave += (_, _) => userActionBar.Opacity = 0.0;
 
             // 건의사항 8번: 우클릭 → "수정" 메뉴
-            var userContent = content;
             wrapper.MouseRightButtonUp += (_, re) =>
             {
                 re.Handled = true;
-                ShowMessageContextMenu(userContent, "user");
+                ShowMessageContextMenu(content, "user");
             };
 
             if (animate) ApplyMessageEntryAnimation(wrapper);
@@ -410,9 +408,8 @@ public partial class ChatWindow : Window
             var hoverBtnFg = new SolidColorBrush(Color.FromRgb(139, 144, 176));
 
             // 복사 버튼
-            var capturedContent = content;
             actionBar.Children.Add(CreateActionButton("\uE8C8", "복사", btnFg,
-                () => { try { Clipboard.SetText(capturedContent); } catch (Exception) { } }));
+                () => { try { Clipboard.SetText(content); } catch (Exception) { } }));
 
             // 다시 생성 버튼
             actionBar.Children.Add(CreateActionButton("\uE72C", "다시 생성", btnFg,
@@ -438,11 +435,10 @@ public partial class ChatWindow : Window
             wrapper.Children.Add(actionBar);
 
             // 건의사항 8번: 우클릭 컨텍스트 메뉴
-            var aiContent = content;
             wrapper.MouseRightButtonUp += (_, re) =>
             {
                 re.Handled = true;
-                ShowMessageContextMenu(aiContent, "assistant");
+                ShowMessageContextMenu(content, "assistant");
             };
             MessagePanel.Children.Add(wrapper);
         }

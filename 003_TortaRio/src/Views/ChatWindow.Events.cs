@@ -620,8 +620,6 @@ public partial class ChatWindow
         menu.Items.Add(new Separator());
 
         // 이 메시지 이후 전체 삭제
-        var msgContent = content;
-        var msgRole = role;
         AddMenuItem(menu, "\uE74D", "이후 메시지 모두 삭제", () =>
         {
             ChatConversation? conv;
@@ -633,8 +631,8 @@ public partial class ChatWindow
             // the most recent one is chosen.
             for (int i = conv.Messages.Count - 1; i >= 0; i--)
             {
-                if (conv.Messages[i].Role == msgRole
-                    && conv.Messages[i].Content == msgContent)
+                if (conv.Messages[i].Role == role
+                    && conv.Messages[i].Content == content)
                 {
                     msgIdx = i;
                     break;

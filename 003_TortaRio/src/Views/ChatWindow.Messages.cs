@@ -197,16 +197,14 @@ public partial class ChatWindow
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 Opacity = 0, Margin = new Thickness(0, 2, 0, 0),
             };
-            var abSrc = userActionBar;
-            // The text is captured in locals so the copy and edit closures keep this message's
+            // The copy and edit closures capture the content parameter, so they keep this message's
             // text. Clipboard exceptions are swallowed so a failed copy does not break the UI.
-            var capturedUserContent = content;
             var userActionFg = ThemeResourceHelper.Secondary(this);
             userActionBar.Children.Add(CreateActionButton("\uE8C8", "복사", userActionFg,
-                () => { try { System.Windows.Clipboard.SetText(capturedUserContent); } catch { /* 클립보드 접근 실패 방어 */ } }));
+                () => { try { System.Windows.Clipboard.SetText(content); } catch { /* 클립보드 접근 실패 방어 */ } }));
             userActionBar.Children.Add(CreateActionButton("\uE70F", "편집",
                 userActionFg,
-                () => EnterEditMode(wrapper, capturedUserContent)));
+                () => EnterEditMode(wrapper, content)));
 
             var timeRow = new Grid { Margin = new Thickness(0, 2, 0, 0) };
             timeRow.Children.Add(new System.Windows.Controls.TextBlock
@@ -216,15 +214,14 @@ public partial class ChatWindow
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 4, 0)
             });
-            timeRow.Children.Add(abSrc);
+            timeRow.Children.Add(userActionBar);
             wrapper.Children.Add(timeRow);
 
-            wrapper.MouseEnter += delegate { abSrc.Opacity = 1; };
-            wrapper.MouseLeave += delegate { abSrc.Opacity = 0; };
-            var userContent = content;
+            wrapper.MouseEnter += delegate { userActionBar.Opacity = 1; };
+            wrapper.MouseLeave += delegate { userActionBar.Opacity = 0; };
             // Marking the event handled stops the right-click from bubbling further. The context
             // menu then opens with role "user".
-            wrapper.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs re) { re.Handled = true; ShowMessageContextMenu(userContent, "user"); };
+            wrapper.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs re) { re.Handled = true; ShowMessageContextMenu(content, "user"); };
 
             if (animate) ApplyMessageEntryAnimation(wrapper);
             MessagePanel.Children.Add(wrapper);
@@ -239,10 +236,9 @@ public partial class ChatWindow
                 MaxWidth = GetMessageMaxWidth(),
                 Margin = new Thickness(40, 8, 80, 8),
             };
-            var aiSrc = wrapper;
             // The entry animation is attached before any children are added, so it acts on the
             // wrapper as a whole.
-            if (animate) ApplyMessageEntryAnimation(aiSrc);
+            if (animate) ApplyMessageEntryAnimation(wrapper);
 
             var (displayName, iconSymbol, accentHex) = GetAgentIdentity();
             // The accent hex is converted once and shared by the diamond and the name.
@@ -301,9 +297,8 @@ public partial class ChatWindow
                 Margin = new Thickness(0, 6, 0, 0),
             };
             var fg = ThemeResourceHelper.Secondary(this);
-            var capturedContent = content;
             actionRow.Children.Add(CreateActionButton("\uE8C8", "복사", fg,
-                () => { try { System.Windows.Clipboard.SetText(capturedContent); } catch { /* 클립보드 접근 실패 방어 */ } }));
+                () => { try { System.Windows.Clipboard.SetText(content); } catch { /* 클립보드 접근 실패 방어 */ } }));
             // The regenerate task is started without awaiting, so the click handler returns at
             // once.
             actionRow.Children.Add(CreateActionButton("\uE72C", "다시 생성", fg,
@@ -322,9 +317,8 @@ public partial class ChatWindow
             });
             wrapper.Children.Add(actionRow);
 
-            var aiContent = content;
             // Works the same way as the user bubble's right-click, with role "assistant".
-            wrapper.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs re) { re.Handled = true; ShowMessageContextMenu(aiContent, "assistant"); };
+            wrapper.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs re) { re.Handled = true; ShowMessageContextMenu(content, "assistant"); };
 
             MessagePanel.Children.Add(wrapper);
         }
