@@ -260,7 +260,6 @@ public partial class ChatWindow : Window
 
         // ─── 액션 버튼 (복사 / 다시 생성 / 수정 후 재시도) ───
         var btnColor = TryFindResource("SecondaryText") as Brush ?? Brushes.Gray;
-        var capturedContent = finalContent;
         var actionBar = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -269,7 +268,7 @@ public partial class ChatWindow : Window
         };
         actionBar.Children.Add(CreateActionButton("\uE8C8", "복사", btnColor, () =>
         {
-            try { Clipboard.SetText(capturedContent); } catch { }
+            try { Clipboard.SetText(finalContent); } catch { }
         }));
         actionBar.Children.Add(CreateActionButton("\uE72C", "다시 생성", btnColor, () => RegenerateLastAsync()));
         actionBar.Children.Add(CreateActionButton("\uE70F", "수정 후 재시도", btnColor, () => ShowRetryWithFeedbackInput()));

@@ -68,7 +68,6 @@ public partial class ChatWindow : Window
         });
 
         // 제거 버튼
-        var capturedAttachment = attachment;
         var capturedChip = border;
         var removeBtn = new System.Windows.Controls.Button
         {
@@ -87,7 +86,7 @@ public partial class ChatWindow : Window
         };
         removeBtn.Click += (_, _) =>
         {
-            _pendingImages.Remove(capturedAttachment);
+            _pendingImages.Remove(attachment);
             AttachedFilesPanel.Items.Remove(capturedChip);
             if (_pendingImages.Count == 0 && _attachedFiles.Count == 0)
                 AttachedFilesPanel.Visibility = Visibility.Collapsed;

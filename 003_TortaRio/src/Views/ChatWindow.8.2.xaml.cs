@@ -222,19 +222,17 @@ public partial class ChatWindow : Window
         ForceScrollToEnd();
 
         // 타임아웃 또는 결과 후 패널을 결과 텍스트로 전환
-        var capturedOuterStack = outerStack;
-        var capturedAccent = accentBrush;
         tcs.Task.ContinueWith(t =>
         {
             Dispatcher.BeginInvoke(() =>
             {
-                if (capturedOuterStack.Children.Count > 1) // 아직 결과 텍스트로 전환되지 않은 경우만
+                if (outerStack.Children.Count > 1) // 아직 결과 텍스트로 전환되지 않은 경우만
                 {
                     var resultText = t.Result == null ? "✓ 승인됨" : t.Result == "취소" ? "✕ 취소됨" : "✎ 수정 요청됨";
                     var fg = t.Result == "취소"
                         ? new SolidColorBrush(Color.FromRgb(220, 38, 38)) as Brush
-                        : capturedAccent;
-                    CollapseDecisionButtons(capturedOuterStack, resultText, fg);
+                        : accentBrush;
+                    CollapseDecisionButtons(outerStack, resultText, fg);
                 }
             });
         }, TaskScheduler.Default);

@@ -231,8 +231,6 @@ public partial class ChatWindow
         ForceScrollToEnd();
 
         // TCS 완료 시 결과 텍스트로 교체
-        var capturedOuterStack = outerStack;
-        var capturedAccent = accentBrush;
         // This continuation covers answers that do not come from these buttons, such as one given
         // in the plan viewer window; it runs on the thread pool, so the UI change is sent back
         // through the Dispatcher.
@@ -242,7 +240,7 @@ public partial class ChatWindow
             {
                 // After a collapse outerStack has exactly one child, so a count of one or less
                 // means a button here has already shown the result.
-                if (capturedOuterStack.Children.Count <= 1) return; // 이미 교체됨
+                if (outerStack.Children.Count <= 1) return; // 이미 교체됨
                 // The result maps the same way as the buttons: null shows approved, "취소" shows
                 // cancelled in red, and any other text shows edit requested in the accent color.
                 var resultText = tcs.Task.Result is null ? "✓ 승인됨"
@@ -250,8 +248,8 @@ public partial class ChatWindow
                                  : "✎ 수정 요청됨";
                 var resultFg   = tcs.Task.Result == "취소"
                                  ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 38, 38))
-                                 : capturedAccent;
-                CollapseDecisionButtons(capturedOuterStack, resultText, resultFg);
+                                 : accentBrush;
+                CollapseDecisionButtons(outerStack, resultText, resultFg);
             });
         }, TaskScheduler.Default);
     }
@@ -485,7 +483,6 @@ public partial class ChatWindow
         // At most five chips are shown, in the order the suggestions were found.
         foreach (var (label, command) in suggestions.Take(5))
         {
-            var capturedCmd = command; // 클로저 캡처
             var chip = new Border
             {
                 CornerRadius    = new CornerRadius(16),
@@ -516,17 +513,17 @@ public partial class ChatWindow
                 // A command starting with a slash is only placed in the input box, with a trailing
                 // space and the caret at the end so the user can add arguments; anything else is
                 // sent at once, and SendMessageAsync is started without being awaited.
-                if (capturedCmd.StartsWith("/"))
+                if (command.StartsWith("/"))
                 {
                     // 슬래시 명령 → 입력창에 설정 표시만
-                    InputBox.Text = capturedCmd + " ";
+                    InputBox.Text = command + " ";
                     InputBox.CaretIndex = InputBox.Text.Length;
                     InputBox.Focus();
                 }
                 else
                 {
                     // 일반 요청 → 입력창에 설정 후 전송
-                    InputBox.Text = capturedCmd;
+                    InputBox.Text = command;
                     _ = SendMessageAsync();
                 }
             };

@@ -350,7 +350,6 @@ public partial class ChatWindow
             };
 
             // 더블클릭 → 별도 창에서 열기
-            var dblTabPath = tabPath;
             // A double-click is recognised on button-down through ClickCount == 2 and opens the
             // file in its own window.
             tabBorder.MouseLeftButtonDown += (_, e) =>
@@ -359,27 +358,25 @@ public partial class ChatWindow
                 if (e.ClickCount == 2)
                 {
                     e.Handled = true;
-                    OpenPreviewPopupWindow(dblTabPath);
+                    OpenPreviewPopupWindow(tabPath);
                 }
             };
 
             // 비활성 탭 호버 효과
-            var capturedIsActive = isActive;
-            var capturedCloseBtn = closeBg;
             // Hover effects apply only to inactive tabs: entering tints the tab and reveals its
             // close button, and leaving hides them again. The active tab's look stays fixed until
             // the next rebuild.
             tabBorder.MouseEnter += (s, _) =>
             {
-                if (s is Border b && !capturedIsActive)
+                if (s is Border b && !isActive)
                     b.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x10, 0xFF, 0xFF, 0xFF));
-                if (!capturedIsActive) capturedCloseBtn.Visibility = Visibility.Visible;
+                if (!isActive) closeBg.Visibility = Visibility.Visible;
             };
             tabBorder.MouseLeave += (s, _) =>
             {
-                if (s is Border b && !capturedIsActive)
+                if (s is Border b && !isActive)
                     b.Background = System.Windows.Media.Brushes.Transparent;
-                if (!capturedIsActive) capturedCloseBtn.Visibility = Visibility.Hidden;
+                if (!isActive) closeBg.Visibility = Visibility.Hidden;
             };
 
             PreviewTabPanel.Children.Add(tabBorder);

@@ -90,11 +90,10 @@ public partial class ChatWindow
             // Keeps only the clicked tab, matching paths case-insensitively, then makes it active,
             // redraws the bar and reloads its content. For tabs a.txt, B.md and c.cs with B.md
             // right-clicked, the list becomes just B.md.
-            var keep = filePath;
-            _previewTabs.RemoveAll(p => !string.Equals(p, keep, StringComparison.OrdinalIgnoreCase));
-            _activePreviewTab = keep;
+            _previewTabs.RemoveAll(p => !string.Equals(p, filePath, StringComparison.OrdinalIgnoreCase));
+            _activePreviewTab = filePath;
             RebuildPreviewTabs();
-            LoadPreviewContent(keep);
+            LoadPreviewContent(filePath);
         });
 
         // The popup's content is replaced on every call, so one popup instance serves every tab.

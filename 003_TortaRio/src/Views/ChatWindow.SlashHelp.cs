@@ -85,8 +85,6 @@ public partial class ChatWindow
 
         // The click handler closes over these locals, so it removes exactly this attachment and
         // this chip.
-        var capturedAttachment = attachment;
-        var capturedChip = chip;
         var removeBtn = new System.Windows.Controls.Button
         {
             Content = new TextBlock
@@ -106,8 +104,8 @@ public partial class ChatWindow
         // with the next message.
         removeBtn.Click += (_, _) =>
         {
-            _pendingImages.Remove(capturedAttachment);
-            AttachedFilesPanel.Items.Remove(capturedChip);
+            _pendingImages.Remove(attachment);
+            AttachedFilesPanel.Items.Remove(chip);
             // The panel is checked against both lists, so it collapses only when no images and no
             // files remain attached.
             if (_pendingImages.Count == 0 && _attachedFiles.Count == 0)

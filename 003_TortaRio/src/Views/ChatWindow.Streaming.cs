@@ -454,7 +454,6 @@ public partial class ChatWindow
             new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
 
         var fg = ThemeResourceHelper.Secondary(this);
-        var capturedContent = finalContent;
 
         var actionRow = new StackPanel
         {
@@ -465,7 +464,7 @@ public partial class ChatWindow
         actionRow.Children.Add(CreateActionButton("\uE8C8", "복사", fg, () =>
         {
             // A clipboard failure is swallowed, so the copy button then does nothing visible.
-            try { Clipboard.SetText(capturedContent); } catch (Exception) { }
+            try { Clipboard.SetText(finalContent); } catch (Exception) { }
         }));
         actionRow.Children.Add(CreateActionButton("\uE72C", "다시 생성", fg, () =>
             RegenerateLastAsync()));

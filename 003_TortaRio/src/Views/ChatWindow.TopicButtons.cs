@@ -36,7 +36,6 @@ public partial class ChatWindow
         var presets = PresetService.GetByTabWithCustom(_activeTab, _settings.Settings.Llm.CustomPresets);
         foreach (var preset in presets)
         {
-            var capturedPreset = preset;
             var presetBrush = BrushFromHex(preset.Color);
             var border = new Border
             {
@@ -81,7 +80,7 @@ public partial class ChatWindow
                 Margin = new Thickness(0, 2, 0, 0), TextAlignment = TextAlignment.Center,
             });
 
-            if (capturedPreset.IsCustom)
+            if (preset.IsCustom)
             {
                 // 커스텀 프리셋 표시 배지
                 var grid = new Grid();
@@ -114,13 +113,13 @@ public partial class ChatWindow
             var normalBg = TryFindResource("ItemBackground") as Brush ?? Brushes.Transparent;
             border.MouseEnter += (s, _) => { if (s is Border b && b.RenderTransform is System.Windows.Media.ScaleTransform st) { st.ScaleX = 1.03; st.ScaleY = 1.03; b.Background = hoverBg; } };
             border.MouseLeave += (s, _) => { if (s is Border b && b.RenderTransform is System.Windows.Media.ScaleTransform st) { st.ScaleX = 1.0; st.ScaleY = 1.0; b.Background = normalBg; } };
-            border.MouseLeftButtonDown += (_, _) => SelectTopic(capturedPreset);
-            if (capturedPreset.IsCustom)
+            border.MouseLeftButtonDown += (_, _) => SelectTopic(preset);
+            if (preset.IsCustom)
             {
                 border.MouseRightButtonUp += (s, e) =>
                 {
                     e.Handled = true;
-                    ShowCustomPresetContextMenu(s as Border, capturedPreset);
+                    ShowCustomPresetContextMenu(s as Border, preset);
                 };
             }
             TopicButtonPanel.Children.Add(border);

@@ -56,7 +56,6 @@ public partial class ChatWindow
         var presets = PresetService.GetByTabWithCustom(_activeTab, Llm.CustomPresets);
         foreach (var preset in presets)
         {
-            var capturedPreset = preset; // 클로저 문제 방지
             // The preset's hex colour is turned into one brush that is used for the icon glyph,
             // the custom badge glyph and, at 15% opacity, the icon circle.
             var color = BrushFromHex(preset.Color);
@@ -132,7 +131,7 @@ public partial class ChatWindow
             });
 
             // 커스텀 프리셋은 + 배지 표시
-            if (capturedPreset.IsCustom)
+            if (preset.IsCustom)
             {
                 // A Grid is used only for custom presets, so the badge can share the single cell
                 // with the content panel and sit on top of it.
@@ -201,10 +200,10 @@ public partial class ChatWindow
 
             // A left press selects the preset straight away. The handler fires on mouse-down, not
             // on release.
-            btn.MouseLeftButtonDown += (_, _) => SelectTopic(capturedPreset);
+            btn.MouseLeftButtonDown += (_, _) => SelectTopic(preset);
 
             // 커스텀 프리셋 우클릭 컨텍스트 메뉴
-            if (capturedPreset.IsCustom)
+            if (preset.IsCustom)
             {
                 // Only custom presets get a right-click handler, because built-in presets have
                 // nothing to edit or delete.
@@ -213,7 +212,7 @@ public partial class ChatWindow
                     // Marking the event handled stops it from bubbling on to the card's parent
                     // elements.
                     e.Handled = true;
-                    ShowCustomPresetContextMenu(s as Border, capturedPreset);
+                    ShowCustomPresetContextMenu(s as Border, preset);
                 };
             }
 
