@@ -401,7 +401,7 @@ public partial class ChatWindow : Window
             item.MouseLeftButtonUp += (_, _) => { popup.IsOpen = false; action(); };
 
             var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            var tb = new TextBlock
+            var iconText = new TextBlock
             {
                 Text = icon,
                 FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
@@ -410,15 +410,15 @@ public partial class ChatWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0),
             };
-            var label_ = new TextBlock
+            var labelText = new TextBlock
             {
                 Text = label,
                 FontSize = 12.5,
                 Foreground = labelColor ?? primaryText,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            row.Children.Add(tb);
-            row.Children.Add(label_);
+            row.Children.Add(iconText);
+            row.Children.Add(labelText);
             item.Child = row;
             panel.Children.Add(item);
         }
