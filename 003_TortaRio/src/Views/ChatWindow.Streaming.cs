@@ -575,13 +575,12 @@ public partial class ChatWindow
                 };
                 // The sent text keeps the number prefix, for example "2. text".
                 string capturedLabel = $"{number}. {chipText}";
-                var capturedPanel = chipPanel;
                 chip.MouseLeftButtonDown += (_, _) =>
                 {
                     // Clicking a chip removes the whole chip panel before sending, so one
                     // suggestion set can be used only once.
-                    if (capturedPanel.Parent is System.Windows.Controls.Panel parent)
-                        parent.Children.Remove(capturedPanel);
+                    if (chipPanel.Parent is System.Windows.Controls.Panel parent)
+                        parent.Children.Remove(chipPanel);
                     InputBox.Text = capturedLabel;
                     _ = SendMessageAsync();
                 };
