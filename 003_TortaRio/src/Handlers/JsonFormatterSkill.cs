@@ -104,7 +104,7 @@ public class JsonSkillHandler : IActionHandler
         {
             var url = _def.Request.Url.Replace("{{INPUT}}", Uri.EscapeDataString(query));
 
-            // U-11: SSRF 차단 — URL이 http(s) 스킴인지 사전 검증
+            // SSRF 차단 — URL이 http(s) 스킴인지 사전 검증
             if (!Uri.TryCreate(url, UriKind.Absolute, out var parsedUri) ||
                 (parsedUri.Scheme != Uri.UriSchemeHttp && parsedUri.Scheme != Uri.UriSchemeHttps))
             {
@@ -156,7 +156,7 @@ public class JsonSkillHandler : IActionHandler
 
     public Task ExecuteAsync(LauncherItem item, CancellationToken ct)
     {
-        // U-11: ActionUrl 실행 시 http/https만 허용 — 로컬 파일 실행 방지
+        // ActionUrl 실행 시 http/https만 허용 — 로컬 파일 실행 방지
         if (item.ActionUrl != null
             && Uri.TryCreate(item.ActionUrl, UriKind.Absolute, out var actionUri)
             && (actionUri.Scheme == Uri.UriSchemeHttp || actionUri.Scheme == Uri.UriSchemeHttps))
