@@ -201,7 +201,7 @@ public class WorkTimeHandler : IActionHandler
 
         var h = (int)workedH;
         var m = (int)Math.Round((workedH - h) * 60);
-        var ot = Math.Max(0, workedH - 8);
+        var ot = Math.Max(0, workedH - StandardWorkHoursPerDay);
         var summary = $"근무 {workedH:F1}시간 ({h}시간 {m}분)  초과 {ot:F1}시간";
 
         items.Add(new LauncherItem($"근무시간: {workedH:F1}시간 ({h}시간 {m}분)",
