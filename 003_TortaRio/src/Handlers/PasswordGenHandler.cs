@@ -66,7 +66,7 @@ public class PasswordGenHandler : IActionHandler
                     phrase,
                     $"엔트로피: ~{entropy}bit",
                     null,
-                    (object)("copy", phrase),
+                    ("copy", phrase),
                     null,
                     "\uE8D4"));
             }
@@ -110,7 +110,7 @@ public class PasswordGenHandler : IActionHandler
                     pw,
                     strength,
                     null,
-                    (object)("copy", pw),
+                    ("copy", pw),
                     null,
                     "\uE8D4"));
             }

@@ -54,7 +54,7 @@ public class PasteHandler : IActionHandler
                     $"순차 붙여넣기: {preview}",
                     $"{indices.Count}개 항목 · 총 {combined}자 · Enter로 순서대로 붙여넣기",
                     null,
-                    (object)("seq", texts),
+                    ("seq", texts),
                     null, "\uE77F"));
 
                 // 순서대로 항목 미리보기
@@ -77,7 +77,7 @@ public class PasteHandler : IActionHandler
                 $"전체 순차 붙여넣기 ({allTexts.Count}개)",
                 $"Enter로 최근 {allTexts.Count}개 항목을 순서대로 붙여넣기",
                 null,
-                (object)("seq", allTexts),
+                ("seq", allTexts),
                 null, "\uE77F"));
             return Task.FromResult<IEnumerable<LauncherItem>>(results);
         }
@@ -96,7 +96,7 @@ public class PasteHandler : IActionHandler
                 $"  #{i+1}  {pc}{Truncate(e.Preview, 50)}",
                 $"{e.RelativeTime}  ·  {e.CopiedAt:MM/dd HH:mm}",
                 null,
-                (object)("single", e.Text ?? ""),
+                ("single", e.Text ?? ""),
                 null, "\uE81C"));
         }
 
