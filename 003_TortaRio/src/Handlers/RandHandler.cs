@@ -72,17 +72,17 @@ public class RandHandler : IActionHandler
                 ]);
 
                 // 당첨 문자열 + 3개 추가 생성
-                var main2 = RandStr(len, charset);
-                var items3 = new List<LauncherItem>
+                var main = RandStr(len, charset);
+                var items = new List<LauncherItem>
                 {
-                    new($"{main2}", $"{len}자 랜덤 문자열 ({charsetArg})  · Enter 복사", Data: ("copy", main2), Symbol: "\uE8D0"),
+                    new($"{main}", $"{len}자 랜덤 문자열 ({charsetArg})  · Enter 복사", Data: ("copy", main), Symbol: "\uE8D0"),
                 };
                 foreach (var extra in new[] { 8, 16, 32 }.Where(e => e != len))
                 {
                     var extraStr = RandStr(extra, charset);
-                    items3.Add(new LauncherItem($"{extraStr}", $"{extra}자  ({charsetArg})", Data: ("copy", extraStr), Symbol: "\uE8D0"));
+                    items.Add(new LauncherItem($"{extraStr}", $"{extra}자  ({charsetArg})", Data: ("copy", extraStr), Symbol: "\uE8D0"));
                 }
-                return Task.FromResult<IEnumerable<LauncherItem>>(items3);
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── 색상 ──────────────────────────────────────────────────────────
@@ -91,16 +91,16 @@ public class RandHandler : IActionHandler
             case "colour":
             {
                 // 랜덤 색상 5개 생성
-                var items5 = new List<LauncherItem>();
+                var items = new List<LauncherItem>();
                 for (int n = 0; n < 5; n++)
                 {
                     var cr = _rng.Next(256); var cg = _rng.Next(256); var cb = _rng.Next(256);
-                    var h  = $"#{cr:X2}{cg:X2}{cb:X2}";
-                    var rh = $"rgb({cr}, {cg}, {cb})";
-                    var hs = RgbToHsl(cr, cg, cb);
-                    items5.Add(new($"{h}", $"{rh}  {hs}  · Enter 복사", Data: ("copy", h), Symbol: "\uE8D0"));
+                    var hex = $"#{cr:X2}{cg:X2}{cb:X2}";
+                    var rgb = $"rgb({cr}, {cg}, {cb})";
+                    var hsl = RgbToHsl(cr, cg, cb);
+                    items.Add(new($"{hex}", $"{rgb}  {hsl}  · Enter 복사", Data: ("copy", hex), Symbol: "\uE8D0"));
                 }
-                return Task.FromResult<IEnumerable<LauncherItem>>(items5);
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── 주사위 ────────────────────────────────────────────────────────
@@ -140,17 +140,17 @@ public class RandHandler : IActionHandler
             case "동전":
             {
                 var first = _rng.Next(2) == 0 ? "앞면 (Head)" : "뒷면 (Tail)";
-                var items4 = new List<LauncherItem>
+                var items = new List<LauncherItem>
                 {
                     new(first, "동전 던지기  · Enter 복사", Data: ("copy", first), Symbol: "\uE8D0"),
                     new("── 연속 5회 ──", "", Symbol: "\uE8D0"),
                 };
                 for (int n = 0; n < 5; n++)
                 {
-                    var side2 = _rng.Next(2) == 0 ? "앞면 ⬤" : "뒷면 ○";
-                    items4.Add(new(side2, $"#{n + 1}", Symbol: "\uE8D0"));
+                    var side = _rng.Next(2) == 0 ? "앞면 ⬤" : "뒷면 ○";
+                    items.Add(new(side, $"#{n + 1}", Symbol: "\uE8D0"));
                 }
-                return Task.FromResult<IEnumerable<LauncherItem>>(items4);
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── 선택 (pick) ───────────────────────────────────────────────────
@@ -160,17 +160,17 @@ public class RandHandler : IActionHandler
                 if (parts.Length < 2) return Task.FromResult<IEnumerable<LauncherItem>>([ErrorItem("예: rand pick 치킨 피자 짜장면")]);
                 var options = parts[1..];
                 var chosen = options[_rng.Next(options.Length)];
-                var items7 = new List<LauncherItem>
+                var items = new List<LauncherItem>
                 {
                     new($"{chosen}", $"{options.Length}개 중 선택  · Enter 복사", Data: ("copy", chosen), Symbol: "\uE8D0"),
                     new("── 다시 선택 ──", "", Symbol: "\uE8D0"),
                 };
                 for (int n = 0; n < Math.Min(3, options.Length); n++)
                 {
-                    var pick3 = options[_rng.Next(options.Length)];
-                    items7.Add(new($"{pick3}", $"후보 {n + 1}", Symbol: "\uE8D0"));
+                    var pick = options[_rng.Next(options.Length)];
+                    items.Add(new($"{pick}", $"후보 {n + 1}", Symbol: "\uE8D0"));
                 }
-                return Task.FromResult<IEnumerable<LauncherItem>>(items7);
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── 셔플 ──────────────────────────────────────────────────────────
@@ -186,25 +186,25 @@ public class RandHandler : IActionHandler
                 }
                 var joined = string.Join("  ", shuffled);
                 var csv    = string.Join(", ", shuffled);
-                var items6 = new List<LauncherItem>
+                var items = new List<LauncherItem>
                 {
                     new($"{joined}", $"{shuffled.Count}개 셔플  · Enter 복사", Data: ("copy", joined), Symbol: "\uE8D0"),
                     CopyItem("쉼표 구분", csv),
                 };
                 for (int n = 0; n < shuffled.Count; n++)
-                    items6.Add(new($"#{n + 1}  {shuffled[n]}", "", Symbol: "\uE8D0"));
-                return Task.FromResult<IEnumerable<LauncherItem>>(items6);
+                    items.Add(new($"#{n + 1}  {shuffled[n]}", "", Symbol: "\uE8D0"));
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── UUID ──────────────────────────────────────────────────────────
             case "uuid":
             {
-                var items8 = new List<LauncherItem>();
+                var items = new List<LauncherItem>();
                 for (int n = 0; n < 5; n++) {
                     var u = Guid.NewGuid().ToString();
-                    items8.Add(new($"{u}", "UUID v4  · Enter 복사", Data: ("copy", u), Symbol: "\uE8D0"));
+                    items.Add(new($"{u}", "UUID v4  · Enter 복사", Data: ("copy", u), Symbol: "\uE8D0"));
                 }
-                return Task.FromResult<IEnumerable<LauncherItem>>(items8);
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
 
             // ── 보안 토큰 ─────────────────────────────────────────────────────
@@ -231,14 +231,14 @@ public class RandHandler : IActionHandler
                 int len = 6;
                 if (parts.Length >= 2 && int.TryParse(parts[1], out var pl)) len = Math.Clamp(pl, 4, 12);
                 var pin = string.Concat(Enumerable.Range(0, len).Select(_ => _rng.Next(10)));
-                var items9 = new List<LauncherItem>
+                var items = new List<LauncherItem>
                 {
                     new($"{pin}", $"{len}자리 PIN  · Enter 복사", Data: ("copy", pin), Symbol: "\uE8D0"),
                     new("── 추가 PIN ──", "", Symbol: "\uE8D0"),
                 };
                 for (int n = 0; n < 4; n++)
-                    items9.Add(new(string.Concat(Enumerable.Range(0, len).Select(_ => _rng.Next(10))), $"{len}자리", Symbol: "\uE8D0"));
-                return Task.FromResult<IEnumerable<LauncherItem>>(items9);
+                    items.Add(new(string.Concat(Enumerable.Range(0, len).Select(_ => _rng.Next(10))), $"{len}자리", Symbol: "\uE8D0"));
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
         }
 
@@ -246,11 +246,11 @@ public class RandHandler : IActionHandler
         if (int.TryParse(sub, out var maxVal))
         {
             int minV = 1;
-            if (parts.Length >= 2 && int.TryParse(parts[1], out var hi3)) { minV = maxVal; maxVal = hi3; }
+            if (parts.Length >= 2 && int.TryParse(parts[1], out var hi)) { minV = maxVal; maxVal = hi; }
             if (minV > maxVal) { (minV, maxVal) = (maxVal, minV); }
-            var n1 = (int)_rng.NextInt64(minV, (long)maxVal + 1);
+            var n = (int)_rng.NextInt64(minV, (long)maxVal + 1);
             return Task.FromResult<IEnumerable<LauncherItem>>([
-                new($"{n1}", $"{minV}~{maxVal} 랜덤 숫자  · Enter 복사", Data: ("copy", n1.ToString()), Symbol: "\uE8D0"),
+                new($"{n}", $"{minV}~{maxVal} 랜덤 숫자  · Enter 복사", Data: ("copy", n.ToString()), Symbol: "\uE8D0"),
                 new("── 추가 결과 ──", "", Symbol: "\uE8D0"),
                 new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
                 new($"{(int)_rng.NextInt64(minV, (long)maxVal + 1)}", $"{minV}~{maxVal}", Symbol: "\uE8D0"),
