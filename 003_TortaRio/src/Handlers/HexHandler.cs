@@ -103,8 +103,8 @@ public class HexHandler : IActionHandler
         }
 
         // 텍스트 인코딩
-        var text2 = string.Join(" ", parts);
-        results.AddRange(BuildFromText(text2, brief: false));
+        var plain = string.Join(" ", parts);
+        results.AddRange(BuildFromText(plain, brief: false));
         return Task.FromResult<IEnumerable<LauncherItem>>(results);
     }
 

@@ -202,8 +202,8 @@ public partial class LogHandler : IActionHandler
             case "today":
             {
                 var today  = DateTime.Today.ToString("yyyy-MM-dd");
-                var today2 = DateTime.Today.ToString("yyyy/MM/dd");
-                var hits = lines.Where(l => l.Raw.Contains(today) || l.Raw.Contains(today2)).ToList();
+                var todaySlashed = DateTime.Today.ToString("yyyy/MM/dd");
+                var hits = lines.Where(l => l.Raw.Contains(today) || l.Raw.Contains(todaySlashed)).ToList();
                 var allText = string.Join("\n", hits.Select(l => l.Raw));
                 items.Add(new LauncherItem($"오늘({today}) {hits.Count}줄", "Enter 전체 복사",
                     null, ("copy", allText), null, Symbol: "\uE9D9"));

@@ -107,29 +107,29 @@ public class PingHandler : IActionHandler
         }
 
         // ping (기본 동작)
-        var target2 = parts[0];
+        var pingTarget = parts[0];
 
         // 사내 모드 체크
-        var hostBlock2 = CheckInternalMode(target2);
-        if (hostBlock2 != null) { items.Add(hostBlock2); return Task.FromResult<IEnumerable<LauncherItem>>(items); }
+        var pingBlock = CheckInternalMode(pingTarget);
+        if (pingBlock != null) { items.Add(pingBlock); return Task.FromResult<IEnumerable<LauncherItem>>(items); }
 
-        items.Add(new LauncherItem($"ping {target2}",
+        items.Add(new LauncherItem($"ping {pingTarget}",
             "Enter → 비동기 ping (4회) 실행",
-            null, ("ping", target2), null,
+            null, ("ping", pingTarget), null,
             Symbol: "\uE968"));
 
-        items.Add(new LauncherItem($"tracert {target2}",
+        items.Add(new LauncherItem($"tracert {pingTarget}",
             "Enter → 터미널에서 tracert 실행",
-            null, ("tracert", target2), null,
+            null, ("tracert", pingTarget), null,
             Symbol: "\uE968"));
 
-        items.Add(new LauncherItem($"ping 연속 {target2}",
+        items.Add(new LauncherItem($"ping 연속 {pingTarget}",
             "ping -t (무한 반복) — 터미널",
-            null, ("ping_t", target2), null,
+            null, ("ping_t", pingTarget), null,
             Symbol: "\uE968"));
 
         // 빠른 단발 결과 표시
-        var quickResult = TryPingOnce(target2);
+        var quickResult = TryPingOnce(pingTarget);
         if (quickResult != null)
             items.Insert(0, quickResult);
 

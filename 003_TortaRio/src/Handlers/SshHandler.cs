@@ -101,15 +101,15 @@ public class SshHandler : IActionHandler
         }
 
         // 호스트 검색 또는 user@host 직접 연결
-        var matched2 = hosts.Where(h =>
+        var found = hosts.Where(h =>
             h.Name.Contains(q, StringComparison.OrdinalIgnoreCase) ||
             h.Host.Contains(q, StringComparison.OrdinalIgnoreCase) ||
             h.User.Contains(q, StringComparison.OrdinalIgnoreCase) ||
             h.Note.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        if (matched2.Count > 0)
+        if (found.Count > 0)
         {
-            foreach (var h in matched2)
+            foreach (var h in found)
                 items.Add(MakeHostItem(h));
         }
         else

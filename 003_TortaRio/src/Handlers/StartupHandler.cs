@@ -90,10 +90,10 @@ public class StartupHandler : IActionHandler
         }
 
         // 일반 필터
-        var keyword2 = q.ToLowerInvariant();
+        var filter = q.ToLowerInvariant();
         var matched = all.Where(e =>
-            e.Name.Contains(keyword2, StringComparison.OrdinalIgnoreCase) ||
-            e.Command.Contains(keyword2, StringComparison.OrdinalIgnoreCase)).ToList();
+            e.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
+            e.Command.Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
 
         if (matched.Count == 0)
         {

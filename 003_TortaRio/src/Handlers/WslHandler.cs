@@ -51,14 +51,14 @@ public class WslHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
-        var parts2 = q.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var sub = parts2[0].ToLowerInvariant();
+        var parts = q.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var sub = parts[0].ToLowerInvariant();
 
         switch (sub)
         {
             case "stop" or "shutdown" or "kill":
             {
-                var target = parts2.Length > 1 ? parts2[1].ToLowerInvariant() : "all";
+                var target = parts.Length > 1 ? parts[1].ToLowerInvariant() : "all";
                 if (target == "all" || target == "--all")
                 {
                     items.Add(new LauncherItem("WSL 전체 종료", "wsl --shutdown  · Enter 실행",
@@ -81,7 +81,7 @@ public class WslHandler : IActionHandler
 
             case "default" or "set-default":
             {
-                var name = parts2.Length > 1 ? parts2[1] : "";
+                var name = parts.Length > 1 ? parts[1] : "";
                 if (string.IsNullOrWhiteSpace(name))
                 {
                     items.Add(new LauncherItem("distro 이름 입력", "예: wsl default Ubuntu",
