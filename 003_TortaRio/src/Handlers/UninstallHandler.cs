@@ -195,12 +195,12 @@ public class UninstallHandler : IActionHandler
                             if (subKey == null) continue;
 
                             var name    = subKey.GetValue("DisplayName")     as string;
-                            var uninstF = subKey.GetValue("UninstallString") as string;
+                            var uninstall = subKey.GetValue("UninstallString") as string;
 
                             // Entries without a display name or uninstall command are dropped,
                             // because they could neither be shown nor run.
                             if (string.IsNullOrWhiteSpace(name))   continue;
-                            if (string.IsNullOrWhiteSpace(uninstF)) continue;
+                            if (string.IsNullOrWhiteSpace(uninstall)) continue;
 
                             // KB 업데이트 항목 제외
                             if (name.StartsWith("KB", StringComparison.OrdinalIgnoreCase) && name.Length < 12) continue;
@@ -219,7 +219,7 @@ public class UninstallHandler : IActionHandler
                             result.Add(new InstalledApp
                             {
                                 Name            = name!,
-                                UninstallString = uninstF!,
+                                UninstallString = uninstall!,
                                 Publisher       = subKey.GetValue("Publisher")         as string,
                                 Version         = subKey.GetValue("DisplayVersion")    as string,
                                 InstallDate     = FormatDate(subKey.GetValue("InstallDate") as string),
