@@ -275,9 +275,9 @@ public class NumHandler : IActionHandler
             int r = (int)(n % 1_000_000);
             return EnNumber(m) + " million" + (r > 0 ? " " + EnNumber(r) : "");
         }
-        long b2 = n / 1_000_000_000L;
-        long r2 = n % 1_000_000_000L;
-        return EnNumber(b2) + " billion" + (r2 > 0 ? " " + EnNumber(r2) : "");
+        long billions = n / 1_000_000_000L;
+        long rest = n % 1_000_000_000L;
+        return EnNumber(billions) + " billion" + (rest > 0 ? " " + EnNumber(rest) : "");
     }
 
     // ─── 로마 숫자 ───────────────────────────────────────────

@@ -110,8 +110,8 @@ public class OcrHandler : IActionHandler
         var crop = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
         try
         {
-            using (var g2 = Graphics.FromImage(crop))
-                g2.DrawImage(fullBmp!,
+            using (var g = Graphics.FromImage(crop))
+                g.DrawImage(fullBmp!,
                     new DrawingRect(0, 0, r.Width, r.Height),
                     r, GraphicsUnit.Pixel);
             fullBmp?.Dispose();
