@@ -160,13 +160,12 @@ public class HostsHandler : IActionHandler
                 break;
 
             case "open":
-                var path = value;
                 try
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = "notepad.exe",
-                        Arguments = $"\"{path}\"",
+                        Arguments = $"\"{value}\"",
                         UseShellExecute = false
                     });
                 }

@@ -291,12 +291,11 @@ public class LeaveHandler : IActionHandler
                 }
 
                 case "del":
-                    string delDate = val;
-                    int removed = data.Records.RemoveAll(r => r.Date == delDate);
+                    int removed = data.Records.RemoveAll(r => r.Date == val);
                     if (removed > 0)
                     {
                         SaveData(data);
-                        NotificationService.Notify("연차 관리", $"{delDate} 기록이 삭제됐습니다.");
+                        NotificationService.Notify("연차 관리", $"{val} 기록이 삭제됐습니다.");
                     }
                     break;
 
@@ -307,11 +306,10 @@ public class LeaveHandler : IActionHandler
                     break;
 
                 case "copy":
-                    string copyTxt = val;
                     try
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                            System.Windows.Clipboard.SetText(copyTxt));
+                            System.Windows.Clipboard.SetText(val));
                         NotificationService.Notify("연차 관리", "클립보드에 복사했습니다.");
                     }
                     catch { }

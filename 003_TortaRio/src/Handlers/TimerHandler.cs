@@ -78,8 +78,7 @@ public class TimerHandler : IActionHandler
         }
 
         // timer <time>
-        var timeStr = cmd;
-        if (TryParseTime(timeStr, out var duration) && duration > TimeSpan.Zero)
+        if (TryParseTime(cmd, out var duration) && duration > TimeSpan.Zero)
         {
             var label = FormatDuration(duration);
             var endTime = DateTime.Now.Add(duration);

@@ -167,9 +167,8 @@ public class WorkTimeHandler : IActionHandler
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out double wk))
             {
-                var standardWeek = StandardWorkHoursPerWeek;
-                var weekOt = Math.Max(0, wk - standardWeek);
-                var result = $"주간 근무 {wk:F1}시간  초과근무 {weekOt:F1}시간 (기준 {standardWeek}h)";
+                var weekOt = Math.Max(0, wk - StandardWorkHoursPerWeek);
+                var result = $"주간 근무 {wk:F1}시간  초과근무 {weekOt:F1}시간 (기준 {StandardWorkHoursPerWeek}h)";
                 items.Add(new LauncherItem(result, "Enter: 복사",
                     null, ("copy", result), null, "\uE916"));
             }
