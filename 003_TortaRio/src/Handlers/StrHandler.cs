@@ -286,8 +286,7 @@ public partial class StrHandler : IActionHandler
                 items.Add(ErrorItem("처리할 텍스트가 없습니다"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
-            var count = 0;
-            var result = ReplaceCount(src, find, repl, out count);
+            var result = ReplaceCount(src, find, repl, out var count);
             items.Add(new LauncherItem($"'{find}' → '{repl}'  ({count}개 교체)",
                 "Enter 복사", Symbol: "\uE8AB", Data: ("copy", result)));
             items.Add(CopyItem("결과", result));
