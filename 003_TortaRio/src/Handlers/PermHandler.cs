@@ -78,8 +78,8 @@ public class PermHandler : IActionHandler
         if (val.Length == 2 && (val[0] == '+' || val[0] == '-') &&
             val[1] is 'r' or 'w' or 'x')
         {
-            if (parts.Length >= 2 && TryParseOctal(parts[1], out int base3))
-                items.AddRange(BuildBitModify(val[0] == '+', val[1], base3));
+            if (parts.Length >= 2 && TryParseOctal(parts[1], out int baseOctal))
+                items.AddRange(BuildBitModify(val[0] == '+', val[1], baseOctal));
             else
                 items.Add(ErrorItem($"예: perm {val} 644"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);

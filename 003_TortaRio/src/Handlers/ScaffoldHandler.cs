@@ -112,9 +112,9 @@ public class ScaffoldHandler : IActionHandler
             return CreateStructure(target.Item1, target.Item2);
         }
 
-        if (item.Data is ScaffoldTemplate t2)
+        if (item.Data is ScaffoldTemplate template)
         {
-            var usage = $"scaffold [대상경로] {t2.Name}";
+            var usage = $"scaffold [대상경로] {template.Name}";
             try
             {
                 // The clipboard is set through the WPF dispatcher. With no current Application

@@ -107,8 +107,8 @@ public class WolHandler : IActionHandler
                     }
                     else
                     {
-                        foreach (var h2 in matched)
-                            items.Add(MakeHostItem(h2));
+                        foreach (var host in matched)
+                            items.Add(MakeHostItem(host));
                     }
                 }
                 break;
