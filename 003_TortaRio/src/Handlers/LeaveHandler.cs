@@ -143,9 +143,9 @@ public class LeaveHandler : IActionHandler
             string note = "";
             if (tokens.Length >= 3 && double.TryParse(tokens[2],
                 System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out double d2))
+                System.Globalization.CultureInfo.InvariantCulture, out double parsedDays))
             {
-                days = d2;
+                days = parsedDays;
                 if (tokens.Length >= 4) note = string.Join(" ", tokens[3..]);
             }
             else if (tokens.Length >= 3)

@@ -144,9 +144,9 @@ public class SubnetHandler : IActionHandler
         }
         // 공백 구분: "192.168.1.0 24"
         var lastSpace = s.LastIndexOf(' ');
-        if (lastSpace >= 0 && int.TryParse(s[(lastSpace+1)..].Trim(), out var p2))
+        if (lastSpace >= 0 && int.TryParse(s[(lastSpace+1)..].Trim(), out var parsedPrefix))
         {
-            prefix = Math.Clamp(p2, 0, 32);
+            prefix = Math.Clamp(parsedPrefix, 0, 32);
             return TryParseIp(s[..lastSpace].Trim(), out ip);
         }
         // IP만 → /24 기본

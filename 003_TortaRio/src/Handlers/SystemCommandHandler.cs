@@ -231,9 +231,9 @@ public class SystemCommandHandler : IActionHandler
         // gives 3600 + 1800 = 5400 seconds, while "30m1h" does not match.
         if (!long.TryParse(match.Groups[1].Success ? match.Groups[1].Value : "0", out var h)) return false;
         if (!long.TryParse(match.Groups[2].Success ? match.Groups[2].Value : "0", out var m)) return false;
-        if (!long.TryParse(match.Groups[3].Success ? match.Groups[3].Value : "0", out var s2)) return false;
+        if (!long.TryParse(match.Groups[3].Success ? match.Groups[3].Value : "0", out var sec)) return false;
         // Task.Delay accepts at most int.MaxValue milliseconds.
-        double total = h * 3600.0 + m * 60.0 + s2;
+        double total = h * 3600.0 + m * 60.0 + sec;
         if (total > int.MaxValue / 1000) return false;
         totalSeconds = (int)total;
         return true;
