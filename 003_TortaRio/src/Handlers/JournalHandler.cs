@@ -49,13 +49,13 @@ public class JournalHandler : IActionHandler
                 sb.AppendLine($"- `{kv.Key}` — {kv.Value}회");
         }
         sb.AppendLine();sb.AppendLine("---");sb.AppendLine($"*TortaRio 자동 생성 · {DateTime.Now:HH:mm}*");
-        var template = sb.ToString();
+        var journal = sb.ToString();
         var topCmds  = dayStat.CommandUsage.OrderByDescending(x => x.Value).Take(3).Select(x => x.Key);
         var cmdHint  = dayStat.CommandUsage.Count > 0 ? "주요 명령: " + string.Join(", ", topCmds) : "명령어 사용 기록 없음";
         // Only this first item holds the whole markdown log; the other items hold one line each.
         // ExecuteAsync copies whichever string the chosen item holds.
         items.Add(new LauncherItem($"{targetDate:yyyy-MM-dd} 업무 일지 — 클립보드로 복사",$"활성 {activeHours:F1}h · 런처 {dayStat.LauncherOpens}회 · {cmdHint}",
-            null,template,null,"\uE70B"));
+            null,journal,null,"\uE70B"));
         items.Add(new LauncherItem($"PC 활성 시간: {activeHours:F1}시간","잠금 해제 시간 기준 누적",null,$"PC 활성 시간: {activeHours:F1}시간",null,"\uE823"));
         items.Add(new LauncherItem($"런처 호출: {dayStat.LauncherOpens}회","Alt+Space 또는 트레이 클릭",null,$"런처 호출: {dayStat.LauncherOpens}회",null,"\uE721"));
         if (dayStat.CommandUsage.Count > 0)
