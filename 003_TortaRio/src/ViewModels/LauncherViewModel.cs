@@ -653,7 +653,7 @@ public class LauncherViewModel : INotifyPropertyChanged
         }
     }
 
-    // ── 파일 작업 (Handoff L1-L4) ──────────────────────────────────────
+    // ── 파일 작업 ──────────────────────────────────────
 
     /// <summary>Ctrl+C: 선택된 파일/폴더의 이름 복사</summary>
     public bool CopySelectedPath()
@@ -727,7 +727,7 @@ public class LauncherViewModel : INotifyPropertyChanged
         }
     }
 
-    /// <summary>Shift+Del: 현재 선택된 최근 항목을 목록에서 제거 (Handoff L4)</summary>
+    /// <summary>Shift+Del: 현재 선택된 최근 항목을 목록에서 제거</summary>
     public bool RemoveSelectedFromRecent()
     {
         // Removes the item from Results only; nothing is persisted here. The same index stays
@@ -743,7 +743,7 @@ public class LauncherViewModel : INotifyPropertyChanged
         return true;
     }
 
-    /// <summary>Escape 1단계: 입력창 초기화 (Handoff L9)</summary>
+    /// <summary>Escape 1단계: 입력창 초기화</summary>
     public void ClearInput()
     {
         // Goes through the InputText setter, so pending searches are cancelled and Results is

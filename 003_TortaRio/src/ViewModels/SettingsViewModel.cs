@@ -105,10 +105,9 @@ public class SettingsViewModel : INotifyPropertyChanged
     // 무료티어 보호 모드
     private bool _freeTierMode;
 
-    // 06-fix: 총 LLM 호출 횟수 HUD 표시
+    // 총 LLM 호출 횟수 HUD 표시
     private bool _showTotalCallStats;
 
-    // Phase 2
     private bool _newBatchShowWindow = false;
 
     // 클립보드 히스토리
@@ -118,7 +117,7 @@ public class SettingsViewModel : INotifyPropertyChanged
     // 캡처 전역 단축키 (키 조합 캡처 방식)
     private bool _capGlobalHotkeyEnabled;
 
-    // 리마인더 전역 설정 (Phase 5-A)
+    // 리마인더 전역 설정
     private bool _reminderEnabled;
 
     // 시스템 명령어 토글 + 별칭
@@ -496,7 +495,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         set { _freeTierDelaySeconds = value; OnPropertyChanged(); }
     }
 
-    // ── 06-fix: 총 LLM 호출 횟수 HUD 표시 ────────────────────────────────
+    // ── 총 LLM 호출 횟수 HUD 표시 ────────────────────────────────
     public bool ShowTotalCallStats
     {
         get => _showTotalCallStats;
@@ -843,7 +842,7 @@ public class SettingsViewModel : INotifyPropertyChanged
 
     public ObservableCollection<string> IndexExtensions { get; } = new();
 
-    // ─── Phase 3: 스니펫 ─────────────────────────────────────────────────
+    // ─── 스니펫 ─────────────────────────────────────────────────
 
     public ObservableCollection<SnippetRowModel> Snippets { get; } = new();
 
@@ -898,7 +897,7 @@ public class SettingsViewModel : INotifyPropertyChanged
     /// </summary>
     public void RemoveSnippet(SnippetRowModel row) => Snippets.Remove(row);
 
-    // ─── Phase 4: 클립보드 히스토리 ──────────────────────────────────────
+    // ─── 클립보드 히스토리 ──────────────────────────────────────
 
     public bool ClipboardEnabled
     {
@@ -912,7 +911,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         set { _clipboardMaxItems = value; OnPropertyChanged(); }
     }
 
-    // ─── Phase 5-B: 스크린 캡처 ──────────────────────────────────────────
+    // ─── 스크린 캡처 ──────────────────────────────────────────
 
     private string _capPrefix = "cap";
     /// <summary>
@@ -964,7 +963,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         set { if (int.TryParse(value, out var v)) CapScrollDelayMs = v; }
     }
 
-    // ─── Phase 5-A: 리마인더 ─────────────────────────────────────────────
+    // ─── 리마인더 ─────────────────────────────────────────────
 
     private string _reminderCorner = "bottom-right";
     private int    _reminderIntervalMinutes = 60;
@@ -1286,13 +1285,13 @@ public class SettingsViewModel : INotifyPropertyChanged
         foreach (var card in ThemeCards)
             card.IsSelected = card.Key == _selectedThemeKey;
 
-        // Phase 5-A: 리마인더
+        // 리마인더
         _reminderEnabled         = settings.Reminder.Enabled;
         _reminderCorner          = settings.Reminder.Corner;
         _reminderIntervalMinutes = settings.Reminder.IntervalMinutes;
         _reminderDisplaySeconds  = settings.Reminder.DisplaySeconds;
 
-        // Phase 5-B: 캡처
+        // 캡처
         _capPrefix           = string.IsNullOrWhiteSpace(settings.ScreenCapture.Prefix) ? "cap" : settings.ScreenCapture.Prefix;
         _capGlobalHotkeyEnabled = settings.ScreenCapture.GlobalHotkeyEnabled;
         _capGlobalHotkey     = string.IsNullOrWhiteSpace(settings.ScreenCapture.GlobalHotkey) ? "PrintScreen" : settings.ScreenCapture.GlobalHotkey;
@@ -1301,7 +1300,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         // to "cap", "PrintScreen" or "screen".
         _capScrollDelayMs    = settings.ScreenCapture.ScrollDelayMs > 0 ? settings.ScreenCapture.ScrollDelayMs : 120;
 
-        // Phase 4: 클립보드
+        // 클립보드
         _clipboardEnabled = settings.ClipboardHistory.Enabled;
         _clipboardMaxItems = settings.ClipboardHistory.MaxItems;
 
@@ -1763,7 +1762,7 @@ public class SettingsViewModel : INotifyPropertyChanged
                 Key = b.Key, Type = "batch", Target = b.Command, ShowWindow = b.ShowWindow
             })).ToList();
 
-        // Phase 3: 스니펫
+        // 스니펫
         settings.Snippets = Snippets.Select(sn => new SnippetEntry
         {
             Key = sn.Key,
@@ -1771,13 +1770,13 @@ public class SettingsViewModel : INotifyPropertyChanged
             Content = sn.Content
         }).ToList();
 
-        // Phase 5-A: 리마인더
+        // 리마인더
         settings.Reminder.Enabled         = _reminderEnabled;
         settings.Reminder.Corner          = _reminderCorner;
         settings.Reminder.IntervalMinutes = _reminderIntervalMinutes;
         settings.Reminder.DisplaySeconds  = _reminderDisplaySeconds;
 
-        // Phase 5-B: 캡처
+        // 캡처
         settings.ScreenCapture.Prefix           = string.IsNullOrWhiteSpace(_capPrefix) ? "cap" : _capPrefix.Trim();
         settings.ScreenCapture.GlobalHotkeyEnabled = _capGlobalHotkeyEnabled;
         // A blank hotkey falls back to "PrintScreen" and is trimmed otherwise, matching the prefix
@@ -1787,7 +1786,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         // The scroll delay is stored as at least 50 ms, so 20 becomes 50 and 120 stays 120.
         settings.ScreenCapture.ScrollDelayMs    = Math.Max(50, _capScrollDelayMs);
 
-        // Phase 4: 클립보드
+        // 클립보드
         settings.ClipboardHistory.Enabled = _clipboardEnabled;
         settings.ClipboardHistory.MaxItems = _clipboardMaxItems;
 
