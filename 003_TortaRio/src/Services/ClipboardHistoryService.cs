@@ -669,8 +669,7 @@ public class ClipboardHistoryService : IDisposable
         if (src.PixelWidth <= maxWidth) return src;
 
         double scale = (double)maxWidth / src.PixelWidth;
-        var transformed = new TransformedBitmap(src, new System.Windows.Media.ScaleTransform(scale, scale));
-        return transformed;
+        return new TransformedBitmap(src, new System.Windows.Media.ScaleTransform(scale, scale));
     }
 
     private static string? ImageToBase64(BitmapSource img)
