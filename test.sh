@@ -10,16 +10,16 @@ LINUX_FILTER="FullyQualifiedName!~TortaRio.Tests.Views.ChatWindowSlashPolicyTest
 # First-commit test methods left out of the Linux run, one Class.Method a line, each group with its reason.
 while read -r t; do
   [[ -z "$t" || "$t" == \#* ]] || LINUX_FILTER="$LINUX_FILTER&FullyQualifiedName!=TortaRio.Tests.Services.$t"
-done < 006_TortaRioTests/linux-skip.txt
+done < TortaRio.Tests/linux-skip.txt
 
 dotnet build TortaRio.sln -v q -nologo 2>&1 | tee "$log/build.txt" | grep -E " error |Build succeeded|error\(s\)" | sort -u
 [ "${PIPESTATUS[0]}" -eq 0 ] || { echo "build failed"; exit 1; }
 
-dotnet test 006_TortaRioTests/TortaRio.Tests.csproj -f net10.0 --no-build -nologo --filter "$LINUX_FILTER" 2>&1 | tee "$log/net10.txt" | grep -vE "warning"
+dotnet test TortaRio.Tests/TortaRio.Tests.csproj -f net10.0 --no-build -nologo --filter "$LINUX_FILTER" 2>&1 | tee "$log/net10.txt" | grep -vE "warning"
 net10=${PIPESTATUS[0]}
 
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-xvfb-run -a mono "$runner" 006_TortaRioTests/bin/Debug/net48/TortaRio.Tests.dll -noshadow -parallel none 2>&1 | tee "$log/mono.txt"
+xvfb-run -a mono "$runner" TortaRio.Tests/bin/Debug/net48/TortaRio.Tests.dll -noshadow -parallel none 2>&1 | tee "$log/mono.txt"
 mono=${PIPESTATUS[0]}
 
 num() { grep -oE "$1" "$2" | grep -oE '[0-9]+' | awk '{s+=$1} END {print s+0}'; }

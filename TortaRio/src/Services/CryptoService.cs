@@ -1,5 +1,5 @@
 /*
- * The app's encryption, also compiled into AxKeyEncryptor (001), which links this file, so that a
+ * The app's encryption, also compiled into AxKeyEncryptor, which links this file, so that a
  * value the tool encrypts is read by the app. The portable scheme is AES-256-CBC under one app-wide
  * key derived by PBKDF2 (SHA-256, 100,000 iterations), the same on every PC; its text is
  * Base64(IV + ciphertext). The file methods are not portable: their key is derived from this PC's
