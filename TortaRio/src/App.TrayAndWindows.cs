@@ -21,7 +21,6 @@ namespace TortaRio;
 
 /// <summary>
 /// TortaRio 메인 앱. 단일 인스턴스 보장, Alt+Space(핸들 캡처) → AX Commander 토글.
-/// 설계서 #3, #4 아키텍처.
 /// </summary>
 public partial class App : System.Windows.Application
 {
