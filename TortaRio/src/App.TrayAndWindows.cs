@@ -300,7 +300,7 @@ public partial class App : System.Windows.Application
                 // returns null.
                 if (themeKey == "custom")
                 {
-                    // M: 빌더에서 현재 ColorRows 값을 읽어 즉시 프리뷰
+                    // 빌더에서 현재 ColorRows 값을 읽어 즉시 프리뷰
                     var previewColors = new TortaRio.Models.CustomThemeColors();
                     foreach (var row in vm.ColorRows)
                     {

@@ -221,7 +221,7 @@ public partial class SettingsWindow : Window
         catch { }
     }
 
-    /// <summary>PLAN: 폴백 모델 GUI 카드 패널 — 등록된 모델 목록 표시</summary>
+    /// <summary>폴백 모델 GUI 카드 패널 — 등록된 모델 목록 표시</summary>
     private void BuildFallbackModelsPanel()
     {
         // Like the server cards, the panel is cleared and rebuilt on every call.
@@ -371,7 +371,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    /// <summary>PLAN + MCP: 고급 설정 탭 데이터 로드</summary>
+    /// <summary>고급 설정 탭 데이터 로드</summary>
     private void LoadAdvancedSettings()
     {
         // The text box is filled before the card panel is built, since the panel's checkbox
@@ -392,7 +392,7 @@ public partial class SettingsWindow : Window
         BuildHookCards();
     }
 
-    /// <summary>PLAN + MCP: 고급 설정을 UI에서 모델로 반영</summary>
+    /// <summary>고급 설정을 UI에서 모델로 반영</summary>
     private void SaveAdvancedSettings()
     {
         // Reads the UI back into the settings object; Save_Click calls it just before _vm.Save.
