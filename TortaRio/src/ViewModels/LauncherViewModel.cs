@@ -87,13 +87,12 @@ public class LauncherViewModel : INotifyPropertyChanged
             }
 
             // 30ms 디바운스 후 UI 스레드에서 검색 실행.
-            var capturedValue = value;         // 캡처 보존 — 다음 InputText 대입 후에도 원본값 유지
             // The timer callback runs on a thread-pool thread and hands the search to the WPF
             // dispatcher, because SearchAsync changes Results and bound properties. When
             // Application.Current is null the callback does nothing.
             _debounceTimer = new Timer(
                 _ => System.Windows.Application.Current?.Dispatcher
-                    .InvokeAsync(() => _ = SearchAsync(capturedValue)),
+                    .InvokeAsync(() => _ = SearchAsync(value)),
                 null, DebounceMs, Timeout.Infinite);
         }
     }

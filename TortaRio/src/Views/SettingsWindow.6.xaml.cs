@@ -213,11 +213,10 @@ public partial class SettingsWindow : Window
             // The toggle is drawn with the theme's "ToggleSwitch" style when that resource exists.
             // Otherwise it falls back to the default check box style.
             var chk = new CheckBox { IsChecked = hook.Enabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), Style = TryFindResource("ToggleSwitch") as Style };
-            var capturedHook = hook;
             // Toggling writes straight into the hook object held by the list and does not rebuild
             // the cards, since nothing else on the card depends on Enabled.
-            chk.Checked += (_, _) => capturedHook.Enabled = true;
-            chk.Unchecked += (_, _) => capturedHook.Enabled = false;
+            chk.Checked += (_, _) => hook.Enabled = true;
+            chk.Unchecked += (_, _) => hook.Enabled = false;
             Grid.SetColumn(chk, 0);
             grid.Children.Add(chk);
 

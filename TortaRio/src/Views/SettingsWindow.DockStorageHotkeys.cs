@@ -122,7 +122,6 @@ public partial class SettingsWindow : Window
             Grid.SetColumn(nameBlock, 0);
             row.Children.Add(nameBlock);
 
-            var capturedKey = key;
             // A toggle starts on when its key is already in the enabled list; toggles appear in
             // the order of AvailableItems, not the stored order.
             var cb = new System.Windows.Controls.CheckBox
@@ -134,8 +133,8 @@ public partial class SettingsWindow : Window
             if (toggleStyle != null) cb.Style = toggleStyle;
             // Checked adds the key only if it is absent, and Unchecked removes every copy, so
             // repeated toggling never leaves duplicates behind.
-            cb.Checked   += (_, _) => { if (!enabled.Contains(capturedKey)) enabled.Add(capturedKey); svc.Save(); RefreshDock(); };
-            cb.Unchecked += (_, _) => { enabled.RemoveAll(x => x == capturedKey); svc.Save(); RefreshDock(); };
+            cb.Checked   += (_, _) => { if (!enabled.Contains(key)) enabled.Add(key); svc.Save(); RefreshDock(); };
+            cb.Unchecked += (_, _) => { enabled.RemoveAll(x => x == key); svc.Save(); RefreshDock(); };
             Grid.SetColumn(cb, 1);
             row.Children.Add(cb);
 
@@ -373,9 +372,8 @@ public partial class SettingsWindow : Window
 
             // The hover handler swaps the background and MouseLeave restores the option's own
             // normal brush, so the delete-all row keeps its tint after hover.
-            var capturedNormal = normalBg;
             btn.MouseEnter += (s, _) => { if (s is System.Windows.Controls.Border b) b.Background = hoverBg; };
-            btn.MouseLeave += (s, _) => { if (s is System.Windows.Controls.Border b) b.Background = capturedNormal; };
+            btn.MouseLeave += (s, _) => { if (s is System.Windows.Controls.Border b) b.Background = normalBg; };
             // Clicking an option records its day count and closes the popup, which ends the
             // ShowDialog call below.
             btn.MouseLeftButtonUp += (_, _) => { selectedDays = days; popup.Close(); };

@@ -229,10 +229,8 @@ public partial class SettingsWindow : Window, IComponentConnector, IStyleConnect
                 Margin = new Thickness(0, 0, 8, 0),
                 Style = TryFindResource("ToggleSwitch") as Style,
             };
-            // 캡처 변수 보장
-            var capturedHook = hook;
-            toggle.Checked += (_, _) => capturedHook.Enabled = true;
-            toggle.Unchecked += (_, _) => capturedHook.Enabled = false;
+            toggle.Checked += (_, _) => hook.Enabled = true;
+            toggle.Unchecked += (_, _) => hook.Enabled = false;
             Grid.SetColumn(toggle, 0);
             grid.Children.Add(toggle);
 

@@ -335,7 +335,6 @@ public partial class SettingsWindow : Window
                 Grid.SetColumn(nameText, 0);
                 row.Children.Add(nameText);
 
-                var captured = fullName;
                 // The initial state is matched ignoring case, so a stored "VLLM:m1" still shows as
                 // checked.
                 var cb = new System.Windows.Controls.CheckBox
@@ -354,13 +353,13 @@ public partial class SettingsWindow : Window
                 // SaveAdvancedSettings later parses that box.
                 cb.Checked += (_, _) =>
                 {
-                    if (!fallbacks.Contains(captured))
-                        fallbacks.Add(captured);
+                    if (!fallbacks.Contains(fullName))
+                        fallbacks.Add(fullName);
                     FallbackModelsBox.Text = string.Join("\n", fallbacks);
                 };
                 cb.Unchecked += (_, _) =>
                 {
-                    fallbacks.RemoveAll(x => x.Equals(captured, StringComparison.OrdinalIgnoreCase));
+                    fallbacks.RemoveAll(x => x.Equals(fullName, StringComparison.OrdinalIgnoreCase));
                     FallbackModelsBox.Text = string.Join("\n", fallbacks);
                 };
                 Grid.SetColumn(cb, 1);

@@ -485,7 +485,6 @@ public partial class SettingsWindow : System.Windows.Window, System.Windows.Mark
         // column and the toggle right-aligned in an auto column.
         foreach (var (key, label) in TextActionPopup.AvailableCommands)
         {
-            var capturedKey = key;
             var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -515,8 +514,8 @@ public partial class SettingsWindow : System.Windows.Window, System.Windows.Mark
             // saved at once.
             chk.Checked += (_, _) =>
             {
-                if (!enabled.Contains(capturedKey, StringComparer.OrdinalIgnoreCase))
-                    enabled.Add(capturedKey);
+                if (!enabled.Contains(key, StringComparer.OrdinalIgnoreCase))
+                    enabled.Add(key);
                 svc.Save();
             };
             // 마지막 하나 남은 항목은 끌 수 없도록
@@ -527,7 +526,7 @@ public partial class SettingsWindow : System.Windows.Window, System.Windows.Mark
                 // present and only saves. With two or more entries, every copy of the key is
                 // removed and the list is saved.
                 if (enabled.Count <= 1) { chk.IsChecked = true; return; }
-                enabled.RemoveAll(x => string.Equals(x, capturedKey, StringComparison.OrdinalIgnoreCase));
+                enabled.RemoveAll(x => string.Equals(x, key, StringComparison.OrdinalIgnoreCase));
                 svc.Save();
             };
 
