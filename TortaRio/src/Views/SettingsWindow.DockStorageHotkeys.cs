@@ -347,7 +347,7 @@ public partial class SettingsWindow : Window
             // text colour.
             var isAll   = days == 0;
             var normalBg = isAll
-                ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(24, 255, 68, 68))
+                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(24, 255, 68, 68))
                 : itemBg;
 
             var btn = new System.Windows.Controls.Border
