@@ -560,7 +560,7 @@ public partial class SettingsWindow : Window
             var svc = _vm.Service;
             // A random quote from the enabled categories is shown with a fixed sample elapsed
             // time.
-            var (q, a) = Services.QuoteService.GetRandom(svc.Settings.Reminder.EnabledCategories);
+            var (text, author) = Services.QuoteService.GetRandom(svc.Settings.Reminder.EnabledCategories);
             var elapsed = TimeSpan.FromMinutes(42);
             var rs = svc.Settings.Reminder;
             // 미리보기용 임시 적용
@@ -571,7 +571,7 @@ public partial class SettingsWindow : Window
             // back right after.
             rs.Corner = _vm.ReminderCorner;
             rs.DisplaySeconds = _vm.ReminderDisplaySeconds;
-            var popup = new Views.ReminderPopupWindow(q, a, elapsed, svc);
+            var popup = new Views.ReminderPopupWindow(text, author, elapsed, svc);
             popup.Show();
             // 원복
             rs.Corner = originalCorner;
