@@ -1547,8 +1547,8 @@ public class SettingsViewModel : INotifyPropertyChanged
     /// another property pass its nameof explicitly. With no subscribers, the null-conditional call
     /// does nothing.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
     /// <summary>테마 미리보기 요청 이벤트 — View가 구독하여 PreviewTheme 호출.</summary>
     public event EventHandler? ThemePreviewRequested;

@@ -28,7 +28,7 @@ public class PromptTemplateRow : INotifyPropertyChanged
     public string Preview => Content.Length > 60 ? Content[..57].Replace("\n", " ") + "…" : Content.Replace("\n", " ");
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 public class RegisteredModelRow : INotifyPropertyChanged
@@ -67,7 +67,7 @@ public class RegisteredModelRow : INotifyPropertyChanged
     public string ServiceLabel => _service == "vllm" ? "vLLM" : "Ollama";
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 public class SnippetRowModel : INotifyPropertyChanged
@@ -82,7 +82,7 @@ public class SnippetRowModel : INotifyPropertyChanged
     public string Preview => Content.Length > 50 ? Content[..47].Replace("\n", " ") + "…" : Content.Replace("\n", " ");
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 public class DayBarItem
@@ -148,7 +148,7 @@ public class ThemeCardModel : INotifyPropertyChanged
     public bool IsSelected { get => _isSelected; set { _isSelected = value; OnPropertyChanged(); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
 
 /// <summary>A batch command alias: its key, the command line and whether its window shows.</summary>
@@ -183,5 +183,5 @@ public class ColorRowModel : INotifyPropertyChanged
     public string Hex { get => _hex; set { _hex = value; OnPropertyChanged(); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

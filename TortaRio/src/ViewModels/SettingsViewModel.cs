@@ -1829,6 +1829,6 @@ public class SettingsViewModel : INotifyPropertyChanged
     /// CallerMemberName fills in the calling property's name, so setters call OnPropertyChanged()
     /// with no argument, and dependent properties pass their names explicitly.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

@@ -662,6 +662,6 @@ public class StatisticsViewModel : INotifyPropertyChanged
     /// Callers here pass nameof explicitly; when the argument is omitted, CallerMemberName fills in
     /// the calling member's name.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

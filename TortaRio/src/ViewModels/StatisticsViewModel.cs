@@ -557,6 +557,6 @@ public class StatisticsViewModel : INotifyPropertyChanged
     /// The setters pass the name explicitly; CallerMemberName fills it only when a caller leaves it
     /// out.
     /// </summary>
-    protected void OnPropertyChanged([CallerMemberName] string? n = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
