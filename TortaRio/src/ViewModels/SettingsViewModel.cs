@@ -1745,13 +1745,13 @@ public class SettingsViewModel : INotifyPropertyChanged
 
         // Aliases of any other type are kept in front. Every app, url, folder and batch entry is
         // dropped and rebuilt from AppShortcuts and BatchCommands, in that order.
-        var nonSysAlias = settings.Aliases
+        var otherAliases = settings.Aliases
             .Where(a => a.Type is not ("app" or "url" or "folder" or "batch"))
             .ToList();
 
         // A blank shortcut description is saved as null; batch entries always get Type "batch" and
         // carry their ShowWindow flag.
-        settings.Aliases = nonSysAlias
+        settings.Aliases = otherAliases
             .Concat(AppShortcuts.Select(sc => new AliasEntry
             {
                 Key = sc.Key, Type = sc.Type, Target = sc.Target,
