@@ -393,8 +393,7 @@ public partial class App : System.Windows.Application
     private static bool IsAutoStartEnabled()
     {
         // Only the value's presence is checked, not its path. Failure reads as disabled, and
-        // OnStartup calls SetAutoStart(true) whenever this returns false, so the entry is re-added
-        // on each start.
+        // OnStartup then leaves the entry as it is.
         try
         {
             using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AutoRunKey, false);

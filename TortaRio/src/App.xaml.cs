@@ -154,9 +154,9 @@ public partial class App : Application
                 System.Windows.Threading.DispatcherPriority.Loaded);
         }
         L10n.SetLanguage(settings.Settings.Launcher.Language);
-        // Runs on every start: when the Run value is missing it is written again with this
-        // executable's path.
-        if (!IsAutoStartEnabled()) SetAutoStart(true);
+        // Runs on every start: a Run value that is present is written again with this
+        // executable's path; one that the user removed stays removed.
+        if (IsAutoStartEnabled()) SetAutoStart(true);
         // 에이전트 메모리 초기화
         _memoryService = new AgentMemoryService();
         // The memory store is loaded from the configured LLM work folder, so it depends on
