@@ -527,10 +527,19 @@ public partial class App : Application
         {
             string? prevText = null;
             bool hadText = false;
+            System.Windows.DataObject? prevData = null;
             base.Dispatcher.Invoke(() =>
             {
                 hadText = System.Windows.Clipboard.ContainsText();
                 prevText = hadText ? System.Windows.Clipboard.GetText() : null;
+                // Every format is copied out (images, files, rich text), so the whole clipboard can
+                // be put back; a format that cannot be read is left out.
+                var old = System.Windows.Clipboard.GetDataObject();
+                foreach (var format in old?.GetFormats(false) ?? Array.Empty<string>())
+                {
+                    try { if (old!.GetData(format) is { } data) (prevData ??= new()).SetData(format, data); }
+                    catch (Exception) { }
+                }
                 // Clearing first lets a copy that produces nothing be told apart from old
                 // clipboard content.
                 System.Windows.Clipboard.Clear();
@@ -567,10 +576,10 @@ public partial class App : Application
                     if (cur != prevText && !string.IsNullOrWhiteSpace(cur))
                         selected = cur;
                 }
-                // Restores the previous text; when there was none, the copied selection is cleared
-                // again so it does not stay behind.
-                if (prevText != null)
-                    System.Windows.Clipboard.SetText(prevText);
+                // Restores the previous content in all its formats; when there was none, the copied
+                // selection is cleared again so it does not stay behind.
+                if (prevData != null)
+                    System.Windows.Clipboard.SetDataObject(prevData, true);
                 else if (selected != null && !hadText)
                     System.Windows.Clipboard.Clear();
             });
