@@ -169,7 +169,7 @@ public static class ProjectRulesService
                         case "name": rule.Name = val; break;
                         case "description": rule.Description = val; break;
                         case "applies-to": case "appliesto": rule.AppliesTo = val; break;
-                        case "when": rule.When = val; break;
+                        case "when": rule.When = val.Split('#')[0].Trim().Trim('"', '\''); break; // 값 뒤 '# ...' 주석 제외
                     }
                 }
                 rule.Body = content[(match.Index + match.Length)..];
