@@ -2246,8 +2246,8 @@ public class LlmService : ILlmService
         // enum 값이 정의된 경우
         if (prop.Enum is { Count: > 0 })
         {
-            // The allowed values are written under the property name enum_values.
-            return new { type, description = prop.Description, enum_values = prop.Enum };
+            // The allowed values are written under the JSON Schema key enum.
+            return new { type, description = prop.Description, @enum = prop.Enum };
         }
 
         // Every other property, including an array without Items, gets only its type and

@@ -44,6 +44,22 @@ public class LlmServiceToolCallTests
     }
 
     [Fact]
+    public async Task ToolParameter_AllowedValues_GoOutUnderTheEnumKey()
+    {
+        using var server = new FakeOllamaServer(FakeOllamaServer.Text("ok"));
+        using var llm = new LlmService(Settings(server));
+
+        await llm.SendWithToolsAsync(
+            new List<ChatMessage> { new() { Role = "user", Content = "hi" } },
+            new IAgentTool[] { new Base64Tool() });
+
+        using var request = JsonDocument.Parse(server.Requests[0]);
+        request.RootElement.GetProperty("tools")[0].GetProperty("function").GetProperty("parameters")
+            .GetProperty("properties").GetProperty("action").GetProperty("enum")[0].GetString()
+            .Should().Be("b64encode");
+    }
+
+    [Fact]
     public async Task BadRequest_MeansToolsNotSupported()
     {
         using var server = new FakeOllamaServer(400, """{"error":"model does not support tools"}""");
