@@ -135,6 +135,26 @@ public class AgentLoopTests : IDisposable
     }
 
     [Fact]
+    public async Task ConcurrentReadsFailingPastMaxRetry_AnswerEachCallOnce()
+    {
+        // Five reads of missing files in one reply run concurrently; past the retry budget each
+        // failure note takes the place of its call's result, so every tool_use id is answered once.
+        var calls = Enumerable.Range(1, 5).Select(i => new { id = $"call_{i}", type = "function",
+            function = new { name = "file_read", arguments = new { path = Path.Combine(_workDir, $"missing{i}.txt") } } }).ToArray();
+        using var server = new FakeOllamaServer(JsonSerializer.Serialize(new { message = new { role = "assistant", content = "", tool_calls = calls }, done = true }),
+            FakeOllamaServer.Text("파일이 없습니다."));
+        var (loop, _) = CreateLoop(server, s => s.Settings.Llm.MaxRetryOnError = 1);
+
+        await loop.RunAsync(UserSays("missing 파일 다섯 개를 읽어줘"));
+
+        using var second = JsonDocument.Parse(server.Requests[1]);
+        second.RootElement.GetProperty("messages").EnumerateArray()
+            .Where(m => m.GetProperty("role").GetString() == "tool")
+            .Select(m => m.GetProperty("tool_call_id").GetString())
+            .Should().Equal("call_1", "call_2", "call_3", "call_4", "call_5");
+    }
+
+    [Fact]
     public async Task PlanFirst_FailedPlanningCall_LeavesNoPlanInstructionInTheConversation()
     {
         using var server = new FakeOllamaServer(500, """{"error":"model unavailable"}""");
