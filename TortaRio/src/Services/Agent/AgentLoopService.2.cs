@@ -1278,7 +1278,7 @@ public class AgentLoopService
             if (toolName == "file_write")
             {
                 var path = input.HasValue && (input.Value.TryGetProperty("path", out var pathEl) || input.Value.TryGetProperty("file_path", out pathEl)) ? pathEl.GetString() : "";
-                if (!string.IsNullOrEmpty(path) && !File.Exists(Path.IsPathRooted(path) ? path : Path.Combine(context.WorkFolder, path ?? "")))
+                if (!string.IsNullOrEmpty(path) && !File.Exists(Path.IsPathRooted(path) ? path : Path.Combine(context.WorkFolder ?? "", path)))
                 {
                     return $"새 파일을 생성하시겠습니까?\n\n경로: {path}";
                 }
