@@ -130,6 +130,20 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task PptxCreate_Deck_HasMasterLayoutAndThemeAndValidates()
+    {
+        var result = await Get("pptx_create").ExecuteAsync(Json("""
+            {"path":"deck.pptx","slides":[{"layout":"title","title":"T"},{"title":"S","body":"b"}]}
+            """), Context(), CancellationToken.None);
+        result.Success.Should().BeTrue(result.Output);
+        using var doc = PresentationDocument.Open(Path.Combine(_dir, "deck.pptx"), false);
+        var pres = doc.PresentationPart!;
+        pres.SlideMasterParts.Should().ContainSingle().Which.ThemePart.Should().NotBeNull();
+        pres.SlideParts.Should().HaveCount(2).And.OnlyContain(s => s.SlideLayoutPart != null);
+        new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description).Should().BeEmpty();
+    }
+
+    [Fact]
     public async Task SpawnAgent_RunsThroughTheHandedInRunner_AndWaitAgentsCollects()
     {
         var spawn = (SubAgentTool)Get("spawn_agent")!;

@@ -124,6 +124,31 @@ public class PptxSkill : IAgentTool
             // Notes pages are 7.5 × 10 in portrait.
             presPart.Presentation.NotesSize = new NotesSize { Cx = 6858000, Cy = 9144000 };
 
+            // Each slide must link to a layout, the layout to a master and the master to a theme,
+            // or the file needs repair before it opens; one plain set serves every slide.
+            var masterPart = presPart.AddNewPart<SlideMasterPart>();
+            var layoutPart = masterPart.AddNewPart<SlideLayoutPart>();
+            layoutPart.SlideLayout = new SlideLayout(new CommonSlideData(EmptyShapeTree()));
+            layoutPart.AddPart(masterPart);
+            masterPart.SlideMaster = new SlideMaster(
+                new CommonSlideData(EmptyShapeTree()),
+                new ColorMap
+                {
+                    Background1 = A.ColorSchemeIndexValues.Light1, Text1 = A.ColorSchemeIndexValues.Dark1,
+                    Background2 = A.ColorSchemeIndexValues.Light2, Text2 = A.ColorSchemeIndexValues.Dark2,
+                    Accent1 = A.ColorSchemeIndexValues.Accent1, Accent2 = A.ColorSchemeIndexValues.Accent2,
+                    Accent3 = A.ColorSchemeIndexValues.Accent3, Accent4 = A.ColorSchemeIndexValues.Accent4,
+                    Accent5 = A.ColorSchemeIndexValues.Accent5, Accent6 = A.ColorSchemeIndexValues.Accent6,
+                    Hyperlink = A.ColorSchemeIndexValues.Hyperlink, FollowedHyperlink = A.ColorSchemeIndexValues.FollowedHyperlink
+                },
+                new SlideLayoutIdList(new SlideLayoutId { Id = 2147483649U, RelationshipId = masterPart.GetIdOfPart(layoutPart) }));
+            var themePart = masterPart.AddNewPart<ThemePart>();
+            themePart.Theme = NewTheme(theme);
+            presPart.AddPart(themePart);
+            // Master and layout ids must be 2147483648 or higher and unique among them.
+            presPart.Presentation.SlideMasterIdList = new SlideMasterIdList(
+                new SlideMasterId { Id = 2147483648U, RelationshipId = presPart.GetIdOfPart(masterPart) });
+
             // PresentationML slide ids must be 256 or higher; each slide takes the next value, so
             // three slides get 256, 257 and 258.
             uint slideId = 256;
@@ -158,6 +183,7 @@ public class PptxSkill : IAgentTool
                     )
                 );
 
+                slidePart.AddPart(layoutPart);
                 var shapeTree = slidePart.Slide.CommonSlideData.ShapeTree;
                 uint shapeId = 2;
 
@@ -319,6 +345,44 @@ public class PptxSkill : IAgentTool
             )
         );
         tree.AppendChild(shape);
+    }
+
+    /// <summary>
+    /// An empty shape tree for the master and the layout; only its group shape takes id 1.
+    /// </summary>
+    private static ShapeTree EmptyShapeTree() => new(
+        new NonVisualGroupShapeProperties(
+            new NonVisualDrawingProperties { Id = 1, Name = "" },
+            new NonVisualGroupShapeDrawingProperties(),
+            new ApplicationNonVisualDrawingProperties()
+        ),
+        new GroupShapeProperties(new A.TransformGroup())
+    );
+
+    /// <summary>
+    /// The smallest theme the schema allows: the chosen colours, Calibri, and three plain fills,
+    /// lines and effects in each style list.
+    /// </summary>
+    private static A.Theme NewTheme((string primary, string accent, string text, string light, string bg) c)
+    {
+        A.RgbColorModelHex Rgb(string hex) => new() { Val = hex };
+        A.SolidFill Fill() => new(new A.SchemeColor { Val = A.SchemeColorValues.PhColor });
+        OpenXmlElement[] Fonts() => [new A.LatinFont { Typeface = "Calibri" }, new A.EastAsianFont { Typeface = "" }, new A.ComplexScriptFont { Typeface = "" }];
+        return new A.Theme(new A.ThemeElements(
+            new A.ColorScheme(
+                new A.Dark1Color(Rgb("000000")), new A.Light1Color(Rgb("FFFFFF")),
+                new A.Dark2Color(Rgb(c.text)), new A.Light2Color(Rgb(c.bg)),
+                new A.Accent1Color(Rgb(c.primary)), new A.Accent2Color(Rgb(c.accent)),
+                new A.Accent3Color(Rgb(c.primary)), new A.Accent4Color(Rgb(c.accent)),
+                new A.Accent5Color(Rgb(c.primary)), new A.Accent6Color(Rgb(c.accent)),
+                new A.Hyperlink(Rgb(c.accent)), new A.FollowedHyperlinkColor(Rgb(c.primary))) { Name = "TortaRio" },
+            new A.FontScheme(new A.MajorFont(Fonts()), new A.MinorFont(Fonts())) { Name = "TortaRio" },
+            new A.FormatScheme(
+                new A.FillStyleList(Fill(), Fill(), Fill()),
+                new A.LineStyleList(new A.Outline(Fill()), new A.Outline(Fill()), new A.Outline(Fill())),
+                new A.EffectStyleList(new A.EffectStyle(new A.EffectList()), new A.EffectStyle(new A.EffectList()), new A.EffectStyle(new A.EffectList())),
+                new A.BackgroundFillStyleList(Fill(), Fill(), Fill())) { Name = "TortaRio" }))
+        { Name = "TortaRio" };
     }
 
     /// <summary>
