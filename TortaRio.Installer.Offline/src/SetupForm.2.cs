@@ -27,7 +27,7 @@ public class SetupForm : Form
     protected override void OnMouseDown(MouseEventArgs e){if(e.Button==MouseButtons.Left&&e.Y<82){_dg=true;_ds=e.Location;}}
     protected override void OnMouseMove(MouseEventArgs e){if(_dg){var s=PointToScreen(e.Location);Location=new Point(s.X-_ds.X,s.Y-_ds.Y);}}
     protected override void OnMouseUp(MouseEventArgs e)=>_dg=false;
-    protected override void OnMouseClick(MouseEventArgs e){if(e.X>Width-40&&e.Y<30)Close();}
+    protected override void OnMouseClick(MouseEventArgs e){if(_btnCanc.Enabled&&e.X>Width-40&&e.Y<30)Close();}
     protected override void OnPaint(PaintEventArgs e)
     {var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;
         var hb=new Rectangle(0,0,Width,82);using(var b=new LinearGradientBrush(hb,Color.FromArgb(46,58,140),Color.FromArgb(75,94,252),0f)){g.FillRectangle(b,hb);}

@@ -44,7 +44,7 @@ namespace TortaRio.Installer.Offline
         protected override void OnMouseMove(MouseEventArgs e)
         { if (_dg) { Point p = PointToScreen(e.Location); Location = new Point(p.X - _ds.X, p.Y - _ds.Y); } }
         protected override void OnMouseUp(MouseEventArgs e) { _dg = false; }
-        protected override void OnMouseClick(MouseEventArgs e) { if (e.X > Width - 40 && e.Y < 30) Close(); }
+        protected override void OnMouseClick(MouseEventArgs e) { if (_btnCanc.Enabled && e.X > Width - 40 && e.Y < 30) Close(); }
         private Point _ds; private bool _dg;
 
         protected override void OnPaint(PaintEventArgs e)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FluentAssertions;
@@ -38,6 +39,28 @@ public class InstallerTests : IDisposable
         using var un = Registry.CurrentUser.OpenSubKey(RegUn);
         un!.GetValue("InstallLocation").Should().Be(_dir);
         Registry.CurrentUser.OpenSubKey(RegRun)!.GetValue("TortaRio").Should().Be("\"" + Path.Combine(_dir, "TortaRio.exe") + "\"");
+    }
+
+    [Fact]
+    public void CloseMark_WhileInstalling_LeavesTheInstallToFinish()
+    {
+        Run(f =>
+        {
+            f.Controls.OfType<TextBox>().Single().Text = _dir;
+            var install = f.Controls.OfType<Button>().Single(b => b.Text == "설치");
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                if (install.Enabled) return;
+                timer.Dispose();
+                typeof(Form).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, f.Width - 20, 10, 0) });
+            };
+            timer.Start();
+            install.PerformClick();
+        }, DialogResult.No);
+
+        File.Exists(Path.Combine(_dir, "TortaRio.exe")).Should().BeTrue();
     }
 
     [Fact]
