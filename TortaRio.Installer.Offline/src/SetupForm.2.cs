@@ -14,6 +14,8 @@ namespace TortaRio.Installer.Offline;
 public class SetupForm : Form
 {
     private const string AppName="TortaRio",AppVer="0.7.3",Org="Example Labs",RegUn=@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TortaRio",RegRun=@"Software\Microsoft\Windows\CurrentVersion\Run";
+    // Kept in the install folder: every payload entry extracted there, so uninstall removes those alone.
+    private const string FileList="install.lst";
     private static readonly string DefPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"TortaRio");
     private TextBox _pathBox;private Label _status,_existLbl;private Panel _existPnl,_progPnl;private ProgressBar _prog;
     private CheckBox _chkDesk,_chkAuto,_chkReg;private Button _btnInst,_btnCanc,_btnBrowse,_btnDel;
@@ -92,7 +94,9 @@ public class SetupForm : Form
         if(CustomMessageBox.Show("\uc81c\uac70\ud558\uc2dc\uaca0\uc2b5\ub2c8\uae4c?\n\n"+_exPath+"\n\n\uc124\uc815(%APPDATA%)\uc740 \uc720\uc9c0\ub429\ub2c8\ub2e4.","TortaRio \uc81c\uac70",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
         Busy(true);
         try{St("",10);Kill();await Task.Delay(500);
-            St("",30);if(Directory.Exists(_exPath)){try{Directory.Delete(_exPath,true);}catch{foreach(var f in Directory.GetFiles(_exPath))try{File.Delete(f);}catch{}}}
+            St("",30);if(Directory.Exists(_exPath)){foreach(var n in File.ReadAllLines(Path.Combine(_exPath,FileList))){var f=Path.Combine(_exPath,n);Del(f);
+                    for(var d=Path.GetDirectoryName(f);d!=null&&d.Length>_exPath.Length;d=Path.GetDirectoryName(d))try{Directory.Delete(d);}catch{}}
+                Del(Path.Combine(_exPath,"TortaRio_Setup.exe"));Del(Path.Combine(_exPath,FileList));try{Directory.Delete(_exPath);}catch{}}
             St("",55);Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"TortaRio.lnk"));Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"AX Commander.lnk"));
             string sm=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs",AppName);
             try{string ocm=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs","AX Commander");if(Directory.Exists(ocm))Directory.Delete(ocm,true);}catch{}
@@ -152,7 +156,7 @@ public class SetupForm : Form
         if(zipRes==null)throw new FileNotFoundException("payload.zip not found in embedded resources.");
         using var rs=asm.GetManifestResourceStream(zipRes);using var zip=new ZipArchive(rs!,ZipArchiveMode.Read);
         int total=0;foreach(var _ in zip.Entries)total++;int cur=0;
-        foreach(var entry in zip.Entries){var path=Path.Combine(dest,entry.FullName);if(string.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(path);continue;}
+        foreach(var entry in zip.Entries){var path=Path.Combine(dest,entry.FullName);File.AppendAllText(Path.Combine(dest,FileList),entry.FullName+Environment.NewLine);if(string.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(path);continue;}
             var dir=Path.GetDirectoryName(path);if(dir!=null)Directory.CreateDirectory(dir);entry.ExtractToFile(path,true);cur++;
             int pct=20+cur*35/Math.Max(total,1);St("\ud30c\uc77c \uc124\uce58... ("+cur+"/"+total+")",pct);}}
     private static void FillRoundRect(Graphics g,Brush brush,float x,float y,float w,float h,float r)

@@ -16,6 +16,8 @@ namespace TortaRio.Installer.Offline
         private const string AppName = "TortaRio", AppVer = "1.7.1", Org = "Contoso Studio";
         private const string RegUn = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TortaRio";
         private const string RegRun = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        // Kept in the install folder: every payload entry extracted there, so uninstall removes those alone.
+        private const string FileList = "install.lst";
         private static string DefPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TortaRio");
         private TextBox _pathBox; private Label _status, _existLbl;
         private Panel _existPnl, _progPnl; private ProgressBar _prog;
@@ -166,7 +168,16 @@ namespace TortaRio.Installer.Offline
             {
                 St("", 10); Kill(); await Task.Delay(500);
                 St("", 30);
-                if (Directory.Exists(_exPath)) { try { Directory.Delete(_exPath, true); } catch { foreach (var f in Directory.GetFiles(_exPath)) { try { File.Delete(f); } catch { } } } }
+                if (Directory.Exists(_exPath))
+                {
+                    foreach (var n in File.ReadAllLines(Path.Combine(_exPath, FileList)))
+                    {
+                        var f = Path.Combine(_exPath, n); Del(f);
+                        for (var d = Path.GetDirectoryName(f); d != null && d.Length > _exPath.Length; d = Path.GetDirectoryName(d)) { try { Directory.Delete(d); } catch { } }
+                    }
+                    Del(Path.Combine(_exPath, "TortaRio_Setup.exe")); Del(Path.Combine(_exPath, FileList));
+                    try { Directory.Delete(_exPath); } catch { }
+                }
                 St("", 55);
                 // TortaRio + AX Commander 바로가기 모두 제거
                 Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "TortaRio.lnk"));
@@ -238,6 +249,7 @@ namespace TortaRio.Installer.Offline
             foreach (var entry in archive.Entries)
             {
                 var target = Path.Combine(dest, entry.FullName);
+                File.AppendAllText(Path.Combine(dest, FileList), entry.FullName + Environment.NewLine);
                 if (string.IsNullOrEmpty(entry.Name)) { Directory.CreateDirectory(target); continue; }
                 var dir = Path.GetDirectoryName(target);
                 if (dir != null) Directory.CreateDirectory(dir);

@@ -75,6 +75,19 @@ public class InstallerTests : IDisposable
         Registry.CurrentUser.OpenSubKey(RegRun)?.GetValue("TortaRio").Should().BeNull();
     }
 
+    [Fact]
+    public void Uninstall_KeepsFilesTheFolderHeldBeforeTheInstall()
+    {
+        Directory.CreateDirectory(_dir);
+        File.WriteAllText(Path.Combine(_dir, "notes.txt"), "mine");
+        Install();
+
+        Run(f => Click(f, "제거"), DialogResult.Yes, DialogResult.OK);
+
+        File.ReadAllText(Path.Combine(_dir, "notes.txt")).Should().Be("mine");
+        Directory.GetFileSystemEntries(_dir).Should().Equal(Path.Combine(_dir, "notes.txt"));
+    }
+
     private void Install() => Run(f => { f.Controls.OfType<TextBox>().Single().Text = _dir; Click(f, "설치"); }, DialogResult.No);
 
     private static void Click(Form f, string text) => f.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
