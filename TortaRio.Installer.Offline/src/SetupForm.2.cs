@@ -94,7 +94,9 @@ public class SetupForm : Form
         if(CustomMessageBox.Show("\uc81c\uac70\ud558\uc2dc\uaca0\uc2b5\ub2c8\uae4c?\n\n"+_exPath+"\n\n\uc124\uc815(%APPDATA%)\uc740 \uc720\uc9c0\ub429\ub2c8\ub2e4.","TortaRio \uc81c\uac70",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
         Busy(true);
         try{St("",10);Kill();await Task.Delay(500);
-            St("",30);if(Directory.Exists(_exPath)){foreach(var n in File.ReadAllLines(Path.Combine(_exPath,FileList))){var f=Path.Combine(_exPath,n);Del(f);
+            // An install made before the list was kept has no record of its files: its whole folder goes, as before.
+            St("",30);if(Directory.Exists(_exPath)&&!File.Exists(Path.Combine(_exPath,FileList))){try{Directory.Delete(_exPath,true);}catch{foreach(var f in Directory.GetFiles(_exPath))try{File.Delete(f);}catch{}}}
+            else if(Directory.Exists(_exPath)){foreach(var n in File.ReadAllLines(Path.Combine(_exPath,FileList))){var f=Path.Combine(_exPath,n);Del(f);
                     for(var d=Path.GetDirectoryName(f);d!=null&&d.Length>_exPath.Length;d=Path.GetDirectoryName(d))try{Directory.Delete(d);}catch{}}
                 Del(Path.Combine(_exPath,"TortaRio_Setup.exe"));Del(Path.Combine(_exPath,FileList));try{Directory.Delete(_exPath);}catch{}}
             St("",55);Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"TortaRio.lnk"));Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"AX Commander.lnk"));

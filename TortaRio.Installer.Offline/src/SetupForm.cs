@@ -168,7 +168,9 @@ namespace TortaRio.Installer.Offline
             {
                 St("", 10); Kill(); await Task.Delay(500);
                 St("", 30);
-                if (Directory.Exists(_exPath))
+                // An install made before the list was kept has no record of its files: its whole folder goes, as before.
+                if (Directory.Exists(_exPath) && !File.Exists(Path.Combine(_exPath, FileList))) { try { Directory.Delete(_exPath, true); } catch { foreach (var f in Directory.GetFiles(_exPath)) { try { File.Delete(f); } catch { } } } }
+                else if (Directory.Exists(_exPath))
                 {
                     foreach (var n in File.ReadAllLines(Path.Combine(_exPath, FileList)))
                     {
