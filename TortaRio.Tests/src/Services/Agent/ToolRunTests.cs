@@ -160,6 +160,22 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task Delegate_WithWorktreeIsolation_GivesTheRunnerTheWorktreePath()
+    {
+        foreach (var a in new[] { "init -q", "add -A", "-c user.name=t -c user.email=t@t commit -qm init" })
+            System.Diagnostics.Process.Start("git", ["-C", _dir, .. a.Split(' ')])!.WaitForExit();
+        using var manager = new WorktreeManager();
+        var memory = new AgentTypeMemoryRepository();
+        var tool = new DelegateAgentTool(new BackgroundAgentService(memory), memory, manager);
+        string? seen = null, worktree = null;
+        tool.SetSubAgentRunner((_, _, ctx, _) => { seen = ctx; worktree = manager.Active.Single().Path; return Task.FromResult("done"); });
+
+        var result = await tool.ExecuteAsync(Json("""{"agent_type":"implementer","task":"edit","isolation":"worktree"}"""), Context(), CancellationToken.None);
+        result.Success.Should().BeTrue(result.Output);
+        seen.Should().Contain(worktree);
+    }
+
+    [Fact]
     public async Task TestLoop_FailingRun_EndsWithAutoFixMarker()
     {
         var result = await Get("test_loop")!.ExecuteAsync(

@@ -1,10 +1,10 @@
 /*
  * Hands a task to a named specialist sub-agent and returns its text answer. ExecuteAsync validates
  * the arguments and may create a git worktree through WorktreeManager. It then appends the agent
- * type's stored memory to the caller's context and calls the runner delegate installed by
- * SetSubAgentRunner. That delegate must be set before any call, or every request fails. Any
- * worktree created is removed again with its changes discarded, on both the success and the
- * failure path.
+ * type's stored memory and any worktree's path to the caller's context and calls the runner
+ * delegate installed by SetSubAgentRunner. That delegate must be set before any call, or every
+ * request fails. Any worktree created is removed again with its changes discarded, on both the
+ * success and the failure path.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -113,9 +113,10 @@ public class DelegateAgentTool : IAgentTool, IConditionalTool
 
         // 메모리 로드
         var memory = await _memoryRepo.LoadMemoryAsync(agentType);
-        // Memory is appended under a heading after the caller's context. When no memory is stored,
-        // the context is passed unchanged.
+        // Memory is appended under a heading after the caller's context, then the worktree path
+        // when one was made. When neither is there, the context is passed unchanged.
         var fullContext = string.IsNullOrEmpty(memory) ? ctx : $"{ctx}\n\n## 이전 학습:\n{memory}";
+        if (worktree != null) fullContext += $"\n\n## 작업 폴더:\n{workDir}";
 
         // Output longer than 100,000 characters is cut to its first 100,000 plus a notice before
         // it is returned to the caller.
