@@ -203,6 +203,16 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task DiffPreview_AsksApprovalWithTheDiff()
+    {
+        string? asked = null;
+        var ask = new AgentContext { WorkFolder = _dir, Permission = "Ask",
+            AskPermission = (_, target) => { asked = target; return Task.FromResult(false); } };
+        await Get("diff_preview")!.ExecuteAsync(Json("""{"path":"a.txt","new_content":"hello there\nsecond line\n"}"""), ask, CancellationToken.None);
+        asked.Should().Contain("-hello world").And.Contain("+hello there");
+    }
+
+    [Fact]
     public async Task DataPivot_SortsMixedNumberAndBlankCells_AndKeepsQuotesInCsv()
     {
         File.WriteAllText(Path.Combine(_dir, "mixed.csv"), "name,score\n\"say \"\"hi\"\"\",10\nblank,\nthree,3\n");

@@ -68,7 +68,7 @@ public class DiffPreviewTool : IAgentTool
             }
 
             // 사용자 승인 요청
-            var approved = await context.CheckWritePermissionAsync("diff_preview", resolvedPath);
+            var approved = await context.CheckWritePermissionAsync("diff_preview", sb.ToString());
             if (!approved)
             {
                 return ToolResult.Ok(

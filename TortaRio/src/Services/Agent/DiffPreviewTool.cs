@@ -77,7 +77,7 @@ public class DiffPreviewTool : IAgentTool
                 sb.Append(diff);
 
             // 사용자 승인 요청
-            var approved = await context.CheckWritePermissionAsync("diff_preview", path);
+            var approved = await context.CheckWritePermissionAsync("diff_preview", sb.ToString());
             // A refusal is returned as Ok with the same preview, and the file on disk is left
             // untouched.
             if (!approved)
