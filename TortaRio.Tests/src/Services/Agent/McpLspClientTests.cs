@@ -55,6 +55,21 @@ public sealed class McpLspClientTests : IDisposable
     }
 
     [Fact]
+    public async Task McpTool_ForwardsArrayParameterAsJsonArray()
+    {
+        var file = Path.Combine(_dir, "a.txt");
+        await File.WriteAllTextAsync(file, "array item");
+        using var registry = ToolRegistry.CreateDefault();
+        (await registry.ConnectMcpServersAsync([new McpServerEntry { Name = "fs", Command = "mcp-server-filesystem", Args = [_dir] }]))
+            .Should().Be(1);
+
+        var result = await registry.Get("mcp_fs_read_multiple_files")!.ExecuteAsync(
+            Json($$"""{"paths":[{{JsonSerializer.Serialize(file)}}]}"""), new AgentContext(), CancellationToken.None);
+        result.Success.Should().BeTrue(result.Output);
+        result.Output.Should().Contain("array item");
+    }
+
+    [Fact]
     public async Task McpClient_ConnectFailsForMissingCommand()
     {
         using var client = new McpClientService(new McpServerEntry { Name = "none", Command = "no-such-mcp-server-xyz" });

@@ -67,6 +67,7 @@ public class McpTool : IAgentTool
                         JsonValueKind.Number => prop.Value.GetDouble(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
+                        JsonValueKind.Array or JsonValueKind.Object => prop.Value.Clone(),
                         _ => prop.Value.ToString()
                     };
                 }
