@@ -33,6 +33,14 @@ public class DataFormatParseTests
     }
 
     [Fact]
+    public void Yaml_line_without_a_key_is_an_error_but_a_block_scalar_is_not()
+    {
+        Parse(typeof(YamlHandler), "ParseYaml", "name: app\nversion 1.0\n")[1].Should().NotBeNull();
+        Parse(typeof(YamlHandler), "ParseYaml", "server:\n  port: 80\n  host localhost\n")[1].Should().NotBeNull();
+        Parse(typeof(YamlHandler), "ParseYaml", "run: |\n  echo hi\n  echo bye\nname: x\n---\nname: y\n")[1].Should().BeNull();
+    }
+
+    [Fact]
     public void Toml_array_of_tables_keeps_each_entry()
     {
         var t = Parse(typeof(TomlHandler), "ParseToml", "[[server]]\nname = \"a\"\n[[server]]\nname = \"b\"\n");

@@ -294,8 +294,7 @@ public partial class YamlHandler : IActionHandler
                         .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent)
                         .ToList();
                     int subConsumed;
-                    string subError = "";
-                    var subVal = ParseBlock(subLines, indent + 2, ref subError, out subConsumed);
+                    var subVal = ParseBlock(subLines, indent + 2, ref error, out subConsumed);
                     list.Add(subVal);
                     i += subConsumed;
                 }
@@ -305,8 +304,7 @@ public partial class YamlHandler : IActionHandler
                     var subLines = new List<string> { new string(' ', indent + 2) + itemContent };
                     subLines.AddRange(lines.Skip(i + 1)
                         .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent));
-                    string subError = "";
-                    list.Add(ParseBlock(subLines, indent + 2, ref subError, out var subConsumed));
+                    list.Add(ParseBlock(subLines, indent + 2, ref error, out var subConsumed));
                     i += subConsumed - 1;
                 }
                 else
@@ -332,8 +330,7 @@ public partial class YamlHandler : IActionHandler
                         .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent)
                         .ToList();
                     int subConsumed;
-                    string subError = "";
-                    var subVal = ParseBlock(subLines, indent + 2, ref subError, out subConsumed);
+                    var subVal = ParseBlock(subLines, indent + 2, ref error, out subConsumed);
                     dict[key] = subVal;
                     i += 1 + subConsumed;
                 }
@@ -347,6 +344,9 @@ public partial class YamlHandler : IActionHandler
                 continue;
             }
 
+            // 매핑·목록 항목과 같은 들여쓰기의 "키: 값"도 "- 항목"도 아닌 줄 (더 깊은 줄은 여러 줄 값으로 둠)
+            if (indent == baseIndent && (isDict || isList) && !trimmed.StartsWith("---") && error.Length == 0)
+                error = $"'{trimmed}': '키: 값' 또는 '- 항목' 형식이 아닌 줄";
             i++;
         }
 
