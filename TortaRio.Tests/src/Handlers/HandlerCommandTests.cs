@@ -305,6 +305,12 @@ public class HandlerCommandTests
     }
 
     [Fact]
+    public async Task Form_category_row_copies_no_command_text()
+    {
+        (await L.Ask("form")).Should().ContainSingle(i => i.Title == "form meeting").Which.Data.Should().BeNull();
+    }
+
+    [Fact]
     public async Task Snippet_is_found_by_its_key()
     {
         L.Settings.Settings.Snippets.Add(new SnippetEntry { Key = "sig", Name = "서명", Content = "{{date}} 홍길동" });

@@ -98,7 +98,7 @@ public class FormHandler : IActionHandler
                 var count = Templates.Count(t => t.Category == key);
                 items.Add(new LauncherItem(
                     $"form {key}", $"{label}  ({count}개 양식)",
-                    null, ("copy", $"form {key}"), null, "\uE8A5"));
+                    null, null, null, "\uE8A5"));
             }
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
