@@ -41,6 +41,17 @@ public class DataFormatParseTests
     }
 
     [Fact]
+    public void Yaml_list_at_its_key_s_indent_stays_that_key_s_value()
+    {
+        var t = Parse(typeof(YamlHandler), "ParseYaml", "name: app\ntags:\n- a\n- b\nport: 80\n");
+        t[1].Should().BeNull();
+        var root = t[0].Should().BeAssignableTo<IDictionary<string, object?>>().Subject;
+        root["name"].Should().Be("app");
+        root["tags"].Should().BeAssignableTo<IList>().Which.Count.Should().Be(2);
+        root["port"].Should().Be(80L);
+    }
+
+    [Fact]
     public void Toml_array_of_tables_keeps_each_entry()
     {
         var t = Parse(typeof(TomlHandler), "ParseToml", "[[server]]\nname = \"a\"\n[[server]]\nname = \"b\"\n");

@@ -325,12 +325,15 @@ public partial class YamlHandler : IActionHandler
 
                 if (string.IsNullOrEmpty(rest) || rest.StartsWith('#'))
                 {
-                    // 중첩 블록
+                    // 중첩 블록 (키와 같은 들여쓰기의 "- 항목" 목록 포함)
                     var subLines = lines.Skip(i + 1)
-                        .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent)
+                        .TakeWhile(l => string.IsNullOrWhiteSpace(l) || (l.Length - l.TrimStart().Length) > indent ||
+                                        (l.Length - l.TrimStart().Length) == indent && l.TrimStart().StartsWith("- "))
                         .ToList();
                     int subConsumed;
-                    var subVal = ParseBlock(subLines, indent + 2, ref error, out subConsumed);
+                    bool sameIndentList = subLines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l)) is { } first &&
+                                          first.Length - first.TrimStart().Length == indent;
+                    var subVal = ParseBlock(subLines, sameIndentList ? indent : indent + 2, ref error, out subConsumed);
                     dict[key] = subVal;
                     i += 1 + subConsumed;
                 }
