@@ -60,7 +60,7 @@ public class CodeReviewTool : IAgentTool
         if (!IsSafeGitTarget(target))
             return ToolResult.Fail($"허용되지 않는 target입니다: {target}");
 
-        var gitArgs = string.IsNullOrEmpty(target) ? "diff" : $"diff {target}";
+        var gitArgs = string.IsNullOrEmpty(target) ? "diff" : target == "--staged" ? "diff --staged" : $"diff --end-of-options {target}";
         var diff = await RunGitAsync(ctx.WorkFolder, gitArgs, ct);
 
         if (diff == null) return ToolResult.Fail("Git을 찾을 수 없습니다.");
@@ -159,7 +159,7 @@ public class CodeReviewTool : IAgentTool
         sb.AppendLine("═══ PR Summary Data ═══\n");
 
         // 커밋 로그
-        var logArgs = string.IsNullOrEmpty(target) ? "log --oneline -20" : $"log --oneline {target}..HEAD";
+        var logArgs = string.IsNullOrEmpty(target) ? "log --oneline -20" : $"log --oneline --end-of-options {target}..HEAD";
         var log = await RunGitAsync(ctx.WorkFolder, logArgs, ct);
         if (!string.IsNullOrWhiteSpace(log))
         {
@@ -169,7 +169,7 @@ public class CodeReviewTool : IAgentTool
         }
 
         // 변경 통계
-        var statArgs = string.IsNullOrEmpty(target) ? "diff --stat" : $"diff --stat {target}..HEAD";
+        var statArgs = string.IsNullOrEmpty(target) ? "diff --stat" : $"diff --stat --end-of-options {target}..HEAD";
         var stat = await RunGitAsync(ctx.WorkFolder, statArgs, ct);
         if (!string.IsNullOrWhiteSpace(stat))
         {

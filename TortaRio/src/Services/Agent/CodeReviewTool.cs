@@ -67,7 +67,7 @@ public class CodeReviewTool : IAgentTool
 
     private async Task<ToolResult> DiffReviewAsync(AgentContext ctx, string target, string focus, CancellationToken ct)
     {
-        var diffArgs = string.IsNullOrEmpty(target) ? new[] { "diff" } : new[] { "diff", target };
+        var diffArgs = string.IsNullOrEmpty(target) ? new[] { "diff" } : target == "--staged" ? new[] { "diff", target } : new[] { "diff", "--end-of-options", target };
         var diffResult = await RunGitAsync(ctx.WorkFolder, diffArgs, ct);
 
         if (diffResult == null)
@@ -164,7 +164,7 @@ public class CodeReviewTool : IAgentTool
         sb.AppendLine("═══ PR Summary Data ═══\n");
 
         // Get commit log
-        var logArgs = string.IsNullOrEmpty(target) ? new[] { "log", "--oneline", "-20" } : new[] { "log", "--oneline", $"{target}..HEAD" };
+        var logArgs = string.IsNullOrEmpty(target) ? new[] { "log", "--oneline", "-20" } : new[] { "log", "--oneline", "--end-of-options", $"{target}..HEAD" };
         var log = await RunGitAsync(ctx.WorkFolder, logArgs, ct);
         if (!string.IsNullOrWhiteSpace(log))
         {
@@ -174,7 +174,7 @@ public class CodeReviewTool : IAgentTool
         }
 
         // Get diff stat
-        var statArgs = string.IsNullOrEmpty(target) ? new[] { "diff", "--stat" } : new[] { "diff", "--stat", $"{target}..HEAD" };
+        var statArgs = string.IsNullOrEmpty(target) ? new[] { "diff", "--stat" } : new[] { "diff", "--stat", "--end-of-options", $"{target}..HEAD" };
         var stat = await RunGitAsync(ctx.WorkFolder, statArgs, ct);
         if (!string.IsNullOrWhiteSpace(stat))
         {
