@@ -204,7 +204,8 @@ public class CodeReviewTool : IAgentTool
         {
             // @@ -a,b +c,d @@ 형식에서 시작 라인 추출
             var match = System.Text.RegularExpressions.Regex.Match(hunk, @"@@ -\d+(?:,\d+)? \+(\d+)");
-            if (match.Success) lineNum = int.Parse(match.Groups[1].Value);
+            if (match.Success) lineNum = int.Parse(match.Groups[1].Value) - 1;
+            if (hunk.StartsWith(' ')) lineNum++;
 
             if (hunk.StartsWith('+') && !hunk.StartsWith("+++"))
             {
@@ -392,7 +393,7 @@ public class CodeReviewTool : IAgentTool
             {
                 if (line.StartsWith("new file")) current.Status = "added";
                 else if (line.StartsWith("deleted file")) current.Status = "deleted";
-                else if (line.StartsWith("@@") || line.StartsWith('+') || line.StartsWith('-'))
+                else if (line.StartsWith("@@") || line.StartsWith('+') || line.StartsWith('-') || line.StartsWith(' '))
                 {
                     current.Hunks.Add(line);
                     if (line.StartsWith('+') && !line.StartsWith("+++")) current.Added++;

@@ -206,7 +206,8 @@ public class CodeReviewTool : IAgentTool
         foreach (var hunk in hunks)
         {
             var m = Regex.Match(hunk, @"@@ -\d+(?:,\d+)? \+(\d+)");
-            if (m.Success) { lineNum = int.Parse(m.Groups[1].Value); continue; }
+            if (m.Success) { lineNum = int.Parse(m.Groups[1].Value) - 1; continue; }
+            if (hunk.StartsWith(' ')) { lineNum++; continue; }
 
             if (hunk.StartsWith('+') && !hunk.StartsWith("+++"))
             {
@@ -395,7 +396,7 @@ public class CodeReviewTool : IAgentTool
             {
                 if (line.StartsWith("new file")) current.Status = "added";
                 else if (line.StartsWith("deleted file")) current.Status = "deleted";
-                else if (line.StartsWith("@@") || line.StartsWith("+") || line.StartsWith("-"))
+                else if (line.StartsWith("@@") || line.StartsWith("+") || line.StartsWith("-") || line.StartsWith(" "))
                 {
                     current.Hunks.Add(line);
                     if (line.StartsWith("+") && !line.StartsWith("+++")) current.Added++;
