@@ -70,7 +70,7 @@ public class TaskTrackerTool : IAgentTool
         {
             if (!exts.Contains(Path.GetExtension(file))) continue;
             // Skip bin/obj/node_modules
-            if (file.Contains("bin") || file.Contains("obj") || file.Contains("node_modules")) continue;
+            if (Path.GetRelativePath(workDir, file).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(s => s is "bin" or "obj" or "node_modules")) continue;
 
             var lineNum = 0;
             foreach (var line in File.ReadLines(file))
