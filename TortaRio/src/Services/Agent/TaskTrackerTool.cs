@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace TortaRio.Services.Agent;
 
@@ -78,7 +79,7 @@ public class TaskTrackerTool : IAgentTool
                 lineNum++;
                 foreach (var marker in markers)
                 {
-                    var idx = line.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
+                    var idx = Regex.Match(line, $@"\b{marker}\b", RegexOptions.IgnoreCase) is { Success: true } m ? m.Index : -1;
                     if (idx >= 0)
                     {
                         var text = line[(idx + marker.Length)..].TrimStart(':', ' ');
