@@ -45,4 +45,14 @@ public sealed class CodeReviewToolTests : IDisposable
         result.Success.Should().BeTrue(result.Output);
         result.Output.Should().Contain("Line 8: TODO");
     }
+
+    [Fact]
+    public async Task DiffReview_OutsideAGitRepository_FailsInsteadOfReportingNoChanges()
+    {
+        var result = await new CodeReviewTool().ExecuteAsync(
+            JsonDocument.Parse("""{"action":"diff_review"}""").RootElement,
+            new AgentContext { WorkFolder = _dir, Permission = "Auto" }, CancellationToken.None);
+
+        result.Success.Should().BeFalse(result.Output);
+    }
 }

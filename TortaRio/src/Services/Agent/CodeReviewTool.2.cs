@@ -63,7 +63,7 @@ public class CodeReviewTool : IAgentTool
         var gitArgs = string.IsNullOrEmpty(target) ? "diff" : target == "--staged" ? "diff --staged" : $"diff --end-of-options {target}";
         var diff = await RunGitAsync(ctx.WorkFolder, gitArgs, ct);
 
-        if (diff == null) return ToolResult.Fail("Git을 찾을 수 없습니다.");
+        if (diff == null) return ToolResult.Fail("Git을 찾을 수 없거나 git diff가 실패했습니다.");
         if (string.IsNullOrWhiteSpace(diff))
             return ToolResult.Ok("변경사항이 없습니다.");
 
@@ -347,6 +347,7 @@ public class CodeReviewTool : IAgentTool
             if (proc == null) return null;
             var stdout = await proc.StandardOutput.ReadToEndAsync(cts.Token);
             await proc.WaitForExitAsync(cts.Token);
+            if (proc.ExitCode != 0) return null;
             return stdout.Length > 12000 ? stdout[..12000] + "\n... (출력 잘림)" : stdout;
         }
         catch { return null; }

@@ -71,7 +71,7 @@ public class CodeReviewTool : IAgentTool
         var diffResult = await RunGitAsync(ctx.WorkFolder, diffArgs, ct);
 
         if (diffResult == null)
-            return ToolResult.Fail("Git을 찾을 수 없습니다.");
+            return ToolResult.Fail("Git을 찾을 수 없거나 git diff가 실패했습니다.");
         if (string.IsNullOrWhiteSpace(diffResult))
             return ToolResult.Ok("변경사항이 없습니다.");
 
@@ -353,6 +353,7 @@ public class CodeReviewTool : IAgentTool
             if (proc == null) return null;
             var stdout = await proc.StandardOutput.ReadToEndAsync(cts.Token);
             await proc.WaitForExitAsync(cts.Token);
+            if (proc.ExitCode != 0) return null;
             return stdout.Length > 12000 ? stdout[..12000] + "\n... (출력 잘림)" : stdout;
         }
         catch { return null; }
