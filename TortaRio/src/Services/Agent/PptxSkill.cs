@@ -170,18 +170,7 @@ public class PptxSkill : IAgentTool
                 var slidePart = presPart.AddNewPart<SlidePart>();
                 // The shape tree's own group properties take id 1, which is why shape ids on each
                 // slide start at 2.
-                slidePart.Slide = new Slide(
-                    new CommonSlideData(
-                        new ShapeTree(
-                            new NonVisualGroupShapeProperties(
-                                new NonVisualDrawingProperties { Id = 1, Name = "" },
-                                new NonVisualGroupShapeDrawingProperties(),
-                                new ApplicationNonVisualDrawingProperties()
-                            ),
-                            new GroupShapeProperties(new A.TransformGroup())
-                        )
-                    )
-                );
+                slidePart.Slide = new Slide(new CommonSlideData(EmptyShapeTree()));
 
                 slidePart.AddPart(layoutPart);
                 var shapeTree = slidePart.Slide.CommonSlideData.ShapeTree;
@@ -348,7 +337,7 @@ public class PptxSkill : IAgentTool
     }
 
     /// <summary>
-    /// An empty shape tree for the master and the layout; only its group shape takes id 1.
+    /// An empty shape tree for each slide, the master and the layout; only its group shape takes id 1.
     /// </summary>
     private static ShapeTree EmptyShapeTree() => new(
         new NonVisualGroupShapeProperties(
