@@ -95,10 +95,10 @@ public class SetupForm : Form
         Busy(true);
         try{St("",10);Kill();await Task.Delay(500);
             // An install made before the list was kept has no record of its files: its whole folder goes, as before.
-            St("",30);if(Directory.Exists(_exPath)&&!File.Exists(Path.Combine(_exPath,FileList))){try{Directory.Delete(_exPath,true);}catch{foreach(var f in Directory.GetFiles(_exPath))try{File.Delete(f);}catch{}}}
-            else if(Directory.Exists(_exPath)){foreach(var n in File.ReadAllLines(Path.Combine(_exPath,FileList))){var f=Path.Combine(_exPath,n);Del(f);
+            St("",30);var list=Path.Combine(_exPath,FileList);if(Directory.Exists(_exPath)&&!File.Exists(list)){try{Directory.Delete(_exPath,true);}catch{foreach(var f in Directory.GetFiles(_exPath))try{File.Delete(f);}catch{}}}
+            else if(Directory.Exists(_exPath)){foreach(var n in File.ReadAllLines(list)){var f=Path.Combine(_exPath,n);Del(f);
                     for(var d=Path.GetDirectoryName(f);d!=null&&d.Length>_exPath.Length;d=Path.GetDirectoryName(d))try{Directory.Delete(d);}catch{}}
-                Del(Path.Combine(_exPath,"TortaRio_Setup.exe"));Del(Path.Combine(_exPath,FileList));try{Directory.Delete(_exPath);}catch{}}
+                Del(Path.Combine(_exPath,"TortaRio_Setup.exe"));Del(list);try{Directory.Delete(_exPath);}catch{}}
             St("",55);Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"TortaRio.lnk"));Del(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),"AX Commander.lnk"));
             string sm=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs",AppName);
             try{string ocm=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs","AX Commander");if(Directory.Exists(ocm))Directory.Delete(ocm,true);}catch{}

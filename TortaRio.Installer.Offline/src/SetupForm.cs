@@ -168,16 +168,17 @@ namespace TortaRio.Installer.Offline
             {
                 St("", 10); Kill(); await Task.Delay(500);
                 St("", 30);
+                var list = Path.Combine(_exPath, FileList);
                 // An install made before the list was kept has no record of its files: its whole folder goes, as before.
-                if (Directory.Exists(_exPath) && !File.Exists(Path.Combine(_exPath, FileList))) { try { Directory.Delete(_exPath, true); } catch { foreach (var f in Directory.GetFiles(_exPath)) { try { File.Delete(f); } catch { } } } }
+                if (Directory.Exists(_exPath) && !File.Exists(list)) { try { Directory.Delete(_exPath, true); } catch { foreach (var f in Directory.GetFiles(_exPath)) { try { File.Delete(f); } catch { } } } }
                 else if (Directory.Exists(_exPath))
                 {
-                    foreach (var n in File.ReadAllLines(Path.Combine(_exPath, FileList)))
+                    foreach (var n in File.ReadAllLines(list))
                     {
                         var f = Path.Combine(_exPath, n); Del(f);
                         for (var d = Path.GetDirectoryName(f); d != null && d.Length > _exPath.Length; d = Path.GetDirectoryName(d)) { try { Directory.Delete(d); } catch { } }
                     }
-                    Del(Path.Combine(_exPath, "TortaRio_Setup.exe")); Del(Path.Combine(_exPath, FileList));
+                    Del(Path.Combine(_exPath, "TortaRio_Setup.exe")); Del(list);
                     try { Directory.Delete(_exPath); } catch { }
                 }
                 St("", 55);
