@@ -70,8 +70,9 @@ public class TaskTrackerTool : IAgentTool
         foreach (var file in Directory.EnumerateFiles(workDir, "*", SearchOption.AllDirectories))
         {
             if (!exts.Contains(Path.GetExtension(file))) continue;
+            var relPath = Path.GetRelativePath(workDir, file);
             // Skip bin/obj/node_modules
-            if (Path.GetRelativePath(workDir, file).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(s => s is "bin" or "obj" or "node_modules")) continue;
+            if (relPath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(s => s is "bin" or "obj" or "node_modules")) continue;
 
             var lineNum = 0;
             foreach (var line in File.ReadLines(file))
@@ -84,7 +85,6 @@ public class TaskTrackerTool : IAgentTool
                     {
                         var text = line[(idx + marker.Length)..].TrimStart(':', ' ');
                         if (text.Length > 100) text = text[..100] + "...";
-                        var relPath = Path.GetRelativePath(workDir, file);
                         found.Add((relPath, lineNum, marker, text));
                         break; // one marker per line
                     }
