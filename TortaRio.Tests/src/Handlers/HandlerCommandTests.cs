@@ -311,6 +311,16 @@ public class HandlerCommandTests
     }
 
     [Fact]
+    public async Task Hosts_search_finds_a_later_alias_on_a_line()
+    {
+        // The handler's own path: the System folder is "" on Linux, so it is a file in the current folder.
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts");
+        File.WriteAllText(path, "10.0.0.5  build-server  ci  # lab\n");
+        try { (await L.Ask("hosts search ci")).Should().Contain(i => i.Subtitle == "10.0.0.5" && i.Title.Contains("ci")); }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public async Task Snippet_is_found_by_its_key()
     {
         L.Settings.Settings.Snippets.Add(new SnippetEntry { Key = "sig", Name = "서명", Content = "{{date}} 홍길동" });

@@ -216,7 +216,8 @@ public class HostsHandler : IActionHandler
         if (parts.Length < 2) return false;
         if (!IPAddress.TryParse(parts[0], out _)) return false;
         ip   = parts[0];
-        host = parts[1];
+        // A line can map one address to several names; every alias is kept, up to a trailing comment.
+        host = string.Join(" ", parts.Skip(1).TakeWhile(p => !p.StartsWith('#')));
         return true;
     }
 
