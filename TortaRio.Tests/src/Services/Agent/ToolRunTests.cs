@@ -176,6 +176,15 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task BuildRun_RunOnAPyprojectProject_SaysRunIsNotSupported()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "py"));
+        File.WriteAllText(Path.Combine(_dir, "py", "pyproject.toml"), "[project]\nname = \"p\"\n");
+        var result = await Get("build_run").ExecuteAsync(Json("""{"action":"run","project_path":"py"}"""), Context(), CancellationToken.None);
+        result.Output.Should().Contain("'run' 작업은 지원되지 않습니다");
+    }
+
+    [Fact]
     public async Task TestLoop_FailingRun_EndsWithAutoFixMarker()
     {
         var result = await Get("test_loop")!.ExecuteAsync(

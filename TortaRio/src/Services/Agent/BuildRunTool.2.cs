@@ -226,7 +226,7 @@ public class BuildRunTool : IAgentTool
         // Python: pyproject.toml / setup.py
         if (File.Exists(Path.Combine(dir, "pyproject.toml")))
             return new ProjectInfo("Python (pyproject)", "pyproject.toml", "python -m build", "python -m pytest",
-                "python -m", "python -m ruff check .", "python -m black .");
+                "", "python -m ruff check .", "python -m black .");
 
         if (File.Exists(Path.Combine(dir, "setup.py")))
             return new ProjectInfo("Python (setup.py)", "setup.py", "python setup.py build", "python -m pytest",

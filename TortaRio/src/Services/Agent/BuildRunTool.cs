@@ -258,7 +258,7 @@ public class BuildRunTool : IAgentTool
         // Python (pyproject.toml)
         if (File.Exists(Path.Combine(dir, "pyproject.toml")))
             return new ProjectInfo("Python (pyproject)", "pyproject.toml", "python -m build", "python -m pytest",
-                "python -m", "python -m ruff check .", "python -m black .");
+                "", "python -m ruff check .", "python -m black .");
 
         // Python (setup.py)
         if (File.Exists(Path.Combine(dir, "setup.py")))
