@@ -130,16 +130,17 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
-    public async Task PptxCreate_Deck_HasMasterLayoutAndThemeAndValidates()
+    public async Task PptxCreate_Deck_HasMasterLayoutThemeAndNotesAndValidates()
     {
         var result = await Get("pptx_create").ExecuteAsync(Json("""
-            {"path":"deck.pptx","slides":[{"layout":"title","title":"T"},{"title":"S","body":"b"}]}
+            {"path":"deck.pptx","slides":[{"layout":"title","title":"T"},{"title":"S","body":"b","notes":"say hi"}]}
             """), Context(), CancellationToken.None);
         result.Success.Should().BeTrue(result.Output);
         using var doc = PresentationDocument.Open(Path.Combine(_dir, "deck.pptx"), false);
         var pres = doc.PresentationPart!;
         pres.SlideMasterParts.Should().ContainSingle().Which.ThemePart.Should().NotBeNull();
         pres.SlideParts.Should().HaveCount(2).And.OnlyContain(s => s.SlideLayoutPart != null);
+        pres.SlideParts.Last().NotesSlidePart!.NotesSlide.InnerText.Should().Be("say hi");
         new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Select(e => e.Description).Should().BeEmpty();
     }
 

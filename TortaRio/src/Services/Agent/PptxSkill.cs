@@ -153,6 +153,8 @@ public class PptxSkill : IAgentTool
             // three slides get 256, 257 and 258.
             uint slideId = 256;
             int slideCount = 0;
+            // Made with the first speaker notes; every notes slide links to it.
+            NotesMasterPart? notesMasterPart = null;
             // An empty array still produces a saved file with zero slides.
             foreach (var slideEl in slidesEl.EnumerateArray())
             {
@@ -227,6 +229,30 @@ public class PptxSkill : IAgentTool
                         AddTextBox(shapeTree, ref shapeId, 600000, 1300000, 10992000, 5000000,
                             body, 1600, theme.text, bold: false);
                         break;
+                }
+
+                // 발표자 노트: the notes slide's body placeholder holds the text.
+                if (!string.IsNullOrEmpty(notes))
+                {
+                    if (notesMasterPart == null)
+                    {
+                        notesMasterPart = presPart.AddNewPart<NotesMasterPart>();
+                        notesMasterPart.NotesMaster = new NotesMaster(new CommonSlideData(EmptyShapeTree()),
+                            (ColorMap)masterPart.SlideMaster.ColorMap!.CloneNode(true));
+                        notesMasterPart.AddNewPart<ThemePart>().Theme = NewTheme(theme);
+                        presPart.Presentation.NotesMasterIdList = new NotesMasterIdList(
+                            new NotesMasterId { Id = presPart.GetIdOfPart(notesMasterPart) });
+                    }
+                    var notesPart = slidePart.AddNewPart<NotesSlidePart>();
+                    notesPart.NotesSlide = new NotesSlide(new CommonSlideData(EmptyShapeTree()));
+                    var notesTree = notesPart.NotesSlide.CommonSlideData!.ShapeTree!;
+                    uint notesShapeId = 2;
+                    AddTextBox(notesTree, ref notesShapeId, 685800, 4343400, 5486400, 4114800,
+                        notes, 1200, "000000", bold: false);
+                    notesTree.LastChild!.Descendants<ApplicationNonVisualDrawingProperties>().First().PlaceholderShape =
+                        new PlaceholderShape { Type = PlaceholderValues.Body, Index = 1 };
+                    notesPart.AddPart(slidePart);
+                    notesPart.AddPart(notesMasterPart);
                 }
 
                 // 슬라이드 ID 등록
