@@ -708,12 +708,12 @@ public class LlmService : IDisposable
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        while (!reader.EndOfStream)
+        while (true)
         {
             if (ct.IsCancellationRequested) break;
             // 데이터 도착 지연 30초 초과 시 null 반환
             var line = await ReadLineWithTimeoutAsync(reader, ct);
-            if (line == null) continue;   // 타임아웃 → 루프 계속 (EOF 시 루프 종료)
+            if (line == null) break;   // 타임아웃 또는 EOF → 스트림 종료
             if (string.IsNullOrEmpty(line)) continue;
             if (!line.StartsWith("data: ")) continue;
 

@@ -590,9 +590,9 @@ public class LlmService : ILlmService
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        // The loop ends at end of stream, on caller cancellation, or when ReadLineWithTimeoutAsync
-        // returns null, which means either thirty seconds of silence or the end of the data.
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        // The loop ends on caller cancellation, or when ReadLineWithTimeoutAsync returns null, which
+        // means either thirty seconds of silence or the end of the data.
+        while (!ct.IsCancellationRequested)
         {
             // chunk별 타임아웃 — 30초 무응답 시 스트림 중단
             var line = await ReadLineWithTimeoutAsync(reader, ct);
@@ -701,7 +701,7 @@ public class LlmService : ILlmService
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested)
         {
             var line = await ReadLineWithTimeoutAsync(reader, ct);
             if (line is null) break;
@@ -823,7 +823,7 @@ public class LlmService : ILlmService
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested)
         {
             var line = await ReadLineWithTimeoutAsync(reader, ct);
             if (line is null) break;
@@ -984,7 +984,7 @@ public class LlmService : ILlmService
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested)
         {
             var line = await ReadLineWithTimeoutAsync(reader, ct);
             if (line is null) break;

@@ -134,6 +134,49 @@ public class LlmProviderTests : IDisposable
         llm.LastTokenUsage.Should().Be(new TokenUsage(25, 7));
     }
 
+    [Fact]
+    public async Task OllamaStream_ServerGoesSilentAfterALine_CancellingEndsTheStream()
+    {
+        // A server on this machine that sends one chunked line and then keeps the connection open.
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var client = await listener.AcceptTcpClientAsync();
+            var net = client.GetStream();
+            await net.ReadAsync(new byte[65536]);
+            var line = "{\"message\":{\"content\":\"hi\"},\"done\":false}\n";
+            var head = "HTTP/1.1 200 OK\r\nContent-Type: application/x-ndjson\r\nTransfer-Encoding: chunked\r\n\r\n";
+            await net.WriteAsync(System.Text.Encoding.UTF8.GetBytes($"{head}{line.Length:x}\r\n{line}\r\n"));
+            return client;
+        });
+        var settings = new SettingsService();
+        settings.Settings.Llm.Service = "ollama";
+        settings.Settings.Llm.Model = "test-model";
+        settings.Settings.Llm.Endpoint = settings.Settings.Llm.OllamaEndpoint = $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}";
+        using var llm = new LlmService(settings);
+        using var cts = new CancellationTokenSource();
+        var chunks = new List<string>();
+        var read = Task.Run(async () =>
+        {
+            await foreach (var chunk in llm.StreamAsync(new List<ChatMessage> { new() { Role = "user", Content = "hi" } }, cts.Token))
+            {
+                chunks.Add(chunk);
+                cts.Cancel();
+            }
+        });
+        try
+        {
+            (await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(10)))).Should().BeSameAs(read, "the silent server must not hold the stream");
+            chunks.Should().Equal("hi");
+        }
+        finally
+        {
+            (await served).Close();
+            listener.Stop();
+        }
+    }
+
     private static SettingsService Settings(string service, FakeCloudServer server)
     {
         var settings = new SettingsService();
