@@ -569,7 +569,7 @@ public partial class ChatWindow : Window
     {
         var path = new System.Windows.Shapes.Path
         {
-            Data = Geometry.Parse($"M {size*0.15} {size*0.5} L {size*0.4} {size*0.75} L {size*0.85} {size*0.28}"),
+            Data = Geometry.Parse(FormattableString.Invariant($"M {size*0.15} {size*0.5} L {size*0.4} {size*0.75} L {size*0.85} {size*0.28}")),
             Stroke = color,
             StrokeThickness = 2,
             StrokeStartLineCap = PenLineCap.Round,
