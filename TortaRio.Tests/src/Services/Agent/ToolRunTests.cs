@@ -186,6 +186,14 @@ public sealed class ToolRunTests : IDisposable
     }
 
     [Fact]
+    public async Task CsvCreate_EucKr_WritesCodePage949Bytes()
+    {
+        var result = await Get("csv_create").ExecuteAsync(Json("""{"path":"k.csv","headers":["가"],"rows":[],"encoding":"euc-kr"}"""), Context(), CancellationToken.None);
+        result.Success.Should().BeTrue(result.Output);
+        File.ReadAllBytes(result.FilePath!).Should().Equal(new byte[] { 0xB0, 0xA1 }.Concat(System.Text.Encoding.ASCII.GetBytes(Environment.NewLine)));
+    }
+
+    [Fact]
     public async Task TestLoop_FailingRun_EndsWithAutoFixMarker()
     {
         var result = await Get("test_loop")!.ExecuteAsync(

@@ -66,6 +66,7 @@ public class CsvSkill : IAgentTool
             Encoding enc;
             try
             {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 enc = Encoding.GetEncoding(encodingName);
             }
             catch

@@ -59,8 +59,10 @@ public class CsvSkill : IAgentTool
             Encoding fileEncoding;
             try
             {
-                // A name GetEncoding cannot resolve falls back to UTF-8 with a byte order mark,
-                // while the success message still reports the requested name.
+                // Code pages such as euc-kr need the code-pages provider. A name GetEncoding still
+                // cannot resolve falls back to UTF-8 with a byte order mark, while the success
+                // message still reports the requested name.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 fileEncoding = Encoding.GetEncoding(encodingName);
             }
             catch (Exception)
